@@ -1,0 +1,3 @@
+namespace Zendalin.Core.Pages;
+
+public enum AskEffort { Auto, High, Medium, Low, Off }

@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+
+namespace A
+{
+	internal static partial class E
+	{
+		internal static Dictionary<string, string> Korean
+		{
+			get
+			{
+				return hX ?? (hX = C());
+			}
+		}
+	}
+}

@@ -1,0 +1,7 @@
+using System.Windows.Controls;
+
+namespace Zendalin.App.Controls;
+
+public sealed class Spinner : Control
+{
+}

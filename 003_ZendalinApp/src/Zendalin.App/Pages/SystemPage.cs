@@ -1,0 +1,6 @@
+using System.Windows;
+using MediaBrush = System.Windows.Media.Brush;
+
+namespace Zendalin.App.Pages;
+
+public sealed record TranscriptLineView(int Id, string Text, MediaBrush Brush, HorizontalAlignment Align);

@@ -1,0 +1,163 @@
+using System;
+using System.Linq;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using Microsoft.Win32;
+using Zendalin.App.Controls;
+using Zendalin.Core.Context;
+using Zendalin.Core.I18n;
+using Zendalin.Core.Pages;
+using Zendalin.Core.Profile;
+using Zendalin.Core.UserData;
+
+namespace Zendalin.App.Pages
+{
+    public partial class ContextPage : System.Windows.Controls.UserControl
+    {
+        void RefreshFromCache(UserDataKind kind)
+        {
+            if (isSuspended) return;
+            if (dictionaryLocale != GetAccountKey())
+            {
+                dictionaryLocale = GetAccountKey();
+                dictionaryState = new DictionaryPageState([], null, DictionaryFilter.All, "");
+                phrasesState = new PhrasesPageState([]);
+                knowledgeState = new KnowledgePageState([], null);
+            }
+            switch (kind)
+            {
+                case UserDataKind.Dictionary:
+                    var d = services.ContextCache.Read<DictionaryContextData>(kind);
+                    if (d is not null) RenderDictionary(dictionaryState with { Entries = d.Entries, Sources = d.Sources }, false);
+                    break;
+                case UserDataKind.Phrases:
+                    var ph = services.ContextCache.Read<PhraseList>(kind);
+                    if (ph is not null) RenderPhrases(ph, GetAccountKey(), false);
+                    break;
+                case UserDataKind.Knowledge:
+                    var k = services.ContextCache.Read<KnowledgeItem[]>(kind);
+                    if (k is not null) RenderKnowledge(new KnowledgePageState(k, services.Entitlements.KnowledgeCap), false);
+                    break;
+            }
+            RenderAll();
+        }
+
+        void OnClipboardClick(object sender, RoutedEventArgs e)
+        {
+            if (clipboardSelection.Count > 0) { ToggleClipboardRow(sender, e); e.Handled = true; return; }
+            if ((sender as FrameworkElement)?.DataContext is not ClipboardRow row || clipboardLocale != GetAccountKey() || !services.Clipboard.Enabled) return;
+            var copier = new ClipboardCopier { Page = this, Item = row.Item, Account = clipboardLocale };
+            var panel = new DockPanel { Margin = new Thickness(20) };
+            var command = new Button { Content = "\uE8C8", Style = (Style)FindResource("RowActionButtonStyle"), ToolTip = Localizer.T("复制"), HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
+            AutomationProperties.SetName(command, Localizer.T("复制"));
+            command.Click += copier.CopyItem;
+            DockPanel.SetDock(command, Dock.Top); panel.Children.Add(command);
+            panel.Children.Add(new TextBox { Text = copier.Item.Text, IsReadOnly = true, TextWrapping = TextWrapping.Wrap, AcceptsReturn = true, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(0, 12, 0, 0) });
+            new Window { Owner = Window.GetWindow(this), Title = Localizer.T("剪贴板"), Width = 560, Height = 480, MinWidth = 420, MinHeight = 320, ShowInTaskbar = false, WindowStartupLocation = WindowStartupLocation.CenterOwner, Style = (Style)FindResource("DialogWindowStyle"), Content = panel }.ShowDialog();
+            e.Handled = true;
+        }
+        void OnContextButtonClick(object sender, RoutedEventArgs e) => ShowClipboardMenu((FrameworkElement)sender);
+        void OnClipboardContextMenu(object sender, ContextMenuEventArgs e) { e.Handled = true; ShowClipboardMenu((FrameworkElement)sender); }
+        void ShowClipboardMenu(FrameworkElement source)
+        {
+            if ((source.DataContext as ClipboardRow) is not { } row || state.Mode != ContextMode.Clipboard || !services.Clipboard.Enabled || clipboardLocale != GetAccountKey()) return;
+            var actions = new ClipboardRowActions { Page = this, Item = row.Item, Account = clipboardLocale };
+            var menu = CreateContextMenu(source); menu.Items.Add(ActionMenus.Item(Localizer.T("复制"), "\uE8C8", actions.CopyItemNow, false, true));
+            menu.Items.Add(ActionMenus.Item(Localizer.T("选择"), "\uE73A", actions.ToggleItem, false, true));
+            menu.Items.Add(ActionMenus.Item(Localizer.T("删除"), "\uE74D", actions.CopyItemAsync, true, true));
+            ActionMenus.Open(menu);
+        }
+
+        void OnAddMenuClick(object sender, RoutedEventArgs e)
+        {
+            var menu = new ContextMenu { PlacementTarget = ClipboardSecondButton, Placement = PlacementMode.Bottom };
+            var actions = new Action[] { AddKnowledgeFromUrl, AddKnowledgeFromFile, AddKnowledgeNote }; var titles = KnowledgePageState.AddMenuTitles;
+            for (int i=0;i<titles.Count;i++) { int n=i; var item=new MenuItem { Header = titles[n] }; item.Click += (_, _) => actions[n](); menu.Items.Add(item); }
+            ActionMenus.Open(menu);
+        }
+        void AddKnowledgeFromUrl() { var dialog = KnowledgeAddDialog.ForUrl(Window.GetWindow(this)); if (dialog.ShowDialog() == true && dialog.Draft is { } draft) AddKnowledgeItemAsync(draft); }
+        void AddKnowledgeNote() { var dialog = KnowledgeAddDialog.ForNote(Window.GetWindow(this)); if (dialog.ShowDialog() == true && dialog.Draft is { } draft) AddKnowledgeItemAsync(draft); }
+        void AddKnowledgeFromFile()
+        {
+            var extensions = KnowledgeDraft.TextFileExtensions;
+            var dialog = new OpenFileDialog { Title = KnowledgePageState.AddMenuTitles[1], Filter = Localizer.T("文本文件|{0}", string.Join(";", extensions.Select(x => "*" + x))), CheckFileExists = true };
+            if (dialog.ShowDialog() != true) return;
+            string content;
+            try { var info = new System.IO.FileInfo(dialog.FileName); if (info.Length > 8L * 1024 * 1024) { ShowToast(Localizer.T("这个文件太大了，先挑一个小一点的。"), true); return; } content = System.IO.File.ReadAllText(dialog.FileName); }
+            catch (Exception ex) { ShowToast(PageErrors.Describe(ex, Localizer.T("读文件失败：")), true); return; }
+            var draft = KnowledgeDraft.FromFile(KnowledgeDraft.NewId(), System.IO.Path.GetFileName(dialog.FileName), content);
+            if (draft is not null) AddKnowledgeItemAsync(draft); else ShowToast(Localizer.T("这个文件里没有可用的文字。"), true);
+        }
+
+        void OnResultsSizeChanged(object sender, SizeChangedEventArgs e) => DictionaryList.Tag = Math.Max(1, (int)(e.NewSize.Width / 248));
+        void OnSearchTextChanged(object sender, TextChangedEventArgs e)
+        {
+            if (DictionaryList == null) return;
+            dictionarySelection.Clear();
+            RenderDictionary(dictionaryState with { Query = ClipboardSearchBox2.Text }, true);
+        }
+        void OnClearSelectionClick(object sender, RoutedEventArgs e) { dictionarySelection.Clear(); RenderAll(); }
+        void OnSelectAllClick(object sender, RoutedEventArgs e) { dictionarySelection.SelectAll(dictionaryState.VisibleRows.Select(row => row.Item1).ToList()); RenderAll(); }
+        void OnRowToggleClick(object sender, RoutedEventArgs e)
+        {
+            if (((FrameworkElement)sender).DataContext is not DictionaryRow row) return;
+            dictionarySelection.Toggle(row.Text, dictionaryState.VisibleRows.Select(x => x.Item1).ToList());
+            RenderAll();
+        }
+        void OnSelectionActionClick(object sender, RoutedEventArgs e)
+        {
+            if (dictionarySelection.Count > 0) { OnRowToggleClick(sender, e); return; }
+            OnDictionaryActionClickAsync(sender, e);
+        }
+
+        static ContextMenu CreateContextMenu(FrameworkElement source) => new ContextMenu { PlacementTarget = source, Placement = PlacementMode.Bottom };
+
+        void OnDictionaryMenuClick(object sender, RoutedEventArgs e) => ShowDictionaryMenu((FrameworkElement)sender);
+        void OnDictionaryContextMenu(object sender, ContextMenuEventArgs e) { e.Handled = true; ShowDictionaryMenu((FrameworkElement)sender); }
+        void ShowDictionaryMenu(FrameworkElement source)
+        {
+            var actions = new DictionaryRowActions { Page = this, Anchor = source, Row = source.DataContext as DictionaryRow };
+            if (actions.Row == null) return;
+            var menu = CreateContextMenu(source);
+            menu.Items.Add(ActionMenus.Item(Localizer.T("编辑"), "\uE70F", actions.OnEditClicked, false, true));
+            menu.Items.Add(ActionMenus.Item(Localizer.T("选择"), "\uE73A", actions.ToggleSelection, false, true));
+            menu.Items.Add(ActionMenus.Item(Localizer.T("删除"), "\uE74D", actions.RemoveRow, true, true));
+            ActionMenus.Open(menu);
+        }
+
+        void OnPhraseMenuClick(object sender, RoutedEventArgs e) => ShowPhraseMenu((FrameworkElement)sender);
+        void OnPhraseContextMenu(object sender, ContextMenuEventArgs e) { e.Handled = true; ShowPhraseMenu((FrameworkElement)sender); }
+        void ShowPhraseMenu(FrameworkElement source)
+        {
+            var actions = new PhraseRowActions { Page = this, Anchor = source };
+            var menu = CreateContextMenu(source);
+            actions.Row = source.DataContext as PhraseRow;
+            if (actions.Row != null) menu.Items.Add(ActionMenus.Item(Localizer.T("复制"), "\uE8C8", actions.CopyBody, false, true));
+            menu.Items.Add(ActionMenus.Item(Localizer.T("编辑"), "\uE70F", actions.EditPhrase, false, true));
+            actions.Phrase = source.DataContext as PhraseRow;
+            if (actions.Phrase != null) menu.Items.Add(ActionMenus.Item(Localizer.T("选择"), "\uE73A", actions.TogglePhrase, false, true));
+            menu.Items.Add(ActionMenus.Item(Localizer.T("删除"), "\uE74D", actions.OpenPhraseMenu, true, true));
+            ActionMenus.Open(menu);
+        }
+        void OnKnowledgeSelectionActionClick(object sender, RoutedEventArgs e)
+        {
+            if (knowledgeSelection.Count > 0) { TogglePhraseRow(sender, e); return; }
+            OnPhraseActionClickAsync(sender, e);
+        }
+
+        void OnKnowledgeMenuClick(object sender, RoutedEventArgs e) => ShowKnowledgeMenu((FrameworkElement)sender);
+        void OnKnowledgeContextMenu(object sender, ContextMenuEventArgs e) { e.Handled = true; ShowKnowledgeMenu((FrameworkElement)sender); }
+        void ShowKnowledgeMenu(FrameworkElement source)
+        {
+            var actions = new KnowledgeRowActions { Page = this, Row = source.DataContext as KnowledgeRow };
+            if (actions.Row == null || actions.Row.Index < 0 || actions.Row.Index >= knowledgeState.Items.Count) return;
+            var menu = CreateContextMenu(source);
+            menu.Items.Add(ActionMenus.Item(Localizer.T("编辑"), "\uE70F", actions.DeleteKnowledgeAsync, false, true));
+            menu.Items.Add(ActionMenus.Item(Localizer.T("选择"), "\uE73A", actions.ToggleKnowledge, false, true));
+            menu.Items.Add(ActionMenus.Item(Localizer.T("删除"), "\uE74D", actions.ConfirmDelete, true, true));
+            ActionMenus.Open(menu);
+        }
+    }
+}

@@ -1,0 +1,1269 @@
+using System.Globalization;
+using System.Linq;
+using System.Net.Http;
+using System.Text.Json;
+using App.CloudClipboard;
+using Zendalin.Core;
+using Zendalin.Core.Announcements;
+using Zendalin.Core.Ask;
+using Zendalin.Core.Audio;
+using Zendalin.Core.Auth;
+using Zendalin.Core.Cards;
+using Zendalin.Core.Context;
+using Zendalin.Core.Dictate;
+using Zendalin.Core.History;
+using Zendalin.Core.I18n;
+using Zendalin.Core.Input;
+using Zendalin.Core.Overlay;
+using Zendalin.Core.Pages;
+using Zendalin.Core.Pro;
+using Zendalin.Core.Preferences;
+using Zendalin.Core.Profile;
+using Zendalin.Core.Settings;
+using Zendalin.Core.Sync;
+using Zendalin.Core.Update;
+using Zendalin.Core.UserData;
+using Zendalin.Net;
+using Zendalin.Platform;
+
+namespace Zendalin.App;
+
+/// <summary>
+/// The app's composition root: process-wide singletons the views consume.
+/// </summary>
+internal sealed partial class AppServices
+{
+    static readonly TimeSpan RemoteConfigInitialDelay = TimeSpan.FromSeconds(3);
+
+    static readonly TimeSpan RemoteConfigFallbackInterval = RemoteConfigRefresh.FallbackInterval;
+
+    public static AppServices Shared { get; } = new();
+
+    private readonly System.Threading.Timer sweepTimer;
+    private readonly System.Threading.Timer remoteConfigTimer;
+    private readonly System.Threading.Timer locationTimer;
+    // One paired snapshot, never separate words and ids.
+    private sealed record VoicePhraseSnapshot(string? Account, IReadOnlyList<ServerPhrase> Phrases);
+
+    private VoicePhraseSnapshot voicePhrases = new(null, Array.Empty<ServerPhrase>());
+    private long voicePhraseGeneration;
+    private readonly RemoteConfigRefresh remoteConfigRefresh;
+    private CursorContextConfig cursorContext = CursorContextConfig.Default;
+    // Two update events can arrive on different threads.
+    private readonly object remoteConfigGate = new();
+    private DictateSessionState? lastDictateAudioState;
+    private readonly DictateLearningSession dictLearn;
+    private long microphoneAnnouncementToken;
+    private readonly Lock askAudioGate = new();
+    private AskSessionState? lastAskAudioState;
+    private bool knowledgeItemsExist;
+    private int knowledgeRefreshRunning; // nonzero while one is in flight
+    private int askRecording; // 1 while the ask session is in its recording stage
+    private int translationTargetSetting; // a TranslationTarget
+    private readonly ActiveSoulRefresh activeSoulRefresh;
+    private readonly FeatureGateRefreshThrottle quotaRecoveryRetry = new();
+    private readonly QuotaFetchLoop quotaLoop;
+    private readonly RecordingLimitSource recordingLimit;
+    private readonly FeatureGateRefreshThrottle tierBillingRetry = new(QuotaFetchRetry.TierChangeRefreshInterval);
+    private readonly UserDataSync userDataSync;
+    private readonly AccountContextCache contextCache;
+    private readonly SettingsSyncCoordinator settingsSync;
+    private readonly CloudClipboardSync clipboard;
+    private readonly object muteGate = new();
+    private volatile string? lastHistoryError;
+    private volatile string? lastVoiceDialogError;
+    private int lastVoiceDialogDroppedPackets;
+    private bool voiceDialogEverRan;
+
+    public event Action<string>? DictLearned;
+    public event Action<string, OverlaySource>? MicrophoneAnnounced;
+    public event Action? TranslationTargetChanged;
+    public event Action? PreferredMicrophoneChanged;
+    public event Action<QuotaSnapshot>? QuotaRefreshed;
+    public event Action? SettingsAdopted;
+
+    public UpdateAvailability? PendingUpdate { get; set; }
+
+    public LocationContext Location { get; }
+    public ForegroundApp Foreground { get; } = new();
+    public SelfInstaller Installer { get; } = new();
+    public InteractionSoundPlayer Sounds { get; } = new();
+    public StartChimeGate StartChime { get; } = new();
+    public SystemAudioMuter AudioMuter { get; } = new();
+    public BackendConfig Config { get; } = BackendConfig.Deployed;
+    public HttpClient Http { get; }
+    public HttpClient LongHttp { get; }
+    public DpapiSessionTokenStore Tokens { get; }
+    public JsonFileHistoryStore History { get; }
+    public HistorySyncCoordinator HistorySync { get; }
+    public JsonFilePreferenceStore Preferences { get; }
+    public SystemNetworkStatus NetworkStatus { get; }
+    public ZendalinBackendClient Backend { get; }
+    public DeviceIdentity Device { get; }
+    public EntitlementsCenter Entitlements { get; }
+    public AnnouncementCenter Announcements { get; }
+    public AnnouncementImageCache AnnouncementImages { get; }
+    public CardFontStore CardFonts { get; }
+    public Win32HotkeyListener Hotkeys { get; }
+    public WaveInAudioCapture Capture { get; }
+    public UiaTextTarget TextTarget { get; }
+    public DeliveryLogWriter DeliveryLog { get; }
+    public NetworkLogWriter NetworkLog { get; }
+    public AudioArbiter Arbiter { get; }
+    public IVoiceAudioDevice VoiceAudio { get; }
+    public DictateSession Dictation { get; }
+    public AskSession Ask { get; }
+    public PrintWindowScreenCapture ScreenCapture { get; }
+    public StartupRegistration Startup { get; }
+
+    private AppServices() : this(null, null, null)
+    {
+    }
+
+    internal AppServices(string? dataDirectory, HttpClient? http = null, IVoiceAudioDevice? voiceAudio = null)
+    {
+        Http = http ?? new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        Tokens = new DpapiSessionTokenStore(Data(dataDirectory, "session.bin"));
+        Preferences = new JsonFilePreferenceStore(Data(dataDirectory, "prefs.json"));
+
+        var startup = Preferences.Load();
+        Location = new LocationContext(new WindowsLocationProvider(),
+            startup.Bool("zendalin.windows.locationEnabled", false),
+            startup.Bool("zendalin.windows.locationPermissionGranted", false), null);
+        Location.PermissionLost += OnLocationPermissionLost;
+        locationTimer = new System.Threading.Timer(RefreshLocation, null, TimeSpan.FromSeconds(3), TimeSpan.FromMinutes(1));
+
+        Localizer.Apply(AppLanguages.FromTag(Preferences.Load().String("zendalin.windows.uiLanguage", null)), Localizer.SystemTags());
+        var uiCulture = CultureInfo.GetCultureInfo(Localizer.UiCultureName);
+        CultureInfo.DefaultThreadCurrentUICulture = uiCulture;
+        CultureInfo.CurrentUICulture = uiCulture;
+
+        Device = DeviceIdentity.Resolve(Preferences);
+
+        try
+        {
+            var cachedPhrases = Preferences.Load().String("zendalin.windows.cache.voicePhrases", null);
+            if (cachedPhrases != null)
+            {
+                using var document = JsonDocument.Parse(cachedPhrases);
+                if (document.RootElement.ValueKind == JsonValueKind.Object
+                    && document.RootElement.TryGetProperty("account", out var account)
+                    && account.ValueKind == JsonValueKind.String)
+                {
+                    voicePhrases = new VoicePhraseSnapshot(account.GetString(), PhraseList.Parse(cachedPhrases).Phrases);
+                }
+            }
+        }
+        catch (Exception e) when (e is JsonException or InvalidOperationException)
+        {
+        }
+
+        Backend = new ZendalinBackendClient(Http, Config, Tokens, Device, HistorySyncDisabled, null,
+            Data(dataDirectory, "dictate-outcomes.json"));
+        remoteConfigRefresh = new RemoteConfigRefresh(
+            Preferences, Config.BaseUrl, () => Localizer.LanguageTag, Backend.GetRemoteConfigAsync, null);
+        RemoteConfig.Changed += ApplyRemoteConfig; Backend.SyncHeaderObserved += RemoteConfig.Observe; Backend.RemoteConfigReceived += AcceptRemoteConfig;
+        var remote = RemoteConfig.Current;
+        if (remote is not null) ApplyRemoteConfig(remote);
+
+        LongHttp = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
+        Backend.UseLongRunningHttp(LongHttp);
+
+        NetworkLog = new NetworkLogWriter(null);
+        Backend.RetryTraceSink = NetworkLog.Write;
+
+        Entitlements = new EntitlementsCenter();
+
+        AnnouncementImages = new AnnouncementImageCache(Data(dataDirectory, "announcements"), Backend.DownloadAnnouncementImageAsync);
+        Announcements = new AnnouncementCenter(
+            Preferences, ct => Backend.GetAnnouncementsAsync("app", ct), AnnouncementImages.EnsureAsync, AnnouncementImages.IsReady,
+            new AnnouncementEventOutbox(Preferences, Backend.PostAnnouncementEventsAsync),
+            () => FeatureGate.IsOn(FeatureGate.Feature.Announcements, Entitlements.Current), null);
+
+        CardFonts = new CardFontStore(Data(dataDirectory, "card-fonts"),
+            new DelegateCardFontFetcher(Backend.GetCardFontAsync, Backend.DownloadCardFontAsync),
+            new CardFontLoader(), CardFontFactory.A(), null, _ => { });
+
+        recordingLimit = new RecordingLimitSource(
+            Preferences, () => Entitlements.Quota, CurrentAccount);
+        Entitlements.Changed += () => RecordingLimit.OnQuotaChanged(Entitlements.Quota);
+
+        quotaLoop = new QuotaFetchLoop(FetchQuotaAsync, IsLoggedIn, Task.Delay);
+
+        History = new JsonFileHistoryStore(Data(dataDirectory, "history.json"), Data(dataDirectory, "recordings"),
+            () => HistoryRetentionSetting);
+        Task.Run(() =>
+        {
+            History.PruneToRetention(DateTimeOffset.UtcNow);
+            History.CleanOrphanRecordingsIfLoadedCleanly(DateTimeOffset.UtcNow);
+        });
+        HistorySync = new HistorySyncCoordinator(
+            History, Preferences, () => Entitlements.Current, Device.Id,
+            ct => Backend.GetInteractionLogsAsync(500, ct),
+            (id, ct) => Backend.DeleteInteractionLogAsync(id, ct),
+            (before, ct) => Backend.ClearInteractionLogsAsync(before, ct),
+            RequestQuotaRefresh);
+
+        var syncEngine = new SettingsSyncEngine(
+            Preferences, Backend, CurrentAccount, ConfirmSettingShrink, null, null);
+        settingsSync = new SettingsSyncCoordinator(syncEngine, IsSettingsSyncActive, null, null);
+        Preferences.Written += SettingsSync.OnPreferencesWritten;
+        SettingsSync.Completed += OnSettingsSyncCompleted;
+
+        clipboard = new CloudClipboardSync(this);
+
+        contextCache = new AccountContextCache(Preferences, CurrentAccount, FetchUserDataJsonAsync, null);
+        ContextCache.Changed += OnContextCacheChanged;
+        activeSoulRefresh = new ActiveSoulRefresh(
+            BuildSoulCacheStamp, LoadActiveSoulAsync, CacheActiveSoul, RunOnUiThreadAsync);
+        userDataSync = new UserDataSync(
+            Preferences, CurrentAccount, IsLoggedIn,
+            new Dictionary<UserDataKind, Func<CancellationToken, Task<bool>>>
+            {
+                [UserDataKind.Dictionary] = RefreshDictionaryAsync,
+                [UserDataKind.Phrases] = RefreshPhrasesAsync,
+                [UserDataKind.Knowledge] = RefreshKnowledgeAsync,
+                [UserDataKind.Voices] = UserDataSync.PageRefreshOnly,
+                [UserDataKind.Souls] = RefreshSoulAsync,
+                [UserDataKind.Cards] = UserDataSync.PageRefreshOnly,
+                [UserDataKind.History] = SyncHistoryAsync,
+            },
+            SettingsSyncBridge.From(SettingsSync), FetchQuotaAsync, null, null);
+
+        Entitlements.Changed += () => UserDataSync.OnQuota(Entitlements.Quota?.DataRevs);
+
+        Hotkeys = new Win32HotkeyListener(null);
+        Hotkeys.UpdateBindings(Bindings());
+        Hotkeys.Gesture = SettingsPageState.ParseDictateGesture(Preferences.Load().String("zendalin.windows.dictateGesture", null));
+        var quickShortcut = CurrentDictateShortcut();
+        Hotkeys.UpdateDictateShortcuts(CustomDictateShortcuts());
+        Hotkeys.Gesture = SettingsPageState.EffectiveDictateGesture(Hotkeys.Gesture, quickShortcut);
+
+        Capture = new WaveInAudioCapture();
+        Capture.PreferredDeviceName = Preferences.Load().String("zendalin.windows.preferredMicrophoneId", null);
+
+        TextTarget = new UiaTextTarget(null, null);
+        DeliveryLog = new DeliveryLogWriter(null);
+        TextTarget.TraceSink = DeliveryLog.Write;
+
+        dictLearn = new DictateLearningSession(DeliverDictateLearningAsync, null, null);
+        dictLearn.Learned += word => DictLearned?.Invoke(word);
+        _ = Backend.DeliverDictateLearningAsync(null, null);
+        _ = Backend.DeliverDictionaryDeletionsAsync();
+        Hotkeys.EnterPressed += dictLearn.NotifyEnterPressed;
+
+        NetworkStatus = new SystemNetworkStatus();
+
+        Dictation = new DictateSession(
+            Capture,
+            TextTarget,
+            Backend.DictateAsync,
+            BuildDictateContext,
+            16000,
+            () => RecordingLimit.MaxSeconds(),
+            null,
+            Backend.ProbeAsync,
+            () => NetworkStatus.IsOffline,
+            () => HistoryRetentionSetting != HistoryRetentionPeriod.Off,
+            Backend.DictateStreamAsync);
+
+        ScreenCapture = new PrintWindowScreenCapture();
+        Startup = new StartupRegistration();
+
+        ReloadTranslationTarget();
+        var capture = Capture; var target = TextTarget;
+        Func<byte[], int?, AskContext, bool, byte[]?, bool, CancellationToken, Task<AskResult>> askSend = SendAskAsync;
+        Func<CancellationToken, Task<byte[]?>> captureImage = CaptureScreenContextAsync;
+        Ask = new AskSession(
+            capture, target, askSend,
+            BuildAskContext,
+            captureImage,
+            16000,
+            () => RecordingLimit.MaxSeconds(),
+            null,
+            TextTarget.ReadClipboardText,
+            TranslateAsync,
+            () => TranslationTargetSetting,
+            action => FeatureGate.StateOf(action, Entitlements.Current),
+            () => CursorContext,
+            IsScreenContextOn,
+            IsKnowledgeAvailable,
+            RefineTranscriptAsync,
+            Backend.ProbeAsync,
+            () => NetworkStatus.IsOffline,
+            () => HistoryRetentionSetting != HistoryRetentionPeriod.Off,
+            SendAskStreamingAsync,
+            TranslateStreamingAsync);
+
+        NetworkStatus.Changed += OnNetworkChanged;
+        Ask.StateChanged += OnAskStageChanged;
+        Ask.StateChanged += OnAskStateForRejection;
+        sweepTimer = new System.Threading.Timer(SweepSessions, null, TimeSpan.FromMilliseconds(250), TimeSpan.FromMilliseconds(250));
+        remoteConfigTimer = new System.Threading.Timer(RefreshRemoteConfigTick, null, RemoteConfigInitialDelay, RemoteConfigFallbackInterval);
+
+        Arbiter = new AudioArbiter();
+        VoiceAudio = voiceAudio ?? new VoiceCaptureDspDevice { PreferredDeviceName = Capture.PreferredDeviceName };
+
+        Dictation.StateChanged += OnDictationState; Ask.StateChanged += OnAskState;
+
+        foreach (var kind in new[] { UserDataKind.Dictionary, UserDataKind.Phrases, UserDataKind.Knowledge })
+        {
+            OnContextCacheChanged(kind);
+        }
+    }
+
+    public async Task<bool> SetLocationEnabledAsync(bool enabled)
+    {
+        await Location.SetEnabledAsync(enabled, default);
+        Preferences.Update(WithLocationState);
+        if (Location.Enabled)
+        {
+            ObserveFaults(Task.Run(() => Location.RefreshAsync()));
+        }
+        TranslationTargetChanged?.Invoke();
+        return Location.Enabled;
+    }
+
+    public IReadOnlyList<ServerPhrase> VoicePhrases => PhrasesForAccount(CurrentAccount());
+
+    public IReadOnlyList<ServerPhrase> PhrasesForAccount(string? account)
+    {
+        var snapshot = Volatile.Read(ref voicePhrases);
+        if (account == null || account != snapshot.Account)
+        {
+            return Array.Empty<ServerPhrase>();
+        }
+        return snapshot.Phrases;
+    }
+
+    public async Task<bool> SyncVoicePhrasesAsync(CancellationToken ct = default)
+    {
+        var account = CurrentAccount();
+        if (account == null) return false;
+        var generation = Interlocked.Increment(ref voicePhraseGeneration);
+        var phrases = await Backend.GetPhrasesAsync(ct);
+        if (account != CurrentAccount() || generation != Volatile.Read(ref voicePhraseGeneration) || ct.IsCancellationRequested)
+        {
+            return false;
+        }
+        ContextCache.Store(UserDataKind.Phrases, phrases);
+        return true;
+    }
+
+    public void StopBackgroundContext()
+    {
+        UserDataSync.Stop();
+        StopQuotaLoop();
+        locationTimer.Dispose();
+        remoteConfigTimer.Dispose();
+        sweepTimer.Dispose();
+        Location.Dispose();
+        RemoteConfig.Dispose();
+        ContextCache.Dispose();
+    }
+
+    public RemoteConfigRefresh RemoteConfig => remoteConfigRefresh;
+
+    public CursorContextConfig CursorContext => Volatile.Read(ref cursorContext);
+
+    public Task RefreshRemoteConfigAsync() => RemoteConfig.RefreshAsync(false);
+
+    private void ApplyRemoteConfig(RemoteConfigDocument document)
+    {
+        lock (remoteConfigGate)
+        {
+            if (document != RemoteConfig.Current) return;
+            CapsuleGlow.Current = CapsuleGlow.ParseConfig(document.Json);
+            Volatile.Write(ref cursorContext, CursorContextConfig.ParseConfig(document.Json));
+        }
+    }
+
+    private static void ObserveFaults(Task task)
+    {
+        if (task.IsCompleted)
+        {
+            _ = task.Exception;
+            return;
+        }
+        task.ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
+    }
+
+    private void AnnounceMicrophone(OverlaySource source)
+    {
+        var token = Interlocked.Increment(ref microphoneAnnouncementToken);
+        if (!Capture.IsCapturing) return;
+        var opened = Capture.OpenedDevice;
+        if (opened is null) return;
+        Task.Run(() =>
+        {
+            try
+            {
+                var snapshot = WindowsMicrophoneInventory.Read(opened.DeviceNumber, opened.ProductName);
+                if (snapshot is null) return;
+                if (!MicrophoneHint.Note(snapshot.UsedId, snapshot.HardwareInputs, Preferences)
+                    || Interlocked.Read(ref microphoneAnnouncementToken) != token
+                    || !Capture.IsCapturing)
+                {
+                    return;
+                }
+                MicrophoneAnnounced?.Invoke(snapshot.UsedName, source);
+            }
+            catch (Exception)
+            {
+            }
+        });
+    }
+
+    private Task<string?> DeliverDictateLearningAsync(DictateLearningOutcome outcome) =>
+        DeliverDictateLearningAsync(outcome, CurrentAccount());
+
+    private async Task<string?> DeliverDictateLearningAsync(DictateLearningOutcome outcome, string? account)
+    {
+        var option = await Backend.DeliverDictateLearningAsync(outcome, account).ConfigureAwait(false);
+        _ = Backend.DeliverDictionaryDeletionsAsync();
+        if (option is not null)
+        {
+            _ = RefreshDictionaryCacheAsync(account);
+        }
+        return option;
+    }
+
+    private async Task RefreshDictionaryCacheAsync(string? account)
+    {
+        try
+        {
+            var terms = await Backend.GetDictionaryAsync(default).ConfigureAwait(false);
+            OnUiThread(() =>
+            {
+                if (account != null && account == CurrentAccount())
+                {
+                    CacheDictionary(terms);
+                }
+            });
+        }
+        catch
+        {
+        }
+    }
+
+    public void QueueDictionaryDeletion(string term)
+    {
+        OnUiThread(() =>
+        {
+            try
+            {
+                Preferences.Update(p =>
+                {
+                    var without = DictLearnUndo.CachedDictionaryWithout(p.String("zendalin.windows.cache.dictionary", null), term);
+                    return without == null ? p : p.With("zendalin.windows.cache.dictionary", without);
+                });
+            }
+            catch (Exception)
+            {
+            }
+        });
+        Task.Run(async () =>
+        {
+            try
+            {
+                await Backend.QueueDictionaryDeletionAsync(term).ConfigureAwait(false);
+            }
+            catch (Exception)
+            {
+            }
+        });
+    }
+
+    private static void OnUiThread(Action action)
+    {
+        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        if (dispatcher == null || dispatcher.CheckAccess())
+        {
+            action();
+            return;
+        }
+        try
+        {
+            dispatcher.InvokeAsync(action);
+        }
+        catch (Exception)
+        {
+        }
+    }
+
+    private void OnAskState(AskSessionState state)
+    {
+        HistoryEntryDraft? draft;
+        DictateAudioCue cue;
+        lock (askAudioGate)
+        {
+            draft = AskHistoryRecording.ForTransition(lastAskAudioState, state);
+            cue = DictateAudioCues.ForTransition(lastAskAudioState, state);
+            lastAskAudioState = state;
+        }
+        PlayCue(cue);
+        if (cue == DictateAudioCue.Start)
+        {
+            AnnounceMicrophone(OverlaySource.Ask);
+        }
+        if (draft is null) return;
+        var recordedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        Task.Run(() =>
+        {
+            try
+            {
+                History.AppendRecorded(draft.Kind, draft.OutputText, recordedAt, draft.Status, draft.RequestId, draft.Wav,
+                    draft.InputText, draft.TaskLabel, draft.SourceVerb);
+            }
+            catch (Exception e)
+            {
+                lastHistoryError = e.GetType().Name + ": " + e.Message;
+            }
+        });
+    }
+
+    private void OnDictationState(DictateSessionState state)
+    {
+        HistoryEntryDraft? draft;
+        DictateAudioCue cue;
+        lock (askAudioGate)
+        {
+            draft = DictateHistoryRecording.ForTransition(lastDictateAudioState, state);
+            cue = DictateAudioCues.ForTransition(lastDictateAudioState, state);
+            lastDictateAudioState = state;
+        }
+        if (state.Stage == DictateStage.Recording || state.InsertionMissed)
+        {
+            dictLearn.Stop();
+        }
+        if (draft is not null
+            && state.Delivery == TextDeliveryOutcome.Inserted
+            && state.RequestId is { } requestId
+            && state.Text is { } text
+            && TextTarget.TakeDictateLearningReader() is { } reader)
+        {
+            var account = CurrentAccount();
+            dictLearn.Begin(requestId, text, state.LearningBefore, state.LearningAfter, reader,
+                outcome => account == null || account != CurrentAccount()
+                    ? Task.FromResult<string?>(null)
+                    : DeliverDictateLearningAsync(outcome, account),
+                TextTarget.TakeDictateLearningFinalReader());
+        }
+        PlayCue(cue);
+        if (cue == DictateAudioCue.Start)
+        {
+            AnnounceMicrophone(OverlaySource.Dictate);
+        }
+        if (draft is null) return;
+        try
+        {
+            var recordedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            Task.Run(() =>
+            {
+                try
+                {
+                    History.AppendRecorded(draft.Kind, draft.OutputText, recordedAt, draft.Status, draft.RequestId, draft.Wav,
+                        null, null, null);
+                }
+                catch (Exception e)
+                {
+                    lastHistoryError = e.GetType().Name + ": " + e.Message;
+                }
+            });
+        }
+        catch (Exception e)
+        {
+            lastHistoryError = e.GetType().Name + ": " + e.Message;
+        }
+    }
+
+    public async Task<bool> RetryTranscriptionAsync(InteractionLog log, CancellationToken ct = default)
+    {
+        var path = History.RecordingPath(log.AudioFileName);
+        if (path == null) return false;
+        try
+        {
+            var audio = await Task.Run(() =>
+            {
+                var raw = File.ReadAllBytes(path);
+                return HistoryRecordingExport.IsWav(raw) ? raw : HistoryRecordingExport.ToWav(raw);
+            }, ct).ConfigureAwait(false);
+            var durationMs = Math.Max(0, audio.Length - 44) / 32;
+            var result = await Backend.DictateAsync(audio, durationMs, BuildDictateContext(), ct).ConfigureAwait(false);
+            if (string.IsNullOrWhiteSpace(result.Text)) return false;
+            return History.MarkRetrySucceeded(log.Id, result.Text, result.RequestId);
+        }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            lastHistoryError = e.GetType().Name + ": " + e.Message;
+            return false;
+        }
+    }
+
+    private DictateContext BuildDictateContext()
+    {
+        var snap = Preferences.Load();
+        var shared = ResolveSharedContext(snap);
+        var (bundleId, appName) = Foreground.Current();
+        return new DictateContext
+        {
+            Dictionary = shared.Dictionary,
+            SoulId = shared.SoulId,
+            CustomPrompt = shared.CustomPrompt,
+            FrontmostAppBundleId = bundleId,
+            FrontmostAppName = appName,
+            BrowserPageTitle = BrowserTitleRules.PageTitle(bundleId, Foreground.CurrentWindowTitle()),
+            Format = DictationFormat.FromPreferences(snap),
+        };
+    }
+
+    private AskContext BuildAskContext(HotkeyAction action)
+    {
+        var shared = ResolveSharedContext();
+        var snap = Preferences.Load();
+        var (bundleId, appName) = Foreground.Current();
+        var target = SettingsPageState.ParseTranslation(snap.String("zendalin.windows.translationTargetLanguage", null));
+        return new AskContext
+        {
+            Locale = Location.Display,
+            QuickIntent = action == HotkeyAction.Translate ? "translate" : null,
+            KbRetrieval = false,
+            SoulId = shared.SoulId,
+            CustomPrompt = shared.CustomPrompt,
+            FrontmostAppBundleId = bundleId,
+            FrontmostAppName = appName,
+            TranslationTargetLanguage =
+                target == TranslationTarget.Auto ? null : SettingsPageState.WireName(target),
+            TranslationTargetLanguageCode =
+                target == TranslationTarget.Auto ? null : SettingsPageState.ToPersisted(target),
+        };
+    }
+
+    public void DisableKnowledge()
+    {
+        dictLearn.Stop();
+        Volatile.Write(ref knowledgeItemsExist, false);
+        Ask.SetKnowledgeEnabled(false);
+    }
+
+    public void ApplyKnowledge(IReadOnlyList<KnowledgeItem> items)
+    {
+        Volatile.Write(ref knowledgeItemsExist, items.Any(item => item.IsEnabled));
+        Ask.RefreshKnowledgeAvailability();
+    }
+
+    private async Task RefreshKnowledgeItemsAsync()
+    {
+        if (Interlocked.Exchange(ref knowledgeRefreshRunning, 1) != 0) return;
+        var account = CurrentAccount();
+        try
+        {
+            var items = await Backend.GetKnowledgeAsync(default);
+            if (account == CurrentAccount())
+            {
+                ApplyKnowledge(items);
+            }
+        }
+        catch
+        {
+        }
+        finally
+        {
+            Volatile.Write(ref knowledgeRefreshRunning, 0);
+        }
+    }
+
+    public TranslationTarget TranslationTargetSetting =>
+        (TranslationTarget)Volatile.Read(ref translationTargetSetting);
+
+    public void SetTranslationTarget(TranslationTarget target)
+    {
+        Preferences.Update(p => p.With("zendalin.windows.translationTargetLanguage", SettingsPageState.ToPersisted(target)));
+        Volatile.Write(ref translationTargetSetting, (int)target);
+        ObserveFaults(Ask.SetTranslationTargetAsync(target, default));
+        TranslationTargetChanged?.Invoke();
+    }
+
+    public void SetPreferredMicrophone(string? deviceId)
+    {
+        Preferences.Update(p => p.With("zendalin.windows.preferredMicrophoneId", deviceId));
+        Capture.PreferredDeviceName = deviceId;
+        VoiceAudio.PreferredDeviceName = deviceId;
+        PreferredMicrophoneChanged?.Invoke();
+    }
+
+    public void ReloadTranslationTarget()
+    {
+        Volatile.Write(ref translationTargetSetting,
+            (int)SettingsPageState.ParseTranslation(Preferences.Load().String("zendalin.windows.translationTargetLanguage", null)));
+    }
+
+    public DateTimeOffset? ReadLastUpdateCheck() =>
+        UpdateCheckSchedule.Deserialize(Preferences.Load().String("zendalin.windows.update.lastCheckAttemptedAtMs", null));
+
+    public void SaveLastUpdateCheck(DateTimeOffset attemptedAt)
+    {
+        Preferences.Update(p => p.With("zendalin.windows.update.lastCheckAttemptedAtMs", UpdateCheckSchedule.Serialize(attemptedAt)));
+    }
+
+    public async Task<UpdateAvailability> CheckForUpdateAsync(CancellationToken ct = default)
+    {
+        var candidates = await Backend.GetChangelogAsync(ct);
+        var availability = UpdateCheck.Evaluate(candidates, AppBuildInfo.Display, AppBuildInfo.Build);
+        if (availability.HasUpdate)
+        {
+            PendingUpdate = availability;
+        }
+        return availability;
+    }
+
+    public UpdateFlow CreateUpdateFlow() => new(
+        new UpdateHost(Http, Installer), AppBuildInfo.UpdatePublicKey,
+        AppBuildInfo.Display, AppBuildInfo.Build,
+        SelfInstaller.LocalAppData, Environment.ProcessPath ?? SelfInstaller.InstalledExe,
+        Environment.ProcessId);
+
+    /// <summary>True once the user has declined to install.</summary>
+    public bool IsInstallDeclined() =>
+        Preferences.Load().Bool("zendalin.windows.install.declined", false);
+
+    public void DeclineInstall()
+    {
+        Preferences.Update(p => p.With("zendalin.windows.install.declined", true));
+    }
+
+    public void SetDictateGesture(DictateGesture gesture)
+    {
+        Preferences.Update(p => p.With("zendalin.windows.dictateGesture", SettingsPageState.ToPersisted(gesture)));
+        Hotkeys.Gesture = gesture;
+    }
+
+    public DictateGesture DictateGesture() =>
+        SettingsPageState.EffectiveDictateGesture(
+            SettingsPageState.ParseDictateGesture(Preferences.Load().String("zendalin.windows.dictateGesture", null)),
+            CurrentDictateShortcut());
+
+    public KeyboardShortcut? CurrentDictateShortcut() =>
+        KeyboardShortcut.FromPersisted(Preferences.Load().String("zendalin.windows.dictateShortcut", null));
+
+    public IReadOnlyList<KeyboardShortcut> CustomDictateShortcuts()
+    {
+        var raw = Preferences.Load().String("zendalin.windows.dictateShortcuts", null);
+        try
+        {
+            if (raw != null && JsonSerializer.Deserialize<string[]>(raw) is { } persisted)
+            {
+                var shortcuts = persisted
+                    .Select(s => KeyboardShortcut.FromPersisted(s))
+                    .OfType<KeyboardShortcut>()
+                    .Where(s => s.Validate() == ShortcutProblem.None)
+                    .Distinct()
+                    .ToArray();
+                if (persisted.Length == 0 || shortcuts.Length != 0)
+                {
+                    return shortcuts;
+                }
+            }
+        }
+        catch (JsonException)
+        {
+        }
+        var single = CurrentDictateShortcut();
+        if (single is null)
+        {
+            return Array.Empty<KeyboardShortcut>();
+        }
+        return [single];
+    }
+
+    public void AddDictateShortcut(KeyboardShortcut shortcut)
+    {
+        SetCustomDictateShortcuts(new[] { shortcut }.Concat(CustomDictateShortcuts().Skip(1)));
+    }
+
+    public void SetCustomDictateShortcuts(IEnumerable<KeyboardShortcut> shortcuts)
+    {
+        var unique = shortcuts.Distinct().ToArray();
+        var bindings = Bindings();
+        if (unique.Any(shortcut => ClashesWithBindings(shortcut, bindings))) return;
+        var gesture = unique.Length == 0 ? Zendalin.Core.Input.DictateGesture.Off : Zendalin.Core.Input.DictateGesture.Shortcut;
+        Preferences.Update(p => p
+            .With("zendalin.windows.dictateShortcut", unique.FirstOrDefault()?.ToPersisted() ?? "")
+            .With("zendalin.windows.dictateShortcuts", JsonSerializer.Serialize<IEnumerable<string>>(unique.Select(s => s.ToPersisted())))
+            .With("zendalin.windows.dictateGesture", SettingsPageState.ToPersisted(gesture)));
+        Hotkeys.UpdateDictateShortcuts(unique);
+        Hotkeys.Gesture = gesture;
+    }
+
+    public string DictateGestureTitle() =>
+        SettingsPageState.DictateGestureTitle(DictateGesture(), CurrentDictateShortcut());
+
+    public HotkeyBindings Bindings() =>
+        HotkeyBindings.FromPersisted(Preferences.Load().String("zendalin.windows.hotkeyBindings", null));
+
+    public void SetBindings(HotkeyBindings next)
+    {
+        ArgumentNullException.ThrowIfNull(next);
+        Preferences.Update(p => p.With("zendalin.windows.hotkeyBindings", next.ToPersisted()));
+        Hotkeys.UpdateBindings(next);
+    }
+
+    public void RestoreDefaultShortcuts()
+    {
+        Preferences.Update(p => p
+            .With("zendalin.windows.hotkeyBindings", HotkeyBindings.Default.ToPersisted())
+            .With("zendalin.windows.dictateGesture", SettingsPageState.ToPersisted(Zendalin.Core.Input.DictateGesture.Default))
+            .Without("zendalin.windows.dictateShortcut")
+            .Without("zendalin.windows.dictateShortcuts"));
+        Hotkeys.UpdateBindings(HotkeyBindings.Default);
+        Hotkeys.UpdateDictateShortcuts(Array.Empty<KeyboardShortcut>());
+        Hotkeys.Gesture = Zendalin.Core.Input.DictateGesture.Default;
+    }
+
+    public void CacheDictionary(IReadOnlyList<string> terms)
+    {
+        Preferences.Update(p => p.With("zendalin.windows.cache.dictionary", string.Join(';', terms)));
+    }
+
+    public void CacheActiveSoul(Soul soul)
+    {
+        var shared = SharedContextSnapshot.Resolve(Array.Empty<string>(), soul.Id, [soul]);
+        Preferences.Update(p => p
+            .With("zendalin.windows.cache.activeSoulId", shared.SoulId ?? "")
+            .With("zendalin.windows.cache.activeSoulPrompt", shared.CustomPrompt ?? "")
+            .With("zendalin.windows.cachedActiveSoulEmoji", soul.Emoji ?? ""));
+    }
+
+    public async Task<Soul?> GetActiveSoulAsync(CancellationToken ct = default)
+    {
+        try
+        {
+            return (await activeSoulRefresh.RefreshAsync(ct)).Active;
+        }
+        catch (Exception)
+        {
+            return null;
+        }
+    }
+
+    internal SoulCacheStamp BuildSoulCacheStamp()
+    {
+        var snap = Preferences.Load();
+        return new SoulCacheStamp(CurrentAccount(),
+            snap.String("zendalin.windows.cache.activeSoulId", "") ?? "",
+            snap.String("zendalin.windows.cache.activeSoulPrompt", "") ?? "",
+            snap.String("zendalin.windows.cachedActiveSoulEmoji", "") ?? "");
+    }
+
+    private static async Task<ActiveSoulRefreshResult> RunOnUiThreadAsync(Func<ActiveSoulRefreshResult> work)
+    {
+        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        if (dispatcher == null || dispatcher.CheckAccess())
+        {
+            return work();
+        }
+        if (dispatcher.HasShutdownStarted || dispatcher.HasShutdownFinished)
+        {
+            return new ActiveSoulRefreshResult(false, null);
+        }
+        return await dispatcher.InvokeAsync(work);
+    }
+
+    public void SetCachedPro(bool isPro)
+    {
+        Preferences.Update(p => p.With("zendalin.windows.cache.isPro", isPro));
+    }
+
+    public void RequestQuotaRefresh()
+    {
+        if (Tokens.Get() == null || !quotaRecoveryRetry.TryBegin(DateTimeOffset.UtcNow)) return;
+        Task.Run(() => RequestQuotaRefreshAsync());
+    }
+
+    public Task RequestQuotaRefreshAsync() => FetchQuotaAsync(default);
+
+    public async Task<bool> FetchQuotaAsync(CancellationToken ct = default)
+    {
+        var account = CurrentAccount();
+        try
+        {
+            var quota = await Backend.GetQuotaAsync(ct).ConfigureAwait(false);
+            if (CurrentAccount() != account) return false;
+            Entitlements.ApplyQuota(quota);
+            QuotaRefreshed?.Invoke(quota);
+            return true;
+        }
+        catch (Exception)
+        {
+            return false;
+        }
+    }
+
+    public RecordingLimitSource RecordingLimit => recordingLimit;
+
+    public void RestartQuotaLoop()
+    {
+        ObserveFaults(Task.Run(() => quotaLoop.Restart()));
+    }
+
+    public void StopQuotaLoop()
+    {
+        quotaLoop.Stop();
+    }
+
+    public void RetryQuotaRefresh()
+    {
+        if (Tokens.Get() == null || !tierBillingRetry.TryBegin(DateTimeOffset.UtcNow)) return;
+        RestartQuotaLoop();
+    }
+
+    private bool IsLoggedIn() => AuthGate.IsLoggedIn(Tokens.Get(), DateTimeOffset.UtcNow);
+
+    private string? CurrentAccount() => AccountKey.Of(Tokens.Get());
+
+    public bool IsCachedPro() => Preferences.Load().Bool("zendalin.windows.cache.isPro", false);
+
+    public UserDataSync UserDataSync => userDataSync;
+
+    public AccountContextCache ContextCache => contextCache;
+
+    public Task<bool> RefreshContextAsync(UserDataKind kind, bool force = false) =>
+        ContextCache.RefreshAsync(kind, Entitlements.Quota?.DataRevs?.Of(kind), force);
+
+    private async Task<string> FetchUserDataJsonAsync(UserDataKind kind, CancellationToken ct)
+    {
+        object data;
+        switch (kind)
+        {
+            case UserDataKind.Dictionary:
+            {
+                await Backend.DeliverDictionaryDeletionsAsync().ConfigureAwait(false);
+                var terms = await Backend.GetDictionarySnapshotAsync(ct).ConfigureAwait(false);
+                IReadOnlyDictionary<string, DictionaryTermSource> sources = new Dictionary<string, DictionaryTermSource>();
+                try
+                {
+                    var details = await Backend.GetDictionaryDetailAsync(ct).ConfigureAwait(false);
+                    sources = details
+                        .Where(detail => terms.Contains(detail.Term))
+                        .GroupBy(detail => detail.Term)
+                        .ToDictionary(group => group.Key, group => group.First().Source);
+                }
+                catch (Exception) when (!ct.IsCancellationRequested)
+                {
+                }
+                data = new DictionaryContextData(terms, sources);
+                break;
+            }
+            case UserDataKind.Phrases:
+                data = await Backend.GetPhraseSnapshotAsync(ct).ConfigureAwait(false);
+                break;
+            case UserDataKind.Knowledge:
+                data = await Backend.GetKnowledgeSnapshotAsync(ct).ConfigureAwait(false);
+                break;
+            default:
+                throw new ArgumentOutOfRangeException(nameof(kind));
+        }
+        return JsonSerializer.Serialize(data, data.GetType());
+    }
+
+    private void OnContextCacheChanged(UserDataKind kind)
+    {
+        switch (kind)
+        {
+            case UserDataKind.Dictionary:
+                if (ContextCache.Read<DictionaryContextData>(kind) is { } dictionary)
+                {
+                    CacheDictionary(dictionary.Entries);
+                }
+                break;
+            case UserDataKind.Phrases:
+                if (ContextCache.Read<PhraseList>(kind) is { } phrases)
+                {
+                    Interlocked.Increment(ref voicePhraseGeneration);
+                    Volatile.Write(ref voicePhrases, new VoicePhraseSnapshot(CurrentAccount(), phrases.Phrases));
+                }
+                break;
+            case UserDataKind.Knowledge:
+                if (ContextCache.Read<KnowledgeItem[]>(kind) is { } items)
+                {
+                    ApplyKnowledge(items);
+                }
+                break;
+        }
+    }
+
+    private async Task<bool> RefreshDictionaryAsync(CancellationToken ct) =>
+        await RefreshContextAsync(UserDataKind.Dictionary, false).ConfigureAwait(false);
+
+    private async Task<bool> RefreshKnowledgeAsync(CancellationToken ct)
+    {
+        if (!FeatureGate.IsOn(FeatureGate.Feature.Knowledge, Entitlements.Current)) return true;
+        return await RefreshContextAsync(UserDataKind.Knowledge, false).ConfigureAwait(false);
+    }
+
+    private async Task<bool> RefreshSoulAsync(CancellationToken ct) =>
+        (await activeSoulRefresh.RefreshAsync(ct).ConfigureAwait(false)).Accepted;
+
+    private Task<bool> RefreshPhrasesAsync(CancellationToken ct) =>
+        RefreshContextAsync(UserDataKind.Phrases, false);
+
+    private Task<bool> SyncHistoryAsync(CancellationToken ct) =>
+        HistorySync.SyncNowAsync(DateTimeOffset.UtcNow, ct);
+
+    public SettingsSyncCoordinator SettingsSync => settingsSync;
+
+    public CloudClipboardSync Clipboard => clipboard;
+
+    public void SetSettingsSyncEnabled(bool enabled)
+    {
+        SettingsSyncPreference.SetEnabled(Preferences, enabled);
+        Clipboard.ResetSyncState();
+        if (enabled) Clipboard.SyncConsentOwner();
+        SettingsSync.Stop();
+        if (enabled) SettingsSync.Request(SettingsSyncTrigger.Manual);
+    }
+
+    public Func<SettingShrinkPrompt, CancellationToken, Task<ShrinkDecision>>? SettingShrinkConfirmer { get; set; }
+
+    private Task<ShrinkDecision> ConfirmSettingShrink(SettingShrinkPrompt prompt, CancellationToken ct) =>
+        SettingShrinkConfirmer?.Invoke(prompt, ct) ?? Task.FromResult(ShrinkDecision.Cancel); // no UI wired: halt without uploading
+
+    private void OnSettingsSyncCompleted(SettingsSyncOutcome outcome)
+    {
+        if (outcome.Status == SettingsSyncStatus.Rejected)
+        {
+            RequestQuotaRefresh();
+        }
+        if (outcome.Adopted.Count == 0) return;
+        var plan = SettingsApplyPlan.From(outcome.Adopted);
+        if (plan.PruneHistory)
+        {
+            History.PruneToRetention(DateTimeOffset.UtcNow);
+        }
+        if (plan.ReloadTranslationTarget)
+        {
+            ReloadTranslationTarget();
+            TranslationTargetChanged?.Invoke();
+        }
+        SettingsAdopted?.Invoke();
+    }
+
+    public HistoryRetentionPeriod HistoryRetentionSetting =>
+        HistoryRetention.Parse(Preferences.Load().String("zendalin.windows.history.retention", null));
+
+    public void SetHistoryRetention(HistoryRetentionPeriod period)
+    {
+        Preferences.Update(p => p.With("zendalin.windows.history.retention", HistoryRetention.ToPersisted(period)));
+        History.PruneToRetention(DateTimeOffset.UtcNow);
+    }
+
+    private SharedContextSnapshot ResolveSharedContext(PreferenceSnapshot? loaded = null)
+    {
+        var snap = loaded ?? Preferences.Load();
+        var dictionary = (snap.String("zendalin.windows.cache.dictionary", null) ?? "")
+            .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var soulId = snap.String("zendalin.windows.cache.activeSoulId", null);
+        var prompt = snap.String("zendalin.windows.cache.activeSoulPrompt", null);
+        return new SharedContextSnapshot(dictionary,
+            string.IsNullOrWhiteSpace(prompt) ? soulId : null,
+            string.IsNullOrWhiteSpace(prompt) ? null : prompt);
+    }
+
+    private void PlayCue(DictateAudioCue cue)
+    {
+        switch (cue)
+        {
+            case DictateAudioCue.Start:
+            {
+                var soundsOn = PreferenceOn("zendalin.windows.interactionSounds", true);
+                var chime = StartChime.Begin(DateTime.UtcNow);
+                IAudioSpectrumSource? spectrum = Capture;
+                if (spectrum is not null)
+                {
+                    spectrum.ListenFrom = soundsOn ? chime.Item2 : null;
+                }
+                if (soundsOn && Capture.IsCapturing)
+                {
+                    Task.Delay(chime.Item1).ContinueWith(_ =>
+                    {
+                        if (StartChime.IsCurrent(chime.Item3)) Sounds.PlayStart();
+                    }, TaskScheduler.Default);
+                }
+                if (PreferenceOn("zendalin.windows.muteWhileDictating", true))
+                {
+                    if (!soundsOn)
+                    {
+                        AudioMuter.Mute();
+                        return;
+                    }
+                    var wait = chime.Item2 - DateTime.UtcNow;
+                    Task.Delay(wait > TimeSpan.Zero ? wait : TimeSpan.Zero).ContinueWith(_ =>
+                    {
+                        lock (muteGate)
+                        {
+                            if (StartChime.IsCurrent(chime.Item3)) AudioMuter.Mute();
+                        }
+                    }, TaskScheduler.Default);
+                }
+                break;
+            }
+            case DictateAudioCue.Stop:
+                lock (muteGate)
+                {
+                    StartChime.Cancel();
+                    AudioMuter.Restore();
+                }
+                if (PreferenceOn("zendalin.windows.interactionSounds", true))
+                {
+                    Sounds.PlayStop();
+                }
+                break;
+            case DictateAudioCue.Cancel:
+                lock (muteGate)
+                {
+                    StartChime.Cancel();
+                    AudioMuter.Restore();
+                }
+                if (PreferenceOn("zendalin.windows.interactionSounds", true))
+                {
+                    Sounds.PlayCancel();
+                }
+                break;
+        }
+    }
+
+    private bool PreferenceOn(string key, bool fallback) => Preferences.Load().Bool(key, fallback);
+
+    public string? LastHistoryError => lastHistoryError;
+
+    public void RecordVoiceDialogError(string? error, int droppedPackets)
+    {
+        voiceDialogEverRan = true;
+        lastVoiceDialogError = error;
+        lastVoiceDialogDroppedPackets = droppedPackets;
+    }
+
+    public bool VoiceDialogEverRan => voiceDialogEverRan;
+
+    public string? LastVoiceDialogError => lastVoiceDialogError;
+
+    public int LastVoiceDialogDroppedPackets => lastVoiceDialogDroppedPackets;
+
+    private bool HistorySyncDisabled() => !HistorySync.SyncEnabledByUser;
+
+    private async Task<byte[]?> CaptureScreenContextAsync(CancellationToken ct)
+    {
+        if (!IsScreenContextOn()) return null;
+        if (!Preferences.Load().Bool("zendalin.windows.appContextEnabled", true)) return null;
+        return await ScreenCapture.CaptureForegroundAsync(ct).ConfigureAwait(false);
+    }
+
+    private bool IsScreenContextOn() =>
+        FeatureGate.IsOn(FeatureGate.Feature.ScreenContext, Entitlements.Current);
+
+    private static string? Data(string? dataDirectory, string fileName) =>
+        dataDirectory != null ? Path.Combine(dataDirectory, fileName) : null;
+
+    private void OnLocationPermissionLost()
+    {
+        Preferences.Update(p => p
+            .With("zendalin.windows.locationEnabled", false)
+            .With("zendalin.windows.locationPermissionGranted", false));
+        TranslationTargetChanged?.Invoke();
+    }
+
+    private void RefreshLocation(object? state)
+    {
+        ObserveFaults(Task.Run(() => Location.RefreshAsync()));
+    }
+
+    private void AcceptRemoteConfig(RemoteConfigDocument document)
+    {
+        RemoteConfig.Accept(document);
+    }
+
+    private bool IsSettingsSyncActive() =>
+        IsLoggedIn()
+        && SettingsSyncPreference.IsEnabled(Preferences.Load())
+        && FeatureGate.IsOn(FeatureGate.Feature.SettingsSync, Entitlements.Current);
+
+    private async Task<Soul?> LoadActiveSoulAsync(CancellationToken ct)
+    {
+        var systemSouls = await Backend.GetSystemSoulsAsync(ct).ConfigureAwait(false);
+        var souls = await Backend.GetSoulsAsync(ct).ConfigureAwait(false);
+        var activeId = await Backend.GetActiveSoulAsync(ct).ConfigureAwait(false);
+        return new SoulsPageState(systemSouls, souls, activeId, false, null, false).ActiveSoul;
+    }
+
+    private Task<AskResult> SendAskAsync(byte[] audio, int? durationMs, AskContext context, bool streaming, byte[]? image,
+        bool pasteSoulHandoff, CancellationToken ct) =>
+        Backend.AskAsync(audio, durationMs, context, null,
+            image != null ? new AskImageParts { ScreenContextImage = image } : null,
+            streaming, pasteSoulHandoff, ct);
+
+    private Task<AskResult> SendAskStreamingAsync(byte[] audio, int? durationMs, AskContext context, bool streaming, byte[]? image,
+        bool pasteSoulHandoff, AskCallbacks callbacks, CancellationToken ct) =>
+        Backend.AskAsync(audio, durationMs, context, callbacks,
+            image != null ? new AskImageParts { ScreenContextImage = image } : null,
+            streaming, pasteSoulHandoff, ct);
+
+    private Task<AskResult> TranslateAsync(string text, TranslationTarget target, string? hostApp, CancellationToken ct) =>
+        Backend.TranslateTextAsync(
+            TranslateFlow.RequestJson(text, target, hostApp, TranslateFlow.SystemLanguage(Localizer.SystemTags().FirstOrDefault())),
+            null, ct);
+
+    private Task<AskResult> TranslateStreamingAsync(string text, TranslationTarget target, string? hostApp, AskCallbacks callbacks,
+        CancellationToken ct) =>
+        Backend.TranslateTextAsync(
+            TranslateFlow.RequestJson(text, target, hostApp, TranslateFlow.SystemLanguage(Localizer.SystemTags().FirstOrDefault())),
+            callbacks, ct);
+
+    private bool IsKnowledgeAvailable() =>
+        Volatile.Read(ref knowledgeItemsExist)
+        && FeatureGate.IsOn(FeatureGate.Feature.Knowledge, Entitlements.Current);
+
+    private Task<DictateResult> RefineTranscriptAsync(byte[] audio, int? durationMs, string raw, CancellationToken ct) =>
+        Backend.DictateAsync(audio, durationMs, BuildDictateContext() with { RefineFor = raw, RefineBounce = true }, ct);
+
+    private void OnNetworkChanged()
+    {
+        Dictation.NotifyNetworkChanged();
+        Ask.NotifyNetworkChanged();
+    }
+
+    private void OnAskStageChanged(AskSessionState state)
+    {
+        var recording = state.Stage == AskStage.Recording ? 1 : 0;
+        var wasRecording = Interlocked.Exchange(ref askRecording, recording);
+        if (recording == 1 && wasRecording == 0 && state.Action == HotkeyAction.Ask)
+        {
+            Task.Run(() => RefreshKnowledgeItemsAsync());
+        }
+    }
+
+    private void OnAskStateForRejection(AskSessionState state)
+    {
+        if (FeatureGate.IsRejectionCode(state.ErrorCode))
+        {
+            RequestQuotaRefresh();
+        }
+    }
+
+    private void SweepSessions(object? state)
+    {
+        ObserveFaults(Dictation.CheckRecordingLimitAsync(default));
+        ObserveFaults(Ask.CheckRecordingLimitAsync(default));
+        ObserveFaults(Dictation.CheckNetworkAsync(default));
+        ObserveFaults(Ask.CheckNetworkAsync(default));
+    }
+
+    private void RefreshRemoteConfigTick(object? state)
+    {
+        ObserveFaults(RefreshRemoteConfigAsync());
+    }
+
+    private PreferenceSnapshot WithLocationState(PreferenceSnapshot snapshot) =>
+        snapshot
+            .With("zendalin.windows.locationEnabled", Location.Enabled)
+            .With("zendalin.windows.locationPermissionGranted", Location.Granted);
+}

@@ -1,0 +1,99 @@
+using System.Globalization;
+using System.Net.WebSockets;
+using System.Text.Json;
+using Zendalin.Core;
+using Zendalin.Core.Cards;
+using Zendalin.Core.History;
+using Zendalin.Core.Profile;
+using Zendalin.Core.Settings;
+using Zendalin.Core.Sync;
+using Zendalin.Core.Update;
+
+namespace Zendalin.Net;
+
+public sealed partial class ZendalinBackendClient : ISettingsSyncApi
+{
+    private async Task<RemoteCardFont> GetCardFontAsync(CancellationToken cancellationToken)
+    {
+        using CancellationTokenSource linkedSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        linkedSource.CancelAfter(ShortRequestTimeout);
+        using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, new Uri(backendConfig.BaseUrl, "/cards/font"));
+        request.Headers.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue
+        {
+            NoCache = true
+        };
+        ApplyCommonHeaders(request, null);
+        using HttpResponseMessage response = await SendRequestAsync(http2, request, linkedSource.Token, HttpCompletionOption.ResponseContentRead).ConfigureAwait(continueOnCapturedContext: false);
+        string text = await response.Content.ReadAsStringAsync(linkedSource.Token).ConfigureAwait(continueOnCapturedContext: false);
+        if (!response.IsSuccessStatusCode)
+        {
+            throw CreateBackendException(response, BackendError.TryParse(text));
+        }
+
+        return CardFontResponse.Parse(text);
+    }
+
+    private async Task<IReadOnlyList<ChangelogEntry>> GetChangelogAsync(CancellationToken cancellationToken)
+    {
+        using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, new Uri(backendConfig.BaseUrl, "/changelog"));
+        ApplyCommonHeaders(request, null);
+        using HttpResponseMessage response = await SendRequestAsync(http2, request, cancellationToken, HttpCompletionOption.ResponseContentRead);
+        string text = await response.Content.ReadAsStringAsync(cancellationToken);
+        if (!response.IsSuccessStatusCode)
+        {
+            throw CreateBackendException(response, BackendError.TryParse(text));
+        }
+
+        return ChangelogEntry.ParseList(text);
+    }
+
+    private async Task<string> ReadStoredTokenAsync(CancellationToken cancellationToken)
+    {
+        return (await GetRemoteConfigAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false)).Json;
+    }
+
+    public async Task<CursorContextConfig> GetCursorContextConfigAsync(CancellationToken cancellationToken)
+    {
+        return CursorContextConfig.ParseConfig(await ReadStoredTokenAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false));
+    }
+
+    public async Task<IReadOnlyList<DailyUsageBucket>> GetDailyUsageAsync(int days, CancellationToken cancellationToken = default(CancellationToken))
+    {
+        return DailyUsageBucket.ParseList(await SendBackendRequestAsync(HttpMethod.Get, $"/me/usage/daily?days={days}", null, cancellationToken).ConfigureAwait(continueOnCapturedContext: false));
+    }
+
+    public async Task<IReadOnlyList<string>> GetDictionaryTermsAsync(CancellationToken ct)
+    {
+        return ParseStringArrayProperty(await SendBackendRequestAsync(HttpMethod.Get, "/me/dictionary", null, ct).ConfigureAwait(continueOnCapturedContext: false), "terms");
+    }
+
+    public async Task<IReadOnlyList<DictionaryTermDetail>> GetDictionaryTermDetailsAsync(CancellationToken ct)
+    {
+        return DictionaryTermDetail.ParseList(await SendBackendRequestAsync(HttpMethod.Get, "/me/dictionary/detail", null, ct).ConfigureAwait(continueOnCapturedContext: false));
+    }
+
+    public async Task<IReadOnlyList<string>> ReplaceDictionaryTermsAsync(IEnumerable<string> terms, CancellationToken ct)
+    {
+        return ParseStringArrayProperty(await PostTextAsync("/me/dictionary", "terms", ct).ConfigureAwait(continueOnCapturedContext: false), "terms");
+    }
+
+    public async Task<InteractionLogsPage> GetInteractionLogsAsync(int limit = 50, CancellationToken cancellationToken = default(CancellationToken))
+    {
+        return ServerInteractionLog.Parse(await SendBackendRequestAsync(HttpMethod.Get, string.Concat("/me/interaction-logs?limit=", limit.ToString(CultureInfo.InvariantCulture), "&kinds=dictate,ask,variants"), null, cancellationToken).ConfigureAwait(continueOnCapturedContext: false));
+    }
+
+    public async Task<InviteSnapshot> GetInvitesAsync(CancellationToken cancellationToken = default(CancellationToken))
+    {
+        return InviteSnapshot.Parse(await SendBackendRequestAsync(HttpMethod.Get, "/me/invites", null, cancellationToken).ConfigureAwait(continueOnCapturedContext: false));
+    }
+
+    public async Task<IReadOnlyList<KnowledgeItem>> GetKnowledgeItemsAsync(CancellationToken cancellationToken = default(CancellationToken))
+    {
+        return KnowledgeItem.ParseList(await SendBackendRequestAsync(HttpMethod.Get, "/me/knowledge", null, cancellationToken).ConfigureAwait(continueOnCapturedContext: false));
+    }
+
+    public async Task<IReadOnlyList<KnowledgeItem>> ReplaceKnowledgeItemsAsync(IEnumerable<KnowledgeItem> items, CancellationToken ct)
+    {
+        return KnowledgeItem.ParseList(await PostTextAsync("/me/knowledge", "items", ct).ConfigureAwait(continueOnCapturedContext: false));
+    }
+}

@@ -1,0 +1,132 @@
+using System.Net.Http.Headers;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using Zendalin.Core;
+using Zendalin.Core.I18n;
+using Zendalin.Core.Pay;
+using Zendalin.Core.Profile;
+using Zendalin.Core.Settings;
+using Zendalin.Core.Sync;
+
+namespace Zendalin.Net;
+
+public sealed partial class ZendalinBackendClient : ISettingsSyncApi
+{
+    public async Task<IReadOnlyList<UserMemory>> GetMemoriesAsync(CancellationToken ct = default)
+    {
+        var body = await SendBackendRequestAsync(HttpMethod.Get, "/me/memories", null, ct, null);
+        return UserMemory.ParseList(body);
+    }
+
+    public async Task<PhraseList> GetPhraseListAsync(CancellationToken ct = default)
+    {
+        var body = await PostTextAsync("/me/phrases", "phrases", ct);
+        return PhraseList.Parse(body);
+    }
+
+    public async Task<PhraseList> GetPhrasesAsync(CancellationToken ct = default)
+    {
+        var body = await SendBackendRequestAsync(HttpMethod.Get, "/me/phrases", null, ct, null);
+        return PhraseList.Parse(body);
+    }
+
+    public async Task<IReadOnlyList<string>> GetPresetOrderAsync(CancellationToken ct = default)
+    {
+        var body = await SendBackendRequestAsync(HttpMethod.Get, "/me/preset-order", null, ct, null);
+        return ParseStringListOrNull(body, "ids");
+    }
+
+    public async Task<RemoteProOffer> GetProOfferAsync(CancellationToken ct = default)
+    {
+        var body = await ReadStoredTokenAsync(ct);
+        return RemoteProOffer.ParseConfig(body);
+    }
+
+    public async Task<RemoteProPricing> GetProPricingAsync(CancellationToken ct = default)
+    {
+        var body = await ReadStoredTokenAsync(ct);
+        return RemoteProPricing.ParseConfig(body);
+    }
+
+    public async Task<QuotaSnapshot> GetQuotaAsync(CancellationToken ct = default)
+    {
+        var token = sessionTokenStore.SessionToken();
+        using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(backendConfig.BaseUrl, "/me/quota"));
+        ApplyAuthHeaders(request, token);
+        using var response = await SendRequestAsync(http2, request, ct, HttpCompletionOption.ResponseContentRead);
+        var body = await response.Content.ReadAsStringAsync(ct);
+        if (!response.IsSuccessStatusCode)
+        {
+            throw CreateBackendException(response, BackendError.TryParse(body));
+        }
+
+        using var document = ParseJsonDocument(body, response.StatusCode);
+        try
+        {
+            return QuotaSnapshot.Parse(document.RootElement);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            throw new BackendException((int)response.StatusCode, (BackendError)null);
+        }
+    }
+
+    public async Task<RemoteConfigDocument> GetRemoteConfigAsync(CancellationToken ct = default)
+    {
+        var syncSequence = Interlocked.Increment(ref lastHeaderTicks);
+        var languageTag = L.LanguageTag;
+        using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(backendConfig.BaseUrl, "/config"));
+        ApplyCommonHeaders(request, null);
+        using var response = await SendRequestAsync(http2, request, ct, HttpCompletionOption.ResponseContentRead);
+        var body = await response.Content.ReadAsStringAsync(ct);
+        if (!response.IsSuccessStatusCode)
+        {
+            throw CreateBackendException(response, BackendError.TryParse(body));
+        }
+
+        var document = new RemoteConfigDocument(
+            body,
+            response.RequestMessage?.RequestUri ?? request.RequestUri,
+            languageTag,
+            response.Headers.TryGetValues("X-Zendalin-Sync", out var syncValues) ? syncValues.FirstOrDefault() : null,
+            syncSequence);
+
+        try
+        {
+            using var json = JsonDocument.Parse(body);
+            if (json.RootElement.ValueKind == JsonValueKind.Object)
+            {
+                remoteConfigReceived?.Invoke(document);
+            }
+        }
+        catch (JsonException)
+        {
+        }
+
+        return document;
+    }
+
+    public async Task<IReadOnlyList<Skill>> GetSkillsAsync(CancellationToken ct = default)
+    {
+        var body = await SendBackendRequestAsync(HttpMethod.Get, "/me/skills", null, ct, null);
+        return Skill.ParseList(body);
+    }
+
+    public async Task<IReadOnlyList<Soul>> GetSoulsAsync(CancellationToken ct = default)
+    {
+        var body = await SendBackendRequestAsync(HttpMethod.Get, "/me/souls", null, ct, null);
+        return Soul.ParseList(body);
+    }
+
+    public async Task<UserStats> GetStatsAsync(CancellationToken ct = default)
+    {
+        var body = await SendBackendRequestAsync(HttpMethod.Get, "/me/stats", null, ct, null);
+        return UserStats.Parse(body);
+    }
+
+    public async Task<IReadOnlyList<Soul>> GetSystemSoulsAsync(CancellationToken ct = default)
+    {
+        var body = await SendBackendRequestAsync(HttpMethod.Get, "/me/system-souls", null, ct, null);
+        return Soul.ParseList(body);
+    }
+}
