@@ -10,11 +10,11 @@ public static class CloudClipboardInput
 
 	public static string? Read()
 	{
-		return ClipboardGateway.ReadText(true);
+		return ClipboardMarkedText.Read(true);
 	}
 
 	public static bool Copy(string? text)
 	{
-		return ClipboardGateway.WriteText(text, new string[1] { "CanUploadToCloudClipboard" });
+		return ClipboardMarkedText.Write(text, new string[1] { "CanUploadToCloudClipboard" });
 	}
 }

@@ -87,7 +87,7 @@ public sealed class DpapiSessionTokenStore : ISessionTokenStore
 		StoredToken storedToken = Get();
 		if (storedToken is null)
 		{
-			throw new SessionTokenException(SessionTokenError.NoToken);
+			throw new SessionTokenException(SessionTokenError.Missing);
 		}
 		if (storedToken.ExpiresAt <= DateTimeOffset.UtcNow.ToUnixTimeSeconds())
 		{

@@ -44,7 +44,7 @@ public sealed class WaveInAudioCapture : IAudioCapture, IAudioSpectrumSource, ID
             var names = new List<string>();
             for (int i = 0; i < WaveInEvent.DeviceCount; i++)
             {
-                names.Add(WaveIn.GetCapabilities(i).ProductName);
+                names.Add(WaveInEvent.GetCapabilities(i).ProductName);
             }
             return names;
         }
@@ -245,6 +245,24 @@ public sealed class WaveInAudioCapture : IAudioCapture, IAudioSpectrumSource, ID
     }
 
     public OpenedMicrophone? OpenedDevice => _openedMicrophone;
+
+    /// <summary>
+    /// 把本次录音从 <paramref name="offset"/> 字节起的 PCM 拷进 <paramref name="buffer"/>;
+    /// 返回拷了多少字节(还没录到那么多时比 buffer 短,没在录音时为 0)。
+    /// </summary>
+    public int CopyRecordedPcm(int offset, byte[] buffer)
+    {
+        using (s_voice.EnterScope())
+        {
+            if (_stream == null || offset >= _stream.Length)
+            {
+                return 0;
+            }
+            int count = (int)Math.Min(buffer.Length, _stream.Length - offset);
+            Buffer.BlockCopy(_stream.GetBuffer(), offset, buffer, 0, count);
+            return count;
+        }
+    }
 
     public byte[] Stop()
     {

@@ -11,14 +11,14 @@ namespace Zendalin.Net;
 
 public sealed partial class ZendalinBackendClient : ISettingsSyncApi {
 
-    public async Task<string> PatchUserDisplayNameAsync(string? displayName, CancellationToken cancellationToken = default) {
+    public async Task<string> PatchDisplayNameAsync(string? displayName, CancellationToken cancellationToken = default) {
         string body = JsonSerializer.Serialize(new { displayName }, UnicodeJsonOptions);
         using JsonDocument doc = ParseJsonDocument(await SendBackendRequestAsync(HttpMethod.Patch, "/me", body, cancellationToken, null), HttpStatusCode.OK);
         return doc.RootElement.TryGetProperty("displayName", out JsonElement nameElement) && nameElement.ValueKind == JsonValueKind.String ? nameElement.GetString() ?? "" : "";
     }
 
     private async Task PersistDictionaryDeletionAsync(DictionaryDeletion mutation) {
-        string body = JsonSerializer.Serialize(new { acknowledgedMutationIds = Array.Empty<string>(), failedMutationId = mutation.MutationId, conflictedMutationIds = Array.Empty<string>(), conflictedTerms = new[] { mutation.Term } }, UnicodeJsonOptions);
+        string body = JsonSerializer.Serialize(new { mutationId = mutation.MutationId, added = Array.Empty<string>(), removed = new[] { mutation.Term } }, UnicodeJsonOptions);
         using JsonDocument doc = ParseJsonDocument(await SendBackendRequestAsync(HttpMethod.Post, "/me/dictionary/mutations", body, CancellationToken.None, mutation.Account).ConfigureAwait(false), HttpStatusCode.OK);
         if (!doc.RootElement.TryGetProperty("mutationId", out JsonElement ackId)
             || ackId.ValueKind != JsonValueKind.String
@@ -26,14 +26,25 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi {
             throw new BackendException(200, new("malformed_response", "Dictionary mutation was not acknowledged"));
     }
 
-    public async Task<RemoteSettings> GetSettingsAsync(string? fallback, CancellationToken cancellationToken = default) {
-        string json = await SendBackendRequestAsync(HttpMethod.Get, "/me/settings", null, cancellationToken, fallback);
+    private async Task<bool> PushDictionaryDeletionsAsync(List<DictionaryDeletion> entries, bool persisted, string account) {
+        foreach (DictionaryDeletion entry in entries.Where(e => e.Account == account).ToList()) {
+            if (account != AccountKey.Of(sessionTokenStore.Get())) return false;
+            try { await PersistDictionaryDeletionAsync(entry).ConfigureAwait(false); }
+            catch { return false; }
+            entries.Remove(entry);
+            if (persisted) persisted = await WriteDictionaryDeletionsAsync(entries).ConfigureAwait(false);
+        }
+        return true;
+    }
+
+    public async Task<RemoteSettings> PullSettingsAsync(string account, CancellationToken cancellationToken) {
+        string json = await SendBackendRequestAsync(HttpMethod.Get, "/me/settings", null, cancellationToken, account);
         try { return RemoteSettings.Parse(json); } catch (JsonException) { throw new BackendException(200, new("malformed_response", "")); }
     }
 
-    public async Task<SettingsPushResult> PushSettingsAsync(string? fallback, string changedKeysJson, IReadOnlyDictionary<string, string?> clientUpdatedAt, CancellationToken cancellationToken = default) {
-        string body = SettingsWire.PushBody(changedKeysJson, clientUpdatedAt);
-        string json = await SendBackendRequestAsync(HttpMethod.Post, "/me/settings", body, cancellationToken, fallback);
+    public async Task<SettingsPushResult> PushSettingsAsync(string account, string mutationId, IReadOnlyDictionary<string, string> changes, CancellationToken cancellationToken) {
+        string body = SettingsWire.PushBody(mutationId, changes);
+        string json = await SendBackendRequestAsync(HttpMethod.Post, "/me/settings", body, cancellationToken, account);
         try { return SettingsPushResult.Parse(json); } catch (JsonException) { throw new BackendException(200, new("malformed_response", "")); }
     }
 
@@ -49,10 +60,10 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi {
         return (responseText, response.StatusCode);
     }
 
-    private async Task<bool> SendWithRetryAsync(
+    private async partial Task<bool> SendWithRetryAsync(
         string requestLabel,
         HttpResponseMessage response,
-        string errorBody,
+        string? errorBody,
         int attempt,
         CancellationToken cancellationToken,
         CancellationToken delayCancellationToken)
@@ -73,7 +84,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi {
     }
 
     /// <summary>Non-throwing classifier for a connectivity probe.</summary>
-    public async Task<NetworkRetryPolicy.Failure?> ProbeConnectivityAsync(CancellationToken cancellationToken)
+    public async partial Task<NetworkRetryPolicy.Failure?> ProbeAsync(CancellationToken cancellationToken)
     {
         using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         timeout.CancelAfter(5000);
@@ -89,9 +100,30 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi {
         }
     }
 
-    public async Task ReportAnnouncementEventsAsync(
+    public async partial Task<AnnouncementList> GetAnnouncementsAsync(string placement, CancellationToken ct)
+    {
+        using HttpRequestMessage request = new(HttpMethod.Get, new Uri(backendConfig.BaseUrl, "/me/announcements?placement=" + UrlEncode(placement)));
+        ApplyCommonHeaders(request, null);
+        AttachSessionToken(request);
+        using HttpResponseMessage response = await SendRequestAsync(http2, request, ct, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
+        string responseText = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+        if (!response.IsSuccessStatusCode)
+            throw CreateBackendException(response, BackendError.TryParse(responseText));
+        return AnnouncementList.Parse(responseText);
+    }
+
+    public async partial Task<byte[]> DownloadAnnouncementImageAsync(AnnouncementImage image, CancellationToken ct)
+    {
+        using HttpRequestMessage request = new(HttpMethod.Get, new Uri(backendConfig.BaseUrl, image.Url));
+        using HttpResponseMessage response = await SendRequestAsync(http2, request, ct, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
+        if (!response.IsSuccessStatusCode)
+            throw CreateBackendException(response, null);
+        return await response.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false);
+    }
+
+    public async partial Task PostAnnouncementEventsAsync(
         IReadOnlyList<AnnouncementEvent> events,
-        CancellationToken cancellationToken = default)
+        CancellationToken cancellationToken)
     {
         if (events.Count == 0) return;
 

@@ -9,7 +9,7 @@ namespace Zendalin.Net;
 /// <summary>Talks to the Zendalin backend over its REST API.</summary>
 public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 {
-	public async Task<string?> DictLearnAsync(string? expectedAccount, DictateLearningOutcome? pending = null)
+	public async Task<string?> DeliverDictateLearningAsync(DictateLearningOutcome? pending, string? expectedAccount)
 	{
 		string? account = AccountKey.Of(sessionTokenStore.Get());
 		if (account is null || expectedAccount is not null && expectedAccount != account)
@@ -61,7 +61,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 		return term;
 	}
 
-	public async Task<bool> ConsentStatusAsync()
+	public async Task<bool> DeliverDictionaryDeletionsAsync()
 	{
 		string? account = AccountKey.Of(sessionTokenStore.Get());
 		if (account is null || !File.Exists(GetDeletionsPath())) { return account is not null; }
@@ -74,7 +74,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 		finally { outboxGate.Release(); }
 	}
 
-	private async Task<DictateResult> ProcessDictateAsync(byte[] audio, int? timeoutSeconds, DictateContext context, CancellationToken cancellationToken)
+	private async partial Task<DictateResult> ProcessDictateAsync(byte[] audio, int? timeoutSeconds, DictateContext context, CancellationToken cancellationToken)
 	{
 		string? token = sessionTokenStore.SessionToken();
 		(byte[] body, string contentType) = DictateRequestBuilder.Build(audio, timeoutSeconds, context, false);
@@ -94,7 +94,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 
 		HttpRequestMessage BuildDictateUploadRequest()
 		{
-			HttpRequestMessage request = new(HttpMethod.Post, DictateEndpoint) { Content = new ByteArrayContent(body) };
+			HttpRequestMessage request = new(HttpMethod.Post, new Uri(backendConfig.BaseUrl, DictateEndpoint)) { Content = new ByteArrayContent(body) };
 			request.Content.Headers.ContentType = MediaTypeHeaderValue.Parse(contentType);
 			ApplyAuthHeaders(request, token);
 			ApplyCommonHeaders(request, requestId);
@@ -127,7 +127,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 
 		HttpRequestMessage BuildDictateStreamRequest()
 		{
-			HttpRequestMessage request = new(HttpMethod.Post, DictateEndpoint) { Content = new ByteArrayContent(body) };
+			HttpRequestMessage request = new(HttpMethod.Post, new Uri(backendConfig.BaseUrl, DictateEndpoint)) { Content = new ByteArrayContent(body) };
 			request.Content.Headers.ContentType = MediaTypeHeaderValue.Parse(contentType);
 			ApplyAuthHeaders(request, token);
 			ApplyCommonHeaders(request, requestId);

@@ -4,6 +4,7 @@ using System.Text.Json;
 using Zendalin.Core;
 using Zendalin.Core.Cards;
 using Zendalin.Core.History;
+using Zendalin.Core.Overlay;
 using Zendalin.Core.Profile;
 using Zendalin.Core.Settings;
 using Zendalin.Core.Sync;
@@ -13,10 +14,10 @@ namespace Zendalin.Net;
 
 public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 {
-    private async Task<RemoteCardFont> GetCardFontAsync(CancellationToken cancellationToken)
+    public async partial Task<RemoteCardFont> GetCardFontAsync(CancellationToken cancellationToken)
     {
         using CancellationTokenSource linkedSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        linkedSource.CancelAfter(ShortRequestTimeout);
+        linkedSource.CancelAfter(ConnectTimeout);
         using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, new Uri(backendConfig.BaseUrl, "/cards/font"));
         request.Headers.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue
         {
@@ -33,7 +34,21 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         return CardFontResponse.Parse(text);
     }
 
-    private async Task<IReadOnlyList<ChangelogEntry>> GetChangelogAsync(CancellationToken cancellationToken)
+    /// <summary>Streams the font file at <c>font.Url</c> into <paramref name="destination"/>, at most <c>font.Bytes</c> bytes.</summary>
+    public async partial Task DownloadCardFontAsync(RemoteCardFont font, string destination, CancellationToken ct)
+    {
+        using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, font.Url);
+        using HttpResponseMessage response = await SendRequestAsync(longRunningHttp, request, ct, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(continueOnCapturedContext: false);
+        if (!response.IsSuccessStatusCode)
+        {
+            throw CreateBackendException(response, null);
+        }
+
+        await using Stream body = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(continueOnCapturedContext: false);
+        await CardFontStore.CopyCappedAsync(body, destination, font.Bytes, ct).ConfigureAwait(continueOnCapturedContext: false);
+    }
+
+    public async partial Task<IReadOnlyList<ChangelogEntry>> GetChangelogAsync(CancellationToken cancellationToken)
     {
         using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, new Uri(backendConfig.BaseUrl, "/changelog"));
         ApplyCommonHeaders(request, null);
@@ -47,14 +62,19 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         return ChangelogEntry.ParseList(text);
     }
 
-    private async Task<string> ReadStoredTokenAsync(CancellationToken cancellationToken)
+    private async partial Task<string> ReadStoredTokenAsync(CancellationToken cancellationToken)
     {
         return (await GetRemoteConfigAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false)).Json;
     }
 
-    public async Task<CursorContextConfig> GetCursorContextConfigAsync(CancellationToken cancellationToken)
+    public async partial Task<CursorContextConfig> GetCursorContextAsync(CancellationToken cancellationToken)
     {
         return CursorContextConfig.ParseConfig(await ReadStoredTokenAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false));
+    }
+
+    public async partial Task<CapsuleGlow> GetCapsuleGlowAsync(CancellationToken ct)
+    {
+        return CapsuleGlow.ParseConfig(await ReadStoredTokenAsync(ct).ConfigureAwait(continueOnCapturedContext: false));
     }
 
     public async Task<IReadOnlyList<DailyUsageBucket>> GetDailyUsageAsync(int days, CancellationToken cancellationToken = default(CancellationToken))
@@ -62,17 +82,17 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         return DailyUsageBucket.ParseList(await SendBackendRequestAsync(HttpMethod.Get, $"/me/usage/daily?days={days}", null, cancellationToken).ConfigureAwait(continueOnCapturedContext: false));
     }
 
-    public async Task<IReadOnlyList<string>> GetDictionaryTermsAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<string>> GetDictionaryAsync(CancellationToken ct = default(CancellationToken))
     {
         return ParseStringArrayProperty(await SendBackendRequestAsync(HttpMethod.Get, "/me/dictionary", null, ct).ConfigureAwait(continueOnCapturedContext: false), "terms");
     }
 
-    public async Task<IReadOnlyList<DictionaryTermDetail>> GetDictionaryTermDetailsAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<DictionaryTermDetail>> GetDictionaryDetailAsync(CancellationToken ct = default(CancellationToken))
     {
         return DictionaryTermDetail.ParseList(await SendBackendRequestAsync(HttpMethod.Get, "/me/dictionary/detail", null, ct).ConfigureAwait(continueOnCapturedContext: false));
     }
 
-    public async Task<IReadOnlyList<string>> ReplaceDictionaryTermsAsync(IEnumerable<string> terms, CancellationToken ct)
+    public async partial Task<IReadOnlyList<string>> GetDictionarySnapshotAsync(CancellationToken ct)
     {
         return ParseStringArrayProperty(await PostTextAsync("/me/dictionary", "terms", ct).ConfigureAwait(continueOnCapturedContext: false), "terms");
     }
@@ -87,12 +107,12 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         return InviteSnapshot.Parse(await SendBackendRequestAsync(HttpMethod.Get, "/me/invites", null, cancellationToken).ConfigureAwait(continueOnCapturedContext: false));
     }
 
-    public async Task<IReadOnlyList<KnowledgeItem>> GetKnowledgeItemsAsync(CancellationToken cancellationToken = default(CancellationToken))
+    public async Task<IReadOnlyList<KnowledgeItem>> GetKnowledgeAsync(CancellationToken cancellationToken = default(CancellationToken))
     {
         return KnowledgeItem.ParseList(await SendBackendRequestAsync(HttpMethod.Get, "/me/knowledge", null, cancellationToken).ConfigureAwait(continueOnCapturedContext: false));
     }
 
-    public async Task<IReadOnlyList<KnowledgeItem>> ReplaceKnowledgeItemsAsync(IEnumerable<KnowledgeItem> items, CancellationToken ct)
+    public async partial Task<IReadOnlyList<KnowledgeItem>> GetKnowledgeSnapshotAsync(CancellationToken ct)
     {
         return KnowledgeItem.ParseList(await PostTextAsync("/me/knowledge", "items", ct).ConfigureAwait(continueOnCapturedContext: false));
     }

@@ -62,7 +62,7 @@ public sealed class GoogleSignInSession
     {
         try
         {
-            if (!await _probe(ct).ConfigureAwait(false)) return (GoogleSignInStatus.Unavailable, null);
+            if (!await _probe(ct).ConfigureAwait(false)) return (GoogleSignInStatus.Unreachable, null);
             var verifier = GoogleSignInRules.NewVerifier();
             using var receiver = GoogleLoopbackReceiver.Start();
             var url = await _client.StartGoogleSignInAsync(intent, receiver.Port,
@@ -75,7 +75,7 @@ public sealed class GoogleSignInSession
             var callback = GoogleSignInRules.ParseCallback(raw, intent);
             return callback.Kind switch
             {
-                GoogleCallbackKind.Accepted => (GoogleSignInStatus.Succeeded, new GoogleBindTicket(callback.Ticket!, verifier)),
+                GoogleCallbackKind.Ticket => (GoogleSignInStatus.Succeeded, new GoogleBindTicket(callback.Ticket!, verifier)),
                 GoogleCallbackKind.Cancelled => (GoogleSignInStatus.Cancelled, null),
                 _ => (GoogleSignInStatus.Failed, null),
             };

@@ -6,8 +6,10 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Reflection;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.Unicode;
 using Zendalin.Core;
 using Zendalin.Core.Ask;
 using Zendalin.Core.Dictate;
@@ -185,5 +187,125 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
                 && ok.ValueKind == JsonValueKind.True;
         }
         catch (JsonException) { return false; }
+    }
+
+    private static readonly string ConfiguredClientKey = BuildClientVersion();
+
+    private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(15);
+
+    /// <summary>Ask stream deadline.</summary>
+    public static readonly TimeSpan AskTimeout = TimeSpan.FromSeconds(130);
+
+    /// <summary>Deadline for each text-translation HTTP call.</summary>
+    public static readonly TimeSpan TextTranslationTimeout = TimeSpan.FromSeconds(35);
+
+    /// <summary>Dictate decisive-final deadline.</summary>
+    public static readonly TimeSpan DictateOutcomeTimeout = TimeSpan.FromSeconds(20);
+
+    internal static readonly TimeSpan ExtendedTimeout = TimeSpan.FromSeconds(60);
+
+    private static readonly JsonSerializerOptions WebJsonOptions = new(JsonSerializerDefaults.Web);
+
+    private static readonly JsonSerializerOptions CamelCaseJsonOptions = new()
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+    };
+
+    private static readonly JsonSerializerOptions UnicodeJsonOptions = new()
+    {
+        Encoder = JavaScriptEncoder.Create(UnicodeRanges.All),
+    };
+
+    /// <summary>
+    /// Maps a <c>{"error":"...","message":"..."}</c> body to a <see cref="BackendError"/>;
+    /// null when the body isn't that shape.
+    /// </summary>
+    private static BackendError? ParseBackendError(string body)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(body);
+            if (doc.RootElement.ValueKind != JsonValueKind.Object) return null;
+            if (!doc.RootElement.TryGetProperty("error", out var errorElement) || errorElement.ValueKind != JsonValueKind.String) return null;
+            string message = doc.RootElement.TryGetProperty("message", out var messageElement) && messageElement.ValueKind == JsonValueKind.String
+                ? messageElement.GetString() ?? ""
+                : "";
+            return new BackendError(errorElement.GetString() ?? "", message);
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>String array under one key; empty when the key is missing or the body is not valid JSON.</summary>
+    private static IReadOnlyList<string> ParseStringArrayProperty(string body, string key)
+    {
+        var result = new List<string>();
+        try
+        {
+            using var doc = JsonDocument.Parse(body);
+            if (doc.RootElement.ValueKind != JsonValueKind.Object) return result;
+            if (!doc.RootElement.TryGetProperty(key, out var element) || element.ValueKind != JsonValueKind.Array) return result;
+            foreach (JsonElement child in element.EnumerateArray())
+            {
+                if (child.ValueKind == JsonValueKind.String) result.Add(child.GetString() ?? "");
+            }
+        }
+        catch (JsonException)
+        {
+            // malformed JSON yields what was collected so far
+        }
+        return result;
+    }
+
+    /// <summary>Percent-encoding of a path segment: RFC 3986 unreserved kept raw.</summary>
+    private static string UrlEncode(string value) => Uri.EscapeDataString(value);
+
+    /// <summary>
+    /// Lenient string-array parse: null when the key is missing, the value is not an array,
+    /// or the body is not valid JSON (non-string and empty items are skipped).
+    /// </summary>
+    private static IReadOnlyList<string>? ParseStringListOrNull(string text, string key)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(text);
+            JsonElement root = doc.RootElement;
+            if (root.ValueKind != JsonValueKind.Object) return null;
+            if (!root.TryGetProperty(key, out var value) || value.ValueKind != JsonValueKind.Array) return null;
+            var result = new List<string>();
+            foreach (JsonElement item in value.EnumerateArray())
+            {
+                if (item.ValueKind == JsonValueKind.String)
+                {
+                    string? str = item.GetString();
+                    if (!string.IsNullOrEmpty(str)) result.Add(str);
+                }
+            }
+            return result;
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Lenient single-string parse: null when the key is missing/non-string or the body is not valid JSON.
+    /// </summary>
+    private static string? ParseStringProperty(string text, string key)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(text);
+            JsonElement root = doc.RootElement;
+            if (root.ValueKind != JsonValueKind.Object) return null;
+            return root.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
     }
 }

@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
-using App.Records;
 using Zendalin.Core;
 using Zendalin.Core.Ask;
 using Zendalin.Core.Feedback;
@@ -16,7 +15,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 {
     /// <summary>启用或停用指定位置的技能。</summary>
     public async Task<bool> SetSkillEnabledAsync(int position, bool enabled, CancellationToken ct = default)
-        => IsOkResponse(await SendBackendRequestAsync(HttpMethod.Post, $"/me/skills/{position.ToString(CultureInfo.InvariantCulture)}/enabled", JsonSerializer.Serialize(new EnabledHolder<bool>(enabled)), ct, null));
+        => IsOkResponse(await SendBackendRequestAsync(HttpMethod.Post, $"/me/skills/{position.ToString(CultureInfo.InvariantCulture)}/enabled", JsonSerializer.Serialize(new { enabled }), ct, null));
 
     /// <summary>提交一条反馈，返回结构化结果（成功 / 被限流 / 离线 / 其它错误）。</summary>
     public async Task<FeedbackSubmitResult> SubmitFeedbackAsync(string payload, CancellationToken ct = default(CancellationToken))
@@ -24,7 +23,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         CancellationTokenSource linkedSource = CancellationTokenSource.CreateLinkedTokenSource(ct);
         try
         {
-            linkedSource.CancelAfter(StandardTimeout);
+            linkedSource.CancelAfter(ExtendedTimeout);
             HttpRequestMessage message = new HttpRequestMessage(HttpMethod.Post, new Uri(backendConfig.BaseUrl, "/feedback"));
             message.Content = new StringContent(payload, Encoding.UTF8, "application/json");
             HttpRequestMessage Request = message;
@@ -39,11 +38,11 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
                     HttpResponseMessage response = await SendRequestAsync(longRunningHttp, Request, linkedSource.Token, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
                     try
                     {
-                        if (response.IsSuccessStatusCode) return new FeedbackSubmitResult(FeedbackSubmitOutcome.Success, null);
+                        if (response.IsSuccessStatusCode) return new FeedbackSubmitResult(FeedbackSubmitOutcome.Sent, null);
                         if (response.StatusCode != HttpStatusCode.TooManyRequests)
-                            return new FeedbackSubmitResult(FeedbackSubmitOutcome.Error, null);
+                            return new FeedbackSubmitResult(FeedbackSubmitOutcome.Failed, null);
                         string body = await response.Content.ReadAsStringAsync(linkedSource.Token).ConfigureAwait(false);
-                        return new FeedbackSubmitResult(FeedbackSubmitOutcome.RateLimited, ExtractErrorMessage(body));
+                        return new FeedbackSubmitResult(FeedbackSubmitOutcome.Limited, ExtractErrorMessage(body));
                     }
                     finally { response.Dispose(); }
                 }
@@ -65,9 +64,9 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
     }
 
     /// <summary>让服务端为一段知识生成总结；服务端未返回总结时抛出 <see cref="BackendException"/>。</summary>
-    public async Task<string> SummarizeKnowledgeAsync(string text, string? context, string? instructions, CancellationToken ct = default(CancellationToken))
+    public async Task<string> SummarizeKnowledgeAsync(string title, string? text, string? url, CancellationToken ct = default(CancellationToken))
     {
-        string body = JsonSerializer.Serialize(new LinkCard<string, string, string>(text, context ?? "", instructions ?? ""), UnicodeJsonOptions);
+        string body = JsonSerializer.Serialize(new { title, text = text ?? "", url = url ?? "" }, UnicodeJsonOptions);
         string summary = ParseStringProperty(await SendBackendRequestAsync(HttpMethod.Post, "/me/knowledge/summarize", body, ct, null), "summary");
         if (string.IsNullOrEmpty(summary))
         {
@@ -78,26 +77,32 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 
     public async Task<AskResult> AskKeyboardAsync(string jsonBody, AskCallbacks callbacks, CancellationToken ct = default(CancellationToken))
     {
-        AskRequestContext context = new AskRequestContext();
-        context.Client = this;
-        context.JsonBody = jsonBody;
-        context.SessionToken = sessionTokenStore.SessionToken();
-        context.RequestId = NewRequestId();
-        AskResult result = await StartAskWithRetry(new Func<HttpRequestMessage>(context.BuildKeyboardRequest), callbacks, TextTranslationTimeout, null, ct);
+        string sessionToken = sessionTokenStore.SessionToken();
+        string requestId = NewRequestId();
+        AskResult result = await StartAskWithRetry(() =>
+        {
+            HttpRequestMessage request = new(HttpMethod.Post, new Uri(backendConfig.BaseUrl, AskEndpoint))
+            {
+                Content = new StringContent(jsonBody, Encoding.UTF8, "application/json")
+            };
+            ApplyAuthHeaders(request, sessionToken);
+            ApplyCommonHeaders(request, requestId);
+            return request;
+        }, callbacks, TextTranslationTimeout, null, ct);
         return result with
         {
-            RequestId = result.RequestId ?? context.RequestId
+            RequestId = result.RequestId ?? requestId
         };
     }
 
     /// <summary>执行一次请求；若非调用方取消而被取消，则视为超时。</summary>
-    private static async Task<T> RunWithRetryAsync<T>(Func<Task<T>> operation, CancellationToken token)
+    private static async partial Task<T> RunWithRetryAsync<T>(Func<Task<T>> operation, CancellationToken ct)
     {
         try
         {
             return await operation().ConfigureAwait(continueOnCapturedContext: false);
         }
-        catch (OperationCanceledException) when (!token.IsCancellationRequested)
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
             throw new TimeoutException("请求超时");
         }
@@ -147,27 +152,51 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
     }
 
     /// <summary>更新指定位置的技能。</summary>
-    public async Task UpdateSkillAsync(int id, string name, string description, string content, CancellationToken ct = default(CancellationToken))
+    public async Task UpdateSkillAsync(int id, string name, string description, string body, CancellationToken ct = default(CancellationToken))
     {
-        _ = await SendBackendRequestAsync(HttpMethod.Put, $"/me/skills/{id.ToString(CultureInfo.InvariantCulture)}", JsonSerializer.Serialize(new NamedBody<string, string, string>(name, description, content), UnicodeJsonOptions), ct, null);
+        _ = await SendBackendRequestAsync(HttpMethod.Put, $"/me/skills/{id.ToString(CultureInfo.InvariantCulture)}", JsonSerializer.Serialize(new { name, description, body }, UnicodeJsonOptions), ct, null);
+    }
+
+    /// <summary>新建一个技能。</summary>
+    public async Task AddSkillAsync(string name, string description, string body, CancellationToken ct = default(CancellationToken))
+    {
+        _ = await SendBackendRequestAsync(HttpMethod.Post, "/me/skills", JsonSerializer.Serialize(new { name, description, body }, UnicodeJsonOptions), ct, null);
     }
 
     /// <summary>更新一条长期记忆。</summary>
     public async Task UpdateMemoryAsync(int id, string content, CancellationToken ct = default(CancellationToken))
     {
-        _ = await SendBackendRequestAsync(HttpMethod.Put, $"/me/memories/{id.ToString(CultureInfo.InvariantCulture)}", JsonSerializer.Serialize(new ContentHolder<string>(content), UnicodeJsonOptions), ct, null);
+        _ = await SendBackendRequestAsync(HttpMethod.Put, $"/me/memories/{id.ToString(CultureInfo.InvariantCulture)}", JsonSerializer.Serialize(new { content }, UnicodeJsonOptions), ct, null);
+    }
+
+    /// <summary>新增一条长期记忆。</summary>
+    public async Task AddMemoryAsync(string content, CancellationToken ct = default(CancellationToken))
+    {
+        _ = await SendBackendRequestAsync(HttpMethod.Post, "/me/memories", JsonSerializer.Serialize(new { content }, UnicodeJsonOptions), ct, null);
     }
 
     /// <summary>更新指定灵魂人格的资料。</summary>
-    public async Task UpdateSoulAsync(string soulId, string firstValue, string secondValue, string thirdValue, string fourthValue, CancellationToken ct = default(CancellationToken))
+    public async Task UpdateSoulAsync(string soulId, string displayName, string emoji, string promptText, string tagline, CancellationToken ct = default(CancellationToken))
     {
-        _ = await SendBackendRequestAsync(HttpMethod.Put, $"/me/souls/{UrlEncode(soulId)}", JsonSerializer.Serialize(new ProfileSummary<string, string, string, string>(firstValue, secondValue, thirdValue, fourthValue), UnicodeJsonOptions), ct, null);
+        _ = await SendBackendRequestAsync(HttpMethod.Put, $"/me/souls/{UrlEncode(soulId)}", JsonSerializer.Serialize(new { displayName, emoji, prompt = promptText, tagline }, UnicodeJsonOptions), ct, null);
+    }
+
+    /// <summary>新建一个灵魂人格。</summary>
+    public async Task AddSoulAsync(string soulId, string displayName, string emoji, string promptText, string tagline, CancellationToken ct = default(CancellationToken))
+    {
+        _ = await SendBackendRequestAsync(HttpMethod.Post, "/me/souls", JsonSerializer.Serialize(new { id = soulId, displayName, emoji, prompt = promptText, tagline }, UnicodeJsonOptions), ct, null);
+    }
+
+    /// <summary>当前启用的灵魂人格 id；未设置时为 null。</summary>
+    public async Task<string?> GetActiveSoulAsync(CancellationToken ct = default(CancellationToken))
+    {
+        return ParseStringProperty(await SendBackendRequestAsync(HttpMethod.Get, "/me/active-soul", null, ct, null), "soul_id");
     }
 
     /// <summary>用邮箱验证码登录，返回登录凭据。</summary>
-    public async Task<Zendalin.Core.StoredToken> VerifyEmailAsync(string email, string code, CancellationToken ct = default(CancellationToken))
+    public async partial Task<Zendalin.Core.StoredToken> VerifyEmailAsync(string email, string code, CancellationToken ct)
     {
-        var (json, status) = await SendRawRequestAsync("/auth/email/verify", new EmailCodePair<string, string>(email, code), ct);
+        var (json, status) = await SendRawRequestAsync("/auth/email/verify", new { email, code }, ct);
         return ParseStoredToken(json, status, LoginMethod.Email);
     }
 }

@@ -85,7 +85,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 
     public partial Task<IReadOnlyList<ChangelogEntry>> GetChangelogAsync(CancellationToken ct = default);
 
-    public partial Task<IReadOnlyList<CloudClipItem>> ClipboardAsync(string account, CloudClipChange change, CancellationToken ct);
+    public partial Task<IReadOnlyList<CloudClipItem>> ClipboardAsync(string account, CloudClipChange? change, CancellationToken ct = default);
 
     public event Action<Uri, string>? SyncHeaderObserved
     {
@@ -139,11 +139,11 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 
     public partial Task<CapsuleGlow> GetCapsuleGlowAsync(CancellationToken ct = default);
 
-    private partial Task<string?> ReadStoredTokenAsync(CancellationToken ct);
+    private partial Task<string> ReadStoredTokenAsync(CancellationToken ct);
 
     public partial Task<RemoteConfigDocument> GetRemoteConfigAsync(CancellationToken ct = default);
 
-    private partial Task<string?> PostTextAsync(string path, string propertyName, CancellationToken ct);
+    private partial Task<string> PostTextAsync(string path, string propertyName, CancellationToken ct);
 
     public partial Task<IReadOnlyList<string>> GetDictionarySnapshotAsync(CancellationToken ct = default);
 
@@ -225,12 +225,15 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
                 : null;
         DictateTiming timing = DictateTiming.FromHeaders(header);
         QuotaHeaderSnapshot quota = QuotaHeaderSnapshot.FromHeaders(header);
-        var result = new DictateResult(text.GetString() ?? "", timing, quota) { RequestId = requestId };
-        result.SnippetName = root.TryGetProperty("snippetName", out JsonElement snippet) && snippet.ValueKind == JsonValueKind.String
-            ? snippet.GetString()
-            : null;
-        result.NotEdit = IsFlagSet(document.RootElement, "notEdit");
-        result.Truncated = IsFlagSet(document.RootElement, "truncated");
+        var result = new DictateResult(text.GetString() ?? "", timing, quota)
+        {
+            RequestId = requestId,
+            SnippetName = root.TryGetProperty("snippetName", out JsonElement snippet) && snippet.ValueKind == JsonValueKind.String
+                ? snippet.GetString()
+                : null,
+            NotEdit = IsFlagSet(document.RootElement, "notEdit"),
+            Truncated = IsFlagSet(document.RootElement, "truncated"),
+        };
         return result;
     }
 
@@ -256,5 +259,5 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         CancellationToken ct);
 
     public Task<AskResult> TranslateTextAsync(string requestJson, AskCallbacks? callbacks = null, CancellationToken ct = default) =>
-        RunWithRetryAsync(() => StartAsk(requestJson, callbacks, ct), ct);
+        RunWithRetryAsync(() => AskKeyboardAsync(requestJson, callbacks ?? new AskCallbacks(), ct), ct);
 }

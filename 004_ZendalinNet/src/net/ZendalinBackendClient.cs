@@ -6,14 +6,13 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using App.Records;
 using Zendalin.Core;
 using Zendalin.Core.Pay;
 
 namespace Zendalin.Net;
 
 public sealed partial class ZendalinBackendClient : Zendalin.Core.Settings.ISettingsSyncApi {
-    public async Task<bool> DeleteSkillAsync(int skillId, CancellationToken ct) {
+    public async Task<bool> DeleteSkillAsync(int skillId, CancellationToken ct = default) {
         return IsOkResponse(await SendBackendRequestAsync(HttpMethod.Delete, string.Concat("/me/skills/", skillId.ToString(System.Globalization.CultureInfo.InvariantCulture)), null, ct, null));
     }
 
@@ -29,20 +28,22 @@ public sealed partial class ZendalinBackendClient : Zendalin.Core.Settings.ISett
         await SendBackendRequestAsync(HttpMethod.Delete, path, null, ct, null);
     }
 
-    public async Task<IReadOnlyList<CloudClipItem>> CloudClipOpAsync(CloudClipChange? change, CancellationToken ct, string? accountKey) {
+    public async partial Task<IReadOnlyList<CloudClipItem>> ClipboardAsync(string account, CloudClipChange? change, CancellationToken ct) {
         string? body = change == null ? null : JsonSerializer.Serialize(change, WebJsonOptions);
-        string text = await SendBackendRequestAsync(change == null ? HttpMethod.Get : HttpMethod.Post, "/me/clipboard", body, ct, accountKey);
-        return (JsonSerializer.Deserialize<ClipListRecord>(text, WebJsonOptions) ?? throw new JsonException()).Items;
+        string text = await SendBackendRequestAsync(change == null ? HttpMethod.Get : HttpMethod.Post, "/me/clipboard", body, ct, account);
+        return (JsonSerializer.Deserialize<ClipList>(text, WebJsonOptions) ?? throw new JsonException()).Items;
     }
 
-    public async Task<bool> DeleteSoulAsync(string soulKey, CancellationToken ct) {
+    private sealed record ClipList(IReadOnlyList<CloudClipItem> Items);
+
+    public async Task<bool> DeleteSoulAsync(string soulKey, CancellationToken ct = default) {
         return IsOkResponse(await SendBackendRequestAsync(HttpMethod.Delete, string.Concat("/me/souls/", UrlEncode(soulKey)), null, ct, null));
     }
 
-    public async Task<AlipayOrder> CreateOrderAsync(string subject, CancellationToken ct) {
+    public async partial Task<AlipayOrder> CreateAlipayOrderAsync(string plan, CancellationToken ct) {
         string? sessionToken = sessionTokenStore.SessionToken();
         using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, new Uri(backendConfig.BaseUrl, "/pay/alipay/create")) {
-            Content = new StringContent(JsonSerializer.Serialize(new PlanHolder<string>(subject)), Encoding.UTF8, "application/json")
+            Content = new StringContent(JsonSerializer.Serialize(new { planId = plan }), Encoding.UTF8, "application/json")
         };
         ApplyAuthHeaders(request, sessionToken);
         using HttpResponseMessage response = await SendRequestAsync(http2, request, ct, HttpCompletionOption.ResponseContentRead);
@@ -53,18 +54,23 @@ public sealed partial class ZendalinBackendClient : Zendalin.Core.Settings.ISett
         return AlipayOrder.Parse(wire) ?? throw new BackendException(200, new BackendError("malformed_response", "服务端未返回可用的收银台"));
     }
 
-    public async Task DeleteAccountAsync(CancellationToken ct) {
+    public async partial Task<AlipayOrderStatus> GetAlipayOrderStatusAsync(string outTradeNo, CancellationToken ct) {
+        string wire = await SendBackendRequestAsync(HttpMethod.Get, "/pay/alipay/status?outTradeNo=" + UrlEncode(outTradeNo), null, ct, null);
+        return AlipayOrderStatus.Parse(wire) ?? throw new BackendException(200, new BackendError("malformed_response", BackendException.ServiceUnavailableMessage));
+    }
+
+    public async Task DeleteAccountAsync(CancellationToken ct = default) {
         string accountKey = AccountKey.Of(sessionTokenStore.Get());
         string json = await SendBackendRequestAsync(HttpMethod.Post, "/me/deletion-challenge", null, ct, accountKey);
         using JsonDocument doc = ParseJsonDocument(json, HttpStatusCode.OK);
-        json = JsonSerializer.Serialize(new DeletionRequest<string, string>(doc.RootElement.GetProperty("token").GetString(), "DELETE_MY_ACCOUNT"), UnicodeJsonOptions);
+        json = JsonSerializer.Serialize(new { token = doc.RootElement.GetProperty("token").GetString(), target = "DELETE_MY_ACCOUNT" }, UnicodeJsonOptions);
         await SendBackendRequestAsync(HttpMethod.Delete, "/me", json, ct, accountKey);
         if (AccountKey.Of(sessionTokenStore.Get()) != accountKey) {
             throw new OperationCanceledException();
         }
     }
 
-    public async Task<bool> DeleteMemoryAsync(int memoryId, CancellationToken ct) {
+    public async Task<bool> DeleteMemoryAsync(int memoryId, CancellationToken ct = default) {
         return IsOkResponse(await SendBackendRequestAsync(HttpMethod.Delete, string.Concat("/me/memories/", memoryId.ToString(System.Globalization.CultureInfo.InvariantCulture)), null, ct, null));
     }
 
@@ -73,7 +79,7 @@ public sealed partial class ZendalinBackendClient : Zendalin.Core.Settings.ISett
         await SendBackendRequestAsync(HttpMethod.Delete, string.Concat("/me/interaction-logs/", UrlEncode(requestId)), null, ct, null);
     }
 
-    private async Task<string> FetchArrayResponseAsync(string path, CancellationToken ct, string propertyName) {
+    private async partial Task<string> PostTextAsync(string path, string propertyName, CancellationToken ct) {
         string json = await SendBackendRequestAsync(HttpMethod.Get, path, null, ct, null);
         using JsonDocument doc = ParseJsonDocument(json, HttpStatusCode.OK);
         if (doc.RootElement.ValueKind != JsonValueKind.Object || (!doc.RootElement.TryGetProperty(propertyName, out JsonElement value) || value.ValueKind != JsonValueKind.Array)) {

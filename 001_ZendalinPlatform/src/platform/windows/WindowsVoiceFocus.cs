@@ -236,7 +236,7 @@ public sealed class WindowsVoiceFocus
         throw new InvalidDataException();
     }
     public LiveSpeakerFilter BeginFilter(string account, WaveInAudioCapture capture) =>
-        new LiveSpeakerFilter(capture.A(), () =>
+        new LiveSpeakerFilter(capture.CopyRecordedPcm, () =>
         {
             if (!HasPack) throw new InvalidDataException();
             return new NativeSpeakerFilterStream(Pack, ProfilePath(account), Settings(), ModelEpoch());

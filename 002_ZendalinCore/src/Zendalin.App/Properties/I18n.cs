@@ -1,4 +1,6 @@
+#nullable disable
 using Zendalin.Core.I18n;
+using Zendalin.Core.Localization;
 using System.Collections.Generic;
 
 namespace A
@@ -19,13 +21,13 @@ namespace A
 
         private static Dictionary<string, string> vietnamese;
 
-        internal static Dictionary<string, string> English { get; }
+        internal static Dictionary<string, string> English => english ??= B();
 
         internal static Dictionary<string, string> Japanese { get; }
 
         internal static Dictionary<string, string> Korean { get; }
 
-        internal static Dictionary<string, string> Vietnamese { get; }
+        internal static Dictionary<string, string> Vietnamese => vietnamese ??= AppStrings.viVN();
 
         internal static Dictionary<string, string> GetDictionary(AppLanguage language)
         {
@@ -71,7 +73,7 @@ namespace A
                 {
                     return traditionalChinese;
                 }
-                return traditionalChinese = a();
+                return traditionalChinese = I18nTable.Hant;
             }
         }
     }

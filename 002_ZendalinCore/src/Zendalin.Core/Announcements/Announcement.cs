@@ -53,7 +53,7 @@ public sealed record Announcement(
             return null;
         }
 
-        var id = e.Str("id");
+        var id = JsonEl.Optional(e, "id");
         if (string.IsNullOrWhiteSpace(id))
         {
             return null;
@@ -61,22 +61,22 @@ public sealed record Announcement(
 
         return new Announcement(
             Id: id,
-            Revision: e.Int("revision") ?? 0,
-            Kind: e.Str("kind") == "feature" ? AnnouncementKind.Feature : AnnouncementKind.Notice,
-            Priority: e.Int("priority") ?? 0,
-            PublishedAt: e.Time("publishedAt"),
-            Active: e.Bool("active") ?? false,
+            Revision: JsonEl.OptionalInt(e, "revision") ?? 0,
+            Kind: JsonEl.Optional(e, "kind") == "feature" ? AnnouncementKind.Feature : AnnouncementKind.Notice,
+            Priority: JsonEl.OptionalInt(e, "priority") ?? 0,
+            PublishedAt: JsonEl.Date(e, "publishedAt"),
+            Active: JsonEl.OptionalBool(e, "active") ?? false,
             Trigger: ParseTrigger(e),
             Frequency: ParseFrequency(e),
-            Popup: e.Bool("popup") ?? false,
+            Popup: JsonEl.OptionalBool(e, "popup") ?? false,
             Keyboard: ParseKeyboard(e),
-            Inbox: e.Bool("inbox") ?? true,
-            Title: e.Str("title") ?? "",
+            Inbox: JsonEl.OptionalBool(e, "inbox") ?? true,
+            Title: JsonEl.Optional(e, "title") ?? "",
             Pages: ParsePages(e),
             Button: ParseButton(e),
             State: ParseState(e),
-            Home: e.Bool("home") ?? false,
-            Website: e.Bool("website") ?? false);
+            Home: JsonEl.OptionalBool(e, "home") ?? false,
+            Website: JsonEl.OptionalBool(e, "website") ?? false);
     }
 
     private static AnnouncementTrigger ParseTrigger(JsonElement e)
@@ -86,8 +86,8 @@ public sealed record Announcement(
             return AnnouncementTrigger.OnOpen;
         }
 
-        return t.Str("type") == "upgrade"
-            ? new AnnouncementTrigger(AnnouncementTriggerType.Upgrade, t.Str("version"))
+        return JsonEl.Optional(t, "type") == "upgrade"
+            ? new AnnouncementTrigger(AnnouncementTriggerType.Upgrade, JsonEl.Optional(t, "version"))
             : AnnouncementTrigger.OnOpen;
     }
 
@@ -100,9 +100,9 @@ public sealed record Announcement(
 
         var d = AnnouncementFrequency.Default;
         return new AnnouncementFrequency(
-            MaxShows: Math.Max(0, f.Int("maxShows") ?? d.MaxShows),
-            MinIntervalHours: Math.Max(0, f.Number("minIntervalHours") ?? d.MinIntervalHours),
-            CloseMeansDone: f.Bool("closeMeansDone") ?? d.CloseMeansDone);
+            MaxShows: Math.Max(0, JsonEl.OptionalInt(f, "maxShows") ?? d.MaxShows),
+            MinIntervalHours: Math.Max(0, JsonEl.Double(f, "minIntervalHours") ?? d.MinIntervalHours),
+            CloseMeansDone: JsonEl.OptionalBool(f, "closeMeansDone") ?? d.CloseMeansDone);
     }
 
     private static AnnouncementKeyboard? ParseKeyboard(JsonElement e)
@@ -113,8 +113,8 @@ public sealed record Announcement(
         }
 
         return new AnnouncementKeyboard(
-            Text: k.Str("text") ?? "",
-            MaxShows: k.Int("maxShows") ?? 3);
+            Text: JsonEl.Optional(k, "text") ?? "",
+            MaxShows: JsonEl.OptionalInt(k, "maxShows") ?? 3);
     }
 
     private static IReadOnlyList<AnnouncementPage> ParsePages(JsonElement e)
@@ -131,8 +131,8 @@ public sealed record Announcement(
             {
                 list.Add(new AnnouncementPage(
                     Image: ParseImage(item),
-                    Title: item.Str("title") ?? "",
-                    Body: item.Str("body") ?? ""));
+                    Title: JsonEl.Optional(item, "title") ?? "",
+                    Body: JsonEl.Optional(item, "body") ?? ""));
             }
         }
         return list;
@@ -145,18 +145,18 @@ public sealed record Announcement(
             return null;
         }
 
-        var url = i.Str("url");
+        var url = JsonEl.Optional(i, "url");
         if (string.IsNullOrWhiteSpace(url))
         {
             return null;
         }
 
-        var sha = i.Str("sha256")?.Trim().ToLowerInvariant();
+        var sha = JsonEl.Optional(i, "sha256")?.Trim().ToLowerInvariant();
         return new AnnouncementImage(
             Url: url,
             Sha256: string.IsNullOrEmpty(sha) ? null : sha,
-            Width: i.Int("width"),
-            Height: i.Int("height"));
+            Width: JsonEl.OptionalInt(i, "width"),
+            Height: JsonEl.OptionalInt(i, "height"));
     }
 
     private static AnnouncementButton? ParseButton(JsonElement e)
@@ -166,8 +166,8 @@ public sealed record Announcement(
             return null;
         }
 
-        var label = b.Str("label");
-        var url = b.Str("url");
+        var label = JsonEl.Optional(b, "label");
+        var url = JsonEl.Optional(b, "url");
         return string.IsNullOrWhiteSpace(label) || string.IsNullOrWhiteSpace(url)
             ? null
             : new AnnouncementButton(label, url.Trim());
@@ -181,11 +181,11 @@ public sealed record Announcement(
         }
 
         return new AnnouncementServerState(
-            ShownCount: Math.Max(0, s.Int("shownCount") ?? 0),
-            LastShownAt: s.Time("lastShownAt"),
-            ReadAt: s.Time("readAt"),
-            DoneAt: s.Time("doneAt"),
-            KeyboardShownCount: Math.Max(0, s.Int("keyboardShownCount") ?? 0),
-            LastKeyboardShownAt: s.Time("lastKeyboardShownAt"));
+            ShownCount: Math.Max(0, JsonEl.OptionalInt(s, "shownCount") ?? 0),
+            LastShownAt: JsonEl.Date(s, "lastShownAt"),
+            ReadAt: JsonEl.Date(s, "readAt"),
+            DoneAt: JsonEl.Date(s, "doneAt"),
+            KeyboardShownCount: Math.Max(0, JsonEl.OptionalInt(s, "keyboardShownCount") ?? 0),
+            LastKeyboardShownAt: JsonEl.Date(s, "lastKeyboardShownAt"));
     }
 }

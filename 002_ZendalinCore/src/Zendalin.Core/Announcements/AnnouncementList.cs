@@ -46,7 +46,7 @@ public sealed record AnnouncementList(
         var settings = AnnouncementSettings.Default;
         if (root.TryGetProperty("settings", out var s) && s.ValueKind == JsonValueKind.Object)
         {
-            var hours = s.Number("minIntervalHours");
+            var hours = JsonEl.Double(s, "minIntervalHours");
             if (hours is not null)
             {
                 settings = new AnnouncementSettings(Math.Max(0, hours.Value));

@@ -68,6 +68,8 @@ public sealed class SessionTokenException : Exception
 {
     public SessionTokenError Error { get; }
 
+    public SessionTokenException(SessionTokenError error) : base(MessageFor(error)) => Error = error;
+
     /// <summary>错误类型对应的本地化提示。</summary>
     private static string MessageFor(SessionTokenError e) => e switch
     {

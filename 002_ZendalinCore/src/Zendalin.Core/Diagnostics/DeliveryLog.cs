@@ -14,6 +14,7 @@ public sealed record DeliveryTrace
     public string ForegroundClass { get; init; } = "?";
     public bool ForegroundIsOwn { get; init; }
     public bool ForegroundChanged { get; init; }
+    public bool TargetAbovePrivilege { get; init; }
     public int FocusPid { get; init; }
     public bool FocusIsOwn { get; init; }
     public string Clipboard { get; init; } = "?";
@@ -46,6 +47,10 @@ public sealed record DeliveryTrace
         if (ForegroundChanged)
         {
             sb.Append(" fg变过");
+        }
+        if (TargetAbovePrivilege)
+        {
+            sb.Append(" fg高权限");
         }
         sb.Append(" probe=").Append(Probe).Append('/').Append(ReadSource).Append('@').Append(ProbeMs).Append("ms");
         sb.Append(" focusPid=").Append(FocusPid);

@@ -20,6 +20,8 @@ public sealed record DictateSessionState
     public byte[]? UploadedWav { get; init; }
     /// <summary>この口述のリクエストID</summary>
     public string? RequestId { get; init; }
+    /// <summary>端末内で文字起こししたときのロケール</summary>
+    public string? OfflineLocale { get; init; }
     public string LearningBefore { get; init; } = "";
     public string LearningAfter { get; init; } = "";
     /// <summary>ネットワーク確認(VoiceNetworkCheck)の失敗分類</summary>

@@ -127,8 +127,8 @@ public sealed class JsonFileHistoryStore : IHistoryStore
             var candidates = index.Rows
                 .Where(row => filter switch
                 {
-                    HistoryFilter.Dictate => row.Kind == InteractionKind.Dictate || row.IsTranslation,
-                    HistoryFilter.Ask => !row.IsTranslation && row.Kind - InteractionKind.Ask is 0 or 1,
+                    HistoryFilter.Dictate => row.Kind == InteractionKind.Dictation || row.IsTranslation,
+                    HistoryFilter.Ask => !row.IsTranslation && row.Kind - InteractionKind.SpeechQuestion is 0 or 1,
                     _ => true,
                 })
                 .Where(row => before is null
@@ -487,7 +487,7 @@ public sealed class JsonFileHistoryStore : IHistoryStore
                 var mergedId = start++;
                 merged.Add(new InteractionLog(
                     mergedId,
-                    normalizedKind == "dictate" ? InteractionKind.Dictate : InteractionKind.Ask,
+                    normalizedKind == "dictate" ? InteractionKind.Dictation : InteractionKind.SpeechQuestion,
                     entry.InputText,
                     entry.OutputText,
                     (long)entry.CreatedAtMs,

@@ -124,7 +124,7 @@ public sealed record DictateShortcut
                 ? DictateShortcutProblem.ReservedBySystem
                 : DictateShortcutProblem.None;
         if (ModifierCount < 2) return DictateShortcutProblem.NeedsMoreModifiers;
-        if (bindings is not null && bindings.Combos.Values.Any(c => ConflictsWithCombo(c.Key)))
+        if (bindings is not null && bindings.AllBindings.Any(b => b.shortcut.Modifiers == (ShortcutModifiers.Ctrl | ShortcutModifiers.Win) && b.shortcut.Key is { Length: 1 } k && ConflictsWithCombo(k[0])))
             return DictateShortcutProblem.SameAsAnotherAction;
         return DictateShortcutProblem.None;
     }

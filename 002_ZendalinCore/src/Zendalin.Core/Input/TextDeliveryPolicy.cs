@@ -11,9 +11,10 @@ public static class TextDeliveryPolicy
         _ => probe
     };
 
-    public static TextDeliveryPlan For(FocusProbeKind probe) => probe switch
+    public static TextDeliveryPlan For(FocusProbeKind probe, bool abovePrivilege) => probe switch
     {
-        FocusProbeKind.Editable or FocusProbeKind.Unknown => new(true, true, TextDeliveryOutcome.Inserted),
+        FocusProbeKind.Writable or FocusProbeKind.Unknown when abovePrivilege => new(true, false, TextDeliveryOutcome.Copied),
+        FocusProbeKind.Writable or FocusProbeKind.Unknown => new(true, true, TextDeliveryOutcome.Inserted),
         FocusProbeKind.NoFocusedElement or FocusProbeKind.ReadOnly => new(true, false, TextDeliveryOutcome.Copied),
         _ => new(false, false, TextDeliveryOutcome.Copied)
     };

@@ -11,7 +11,7 @@ public static class InstallDecision
 {
     public static InstallAction For(InstallContext c)
     {
-        if (c.Kind != LaunchKind.FirstRun) return InstallAction.RunNormally;
+        if (c.Kind != LaunchKind.Normal) return InstallAction.RunNormally;
         if (InstallLocation.IsInstalledCopy(c.ProcessPath, c.LocalAppData)) return InstallAction.RunNormally;
         if (InstallLocation.IsInUpdatesDir(c.ProcessPath, c.LocalAppData)) return InstallAction.RunNormally;
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace Zendalin.Core;
@@ -50,6 +51,13 @@ internal static class JsonEl
             ? n
             : 0;
 
+    internal static int? OptionalInt(JsonElement el, string name) =>
+        el.TryGetProperty(name, out var v)
+        && v.ValueKind == JsonValueKind.Number
+        && v.TryGetInt32(out var n)
+            ? n
+            : null;
+
     internal static long? Long(JsonElement el, string name) =>
         el.TryGetProperty(name, out var v)
         && v.ValueKind == JsonValueKind.Number
@@ -66,4 +74,15 @@ internal static class JsonEl
 
     internal static bool Bool(JsonElement el, string name) =>
         el.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.True;
+
+    internal static bool? OptionalBool(JsonElement el, string name) =>
+        el.TryGetProperty(name, out var v) && v.ValueKind is JsonValueKind.True or JsonValueKind.False
+            ? v.GetBoolean()
+            : null;
+
+    internal static DateTimeOffset? Date(JsonElement el, string name) =>
+        Optional(el, name) is { } text
+        && DateTimeOffset.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var d)
+            ? d
+            : null;
 }

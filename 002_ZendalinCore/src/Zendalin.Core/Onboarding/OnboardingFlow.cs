@@ -56,7 +56,7 @@ public static class OnboardingFlow
     public static IReadOnlyList<OnboardingDot> ProgressDots(OnboardingStep step, Entitlements? entitlements = null)
     {
         List<OnboardingDot> dots = new();
-        dots.AddRange(VisibleSteps(entitlements).Select(s => new OnboardingDot(width: s == step ? 20 : 7, current: s <= step)));
+        dots.AddRange(VisibleSteps(entitlements).Select(s => new OnboardingDot(s == step ? 20 : 7, s <= step)));
         return dots;
     }
 

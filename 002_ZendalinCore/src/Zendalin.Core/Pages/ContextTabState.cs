@@ -48,7 +48,7 @@ public sealed record ContextTabState(ContextMode Mode)
 
     public ContextTabState Gated(FeatureGate.State knowledge) => (Mode, knowledge) switch
     {
-        (ContextMode.Knowledge, not FeatureGate.State.Available) => this with { Mode = DefaultMode },
+        (ContextMode.Knowledge, not FeatureGate.State.On) => this with { Mode = DefaultMode },
         _ => this,
     };
 }

@@ -61,13 +61,13 @@ public static class KnowledgeDetailState
 
     public static bool CanGenerateSummary(KnowledgeItem item) => item.Kind switch
     {
-        KnowledgeItemKind.Webpage => !string.IsNullOrWhiteSpace(item.Url),
+        KnowledgeKind.Url => !string.IsNullOrWhiteSpace(item.Url),
         _ => !string.IsNullOrWhiteSpace(item.ExtractedText),
     };
 
     public static bool NeedsServerFetch(KnowledgeItem item)
     {
-        return item.Kind == KnowledgeItemKind.Webpage && !string.IsNullOrWhiteSpace(item.Url) && string.IsNullOrWhiteSpace(item.ExtractedText);
+        return item.Kind == KnowledgeKind.Url && !string.IsNullOrWhiteSpace(item.Url) && string.IsNullOrWhiteSpace(item.ExtractedText);
     }
 
     public static string BodyText(KnowledgeItem item, string? fetchedText = null)
@@ -91,11 +91,11 @@ public static class KnowledgeDetailState
 
     public static bool ShowRefetch(KnowledgeItem item)
     {
-        return item.Kind == KnowledgeItemKind.Webpage && !string.IsNullOrWhiteSpace(item.Url);
+        return item.Kind == KnowledgeKind.Url && !string.IsNullOrWhiteSpace(item.Url);
     }
 
     public static bool ShowOpenUrl(KnowledgeItem item)
     {
-        return item.Kind == KnowledgeItemKind.Webpage && !string.IsNullOrWhiteSpace(item.Url);
+        return item.Kind == KnowledgeKind.Url && !string.IsNullOrWhiteSpace(item.Url);
     }
 }

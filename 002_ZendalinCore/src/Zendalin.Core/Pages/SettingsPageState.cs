@@ -481,10 +481,10 @@ public sealed record SettingsPageState(PreferenceSnapshot Preferences)
     public string? PreferredMicrophoneId => Preferences.String("zendalin.windows.preferredMicrophoneId");
 
     /// <summary>交互声音的当前值；读不到或没存过时默认开启。</summary>
-    public bool InteractionSounds => Preferences.Bool("zendalin.windows.interactionSounds", defaultValue: true);
+    public bool InteractionSounds => Preferences.Bool("zendalin.windows.interactionSounds", fallback: true);
 
     /// <summary>录音时压低音量的当前值；读不到或没存过时默认开启。</summary>
-    public bool MuteWhileDictating => Preferences.Bool("zendalin.windows.muteWhileDictating", defaultValue: true);
+    public bool MuteWhileDictating => Preferences.Bool("zendalin.windows.muteWhileDictating", fallback: true);
 
     /// <summary>
     /// 听写的排版，从偏好里读出来。
@@ -510,17 +510,17 @@ public sealed record SettingsPageState(PreferenceSnapshot Preferences)
     /// 位置的开关；读不到或没存过时默认关闭——没人动过这个开关的情况下位置不发送，
     /// 权限是用户点开关才去要的。
     /// </summary>
-    public bool LocationEnabled => Preferences.Bool("zendalin.windows.locationEnabled", defaultValue: false);
+    public bool LocationEnabled => Preferences.Bool("zendalin.windows.locationEnabled", fallback: false);
 
     /// <summary>开关值；读不到或没存过就是开着。</summary>
-    public bool AppContextEnabled => Preferences.Bool("zendalin.windows.appContextEnabled", defaultValue: true);
+    public bool AppContextEnabled => Preferences.Bool("zendalin.windows.appContextEnabled", fallback: true);
 
     /// <summary>开关眼下摆出来的值：权益没开就当没开过。</summary>
     public bool AppContextToggleChecked(Entitlements entitlements) =>
         AppContextGate(entitlements) == FeatureGate.State.On && AppContextEnabled;
 
     /// <summary>调试里的「使用本地后端」开关；读不到或没存过时默认关。</summary>
-    public bool UseLocalBackend => Preferences.Bool("zendalin.debug.useLocalBackend", defaultValue: false);
+    public bool UseLocalBackend => Preferences.Bool("zendalin.debug.useLocalBackend", fallback: false);
 
     /// <summary>本地后端地址那一行当前写着的值。</summary>
     public string? LocalBackendUrl => Preferences.String("zendalin.debug.localBackendUrl");

@@ -218,7 +218,7 @@ namespace Zendalin.Core.Pages
                 List<SoulIconCell> cells = new();
                 cells.AddRange(SoulGlyph.Library.Select(b => new SoulIconCell(
                     Value: b.Value,
-                    Glyph: new SoulGlyphResult(b.Glyph, HasGlyph: true),
+                    Glyph: new SoulGlyphResult(b.Glyph, IsIconFont: true),
                     AccessibleName: L.T(b.Label),
                     IsSelected: b.Value == Emoji)));
                 return cells;

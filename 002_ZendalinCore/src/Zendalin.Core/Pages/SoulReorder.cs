@@ -39,7 +39,7 @@ public static class SoulReorder
         working.Insert(toOffset > fromIndex ? toOffset - 1 : toOffset, moved);
         var ids = new List<string>();
         ids.AddRange(working.Select(s => s.Id));
-        return new SoulReorderResult(new ReadOnlyListWrapper<string>(ids), working);
+        return new SoulReorderResult([.. ids], working);
     }
 
     public static SoulReorderResult? MoveUp(IReadOnlyList<Soul> souls, int index) =>

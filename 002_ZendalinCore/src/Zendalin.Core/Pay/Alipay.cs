@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Zendalin.Core.Updates;
 
 namespace Zendalin.Core.Pay;
 
@@ -18,10 +17,10 @@ public sealed record AlipayOrder(string OutTradeNo, string PayUrl, string? Amoun
             using var doc = JsonDocument.Parse(json);
             var root = doc.RootElement;
             if (root.ValueKind != JsonValueKind.Object) return null;
-            var outTradeNo = CloudAuth.Str(root, "outTradeNo");
-            var payUrl = CloudAuth.Str(root, "payUrl");
+            var outTradeNo = JsonEl.Str(root, "outTradeNo");
+            var payUrl = JsonEl.Str(root, "payUrl");
             if (string.IsNullOrEmpty(outTradeNo) || string.IsNullOrEmpty(payUrl)) return null;
-            return new AlipayOrder(outTradeNo, payUrl, CloudAuth.OptionalStr(root, "amount"), CloudAuth.OptionalStr(root, "plan"));
+            return new AlipayOrder(outTradeNo, payUrl, JsonEl.Optional(root, "amount"), JsonEl.Optional(root, "plan"));
         }
         catch (JsonException)
         {
@@ -51,7 +50,7 @@ public sealed record AlipayOrderStatus(string? Status, long ProUntil)
             using var doc = JsonDocument.Parse(json);
             var root = doc.RootElement;
             if (root.ValueKind != JsonValueKind.Object) return null;
-            return new AlipayOrderStatus(CloudAuth.OptionalStr(root, "status"), CloudAuth.Long(root, "proUntil") ?? 0);
+            return new AlipayOrderStatus(JsonEl.Optional(root, "status"), JsonEl.Long(root, "proUntil") ?? 0);
         }
         catch (JsonException)
         {

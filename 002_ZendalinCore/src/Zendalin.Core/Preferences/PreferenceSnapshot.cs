@@ -33,7 +33,7 @@ public sealed class PreferenceSnapshot
     public IReadOnlyDictionary<string, string> Values => values;
 
     /// <summary>String value or fallback.</summary>
-    public string? String(string key, string? fallback) =>
+    public string? String(string key, string? fallback = null) =>
         values.TryGetValue(key, out var value) && !string.IsNullOrWhiteSpace(value) ? value : fallback;
 
     /// <summary>Boolean value or fallback.</summary>

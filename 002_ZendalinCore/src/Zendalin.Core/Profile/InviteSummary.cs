@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Zendalin.Core.Internal;
 
 namespace Zendalin.Core.Profile;
 
@@ -18,15 +17,15 @@ public sealed record InviteSummary(
     public static readonly InviteSummary Empty = new(0, 0, 0, 0, 0, 0, false, 0, 0);
 
     internal static InviteSummary Parse(JsonElement e) => new(
-        ActivatedInviteCount: e.GetInt32("activatedInviteCount"),
-        BonusDailyLimit: e.GetInt32("bonusDailyLimit"),
-        BonusWeeklyLimit: e.GetInt32("bonusWeeklyLimit"),
-        MaxBonusInviteCount: e.GetInt32("maxBonusInviteCount"),
-        NextCompletionAt: e.GetInt32("nextCompletionAt"),
-        CompletionExtraInviteCodes: e.GetInt32("completionExtraInviteCodes"),
-        IsInvited: e.GetBool("isInvited"),
-        ClaimedDailyBonus: e.GetInt32("claimedDailyBonus"),
-        ClaimedWeeklyBonus: e.GetInt32("claimedWeeklyBonus"));
+        ActivatedInviteCount: JsonHelp.Int(e, "activatedInviteCount"),
+        BonusDailyLimit: JsonHelp.Int(e, "bonusDailyLimit"),
+        BonusWeeklyLimit: JsonHelp.Int(e, "bonusWeeklyLimit"),
+        MaxBonusInviteCount: JsonHelp.Int(e, "maxBonusInviteCount"),
+        NextCompletionAt: JsonHelp.Int(e, "nextCompletionAt"),
+        CompletionExtraInviteCodes: JsonHelp.Int(e, "completionExtraInviteCodes"),
+        IsInvited: JsonHelp.Bool(e, "isInvited"),
+        ClaimedDailyBonus: JsonHelp.Int(e, "claimedDailyBonus"),
+        ClaimedWeeklyBonus: JsonHelp.Int(e, "claimedWeeklyBonus"));
 }
 
 /// <summary>Result of an invite claim: <c>{ ok, status }</c>.</summary>
@@ -34,8 +33,8 @@ public sealed record InviteClaimResult(bool Ok, string Status)
 {
     public static InviteClaimResult Parse(string json)
     {
-        var r = Json.Read(json);
+        var r = JsonHelp.RootObject(json);
         if (r is null) return new InviteClaimResult(false, "");
-        return new InviteClaimResult(r.Value.GetBool("ok"), r.Value.GetStr("status"));
+        return new InviteClaimResult(JsonHelp.Bool(r.Value, "ok"), JsonHelp.Str(r.Value, "status"));
     }
 }

@@ -25,7 +25,7 @@ public sealed record KnowledgeIndexInfo(KnowledgeIndexStatus Status, int? Chars)
         {
             return null;
         }
-        KnowledgeIndexStatus? status = Json.StrOf(idx, "status") switch
+        KnowledgeIndexStatus? status = JsonHelp.OptionalStr(idx, "status") switch
         {
             "pending" => KnowledgeIndexStatus.Pending,
             "ready" => KnowledgeIndexStatus.Ready,

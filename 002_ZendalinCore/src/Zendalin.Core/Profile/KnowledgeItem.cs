@@ -34,25 +34,25 @@ public sealed record KnowledgeItem(
     public static KnowledgeItem? ParseOne(JsonElement e)
     {
         if (e.ValueKind != JsonValueKind.Object) return null;
-        var id    = Wire.Roster.Str(e, "id");
-        var title = Wire.Roster.Str(e, "title");
+        var id    = JsonHelp.OptionalStr(e, "id");
+        var title = JsonHelp.OptionalStr(e, "title");
         if (string.IsNullOrEmpty(id) || string.IsNullOrEmpty(title)) return null;
 
-        var k = TryParseKind(Wire.Roster.Str(e, "kind"));
+        var k = TryParseKind(JsonHelp.OptionalStr(e, "kind"));
         if (k is null) return null;
 
         return new KnowledgeItem(
             Id:                 id,
             Kind:               k.Value,
             Title:              title,
-            AddedAt:            Wire.Roster.F64(e, "addedAt") ?? 0,
-            Source:             Wire.Roster.Str(e, "source"),
-            Url:                Wire.Roster.Str(e, "url"),
-            ExtractedText:      Wire.Roster.Str(e, "extractedText"),
+            AddedAt:            JsonHelp.OptionalDouble(e, "addedAt") ?? 0,
+            Source:             JsonHelp.OptionalStr(e, "source"),
+            Url:                JsonHelp.OptionalStr(e, "url"),
+            ExtractedText:      JsonHelp.OptionalStr(e, "extractedText"),
             ExtractedByteCount: Int(e, "extractedByteCount"),
-            FileName:           Wire.Roster.Str(e, "fileName"),
+            FileName:           JsonHelp.OptionalStr(e, "fileName"),
             PageCount:          Int(e, "pageCount"),
-            Summary:            Wire.Roster.Str(e, "summary"))
+            Summary:            JsonHelp.OptionalStr(e, "summary"))
         {
             Enabled = Bool(e, "enabled"),
             Index   = KnowledgeIndexInfo.TryParse(e),

@@ -29,20 +29,20 @@ public sealed record Skill(
         }
         return new Skill(
             i,
-            Json.StrOf(e, "ownerUid"),
-            Json.StrOf(e, "name") ?? "",
-            Json.StrOf(e, "description") ?? "",
-            Json.StrOf(e, "body") ?? "",
-            Json.BoolOf(e, "enabled"),
-            Json.IntOf(e, "sortOrder"),
-            Json.LongOf(e, "createdAt") ?? 0L);
+            JsonHelp.OptionalStr(e, "ownerUid"),
+            JsonHelp.OptionalStr(e, "name") ?? "",
+            JsonHelp.OptionalStr(e, "description") ?? "",
+            JsonHelp.OptionalStr(e, "body") ?? "",
+            JsonHelp.Bool(e, "enabled"),
+            JsonHelp.Int(e, "sortOrder"),
+            JsonHelp.OptionalLong(e, "createdAt") ?? 0L);
     }
 
     /// <summary>Parse a `SerializeJson:` reply of the same-user (built-ins first) skill list.</summary>
     public static IReadOnlyList<Skill> ParseList(string json)
     {
         List<Skill> list = new();
-        foreach (var e in Json.ArrayOf(json, "skills"))
+        foreach (var e in JsonHelp.EnumerateArrayProperty(json, "skills"))
         {
             if (ParseOne(e) is { } skill)
             {

@@ -22,14 +22,14 @@ public sealed record UserMemory(int Id, string Content, long CreatedAt)
         {
             return null;
         }
-        return new UserMemory(i, Json.StrOf(e, "content") ?? "", Json.LongOf(e, "createdAt") ?? 0L);
+        return new UserMemory(i, JsonHelp.OptionalStr(e, "content") ?? "", JsonHelp.OptionalLong(e, "createdAt") ?? 0L);
     }
 
     /// <summary>Parse a `SerializeJson:` reply of the same-user memory list.</summary>
     public static IReadOnlyList<UserMemory> ParseList(string json)
     {
         List<UserMemory> list = new();
-        foreach (var e in Json.ArrayOf(json, "memories"))
+        foreach (var e in JsonHelp.EnumerateArrayProperty(json, "memories"))
         {
             if (ParseOne(e) is { } m)
             {

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Zendalin.Core.Preferences;
 using Zendalin.Core.Pro;
-using Zendalin.Core.Resilience;
 
 namespace Zendalin.Core.Settings;
 
@@ -153,7 +152,7 @@ public sealed class SettingsSyncEngine
                         newBase[key] = resolution.Value;
                     }
                     else if (resolution.Push) pushSet[key] = resolution.Value;
-                    else if (resolution.Base == SettingBase.Equal) newBase[key] = resolution.Value;
+                    else if (resolution.Base == SettingBaseUpdate.Record) newBase[key] = resolution.Value;
                 }
                 ledger = ledger.WithBase(newBase) with { Rev = remote.Rev };
                 PreferenceSnapshot result = ledger.SaveTo(doc);

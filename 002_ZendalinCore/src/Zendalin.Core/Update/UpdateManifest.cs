@@ -6,6 +6,62 @@ using System.Text.Json;
 
 namespace Zendalin.Core.Update
 {
+    /// <summary>
+    /// The update.json manifest: the installer's version, build, byte size, download URL and SHA-256, plus a
+    /// signature over those five fields.
+    /// </summary>
+    public sealed record UpdateManifest(string Version, string Build, long Size, string Url, string Sha256, string Signature)
+    {
+        /// <summary>Null unless every field is present with its type, the version parses and sha256 is 64 hex digits.</summary>
+        public static UpdateManifest? Parse(string json)
+        {
+            try
+            {
+                using var document = JsonDocument.Parse(json);
+                var root = document.RootElement;
+                if (root.ValueKind != JsonValueKind.Object) return null;
+                string? version = Text(root, "version");
+                string? build = Text(root, "build");
+                string? url = Text(root, "url");
+                string? sha256 = Text(root, "sha256");
+                string? signature = Text(root, "signature");
+                if (version is null || UpdateCheck.ParseVersion(version) is null
+                    || build is null || url is null || signature is null
+                    || sha256 is not { Length: 64 } || !sha256.All(char.IsAsciiHexDigit))
+                    return null;
+                if (!root.TryGetProperty("size", out var sizeElement)
+                    || sizeElement.ValueKind != JsonValueKind.Number
+                    || !sizeElement.TryGetInt64(out long size) || size <= 0)
+                    return null;
+                return new UpdateManifest(version, build, size, url, sha256, signature);
+            }
+            catch (JsonException)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>The signed bytes: version, build, size, url and sha256 joined by '\n', as UTF-8.</summary>
+        public byte[] SigningPayloadBytes() =>
+            Encoding.UTF8.GetBytes(string.Join("\n", Version, Build,
+                Size.ToString(System.Globalization.CultureInfo.InvariantCulture), Url, Sha256));
+
+        /// <summary>A higher version, or the same version with a higher numeric build.</summary>
+        public bool IsNewerThan(string currentVersion, string currentBuild)
+        {
+            var current = UpdateCheck.ParseVersion(currentVersion);
+            var latest = UpdateCheck.ParseVersion(Version);
+            if (current is null || latest is null) return false;
+            int order = UpdateCheck.Compare(latest, current);
+            if (order != 0) return order > 0;
+            return int.TryParse(Build, out int build) && int.TryParse(currentBuild, out int installed) && build > installed;
+        }
+
+        private static string? Text(JsonElement element, string name) =>
+            element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
+                && value.GetString() is { Length: > 0 } text ? text : null;
+    }
+
     public sealed record ChangelogEntry(
         string Platform, string Version, string Build, string Date, string Status,
         IReadOnlyList<string> Notes)

@@ -54,7 +54,7 @@ public sealed class UserDataSync
         {
             List<UserDataKind> kinds = [];
             kinds.AddRange(UserDataKinds.All.Where(_syncers.ContainsKey));
-            return new adj<UserDataKind>(kinds);
+            return [.. kinds];
         }
     }
 
@@ -205,7 +205,7 @@ public sealed class UserDataSync
         if (kinds.Count == 0) return new(UserDataSyncStatus.Done, [], [], false);
         var results = await Task.WhenAll(UserDataKinds.All.Where(kinds.Contains).ToList().Select(kind => SyncKindAsync(kind, revs?.Of(kind), account, pass))).ConfigureAwait(false);
         if (!IsCurrent(account, pass)) return UserDataSyncOutcome.Skipped;
-        return new(UserDataSyncStatus.Done, new adj<UserDataKind>([.. results.Where(r => r.Item2 == KindResult.Synced).Select(r => r.Item1)]), new adj<UserDataKind>([.. results.Where(r => r.Item2 == KindResult.Failed).Select(r => r.Item1)]), results.Any(r => r.Item2 == KindResult.Failed && r.Item3));
+        return new(UserDataSyncStatus.Done, [.. results.Where(r => r.Item2 == KindResult.Synced).Select(r => r.Item1)], [.. results.Where(r => r.Item2 == KindResult.Failed).Select(r => r.Item1)], results.Any(r => r.Item2 == KindResult.Failed && r.Item3));
     }
 
     private async Task<(UserDataKind, KindResult, bool)> SyncKindAsync(UserDataKind kind, long? revision, string account, long pass)

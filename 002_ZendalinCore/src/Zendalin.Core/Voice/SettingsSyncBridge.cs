@@ -1,6 +1,6 @@
 using Zendalin.Core.Settings;
 
-namespace Zendalin.Core.Voice;
+namespace Zendalin.Core.Settings;
 
 /// <summary>
 /// Settings-only seam over a <see cref="SettingsSyncCoordinator"/>; <see cref="None"/> does nothing.

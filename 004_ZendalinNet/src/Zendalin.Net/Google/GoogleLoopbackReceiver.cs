@@ -104,8 +104,8 @@ public sealed class GoogleLoopbackReceiver : IDisposable
                 return;
             }
             Dispose();
-            bool ok = GoogleSignInRules.ParseCallback(query, GoogleIntent.Login).Kind == GoogleCallbackKind.Callback
-                   || GoogleSignInRules.ParseCallback(query, GoogleIntent.LinkExisting).Kind == GoogleCallbackKind.Callback;
+            bool ok = GoogleSignInRules.ParseCallback(query, GoogleIntent.Login).Kind == GoogleCallbackKind.Ticket
+                   || GoogleSignInRules.ParseCallback(query, GoogleIntent.Bind).Kind == GoogleCallbackKind.Ticket;
             try { await WriteAsync(stream, HttpStatusCode.OK, "OK", Page(ok), timeout.Token).ConfigureAwait(false); }
             finally { tcs.TrySetResult(query); }
         }

@@ -169,5 +169,5 @@ public interface IVoiceSocket : IDisposable
     Task ConnectAsync(Uri url, string bearerToken, DeviceIdentity device, CancellationToken ct);
     Task SendTextAsync(string text, CancellationToken ct);
     Task SendBinaryAsync(byte[] payload, CancellationToken ct);
-    Task<VoiceSocketFrame> ReceiveAsync(CancellationToken ct);
+    Task<VoiceSocketFrame?> ReceiveAsync(CancellationToken ct);
 }

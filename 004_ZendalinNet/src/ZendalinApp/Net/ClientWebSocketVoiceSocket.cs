@@ -44,7 +44,7 @@ public sealed class ClientWebSocketVoiceSocket : IVoiceSocket
     client.Options.SetRequestHeader(
       "X-Zendalin-Device-Name",
       DeviceHeaders.EncodedName(device.Name));
-    client.Options.SetRequestHeader("X-Zendalin-Locale", I18n.L.LanguageTag);
+    client.Options.SetRequestHeader("X-Zendalin-Locale", Zendalin.Core.I18n.L.LanguageTag);
     await client.ConnectAsync(url, ct).ConfigureAwait(false);
   }
 

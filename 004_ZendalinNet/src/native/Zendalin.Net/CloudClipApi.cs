@@ -2,7 +2,6 @@ using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Zendalin.Core;
-using Zendalin.Core.Clips;
 using Zendalin.Core.Diagnostics;
 
 namespace Zendalin.Net;

@@ -56,10 +56,10 @@ public sealed partial class UiaTextTarget
     private static extern uint GetClipboardSequenceNumber();
 
     [DllImport("user32.dll")]
-    private static extern nint GetForegroundWindow();
+    internal static extern nint GetForegroundWindow();
 
     [DllImport("user32.dll", SetLastError = true)]
-    private static extern uint GetWindowThreadProcessId(nint p0, out uint p1);
+    internal static extern uint GetWindowThreadProcessId(nint p0, out uint p1);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern int GetClassNameW(nint p0, StringBuilder p1, int p2);

@@ -184,12 +184,12 @@ public sealed partial class UiaTextTarget
                     bytes += text.Length * 2L;
                     entries.Add(new ClipboardEntry(format, text, null, null));
                     break;
-                case ClipboardDataShape.Files:
+                case ClipboardDataShape.FileList:
                     var files = (string[])value;
                     bytes += files.Sum(path => path.Length * 2L);
                     entries.Add(new ClipboardEntry(format, null, files, null));
                     break;
-                case ClipboardDataShape.Image:
+                case ClipboardDataShape.RawBytes:
                     var blob = ReadAllBytes((Stream)value);
                     bytes += blob.Length;
                     entries.Add(new ClipboardEntry(format, null, null, blob));

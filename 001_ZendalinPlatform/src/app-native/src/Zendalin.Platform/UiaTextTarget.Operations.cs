@@ -16,11 +16,11 @@ public sealed partial class UiaTextTarget
 
         if (snap == null)
         {
-            if (read.Source is UiaReadSource.NoFocusedElement or UiaReadSource.PasswordField)
+            if (read.Source is UiaReadSource.NoFocusedElement or UiaReadSource.Password)
             {
                 return new FocusedTextSnapshot("", "", "")
                 {
-                    Caret = ResultCaret.ReadOnly,
+                    Caret = ResultCaret.None,
                     MayAcceptUnverifiedPaste = read.Source == UiaReadSource.NoFocusedElement,
                 };
             }
@@ -33,14 +33,14 @@ public sealed partial class UiaTextTarget
             Caret = read.Writability switch
             {
                 FocusWritability.Writable => ResultCaret.Writable,
-                FocusWritability.ReadOnly => ResultCaret.ReadOnly,
+                FocusWritability.ReadOnly => ResultCaret.None,
                 _ => ResultCaret.Unknown,
             },
             Selection = string.IsNullOrWhiteSpace(snap.SelectedText)
-                ? ResultSelection.Caret
+                ? ResultSelection.None
                 : read.Writability == FocusWritability.ReadOnly
-                    ? ResultSelection.ReadOnlyRange
-                    : ResultSelection.EditableRange,
+                    ? ResultSelection.ReadOnly
+                    : ResultSelection.Writable,
         };
     }
 
@@ -148,7 +148,7 @@ public sealed partial class UiaTextTarget
         // 密码框绝不读内容。
         if (isPassword)
         {
-            return ReadResult.CreateWithSource(UiaReadSource.PasswordField, description) with
+            return ReadResult.CreateWithSource(UiaReadSource.Password, description) with
             {
                 ProcessId = pid,
                 IsPassword = true,

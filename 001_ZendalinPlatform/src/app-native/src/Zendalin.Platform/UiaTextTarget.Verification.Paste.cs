@@ -147,7 +147,7 @@ public sealed partial class UiaTextTarget
         });
 
         if (writeError != null
-            || ClipboardWriteClassifier.Classify(writeCompleted) == ClipboardWriteVerdict.SetFailedAfterRetries)
+            || ClipboardWriteClassifier.Classify(writeCompleted) == ClipboardWriteVerdict.WriteFailed)
         {
             _lastClipboardDecision = "failed";
             _lastError = (writeError ?? "写入剪贴板没有生效")
@@ -192,7 +192,7 @@ public sealed partial class UiaTextTarget
         if (GetForegroundWindow() == IntPtr.Zero)
         {
             _lastClipboardRestore = ClipboardRestoreState.SkippedPasteNotDelivered;
-            return new DeliverStep(Deliver(TextDeliveryOutcome.CopiedToClipboard, text.Length, total), false);
+            return new DeliverStep(Deliver(TextDeliveryOutcome.Copied, text.Length, total), false);
         }
 
         if (ShellSurfaceRules.IsShellSurface(preflightProcess, preflightClass))
@@ -201,7 +201,7 @@ public sealed partial class UiaTextTarget
             _lastError = $"发键那一刻前台是 Windows 自己的界面（{preflightProcess} / {preflightClass}）—— "
                          + "没有粘贴，文字留在剪贴板里。听写内容绝不能被送进系统搜索框。"
                          + "若这是按下听写热键时自己弹出来的，说明 Ctrl+Win 把开始菜单触发了，请改用「双击 Ctrl」。";
-            return new DeliverStep(Deliver(TextDeliveryOutcome.CopiedToClipboard, text.Length, total), false);
+            return new DeliverStep(Deliver(TextDeliveryOutcome.Copied, text.Length, total), false);
         }
 
         InsertionCheckPlan? check = null;
@@ -212,7 +212,7 @@ public sealed partial class UiaTextTarget
                 check = new InsertionCheckPlan(text, observationElement, baseline, onMissed);
         }
 
-        if (policy.OutcomeAfterPaste == TextDeliveryOutcome.Delivered && beforePaste != null)
+        if (policy.OutcomeAfterPaste == TextDeliveryOutcome.Inserted && beforePaste != null)
         {
             await beforePaste().ConfigureAwait(false);
 
@@ -239,7 +239,7 @@ public sealed partial class UiaTextTarget
             {
                 _lastForegroundChanged = true;
                 _lastClipboardRestore = ClipboardRestoreState.SkippedPasteNotDelivered;
-                return new DeliverStep(Deliver(TextDeliveryOutcome.CopiedToClipboard, text.Length, total), false);
+                return new DeliverStep(Deliver(TextDeliveryOutcome.Copied, text.Length, total), false);
             }
         }
 
@@ -250,7 +250,7 @@ public sealed partial class UiaTextTarget
         {
             _lastError = sendInputError;
             _lastClipboardRestore = ClipboardRestoreState.SkippedPasteNotDelivered;
-            return new DeliverStep(Deliver(TextDeliveryOutcome.CopiedToClipboard, text.Length, total), false);
+            return new DeliverStep(Deliver(TextDeliveryOutcome.Copied, text.Length, total), false);
         }
 
         if (!policy.RestoreClipboard)
@@ -300,8 +300,8 @@ public sealed partial class UiaTextTarget
         var delivered = await DeliverGatedAsync(text, null, BeforeVoicePasteAsync, ct).ConfigureAwait(false);
         return delivered switch
         {
-            TextDeliveryOutcome.Delivered => WholeFieldReplaceOutcome.Replaced,
-            TextDeliveryOutcome.CopiedToClipboard => WholeFieldReplaceOutcome.CopiedToClipboard,
+            TextDeliveryOutcome.Inserted => WholeFieldReplaceOutcome.Replaced,
+            TextDeliveryOutcome.Copied => WholeFieldReplaceOutcome.CopiedToClipboard,
             _ => WholeFieldReplaceOutcome.Failed,
         };
     }

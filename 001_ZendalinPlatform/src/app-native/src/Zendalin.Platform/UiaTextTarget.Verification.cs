@@ -35,9 +35,9 @@ public sealed partial class UiaTextTarget
             _lastInsertionCheck = $"#{attempt} {verdict}";
             switch (InsertionCheck.StepAfter(verdict, attempt))
             {
-                case InsertionCheck.Step.Inserted:
+                case InsertionCheck.Step.Stop:
                     return false;
-                case InsertionCheck.Step.Missed:
+                case InsertionCheck.Step.Card:
                     return true;
             }
         }
@@ -49,7 +49,7 @@ public sealed partial class UiaTextTarget
     private void KeepMissedTextOnClipboard(InsertionCheckPlan check)
     {
         var error = RunClipboardSta("回读核对:把没进去的字留在剪贴板上",
-            () => WriteClipboardText(check.Text, ClipboardWriteKind.MissedInsertion));
+            () => WriteClipboardText(check.Text, ClipboardWriteKind.KeptCopy));
         _lastClipboardRestore = ClipboardRestoreState.KeptAfterMissedInsertion;
         if (error != null)
             _lastError = error + " —— 回读核对判字没进去,想把字留在剪贴板上没写成。";

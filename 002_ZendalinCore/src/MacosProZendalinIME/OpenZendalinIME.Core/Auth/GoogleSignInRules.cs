@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using Zendalin.Core.Api;
 using Zendalin.Core.I18n;
 using Zendalin.Core.Pages;
 

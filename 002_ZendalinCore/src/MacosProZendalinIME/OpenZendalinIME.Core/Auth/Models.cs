@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Zendalin.Core.Api;
 
 namespace Zendalin.Core.Auth;
 

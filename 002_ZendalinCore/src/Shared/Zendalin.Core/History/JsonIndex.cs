@@ -1,20 +1,20 @@
 using System.Text.Json;
 using Zendalin.Core.History;
 
-namespace A;
+namespace Zendalin.Core.History;
 
 /// <summary>
 /// Byte-index over a UTF-8 history JSON array: each row's byte offset, byte length
 /// and the facts read from it. Detects external edits via
 /// <see cref="System.IO.FileInfo.LastWriteTimeUtc"/> / <see cref="System.IO.FileInfo.Length"/>.
 /// </summary>
-internal sealed record class HistoryJsonIndex(long Length, long ModifiedTicks, IReadOnlyList<F> Rows, int Version = 2)
+internal sealed record class HistoryPageIndex(long Length, long ModifiedTicks, IReadOnlyList<HistoryPageIndexRow> Rows, int Version = 2)
 {
     /// <summary>
     /// Returns true when this index still describes the current file on disk: same version,
     /// same length, same last write time, and every row lies inside the file.
     /// </summary>
-    public bool IsCurrent(System.IO.FileInfo file) => Version == 2
+    public bool Matches(System.IO.FileInfo file) => Version == 2
         && file.Length == Length
         && file.LastWriteTimeUtc.Ticks == ModifiedTicks
         && Rows is not null
@@ -23,19 +23,19 @@ internal sealed record class HistoryJsonIndex(long Length, long ModifiedTicks, I
     /// <summary>
     /// Serialize one row at a time so we can keep its exact UTF-8 offsets.
     /// </summary>
-    public static IReadOnlyList<F> Write(
+    public static IReadOnlyList<HistoryPageIndexRow> WriteRows(
         System.IO.Stream stream,
         IReadOnlyList<InteractionLog> logs,
         JsonSerializerOptions options)
     {
-        var rows = new List<F>(logs.Count);
+        var rows = new List<HistoryPageIndexRow>(logs.Count);
         stream.Write("["u8);
         foreach (var log in logs) {
             stream.Write(rows.Count == 0 ? "\n"u8 : ",\n"u8);
             var start = stream.Position;
             JsonSerializer.Serialize(stream, log, options);
             var migrated = HistoryLogList.MigrateTimestamp(log);
-            rows.Add(new F(start, checked((int)(stream.Position - start)), log.Id, migrated.CreatedAt, log.Kind, log.IsTranslation));
+            rows.Add(new HistoryPageIndexRow(start, checked((int)(stream.Position - start)), log.Id, migrated.CreatedAt, log.Kind, log.IsTranslation));
         }
         stream.Write("\n]"u8);
         return rows;
@@ -45,7 +45,7 @@ internal sealed record class HistoryJsonIndex(long Length, long ModifiedTicks, I
     /// Scan the JSON array byte by byte and remember each top-level object span together with
     /// the row facts. Malformed content throws <see cref="JsonException"/>.
     /// </summary>
-    public static HistoryJsonIndex Build(System.IO.FileStream file, long modifiedTicks, JsonSerializerOptions options, CancellationToken cancellationToken)
+    public static HistoryPageIndex Build(System.IO.FileStream file, long modifiedTicks, JsonSerializerOptions options, CancellationToken cancellationToken)
     {
         file.Position = 0;
         Span<byte> bom = stackalloc byte[3];
@@ -54,7 +54,7 @@ internal sealed record class HistoryJsonIndex(long Length, long ModifiedTicks, I
         var offset = file.Position;
         var buffer = new byte[16 * 1024];
         using var current = new System.IO.MemoryStream();
-        var rows = new List<F>();
+        var rows = new List<HistoryPageIndexRow>();
         var depth = 0;
         var inString = false;
         var escaped = false;
@@ -118,15 +118,18 @@ internal sealed record class HistoryJsonIndex(long Length, long ModifiedTicks, I
                     continue;
                 var log = JsonSerializer.Deserialize<InteractionLog>(current.GetBuffer().AsSpan(0, checked((int)current.Length)), options) ?? throw new JsonException();
                 log = HistoryLogList.MigrateTimestamp(log);
-                rows.Add(new F(rowStart, checked((int)current.Length), log.Id, log.CreatedAt, log.Kind, log.IsTranslation));
+                rows.Add(new HistoryPageIndexRow(rowStart, checked((int)current.Length), log.Id, log.CreatedAt, log.Kind, log.IsTranslation));
                 expectComma = true;
             }
         }
         if (!sawOpen || !sawClose || depth != 0)
             throw new JsonException();
-        return new HistoryJsonIndex(file.Length, modifiedTicks, rows);
+        return new HistoryPageIndex(file.Length, modifiedTicks, rows);
     }
 
-    private bool IsRowInBounds(F row) =>
+    private bool IsRowInBounds(HistoryPageIndexRow row) =>
         row.Offset >= 0 && row.Length > 0 && !(row.Offset > Length - row.Length);
 }
+
+/// <summary>One row of <see cref="HistoryPageIndex"/>: where the row sits in the file and the facts paging filters on.</summary>
+internal sealed record class HistoryPageIndexRow(long Offset, int Length, int Id, long CreatedAt, InteractionKind Kind, bool IsTranslation);

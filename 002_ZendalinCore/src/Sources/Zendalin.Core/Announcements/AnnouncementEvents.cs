@@ -104,18 +104,18 @@ namespace Zendalin.Core.Announcements
             {
                 return null;
             }
-            var id = JsonText.String(root, "id");
-            var type = ParseType(JsonText.String(root, "type") ?? "");
-            var placement = ParsePlacement(JsonText.String(root, "placement") ?? "");
-            var at = JsonText.Date(root, "at");
+            var id = JsonEl.Optional(root, "id");
+            var type = ParseType(JsonEl.Optional(root, "type") ?? "");
+            var placement = ParsePlacement(JsonEl.Optional(root, "placement") ?? "");
+            var at = JsonEl.Date(root, "at");
             if (string.IsNullOrEmpty(id) || type is not { } eventType || placement is not { } place || at is null)
             {
                 return null;
             }
 
-            var revision = JsonText.Int(root, "revision") ?? 0;
+            var revision = JsonEl.OptionalInt(root, "revision") ?? 0;
             return new AnnouncementEvent(id, revision, eventType, place,
-                JsonText.Int(root, "page"), at.Value);
+                JsonEl.OptionalInt(root, "page"), at.Value);
         }
     }
 

@@ -256,6 +256,18 @@ public sealed partial class AccountContextCache : IDisposable
         catch (Exception) { }
     }
 
+    // A fetched or restored body is kept only when it is whole JSON: an object, or a list (an empty one included).
+    private static bool IsUsable(string json)
+    {
+        if (string.IsNullOrEmpty(json)) return false;
+        try
+        {
+            using var doc = JsonDocument.Parse(json);
+            return doc.RootElement.ValueKind is JsonValueKind.Object or JsonValueKind.Array;
+        }
+        catch (JsonException) { return false; }
+    }
+
     private sealed record Persisted(string Account, Dictionary<UserDataKind, string> Items);
     private sealed record Entry(string Json, long? Revision, DateTimeOffset At);
     private sealed record Flight(Guid Id, Task<bool> Task);

@@ -14,6 +14,6 @@ public sealed record HistorySyncLocalEntry(
 {
     /// <summary>Dictation logs map to "dictate", every other kind to "ask".</summary>
     public static HistorySyncLocalEntry From(InteractionLog log) =>
-        new(log.RequestId, log.Kind == InteractionKind.Dictate ? "dictate" : "ask", log.OutputText,
+        new(log.RequestId, log.Kind == InteractionKind.Dictation ? "dictate" : "ask", log.OutputText,
             DateTimeOffset.FromUnixTimeMilliseconds(log.CreatedAt), log.IsFailed);
 }

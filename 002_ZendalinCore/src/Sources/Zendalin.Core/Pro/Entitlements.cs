@@ -72,8 +72,8 @@ public sealed record Entitlements(
                 SayItRecordingMaxSeconds = ReadInt(e, "sayItRecordingMaxSeconds"),
                 ShortOfflineDictation = ReadShortOffline(e),
                 DeviceDictationLocales = ReadStrings(e, "deviceDictationLocales"),
-                VoiceFocus = VoiceFocusConfig.From(e),
-                SpeechPackTesting = SpeechPackTestRef.From(e),
+                VoiceFocus = VoiceFocusConfig.Parse(e),
+                SpeechPackTesting = SpeechPackTestRef.FromHelloRoot(e),
             };
         }
         catch

@@ -4,7 +4,7 @@ namespace Zendalin.Core.Localization;
 
 internal static partial class AppStrings
 {
-  private static Dictionary<string, string> viVN() => new Dictionary<string, string>(864, StringComparer.Ordinal)
+  internal static Dictionary<string, string> viVN() => new Dictionary<string, string>(864, StringComparer.Ordinal)
   {
     [" 和 "] = " và ",
     ["30 天"] = "30 ngày",

@@ -5,11 +5,11 @@ namespace Zendalin.Core.Input;
 /// </summary>
 public interface ITextTarget
 {
-    Task<FocusedTextSnapshot> ReadAsync(CancellationToken ct = default);
+    Task<FocusedTextSnapshot?> ReadAsync(CancellationToken ct = default);
 
     Task<TextDeliveryOutcome> DeliverAsync(string text, CancellationToken ct = default);
 
-    Task<FocusedTextSnapshot> ReadAsync(TextReadLimits limits, CancellationToken ct = default) => ReadAsync(ct);
+    Task<FocusedTextSnapshot?> ReadAsync(TextReadLimits limits, CancellationToken ct = default) => ReadAsync(ct);
 
     Task<TextDeliveryOutcome> DeliverCheckedAsync(string text, Action<string> onMissed, CancellationToken ct = default) =>
         DeliverAsync(text, ct);

@@ -16,7 +16,7 @@ public sealed record AnnouncementImage(
 }
 
 public sealed record AnnouncementPage(
-	[property: JsonPropertyName("image")] AnnouncementImage Image,
+	[property: JsonPropertyName("image")] AnnouncementImage? Image,
 	[property: JsonPropertyName("title")] string Title,
 	[property: JsonPropertyName("body")] string Body);
 

@@ -32,15 +32,15 @@ public sealed record Soul(
     public static Soul? ParseOne(JsonElement e)
     {
         if (e.ValueKind != JsonValueKind.Object) return null;
-        string id = e.Str("id");
+        string id = JsonHelp.Str(e, "id");
         if (string.IsNullOrEmpty(id)) return null;
         return new Soul(
             Id: id,
-            DisplayName: e.S("displayName"),
-            Emoji: e.S("emoji"),
-            PromptText: e.S("promptText"),
-            IsPreset: e.B("isPreset"),
-            Tagline: e.Str("tagline"));
+            DisplayName: JsonHelp.Str(e, "displayName"),
+            Emoji: JsonHelp.Str(e, "emoji"),
+            PromptText: JsonHelp.Str(e, "promptText"),
+            IsPreset: JsonHelp.Bool(e, "isPreset"),
+            Tagline: JsonHelp.Str(e, "tagline"));
     }
 
     /// <summary>解析 <c>GET /v1/souls</c> 返回体（顺序保留以控制展示优先级）。

@@ -17,14 +17,14 @@ public sealed record DictionaryTermDetail(
     public static IReadOnlyList<DictionaryTermDetail> ParseList(string json)
     {
         var result = new List<DictionaryTermDetail>();
-        foreach (JsonElement row in mo_wire.JsonHelpers.Rows(json, "terms"))
+        foreach (JsonElement row in JsonHelp.EnumerateArrayProperty(json, "terms"))
         {
-            string term = mo_wire.JsonHelpers.Str(row, "term");
+            string term = JsonHelp.Str(row, "term");
             if (term.Length == 0)
                 continue;
             result.Add(new DictionaryTermDetail(
                 Term: term,
-                Source: ParseSource(mo_wire.JsonHelpers.Str(row, "source"))));
+                Source: ParseSource(JsonHelp.Str(row, "source"))));
         }
         return result;
     }

@@ -126,12 +126,12 @@ public sealed record ServerPhrase(string Id, string Name, string Body)
     public static IReadOnlyList<ServerPhrase> ParseList(string json)
     {
         var list = new List<ServerPhrase>();
-        foreach (JsonElement row in mo_wire.JsonHelpers.Rows(json, "phrases"))
+        foreach (JsonElement row in JsonHelp.EnumerateArrayProperty(json, "phrases"))
         {
             list.Add(new ServerPhrase(
-                mo_wire.JsonHelpers.Str(row, "id"),
-                mo_wire.JsonHelpers.Str(row, "name"),
-                mo_wire.JsonHelpers.Str(row, "body")));
+                JsonHelp.Str(row, "id"),
+                JsonHelp.Str(row, "name"),
+                JsonHelp.Str(row, "body")));
         }
         return list;
     }
@@ -147,15 +147,15 @@ public sealed record PhraseList(
     public static PhraseList Parse(string json) => new(
         Phrases: ServerPhrase.ParseList(json),
 
-        Rev: mo_wire.JsonHelpers.TryObject(json) is { } root
-            ? mo_wire.JsonHelpers.Int64(root, "rev")
+        Rev: JsonHelp.RootObject(json) is { } root
+            ? JsonHelp.OptionalLong(root, "rev")
             : null);
 
     /// <summary>
     /// Parses a mutation response; null unless it carries a `phrases` array.
     /// </summary>
     public static PhraseList? ParseMutationResult(string json) =>
-        mo_wire.JsonHelpers.TryObject(json) is { } root
+        JsonHelp.RootObject(json) is { } root
         && root.TryGetProperty("phrases", out var phrases)
         && phrases.ValueKind == JsonValueKind.Array
             ? Parse(json)

@@ -19,15 +19,15 @@ public sealed record UserStats(
     /// </summary>
     public static UserStats Parse(string json)
     {
-        JsonElement? root = mo_wire.JsonHelpers.TryObject(json);
+        JsonElement? root = JsonHelp.RootObject(json);
         if (root is not { } o)
             return Empty;
 
         return new UserStats(
-            TotalDictateSeconds: mo_wire.JsonHelpers.Int32(o, "totalDictateSeconds"),
-            TotalCharsAllTime: mo_wire.JsonHelpers.Int32(o, "totalCharsAllTime"),
-            SecondsSavedAllTime: mo_wire.JsonHelpers.Int32(o, "secondsSavedAllTime"),
-            AverageCharsPerMinute: mo_wire.JsonHelpers.Int32(o, "averageCharsPerMinute"),
-            DictateCount: mo_wire.JsonHelpers.Int32(o, "dictateCount"));
+            TotalDictateSeconds: JsonHelp.Int(o, "totalDictateSeconds"),
+            TotalCharsAllTime: JsonHelp.Int(o, "totalCharsAllTime"),
+            SecondsSavedAllTime: JsonHelp.Int(o, "secondsSavedAllTime"),
+            AverageCharsPerMinute: JsonHelp.Int(o, "averageCharsPerMinute"),
+            DictateCount: JsonHelp.Int(o, "dictateCount"));
     }
 }

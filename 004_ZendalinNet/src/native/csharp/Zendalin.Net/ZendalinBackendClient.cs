@@ -18,7 +18,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         return UserMemory.ParseList(body);
     }
 
-    public async Task<PhraseList> GetPhraseListAsync(CancellationToken ct = default)
+    public async partial Task<PhraseList> GetPhraseSnapshotAsync(CancellationToken ct)
     {
         var body = await PostTextAsync("/me/phrases", "phrases", ct);
         return PhraseList.Parse(body);
@@ -30,25 +30,32 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         return PhraseList.Parse(body);
     }
 
+    public async Task<PhraseList> SavePhrasesAsync(PhraseList list, CancellationToken ct = default)
+    {
+        var phrases = list.Phrases.Select(phrase => new { id = phrase.Id, name = phrase.Name, body = phrase.Body });
+        var body = await SendBackendRequestAsync(HttpMethod.Post, "/me/phrases", JsonSerializer.Serialize(new { phrases }, UnicodeJsonOptions), ct, null);
+        return PhraseList.Parse(body);
+    }
+
     public async Task<IReadOnlyList<string>> GetPresetOrderAsync(CancellationToken ct = default)
     {
         var body = await SendBackendRequestAsync(HttpMethod.Get, "/me/preset-order", null, ct, null);
         return ParseStringListOrNull(body, "ids");
     }
 
-    public async Task<RemoteProOffer> GetProOfferAsync(CancellationToken ct = default)
+    public async partial Task<RemoteProOffer> GetProOfferAsync(CancellationToken ct)
     {
         var body = await ReadStoredTokenAsync(ct);
         return RemoteProOffer.ParseConfig(body);
     }
 
-    public async Task<RemoteProPricing> GetProPricingAsync(CancellationToken ct = default)
+    public async partial Task<RemoteProPricing> GetProPricingAsync(CancellationToken ct)
     {
         var body = await ReadStoredTokenAsync(ct);
         return RemoteProPricing.ParseConfig(body);
     }
 
-    public async Task<QuotaSnapshot> GetQuotaAsync(CancellationToken ct = default)
+    public async partial Task<QuotaSnapshot> GetQuotaAsync(CancellationToken ct)
     {
         var token = sessionTokenStore.SessionToken();
         using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(backendConfig.BaseUrl, "/me/quota"));
@@ -71,7 +78,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         }
     }
 
-    public async Task<RemoteConfigDocument> GetRemoteConfigAsync(CancellationToken ct = default)
+    public async partial Task<RemoteConfigDocument> GetRemoteConfigAsync(CancellationToken ct)
     {
         var syncSequence = Interlocked.Increment(ref lastHeaderTicks);
         var languageTag = L.LanguageTag;

@@ -33,7 +33,7 @@ public static class KnowledgeDraft
             t = Uri.TryCreate(u, UriKind.Absolute, out var uri) ? uri!.Host : u;
         t = TruncateTitle(t);
         return new KnowledgeItem(id, KnowledgeKind.Url, t, NowMillis(), Source,
-            Url: u, Prose: null, ExtractedByteCount: null, FileName: null, PageCount: null, ExtractedAt: null);
+            Url: u, ExtractedText: null, ExtractedByteCount: null, FileName: null, PageCount: null, Summary: null);
     }
 
     /// <summary>「粘贴/键入的笔记」类草稿。text 须非空；正文过长时截断。</summary>
@@ -48,7 +48,7 @@ public static class KnowledgeDraft
         t = TruncateText(t);
         var n = Utf8Bytes(t);
         return new KnowledgeItem(id, KnowledgeKind.Text, ti, NowMillis(), Source,
-            Url: null, Prose: t, ExtractedByteCount: n, FileName: null, PageCount: null, ExtractedAt: null);
+            Url: null, ExtractedText: t, ExtractedByteCount: n, FileName: null, PageCount: null, Summary: null);
     }
 
     /// <summary>「文件」类草稿。fileName 为原始文件名；text 为读出的文字。</summary>
@@ -59,7 +59,7 @@ public static class KnowledgeDraft
         if (prose.Length == 0 || fn.Length == 0) return null;
         prose = TruncateText(prose);
         return new KnowledgeItem(id, KnowledgeKind.File, TruncateTitle(fn), NowMillis(), Source,
-            Url: null, Prose: prose, ExtractedByteCount: Utf8Bytes(prose), FileName: fn, PageCount: null, ExtractedAt: null);
+            Url: null, ExtractedText: prose, ExtractedByteCount: Utf8Bytes(prose), FileName: fn, PageCount: null, Summary: null);
     }
 
     /// <summary>服务端是否确认了这条资料被收下：PUT 回执的 items 中有同 id 的一条。</summary>

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Zendalin.Core.I18n;
-using Zendalin.Core.Net;
 
 namespace Zendalin.Core.Pages;
 

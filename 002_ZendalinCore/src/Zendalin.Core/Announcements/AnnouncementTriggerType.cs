@@ -1,0 +1,7 @@
+namespace Zendalin.Core.Announcements;
+
+public enum AnnouncementTriggerType
+{
+    Open,
+    Upgrade,
+}

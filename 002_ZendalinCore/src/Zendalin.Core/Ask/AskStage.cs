@@ -1,0 +1,10 @@
+namespace Zendalin.Core.Ask;
+
+public enum AskStage
+{
+    Idle,
+    Recording,
+    Transcribing,
+    Delivering,
+    AwaitingChoice,
+}

@@ -1,0 +1,8 @@
+namespace Zendalin.Core.Auth;
+
+public enum GoogleCallbackKind
+{
+    Ticket,
+    Cancelled,
+    Failed,
+}

@@ -1,0 +1,7 @@
+namespace Zendalin.Core.Auth;
+
+public enum GoogleIntent
+{
+    Login,
+    Bind,
+}

@@ -1,0 +1,10 @@
+namespace Zendalin.Core.Auth;
+
+public enum GoogleSignInStatus
+{
+    Succeeded,
+    Cancelled,
+    Failed,
+    Unreachable,
+    Unavailable,
+}

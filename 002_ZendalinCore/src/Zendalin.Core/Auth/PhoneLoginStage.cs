@@ -1,0 +1,10 @@
+namespace Zendalin.Core.Auth;
+
+public enum PhoneLoginStage
+{
+    EnteringPhone,
+    SendingCode,
+    CodeSent,
+    Verifying,
+    Done,
+}

@@ -1,0 +1,8 @@
+namespace Zendalin.Core.Diagnostics;
+
+public enum DiagnosticStatus
+{
+    Pass,
+    Fail,
+    Skip,
+}

@@ -1,0 +1,11 @@
+namespace Zendalin.Core.Dictate;
+
+public enum DictateStage
+{
+    Idle,
+    Recording,
+    Uploading,
+    Transcribing,
+    Polishing,
+    Delivering,
+}

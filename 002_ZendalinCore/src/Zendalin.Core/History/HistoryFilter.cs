@@ -1,0 +1,8 @@
+namespace Zendalin.Core.History;
+
+public enum HistoryFilter
+{
+    All,
+    Dictate,
+    Ask,
+}

@@ -1,0 +1,9 @@
+namespace Zendalin.Core.Input;
+
+public enum ClipboardDataKind
+{
+    String,
+    StringArray,
+    Stream,
+    Other,
+}

@@ -1,0 +1,9 @@
+namespace Zendalin.Core.Input;
+
+public enum ClipboardDataShape
+{
+    Text,
+    FileList,
+    RawBytes,
+    Skip,
+}

@@ -1,0 +1,8 @@
+namespace Zendalin.Core.Input;
+
+public enum ClipboardWriteKind
+{
+    Borrowed,
+    KeptCopy,
+    RestoredOriginal,
+}

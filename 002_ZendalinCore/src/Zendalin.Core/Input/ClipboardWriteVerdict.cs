@@ -1,0 +1,7 @@
+namespace Zendalin.Core.Input;
+
+public enum ClipboardWriteVerdict
+{
+    Written,
+    WriteFailed,
+}

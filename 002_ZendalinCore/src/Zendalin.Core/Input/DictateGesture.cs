@@ -1,0 +1,9 @@
+namespace Zendalin.Core.Input;
+
+public enum DictateGesture
+{
+    CtrlWin,
+    DoubleTapCtrl,
+    Custom,
+    Disabled,
+}

@@ -1,0 +1,10 @@
+namespace Zendalin.Core.Input;
+
+public enum FocusProbeKind
+{
+    Unknown,
+    Writable,
+    ReadOnly,
+    NoFocusedElement,
+    Password,
+}

@@ -1,0 +1,14 @@
+namespace Zendalin.Core.Input;
+
+public enum HookedKey
+{
+    Other,
+    LeftCtrl,
+    RightCtrl,
+    LeftAlt,
+    RightAlt,
+    LeftShift,
+    RightShift,
+    LeftWin,
+    RightWin,
+}

@@ -1,0 +1,10 @@
+namespace Zendalin.Core.Input;
+
+public enum HotkeyAction
+{
+    None,
+    Dictate,
+    Ask,
+    Translate,
+    VoiceDialog,
+}

@@ -1,0 +1,8 @@
+namespace Zendalin.Core.Input;
+
+public enum ResultCaret
+{
+    Unknown,
+    None,
+    Writable,
+}

@@ -1,0 +1,8 @@
+namespace Zendalin.Core.Input;
+
+public enum ResultDestination
+{
+    InsertAtCaret,
+    ReplaceSelection,
+    Card,
+}

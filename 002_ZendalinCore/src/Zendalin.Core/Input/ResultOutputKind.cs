@@ -1,0 +1,6 @@
+namespace Zendalin.Core.Input;
+
+public enum ResultOutputKind
+{
+    Dictation,
+}

@@ -1,0 +1,9 @@
+namespace Zendalin.Core.Input;
+
+public enum ResultSelection
+{
+    None,
+    Writable,
+    ReadOnly,
+    Copied,
+}

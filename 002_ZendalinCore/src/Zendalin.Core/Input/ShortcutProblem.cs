@@ -1,0 +1,10 @@
+namespace Zendalin.Core.Input;
+
+public enum ShortcutProblem
+{
+    None,
+    Empty,
+    UnsupportedKey,
+    NeedsMoreModifiers,
+    ReservedBySystem,
+}

@@ -1,0 +1,8 @@
+namespace Zendalin.Core.Input;
+
+public enum TextDeliveryOutcome
+{
+    Inserted,
+    Copied,
+    Failed,
+}

@@ -1,0 +1,9 @@
+namespace Zendalin.Core.Install;
+
+public enum InstallAction
+{
+    RunNormally,
+    OfferInstall,
+    OfferUpgrade,
+    LaunchInstalledCopy,
+}

@@ -1,0 +1,8 @@
+namespace Zendalin.Core;
+
+public enum LoginMethod
+{
+    Phone,
+    Email,
+    Google,
+}

@@ -1,0 +1,11 @@
+namespace Zendalin.Core.Onboarding;
+
+public enum OnboardingStep
+{
+    Welcome,
+    Dictate,
+    Ask,
+    Translate,
+    Write,
+    Reply,
+}

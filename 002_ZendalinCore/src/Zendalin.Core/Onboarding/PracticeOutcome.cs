@@ -1,0 +1,8 @@
+namespace Zendalin.Core.Onboarding;
+
+public enum PracticeOutcome
+{
+    Waiting,
+    Passed,
+    WrongAction,
+}

@@ -1,0 +1,8 @@
+namespace Zendalin.Core.Overlay;
+
+public enum HudLayout
+{
+    Controls,
+    Text,
+    Busy,
+}

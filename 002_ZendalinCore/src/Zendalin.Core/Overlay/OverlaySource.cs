@@ -1,0 +1,7 @@
+namespace Zendalin.Core.Overlay;
+
+public enum OverlaySource
+{
+    Dictate,
+    Ask,
+}

@@ -1,0 +1,8 @@
+namespace Zendalin.Core.Pages;
+
+public enum AppearanceMode
+{
+    System,
+    Light,
+    Dark,
+}

@@ -1,0 +1,9 @@
+namespace Zendalin.Core.Pages;
+
+public enum ContextMode
+{
+    Dictionary,
+    Phrases,
+    Knowledge,
+    Clipboard,
+}

@@ -1,0 +1,8 @@
+namespace Zendalin.Core.Pages;
+
+public enum DictionaryFilter
+{
+    All,
+    Manual,
+    Auto,
+}

@@ -1,0 +1,8 @@
+namespace Zendalin.Core.Pages;
+
+public enum HomeCardKind
+{
+    Loading,
+    Ready,
+    Error,
+}

@@ -1,0 +1,9 @@
+namespace Zendalin.Core.Pages;
+
+public enum ListContentKind
+{
+    Loading,
+    Items,
+    Empty,
+    Error,
+}

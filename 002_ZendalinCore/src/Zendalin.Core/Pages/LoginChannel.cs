@@ -1,0 +1,9 @@
+namespace Zendalin.Core.Pages;
+
+public enum LoginChannel
+{
+    Phone,
+    Email,
+    Apple,
+    Google,
+}

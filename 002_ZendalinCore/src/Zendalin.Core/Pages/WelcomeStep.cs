@@ -1,0 +1,10 @@
+namespace Zendalin.Core.Pages;
+
+public enum WelcomeStep
+{
+    Chooser,
+    Phone,
+    PhoneCode,
+    Email,
+    EmailCode,
+}

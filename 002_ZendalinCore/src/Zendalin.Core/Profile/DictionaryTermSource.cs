@@ -1,0 +1,7 @@
+namespace Zendalin.Core.Profile;
+
+public enum DictionaryTermSource
+{
+    Manual,
+    Auto,
+}

@@ -1,0 +1,8 @@
+namespace Zendalin.Core.Profile;
+
+public enum KnowledgeIndexStatus
+{
+    Pending,
+    Ready,
+    Failed,
+}

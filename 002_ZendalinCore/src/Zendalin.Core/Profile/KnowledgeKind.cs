@@ -1,0 +1,8 @@
+namespace Zendalin.Core.Profile;
+
+public enum KnowledgeKind
+{
+    Url,
+    File,
+    Text,
+}

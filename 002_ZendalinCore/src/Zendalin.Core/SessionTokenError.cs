@@ -1,0 +1,7 @@
+namespace Zendalin.Core;
+
+public enum SessionTokenError
+{
+    Missing,
+    Expired,
+}

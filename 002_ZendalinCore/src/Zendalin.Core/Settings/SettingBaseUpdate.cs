@@ -1,0 +1,8 @@
+namespace Zendalin.Core.Settings;
+
+public enum SettingBaseUpdate
+{
+    Keep,
+    Record,
+    AfterPush,
+}

@@ -1,0 +1,9 @@
+namespace Zendalin.Core.Settings;
+
+public enum SettingValueType
+{
+    Bool,
+    Int,
+    Enum,
+    StringList,
+}

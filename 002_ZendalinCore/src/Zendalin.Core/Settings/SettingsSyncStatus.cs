@@ -1,0 +1,9 @@
+namespace Zendalin.Core.Settings;
+
+public enum SettingsSyncStatus
+{
+    Synced,
+    Skipped,
+    FeatureOff,
+    Failed,
+}

@@ -1,0 +1,7 @@
+namespace Zendalin.Core.Settings;
+
+public enum ShrinkDecision
+{
+    Defer,
+    Decline,
+}

@@ -1,0 +1,7 @@
+namespace Zendalin.Core.Update;
+
+public enum UpdateAutoCheckOutcome
+{
+    UpToDate,
+    Available,
+}

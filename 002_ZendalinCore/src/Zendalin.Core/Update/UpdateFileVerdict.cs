@@ -1,0 +1,8 @@
+namespace Zendalin.Core.Update;
+
+public enum UpdateFileVerdict
+{
+    Ok,
+    SizeMismatch,
+    HashMismatch,
+}

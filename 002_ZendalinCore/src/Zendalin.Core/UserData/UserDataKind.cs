@@ -1,0 +1,14 @@
+namespace Zendalin.Core.UserData;
+
+public enum UserDataKind
+{
+    Unknown,
+    Settings,
+    Dictionary,
+    Phrases,
+    Knowledge,
+    Memories,
+    Souls,
+    Skills,
+    History,
+}

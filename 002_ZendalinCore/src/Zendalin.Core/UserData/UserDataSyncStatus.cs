@@ -1,0 +1,7 @@
+namespace Zendalin.Core.UserData;
+
+public enum UserDataSyncStatus
+{
+    Done,
+    Skipped,
+}

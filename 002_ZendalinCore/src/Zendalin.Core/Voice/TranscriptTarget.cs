@@ -1,0 +1,8 @@
+namespace Zendalin.Core.Voice;
+
+public enum TranscriptTarget
+{
+    None,
+    User,
+    Reply,
+}

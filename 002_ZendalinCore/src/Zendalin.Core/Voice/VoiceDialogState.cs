@@ -1,0 +1,10 @@
+namespace Zendalin.Core.Voice;
+
+public enum VoiceDialogState
+{
+    Connecting,
+    Listening,
+    Thinking,
+    Speaking,
+    Ended,
+}
