@@ -24,7 +24,7 @@ public class OpusTests
         var opus = OpusAudioEncoder.EncodeWav(WavWriter.FromPcm16(pcm))!;
         Assert.True(opus.Length < pcm.Length / 4);
         var decoded = WavReader.ExtractPcm16(HistoryRecordingExport.ToWav(opus))!;
-        Assert.Equal(17 * OpusAudioEncoder.FrameBytes, decoded.Length);
+        Assert.Equal(17 * 960 * 2, decoded.Length);
         Assert.InRange(Rms(decoded) / Rms(pcm), 0.7, 1.3);
     }
 

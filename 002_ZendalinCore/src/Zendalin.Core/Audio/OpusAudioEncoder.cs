@@ -11,14 +11,14 @@ namespace Zendalin.Core.Audio;
 /// </summary>
 public static class OpusAudioEncoder
 {
-    public const int SampleRate = 16000;
+    internal const int SampleRate = 16000;
 
     /// <summary>一包 60 ms 的采样数。</summary>
-    public const int FrameSamples = 960;
+    internal const int FrameSamples = 960;
 
-    public const int FrameBytes = FrameSamples * 2;
+    internal const int FrameBytes = FrameSamples * 2;
 
-    public const int Bitrate = 24000;
+    private const int Bitrate = 24000;
 
     /// <summary>一个 60 ms 包最多 3 × 1275 字节。</summary>
     private const int MaxPacketBytes = 4000;

@@ -41,7 +41,7 @@ public static class VoiceNetworkCheck
     }
 
     /// <summary>连接层的失败对应哪类问题；服务端给了响应的失败不算网络问题。</summary>
-    public static Problem? For(NetworkRetryPolicy.Failure failure) => failure switch
+    internal static Problem? For(NetworkRetryPolicy.Failure failure) => failure switch
     {
         NetworkRetryPolicy.Failure.Offline => Problem.Offline,
         NetworkRetryPolicy.Failure.Unreachable or NetworkRetryPolicy.Failure.Timeout
