@@ -12,13 +12,19 @@ public class DictateSessionTests
     {
         public bool Recording;
         public void Start() => Recording = true;
-        public byte[] Stop() { Recording = false; return new byte[bytes]; }
+        public byte[] Stop()
+        {
+            Recording = false;
+            var pcm = new byte[bytes];
+            bytes = 0;
+            return pcm;
+        }
     }
 
     private sealed class Field : ITextTarget
     {
         public readonly List<string> Typed = [];
-        public Task<FocusedTextSnapshot> ReadAsync(CancellationToken ct = default) => Task.FromResult(new FocusedTextSnapshot("", "", null));
+        public Task<FocusedTextSnapshot?> ReadAsync(CancellationToken ct = default) => Task.FromResult<FocusedTextSnapshot?>(null);
         public Task<TextDeliveryOutcome> DeliverAsync(string text, CancellationToken ct = default)
         {
             Typed.Add(text);

@@ -23,6 +23,7 @@ public sealed class WaveInAudioCapture : IAudioCapture, IAudioSpectrumSource, ID
     private const int InitialStreamCapacity = 160000;
 
     private MemoryStream? _stream;
+    private StreamingOpusUpload? _upload;
     private WaveInEvent? _recorder;
     private volatile bool _isCapturing;
     private volatile string? _lastError;
@@ -208,6 +209,7 @@ public sealed class WaveInAudioCapture : IAudioCapture, IAudioSpectrumSource, ID
 
         using (s_voice.EnterScope())
         {
+            _upload = null;
             _stream = new MemoryStream(InitialStreamCapacity);
             _analyzer = new SpectrumAnalyzer(SampleRate, 13);
         }
@@ -245,6 +247,27 @@ public sealed class WaveInAudioCapture : IAudioCapture, IAudioSpectrumSource, ID
     }
 
     public OpenedMicrophone? OpenedDevice => _openedMicrophone;
+
+    /// <summary>每段采到的 PCM(副本)与采样率,供实时字幕与声纹录入。</summary>
+    public event Action<byte[], int>? PcmAvailable;
+
+    /// <summary>
+    /// 本次录音边录边编码成 Opus 上传片段:先补上已经录到的,之后每段回调都喂进去,直到下次 Start/Stop。
+    /// </summary>
+    public StreamingOpusUpload? StartUploadStream()
+    {
+        using (s_voice.EnterScope())
+        {
+            if (_stream == null)
+            {
+                return null;
+            }
+            var upload = new StreamingOpusUpload();
+            upload.Append(_stream.GetBuffer(), (int)_stream.Length);
+            _upload = upload;
+            return upload;
+        }
+    }
 
     /// <summary>
     /// 把本次录音从 <paramref name="offset"/> 字节起的 PCM 拷进 <paramref name="buffer"/>;
@@ -300,6 +323,7 @@ public sealed class WaveInAudioCapture : IAudioCapture, IAudioSpectrumSource, ID
                 voiceData = _stream == null ? Array.Empty<byte>() : _stream.ToArray();
                 _stream?.Dispose();
                 _stream = null;
+                _upload = null;
             }
 
             _lastCaptureBytes = voiceData.Length;
@@ -329,7 +353,10 @@ public sealed class WaveInAudioCapture : IAudioCapture, IAudioSpectrumSource, ID
             using (s_voice.EnterScope())
             {
                 _stream?.Write(e.Buffer, 0, e.BytesRecorded);
+                _upload?.Append(e.Buffer, e.BytesRecorded);
             }
+
+            PcmAvailable?.Invoke(e.Buffer[..e.BytesRecorded], SampleRate);
 
             var levelChanged = _levelChanged;
             if (levelChanged != null)

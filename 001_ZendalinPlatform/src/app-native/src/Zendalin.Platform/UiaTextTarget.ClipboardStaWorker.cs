@@ -65,7 +65,7 @@ public sealed partial class UiaTextTarget
     private static extern int GetClassNameW(nint p0, StringBuilder p1, int p2);
 
     [DllImport("user32.dll")]
-    private static extern short GetAsyncKeyState(int p0);
+    internal static extern short GetAsyncKeyState(int p0);
 
     [DllImport("user32.dll")]
     private static extern uint MapVirtualKeyW(uint p0, uint p1);
