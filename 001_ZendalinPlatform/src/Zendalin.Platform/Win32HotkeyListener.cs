@@ -21,7 +21,7 @@ namespace Zendalin.Platform;
 public sealed class Win32HotkeyListener : IHotkeyListener
 {
     /// <summary>双击 Ctrl 两下之间的默认最长间隔。</summary>
-    public static readonly TimeSpan DefaultWindow = TimeSpan.FromMilliseconds(400);
+    private static readonly TimeSpan DefaultWindow = TimeSpan.FromMilliseconds(400);
 
     /// <summary>按下后按住超过这么久再松开,算按住说话:松开即结束录音。</summary>
     private static readonly TimeSpan HoldThreshold = TimeSpan.FromMilliseconds(400);
@@ -141,7 +141,7 @@ public sealed class Win32HotkeyListener : IHotkeyListener
                 return;
             }
 
-            using var ready = new ManualResetEventSlim();
+            var ready = new ManualResetEventSlim();
             var thread = new Thread(() => Run(ready))
             {
                 IsBackground = true,

@@ -169,7 +169,7 @@ public static class WindowsLocalSpeech
 
             try
             {
-                _chunks.TryAdd((byte[])pcm16.Clone());
+                _chunks.TryAdd(pcm16);
             }
             catch (Exception ex) when (ex is InvalidOperationException or ObjectDisposedException)
             {
