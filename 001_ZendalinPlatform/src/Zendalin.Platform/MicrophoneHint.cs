@@ -1,3 +1,5 @@
+using Zendalin.Core.Preferences;
+
 namespace Zendalin.Platform;
 
 /// <summary>Maps WinMM microphones onto MMDevice capture endpoints.</summary>
@@ -8,6 +10,19 @@ public static class MicrophoneHint
 
     // EndpointFormFactor.RemoteNetworkDevice
     const uint RemoteNetworkDevice = 0;
+
+    const string LastMicrophoneKey = "zendalin.windows.lastMicrophoneId";
+
+    /// <summary>Records the microphone a recording opened. True when its name is worth
+    /// showing: it differs from the one the last recording used, and which input records
+    /// is not obvious (several hardware inputs, or the one used is not one of them).</summary>
+    public static bool Note(string usedId, IReadOnlyList<string> hardwareInputs, IPreferenceStore preferences)
+    {
+        var last = preferences.Load().String(LastMicrophoneKey);
+        if (last == usedId) return false;
+        preferences.Update(p => p.With(LastMicrophoneKey, usedId));
+        return hardwareInputs.Count > 1 || !hardwareInputs.Contains(usedId);
+    }
 
     /// <summary>The index of the one endpoint whose name the WinMM product
     /// name is (or is the cut-off start of); null when none or several match.</summary>

@@ -151,7 +151,7 @@ public static class WindowsLocalSpeech
         private readonly BlockingCollection<byte[]> _chunks = new();
         private int _sampleRate;
 
-        internal int SampleRate => Volatile.Read(ref _sampleRate);
+        public int SampleRate => Volatile.Read(ref _sampleRate);
 
         /// <summary>送进一段 16 位单声道 PCM。采样率以第一段为准,之后别的采样率的段接不进同一条流,丢掉。</summary>
         public void Offer(byte[] pcm16, int sampleRateHz)
@@ -195,7 +195,7 @@ public static class WindowsLocalSpeech
         }
 
         /// <summary>等下一段录音;到头或取消时是 null。</summary>
-        internal byte[]? Take(CancellationToken ct)
+        public byte[]? Take(CancellationToken ct)
         {
             try
             {

@@ -12,6 +12,7 @@ using Zendalin.Core.Diagnostics;
 using Zendalin.Core.Dictate;
 using Zendalin.Core.Input;
 using Zendalin.Platform;
+using ClipboardSupport;
 
 namespace App.CloudClipboard;
 
@@ -66,7 +67,7 @@ internal static class DiagnosticChecks
             $"DPI 缩放        : {dpiScale:0.###}x（{dpiScale * 96:0} DPI）",
             $"Environment.Ver : {Environment.Version}",
             "FrameworkDesc   : " + System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription,
-            "应用版本        : " + AppBuildInfo.Display,
+            "应用版本        : " + VersionInfo.Display,
             "启动耗时        : " + Zendalin.App.App.startupTrace.Describe(),
             $"进程到代码      : {Zendalin.App.App.processStartMs}ms",
             $"CPU 核数        : {Environment.ProcessorCount}",
@@ -131,7 +132,7 @@ internal static class DiagnosticChecks
             // 在从没开过小Ni 的情况下说「链路正常」是把「没有数据」说成了「数据正常」。
             return new DiagnosticResult(
                 "小Ni 会话",
-                DiagnosticStatus.Info,
+                DiagnosticStatus.Skip,
                 "还没打开过小Ni（`Ctrl+Win+N` 或首页瓦片）—— 用过一次再回来看这一项",
                 "打开小Ni、说完话把浮窗关掉之后，这一项会报那一场会话的链路错误与坏包数。");
         }
@@ -202,7 +203,7 @@ internal static class DiagnosticChecks
         }
 
         return store.LastSaveAt is null
-            ? new DiagnosticResult("历史落盘", DiagnosticStatus.Info, $"本次运行还没写过（当前 {onDisk} 条）", facts)
+            ? new DiagnosticResult("历史落盘", DiagnosticStatus.Skip, $"本次运行还没写过（当前 {onDisk} 条）", facts)
             : new DiagnosticResult("历史落盘", DiagnosticStatus.Pass, $"上次落盘 {lastSave}，当前 {onDisk} 条", facts);
     }
 
@@ -359,7 +360,7 @@ internal static class DiagnosticChecks
         {
             return new DiagnosticResult(
                 "登录态",
-                DiagnosticStatus.Info,
+                DiagnosticStatus.Skip,
                 "还没登录",
                 "登录态文件: " + services.Tokens.Path + "\n（登录之后再跑一次诊断，这一项才有内容）");
         }
@@ -393,7 +394,7 @@ internal static class DiagnosticChecks
     {
         if (services.Tokens.Get() is null)
         {
-            return new DiagnosticResult("配额拉取", DiagnosticStatus.Info, "还没登录，跳过", "登录之后再跑一次诊断，这一项才会真的发请求。");
+            return new DiagnosticResult("配额拉取", DiagnosticStatus.Skip, "还没登录，跳过", "登录之后再跑一次诊断，这一项才会真的发请求。");
         }
 
         var timer = Stopwatch.StartNew();
@@ -516,9 +517,9 @@ internal static class DiagnosticChecks
     private static string Label(HotkeyAction action) => action switch
     {
         HotkeyAction.Dictate      => "听写",
-        HotkeyAction.Subtitle     => "说说",
+        HotkeyAction.Ask          => "说说",
         HotkeyAction.Translate    => "翻译",
-        HotkeyAction.VoiceChat    => "小Ni",
+        HotkeyAction.VoiceDialog  => "小Ni",
         _                         => throw new ArgumentOutOfRangeException(nameof(action), action, null),
     };
 
@@ -547,7 +548,7 @@ internal static class DiagnosticChecks
         {
             return new DiagnosticResult(
                 "截屏上下文",
-                DiagnosticStatus.Info,
+                DiagnosticStatus.Skip,
                 "开关是关的 —— 说说不会截图（这是设置里的选择，不是故障）",
                 facts);
         }
@@ -556,7 +557,7 @@ internal static class DiagnosticChecks
         {
             byte[]? jpeg = await services.ScreenCapture.CaptureForegroundAsync(cancellation);
             return jpeg is null
-                ? new DiagnosticResult("截屏上下文", DiagnosticStatus.Info, "这次没截到（当前前台窗口可能太小或不可截）—— 说说会静默降级成纯文本上下文", facts)
+                ? new DiagnosticResult("截屏上下文", DiagnosticStatus.Skip, "这次没截到（当前前台窗口可能太小或不可截）—— 说说会静默降级成纯文本上下文", facts)
                 : new DiagnosticResult("截屏上下文", DiagnosticStatus.Pass, $"截到了，JPEG {jpeg.Length / 1024} KB", facts);
         }
         catch (Exception error)
@@ -612,7 +613,7 @@ internal static class DiagnosticChecks
             return err is null
                 ? new DiagnosticResult(
                     "音频采集",
-                    DiagnosticStatus.Info,
+                    DiagnosticStatus.Skip,
                     $"还没采过音（有 {devices} 个录音设备）。刚做过听写才看到这一行的话，" +
                     "那就是采集回调一个字节都没来 —— 请看下面「听写自检」那一项，它会当场录一次给你看",
                     facts)
@@ -674,7 +675,7 @@ internal static class DiagnosticChecks
         {
             UiaReadSource.NotMeasured => new DiagnosticResult(
                 "UIA 读上下文",
-                DiagnosticStatus.Info,
+                DiagnosticStatus.Skip,
                 "还没读过上下文 —— 先在记事本里做一次听写，再回来跑这一页",
                 facts),
 
@@ -704,7 +705,7 @@ internal static class DiagnosticChecks
 
             UiaReadSource.NoFocusedElement => new DiagnosticResult(
                 "UIA 读上下文",
-                DiagnosticStatus.Info,
+                DiagnosticStatus.Skip,
                 "上次读的那一刻桌面上没有键盘焦点 —— 先点进一个输入框再听写，这一项才测得到东西",
                 facts),
 
@@ -780,7 +781,7 @@ internal static class DiagnosticChecks
 
         if (outcome is null)
         {
-            return new DiagnosticResult("文本注入", DiagnosticStatus.Info, "还没投递过文字 —— 先在记事本里做一次听写，再回来跑这一页", facts);
+            return new DiagnosticResult("文本注入", DiagnosticStatus.Skip, "还没投递过文字 —— 先在记事本里做一次听写，再回来跑这一页", facts);
         }
 
         // 前台或焦点是我们自己：那段文字粘进了自己的界面，不能报成功。
@@ -839,7 +840,7 @@ internal static class DiagnosticChecks
             ? "（顺带：你原来剪贴板里的 " + target.LastOriginalClipboardFormats + " 被清空了，这是已知的有损降级）"
             : "";
 
-        return outcome == TextDeliveryOutcome.Pasted
+        return outcome == TextDeliveryOutcome.Inserted
             ? new DiagnosticResult(
                 "文本注入",
                 DiagnosticStatus.Pass,
@@ -893,7 +894,7 @@ internal static class DiagnosticChecks
 
             return new DiagnosticResult(
                 "听写自检",
-                DiagnosticStatus.Info,
+                DiagnosticStatus.Skip,
                 "这一项跳过 —— 此刻" + doing + "，它要开麦，跑下去会把你正在录的那一段抢走",
                 $"听写阶段: {stage}\n正在采集: {capture.IsCapturing}\n\n" +
                     "等听写结束（屏幕底部的小窗收起来）之后，回到这一页点「全部重跑」。");
@@ -994,7 +995,7 @@ internal static class DiagnosticChecks
         {
             return new DiagnosticResult(
                 "AEC 自检",
-                DiagnosticStatus.Info,
+                DiagnosticStatus.Skip,
                 $"麦克风正被「{services.Arbiter.Current}」占用，跳过",
                 null);
         }
@@ -1045,24 +1046,24 @@ internal static class DiagnosticChecks
 
                 result = report.Verdict switch
                 {
-                    AecVerdict.FullDuplex => new DiagnosticResult(
+                    AecVerdict.Good => new DiagnosticResult(
                         "AEC 自检",
                         DiagnosticStatus.Pass,
                         $"抑制 {report.SuppressionDb:0.0} dB，可以上全双工",
                         facts),
-                    AecVerdict.BorderlineButWorks => new DiagnosticResult(
+                    AecVerdict.Weak => new DiagnosticResult(
                         "AEC 自检",
-                        DiagnosticStatus.Info,
+                        DiagnosticStatus.Skip,
                         $"抑制 {report.SuppressionDb:0.0} dB，安静环境勉强可用",
                         facts),
-                    AecVerdict.NotEffective => new DiagnosticResult(
+                    AecVerdict.Failed => new DiagnosticResult(
                         "AEC 自检",
                         DiagnosticStatus.Fail,
                         $"抑制只有 {report.SuppressionDb:0.0} dB —— 小Ni 会一直打断自己，应退回半双工",
                         facts),
                     _ => new DiagnosticResult(
                         "AEC 自检",
-                        DiagnosticStatus.Info,
+                        DiagnosticStatus.Skip,
                         "没测出来（扬声器没出声或麦克风没收到）",
                         facts),
                 };

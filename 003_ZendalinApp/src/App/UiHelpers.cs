@@ -11,23 +11,23 @@ namespace Converters;
 /// </summary>
 internal static class VisibilityHelpers
 {
-    public static Visibility ToVisibility(bool visible) => visible ? Visibility.Visible : Visibility.Collapsed;
+    public static Visibility ToVisibility(this bool visible) => visible ? Visibility.Visible : Visibility.Collapsed;
 
     /// <summary>Shows exactly one of four content stacks for <paramref name="kind"/>.</summary>
     public static void SetListVisibility(ListContentKind kind,
-        UIElement emptyState, UIElement entries, UIElement noResults, UIElement notice)
+        UIElement loading, UIElement error, UIElement empty, UIElement items)
     {
-        emptyState.Visibility = ToVisibility(kind == ListContentKind.EmptyState);
-        entries.Visibility = ToVisibility(kind == ListContentKind.Entries);
-        noResults.Visibility = ToVisibility(kind == ListContentKind.NoResults);
-        notice.Visibility = ToVisibility(kind == ListContentKind.ActionNotice);
+        loading.Visibility = ToVisibility(kind == ListContentKind.Loading);
+        error.Visibility = ToVisibility(kind == ListContentKind.Error);
+        empty.Visibility = ToVisibility(kind == ListContentKind.Empty);
+        items.Visibility = ToVisibility(kind == ListContentKind.Items);
     }
 
-    public static void SetHomeCardVisibility(HomeCardKind kind, UIElement stateRow, UIElement entries, UIElement notice)
+    public static void SetHomeCardVisibility(HomeCardKind kind, UIElement loading, UIElement error, UIElement ready)
     {
-        stateRow.Visibility = ToVisibility(kind == HomeCardKind.StateRow);
-        entries.Visibility = ToVisibility(kind == HomeCardKind.Entries);
-        notice.Visibility = ToVisibility(kind == HomeCardKind.ActionNotice);
+        loading.Visibility = ToVisibility(kind == HomeCardKind.Loading);
+        error.Visibility = ToVisibility(kind == HomeCardKind.Error);
+        ready.Visibility = ToVisibility(kind == HomeCardKind.Ready);
     }
 }
 
@@ -71,8 +71,8 @@ internal static class BrushHelpers
     /// <summary>The foreground brush for a row's source kind.</summary>
     public static Brush BrushFor (KnowledgeAccent accent) => accent switch
     {
-        KnowledgeAccent.AccentForeground => Accent,
-        KnowledgeAccent.SecondaryForeground => Secondary,
+        KnowledgeAccent.Url => Accent,
+        KnowledgeAccent.Text => Secondary,
         _ => FileAccent,
     };
 

@@ -4,7 +4,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using Converters;
 using Zendalin.App.Controls;
-using Zendalin.Core.Backend.Api;
 using Zendalin.Core.History;
 using Zendalin.Core.I18n;
 using Zendalin.Core.Pages;
@@ -38,8 +37,8 @@ public partial class HistoryPage : UserControl
 		SyncToggle.Content = HistoryPageState.SyncToggleTitle;
 		SyncToggle.ToolTip = HistoryPageState.SyncToggleDetail;
 		FilterOptionOne.Content = HistoryPageState.FilterTitle(HistoryFilter.All);
-		FilterOptionTwo.Content = HistoryPageState.FilterTitle(HistoryFilter.RecordingsOnly);
-		FilterOptionThree.Content = HistoryPageState.FilterTitle(HistoryFilter.ErrorsOnly);
+		FilterOptionTwo.Content = HistoryPageState.FilterTitle(HistoryFilter.Dictate);
+		FilterOptionThree.Content = HistoryPageState.FilterTitle(HistoryFilter.Ask);
 		SyncedBadge.Text = UsageHeatmap.SyncedBadge;
 		BrushHelpers.ApplyTextTone(ErrorText, true);
 		RenderState();
@@ -89,7 +88,7 @@ public partial class HistoryPage : UserControl
 		catch (Exception error)
 		{
 			if (version == _version)
-				Apply(_state with { IsLoading = false, ErrorMessage = PageErrors.Describe(error, Localizer.T("读取失败：")) });
+				Apply(_state with { IsLoading = false, ErrorMessage = PageErrors.Describe(error, L.T("读取失败：")) });
 		}
 		finally
 		{
@@ -118,7 +117,7 @@ public partial class HistoryPage : UserControl
 		catch (Exception error)
 		{
 			if (version == _version)
-				ShowToast(PageErrors.Describe(error, Localizer.T("读取失败：")), true);
+				ShowToast(PageErrors.Describe(error, L.T("读取失败：")), true);
 		}
 		finally
 		{
@@ -134,13 +133,13 @@ public partial class HistoryPage : UserControl
 			IReadOnlyList<DailyUsageBucket> localDaily = await Task.Run(() => _services.History.ReadDailyUsageAsync(CancellationToken.None)).ConfigureAwait(true);
 			Apply(_state with { LocalDaily = localDaily });
 		}
-		catch (Exception error) { ShowToast(PageErrors.Describe(error, Localizer.T("读取失败：")), true); }
+		catch (Exception error) { ShowToast(PageErrors.Describe(error, L.T("读取失败：")), true); }
 		Task<bool> syncTask = Task.Run(() => _services.HistorySync.SyncNowAsync(DateTimeOffset.UtcNow, CancellationToken.None));
 		try
 		{
 			Apply(_state with { ServerDaily = await _services.Backend.GetDailyUsageAsync(371, CancellationToken.None).ConfigureAwait(true) });
 		}
-		catch (Exception error) { ShowToast(PageErrors.Describe(error, Localizer.T("用量同步失败：")), true); }
+		catch (Exception error) { ShowToast(PageErrors.Describe(error, L.T("用量同步失败：")), true); }
 		await syncTask.ConfigureAwait(true);
 	}
 
@@ -161,11 +160,11 @@ public partial class HistoryPage : UserControl
 	private void RenderState()
 	{
 		FilterOptionOne.IsChecked = _state.Filter is HistoryFilter.All;
-		FilterOptionTwo.IsChecked = _state.Filter is HistoryFilter.RecordingsOnly;
-		FilterOptionThree.IsChecked = _state.Filter is HistoryFilter.ErrorsOnly;
+		FilterOptionTwo.IsChecked = _state.Filter is HistoryFilter.Dictate;
+		FilterOptionThree.IsChecked = _state.Filter is HistoryFilter.Ask;
 		HistorySyncEntry syncEntry = HistoryPageState.SyncEntryFor(_services.Entitlements.Current);
 		SyncToggle.Visibility = VisibilityHelpers.ToVisibility(syncEntry != HistorySyncEntry.Hidden);
-		SyncToggle.IsChecked = syncEntry == HistorySyncEntry.On && _services.HistorySync.SyncEnabledByUser;
+		SyncToggle.IsChecked = syncEntry == HistorySyncEntry.Toggle && _services.HistorySync.SyncEnabledByUser;
 		ErrorText.Text = _state.ErrorMessage ?? "";
 		VisibilityHelpers.SetListVisibility(_state.ListContent, ContentPanel, ErrorText, EmptyPlaceholder, LogList);
 		RenderHeatmap();
@@ -193,11 +192,11 @@ public partial class HistoryPage : UserControl
 		HeatmapRows.ItemsSource = HeatmapRowView.All(rows, 13d);
 		WindowLabelText.Text = UsageHeatmap.WindowLabel(weeks);
 		TotalText.Text = HomePageState.FormatChars(UsageHeatmap.Total(rows));
-		AccountUsageTitle.Text = Localizer.T("账号在所有设备上的用量");
+		AccountUsageTitle.Text = L.T("账号在所有设备上的用量");
 		UsageStreak streak = UsageStreak.From(HeatmapDaily, DateOnly.FromDateTime(now.LocalDateTime));
-		ActiveDaysText.Text = Localizer.T("{0} 天", streak.ActiveDays);
-		CurrentStreakText.Text = Localizer.T("{0} 天", streak.CurrentStreak);
-		LongestStreakText.Text = Localizer.T("{0} 天", streak.LongestStreak);
+		ActiveDaysText.Text = L.T("{0} 天", streak.ActiveDays);
+		CurrentStreakText.Text = L.T("{0} 天", streak.CurrentStreak);
+		LongestStreakText.Text = L.T("{0} 天", streak.LongestStreak);
 		IReadOnlyDictionary<int, string> months = UsageHeatmap.MonthLabels(now.LocalDateTime, weeks);
 		MonthLabelItems.ItemsSource = Enumerable.Range(0, weeks).Select(week => new { Text = months.TryGetValue(week, out string? label) ? label : "", Width = 13d }).ToList();
 	}
@@ -227,12 +226,12 @@ public partial class HistoryPage : UserControl
 
 	private void OnFilterRecordings(object sender, RoutedEventArgs e)
 	{
-		SetFilter(HistoryFilter.RecordingsOnly);
+		SetFilter(HistoryFilter.Dictate);
 	}
 
 	private void OnFilterErrors(object sender, RoutedEventArgs e)
 	{
-		SetFilter(HistoryFilter.ErrorsOnly);
+		SetFilter(HistoryFilter.Ask);
 	}
 
 	private void SetFilter(HistoryFilter filter)
@@ -257,7 +256,7 @@ public partial class HistoryPage : UserControl
 	{
 		if (!ConfirmDialog.Ask(
 			Window.GetWindow(this),
-			HistoryPageState.ClearConfirmTitle, HistoryPageState.ClearConfirmDetail, Localizer.T("清空"), true)) return;
+			HistoryPageState.ClearConfirmTitle, HistoryPageState.ClearConfirmDetail, L.T("清空"), true)) return;
 		_services.HistorySync.ClearAll(DateTimeOffset.UtcNow);
 		_ = _services.HistorySync.SyncNowAsync(DateTimeOffset.UtcNow, CancellationToken.None);
 		Apply(_state with { Logs = HistoryLogList.Clear(), MoreAvailable = false, LocalDaily = [] });
@@ -343,7 +342,7 @@ public partial class HistoryPage : UserControl
 		}
 		catch (Exception error)
 		{
-			ShowToast(PageErrors.Describe(error, Localizer.T("复制失败：")), true);
+			ShowToast(PageErrors.Describe(error, L.T("复制失败：")), true);
 			return;
 		}
 		int copied = row.MarkCopied();
@@ -365,7 +364,7 @@ public partial class HistoryPage : UserControl
 			Title = HistoryPageState.ExportMenuTitle,
 			FileName = HistoryPageState.ExportFileName(now),
 			DefaultExt = ".txt",
-			Filter = Localizer.T("文本文件 (*.txt)|*.txt"),
+			Filter = L.T("文本文件 (*.txt)|*.txt"),
 		};
 		if (dialog.ShowDialog() is not true) return;
 		try
@@ -379,7 +378,7 @@ public partial class HistoryPage : UserControl
 		}
 		catch (Exception error)
 		{
-			ShowToast(PageErrors.Describe(error, Localizer.T("导出失败：")), true);
+			ShowToast(PageErrors.Describe(error, L.T("导出失败：")), true);
 		}
 	}
 
@@ -391,7 +390,7 @@ public partial class HistoryPage : UserControl
 		try { ok = await _services.RetryTranscriptionAsync(source.Source, CancellationToken.None).ConfigureAwait(true); }
 		catch (OperationCanceledException) { }
 		source.SetRetrying(false);
-		ShowToast(ok ? Localizer.T("重试成功，文本已存入历史") : Localizer.T("重试失败，请稍后再试"), !ok);
+		ShowToast(ok ? L.T("重试成功，文本已存入历史") : L.T("重试失败，请稍后再试"), !ok);
 		if (ok) await LoadAsync().ConfigureAwait(true);
 	}
 
@@ -406,7 +405,7 @@ public partial class HistoryPage : UserControl
 			Title = HistoryPageState.SaveRecordingMenuTitle,
 			FileName = HistoryRecordingExport.FileName(log.CreatedAt, null, extension),
 			DefaultExt = "." + extension,
-			Filter = extension == "wav" ? Localizer.T("WAV 音频 (*.wav)|*.wav") : Localizer.T("OGG 音频 (*.ogg)|*.ogg"),
+			Filter = extension == "wav" ? L.T("WAV 音频 (*.wav)|*.wav") : L.T("OGG 音频 (*.ogg)|*.ogg"),
 		};
 		if (dialog.ShowDialog() is not true) return;
 		string destination = dialog.FileName;
@@ -421,7 +420,7 @@ public partial class HistoryPage : UserControl
 		}
 		catch (Exception error)
 		{
-			ShowToast(PageErrors.Describe(error, Localizer.T("保存录音失败：")), true);
+			ShowToast(PageErrors.Describe(error, L.T("保存录音失败：")), true);
 		}
 	}
 
@@ -434,7 +433,7 @@ public partial class HistoryPage : UserControl
 
 	private async void OnSyncToggleClick(object sender, RoutedEventArgs e)
 	{
-		if (HistoryPageState.SyncEntryFor(_services.Entitlements.Current) != HistorySyncEntry.On)
+		if (HistoryPageState.SyncEntryFor(_services.Entitlements.Current) != HistorySyncEntry.Toggle)
 		{
 			bool wanted = SyncToggle.IsChecked == true;
 			SyncToggle.IsChecked = false;

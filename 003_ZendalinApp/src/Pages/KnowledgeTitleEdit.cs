@@ -18,16 +18,16 @@ internal static class KnowledgeTitleEditor
     // 编辑条目标题：轻量输入框，保存即改名
     public static async Task<KnowledgeItem?> EditTitleAsync(KnowledgeItem item, Window owner)
     {
-        var dialog = new Window { Title = Localizer.T("编辑标题"), Owner = owner, Width = 420,
+        var dialog = new Window { Title = L.T("编辑标题"), Owner = owner, Width = 420,
             SizeToContent = SizeToContent.Height, ResizeMode = ResizeMode.NoResize,
             WindowStartupLocation = WindowStartupLocation.CenterOwner, ShowInTaskbar = false
         };
         dialog.Style = (Style)Application.Current.FindResource("DialogWindowStyle");
         DialogChrome.SetShowsTitle(dialog, true);
         var titleBox = new TextBox { Text = item.Title, Margin = new Thickness(0,0,0,16) };
-        AutomationProperties.SetName(titleBox, Localizer.T("标题"));
-        var saveButton = new Button { Content = Localizer.T("保存"), Margin = new Thickness(8,0,0,0), Style = (Style)Application.Current.FindResource("PrimaryButtonStyle") };
-        var cancelButton = new Button { Content = Localizer.T("取消"), IsCancel = true };
+        AutomationProperties.SetName(titleBox, L.T("标题"));
+        var saveButton = new Button { Content = L.T("保存"), Margin = new Thickness(8,0,0,0), Style = (Style)Application.Current.FindResource("PrimaryButtonStyle") };
+        var cancelButton = new Button { Content = L.T("取消"), IsCancel = true };
         saveButton.IsEnabled = KnowledgeTitleEdit.ValidTitle(titleBox.Text) != null;
         titleBox.TextChanged += (_, _) => saveButton.IsEnabled = KnowledgeTitleEdit.ValidTitle(titleBox.Text) != null;
         saveButton.Click += (_, _) => { dialog.DialogResult = true; };
@@ -50,7 +50,7 @@ internal static class KnowledgeTitleEditor
         }
         catch (Exception ex)
         {
-            ConfirmDialog.Inform(owner, Localizer.T("编辑标题"), KnowledgePageState.ItemActionFailureText(ex));
+            ConfirmDialog.Inform(owner, L.T("编辑标题"), KnowledgePageState.ItemActionFailureText(ex));
             return null;
         }
     }

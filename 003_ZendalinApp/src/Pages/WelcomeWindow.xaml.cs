@@ -6,6 +6,7 @@ using System.Windows.Threading;
 using App.Imaging;
 using Zendalin.Core.Auth;
 using Zendalin.Core.Pages;
+using Converters;
 
 namespace Zendalin.App.Pages
 {
@@ -42,8 +43,8 @@ namespace Zendalin.App.Pages
         void RefreshChannelButtons()
         {
             channelButtonsPanel.Children.Clear();
-            foreach (var channel in WelcomeChannels.OfferedFor(
-                         Core.WebsiteLinks.SystemRegion(), services.GoogleSignInEnabled))
+            foreach (var channel in GoogleSignInRules.LoginOrder(
+                         Core.WebsiteLinks.SystemRegion(), false, services.GoogleSignInEnabled))
             {
                 channelButtonsPanel.Children.Add(channel switch
                 {
@@ -133,7 +134,7 @@ namespace Zendalin.App.Pages
         {
             welcomeState = welcomeState.Back();
             codeInput.Text = "";
-            if (welcomeState.Step == WelcomeStep.ChooseChannel) loginFlow = null;
+            if (welcomeState.Step == WelcomeStep.Chooser) loginFlow = null;
             Render();
         }
 
@@ -144,7 +145,7 @@ namespace Zendalin.App.Pages
             welcomeState = welcomeState with { Stage = loginFlow.State.Stage };
             Render();
             var step = welcomeState.Step;
-            if (step is WelcomeStep.EnterCode or WelcomeStep.EnterVerifyCode) codeInput.Focus();
+            if (step is WelcomeStep.PhoneCode or WelcomeStep.EmailCode) codeInput.Focus();
         }
 
         async void OnVerifyClick(object sender, RoutedEventArgs e)
@@ -226,15 +227,15 @@ namespace Zendalin.App.Pages
             var step = welcomeState.Step;
             var state = loginFlow?.State;
 
-            backButton.Visibility = VisibilityConverter.ToVisibility(welcomeState.ShowBack);
+            backButton.Visibility = VisibilityHelpers.ToVisibility(welcomeState.ShowBack);
             stepTitleText.Text = welcomeState.StepTitle;
-            stepTitleText.Visibility = VisibilityConverter.ToVisibility(true);
+            stepTitleText.Visibility = VisibilityHelpers.ToVisibility(true);
             taglineText.Text = WelcomeCopy.Tagline;
-            taglineText.Visibility = VisibilityConverter.ToVisibility(welcomeState.ShowBranding);
+            taglineText.Visibility = VisibilityHelpers.ToVisibility(welcomeState.ShowBranding);
 
-            chooserPanel.Visibility = VisibilityConverter.ToVisibility(step == WelcomeStep.ChooseChannel);
-            phoneEntryPanel.Visibility = VisibilityConverter.ToVisibility(step is WelcomeStep.AskIdentifier or WelcomeStep.AskVerifyIdentifier);
-            codeEntryPanel.Visibility = VisibilityConverter.ToVisibility(step is WelcomeStep.EnterCode or WelcomeStep.EnterVerifyCode);
+            chooserPanel.Visibility = VisibilityHelpers.ToVisibility(step == WelcomeStep.Chooser);
+            phoneEntryPanel.Visibility = VisibilityHelpers.ToVisibility(step is WelcomeStep.Phone or WelcomeStep.Email);
+            codeEntryPanel.Visibility = VisibilityHelpers.ToVisibility(step is WelcomeStep.PhoneCode or WelcomeStep.EmailCode);
 
             phoneButtonLabel.Text = WelcomeCopy.PhoneButton;
             emailButtonLabel.Text = WelcomeCopy.EmailButton;
@@ -244,12 +245,12 @@ namespace Zendalin.App.Pages
             termsJoinerRun.Text = WelcomeCopy.TermsJoiner;
             privacyLinkRun.Text = WelcomeCopy.PrivacyLinkText;
             stepHintText.Text = welcomeState.StepHint ?? "";
-            phonePlaceholder.Text = step == WelcomeStep.AskVerifyIdentifier ? "you@example.com" : "138 0000 0000";
-            phonePlaceholder.Visibility = VisibilityConverter.ToVisibility(phoneInput.Text.Length == 0);
+            phonePlaceholder.Text = step == WelcomeStep.Email ? "you@example.com" : "138 0000 0000";
+            phonePlaceholder.Visibility = VisibilityHelpers.ToVisibility(phoneInput.Text.Length == 0);
             dialCodeText.Text = "+86";
-            dialCodeText.Visibility = VisibilityConverter.ToVisibility(welcomeState.ShowDialCode);
+            dialCodeText.Visibility = VisibilityHelpers.ToVisibility(welcomeState.ShowDialCode);
             nonMainlandHintText.Text = WelcomeCopy.NonMainlandHint;
-            nonMainlandHintText.Visibility = VisibilityConverter.ToVisibility(welcomeState.ShowsNonMainlandHint(phoneInput.Text));
+            nonMainlandHintText.Visibility = VisibilityHelpers.ToVisibility(welcomeState.ShowsNonMainlandHint(phoneInput.Text));
 
             if (state is not null)
             {
@@ -264,9 +265,9 @@ namespace Zendalin.App.Pages
                 codeSentToText.Text = WelcomeCopy.CodeSentTo(state.Phone);
                 errorText.Text = state.ErrorMessage ?? "";
             }
-            if (step == WelcomeStep.ChooseChannel)
+            if (step == WelcomeStep.Chooser)
                 errorText.Text = googleError ?? "";
-            errorText.Visibility = VisibilityConverter.ToVisibility(!string.IsNullOrEmpty(errorText.Text));
+            errorText.Visibility = VisibilityHelpers.ToVisibility(!string.IsNullOrEmpty(errorText.Text));
             changeIdentifierButton.Content = welcomeState.ChangeIdentifierText ?? "";
             UpdateCodeCells();
         }

@@ -20,8 +20,8 @@ public partial class SkillsPage : UserControl
         InitializeComponent();
 
         PageFrame.PageTitle = ShellState.Title(ShellItem.Skills);
-        PageFrame.BackTitle = ShellState.Title(ShellItem.Management);
-        PageFrame.BackClick += (_, _) => (Window.GetWindow(this) as MainWindow)?.SelectPage(ShellItem.Management);
+        PageFrame.BackTitle = ShellState.Title(ShellItem.Account);
+        PageFrame.BackClick += (_, _) => (Window.GetWindow(this) as MainWindow)?.SelectPage(ShellItem.Account);
 
         LoadingText.Text = SkillsPageState.LoadingText;
         EmptyStateView.Title = SkillsPageState.EmptyStateText;
@@ -66,7 +66,7 @@ public partial class SkillsPage : UserControl
         }
         catch (Exception ex)
         {
-            SetState(_state with { IsLoading = false, ErrorMessage = PageErrors.Describe(ex, Localizer.T("加载失败：")) });
+            SetState(_state with { IsLoading = false, ErrorMessage = PageErrors.Describe(ex, L.T("加载失败：")) });
         }
     }
 
@@ -86,8 +86,8 @@ public partial class SkillsPage : UserControl
         if (dialog.ShowDialog() != true) return;
         await PerformAsync(
             action: () => _services.Backend.AddSkillAsync(dialog.SaveName, dialog.SaveDescription, dialog.SaveBody),
-            successMessage: Localizer.T("已添加。"),
-            errorPrefix: Localizer.T("添加失败："));
+            successMessage: L.T("已添加。"),
+            errorPrefix: L.T("添加失败："));
     }
 
     private async void Edit_Click(object? sender, RoutedEventArgs e)
@@ -97,8 +97,8 @@ public partial class SkillsPage : UserControl
         if (dialog.ShowDialog() != true) return;
         await PerformAsync(
             action: () => _services.Backend.UpdateSkillAsync(skill.Id, dialog.SaveName, dialog.SaveDescription, dialog.SaveBody),
-            successMessage: Localizer.T("已保存。"),
-            errorPrefix: Localizer.T("保存失败："));
+            successMessage: L.T("已保存。"),
+            errorPrefix: L.T("保存失败："));
     }
 
     private async void Delete_Click(object? sender, RoutedEventArgs e)
@@ -107,7 +107,7 @@ public partial class SkillsPage : UserControl
         await PerformAsync(
             action: () => _services.Backend.DeleteSkillAsync(skill.Id),
             successMessage: PageStatus.ForSkillDelete,
-            errorPrefix: Localizer.T("删除失败："));
+            errorPrefix: L.T("删除失败："));
     }
 
     private async void Toggle_Checked(object? sender, RoutedEventArgs e)
@@ -117,7 +117,7 @@ public partial class SkillsPage : UserControl
         await PerformAsync(
             action: () => _services.Backend.SetSkillEnabledAsync(skill.Id, nextValue),
             successMessage: isEnabled => PageStatus.ForSkillEnabled(isEnabled, nextValue),
-            errorPrefix: Localizer.T("更新失败："));
+            errorPrefix: L.T("更新失败："));
     }
 
     /// <summary>Up / Down from the context menu share one body: update state with the new order,
@@ -133,7 +133,7 @@ public partial class SkillsPage : UserControl
         }
         catch (Exception ex)
         {
-            Toast(PageErrors.Describe(ex, Localizer.T("保存失败：")), isError: true);
+            Toast(PageErrors.Describe(ex, L.T("保存失败：")), isError: true);
             await ReloadAsync();
         }
     }
@@ -213,20 +213,20 @@ public partial class SkillsPage : UserControl
 
         if (!_state.CustomSkills.Any(it => it.Id == source.Id))
         {
-            menu.Items.Add(ActionMenus.Item(Localizer.T("查看"), "\uE890", () => CatalogButton_Click(row, new RoutedEventArgs()), false, true));
+            menu.Items.Add(ActionMenus.Item(L.T("查看"), "\uE890", () => CatalogButton_Click(row, new RoutedEventArgs()), false, true));
         }
         else
         {
-            menu.Items.Add(ActionMenus.Item(Localizer.T("编辑"), "\uE70F", () => Edit_Click(row, new RoutedEventArgs()), false, true));
-            menu.Items.Add(ActionMenus.Item(skillRow.IsSkillEnabled ? Localizer.T("停用") : Localizer.T("启用"), skillRow.IsSkillEnabled ? "\uE769" : "\uE73E", async () =>
+            menu.Items.Add(ActionMenus.Item(L.T("编辑"), "\uE70F", () => Edit_Click(row, new RoutedEventArgs()), false, true));
+            menu.Items.Add(ActionMenus.Item(skillRow.IsSkillEnabled ? L.T("停用") : L.T("启用"), skillRow.IsSkillEnabled ? "\uE769" : "\uE73E", async () =>
                 await PerformAsync(
                     action: () => _services.Backend.SetSkillEnabledAsync(source.Id, !skillRow.IsSkillEnabled),
                     successMessage: isEnabled => PageStatus.ForSkillEnabled(isEnabled, !skillRow.IsSkillEnabled),
-                    errorPrefix: Localizer.T("更新失败：")), false, true));
+                    errorPrefix: L.T("更新失败：")), false, true));
             var customIndex = _state.CustomSkills.ToList().FindIndex(it => it.Id == source.Id);
-            menu.Items.Add(ActionMenus.Item(Localizer.T("上移"), "\uE74A", () => _ = MoveAsync(customIndex, up: true), false, _state.CanMoveUp(customIndex)));
-            menu.Items.Add(ActionMenus.Item(Localizer.T("下移"), "\uE74B", () => _ = MoveAsync(customIndex, up: false), false, _state.CanMoveDown(customIndex)));
-            menu.Items.Add(ActionMenus.Item(Localizer.T("删除"), "\uE74D", () => Delete_Click(row, new RoutedEventArgs()), true, true));
+            menu.Items.Add(ActionMenus.Item(L.T("上移"), "\uE74A", () => _ = MoveAsync(customIndex, up: true), false, _state.CanMoveUp(customIndex)));
+            menu.Items.Add(ActionMenus.Item(L.T("下移"), "\uE74B", () => _ = MoveAsync(customIndex, up: false), false, _state.CanMoveDown(customIndex)));
+            menu.Items.Add(ActionMenus.Item(L.T("删除"), "\uE74D", () => Delete_Click(row, new RoutedEventArgs()), true, true));
         }
 
         ActionMenus.Open(menu);

@@ -102,7 +102,8 @@ public sealed record QuotaSnapshot(string Tier, QuotaWindow Daily, QuotaWindow W
         return new LoginChannels(
             Apple: lc.TryGetProperty("apple", out JsonElement a) && a.ValueKind == JsonValueKind.True,
             Email: ReadString(lc, "email"),
-            Phone: ReadString(lc, "phone")
+            Phone: ReadString(lc, "phone"),
+            Google: lc.TryGetProperty("google", out JsonElement g) && g.ValueKind == JsonValueKind.True
         );
     }
 

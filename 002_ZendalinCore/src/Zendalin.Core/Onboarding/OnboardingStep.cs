@@ -8,4 +8,5 @@ public enum OnboardingStep
     Translate,
     Write,
     Reply,
+    Done,
 }

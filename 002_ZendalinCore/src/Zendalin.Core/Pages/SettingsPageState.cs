@@ -293,6 +293,11 @@ public sealed record SettingsPageState(PreferenceSnapshot Preferences)
     /// <summary>下拉菜单第一项。</summary>
     public static string MicrophoneAutomaticTitle => T("自动");
 
+    /// <summary>麦克风按钮上的字：选了设备就是设备名，否则「自动 · 系统默认设备」。</summary>
+    public static string MicrophoneButtonTitle(string? id, string? defaultName) =>
+        !string.IsNullOrWhiteSpace(id) ? id! :
+        string.IsNullOrWhiteSpace(defaultName) ? MicrophoneAutomaticTitle : $"{MicrophoneAutomaticTitle} · {defaultName}";
+
     /// <summary>那一行的标题。</summary>
     public static string AppearanceRowTitle => T("外观");
     public static string AppearanceRowSubtitle => T("浅色、深色或跟随系统");

@@ -36,6 +36,10 @@ public static class FeatureGate
         ClipboardSync,
         AccountDeletion,
         FeedbackForm,
+        LiveCaptions,
+        OfflineDictation,
+        VoiceFocus,
+        T1PlusContext,
     }
 
     /// <summary>功能状态。<see cref="On"/> 用户侧显示正常入口；<see cref="Locked"/> 显示入口但点了弹 Pro；<see cref="Off"/> 干净地藏起来。</summary>
@@ -61,6 +65,10 @@ public static class FeatureGate
         Feature.ClipboardSync => "clipboardSync",
         Feature.AccountDeletion => "accountDeletion",
         Feature.FeedbackForm => "feedbackForm",
+        Feature.LiveCaptions => "liveCaptions",
+        Feature.OfflineDictation => "offlineDictation",
+        Feature.VoiceFocus => "voiceFocus",
+        Feature.T1PlusContext => "t1PlusContext",
         _ => throw new ArgumentOutOfRangeException(nameof(feature), feature, null),
     };
 
@@ -86,6 +94,10 @@ public static class FeatureGate
             Feature.ClipboardSync,
             Feature.AccountDeletion,
             Feature.FeedbackForm,
+            Feature.LiveCaptions,
+            Feature.OfflineDictation,
+            Feature.VoiceFocus,
+            Feature.T1PlusContext,
         ];
 
     public static string DefaultMode(Feature feature) => feature switch

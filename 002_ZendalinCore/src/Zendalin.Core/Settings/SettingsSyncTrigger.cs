@@ -9,4 +9,5 @@ public enum SettingsSyncTrigger
     RemoteChanged,
     Used,
     Retry,
+    Manual,
 }

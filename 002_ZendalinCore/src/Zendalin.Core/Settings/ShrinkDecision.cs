@@ -4,4 +4,5 @@ public enum ShrinkDecision
 {
     Defer,
     Decline,
+    Apply,
 }

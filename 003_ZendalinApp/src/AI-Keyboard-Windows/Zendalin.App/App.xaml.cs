@@ -28,6 +28,7 @@ using Zendalin.Core.UserData;
 using Zendalin.Core.Voice;
 using Zendalin.Platform;
 using WinForms = System.Windows.Forms;
+using ClipboardSupport;
 
 namespace Zendalin.App;
 
@@ -39,9 +40,10 @@ public partial class App : System.Windows.Application
 
     internal static readonly StartupTrace startupTrace = new StartupTrace(null);
     internal static readonly long processStartMs = MeasureProcessStartMs();
+    internal static long ProcessToManagedMs => processStartMs;
     private static readonly CrashLog crashLog = new CrashLog(
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Zendalin", "crash.log"),
-        AppBuildInfo.Display);
+        VersionInfo.Display);
 
     private System.Threading.Mutex? _instanceLock;
     private System.Threading.EventWaitHandle? _activateSignal;
@@ -49,6 +51,7 @@ public partial class App : System.Windows.Application
     private System.Threading.EventWaitHandle? _quitSignal;
     private System.Threading.RegisteredWaitHandle? _quitWait;
     private bool _showMainOnReady;
+    internal bool BackgroundLaunch { get; private set; }
     private bool _ownsInstance;
     private DispatcherTimer? _updateCheckTimer;
 
@@ -131,7 +134,8 @@ public partial class App : System.Windows.Application
             return;
         }
 
-        _showMainOnReady = launch.Kind == LaunchKind.Autostart;
+        BackgroundLaunch = launch.Kind == LaunchKind.Background;
+        _showMainOnReady = BackgroundLaunch;
         _ownsInstance = true;
         DispatcherUnhandledException += OnUnhandledException;
         startupTrace.Mark("单实例");
@@ -143,7 +147,7 @@ public partial class App : System.Windows.Application
 
         AppServices.Shared.RestartQuotaLoop();
         AppServices.Shared.SettingShrinkConfirmer = ConfirmSettingShrinkAsync;
-        AppServices.Shared.UserDataSync.Request(UserDataSyncTrigger.Launch);
+        AppServices.Shared.UserDataSync.Request(UserDataSyncTrigger.Startup);
         AppServices.Shared.RemoteConfig.RefreshAsync(true);
         AppServices.Shared.CardFonts.SyncIfDueAsync(default);
         AttachSessions();
@@ -172,7 +176,7 @@ public partial class App : System.Windows.Application
         try
         {
             SelfInstaller installer = AppServices.Shared.Installer;
-            installer.RefreshRegistration(AppBuildInfo.Semantic, AppBuildInfo.Build);
+            installer.RefreshRegistration(VersionInfo.Semantic, VersionInfo.Build);
             installer.MigrateStartupCommand();
             SelfInstaller.CleanUpAfterUpdate();
         }
@@ -214,13 +218,13 @@ public partial class App : System.Windows.Application
                 SelfInstaller.LocalAppData,
                 services.IsInstallDeclined(),
                 SelfInstaller.InstalledVersion(),
-                AppBuildInfo.Semantic,
-                AppBuildInfo.Build));
+                VersionInfo.Semantic,
+                VersionInfo.Build));
             switch (action)
             {
-                case InstallAction.Proceed:
+                case InstallAction.RunNormally:
                     return true;
-                case InstallAction.LaunchInstalled:
+                case InstallAction.LaunchInstalledCopy:
                     return !services.Installer.Launch(SelfInstaller.InstalledExe, Array.Empty<string>());
                 default:
                     InstallWindow window = new InstallWindow(action);
@@ -248,9 +252,9 @@ public partial class App : System.Windows.Application
 
         MessageBox.Show(
             applied
-                ? Localizer.T("更新已经装好，但新版本没能自动启动。请从开始菜单重新打开 Zendalin。")
-                : Localizer.T("更新没能装上：{0}\n\n已为你打开原来的版本。你也可以到官网下载最新版手动安装。", installer.LastError ?? Localizer.T("未知原因")),
-            Localizer.T("Zendalin 更新"),
+                ? L.T("更新已经装好，但新版本没能自动启动。请从开始菜单重新打开 Zendalin。")
+                : L.T("更新没能装上：{0}\n\n已为你打开原来的版本。你也可以到官网下载最新版手动安装。", installer.LastError ?? L.T("未知原因")),
+            L.T("Zendalin 更新"),
             MessageBoxButton.OK,
             applied ? MessageBoxImage.Information : MessageBoxImage.Warning);
     }
@@ -270,9 +274,9 @@ public partial class App : System.Windows.Application
     {
         try
         {
-            Localizer.Apply(
+            L.Apply(
                 AppLanguages.FromTag(new JsonFilePreferenceStore(null).Load().String("zendalin.windows.uiLanguage", null)),
-                Localizer.SystemTags());
+                L.SystemTags());
         }
         catch (Exception) { }
     }
@@ -281,8 +285,8 @@ public partial class App : System.Windows.Application
     {
         ApplySavedLanguage();
         if (MessageBox.Show(
-                Localizer.T("确定要卸载 Zendalin 吗？"),
-                Localizer.T("卸载 Zendalin"),
+                L.T("确定要卸载 Zendalin 吗？"),
+                L.T("卸载 Zendalin"),
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Question) != MessageBoxResult.Yes)
         {
@@ -290,8 +294,8 @@ public partial class App : System.Windows.Application
         }
 
         bool deleteData = MessageBox.Show(
-            Localizer.T("要同时删除这台电脑上的 Zendalin 数据吗？\n（登录状态、历史记录与录音、设置。云端的账号数据不受影响。）"),
-            Localizer.T("卸载 Zendalin"),
+            L.T("要同时删除这台电脑上的 Zendalin 数据吗？\n（登录状态、历史记录与录音、设置。云端的账号数据不受影响。）"),
+            L.T("卸载 Zendalin"),
             MessageBoxButton.YesNo,
             MessageBoxImage.Question,
             MessageBoxResult.No) == MessageBoxResult.Yes;
@@ -299,8 +303,8 @@ public partial class App : System.Windows.Application
         installer.Uninstall(deleteData);
         installer.ScheduleSelfDelete();
         MessageBox.Show(
-            Localizer.T("Zendalin 已卸载。"),
-            Localizer.T("卸载 Zendalin"),
+            L.T("Zendalin 已卸载。"),
+            L.T("卸载 Zendalin"),
             MessageBoxButton.OK,
             MessageBoxImage.Information);
     }
@@ -308,6 +312,12 @@ public partial class App : System.Windows.Application
     internal void QuitForUpdate()
     {
         ExitApplication();
+    }
+
+    internal void ShowUpdateAvailable(string version, IReadOnlyList<string> notes)
+    {
+        _mainWindow?.ShowUpdateBanner(version);
+        ShowUpdateDialog(version, notes);
     }
 
     internal void ShowUpdateDialog(string version, IReadOnlyList<string> notes)
@@ -485,7 +495,7 @@ public partial class App : System.Windows.Application
     private static PreferenceSnapshot SaveCapsuleBuildStamp()
     {
         return AppServices.Shared.Preferences.Update(snapshot =>
-            snapshot.With("zendalin.windows.update.capsuleFromBuild", AppBuildInfo.Build ?? AppBuildInfo.VersionOnly));
+            snapshot.With("zendalin.windows.update.capsuleFromBuild", VersionInfo.Build ?? VersionInfo.VersionOnly));
     }
 
     private void ShowUpdatedNoticeIfAny()
@@ -500,8 +510,8 @@ public partial class App : System.Windows.Application
         preferences.Update(snapshot => snapshot.Without("zendalin.windows.update.capsuleFromBuild"));
         string? updatedVersion = UpdateCapsuleNotice.UpdatedVersionOnLaunch(
             fromBuild,
-            AppBuildInfo.Build ?? AppBuildInfo.VersionOnly,
-            AppBuildInfo.VersionOnly);
+            VersionInfo.Build ?? VersionInfo.VersionOnly,
+            VersionInfo.VersionOnly);
         if (updatedVersion is null)
         {
             return;
@@ -519,7 +529,7 @@ public partial class App : System.Windows.Application
         }
         _cardReminderDeferUntil ??= DateTimeOffset.UtcNow + AnnouncementCenter.StartupDelay;
         MaybeShowAnnouncementPopupAsync();
-        AppServices.Shared.UserDataSync.Request(UserDataSyncTrigger.Foreground);
+        AppServices.Shared.UserDataSync.Request(UserDataSyncTrigger.Activated);
         AppServices.Shared.RemoteConfig.RefreshAsync(true);
     }
 
@@ -544,7 +554,7 @@ public partial class App : System.Windows.Application
             }
             if (MessageBox.Show(main, question.Message, question.Title, MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             {
-                return ShrinkDecision.Keep;
+                return ShrinkDecision.Decline;
             }
             return ShrinkDecision.Apply;
         }).Task;
@@ -587,10 +597,10 @@ public partial class App : System.Windows.Application
             }
 
             bool onboarded = services.Preferences.Load().Bool("zendalin.windows.onboardingCompleted", false);
-            Announcement? popup = announcements.TakePopup(AppBuildInfo.Semantic, onboarded, !onboarded || IsBusyForAnnouncement());
+            Announcement? popup = announcements.TakePopup(VersionInfo.Semantic, onboarded, !onboarded || IsBusyForAnnouncement());
             if (popup is not null)
             {
-                ShowAnnouncementDialog(popup, AnnouncementPlacement.Popup);
+                ShowAnnouncementDialog(popup, AnnouncementPlacement.App);
             }
         }
         catch (Exception) { }
@@ -647,7 +657,7 @@ public partial class App : System.Windows.Application
         {
             AnnouncementCenter announcements = AppServices.Shared.Announcements;
             announcements.Record(
-                new AnnouncementCardState(announcement, AnnouncementPlacement.Inbox, 0).Event(AnnouncementEventType.Opened, DateTimeOffset.UtcNow),
+                new AnnouncementCardState(announcement, AnnouncementPlacement.Inbox, 0).Event(AnnouncementEventType.Open, DateTimeOffset.UtcNow),
                 announcement);
             if (!announcements.ImagesReady(announcement))
             {
@@ -658,7 +668,7 @@ public partial class App : System.Windows.Application
         catch (Exception) { }
     }
 
-    internal async void ShowAnnouncementWhenReady(Announcement announcement)
+    internal async void OpenAnnouncementUpdateIfPossible(Announcement announcement)
     {
         try
         {
@@ -667,7 +677,7 @@ public partial class App : System.Windows.Application
             {
                 await announcements.EnsureImagesAsync(announcement, default).ConfigureAwait(true);
             }
-            ShowAnnouncementDialog(announcement, AnnouncementPlacement.Popup);
+            ShowAnnouncementDialog(announcement, AnnouncementPlacement.App);
         }
         catch (Exception) { }
     }
@@ -687,7 +697,7 @@ public partial class App : System.Windows.Application
         {
             switch (link.Kind)
             {
-                case AnnouncementLinkKind.Url:
+                case AnnouncementLinkKind.External:
                     if (link.Url is { } url)
                     {
                         Process.Start(new ProcessStartInfo { FileName = url.AbsoluteUri, UseShellExecute = true });
@@ -695,7 +705,7 @@ public partial class App : System.Windows.Application
                     }
                     break;
                 case AnnouncementLinkKind.Upgrade:
-                    UpgradeReason reason = link.ProFeatureReason ? UpgradeReason.ProFeature : UpgradeReason.Generic;
+                    UpgradeReason reason = link.ProFeatureReason ? UpgradeReason.ProFeature : UpgradeReason.General;
                     MainWindow? owner = _mainWindow;
                     UpgradeDialog upgrade = UpgradeDialog.For(null, owner is { IsVisible: true } ? owner : null, reason);
                     upgrade.ShowDialog();
@@ -712,7 +722,7 @@ public partial class App : System.Windows.Application
                         return;
                     }
                     ShowMainWindow();
-                    _mainWindow?.SelectPage(ShellItem.Announcements);
+                    _mainWindow?.SelectPage(ShellItem.Notifications);
                     return;
             }
 
@@ -740,7 +750,7 @@ public partial class App : System.Windows.Application
         {
             AppServices services = AppServices.Shared;
             IReadOnlyList<ChangelogEntry> changelog = await services.Backend.GetChangelogAsync(default).ConfigureAwait(true);
-            UpdateAvailability? update = UpdateCheck.Evaluate(changelog, AppBuildInfo.Display, AppBuildInfo.Build);
+            UpdateAvailability? update = UpdateCheck.Evaluate(changelog, VersionInfo.Display, VersionInfo.Build);
             if (update is not null && update.HasUpdate && update.LatestVersion is { } version)
             {
                 services.PendingUpdate = update;
@@ -758,7 +768,7 @@ public partial class App : System.Windows.Application
         catch (Exception ex)
         {
             MessageBox.Show(
-                PageErrors.Describe(ex, Localizer.T("检查失败：")),
+                PageErrors.Describe(ex, L.T("检查失败：")),
                 TrayMenu.CheckForUpdatesTitle,
                 MessageBoxButton.OK,
                 MessageBoxImage.Warning);
@@ -797,7 +807,7 @@ public partial class App : System.Windows.Application
 
             services.SaveLastUpdateCheck(now);
             IReadOnlyList<ChangelogEntry> changelog = await services.Backend.GetChangelogAsync(default).ConfigureAwait(true);
-            UpdateAvailability? update = UpdateCheck.Evaluate(changelog, AppBuildInfo.Display, AppBuildInfo.Build);
+            UpdateAvailability? update = UpdateCheck.Evaluate(changelog, VersionInfo.Display, VersionInfo.Build);
             if (!UpdateAutoCheck.ShowsBanner(UpdateAutoCheck.For(update)))
             {
                 return;
@@ -895,7 +905,7 @@ public partial class App : System.Windows.Application
     {
         try
         {
-            AppServices.Shared.UserDataSync.Request(UserDataSyncTrigger.Use);
+            AppServices.Shared.UserDataSync.Request(UserDataSyncTrigger.Used);
             _ = AppServices.Shared.RemoteConfig.OnUseAsync();
         }
         catch (Exception) { }
@@ -1000,7 +1010,7 @@ public partial class App : System.Windows.Application
         {
             return;
         }
-        if (FeatureGate.StateOf(action, AppServices.Shared.Entitlements.Current) != FeatureGate.State.Allowed)
+        if (FeatureGate.StateOf(action, AppServices.Shared.Entitlements.Current) != FeatureGate.State.On)
         {
             return;
         }
@@ -1015,7 +1025,7 @@ public partial class App : System.Windows.Application
     {
         AppServices services = AppServices.Shared;
         bool lastDictateWasChord = services.Hotkeys.LastDictateTriggerWasChord;
-        if (!lastDictateWasChord || services.DictateGesture() != DictateGesture.Primary)
+        if (!lastDictateWasChord || services.DictateGesture() != DictateGesture.CtrlWin)
         {
             return;
         }
@@ -1035,7 +1045,7 @@ public partial class App : System.Windows.Application
                     return;
                 }
 
-                services.SetDictateGesture(DictateGesture.Alternate);
+                services.SetDictateGesture(DictateGesture.DoubleTapCtrl);
                 Dispatcher.InvokeAsync(() =>
                     _hudWindow?.ApplyStatus(OverlayStatus.Hint(DictateGestureAutoSwitch.SwitchedMessage)));
             }
@@ -1050,11 +1060,11 @@ public partial class App : System.Windows.Application
 
     private bool EnsureFeatureAllowed(FeatureGate.State state)
     {
-        if (state == FeatureGate.State.Allowed)
+        if (state == FeatureGate.State.On)
         {
             return true;
         }
-        if (state == FeatureGate.State.NeedsUpgrade)
+        if (state == FeatureGate.State.Locked)
         {
             ShowUpgradeDialog();
         }
@@ -1063,7 +1073,7 @@ public partial class App : System.Windows.Application
 
     private void OnFeatureBlocked(HotkeyAction action, FeatureGate.State state)
     {
-        if (state != FeatureGate.State.NeedsUpgrade)
+        if (state != FeatureGate.State.Locked)
         {
             return;
         }
@@ -1115,7 +1125,7 @@ public partial class App : System.Windows.Application
         VoiceDialogWindow? existing = _voiceDialogWindow;
         if (existing is null || existing.FailedToStart)
         {
-            if (!EnsureFeatureAllowed(FeatureGate.StateOf(FeatureGate.Feature.VoiceDialog, AppServices.Shared.Entitlements.Current)))
+            if (!EnsureFeatureAllowed(FeatureGate.StateOf(FeatureGate.Feature.VoiceAgent, AppServices.Shared.Entitlements.Current)))
             {
                 return;
             }
@@ -1274,7 +1284,7 @@ public partial class App : System.Windows.Application
     public void OnSignedOut()
     {
         AppServices.Shared.ContextCache.Reset();
-        AppServices.Shared.ApplyKnowledge(Array.Empty<string>());
+        AppServices.Shared.CacheDictionary(Array.Empty<string>());
         AppServices.Shared.ApplyKnowledge(Array.Empty<KnowledgeItem>());
         _voiceDialogWindow?.Close();
         AppServices.Shared.Announcements.Reset();
@@ -1325,7 +1335,7 @@ public partial class App : System.Windows.Application
         {
             entries = TrayMenu.Items(
                 AppServices.Shared.Bindings(),
-                AppBuildInfo.Marketing,
+                VersionInfo.Marketing,
                 AppServices.Shared.DictateGestureTitle(),
                 AppServices.Shared.Entitlements.Current);
         }
@@ -1333,7 +1343,7 @@ public partial class App : System.Windows.Application
         {
             entries =
             [
-                new TrayMenuItem(TrayCommand.Open, TrayMenu.OpenTitle, ""),
+                new TrayMenuItem(TrayCommand.OpenMainWindow, TrayMenu.OpenTitle, ""),
                 TrayMenuItem.Separator,
                 new TrayMenuItem(TrayCommand.Quit, TrayMenu.QuitTitle, ""),
             ];
@@ -1353,12 +1363,12 @@ public partial class App : System.Windows.Application
                     ShortcutKeyDisplayString = entry.Trailing,
                     ShowShortcutKeys = entry.Trailing.Length > 0,
                 };
-                if (command == TrayCommand.Souls)
+                if (command == TrayCommand.SelectSoul)
                 {
                     BuildSoulsMenu(item);
                     item.DropDownOpening += async (_, _) => await LoadSoulsMenuAsync(item);
                 }
-                else if (command == TrayCommand.Microphone)
+                else if (command == TrayCommand.SelectMicrophone)
                 {
                     BuildMicrophoneMenu(item);
                     item.DropDownOpening += (_, _) => BuildMicrophoneMenu(item);
@@ -1382,7 +1392,7 @@ public partial class App : System.Windows.Application
         menuItem.DropDownItems.Clear();
         if (AppServices.Shared.Tokens.Get() is null)
         {
-            WinForms.ToolStripMenuItem signIn = new WinForms.ToolStripMenuItem(Localizer.T("登录"));
+            WinForms.ToolStripMenuItem signIn = new WinForms.ToolStripMenuItem(L.T("登录"));
             signIn.Click += OnSignInMenuClicked;
             menuItem.DropDownItems.Add(signIn);
             return;
@@ -1545,7 +1555,7 @@ public partial class App : System.Windows.Application
                 _soulsState = previousState with
                 {
                     IsLoading = false,
-                    SyncError = PageErrors.Describe(ex, Localizer.T("切换失败：")),
+                    SyncError = PageErrors.Describe(ex, L.T("切换失败：")),
                 };
                 services.Preferences.Update(snapshot => snapshot
                     .With("zendalin.windows.cache.activeSoulId", previousCache.Id)
@@ -1577,16 +1587,16 @@ public partial class App : System.Windows.Application
         AppServices services = AppServices.Shared;
         switch (command)
         {
-            case TrayCommand.Open:
+            case TrayCommand.OpenMainWindow:
                 ShowMainWindow();
                 return;
-            case TrayCommand.Settings:
+            case TrayCommand.OpenSettings:
                 ShowMainWindow();
                 _mainWindow?.SelectPage(ShellItem.Settings);
                 return;
-            case TrayCommand.Context:
+            case TrayCommand.AddDictionaryWord:
                 ShowMainWindow();
-                _mainWindow?.ShowContextDefault();
+                _mainWindow?.AddDictionaryWord();
                 return;
             case TrayCommand.VoiceDialog:
                 OpenVoiceDialog();
@@ -1595,19 +1605,19 @@ public partial class App : System.Windows.Application
                 CloseVoiceDialog();
                 services.Dictation.OnHotkey();
                 return;
-            case TrayCommand.AskVoice:
-                if (FeatureGate.StateOf(HotkeyAction.AskVoice, services.Entitlements.Current) == FeatureGate.State.Allowed)
+            case TrayCommand.Ask:
+                if (FeatureGate.StateOf(HotkeyAction.Ask, services.Entitlements.Current) == FeatureGate.State.On)
                 {
                     CloseVoiceDialog();
                 }
-                services.Ask.OnHotkey(HotkeyAction.AskVoice);
+                services.Ask.OnHotkey(HotkeyAction.Ask);
                 return;
-            case TrayCommand.AskImage:
-                if (FeatureGate.StateOf(HotkeyAction.AskImage, services.Entitlements.Current) == FeatureGate.State.Allowed)
+            case TrayCommand.Translate:
+                if (FeatureGate.StateOf(HotkeyAction.Translate, services.Entitlements.Current) == FeatureGate.State.On)
                 {
                     CloseVoiceDialog();
                 }
-                services.Ask.OnHotkey(HotkeyAction.AskImage);
+                services.Ask.OnHotkey(HotkeyAction.Translate);
                 return;
             case TrayCommand.CheckForUpdates:
                 CheckForUpdatesManuallyAsync();
@@ -1731,7 +1741,7 @@ public partial class App : System.Windows.Application
             }
             MessageBox.Show(
                 $"{e.Exception.GetType().Name}: {e.Exception.Message}\n\n{stack}",
-                Localizer.T("Zendalin 出错了（请把这个框截图发回来）"),
+                L.T("Zendalin 出错了（请把这个框截图发回来）"),
                 MessageBoxButton.OK,
                 MessageBoxImage.Error);
         }
@@ -1795,10 +1805,10 @@ public partial class App : System.Windows.Application
 
     private void OnLoggedIn()
     {
-        AppServices.Shared.Clipboard.ResetForAccountSwitch();
+        AppServices.Shared.Clipboard.ResetSyncState();
         AppServices.Shared.HistorySync.ResetForAccountSwitch(DateTimeOffset.UtcNow);
         AppServices.Shared.RestartQuotaLoop();
-        AppServices.Shared.UserDataSync.Request(UserDataSyncTrigger.SignIn);
+        AppServices.Shared.UserDataSync.Request(UserDataSyncTrigger.SignedIn);
         Dispatcher.BeginInvoke(new Action(ShowMenusOrWelcome));
     }
 

@@ -57,10 +57,10 @@ public partial class FeedbackDialog : Window
             CopyDiagnosticsButton.Visibility = Visibility.Collapsed;
             DetachRecordButton.Visibility = Visibility.Collapsed;
         }
-        GeneralKindRadio.Content = FeedbackKinds.Title(FeedbackKind.General);
+        GeneralKindRadio.Content = FeedbackKinds.Title(FeedbackKind.Other);
         BugKindRadio.Content = FeedbackKinds.Title(FeedbackKind.Bug);
-        SuggestionKindRadio.Content = FeedbackKinds.Title(FeedbackKind.Suggestion);
-        GeneralKindRadio.IsChecked = true;
+        SuggestionKindRadio.Content = FeedbackKinds.Title(FeedbackKind.Idea);
+        BugKindRadio.IsChecked = true;
         _diagnostics = BuildDiagnostics();
         RefreshDiagnostics();
         RenderRecord();
@@ -73,8 +73,8 @@ public partial class FeedbackDialog : Window
 
     void OnKindChanged(object sender, RoutedEventArgs e)
     {
-        _draft.Kind = ReferenceEquals(sender, BugKindRadio) ? FeedbackKind.Bug : ReferenceEquals(sender, SuggestionKindRadio) ? FeedbackKind.Suggestion : FeedbackKind.General;
-        if (_draft.Kind != FeedbackKind.General && _draft.Record != null)
+        _draft.Kind = ReferenceEquals(sender, BugKindRadio) ? FeedbackKind.Bug : ReferenceEquals(sender, SuggestionKindRadio) ? FeedbackKind.Idea : FeedbackKind.Other;
+        if (_draft.Kind != FeedbackKind.Bug && _draft.Record != null)
         {
             ClearReference();
         }
@@ -99,7 +99,7 @@ public partial class FeedbackDialog : Window
         AddImageButton.Visibility = _draft.CanAddImage ? Visibility.Visible : Visibility.Collapsed;
 
         RecordDetailsPanel.Visibility = reference == null ? Visibility.Collapsed : Visibility.Visible;
-        GeneralHintPanel.Visibility = reference == null && !_reportOnly && _draft.Kind == FeedbackKind.General
+        GeneralHintPanel.Visibility = reference == null && !_reportOnly && _draft.Kind == FeedbackKind.Bug
             ? Visibility.Visible
             : Visibility.Collapsed;
         RecordHintText.Visibility = reference == null ? Visibility.Collapsed : Visibility.Visible;
@@ -284,7 +284,7 @@ public partial class FeedbackDialog : Window
         _editing = false;
         _draft.Attach(record);
         IncludeAudioCheckBox.IsChecked = true;
-        GeneralKindRadio.IsChecked = true;
+        BugKindRadio.IsChecked = true;
         RenderRecord();
         RefreshState();
     }
@@ -694,7 +694,7 @@ public partial class FeedbackDialog : Window
         {
             return;
         }
-        if (result.Outcome == FeedbackSubmitOutcome.Accepted)
+        if (result.Outcome == FeedbackSubmitOutcome.Sent)
         {
             DialogResult = true;
             return;

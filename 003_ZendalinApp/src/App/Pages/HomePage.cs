@@ -9,8 +9,8 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
-using App.Imaging;
 using ClipboardSupport;
+using Converters;
 using Zendalin.Core;
 using Zendalin.Core.Announcements;
 using Zendalin.Core.I18n;
@@ -30,7 +30,6 @@ public partial class HomePage : UserControl
     private const double Proof = 40;
 
     private readonly AppServices services = AppServices.Shared;
-    private Announcement? promoBanner;
     private AnnouncementImage? promoBannerImage;
     private (string Path, BitmapImage Bitmap)? promoBannerImageSource;
     private bool promoBannerPressStarted;
@@ -70,8 +69,8 @@ public partial class HomePage : UserControl
                 : Visibility.Collapsed;
 
         StatsSyncingText.Text = HomePageState.QuotaSyncingText;
-        ContentToggle.CollapseWhenEmpty(StatsErrorText, true);
-        ContentToggle.CollapseWhenEmpty(QuotaErrorText, true);
+        BrushHelpers.ApplyTextTone(StatsErrorText, true);
+        BrushHelpers.ApplyTextTone(QuotaErrorText, true);
 
         VersionText.Text = $"Zendalin {VersionInfo.Marketing}";
         CheckUpdateButton.Content = HomePageState.CheckUpdateFooterTitle;
@@ -91,7 +90,7 @@ public partial class HomePage : UserControl
         Loaded += async (_, _) =>
         {
             ApplyShortcutTileSubtitle();
-            (Application.Current as App)?.EnsureQuotaFrames();
+            (Application.Current as App)?.DeferHudShow();
             RefreshPromoBanner();
             _ = RefreshBannerAsync();
             await LoadDataAsync();
@@ -111,11 +110,11 @@ public partial class HomePage : UserControl
 
     private void ApplyShortcutTileSubtitle()
     {
-        var primary = services.PrimaryHotkey();
+        var primary = services.CurrentDictateShortcut();
         var dictate = services.DictateGesture();
 
         IReadOnlyList<string> dictateCaps;
-        if (dictate == DictateGesture.Unbound)
+        if (dictate == DictateGesture.Disabled)
             dictateCaps = new[] { L.T("未绑定") };
         else if (dictate == DictateGesture.Custom && primary is not null)
             dictateCaps = primary.KeycapLabels;
@@ -129,18 +128,18 @@ public partial class HomePage : UserControl
         {
             new(L.T("听写"),
                 dictateCaps,
-                services.DictateHotkeyDisplayText())
+                services.DictateGestureTitle())
         };
-        foreach (var action in new[] { HotkeyAction.Translate, HotkeyAction.PolishSelection })
+        foreach (var action in new[] { HotkeyAction.Translate, HotkeyAction.Ask })
         {
             var state = FeatureGate.StateOf(action, services.Entitlements.Current);
-            if (state == FeatureGate.State.Hidden)
+            if (state == FeatureGate.State.Off)
                 continue;
             var title = action == HotkeyAction.Translate
                 ? L.T("翻译")
                 : L.T("说说");
             rows.Add(new HomeShortcutRow(
-                title + (state == FeatureGate.State.RequiresPro ? " · Pro" : ""),
+                title + (state == FeatureGate.State.Locked ? " · Pro" : ""),
                 bindings.Primary(action)?.KeycapLabels ?? new[] { L.T("未绑定") },
                 bindings.Primary(action)?.DisplayText ?? L.T("未绑定")));
         }
@@ -151,15 +150,11 @@ public partial class HomePage : UserControl
 
     private void WireAnnouncementCards()
     {
-        HomeCardActionButton.Click += (_, _) => OpenUpdateBannerLink(AnnouncementPlacement.HomeBanner);
-        HomeCardCloseButton.Click += (_, _) => DismissUpdateBanner(AnnouncementPlacement.HomeBanner);
-        HomeCardBorder.IsVisibleChanged += (_, _) => RecordPromoBannerShownIfVisible();
-
         AnnouncementLearnMoreButton.Content = AnnouncementHomeCard.LearnMoreTitle;
         AnnouncementCloseButton.ToolTip = AnnouncementHomeCard.CloseTooltip;
         AutomationProperties.SetName(AnnouncementCloseButton, AnnouncementHomeCard.CloseTooltip);
-        AnnouncementLearnMoreButton.Click += (_, _) => OpenUpdateBannerLink(AnnouncementPlacement.UpdateBanner);
-        AnnouncementCloseButton.Click += (_, _) => DismissUpdateBanner(AnnouncementPlacement.UpdateBanner);
+        AnnouncementLearnMoreButton.Click += (_, _) => OpenUpdateBannerLink();
+        AnnouncementCloseButton.Click += (_, _) => DismissUpdateBanner();
 
         AnnouncementCardBorder.MouseLeftButtonDown += (_, _) => promoBannerPressStarted = true;
         AnnouncementCardBorder.MouseLeave += (_, _) => promoBannerPressStarted = false;
@@ -168,7 +163,7 @@ public partial class HomePage : UserControl
             if (!promoBannerPressStarted)
                 return;
             promoBannerPressStarted = false;
-            OpenUpdateBannerLink(AnnouncementPlacement.UpdateBanner);
+            OpenUpdateBannerLink();
         };
         AnnouncementImageBorder.SizeChanged += (_, e) =>
         {
@@ -234,24 +229,7 @@ public partial class HomePage : UserControl
 
     private void RefreshPromoBanner()
     {
-        var banner = services.Announcements.HomeCard(AnnouncementPlacement.HomeBanner, null);
-        promoBanner = banner;
-        if (banner is not null)
-        {
-            var card = new AnnouncementHomeCard(banner);
-            HomeCardTitle.Text = card.Title;
-            HomeCardTitle.ToolTip = card.Title;
-            HomeCardActionButton.Content = card.BannerActionTitle;
-            HomeCardActionButton.Visibility = HomeCardActionButton.Content is not null
-                ? Visibility.Visible
-                : Visibility.Collapsed;
-        }
-        HomeCardBorder.Visibility = banner is null ? Visibility.Collapsed : Visibility.Visible;
-        RecordPromoBannerShownIfVisible();
-
-        var poster = services.Announcements.HomeCard(
-            AnnouncementPlacement.UpdateBanner,
-            banner?.Id);
+        var poster = services.Announcements.HomeCard();
         bannerCard = poster;
         AnnouncementCardBorder.Visibility = poster is null ? Visibility.Collapsed : Visibility.Visible;
         if (poster is null)
@@ -289,13 +267,6 @@ public partial class HomePage : UserControl
         RecordUpdateBannerShownIfVisible();
     }
 
-    private void RecordPromoBannerShownIfVisible()
-    {
-        var banner = promoBanner;
-        if (banner is not null && HomeCardBorder.IsVisible)
-            services.Announcements.RecordHomeCardShown(banner, AnnouncementPlacement.HomeBanner);
-    }
-
     private void ReserveUpdateBannerImageSpace()
     {
         var image = promoBannerImage;
@@ -308,45 +279,33 @@ public partial class HomePage : UserControl
     {
         var banner = bannerCard;
         if (banner is not null && AnnouncementCardBorder.IsVisible)
-            services.Announcements.RecordHomeCardShown(banner, AnnouncementPlacement.UpdateBanner);
+            services.Announcements.RecordHomeCardShown(banner);
     }
 
-    private void OpenUpdateBannerLink(AnnouncementPlacement placement = AnnouncementPlacement.UpdateBanner)
+    private void OpenUpdateBannerLink()
     {
-        var banner = placement == AnnouncementPlacement.HomeBanner
-            ? promoBanner
-            : bannerCard;
+        var banner = bannerCard;
         if (banner is null) return;
         try
         {
-            var link = services.Announcements.ClickHomeCard(banner, placement);
-            if (placement == AnnouncementPlacement.HomeBanner
-                && new AnnouncementHomeCard(banner).BannerLink is { IsSupported: true } bannerLink)
-            {
-                (Application.Current as App)?.OpenAnnouncementLink(bannerLink);
-            }
+            var link = services.Announcements.ClickHomeCard(banner);
+            if (link is not null)
+                App.OpenUrl(link);
             else
-            {
-                if (link is not null)
-                    App.OpenExternal(link);
-                else
-                    (Application.Current as App)?.OpenAnnouncementUpdateIfPossible(banner);
-            }
+                (Application.Current as App)?.OpenAnnouncementUpdateIfPossible(banner);
         }
         catch (Exception)
         {
         }
     }
 
-    private void DismissUpdateBanner(AnnouncementPlacement placement = AnnouncementPlacement.UpdateBanner)
+    private void DismissUpdateBanner()
     {
-        var banner = placement == AnnouncementPlacement.HomeBanner
-            ? promoBanner
-            : bannerCard;
+        var banner = bannerCard;
         if (banner is null) return;
         try
         {
-            services.Announcements.DismissHomeCard(banner, placement);
+            services.Announcements.DismissHomeCard(banner);
         }
         catch (Exception)
         {
@@ -416,7 +375,7 @@ public partial class HomePage : UserControl
             var incomingState = lastState with { };
             var incoming = services.Backend.GetStatsAsync();
             await incoming;
-            incomingState.Stats = incoming.Result;
+            incomingState = incomingState with { Stats = incoming.Result };
             SetState(incomingState);
         }
         catch (Exception ex)
@@ -438,8 +397,8 @@ public partial class HomePage : UserControl
             ? new Thickness(7, 0, 0, 0)
             : new Thickness(0, 0, 7, 0);
 
-        VisibilityConverter.ApplyCardState(state.StatsCard, StatsSyncingText, StatsErrorText, StatsCardPanel);
-        VisibilityConverter.ApplyCardState(state.QuotaCard, QuotaSyncingPlaceholder, QuotaErrorText, QuotaCardGrid);
+        VisibilityHelpers.SetHomeCardVisibility(state.StatsCard, StatsSyncingText, StatsErrorText, StatsCardPanel);
+        VisibilityHelpers.SetHomeCardVisibility(state.QuotaCard, QuotaSyncingPlaceholder, QuotaErrorText, QuotaCardGrid);
         StatsErrorText.Text = state.StatsError ?? "";
         QuotaErrorText.Text = state.QuotaError ?? "";
 
@@ -463,7 +422,7 @@ public partial class HomePage : UserControl
         QuotaUnlimitedPanel.Visibility = unlimited ? Visibility.Visible : Visibility.Collapsed;
         if (q is not null)
         {
-            QuotaHeaderNoteText.Text = HomePageState.QuotaHeaderNote(q);
+            QuotaHeaderNoteText.Text = HomePageState.QuotaUnlimitedText;
             QuotaDailyValue.Text = HomePageState.QuotaRowText(q.Daily, q.Unlimited);
             QuotaWeeklyValue.Text = HomePageState.QuotaRowText(q.Weekly, q.Unlimited);
             QuotaDailyBar.Visibility = state.ShowQuotaBars ? Visibility.Visible : Visibility.Collapsed;
@@ -499,7 +458,7 @@ public partial class HomePage : UserControl
             t.FontSize, Brushes.Black, dpi).WidthIncludingTrailingWhitespace;
 
     private void OnShortcutSettingsClick(object sender, RoutedEventArgs e)
-        => (Window.GetWindow(this) as MainWindow)?.SelectPage(ShellItem.Shortcuts);
+        => (Window.GetWindow(this) as MainWindow)?.SelectPage(ShellItem.Settings);
 
     private void OnInsightsClick(object sender, RoutedEventArgs e)
         => InsightsCardWindow.For(lastState.Stats, Window.GetWindow(this)).ShowDialog();

@@ -73,7 +73,7 @@ public partial class OnboardingWindow : Window
         {
             return;
         }
-        if (gate == FeatureGate.State.Hidden)
+        if (gate == FeatureGate.State.Off)
         {
             TryAdvance();
             return;
@@ -89,16 +89,17 @@ public partial class OnboardingWindow : Window
 
     private void OnDictationChanged(DictateSessionState state)
     {
-        if (state.Stage != DictateStage.Delivered)
+        if (state.Stage != DictateStage.Idle || state.Delivery is null)
         {
             return;
         }
-        AdvanceFromPractice(HotkeyAction.Dictation);
+        AdvanceFromPractice(HotkeyAction.Dictate);
     }
 
     private void OnAskChanged(AskSessionState state)
     {
-        if (state.Stage is not AskStage.Answered || state.Action is not { } action)
+        if (state.Stage is not AskStage.AwaitingChoice && (state.Stage is not AskStage.Idle || state.Delivery is null)
+            || state.Action is not { } action)
         {
             return;
         }
@@ -138,9 +139,9 @@ public partial class OnboardingWindow : Window
                 _practicePassed = true;
                 ShowFeedback(FeedbackText, config.Celebrate);
                 FeedbackText.Foreground = (Brush)FindResource("AccentBrush");
-                PrimaryButton.Content = Localizer.T("继续");
+                PrimaryButton.Content = L.T("继续");
                 break;
-            case PracticeOutcome.WrongHotkey:
+            case PracticeOutcome.WrongAction:
                 // Say what happened and how to redo, instead of failing silently.
                 ShowFeedback(FeedbackText, OnboardingFlow.CorrectiveHint(_practicePerformed!.Value, config));
                 FeedbackText.Foreground = (Brush)FindResource("MutedTextBrush");
@@ -172,7 +173,7 @@ public partial class OnboardingWindow : Window
 
         if (config is not null)
         {
-            if (gate == FeatureGate.State.Pro)
+            if (gate == FeatureGate.State.Locked)
             {
                 ApplyLockedPractice(config);
             }
@@ -185,22 +186,17 @@ public partial class OnboardingWindow : Window
 
         switch (_step)
         {
-            case OnboardingStep.FirstRunWelcome:
-                TitleText.Text = Localizer.T("欢迎使用 Zendalin");
-                GuideText.Text = Localizer.T("边想边说，自动整理成你会亲手打出来的样子。任意 App 里都能用。");
-                PrimaryButton.Content = Localizer.T("开始");
-                break;
-            case OnboardingStep.MicrophoneCheck:
-                TitleText.Text = Localizer.T("先确认麦克风能用");
-                GuideText.Text = Localizer.T("Zendalin 需要麦克风才能听写。Windows 的麦克风权限在系统设置里，无法由应用弹窗申请。");
+            case OnboardingStep.Welcome:
+                TitleText.Text = L.T("欢迎使用 Zendalin");
+                GuideText.Text = L.T("边想边说，自动整理成你会亲手打出来的样子。任意 App 里都能用。");
                 MicPanel.Visibility = Visibility.Visible;
                 RefreshMicrophoneCheck();
-                PrimaryButton.Content = Localizer.T("继续");
+                PrimaryButton.Content = L.T("开始");
                 break;
             case OnboardingStep.Done:
-                TitleText.Text = Localizer.T("可以开始了");
+                TitleText.Text = L.T("可以开始了");
                 GuideText.Text = HomePageState.OnboardingFinishGuideFor(AppServices.Shared.DictateGestureTitle());
-                PrimaryButton.Content = Localizer.T("开始使用");
+                PrimaryButton.Content = L.T("开始使用");
                 break;
         }
     }
@@ -211,7 +207,7 @@ public partial class OnboardingWindow : Window
         GuideText.Text = config.Guide;
         if (config.Sample is { } sample)
         {
-            ShowFeedback(SampleText, Localizer.Quoted(sample), SampleBorder);
+            ShowFeedback(SampleText, L.Quoted(sample), SampleBorder);
         }
         if (config.CopyMessage is { } copy)
         {
@@ -222,7 +218,7 @@ public partial class OnboardingWindow : Window
         _practicePassed = false;
         _practiceInitialText = config.InitialText;
         InputBox.Text = config.InitialText;
-        PrimaryButton.Content = Localizer.T("继续");
+        PrimaryButton.Content = L.T("继续");
         _ = Dispatcher.InvokeAsync(FocusInputBox);
     }
 
@@ -241,8 +237,8 @@ public partial class OnboardingWindow : Window
     {
         var count = _app.Capture.DeviceCount;
         MicStatusText.Text = count > 0
-            ? Localizer.T("检测到 {0} 个录音设备", count)
-            : Localizer.T("没检测到录音设备 —— 可能是权限没开，或者没插麦克风");
+            ? L.T("检测到 {0} 个录音设备", count)
+            : L.T("没检测到录音设备 —— 可能是权限没开，或者没插麦克风");
         OpenMicSettingsButton.Visibility = VisibilityHelpers.ToVisibility(count <= 0);
     }
 
@@ -254,7 +250,7 @@ public partial class OnboardingWindow : Window
 
     private void OnPrimaryClick(object sender, RoutedEventArgs e)
     {
-        if (_presentedGate == FeatureGate.State.Pro)
+        if (_presentedGate == FeatureGate.State.Locked)
         {
             ShowUpgrade();
             return;
@@ -267,7 +263,7 @@ public partial class OnboardingWindow : Window
     {
         try
         {
-            var window = UpgradeDialog.For(null, this, UpgradeReason.Generic);
+            var window = UpgradeDialog.For(null, this, UpgradeReason.General);
             window.ShowDialog();
             if (window.Purchased)
             {
@@ -304,7 +300,7 @@ public partial class OnboardingWindow : Window
             var updated = p.With(OnboardingCompletedKey, true);
             if (!p.Bool(OnboardingCompletedKey, false))
             {
-                updated = AnnouncementLocalStore.SeedWhatsNewSeenVersion(updated, global::App.CloudClipboard.AppBuildInfo.Semantic);
+                updated = AnnouncementLocalStore.SeedWhatsNewSeenVersion(updated, ClipboardSupport.VersionInfo.Semantic);
             }
             return updated;
         });
@@ -316,11 +312,11 @@ public partial class OnboardingWindow : Window
         try
         {
             Clipboard.SetText(CopyText.Text);
-            CopyButton.Content = Localizer.T("已复制");
+            CopyButton.Content = L.T("已复制");
         }
         catch (Exception)
         {
-            CopyButton.Content = Localizer.T("复制失败，请手动选中复制");
+            CopyButton.Content = L.T("复制失败，请手动选中复制");
         }
     }
 
@@ -335,7 +331,7 @@ public partial class OnboardingWindow : Window
         }
         catch (Exception)
         {
-            MicStatusText.Text = Localizer.T("打不开系统设置，请手动到「设置 → 隐私和安全性 → 麦克风」");
+            MicStatusText.Text = L.T("打不开系统设置，请手动到「设置 → 隐私和安全性 → 麦克风」");
         }
     }
 

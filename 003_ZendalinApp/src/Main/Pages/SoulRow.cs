@@ -38,11 +38,11 @@ public sealed class SoulRow
         _subtitle = SoulsPageState.Subtitle(soul);
         var resolved = Zendalin.Core.Pages.SoulGlyph.Resolve(soul);
         _glyphText = resolved.Text;
-        _glyphFont = global::App.Imaging.SoulFonts.Family(resolved);
-        _activeVisibility = global::App.Imaging.VisibilityConverter.A(state.IsActive(soul));
-        _editVisibility = global::App.Imaging.VisibilityConverter.A(SoulsPageState.ShowEditButton(soul));
-        _deleteVisibility = global::App.Imaging.VisibilityConverter.A(state.ShowDeleteButton(soul));
-        _reorderVisibility = global::App.Imaging.VisibilityConverter.A(state.ShowReorderButtons);
+        _glyphFont = Converters.FontHelpers.FontFor(resolved);
+        _activeVisibility = Converters.VisibilityHelpers.ToVisibility(state.IsActive(soul));
+        _editVisibility = Converters.VisibilityHelpers.ToVisibility(SoulsPageState.ShowEditButton(soul));
+        _deleteVisibility = Converters.VisibilityHelpers.ToVisibility(state.ShowDeleteButton(soul));
+        _reorderVisibility = Converters.VisibilityHelpers.ToVisibility(state.ShowReorderButtons);
         IReadOnlyList<Soul> section = isPresetSection ? state.Presets : state.CustomSouls;
         _canMoveUp = SoulReorder.CanMoveUp(section, index);
         _canMoveDown = SoulReorder.CanMoveDown(section, index);
@@ -69,6 +69,6 @@ public sealed class SoulRow
     {
         var rows = new System.Collections.Generic.List<SoulRow>();
         rows.AddRange(souls.Select((soul, index) => new SoulRow(soul, index, state, isPresetSection)));
-        return new ReadOnlyWrapper<SoulRow>(rows);
+        return [.. rows];
     }
 }

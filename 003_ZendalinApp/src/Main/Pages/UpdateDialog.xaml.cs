@@ -36,7 +36,7 @@ public partial class UpdateDialog : System.Windows.Window
         Title = UpdateDialogState.Title;
         this.latestVersion = latestVersion;
         this.notes = notes;
-        updateFlow = AppServices.Shared.D();
+        updateFlow = AppServices.Shared.CreateUpdateFlow();
         updateFlow.StateChanged += OnFlowStateChanged;
         Render(updateFlow.State);
     }
@@ -64,9 +64,9 @@ public partial class UpdateDialog : System.Windows.Window
         headlineText.Text = presentation.Headline;
         subheadlineText.Text = presentation.Subheadline;
         notesText.Text = presentation.NotesText;
-        progressPanel.Visibility = global::App.Imaging.VisibilityConverter.A(
+        progressPanel.Visibility = Converters.VisibilityHelpers.ToVisibility(
             presentation.ShowProgress || State.Stage == UpdateStage.Verifying || State.Stage == UpdateStage.Downloading);
-        progressBar.Visibility = global::App.Imaging.VisibilityConverter.A(
+        progressBar.Visibility = Converters.VisibilityHelpers.ToVisibility(
             presentation.ShowProgress || State.Stage == UpdateStage.Verifying);
         progressBar.IsIndeterminate = presentation.ProgressIsIndeterminate;
         progressBar.Value = presentation.ProgressPercent;
@@ -78,7 +78,7 @@ public partial class UpdateDialog : System.Windows.Window
         secondaryButton.Content = presentation.SecondaryButtonTitle;
         secondaryButton.IsEnabled = presentation.SecondaryEnabled;
         downloadPageButton.Content = UpdateDialogState.DownloadPageButtonTitle;
-        downloadPageButton.Visibility = global::App.Imaging.VisibilityConverter.A(presentation.ShowDownloadPageLink);
+        downloadPageButton.Visibility = Converters.VisibilityHelpers.ToVisibility(presentation.ShowDownloadPageLink);
     }
 
     private async void OnPrimaryClick(object Sender, RoutedEventArgs eventArgs)
@@ -91,10 +91,10 @@ public partial class UpdateDialog : System.Windows.Window
                 var success = await updateFlow.RunAsync(installCancellation.Token, null, false);
                 if (success)
                 {
-                    ((App)System.Windows.Application.Current).D();
+                    ((App)System.Windows.Application.Current).QuitForUpdate();
                 }
                 break;
-            case UpdatePrimaryAction.OpenGitHub:
+            case UpdatePrimaryAction.OpenDownloadPage:
                 OpenDownloadPage();
                 Close();
                 break;

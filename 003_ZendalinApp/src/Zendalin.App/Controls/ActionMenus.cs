@@ -53,7 +53,7 @@ public static class ActionMenus
     private static bool IsDangerousAction(MenuItem item)
     {
         var header = item.Header?.ToString() ?? "";
-        return header.Contains(Localizer.T("删除"), StringComparison.Ordinal) || header.Contains(Localizer.T("清空"), StringComparison.Ordinal);
+        return header.Contains(L.T("删除"), StringComparison.Ordinal) || header.Contains(L.T("清空"), StringComparison.Ordinal);
     }
 
     private static void MoveDangerousActionsToFooter(ItemCollection items)
@@ -97,47 +97,47 @@ public static class ActionMenus
 
     private static string IconFor(string header)
     {
-        if (header.Contains(Localizer.T("删除"), StringComparison.Ordinal) || header.Contains(Localizer.T("清空"), StringComparison.Ordinal))
+        if (header.Contains(L.T("删除"), StringComparison.Ordinal) || header.Contains(L.T("清空"), StringComparison.Ordinal))
         {
             return Delete;
         }
 
-        if (header.Contains(Localizer.T("编辑"), StringComparison.Ordinal) || header.Contains(Localizer.T("修改"), StringComparison.Ordinal))
+        if (header.Contains(L.T("编辑"), StringComparison.Ordinal) || header.Contains(L.T("修改"), StringComparison.Ordinal))
         {
             return Edit;
         }
 
-        if (header.Contains(Localizer.T("保存音频"), StringComparison.Ordinal))
+        if (header.Contains(L.T("保存音频"), StringComparison.Ordinal))
         {
             return "\uE74E"; // save
         }
 
-        if (header.Contains(Localizer.T("导出"), StringComparison.Ordinal))
+        if (header.Contains(L.T("导出"), StringComparison.Ordinal))
         {
             return "\uEDE1"; // export
         }
 
-        if (header.Contains(Localizer.T("复制"), StringComparison.Ordinal))
+        if (header.Contains(L.T("复制"), StringComparison.Ordinal))
         {
             return Copy;
         }
 
-        if (header.Contains(Localizer.T("重新抓取"), StringComparison.Ordinal))
+        if (header.Contains(L.T("重新抓取"), StringComparison.Ordinal))
         {
             return "\uE72C"; // refresh
         }
 
-        if (header.Contains(Localizer.T("网页"), StringComparison.Ordinal))
+        if (header.Contains(L.T("网页"), StringComparison.Ordinal))
         {
             return "\uE774"; // web
         }
 
-        if (header.Contains(Localizer.T("文件"), StringComparison.Ordinal))
+        if (header.Contains(L.T("文件"), StringComparison.Ordinal))
         {
             return "\uE8A5"; // file
         }
 
-        if (header.Contains(Localizer.T("笔记"), StringComparison.Ordinal))
+        if (header.Contains(L.T("笔记"), StringComparison.Ordinal))
         {
             return "\uE70B"; // note
         }

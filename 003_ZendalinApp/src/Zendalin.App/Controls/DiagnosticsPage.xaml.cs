@@ -21,7 +21,7 @@ public partial class DiagnosticsPage : UserControl
     {
         InitializeComponent();
         PageFrame.PageTitle = ShellState.Title(ShellItem.Diagnostics);
-        PageFrame.Subtitle = Localizer.T("跑完之后请点「复制全部结果」，把粘贴出来的文字发回来 —— 比截图信息量大得多。");
+        PageFrame.Subtitle = L.T("跑完之后请点「复制全部结果」，把粘贴出来的文字发回来 —— 比截图信息量大得多。");
         Loaded += OnLoaded;
     }
 
@@ -40,7 +40,7 @@ public partial class DiagnosticsPage : UserControl
         _busy = true;
         RunButton.IsEnabled = false;
         CopyButton.IsEnabled = false;
-        StatusText.Text = Localizer.T("正在跑…");
+        StatusText.Text = L.T("正在跑…");
         ResultsList.ItemsSource = null;
 
         try
@@ -78,12 +78,12 @@ public partial class DiagnosticsPage : UserControl
     {
         try
         {
-            Clipboard.SetText(DiagnosticReport.Build(_results, global::App.CloudClipboard.AppBuildInfo.Display, _finishedAt));
-            StatusText.Text = Localizer.T("已复制到剪贴板 —— 直接粘贴发回来就行。");
+            Clipboard.SetText(DiagnosticReport.Build(_results, ClipboardSupport.VersionInfo.Display, _finishedAt));
+            StatusText.Text = L.T("已复制到剪贴板 —— 直接粘贴发回来就行。");
         }
         catch (Exception ex)
         {
-            StatusText.Text = Localizer.T("复制失败（{0}），请改用截图：{1}", ex.GetType().Name, ex.Message);
+            StatusText.Text = L.T("复制失败（{0}），请改用截图：{1}", ex.GetType().Name, ex.Message);
         }
     }
 }

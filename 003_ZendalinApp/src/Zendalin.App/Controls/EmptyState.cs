@@ -36,6 +36,11 @@ public sealed class EmptyState : Control
         typeof(EmptyState),
         new PropertyMetadata(null));
 
+    static EmptyState()
+    {
+        DefaultStyleKeyProperty.OverrideMetadata(typeof(EmptyState), new FrameworkPropertyMetadata(typeof(EmptyState)));
+    }
+
     public Geometry? IconData
     {
         get => (Geometry?)GetValue(IconDataProperty);

@@ -21,6 +21,11 @@ public sealed class ToastHost : Control
     private readonly DispatcherTimer _timer = new();
     private readonly TranslateTransform _slide = new();
 
+    static ToastHost()
+    {
+        DefaultStyleKeyProperty.OverrideMetadata(typeof(ToastHost), new FrameworkPropertyMetadata(typeof(ToastHost)));
+    }
+
     public ToastHost()
     {
         RenderTransform = _slide;

@@ -233,7 +233,7 @@ namespace Zendalin.App.Pages
             }
             BitmapSource? from = SnapshotCard();
             State = turned;
-            RecordEvent(AnnouncementEventType.Turned);
+            RecordEvent(AnnouncementEventType.Page);
             Render();
             AnimateTransition(from, Math.Sign(delta));
         }
@@ -305,17 +305,17 @@ namespace Zendalin.App.Pages
                     break;
                 case AnnouncementCardAction.OpenLink:
                     ChosenLink = State.Link;
-                    Finish(AnnouncementEventType.OpenedLink);
+                    Finish(AnnouncementEventType.Click);
                     break;
                 default:
-                    Finish(AnnouncementEventType.ClosedByGotIt);
+                    Finish(AnnouncementEventType.Complete);
                     break;
             }
         }
 
-        private void SecondaryButton_Click(object sender, RoutedEventArgs args) => Finish(AnnouncementEventType.ClosedByGotIt);
+        private void SecondaryButton_Click(object sender, RoutedEventArgs args) => Finish(AnnouncementEventType.Complete);
 
-        private void Close_Click(object sender, RoutedEventArgs args) => Finish(AnnouncementEventType.Dismissed);
+        private void Close_Click(object sender, RoutedEventArgs args) => Finish(AnnouncementEventType.Dismiss);
 
         private void OpenOnWebsiteButton_Click(object sender, RoutedEventArgs args) => App.OpenUrl(State.OpenOnWebsiteUrl);
 
@@ -332,7 +332,7 @@ namespace Zendalin.App.Pages
                     args.Handled = true;
                     break;
                 case Key.Escape:
-                    Finish(AnnouncementEventType.Dismissed);
+                    Finish(AnnouncementEventType.Dismiss);
                     args.Handled = true;
                     break;
             }
@@ -385,7 +385,7 @@ namespace Zendalin.App.Pages
             if (!WasReported)
             {
                 WasReported = true;
-                RecordEvent(AnnouncementEventType.Dismissed);
+                RecordEvent(AnnouncementEventType.Dismiss);
             }
             base.OnClosing(e);
         }

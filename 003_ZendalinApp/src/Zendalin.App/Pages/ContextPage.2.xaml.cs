@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Zendalin.App.Dialogs;
 using Converters;
 using Zendalin.Core.I18n;
 using Zendalin.Core.Pages;
@@ -26,7 +25,7 @@ public partial class ContextPage
         }
         var allowedIds = new HashSet<string>(this.knowledgeSelection.Snapshot(this.PhraseKeys()), StringComparer.Ordinal);
         var selected = this.phrasesState.Items.Where((ServerPhrase phrase) => allowedIds.Contains(phrase.Id)).ToList();
-        if (selected.Count == 0 || !ConfirmDialog.Ask(Window.GetWindow(this), Localizer.T("删除"), Localizer.T("删除选中的 {0} 条常用语？", selected.Count) + "\n" + Localizer.T("删除后会从服务器同步移除。"), Localizer.T("删除"), destructive: true))
+        if (selected.Count == 0 || !ConfirmDialog.Ask(Window.GetWindow(this), L.T("删除"), L.T("删除选中的 {0} 条常用语？", selected.Count) + "\n" + L.T("删除后会从服务器同步移除。"), L.T("删除"), destructive: true))
         {
             return;
         }
@@ -41,7 +40,7 @@ public partial class ContextPage
                 {
                     return;
                 }
-                await this.ApplyPhraseMutationAsync(PhraseMutation.Create(chunk.Select(PhrasesPageState.DeleteOp).ToArray()), PageStatus.DeletedText, Localizer.T("删除失败："));
+                await this.ApplyPhraseMutationAsync(PhraseMutation.Create(chunk.Select(PhrasesPageState.DeleteOp).ToArray()), PageStatus.DeletedText, L.T("删除失败："));
             }
             this.knowledgeSelection.Clear();
         }
@@ -55,11 +54,11 @@ public partial class ContextPage
         }
     }
 
-    private async Task SetModeAsync(ContextMode mode)
+    internal async Task SetModeAsync(ContextMode mode)
     {
         if (mode == ContextMode.Knowledge)
         {
-            this.OnImportClickAsync(this, new RoutedEventArgs());
+            this.OnKnowledgeTabClick(this, new RoutedEventArgs());
             return;
         }
         await this.ApplyModeAsync(mode);
@@ -70,12 +69,14 @@ public partial class ContextPage
         await this.ApplyModeAsync(ContextMode.Dictionary);
     }
 
+    internal Task ReloadAsync() => this.ReloadActiveAsync(false);
+
     public async Task ReloadActiveAsync(bool force)
     {
         long revision = ++this.generation;
         string contextKey = this.GetAccountKey();
         ContextMode mode = this.persistedTabState.Gated(this.GetEntitlementState()).Mode;
-        if (mode == ContextMode.Clipboard && !FeatureGate.IsOn(FeatureGate.Feature.CloudClipboard, this.services.Entitlements.Current))
+        if (mode == ContextMode.Clipboard && !FeatureGate.IsOn(FeatureGate.Feature.ClipboardSync, this.services.Entitlements.Current))
         {
             mode = ContextMode.Phrases;
         }
@@ -83,7 +84,7 @@ public partial class ContextPage
         {
             try
             {
-                IReadOnlyList<CloudClipItem> items = await this.services.Clipboard.FetchRecentAsync();
+                IReadOnlyList<CloudClipItem> items = await this.services.Clipboard.FetchClipItemsAsync();
                 if (this.isSuspended || revision != this.generation || contextKey != this.GetAccountKey())
                 {
                     return;
@@ -97,7 +98,7 @@ public partial class ContextPage
             {
                 if (!this.isSuspended && revision == this.generation && contextKey == this.GetAccountKey())
                 {
-                    this.ShowToast(PageErrors.Describe(ex, Localizer.T("加载失败：")), true);
+                    this.ShowToast(PageErrors.Describe(ex, L.T("加载失败：")), true);
                 }
             }
             return;
@@ -111,7 +112,7 @@ public partial class ContextPage
         this.RefreshFromCache(kind);
         try
         {
-            this.services.UserDataSync.Request(UserDataSyncTrigger.PageOpened);
+            this.services.UserDataSync.Request(UserDataSyncTrigger.Activated);
             bool refreshed = await this.services.RefreshUserDataAsync(kind, force);
             if (this.isSuspended || revision != this.generation || contextKey != this.GetAccountKey())
             {
@@ -146,7 +147,7 @@ public partial class ContextPage
             {
                 return;
             }
-            this.ShowToast(PageErrors.Describe(ex, Localizer.T("加载失败：")), true);
+            this.ShowToast(PageErrors.Describe(ex, L.T("加载失败：")), true);
             this.HandleGateRejection(ex);
         }
     }
@@ -179,7 +180,7 @@ public partial class ContextPage
         this.ClipboardSearchBox.Clear();
         this.KnowledgeSearchBox.Clear();
         this.DictionarySearchBox.Clear();
-        this.services.Preferences.Update((PreferenceSnapshot snapshot) => snapshot with {Ui = snapshot.Ui with {Contexts = snapshot.Ui.Contexts with {Mode = mode}}});
+        this.services.Preferences.Update((PreferenceSnapshot snapshot) => snapshot.With("zendalin.context.selectedMode", ContextTabState.ToPersisted(mode)));
         this.RenderAll();
         await this.ReloadActiveAsync(false);
     }
@@ -222,7 +223,8 @@ public partial class ContextPage
         {
             if (scope == this.GetAccountKey())
             {
-                await this.services.Backend.MutatePhrasesAsync(mutation);
+                PhraseList result = await mutation.SendAsync(this.services.Backend.MutatePhrasesAsync);
+                this.RenderPhrases(result, scope, true);
             }
         }, title, message);
     }

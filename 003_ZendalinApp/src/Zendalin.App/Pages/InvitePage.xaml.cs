@@ -20,7 +20,7 @@ public partial class InvitePage : UserControl
     public InvitePage()
     {
         InitializeComponent();
-        PageHeader.PageTitle = Localizer.T("邀请好友");
+        PageHeader.PageTitle = L.T("邀请好友");
         LoadingText.Text = InvitePageState.LoadingText;
         EmptyText.Text = InvitePageState.EmptyCodesText;
         BrushHelpers.ApplyTextTone(ErrorText, true);
@@ -57,9 +57,7 @@ public partial class InvitePage : UserControl
 
         try
         {
-            var next = state with { };
-            next.Snapshot = await services.Backend.GetInvitesAsync();
-            next.IsLoading = false;
+            var next = state with { Snapshot = await services.Backend.GetInvitesAsync(), IsLoading = false };
             StateChanged(next);
         }
         catch (Exception error)
@@ -67,7 +65,7 @@ public partial class InvitePage : UserControl
             StateChanged(state with
             {
                 IsLoading = false,
-                ErrorMessage = PageErrors.Describe(error, Localizer.T("加载失败："))
+                ErrorMessage = PageErrors.Describe(error, L.T("加载失败："))
             });
         }
     }
@@ -84,7 +82,7 @@ public partial class InvitePage : UserControl
         }
         catch (Exception error)
         {
-            ToastHost.Show(this, PageErrors.Describe(error, Localizer.T("复制失败：")), true);
+            ToastHost.Show(this, PageErrors.Describe(error, L.T("复制失败：")), true);
             return;
         }
 

@@ -27,7 +27,7 @@ public partial class KnowledgeAddDialog : Window
         Owner = owner;
         isUrl = url;
         Title = url ? KnowledgePageState.AddMenuTitles[0] : KnowledgePageState.AddMenuTitles[2];
-        InputLabel.Text = url ? Localizer.T("网址") : Localizer.T("正文");
+        InputLabel.Text = url ? L.T("网址") : L.T("正文");
         if (!url)
         {
             BodyBox.AcceptsReturn = true;
@@ -46,7 +46,7 @@ public partial class KnowledgeAddDialog : Window
             : KnowledgeDraft.FromNote(id, InputBox.Text, BodyBox.Text);
         if (Draft is null)
         {
-            ErrorText.Text = isUrl ? Localizer.T("请填一个 http 或 https 开头的网址") : Localizer.T("正文不能为空");
+            ErrorText.Text = isUrl ? L.T("请填一个 http 或 https 开头的网址") : L.T("正文不能为空");
             return;
         }
 

@@ -1,4 +1,5 @@
 using System.Windows;
+using Zendalin.Core.I18n;
 
 namespace Zendalin.App.Pages;
 
@@ -27,8 +28,8 @@ public sealed class SkillRow {
         _glyph = skill.IsBuiltIn ? "\uE734" : "\uE8FD";
         _systemVisibility = global::Converters.VisibilityHelpers.ToVisibility(skill.IsBuiltIn);
         _openHint = skill.IsBuiltIn
-            ? Zendalin.Core.I18n.Localizer.T("查看技能")
-            : Zendalin.Core.I18n.Localizer.T("编辑技能");
+            ? Zendalin.Core.I18n.L.T("查看技能")
+            : Zendalin.Core.I18n.L.T("编辑技能");
         _bodyPreview = skill.IsBuiltIn ? "" : skill.Body.Trim();
         _bodyVisibility = global::Converters.VisibilityHelpers.ToVisibility(BodyPreview.Length > 0);
         _toggleVisibility = global::Converters.VisibilityHelpers.ToVisibility(

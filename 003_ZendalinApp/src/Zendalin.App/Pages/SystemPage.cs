@@ -3,4 +3,6 @@ using MediaBrush = System.Windows.Media.Brush;
 
 namespace Zendalin.App.Pages;
 
-public sealed record TranscriptLineView(int Id, string Text, MediaBrush Brush, HorizontalAlignment Align);
+public sealed record TranscriptLineView(int Id, string Text, MediaBrush Brush, HorizontalAlignment Alignment);
+
+public sealed record VoiceOptionRow(string Index, string Text);

@@ -35,7 +35,7 @@ public partial class UpgradeDialog : Window
     private const string StoreSubscriptionsGoogle = "https://play.google.com/store/account/subscriptions";
 
     // 按界面语言缓存最近一次远端下发的方案。
-    private static string OfferCacheKey => "pro.offerCache." + Localizer.LanguageTag;
+    private static string OfferCacheKey => "pro.offerCache." + L.LanguageTag;
 
     // 订单轮询的取消源;每次新轮询先取消上一轮。
     private CancellationTokenSource? orderPollCts;
@@ -79,11 +79,11 @@ public partial class UpgradeDialog : Window
         Closed += OnClosed;
     }
 
-    public static UpgradeDialog For(string? currentPlanKey, Window? owner, UpgradeReason reason = UpgradeReason.None) =>
+    public static UpgradeDialog For(string? currentPlanKey, Window? owner, UpgradeReason reason = UpgradeReason.General) =>
         new(currentPlanKey, null, null, owner, reason);
 
     public static UpgradeDialog For(string? currentPlanKey, string? currentPlanSource,
-        long? currentProUntil, Window? owner, UpgradeReason reason = UpgradeReason.None) =>
+        long? currentProUntil, Window? owner, UpgradeReason reason = UpgradeReason.General) =>
         new(currentPlanKey, currentPlanSource, currentProUntil, owner, reason);
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
@@ -93,7 +93,7 @@ public partial class UpgradeDialog : Window
 
     /// <summary>供测试注入服务。</summary>
     internal static UpgradeDialog ForTests(AppServices services) =>
-     new(null, null, null, null, UpgradeReason.None, services);
+     new(null, null, null, null, UpgradeReason.General, services);
 
     internal Task LoadPricingAsync(Func<CancellationToken, Task<RemoteProPricing?>> fetch)
         => LoadOfferAsync(async token =>
@@ -164,7 +164,7 @@ public partial class UpgradeDialog : Window
             {
                 pageState = pageState with
                 {
-                    Message = PageErrors.Describe(ex, Localizer.T("打不开订阅管理：")),
+                    Message = PageErrors.Describe(ex, L.T("打不开订阅管理：")),
                     IsError = true,
                 };
                 Refresh();
@@ -187,7 +187,7 @@ public partial class UpgradeDialog : Window
             pageState = pageState with
             {
                 IsCreatingOrder = false,
-                Message = PageErrors.Describe(ex, Localizer.T("下单失败：")),
+                Message = PageErrors.Describe(ex, L.T("下单失败：")),
                 IsError = true,
             };
             Refresh();
@@ -212,7 +212,7 @@ public partial class UpgradeDialog : Window
                 pageState = pageState with
                 {
                     IsCreatingOrder = false,
-                    Message = PageErrors.Describe(ex, Localizer.T("打不开收银台：")),
+                    Message = PageErrors.Describe(ex, L.T("打不开收银台：")),
                     IsError = true,
                 };
                 Refresh();
@@ -220,7 +220,7 @@ public partial class UpgradeDialog : Window
             }
         }
 
-        pageState = pageState with { IsCreatingOrder = false, Phase = UpgradePhase.Waiting };
+        pageState = pageState with { IsCreatingOrder = false, Phase = UpgradePhase.Paying };
         Refresh();
         await PollOrderAsync(order.OutTradeNo);
     }

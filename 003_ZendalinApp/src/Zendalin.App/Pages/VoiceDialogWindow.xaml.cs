@@ -43,7 +43,7 @@ public partial class VoiceDialogWindow : Window
 	};
 	private readonly CancellationTokenSource cancellation = new();
 	private readonly SemaphoreSlim uploadGate = new(1, 1);
-	private volatile VoiceDialogState dialogState = VoiceDialogState.Idle;
+	private volatile VoiceDialogState dialogState = VoiceDialogState.Connecting;
 	private int discardBefore;
 	private volatile float pillLevel;
 	private readonly UplinkGate gate_ = new();
@@ -72,8 +72,8 @@ public partial class VoiceDialogWindow : Window
 		actions.Text += AppendReply;
 		actions.SendRequested += OnSendRequested;
 		actions.MutationRefused += OnMutationRefused;
-		CopyButton.Content = Zendalin.Core.I18n.Localizer.T("复制");
-		CloseButton.ToolTip = Zendalin.Core.I18n.Localizer.T("关闭");
+		CopyButton.Content = Zendalin.Core.I18n.L.T("复制");
+		CloseButton.ToolTip = Zendalin.Core.I18n.L.T("关闭");
 		UpgradeButton.Content = VoiceTurnQuotaCard.UpgradeButtonTitle;
 		animationTimer.Tick += AnimateFlowGlow;
 		Loaded += OnLoaded;
@@ -106,9 +106,9 @@ public partial class VoiceDialogWindow : Window
 	{
 		if (disposed != 0) return;
 		if (cancellation.IsCancellationRequested || Interlocked.Exchange(ref startAttempted, 1) != 0) return;
-		if (!services.Arbiter.TryAcquire(AudioOwner.Voice))
+		if (!services.Arbiter.TryAcquire(AudioOwner.VoiceDialog))
 		{
-			StatusText.Text = Zendalin.Core.I18n.Localizer.T("麦克风正被占用，稍后再试");
+			StatusText.Text = Zendalin.Core.I18n.L.T("麦克风正被占用，稍后再试");
 			failedToStart = true;
 			return;
 		}
@@ -144,7 +144,7 @@ public partial class VoiceDialogWindow : Window
 		{
 			closeReason = ex.Message;
 			Teardown();
-			StatusText.Text = Zendalin.Core.I18n.Localizer.T("连不上小Ni，请检查网络后重试");
+			StatusText.Text = Zendalin.Core.I18n.L.T("连不上小Ni，请检查网络后重试");
 			failedToStart = true;
 			services.RequestQuotaRefresh();
 		}
@@ -163,7 +163,7 @@ public partial class VoiceDialogWindow : Window
 		}
 		services.VoiceAudio.FlushPlayback();
 		services.VoiceAudio.StopAsync();
-		services.Arbiter.Release(AudioOwner.Voice);
+		services.Arbiter.Release(AudioOwner.VoiceDialog);
 		client?.Close();
 		lock (gate)
 		{
@@ -186,7 +186,7 @@ public partial class VoiceDialogWindow : Window
 			var playbackBuffered = services.VoiceAudio.IsPlaybackBuffered;
 			var aecActive = services.VoiceAudio.IsAecActive;
 			var playbackAudible = gate_.IsPlaybackAudible(dialogState, playbackBuffered, now);
-			if (bargeIn.Feed(pcm, playbackAudible, aecActive && !gate_.Muted && dialogState is VoiceDialogState.Listening or VoiceDialogState.ServerReplying or VoiceDialogState.Completed))
+			if (bargeIn.Feed(pcm, playbackAudible, aecActive && !gate_.Muted && dialogState is VoiceDialogState.Listening or VoiceDialogState.Speaking or VoiceDialogState.Ended))
 			{
 				resetGeneration = discardBefore;
 			}
@@ -300,7 +300,7 @@ public partial class VoiceDialogWindow : Window
 			case TranscriptTarget.User:
 				transcript.AppendUser(message.Text ?? "");
 				break;
-			case TranscriptTarget.Assistant:
+			case TranscriptTarget.Reply:
 				transcript.AppendReply(message.Text ?? "");
 				break;
 		}
@@ -324,14 +324,14 @@ public partial class VoiceDialogWindow : Window
 	{
 		lock (gate)
 		{
-			if (step.State == VoiceDialogState.Completed && dialogState != VoiceDialogState.Completed)
+			if (step.State == VoiceDialogState.Ended && dialogState != VoiceDialogState.Ended)
 			{
 				Interlocked.Increment(ref discardBefore);
 				bargeIn.Reset();
 			}
 			dialogState = step.State;
 		}
-		if (step.Effect == VoiceDialogEffect.Interrupt)
+		if (step.Effect == VoiceDialogEffect.Relisten)
 		{
 			RunClientOperation(StartListeningAsync);
 		}
@@ -345,12 +345,12 @@ public partial class VoiceDialogWindow : Window
 		FlowGlow.Level = pillLevel;
 		FlowGlow.VisualState = dialogState switch
 		{
-			VoiceDialogState.ServerReplying => VoiceFlowVisualState.Speaking,
+			VoiceDialogState.Speaking => VoiceFlowVisualState.Speaking,
 			VoiceDialogState.Listening => VoiceFlowVisualState.Listening,
 			_ => VoiceFlowVisualState.Neutral
 		};
 		var current = CapsuleGlow.Current;
-		var pro = FeatureGate.IsOn(FeatureGate.Feature.CapsuleEffects, AppServices.Shared.Entitlements.Current);
+		var pro = FeatureGate.IsOn(FeatureGate.Feature.VoiceFlowGlow, AppServices.Shared.Entitlements.Current);
 		if (ReferenceEquals(current, appliedGlow) && pro == appliedPro) return;
 		appliedPro = pro;
 		FlowGlow.Motion = current.Motion.Resolved("agent", pro);
@@ -429,7 +429,7 @@ public partial class VoiceDialogWindow : Window
 			dialogState = step.State;
 		}
 		services.VoiceAudio.FlushPlayback();
-		if (step.Effect == VoiceDialogEffect.Interrupt)
+		if (step.Effect == VoiceDialogEffect.Relisten)
 		{
 			RunClientOperation(AbortAsync);
 		}
@@ -456,13 +456,13 @@ public partial class VoiceDialogWindow : Window
 	private void OnSendRequested()
 	{
 		if (disposed != 0) return;
-		StatusText.Text = Zendalin.Core.I18n.Localizer.T("已请求发送，请确认目标应用");
+		StatusText.Text = Zendalin.Core.I18n.L.T("已请求发送，请确认目标应用");
 	}
 
 	private void OnMutationRefused()
 	{
 		if (disposed != 0) return;
-		StatusText.Text = Zendalin.Core.I18n.Localizer.T("输入框已变化，请确认后重试");
+		StatusText.Text = Zendalin.Core.I18n.L.T("输入框已变化，请确认后重试");
 	}
 
 	private void OnAudioDeviceFailed()
@@ -475,7 +475,7 @@ public partial class VoiceDialogWindow : Window
 		if (disposed != 0) return;
 		Teardown();
 		failedToStart = true;
-		StatusText.Text = Zendalin.Core.I18n.Localizer.T("音频设备已切换，请重新开始对话");
+		StatusText.Text = Zendalin.Core.I18n.L.T("音频设备已切换，请重新开始对话");
 	}
 
 	private void OnDisconnected(Task task)
@@ -496,7 +496,7 @@ public partial class VoiceDialogWindow : Window
 		OptionsPanel.VerticalAlignment = VerticalAlignment.Top;
 		OptionsPanel.Visibility = Visibility.Visible;
 		ReplyBox.Text = value;
-		CopyButton.Content = Zendalin.Core.I18n.Localizer.T("复制");
+		CopyButton.Content = Zendalin.Core.I18n.L.T("复制");
 		ReplyBox.Visibility = Visibility.Visible;
 		OptionsList.Visibility = Visibility.Collapsed;
 		OptionsHint.Visibility = Visibility.Collapsed;
@@ -534,11 +534,11 @@ public partial class VoiceDialogWindow : Window
 		try
 		{
 			copy(string.IsNullOrEmpty(ReplyBox.SelectedText) ? ReplyBox.Text : ReplyBox.SelectedText);
-			CopyButton.Content = Zendalin.Core.I18n.Localizer.T("已复制");
+			CopyButton.Content = Zendalin.Core.I18n.L.T("已复制");
 		}
 		catch
 		{
-			StatusText.Text = Zendalin.Core.I18n.Localizer.T("复制失败，请重试");
+			StatusText.Text = Zendalin.Core.I18n.L.T("复制失败，请重试");
 		}
 	}
 
@@ -552,7 +552,7 @@ public partial class VoiceDialogWindow : Window
 		}
 		catch
 		{
-			StatusText.Text = Zendalin.Core.I18n.Localizer.T("复制失败，请重试");
+			StatusText.Text = Zendalin.Core.I18n.L.T("复制失败，请重试");
 		}
 	}
 
@@ -616,7 +616,7 @@ public partial class VoiceDialogWindow : Window
 		{
 			now,
 			location = services.Location.Display ?? "",
-			cursor = VoiceMessages.CursorEnvironment(target?.Text),
+			cursor = VoiceMessages.CursorEnvironment(target is null ? null : target.Text.ContextBefore + target.Text.ContextAfter),
 			frontmost_app = new { app = target?.App ?? "" },
 			streaming = false,
 			knowledge = (object?)null

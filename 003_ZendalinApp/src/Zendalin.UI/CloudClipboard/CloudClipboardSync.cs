@@ -48,7 +48,7 @@ internal sealed class CloudClipboardSync
             var prefs = _services.Preferences.Load();
             return SettingsSyncPreference.IsEnabled(prefs)
                 && FeatureGate.IsOn(FeatureGate.Feature.ClipboardSync, _services.Entitlements.Current)
-                && FeatureGate.IsOn(FeatureGate.Feature.SettingsCloudSync, _services.Entitlements.Current);
+                && FeatureGate.IsOn(FeatureGate.Feature.SettingsSync, _services.Entitlements.Current);
         }
     }
 

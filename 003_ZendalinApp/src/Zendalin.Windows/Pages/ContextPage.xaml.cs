@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using Zendalin.Core.I18n;
 using Zendalin.Core.Pages;
 using Zendalin.Core.Pro;
@@ -13,22 +12,22 @@ namespace Zendalin.App.Pages;
 
 public partial class ContextPage : UserControl
 {
-    private async void OnPhraseRowEdit(object sender, MouseButtonEventArgs e)
+    private async void OnPhraseRowEdit(object sender, RoutedEventArgs e)
     {
         var row = (PhraseRow)((FrameworkElement)sender).DataContext!;
         var dialog = PhraseEditorDialog.ForEdit(row.Source, Window.GetWindow(this));
         if (dialog.ShowDialog() != true) { return; }
         var op = phrasesState.UpdateOp(row.Source, dialog.Result);
         if (op is null) { ShowToast(PhrasesPageState.DuplicateNameToast, true); return; }
-        await ApplyPhraseMutationAsync(PhraseMutation.Create(new[] { op }), Localizer.T("已保存。"), Localizer.T("保存失败：")).ConfigureAwait(true);
+        await ApplyPhraseMutationAsync(PhraseMutation.Create(new[] { op }), L.T("已保存。"), L.T("保存失败：")).ConfigureAwait(true);
     }
 
     // 删除词条：确认后用 hash-set 批量身份删除。
     private async void OnDeleteEntries(object sender, RoutedEventArgs e)
     {
         if (isBusy) { return; }
-        var identities = dictionarySelection.Snapshot(dictionaryState.VisibleRows.Select(v => v.Entry).ToList());
-        if (identities.Count == 0 || !ConfirmDialog.Ask(Window.GetWindow(this), Localizer.T("删除词条"), Localizer.T("删除选中的 {0} 个词？", identities.Count), Localizer.T("删除"), true)) { return; }
+        var identities = dictionarySelection.Snapshot(dictionaryState.VisibleRows.Select(v => v.Term).ToList());
+        if (identities.Count == 0 || !ConfirmDialog.Ask(Window.GetWindow(this), L.T("删除词条"), L.T("删除选中的 {0} 个词？", identities.Count), L.T("删除"), true)) { return; }
         isBusy = true;
         RenderAll();
         var accountKey = GetAccountKey();
@@ -45,7 +44,7 @@ public partial class ContextPage : UserControl
         catch (Exception ex)
         {
             if (isSuspended || accountKey != GetAccountKey()) { return; }
-            ShowToast(PageErrors.Describe(ex, Localizer.T("删除失败：")), true);
+            ShowToast(PageErrors.Describe(ex, L.T("删除失败：")), true);
             await ReloadActiveAsync(true).ConfigureAwait(true);
         }
         finally
@@ -63,7 +62,7 @@ public partial class ContextPage : UserControl
         }
 
         var indexes = knowledgeSelection2.Snapshot(KnowledgeKeys());
-        if (indexes.Count == 0 || !ConfirmDialog.Ask(Window.GetWindow(this), Localizer.T("删除文档"), Localizer.T("删除选中的 {0} 条知识库资料？", indexes.Count) + "\n" + Localizer.T("删除后会从服务器同步移除。"), Localizer.T("删除"), true))
+        if (indexes.Count == 0 || !ConfirmDialog.Ask(Window.GetWindow(this), L.T("删除文档"), L.T("删除选中的 {0} 条知识库资料？", indexes.Count) + "\n" + L.T("删除后会从服务器同步移除。"), L.T("删除"), true))
         {
             return;
         }
@@ -74,8 +73,12 @@ public partial class ContextPage : UserControl
         try
         {
             var idSet = indexes.ToHashSet(StringComparer.Ordinal);
-            var items = knowledgeState.Items.Where(it => idSet.Contains(it.Body)).ToList();
-            await RunWithStatusAsync(async () => await services.Backend.DeleteKnowledgeAsync(items.Select(it => it.Id).ToList()), PageStatus.DeletedText, Localizer.T("删除失败：")).ConfigureAwait(true);
+            var items = knowledgeState.Items.Where(it => !idSet.Contains(it.Id)).ToList();
+            await RunWithStatusAsync(async () =>
+            {
+                var saved = await services.Backend.PutKnowledgeAsync(items, default, indexes);
+                RenderKnowledge(new KnowledgePageState(saved, services.Entitlements.KnowledgeCap), true);
+            }, PageStatus.DeletedText, L.T("删除失败：")).ConfigureAwait(true);
             knowledgeSelection2.Clear();
         }
         finally
@@ -116,13 +119,13 @@ public partial class ContextPage : UserControl
     private async void OnKnowledgeTabClick(object sender, RoutedEventArgs e)
     {
         var state = GetEntitlementState();
-        if (state != FeatureGate.State.Allowed)
+        if (state != FeatureGate.State.On)
         {
             RenderAll();
 
             if (ContextTabState.KnowledgeTabLocked(state))
             {
-                UpgradeDialog.For(null, Window.GetWindow(this), UpgradeReason.Knowledge).ShowDialog();
+                UpgradeDialog.For(null, Window.GetWindow(this), UpgradeReason.ProFeature).ShowDialog();
             }
         }
         else
@@ -136,7 +139,7 @@ public partial class ContextPage : UserControl
         await ApplyModeAsync(ContextMode.Dictionary).ConfigureAwait(true);
     }
 
-    private async void OnDictionaryRowEdit(object sender, MouseButtonEventArgs e)
+    private async void OnDictionaryRowEdit(object sender, RoutedEventArgs e)
     {
         var row = (DictionaryRow)((FrameworkElement)sender).DataContext!;
         var edit = DictionaryEntryEditState.For(dictionaryState, row.Index);
@@ -154,8 +157,9 @@ public partial class ContextPage : UserControl
         await RunWithStatusAsync(async () =>
         {
             var saved = await services.Backend.PutDictionaryAsync(entries, default, dictionaryState.Entries, true);
-            RenderDictionary(dictionaryState with { Entries = saved }, true);
-        }, Localizer.T("已保存。"), Localizer.T("保存失败：")).ConfigureAwait(true);
+            RenderDictionary(dictionaryState with { Entries = saved, Filter = dictionaryState.FilterAfterEntryReplaced }, true);
+            ManagementHost.ScrollToTop();
+        }, L.T("已保存。"), L.T("保存失败：")).ConfigureAwait(true);
     }
 
     private async void OnKnowledgeRowClick(object sender, RoutedEventArgs e)
@@ -200,7 +204,7 @@ public partial class ContextPage : UserControl
         await ReloadActiveAsync(false).ConfigureAwait(true);
     }
 
-    private async Task EnsureDefaultModeAsync()
+    internal async Task EnsureDefaultModeAsync()
     {
         if (hasLoaded)
         {

@@ -11,6 +11,7 @@ using Zendalin.Core.Diagnostics;
 using Zendalin.Core.History;
 using Zendalin.Core.Input;
 using Zendalin.Platform;
+using ClipboardSupport;
 
 namespace Zendalin.App;
 
@@ -47,7 +48,7 @@ internal static class DiagnosticsCatalog
     private static DiagnosticResult RunEnvironment(double dpiScale)
     {
         var isAdmin = IsAdministrator();
-        var version = AppVersion.Display;
+        var version = VersionInfo.Display;
         var startup = App.Startup.Describe();
         var detail = string.Join("\n",
             "OSDescription   : " + RuntimeInformation.OSDescription,

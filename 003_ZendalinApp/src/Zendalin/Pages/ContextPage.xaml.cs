@@ -106,9 +106,9 @@ public partial class ContextPage : UserControl
         }
 
         knowledgeState = knowledgeState with { Cap = services.Entitlements.KnowledgeCap };
-        var previousMode = _tabs.Mode;
+        var previousMode = tabState.Mode;
         RenderAll();
-        if (previousMode != ContextMode.Knowledge && _tabs.Mode == ContextMode.Knowledge)
+        if (previousMode != ContextMode.Knowledge && tabState.Mode == ContextMode.Knowledge)
         {
             ReloadActiveAsync(false);
         }

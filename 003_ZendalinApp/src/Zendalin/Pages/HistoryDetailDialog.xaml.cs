@@ -1,6 +1,6 @@
 using System;
 using System.Windows;
-using App.Imaging;
+using Converters;
 using Zendalin.App;
 using Zendalin.Core.History;
 using Zendalin.Core.Pages;

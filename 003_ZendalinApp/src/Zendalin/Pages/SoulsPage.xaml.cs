@@ -156,7 +156,7 @@ public partial class SoulsPage : UserControl
             catch (Exception ex)
             {
                 if (_loadGeneration != gen || _services.BuildSoulCacheStamp().Account != account) return;
-                Toast(PageErrors.Describe(ex, Localizer.T("切换失败：")), error: true);
+                Toast(PageErrors.Describe(ex, L.T("切换失败：")), error: true);
                 refresh = true;
             }
         }
@@ -224,7 +224,7 @@ public partial class SoulsPage : UserControl
             () => _services.Backend.AddSoulAsync(
                 dialog.Result.Id, dialog.Result.DisplayName,
                 dialog.Result.Emoji, dialog.Result.PromptText, dialog.Result.Tagline),
-            Localizer.T("已添加。"), Localizer.T("添加失败："));
+            L.T("已添加。"), L.T("添加失败："));
     }
 
     private async void Edit(object sender, RoutedEventArgs e)
@@ -236,7 +236,7 @@ public partial class SoulsPage : UserControl
             () => _services.Backend.UpdateSoulAsync(
                 soul.Id, dialog.Result.DisplayName, dialog.Result.Emoji,
                 dialog.Result.PromptText, dialog.Result.Tagline),
-            Localizer.T("已保存。"), Localizer.T("保存失败："));
+            L.T("已保存。"), L.T("保存失败："));
     }
 
     private void ContextMenu(object sender, ContextMenuEventArgs e)
@@ -253,13 +253,13 @@ public partial class SoulsPage : UserControl
         var menu = new ContextMenu { PlacementTarget = target };
         if (!row.IsPresetSection)
         {
-            menu.Items.Add(ActionMenus.Item(Localizer.T("编辑"), "\uE70F", () => Edit(target, new RoutedEventArgs()), false, true));
+            menu.Items.Add(ActionMenus.Item(L.T("编辑"), "\uE70F", () => Edit(target, new RoutedEventArgs()), false, true));
         }
-        menu.Items.Add(ActionMenus.Item(Localizer.T("上移"), "\uE74A", () => MoveUp(target, new RoutedEventArgs()), false, row.CanMoveUp));
-        menu.Items.Add(ActionMenus.Item(Localizer.T("下移"), "\uE74B", () => MoveDown(target, new RoutedEventArgs()), false, row.CanMoveDown));
+        menu.Items.Add(ActionMenus.Item(L.T("上移"), "\uE74A", () => MoveUp(target, new RoutedEventArgs()), false, row.CanMoveUp));
+        menu.Items.Add(ActionMenus.Item(L.T("下移"), "\uE74B", () => MoveDown(target, new RoutedEventArgs()), false, row.CanMoveDown));
         if (!row.IsPresetSection)
         {
-            menu.Items.Add(ActionMenus.Item(Localizer.T("删除"), "\uE74D", () => Delete(target, new RoutedEventArgs()), true, !row.IsPresetSection));
+            menu.Items.Add(ActionMenus.Item(L.T("删除"), "\uE74D", () => Delete(target, new RoutedEventArgs()), true, !row.IsPresetSection));
         }
         ActionMenus.Open(menu);
     }
@@ -270,7 +270,7 @@ public partial class SoulsPage : UserControl
         await GestureAction(
             () => _services.Backend.DeleteSoulAsync(soul.Id),
             PageStatus.ForSoulDelete,
-            Localizer.T("删除失败："));
+            L.T("删除失败："));
     }
 
     private async void MoveUp(object sender, RoutedEventArgs e) => await Move(RowOf(sender), true);
@@ -301,7 +301,7 @@ public partial class SoulsPage : UserControl
         catch (Exception ex)
         {
             if (_gesture != gen || _services.BuildSoulCacheStamp().Account != account) return;
-            Toast(PageErrors.Describe(ex, Localizer.T("排序保存失败：")), error: true);
+            Toast(PageErrors.Describe(ex, L.T("排序保存失败：")), error: true);
             await ReloadAsync();
         }
     }

@@ -92,7 +92,7 @@ public partial class BindChannelDialog : Window
             SetState(state with
             {
                 IsBusy = false,
-                ErrorMessage = PageErrors.Describe(ex, Localizer.T("发送失败："))
+                ErrorMessage = PageErrors.Describe(ex, L.T("发送失败："))
             });
         }
     }
@@ -129,7 +129,7 @@ public partial class BindChannelDialog : Window
             SetState(state with
             {
                 IsBusy = false,
-                ErrorMessage = PageErrors.Describe(ex, Localizer.T("绑定失败："))
+                ErrorMessage = PageErrors.Describe(ex, L.T("绑定失败："))
             });
         }
     }

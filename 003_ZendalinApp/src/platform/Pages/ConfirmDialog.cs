@@ -36,7 +36,7 @@ public partial class ConfirmDialog : Window
     public static bool Ask(Window owner, string title, string message, string confirmTitle, bool destructive = false)
     {
         ConfirmDialog dlg = new ConfirmDialog(owner, title, message);
-        dlg.cancelButton.Content = Localizer.T("取消");
+        dlg.cancelButton.Content = L.T("取消");
         dlg.confirmButton.Content = confirmTitle;
         dlg.confirmButton.Style = (Style)dlg.FindResource(destructive ? "DangerFilledButtonStyle" : "PrimaryButtonStyle");
         dlg.Loaded += delegate
@@ -54,7 +54,7 @@ public partial class ConfirmDialog : Window
     {
         ConfirmDialog confirmDialog = new ConfirmDialog(owner, title, message);
         confirmDialog.cancelButton.Visibility = Visibility.Collapsed;
-        confirmDialog.confirmButton.Content = Localizer.T("好");
+        confirmDialog.confirmButton.Content = L.T("好");
         confirmDialog.confirmButton.Style = (Style)confirmDialog.FindResource("PrimaryButtonStyle");
         confirmDialog.confirmButton.IsCancel = true;
         confirmDialog.confirmButton.Margin = new Thickness(0.0);

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using Converters;
 using Zendalin.Core.Pages;
 
 namespace Zendalin.App.Pages;
@@ -49,7 +50,7 @@ public partial class DisplayNameDialog : Window
     private void Render()
     {
         SaveButton.IsEnabled = _state.CanSave;
-        EditorFieldView.Apply(PlaceholderBlock, CounterBlock, _state.ShowPlaceholder, _state.CounterText, _state.IsOverLimit);
+        RowStateHelpers.ApplyRowState(PlaceholderBlock, CounterBlock, _state.ShowPlaceholder, _state.CounterText, _state.IsOverLimit);
     }
 
     private void SaveClicked(object sender, RoutedEventArgs e)

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
+using Converters;
+using Zendalin.Core.I18n;
 using Zendalin.Core.Pages;
 using Zendalin.Core.Profile;
 
@@ -24,7 +26,7 @@ public partial class MemoriesPage : System.Windows.Controls.UserControl
     {
         InitializeComponent();
 
-        Shell.PageTitle = ShellState.Title(ShellItem.Memories);
+        Shell.PageTitle = MemoriesPageState.Title;
         Shell.BackTitle = ShellState.Title(ShellItem.Account);
         Shell.BackClick += (_, _) =>
             (Window.GetWindow(this) as MainWindow)?.SelectPage(ShellItem.Account);
@@ -32,7 +34,7 @@ public partial class MemoriesPage : System.Windows.Controls.UserControl
         EmptyBlock.Text = "还没添加任何记忆";
         FooterTextBlock.Text = "Zendalin 会一直记住这些关于你的事实(身份、人物、地点、背景)，听写和随心问时自动应用。";
         CreateButton.Content = "新建记忆";
-        ErrorBlock.Foreground = PagePalette.Error;
+        BrushHelpers.ApplyTextTone(ErrorBlock, true);
 
         Render();
         Loaded += OnPageShown;
@@ -44,18 +46,18 @@ public partial class MemoriesPage : System.Windows.Controls.UserControl
     /// <summary>Renders the current view state by delegating status, counts and visibility to the core.</summary>
     private void Render()
     {
-        Shell.Subtitle = _state.CountHeader;
+        Shell.Subtitle = L.T("共 {0} 条", _state.Items.Count);
         EditButton.Content = _state.EditButtonTitle;
         EditButton.IsEnabled = _state.IsEditButtonEnabled;
         ErrorBlock.Text = _state.ErrorMessage ?? "";
-        CreateSection.Visibility = PageVisibility.When(_state.ShowCreateSection);
+        CreateSection.Visibility = VisibilityHelpers.ToVisibility(_state.ShowCreateSection);
 
-        Visibility deleteVisibility = PageVisibility.When(_state.IsEditing);
+        Visibility deleteVisibility = VisibilityHelpers.ToVisibility(_state.IsEditing);
         ItemsList.ItemsSource = _state.Items
             .Select(m => MemoryRow.From(m, deleteVisibility))
             .ToList();
 
-        PageVisibility.ApplyListContent(_state.ListContent, LoadingBlock, ErrorBlock, EmptyBlock, ItemsBlock);
+        VisibilityHelpers.SetListVisibility(_state.ListContent, LoadingBlock, ErrorBlock, EmptyBlock, ItemsBlock);
     }
 
     /// <summary>Replaces the view state and re-renders, marshalling to the UI thread from backend callbacks.</summary>

@@ -2,6 +2,7 @@ using System.Linq;
 using App.Imaging;
 using Zendalin.Core.Pages;
 using Zendalin.Core.Profile;
+using Converters;
 
 namespace Zendalin.App;
 
@@ -37,7 +38,7 @@ public sealed class SoulPickerRow
             ? "Segoe Fluent Icons, Segoe MDL2 Assets"
             : "Segoe UI Emoji";
 
-        checkVisibility = VisibilityConverter.A(isActive);
+        checkVisibility = VisibilityHelpers.ToVisibility(isActive);
     }
 
     /// <summary>The soul itself.</summary>
@@ -57,6 +58,6 @@ public sealed class SoulPickerRow
             soul,
             state.IsActive(soul))));
 
-        return new ReadOnlyWrapper<SoulPickerRow>(rows);
+        return [.. rows];
     }
 }

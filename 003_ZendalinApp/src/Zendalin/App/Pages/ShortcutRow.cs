@@ -26,7 +26,7 @@ public sealed class ShortcutRow
         Subtitle = subtitle;
         var ordered = new List<ShortcutKeyGroup>();
         ordered.AddRange(groups.Select((b, i) => new ShortcutKeyGroup(b, i > 0)));
-        Groups = new ReadOnlyListWrapper<ShortcutKeyGroup>(ordered);
+        Groups = [.. ordered];
         IsEmpty = groups.Count == 0;
         IsCapturing = capturing;
         Hint = hint ?? "";
@@ -46,12 +46,12 @@ public sealed class ShortcutRow
     /// <summary>当前捕获此动作 — 框体始终显示提示，激活描边。</summary>
     public bool IsCapturing { get; }
     /// <summary>捕获中显示「按下组合键」，无组合键时显示「未设置」。</summary>
-    public string Placeholder => IsCapturing ? Localizer.T("按下组合键") : (IsEmpty ? Localizer.T("未设置") : "");
+    public string Placeholder => IsCapturing ? L.T("按下组合键") : (IsEmpty ? L.T("未设置") : "");
     public Visibility PlaceholderVisibility => VisibilityHelpers.ToVisibility(IsCapturing || IsEmpty);
     /// <summary>单击空的输入框 — 「设置快捷键」；已设置 — 「更改快捷键」；捕获中 — 捕获提示。</summary>
     public string FieldTip => IsCapturing ? SettingsPageState.ShortcutCapturingHint
-                                          : (IsEmpty ? Localizer.T("设置快捷键") : Localizer.T("更改快捷键"));
-    public string FieldName => Title + ": " + (IsEmpty ? Localizer.T("未设置") : string.Join(" / ", _groups.Select(b => string.Join("+", b))));
+                                          : (IsEmpty ? L.T("设置快捷键") : L.T("更改快捷键"));
+    public string FieldName => Title + ": " + (IsEmpty ? L.T("未设置") : string.Join(" / ", _groups.Select(b => string.Join("+", b))));
     public string Hint { get; }
     public Visibility HintVisibility { get; }
     /// <summary>顶部区块首行的间距占位符。</summary>

@@ -48,25 +48,25 @@ namespace Zendalin.App.Pages
         {
             if (clipboardSelection.Count > 0) { ToggleClipboardRow(sender, e); e.Handled = true; return; }
             if ((sender as FrameworkElement)?.DataContext is not ClipboardRow row || clipboardLocale != GetAccountKey() || !services.Clipboard.Enabled) return;
-            var copier = new ClipboardCopier { Page = this, Item = row.Item, Account = clipboardLocale };
+            var account = clipboardLocale;
             var panel = new DockPanel { Margin = new Thickness(20) };
-            var command = new Button { Content = "\uE8C8", Style = (Style)FindResource("RowActionButtonStyle"), ToolTip = Localizer.T("复制"), HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
-            AutomationProperties.SetName(command, Localizer.T("复制"));
-            command.Click += copier.CopyItem;
+            var command = new Button { Content = "\uE8C8", Style = (Style)FindResource("RowActionButtonStyle"), ToolTip = L.T("复制"), HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
+            AutomationProperties.SetName(command, L.T("复制"));
+            command.Click += (_, _) => CopyClipItem(row.Item, account);
             DockPanel.SetDock(command, Dock.Top); panel.Children.Add(command);
-            panel.Children.Add(new TextBox { Text = copier.Item.Text, IsReadOnly = true, TextWrapping = TextWrapping.Wrap, AcceptsReturn = true, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(0, 12, 0, 0) });
-            new Window { Owner = Window.GetWindow(this), Title = Localizer.T("剪贴板"), Width = 560, Height = 480, MinWidth = 420, MinHeight = 320, ShowInTaskbar = false, WindowStartupLocation = WindowStartupLocation.CenterOwner, Style = (Style)FindResource("DialogWindowStyle"), Content = panel }.ShowDialog();
+            panel.Children.Add(new TextBox { Text = row.Item.Text, IsReadOnly = true, TextWrapping = TextWrapping.Wrap, AcceptsReturn = true, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(0, 12, 0, 0) });
+            new Window { Owner = Window.GetWindow(this), Title = L.T("剪贴板"), Width = 560, Height = 480, MinWidth = 420, MinHeight = 320, ShowInTaskbar = false, WindowStartupLocation = WindowStartupLocation.CenterOwner, Style = (Style)FindResource("DialogWindowStyle"), Content = panel }.ShowDialog();
             e.Handled = true;
         }
         void OnContextButtonClick(object sender, RoutedEventArgs e) => ShowClipboardMenu((FrameworkElement)sender);
         void OnClipboardContextMenu(object sender, ContextMenuEventArgs e) { e.Handled = true; ShowClipboardMenu((FrameworkElement)sender); }
         void ShowClipboardMenu(FrameworkElement source)
         {
-            if ((source.DataContext as ClipboardRow) is not { } row || state.Mode != ContextMode.Clipboard || !services.Clipboard.Enabled || clipboardLocale != GetAccountKey()) return;
-            var actions = new ClipboardRowActions { Page = this, Item = row.Item, Account = clipboardLocale };
-            var menu = CreateContextMenu(source); menu.Items.Add(ActionMenus.Item(Localizer.T("复制"), "\uE8C8", actions.CopyItemNow, false, true));
-            menu.Items.Add(ActionMenus.Item(Localizer.T("选择"), "\uE73A", actions.ToggleItem, false, true));
-            menu.Items.Add(ActionMenus.Item(Localizer.T("删除"), "\uE74D", actions.CopyItemAsync, true, true));
+            if ((source.DataContext as ClipboardRow) is not { } row || tabState.Mode != ContextMode.Clipboard || !services.Clipboard.Enabled || clipboardLocale != GetAccountKey()) return;
+            var account = clipboardLocale;
+            var menu = CreateContextMenu(source); menu.Items.Add(ActionMenus.Item(L.T("复制"), "\uE8C8", () => CopyClipItem(row.Item, account), false, true));
+            menu.Items.Add(ActionMenus.Item(L.T("选择"), "\uE73A", () => { clipboardSelection.Toggle(row.Id, ClipboardKeys()); RenderClipboard(); }, false, true));
+            menu.Items.Add(ActionMenus.Item(L.T("删除"), "\uE74D", () => DeleteClipItemAsync(row.Item, account), true, true));
             ActionMenus.Open(menu);
         }
 
@@ -82,13 +82,13 @@ namespace Zendalin.App.Pages
         void AddKnowledgeFromFile()
         {
             var extensions = KnowledgeDraft.TextFileExtensions;
-            var dialog = new OpenFileDialog { Title = KnowledgePageState.AddMenuTitles[1], Filter = Localizer.T("文本文件|{0}", string.Join(";", extensions.Select(x => "*" + x))), CheckFileExists = true };
+            var dialog = new OpenFileDialog { Title = KnowledgePageState.AddMenuTitles[1], Filter = L.T("文本文件|{0}", string.Join(";", extensions.Select(x => "*" + x))), CheckFileExists = true };
             if (dialog.ShowDialog() != true) return;
             string content;
-            try { var info = new System.IO.FileInfo(dialog.FileName); if (info.Length > 8L * 1024 * 1024) { ShowToast(Localizer.T("这个文件太大了，先挑一个小一点的。"), true); return; } content = System.IO.File.ReadAllText(dialog.FileName); }
-            catch (Exception ex) { ShowToast(PageErrors.Describe(ex, Localizer.T("读文件失败：")), true); return; }
+            try { var info = new System.IO.FileInfo(dialog.FileName); if (info.Length > 8L * 1024 * 1024) { ShowToast(L.T("这个文件太大了，先挑一个小一点的。"), true); return; } content = System.IO.File.ReadAllText(dialog.FileName); }
+            catch (Exception ex) { ShowToast(PageErrors.Describe(ex, L.T("读文件失败：")), true); return; }
             var draft = KnowledgeDraft.FromFile(KnowledgeDraft.NewId(), System.IO.Path.GetFileName(dialog.FileName), content);
-            if (draft is not null) AddKnowledgeItemAsync(draft); else ShowToast(Localizer.T("这个文件里没有可用的文字。"), true);
+            if (draft is not null) AddKnowledgeItemAsync(draft); else ShowToast(L.T("这个文件里没有可用的文字。"), true);
         }
 
         void OnResultsSizeChanged(object sender, SizeChangedEventArgs e) => DictionaryList.Tag = Math.Max(1, (int)(e.NewSize.Width / 248));
@@ -109,7 +109,7 @@ namespace Zendalin.App.Pages
         void OnSelectionActionClick(object sender, RoutedEventArgs e)
         {
             if (dictionarySelection.Count > 0) { OnRowToggleClick(sender, e); return; }
-            OnDictionaryActionClickAsync(sender, e);
+            OnDictionaryRowEdit(sender, e);
         }
 
         static ContextMenu CreateContextMenu(FrameworkElement source) => new ContextMenu { PlacementTarget = source, Placement = PlacementMode.Bottom };
@@ -118,12 +118,11 @@ namespace Zendalin.App.Pages
         void OnDictionaryContextMenu(object sender, ContextMenuEventArgs e) { e.Handled = true; ShowDictionaryMenu((FrameworkElement)sender); }
         void ShowDictionaryMenu(FrameworkElement source)
         {
-            var actions = new DictionaryRowActions { Page = this, Anchor = source, Row = source.DataContext as DictionaryRow };
-            if (actions.Row == null) return;
+            if (source.DataContext is not DictionaryRow row) return;
             var menu = CreateContextMenu(source);
-            menu.Items.Add(ActionMenus.Item(Localizer.T("编辑"), "\uE70F", actions.OnEditClicked, false, true));
-            menu.Items.Add(ActionMenus.Item(Localizer.T("选择"), "\uE73A", actions.ToggleSelection, false, true));
-            menu.Items.Add(ActionMenus.Item(Localizer.T("删除"), "\uE74D", actions.RemoveRow, true, true));
+            menu.Items.Add(ActionMenus.Item(L.T("编辑"), "\uE70F", () => OnDictionaryRowEdit(source, new RoutedEventArgs()), false, true));
+            menu.Items.Add(ActionMenus.Item(L.T("选择"), "\uE73A", () => { dictionarySelection.Toggle(row.Text, dictionaryState.VisibleRows.Select(x => x.Item1).ToList()); RenderAll(); }, false, true));
+            menu.Items.Add(ActionMenus.Item(L.T("删除"), "\uE74D", () => _ = RemoveKnowledgeAtAsync(row.Index), true, true));
             ActionMenus.Open(menu);
         }
 
@@ -131,32 +130,29 @@ namespace Zendalin.App.Pages
         void OnPhraseContextMenu(object sender, ContextMenuEventArgs e) { e.Handled = true; ShowPhraseMenu((FrameworkElement)sender); }
         void ShowPhraseMenu(FrameworkElement source)
         {
-            var actions = new PhraseRowActions { Page = this, Anchor = source };
             var menu = CreateContextMenu(source);
-            actions.Row = source.DataContext as PhraseRow;
-            if (actions.Row != null) menu.Items.Add(ActionMenus.Item(Localizer.T("复制"), "\uE8C8", actions.CopyBody, false, true));
-            menu.Items.Add(ActionMenus.Item(Localizer.T("编辑"), "\uE70F", actions.EditPhrase, false, true));
-            actions.Phrase = source.DataContext as PhraseRow;
-            if (actions.Phrase != null) menu.Items.Add(ActionMenus.Item(Localizer.T("选择"), "\uE73A", actions.TogglePhrase, false, true));
-            menu.Items.Add(ActionMenus.Item(Localizer.T("删除"), "\uE74D", actions.OpenPhraseMenu, true, true));
+            var row = source.DataContext as PhraseRow;
+            if (row != null) menu.Items.Add(ActionMenus.Item(L.T("复制"), "\uE8C8", () => CopyPhraseBody(row), false, true));
+            menu.Items.Add(ActionMenus.Item(L.T("编辑"), "\uE70F", () => OnPhraseRowEdit(source, new RoutedEventArgs()), false, true));
+            if (row != null) menu.Items.Add(ActionMenus.Item(L.T("选择"), "\uE73A", () => { knowledgeSelection.Toggle(row.Source.Id, PhraseKeys()); RenderAll(); }, false, true));
+            menu.Items.Add(ActionMenus.Item(L.T("删除"), "\uE74D", () => OnPhraseRowDeleteClick(source, new RoutedEventArgs()), true, true));
             ActionMenus.Open(menu);
         }
         void OnKnowledgeSelectionActionClick(object sender, RoutedEventArgs e)
         {
             if (knowledgeSelection.Count > 0) { TogglePhraseRow(sender, e); return; }
-            OnPhraseActionClickAsync(sender, e);
+            OnPhraseRowEdit(sender, e);
         }
 
         void OnKnowledgeMenuClick(object sender, RoutedEventArgs e) => ShowKnowledgeMenu((FrameworkElement)sender);
         void OnKnowledgeContextMenu(object sender, ContextMenuEventArgs e) { e.Handled = true; ShowKnowledgeMenu((FrameworkElement)sender); }
         void ShowKnowledgeMenu(FrameworkElement source)
         {
-            var actions = new KnowledgeRowActions { Page = this, Row = source.DataContext as KnowledgeRow };
-            if (actions.Row == null || actions.Row.Index < 0 || actions.Row.Index >= knowledgeState.Items.Count) return;
+            if (source.DataContext is not KnowledgeRow row || row.Index < 0 || row.Index >= knowledgeState.Items.Count) return;
             var menu = CreateContextMenu(source);
-            menu.Items.Add(ActionMenus.Item(Localizer.T("编辑"), "\uE70F", actions.DeleteKnowledgeAsync, false, true));
-            menu.Items.Add(ActionMenus.Item(Localizer.T("选择"), "\uE73A", actions.ToggleKnowledge, false, true));
-            menu.Items.Add(ActionMenus.Item(Localizer.T("删除"), "\uE74D", actions.ConfirmDelete, true, true));
+            menu.Items.Add(ActionMenus.Item(L.T("编辑"), "\uE70F", () => EditKnowledgeTitleAsync(row), false, true));
+            menu.Items.Add(ActionMenus.Item(L.T("选择"), "\uE73A", () => { knowledgeSelection2.Toggle(row.Id, KnowledgeKeys()); RenderAll(); }, false, true));
+            menu.Items.Add(ActionMenus.Item(L.T("删除"), "\uE74D", () => ConfirmKnowledgeDelete(row), true, true));
             ActionMenus.Open(menu);
         }
     }

@@ -28,6 +28,6 @@ public sealed class HistoryGroupView
     /// <summary>把一批 <see cref="HistoryGroup"/> 统一映射成视图对象.</summary>
     public static IReadOnlyList<HistoryGroupView> All(IReadOnlyList<HistoryGroup> groups, Func<string, string?> recordingPath)
     {
-        return new ReadOnlyListWrapper<HistoryGroupView>(groups.Select(g => new HistoryGroupView(g, recordingPath)).ToList());
+        return [.. groups.Select(g => new HistoryGroupView(g, recordingPath))];
     }
 }

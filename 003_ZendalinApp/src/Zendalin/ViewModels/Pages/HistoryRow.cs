@@ -39,13 +39,13 @@ public sealed class HistoryRow : INotifyPropertyChanged
         Title             = log.DisplayTitle;
         Glyph             = HistoryPageState.KindGlyph(log);
         Preview           = HistoryPageState.ListText(log);
-        ViewResultTitle   = Localizer.T(log.IsQuestion ? "查看回答" : "查看原文");
+        ViewResultTitle   = L.T(log.IsQuestion ? "查看回答" : "查看原文");
 
         // 可见性派生字段, Binding 直接绑 Visibility (省一层转换器).
         ViewResultVisibility = log.IsQuestion || (log.IsTranslation && !string.IsNullOrWhiteSpace(log.InputText))
             ? Visibility.Visible : Visibility.Collapsed;
         FailedVisibility     = log.IsFailed ? Visibility.Visible : Visibility.Collapsed;
-        SourceLabel          = log.SourceLabel is null ? "" : Localizer.T(log.SourceLabel);
+        SourceLabel          = log.SourceLabel is null ? "" : L.T(log.SourceLabel);
         SourceVisibility     = log.SourceLabel is null ? Visibility.Collapsed : Visibility.Visible;
         DividerVisibility    = isFirst ? Visibility.Collapsed : Visibility.Visible; // 第一行不画顶部分割线
 
@@ -139,6 +139,6 @@ public sealed class HistoryRow : INotifyPropertyChanged
     /// <param name="recordingPath">录音文件名 → 磁盘全路径.</param>
     public static IReadOnlyList<HistoryRow> All(IReadOnlyList<InteractionLog> logs, Func<string, string?> recordingPath)
     {
-        return new ReadOnlyListWrapper<HistoryRow>(logs.Select((log, i) => new HistoryRow(log, recordingPath, isFirst: i == 0)).ToList());
+        return [.. logs.Select((log, i) => new HistoryRow(log, recordingPath, isFirst: i == 0))];
     }
 }

@@ -15,7 +15,7 @@ public sealed class HeatmapRowView
 
     private HeatmapRowView(IReadOnlyList<UsageHeatmap.Cell> cells, double size)
     {
-        _cells = new ReadOnlyListWrapper<HeatmapCellView>(cells.Select(c => new HeatmapCellView(c, size)).ToList());
+        _cells = [.. cells.Select(c => new HeatmapCellView(c, size))];
     }
 
     /// <summary>这一行的方块.</summary>
@@ -26,7 +26,7 @@ public sealed class HeatmapRowView
     /// <param name="size">方块尺寸 px.</param>
     public static IReadOnlyList<HeatmapRowView> All(IReadOnlyList<IReadOnlyList<UsageHeatmap.Cell>> rows, double size)
     {
-        return new ReadOnlyListWrapper<HeatmapRowView>(rows.Select(row => new HeatmapRowView(row, size)).ToList());
+        return [.. rows.Select(row => new HeatmapRowView(row, size))];
     }
 }
 

@@ -28,8 +28,8 @@ public partial class InsightsCardWindow : Window
         InitializeComponent();
         Owner = owner;
         _snapshot = stats ?? UserStats.Empty;
-        Title = Localizer.T("我的 Zendalin");
-        NextButton.Content = Localizer.T("换一句");
+        Title = L.T("我的 Zendalin");
+        NextButton.Content = L.T("换一句");
         ResetStatus();
         _revealTimer.Tick += OnRevealTimerTick;
         Closed += (_, _) => _revealTimer.Stop();
@@ -100,8 +100,8 @@ public partial class InsightsCardWindow : Window
     private void ResetStatus()
     {
         _revealTimer.Stop();
-        CopyButton.Content = Localizer.T("复制");
-        SaveButton.Content = Localizer.T("另存为…");
+        CopyButton.Content = L.T("复制");
+        SaveButton.Content = L.T("另存为…");
     }
 
     /// 结果落在按钮上，按钮不会变窄。
@@ -119,11 +119,11 @@ public partial class InsightsCardWindow : Window
         try
         {
             Clipboard.SetImage(RenderImage());
-            Reveal(CopyButton, Localizer.T("已复制"));
+            Reveal(CopyButton, L.T("已复制"));
         }
         catch (Exception)
         {
-            Reveal(CopyButton, Localizer.T("复制失败"));
+            Reveal(CopyButton, L.T("复制失败"));
         }
     }
 
@@ -131,8 +131,8 @@ public partial class InsightsCardWindow : Window
     {
         var dialog = new SaveFileDialog
         {
-            Title = Localizer.T("另存为…"),
-            FileName = Localizer.T("我的 Zendalin") + ".png",
+            Title = L.T("另存为…"),
+            FileName = L.T("我的 Zendalin") + ".png",
             DefaultExt = ".png",
             Filter = "PNG (*.png)|*.png",
         };
@@ -144,11 +144,11 @@ public partial class InsightsCardWindow : Window
             encoder.Frames.Add(BitmapFrame.Create(RenderImage()));
             using var stream = File.Create(dialog.FileName);
             encoder.Save(stream);
-            Reveal(SaveButton, Localizer.T("已保存"));
+            Reveal(SaveButton, L.T("已保存"));
         }
         catch (Exception)
         {
-            Reveal(SaveButton, Localizer.T("保存失败"));
+            Reveal(SaveButton, L.T("保存失败"));
         }
     }
 

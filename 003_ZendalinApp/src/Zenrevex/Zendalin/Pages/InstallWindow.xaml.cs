@@ -4,6 +4,7 @@ using Zendalin.Core.Install;
 using Zendalin.Core.Update;
 using Zendalin.Platform;
 using System.Windows;
+using ClipboardSupport;
 
 namespace Zendalin.App.Pages;
 
@@ -17,8 +18,8 @@ public partial class InstallWindow : Window
     public InstallWindow(InstallAction action)
     {
         InitializeComponent();
-        Copy = new InstallOfferState(action, AppBuildInfo.Marketing);
-        Result = action == InstallAction.Repairing ? InstallWindowResult.Repaired : InstallWindowResult.Deferred;
+        Copy = new InstallOfferState(action, VersionInfo.Marketing);
+        Result = action == InstallAction.OfferUpgrade ? InstallWindowResult.Repaired : InstallWindowResult.RunPortable;
         Title = InstallOfferState.Title;
         HeadlineText.Text = Copy.Headline;
         BodyText.Text = Copy.Body;
@@ -39,7 +40,7 @@ public partial class InstallWindow : Window
         var installer = AppServices.Shared.Installer;
         var wantDesktopShortcut = Copy.ShowDesktopShortcutOption && (DesktopShortcutCheck.IsChecked == true);
         var installed = await System.Threading.Tasks.Task.Run(() =>
-            installer.Install(wantDesktopShortcut, AppBuildInfo.Semantic, AppBuildInfo.Build));
+            installer.Install(wantDesktopShortcut, VersionInfo.Semantic, VersionInfo.Build));
 
         if (installed && installer.Launch(SelfInstaller.InstalledExe))
         {
@@ -56,7 +57,7 @@ public partial class InstallWindow : Window
 
     private void OnSecondaryClick(object sender, RoutedEventArgs e)
     {
-        if (Copy.Action == InstallAction.Offering)
+        if (Copy.Action == InstallAction.OfferInstall)
         {
             AppServices.Shared.DeclineInstall();
         }
@@ -69,4 +70,11 @@ public partial class InstallWindow : Window
         StatusText.Foreground = (System.Windows.Media.Brush)FindResource(error ? "DangerBrush" : "MutedTextBrush");
         StatusText.Visibility = Visibility.Visible;
     }
+}
+
+public enum InstallWindowResult
+{
+    RunPortable,
+    Repaired,
+    InstalledAndRelaunched,
 }

@@ -1,6 +1,5 @@
 using Zendalin.App.Theme;
 using Zendalin.Core.Pages;
-using App.Imaging;
 using ClipboardSupport;
 
 namespace Zendalin.App.Pages;
@@ -18,6 +17,7 @@ using Zendalin.Core.Preferences;
 using Zendalin.Core.Pro;
 using Zendalin.Core.Update;
 using Zendalin.Platform;
+using Converters;
 
 /// <summary>选项页。</summary>
 public partial class SettingsPage : UserControl
@@ -82,7 +82,7 @@ public partial class SettingsPage : UserControl
         Unloaded += delegate { appServices.PreferredMicrophoneChanged -= RequestReload; };
         Unloaded += delegate { appServices.SettingsAdopted -= RequestReload; };
         DebugSectionHeader.Text = SettingsPageState.DebugSectionTitle;
-        var debugVisibility = VisibilityConverter.A(SettingsPageState.ShowDebugGroup(ShowDebugSettings));
+        var debugVisibility = VisibilityHelpers.ToVisibility(SettingsPageState.ShowDebugGroup(ShowDebugSettings));
         DebugSectionHeader.Visibility = debugVisibility;
         DebugSectionDivider.Visibility = debugVisibility;
         AboutSectionHeader.Text = SettingsPageState.AboutSectionTitle;
@@ -117,14 +117,14 @@ public partial class SettingsPage : UserControl
         AppBehaviorHeader.Text = SettingsPageState.AppBehaviorSectionTitle;
         LaunchAtLoginTitle.Text = SettingsPageState.LaunchAtLoginRowTitle;
         LaunchAtLoginSubtitle.Text = SettingsPageState.LaunchAtLoginRowSubtitle;
-        AppBehaviorHeader.Visibility = VisibilityConverter.A(state.ShowLaunchAtLoginRow);
-        AppBehaviorDivider.Visibility = VisibilityConverter.A(state.ShowLaunchAtLoginRow);
+        AppBehaviorHeader.Visibility = VisibilityHelpers.ToVisibility(state.ShowLaunchAtLoginRow);
+        AppBehaviorDivider.Visibility = VisibilityHelpers.ToVisibility(state.ShowLaunchAtLoginRow);
         LaunchAtLoginCheck.IsChecked = appServices.Startup.IsEnabled();
         CheckUpdateTitle.Text = SettingsPageState.CheckUpdateRowTitle;
         CheckUpdateButton.Content = SettingsPageState.CheckUpdateButtonTitle;
         CheckUpdateStatusText.Text = "";
-        CheckUpdateRow.Visibility = VisibilityConverter.A(state.ShowCheckUpdateRow);
-        CheckUpdateDivider.Visibility = VisibilityConverter.A(state.ShowCheckUpdateRow);
+        CheckUpdateRow.Visibility = VisibilityHelpers.ToVisibility(state.ShowCheckUpdateRow);
+        CheckUpdateDivider.Visibility = VisibilityHelpers.ToVisibility(state.ShowCheckUpdateRow);
         TranslationRowSubtitle.Text = SettingsPageState.RowSubtitle(SettingsPageState.TranslationRowSubtitle, state.IsTranslationApplied);
         CjkLatinSpaceSubtitle.Text = SettingsPageState.RowSubtitle(SettingsPageState.DictationCjkLatinSpaceRowSubtitle, state.IsDictationFormatApplied);
         JoinerSubtitle.Text = SettingsPageState.RowSubtitle(SettingsPageState.DictationJoinerRowSubtitle, state.IsDictationFormatApplied);
@@ -390,12 +390,12 @@ public partial class SettingsPage : UserControl
     private void RefreshDictationSection()
     {
         var entitlements = appServices.Entitlements.Current;
-        var realtime = FeatureGate.IsOn(FeatureGate.Feature.LiveSpeech, entitlements);
-        var offline = FeatureGate.IsOn(FeatureGate.Feature.OfflineSpeech, entitlements) || appServices.OfflineDictationEnabled;
-        RecognitionPanel.Visibility = VisibilityConverter.A(realtime || offline);
-        LiveCaptionsRow.Visibility = VisibilityConverter.A(realtime);
-        OfflineDictationRow.Visibility = VisibilityConverter.A(offline);
-        LiveCaptionsDivider.Visibility = VisibilityConverter.A(realtime && offline);
+        var realtime = FeatureGate.IsOn(FeatureGate.Feature.LiveCaptions, entitlements);
+        var offline = FeatureGate.IsOn(FeatureGate.Feature.OfflineDictation, entitlements) || appServices.OfflineDictationEnabled;
+        RecognitionPanel.Visibility = VisibilityHelpers.ToVisibility(realtime || offline);
+        LiveCaptionsRow.Visibility = VisibilityHelpers.ToVisibility(realtime);
+        OfflineDictationRow.Visibility = VisibilityHelpers.ToVisibility(offline);
+        LiveCaptionsDivider.Visibility = VisibilityHelpers.ToVisibility(realtime && offline);
         if (realtime || offline)
         {
             var offered = appServices.SpeechLanguageOffered;
@@ -414,18 +414,18 @@ public partial class SettingsPage : UserControl
 
         var hintsAllowed = FeatureGate.IsOn(FeatureGate.Feature.T1PlusContext, entitlements);
         var voiceOffered = appServices.VoiceFocusOffered;
-        ContextPanel.Visibility = VisibilityConverter.A(hintsAllowed || voiceOffered);
-        ContextRow.Visibility = VisibilityConverter.A(hintsAllowed);
-        VoiceprintPanel.Visibility = VisibilityConverter.A(voiceOffered);
-        ContextDivider.Visibility = VisibilityConverter.A(hintsAllowed && voiceOffered);
+        ContextPanel.Visibility = VisibilityHelpers.ToVisibility(hintsAllowed || voiceOffered);
+        ContextRow.Visibility = VisibilityHelpers.ToVisibility(hintsAllowed);
+        VoiceprintPanel.Visibility = VisibilityHelpers.ToVisibility(voiceOffered);
+        ContextDivider.Visibility = VisibilityHelpers.ToVisibility(hintsAllowed && voiceOffered);
         ContextHintsCheck.IsChecked = appServices.DictationHistoryHintsEnabled;
         if (voiceOffered)
         {
             var hasProfile = appServices.VoiceFocusHasProfile;
             VoiceFocusCheck.IsEnabled = voiceEnrollment == null;
             VoiceFocusCheck.IsChecked = hasProfile && appServices.VoiceFocusEnabled;
-            DeleteVoiceprintButton.Visibility = VisibilityConverter.A(hasProfile && appServices.VoiceFocusEnabled);
-            EnrollVoiceprintButton.Visibility = VisibilityConverter.A(voiceEnrollment != null || (hasProfile && appServices.VoiceFocusEnabled));
+            DeleteVoiceprintButton.Visibility = VisibilityHelpers.ToVisibility(hasProfile && appServices.VoiceFocusEnabled);
+            EnrollVoiceprintButton.Visibility = VisibilityHelpers.ToVisibility(voiceEnrollment != null || (hasProfile && appServices.VoiceFocusEnabled));
             if (voiceEnrollment == null)
             {
                 EnrollVoiceprintButton.Content = L.T("重新录入声纹");
@@ -433,13 +433,13 @@ public partial class SettingsPage : UserControl
         }
 
         RebuildShortcutSection();
-        var translationVisible = VisibilityConverter.A(SettingsPageState.ShowTranslationRow(appServices.Entitlements.Current));
+        var translationVisible = VisibilityHelpers.ToVisibility(SettingsPageState.ShowTranslationRow(appServices.Entitlements.Current));
         TranslationRow.Visibility = translationVisible;
         TranslationRowDivider.Visibility = translationVisible;
-        var appContextVisible = VisibilityConverter.A(SettingsPageState.ShowAppContextRow(appServices.Entitlements.Current));
+        var appContextVisible = VisibilityHelpers.ToVisibility(SettingsPageState.ShowAppContextRow(appServices.Entitlements.Current));
         AppContextRow.Visibility = appContextVisible;
         AppContextDivider.Visibility = appContextVisible;
-        AppContextLockedBadge.Visibility = VisibilityConverter.A(SettingsPageState.AppContextRowLocked(appServices.Entitlements.Current));
+        AppContextLockedBadge.Visibility = VisibilityHelpers.ToVisibility(SettingsPageState.AppContextRowLocked(appServices.Entitlements.Current));
         AppContextCheck.IsChecked = state.AppContextToggleChecked(appServices.Entitlements.Current);
     }
 
@@ -489,7 +489,7 @@ public partial class SettingsPage : UserControl
                 before,
                 snapshot.Preferences));
         state = new SettingsPageState(merged);
-        appServices.C();
+        appServices.ReloadTranslationTarget();
         ApplyMicrophoneToCaptureService();
         SyncControls();
     }
@@ -562,7 +562,7 @@ public partial class SettingsPage : UserControl
 
     private void RefreshMicrophoneName()
     {
-        Task.Run<string>(WindowsMicrophoneInventory.DefaultInputName)
+        Task.Run(() => WindowsMicrophoneInventory.Read(AudioDeviceSelection.SystemDefaultIndex, "")?.UsedName ?? "")
             .ContinueWith(
                 t => ApplyMicrophoneName(t.Result),
                 TaskScheduler.FromCurrentSynchronizationContext());
@@ -622,7 +622,7 @@ public partial class SettingsPage : UserControl
         var wanted = LocationCheck.IsChecked == true;
         try
         {
-            var granted = await appServices.A(wanted);
+            var granted = await appServices.SetLocationEnabledAsync(wanted);
             if (attempt != locationAttempt)
             {
                 return;
@@ -648,7 +648,7 @@ public partial class SettingsPage : UserControl
             AppContextCheck.IsChecked = false;
             if (wasChecked && gate == FeatureGate.State.Locked)
             {
-                UpgradeDialog.For(null, Window.GetWindow(this), UpgradeReason.FrontmostAppContext).ShowDialog();
+                UpgradeDialog.For(null, Window.GetWindow(this), UpgradeReason.ProFeature).ShowDialog();
             }
 
             return;
@@ -763,7 +763,7 @@ public partial class SettingsPage : UserControl
             action,
             bindings,
             appServices.DictateGesture(),
-            appServices.e());
+            appServices.CurrentDictateShortcut());
         if (action != HotkeyAction.Dictate
             && appServices.DictateGesture() == DictateGesture.Custom
             && appServices.CustomDictateShortcuts().Any(value => value.Overlaps(shortcut)))
@@ -847,14 +847,14 @@ public partial class SettingsPage : UserControl
         var latest = availableUpdate?.LatestVersion;
         if (latest != null)
         {
-            (Application.Current as App)?.A(latest, availableUpdate!.Notes);
+            (Application.Current as App)?.ShowUpdateDialog(latest, availableUpdate!.Notes);
             return;
         }
         CheckUpdateButton.IsEnabled = false;
         CheckUpdateStatusText.Text = SettingsPageState.CheckUpdateCheckingText;
         try
         {
-            UpdateAvailability result = await appServices.A(CancellationToken.None);
+            UpdateAvailability result = await appServices.CheckForUpdateAsync(CancellationToken.None);
             if (result.HasUpdate)
             {
                 availableUpdate = result;
@@ -887,7 +887,7 @@ public partial class SettingsPage : UserControl
         foreach ((HotkeyAction action, bool isPlanned) in SettingsPageState.ShortcutRows(appServices.Entitlements.Current))
         {
             IReadOnlyList<KeyboardShortcut> shortcuts = bindings.For(action);
-            rows.Add(MakeRow(action, new ReadOnlyWrapper<IReadOnlyList<string>>(shortcuts.Select(shortcut => shortcut.KeycapLabels).ToList()), shortcuts.FirstOrDefault(), isPlanned));
+            rows.Add(MakeRow(action, [.. shortcuts.Select(shortcut => shortcut.KeycapLabels)], shortcuts.FirstOrDefault(), isPlanned));
         }
 
         ShortcutList.ItemsSource = rows;
@@ -946,7 +946,7 @@ public partial class SettingsPage : UserControl
     {
         var items = new List<MenuItem>();
         items.AddRange(action == HotkeyAction.Dictate ? DictateMenuItems() : ShortcutMenuItems(action));
-        return new ReadOnlyWrapper<MenuItem>(items);
+        return [.. items];
     }
 
     private IEnumerable<MenuItem> DictateMenuItems()
@@ -956,7 +956,7 @@ public partial class SettingsPage : UserControl
             ? appServices.CustomDictateShortcuts()
             : Array.Empty<KeyboardShortcut>();
 
-        if (gesture == DictateGesture.Off)
+        if (gesture == DictateGesture.Disabled)
         {
             yield return ActionMenus.Item(L.T("设置快捷键"), KeyboardGlyph, () => BeginShortcutCapture(HotkeyAction.Dictate, null), false, true);
         }
@@ -969,14 +969,14 @@ public partial class SettingsPage : UserControl
             }
         }
 
-        if (gesture != DictateGesture.DoubleTap)
+        if (gesture != DictateGesture.DoubleTapCtrl)
         {
-            yield return ActionMenus.Item(SettingsPageState.DictateSwitchToDoubleTapTitle, SwitchGlyph, () => SwitchDictateGesture(DictateGesture.DoubleTap), false, true);
+            yield return ActionMenus.Item(SettingsPageState.DictateSwitchToDoubleTapTitle, SwitchGlyph, () => SwitchDictateGesture(DictateGesture.DoubleTapCtrl), false, true);
         }
 
-        if (gesture != DictateGesture.Hold)
+        if (gesture != DictateGesture.CtrlWin)
         {
-            yield return ActionMenus.Item(L.T("恢复默认"), RestoreGlyph, () => SwitchDictateGesture(DictateGesture.Hold), false, true);
+            yield return ActionMenus.Item(L.T("恢复默认"), RestoreGlyph, () => SwitchDictateGesture(DictateGesture.CtrlWin), false, true);
         }
 
         if (customShortcuts.Count > 1)
@@ -986,7 +986,7 @@ public partial class SettingsPage : UserControl
                 yield return ActionMenus.Item(L.T("删除「{0}」", shortcut.DisplayText), "\uE74D", () => SaveCustomDictateShortcuts(customShortcuts.Where(value => value != shortcut)), true, true);
             }
         }
-        else if (gesture != DictateGesture.Off)
+        else if (gesture != DictateGesture.Disabled)
         {
             yield return ActionMenus.Item(L.T("删除"), "\uE74D", () => SaveCustomDictateShortcuts(Array.Empty<KeyboardShortcut>()), true, true);
         }
@@ -1037,7 +1037,7 @@ public partial class SettingsPage : UserControl
         }
         else
         {
-            appServices.A(gesture);
+            appServices.SetDictateGesture(gesture);
         }
 
         RebuildShortcutSection();
@@ -1084,7 +1084,7 @@ public partial class SettingsPage : UserControl
             action,
             current,
             appServices.DictateGesture(),
-            appServices.e());
+            appServices.CurrentDictateShortcut());
         if (problem != null)
         {
             ApplyShortcutStatus(action, problem);
@@ -1094,7 +1094,7 @@ public partial class SettingsPage : UserControl
         {
             SaveBindings(
                 action,
-                new ArraySequence<KeyboardShortcut>(HotkeyBindings.Defaults[action]));
+                [HotkeyBindings.Defaults[action]]);
         }
     }
 

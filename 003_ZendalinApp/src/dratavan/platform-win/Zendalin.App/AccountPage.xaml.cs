@@ -18,6 +18,7 @@ using Zendalin.Core.Pro;
 using Zendalin.Core.Settings;
 using Zendalin.Core.I18n;
 using Zendalin.Core.Profile;
+using Converters;
 
 namespace Zendalin.App;
 
@@ -142,9 +143,9 @@ public partial class AccountPage : UserControl
     private void ApplyPersonalizationRows()
     {
         var loggedIn = services.Tokens.Get() != null;
-        personalizationSubtitles[Zendalin.Core.Pages.ShellItem.Soul].Text = Zendalin.Core.Pages.PersonalizationRows.SoulsSubtitle(loggedIn, soulsSnapshot.Failed, soulsSnapshot.ActiveName);
+        personalizationSubtitles[Zendalin.Core.Pages.ShellItem.Souls].Text = Zendalin.Core.Pages.PersonalizationRows.SoulsSubtitle(loggedIn, soulsSnapshot.Failed, soulsSnapshot.ActiveName);
         personalizationSubtitles[Zendalin.Core.Pages.ShellItem.Skills].Text = Zendalin.Core.Pages.PersonalizationRows.SkillsSubtitle;
-        ApplyPersonalizationBadge(Zendalin.Core.Pages.ShellItem.Soul, Zendalin.Core.Pages.PersonalizationRows.TrailingCount(loggedIn, soulsSnapshot.Loading, soulsSnapshot.Failed, soulsSnapshot.Count));
+        ApplyPersonalizationBadge(Zendalin.Core.Pages.ShellItem.Souls, Zendalin.Core.Pages.PersonalizationRows.TrailingCount(loggedIn, soulsSnapshot.Loading, soulsSnapshot.Failed, soulsSnapshot.Count));
         ApplyPersonalizationBadge(Zendalin.Core.Pages.ShellItem.Skills, null);
     }
 
@@ -152,7 +153,7 @@ public partial class AccountPage : UserControl
     {
         var badge = personalizationBadges[item];
         badge.Text = text ?? "";
-        badge.Visibility = VisibilityConverter.ToVisibility(text != null);
+        badge.Visibility = VisibilityHelpers.ToVisibility(text != null);
     }
 
     public void RefreshPersonalization() => LoadPersonalizationAsync();
@@ -161,8 +162,8 @@ public partial class AccountPage : UserControl
     internal async Task LoadPersonalizationAsync()
     {
         var gen = ++personalizationGeneration;
-        var cacheStamp = services.GetSoulCacheStamp();
-        bool Current() => gen == personalizationGeneration && cacheStamp == services.GetSoulCacheStamp();
+        var cacheStamp = services.BuildSoulCacheStamp();
+        bool Current() => gen == personalizationGeneration && cacheStamp == services.BuildSoulCacheStamp();
         if (services.Tokens.Get() == null)
         {
             soulsSnapshot = (false, null, 0, null);
@@ -203,7 +204,7 @@ public partial class AccountPage : UserControl
 
     private void ConfigureLoginMethodsUi()
     {
-        var offered = Zendalin.Core.Pages.WelcomeChannels.OfferedFor(WebsiteLinks.SystemRegion(), false);
+        var offered = Zendalin.Core.Pages.WelcomeChannels.OfferedFor(WebsiteLinks.SystemRegion());
         if (offered[0] == LoginChannel.Email)
         {
             radioHost.Children.Clear();
@@ -219,9 +220,9 @@ public partial class AccountPage : UserControl
 
     private void ConfigureGoogleSignInUi()
     {
-        var offered = WelcomeChannels.OfferedFor(WebsiteLinks.SystemRegion(), services.GoogleSignInEnabled);
+        var offered = GoogleSignInRules.LoginOrder(WebsiteLinks.SystemRegion(), false, services.GoogleSignInEnabled);
         googleSignInTitle.Text = GoogleSignInRules.ButtonTitle;
-        googleSignInButton.Visibility = VisibilityConverter.ToVisibility(offered.Contains(LoginChannel.Google));
+        googleSignInButton.Visibility = VisibilityHelpers.ToVisibility(offered.Contains(LoginChannel.Google));
         var googleFirst = offered.Count > 0 && offered[0] == LoginChannel.Google;
         // Google 排首位时插在登录表单前部,否则放到末尾
         googleButtonPanel.Children.Remove(googleSignInButton);
@@ -346,7 +347,7 @@ public partial class AccountPage : UserControl
     {
         CancelGoogleLogin();
         await phoneLogin.VerifyAsync(codeBox.Text);
-        if (phoneLogin.State.Stage == PhoneLoginStage.Verified)
+        if (phoneLogin.State.Stage == PhoneLoginStage.Done)
         {
             codeBox.Text = string.Empty;
             entitlementLoaded = true;
@@ -379,12 +380,12 @@ public partial class AccountPage : UserControl
         quotaGeneration++;
         personalizationGeneration++;
         services.CancelAccountTasks();
-        services.Clipboard.ResetForSignOut();
+        services.Clipboard.ResetSyncState();
         services.Tokens.Clear();
-        services.StopQuotaFetchLoop();
+        services.StopQuotaLoop();
         services.HistorySync.ResetForAccountSwitch(DateTimeOffset.UtcNow);
         (Application.Current as App)?.OnSignedOut();
-        services.SetPreferenceFlag(false);
+        services.SetCachedPro(false);
         services.Entitlements.Reset();
         entitlementLoaded = false;
         quotaLoaded = false;
@@ -397,7 +398,7 @@ public partial class AccountPage : UserControl
 
     private void InviteButton_OnClick(object sender, RoutedEventArgs e)
     {
-        (Window.GetWindow(this) as MainWindow)?.SelectPage(ShellItem.Invite);
+        (Window.GetWindow(this) as MainWindow)?.SelectPage(ShellItem.Invites);
     }
 
     private void RedeemLinkButton_OnClick(object sender, RoutedEventArgs e)
@@ -511,8 +512,8 @@ public partial class AccountPage : UserControl
         heroBorder.Background = (Brush)FindResource(pageState.IsPro ? "PrimaryTextBrush" : "SubtleFillBrush");
         planText.Foreground = (Brush)FindResource(pageState.IsPro ? "InverseTextBrush" : "MutedTextBrush");
         giftNoteText.Text = pageState.GiftTimeNote ?? "";
-        giftNoteText.Visibility = VisibilityConverter.ToVisibility(pageState.GiftTimeNote != null);
-        planActionButton.Visibility = VisibilityConverter.ToVisibility(quotaLoaded);
+        giftNoteText.Visibility = VisibilityHelpers.ToVisibility(pageState.GiftTimeNote != null);
+        planActionButton.Visibility = VisibilityHelpers.ToVisibility(quotaLoaded);
         if (quotaLoaded) { planActionButton.Content = pageState.PlanActionButtonTitle; }
         loginMethodsList.ItemsSource = ChannelRow.All(pageState with { CurrentMethod = services.Tokens.Get()?.Method, GoogleSignInEnabled = services.GoogleSignInEnabled });
     }
@@ -562,7 +563,7 @@ public partial class AccountPage : UserControl
 
     private async void UpgradeButton_OnClick(object sender, RoutedEventArgs e)
     {
-        var dialog = UpgradeDialog.For(pageState.PlanKey, pageState.PlanSource, pageState.ProUntil, Window.GetWindow(this), UpgradeReason.Manual);
+        var dialog = UpgradeDialog.For(pageState.PlanKey, pageState.PlanSource, pageState.ProUntil, Window.GetWindow(this), UpgradeReason.General);
         dialog.ShowDialog();
         if (dialog.Purchased)
         {
@@ -589,7 +590,7 @@ public partial class AccountPage : UserControl
             return;
         }
         var window = Window.GetWindow(this);
-        var outcome = result.Status == GoogleSignInStatus.Completed
+        var outcome = result.Status == GoogleSignInStatus.Succeeded
             ? result.Outcome
             : null;
         if (outcome is null)
@@ -609,7 +610,7 @@ public partial class AccountPage : UserControl
             if (!ConfirmDialog.Ask(
                 window,
                 title,
-                BindFlowState.GoogleMergeConfirmText(outcome.Preview),
+                BindFlowState.MergeConfirmText(outcome.Preview),
                 Zendalin.Core.Pages.BindFlowState.MergeConfirmTitle,
                 false) || googleLoginCts != cts)
             {
@@ -624,7 +625,7 @@ public partial class AccountPage : UserControl
             {
                 return;
             }
-            var mergedOutcome = merged.Status == GoogleSignInStatus.Completed
+            var mergedOutcome = merged.Status == GoogleSignInStatus.Succeeded
                 ? merged.Outcome
                 : null;
             if (mergedOutcome is null || mergedOutcome.NeedsMergeConfirm)

@@ -84,9 +84,9 @@ namespace Zendalin.App.Pages
 
         public static IReadOnlyList<DictionaryRow> All(
             IReadOnlyList<(string Text, DictionaryTermSource Source, int Index)> rows, DictionarySelection selection) =>
-            new ReadOnlyListWrapper<DictionaryRow>(new List<DictionaryRow>(rows.Select(r => new DictionaryRow(
+            [.. rows.Select(r => new DictionaryRow(
                 r.Text, DictionaryFilters.SourceGlyph(r.Source), r.Index,
-                selection.Contains(r.Text), selection.Count > 0))));
+                selection.Contains(r.Text), selection.Count > 0))];
     }
 
     /// クリップボード 1 行。
@@ -111,7 +111,7 @@ namespace Zendalin.App.Pages
         public static IReadOnlyList<ClipboardRow> All(
             IReadOnlyList<CloudClipItem> items, DictionarySelection selection)
         {
-            return new ReadOnlyListWrapper<ClipboardRow>(new List<ClipboardRow>(items.Select(b => new ClipboardRow(b, selection.Contains(b.Id), selection.Count > 0))));
+            return [.. items.Select(b => new ClipboardRow(b, selection.Contains(b.Id), selection.Count > 0))];
         }
     }
 
@@ -137,8 +137,8 @@ namespace Zendalin.App.Pages
 
         public static IReadOnlyList<PhraseRow> All(
             IReadOnlyList<(ServerPhrase Phrase, int Index)> rows, DictionarySelection selection) =>
-            new ReadOnlyListWrapper<PhraseRow>(new List<PhraseRow>(rows.Select(r => new PhraseRow(
-                r.Phrase, r.Index, selection.Contains(r.Phrase.Id), selection.Count > 0))));
+            [.. rows.Select(r => new PhraseRow(
+                r.Phrase, r.Index, selection.Contains(r.Phrase.Id), selection.Count > 0))];
     }
 
     /// 一覧行。
@@ -180,7 +180,7 @@ namespace Zendalin.App.Pages
 
         public static IReadOnlyList<KnowledgeRow> All(
             IReadOnlyList<(KnowledgeItem Item, int Index)> rows, DateTimeOffset now, DictionarySelection selection) =>
-            new ReadOnlyListWrapper<KnowledgeRow>(new List<KnowledgeRow>(rows.Select(r => new KnowledgeRow(
-                r.Item, r.Index, now, selection.Contains(r.Item.Id), selection.Count > 0))));
+            [.. rows.Select(r => new KnowledgeRow(
+                r.Item, r.Index, now, selection.Contains(r.Item.Id), selection.Count > 0))];
     }
 }

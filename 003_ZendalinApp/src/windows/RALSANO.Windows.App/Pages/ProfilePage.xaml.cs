@@ -112,7 +112,7 @@ namespace Zendalin.App.Pages
             }
             catch (Exception error)
             {
-                Dispatcher.Invoke(() => { NameErrorText.Text = PageErrors.Describe(error, Localizer.T("保存失败：")); BrushHelpers.ApplyTextTone(NameErrorText, true); NameErrorText.Visibility = Visibility.Visible; });
+                Dispatcher.Invoke(() => { NameErrorText.Text = PageErrors.Describe(error, L.T("保存失败：")); BrushHelpers.ApplyTextTone(NameErrorText, true); NameErrorText.Visibility = Visibility.Visible; });
             }
             finally { Dispatcher.Invoke(SetUpgradeEnabled); }
         }
@@ -147,7 +147,7 @@ namespace Zendalin.App.Pages
                 var items = await _services.Backend.GetMemoriesAsync();
                 RenderMemories(_memories with { Items = items, IsLoading = false, ErrorMessage = null });
             }
-            catch (Exception error) { RenderMemories(_memories with { IsLoading = false, ErrorMessage = PageErrors.Describe(error, Localizer.T("加载失败：")) }); }
+            catch (Exception error) { RenderMemories(_memories with { IsLoading = false, ErrorMessage = PageErrors.Describe(error, L.T("加载失败：")) }); }
         }
 
         private async Task RunMemoryCommand(Func<Task> operation, string success, string fail)
@@ -161,22 +161,22 @@ namespace Zendalin.App.Pages
         private async void CreateMemory(object s, RoutedEventArgs e)
         {
             var gate = Gate();
-            if (!MemoriesPageState.CanCreate(gate)) { if (MemoriesPageState.ShowsProBadge(gate)) UpgradeDialog.For(null, Window.GetWindow(this), Zendalin.Core.Pro.UpgradeReason.Memories).ShowDialog(); return; }
+            if (!MemoriesPageState.CanCreate(gate)) { if (MemoriesPageState.ShowsProBadge(gate)) UpgradeDialog.For(null, Window.GetWindow(this), Zendalin.Core.Pro.UpgradeReason.ProFeature).ShowDialog(); return; }
             if (!_memories.CanAddMore(_services.Entitlements.MemoryCap)) { UpgradeDialog.For(null, Window.GetWindow(this), Zendalin.Core.Pro.UpgradeReason.MemoryCap).ShowDialog(); return; }
             var dialog = MemoryEditorDialog.ForCreate(Window.GetWindow(this));
-            if (dialog.ShowDialog() is true) await RunMemoryCommand(() => _services.Backend.AddMemoryAsync(dialog.SaveValue), Localizer.T("已添加。"), Localizer.T("添加失败："));
+            if (dialog.ShowDialog() is true) await RunMemoryCommand(() => _services.Backend.AddMemoryAsync(dialog.SaveValue), L.T("已添加。"), L.T("添加失败："));
         }
         private async void EditMemory(object s, RoutedEventArgs e)
         {
             var row = RowFromSender(s);
             var dialog = MemoryEditorDialog.ForEdit(row.Content, Window.GetWindow(this));
-            if (dialog.ShowDialog() is true) await RunMemoryCommand(() => _services.Backend.UpdateMemoryAsync(row.Id, dialog.SaveValue), Localizer.T("已保存。"), Localizer.T("保存失败："));
+            if (dialog.ShowDialog() is true) await RunMemoryCommand(() => _services.Backend.UpdateMemoryAsync(row.Id, dialog.SaveValue), L.T("已保存。"), L.T("保存失败："));
         }
         private async void DeleteMemory(object s, RoutedEventArgs e)
         {
             var row = RowFromSender(s);
             try { RenderMemoryStatus(PageStatus.ForMemoryDelete(await _services.Backend.DeleteMemoryAsync(row.Id)), false); }
-            catch (Exception error) { RenderMemoryStatus(PageErrors.Describe(error, Localizer.T("删除失败：")), true); }
+            catch (Exception error) { RenderMemoryStatus(PageErrors.Describe(error, L.T("删除失败：")), true); }
             await RefreshMemories();
         }
         private void OverflowButtonClick(object sender, RoutedEventArgs e) => ShowOverflow((FrameworkElement)sender);
@@ -184,8 +184,8 @@ namespace Zendalin.App.Pages
         private void ShowOverflow(FrameworkElement sender)
         {
             var menu = new ContextMenu { PlacementTarget = sender };
-            menu.Items.Add(ActionMenus.Item(Localizer.T("编辑"), "\uE70F", () => EditMemory(sender, new RoutedEventArgs()), false, true));
-            menu.Items.Add(ActionMenus.Item(Localizer.T("删除"), "\uE74D", () => DeleteMemory(sender, new RoutedEventArgs()), true, true));
+            menu.Items.Add(ActionMenus.Item(L.T("编辑"), "\uE70F", () => EditMemory(sender, new RoutedEventArgs()), false, true));
+            menu.Items.Add(ActionMenus.Item(L.T("删除"), "\uE74D", () => DeleteMemory(sender, new RoutedEventArgs()), true, true));
             ActionMenus.Open(menu);
         }
 

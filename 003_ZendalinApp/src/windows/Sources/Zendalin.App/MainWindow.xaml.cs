@@ -14,6 +14,7 @@ using Zendalin.Core.I18n;
 using Zendalin.Core.UserData;
 using Zendalin.Core.Announcements;
 using Zendalin.Core.Pro;
+using Path = System.Windows.Shapes.Path;
 using Point = System.Windows.Point;
 using Thickness = System.Windows.Thickness;
 
@@ -56,7 +57,7 @@ public partial class MainWindow : Window
         _pages[ShellItem.Skills] = SkillsPage;
         _pages[ShellItem.Souls] = SoulsPage;
         _pages[ShellItem.Profile] = ProfilePage;
-        _pages[ShellItem.Invite] = InvitePage;
+        _pages[ShellItem.Invites] = InvitePage;
         _pages[ShellItem.Notifications] = NotificationsPage;
         _pages[ShellItem.Settings] = SettingsPage;
         _pages[ShellItem.Diagnostics] = DiagnosticsPage;
@@ -157,6 +158,13 @@ public partial class MainWindow : Window
     }
 
     internal void ShowHistory() => SelectInStack(ShellItem.History);
+
+    /// <summary>Context page in dictionary mode with the add-term dialog open.</summary>
+    internal async void AddDictionaryWord()
+    {
+        SelectInStack(ShellItem.Context);
+        await ContextPage.EnsureDefaultModeAsync();
+    }
 
     /// <summary>Context page, reloaded in its current mode.</summary>
     internal void ShowContextDefault()
@@ -365,8 +373,8 @@ public partial class MainWindow : Window
     {
         var app = AppServices.Shared;
         if (SettingsPageState.FeedbackOpensForm(app.Entitlements.Current))
-            Zendalin.App.Pages.FeedbackDialog.Open(app, this).ShowDialog();
-        else FeedbackDialog.CopyDiagnostics(app);
+            Zendalin.App.Pages.FeedbackDialog.Create(app, this).ShowDialog();
+        else FeedbackDialog.CopyAndOpenFeedbackLink(app);
     }
 
     private async Task RefreshSoulPickerAsync()
@@ -483,7 +491,7 @@ public partial class MainWindow : Window
     public void RenderQuota(QuotaSnapshot? quota)
     {
         var signedIn = AppServices.Shared.Tokens.Get() is not null;
-        var quotaRow = quota is null ? null : Localizer.T("今日 {0}",
+        var quotaRow = quota is null ? null : L.T("今日 {0}",
             HomePageState.QuotaRowText(quota.Daily, quota.Unlimited));
         var isPro = quota?.Tier == "pro";
         var displayName = AccountPageState.DisplayedName(
@@ -528,7 +536,7 @@ public partial class MainWindow : Window
         if (quota is not null)
         {
             QuotaProgressBar.Value = HomePageState.QuotaRatio(quota.Daily);
-            QuotaRowText.Text = Localizer.T("今日 {0}",
+            QuotaRowText.Text = L.T("今日 {0}",
                 HomePageState.QuotaRowText(quota.Daily, quota.Unlimited));
         }
         AccountActionBorder.Visibility = VisibilityHelpers.ToVisibility(_accountCard.ShowAction);
@@ -544,8 +552,8 @@ public partial class MainWindow : Window
 
     private void OpenAccountSheet(object sender, RoutedEventArgs e)
     {
-        if (_accountCard.Action == AccountCardAction.UpgradeToProSheet)
-            UpgradeDialog.For(null, this, UpgradeReason.Generic).ShowDialog();
+        if (_accountCard.Action == AccountCardAction.Upgrade)
+            UpgradeDialog.For(null, this, UpgradeReason.General).ShowDialog();
         else SelectInStack(ShellItem.Account);
     }
 

@@ -8,6 +8,7 @@ using System.Windows.Media;
 using Converters;
 using Zendalin.App.Controls;
 using Zendalin.Core;
+using Zendalin.Core.Context;
 using Zendalin.Core.I18n;
 using Zendalin.Core.Pages;
 using Zendalin.Core.Pro;
@@ -53,9 +54,11 @@ public partial class ContextPage : UserControl
             services.Preferences.Load().String("zendalin.context.selectedMode", null)));
         InitializeComponent();
 
-        DictionaryEmptyState2.ActionClick += OnActionClickAsync;
-        DictionaryEmptyState.ActionClick += OnActionClickAsync;
+        DictionaryEmptyState2.ActionClick += OnSaveClickAsync;
+        DictionaryEmptyState.ActionClick += OnSaveClickAsync;
         DictionaryPlaceholder.ActionClick += OnAddMenuClick;
+        PhraseAllRadio.Click += async (_, _) => await ApplyModeAsync(ContextMode.Phrases);
+        ClipboardRecentRadio.Click += (_, _) => EnsureClipboardMode();
         ClipboardList.AddHandler(LibraryScrollableText.OpenEvent, new RoutedEventHandler(ForwardPrimaryClick));
         DictionaryItems.AddHandler(LibraryScrollableText.OpenEvent, new RoutedEventHandler(ForwardSecondaryClick));
 
@@ -67,16 +70,16 @@ public partial class ContextPage : UserControl
         KnowledgeTab.Content = ContextTabState.Label(ContextMode.Knowledge);
         DictionaryEmptyState2.Title = DictionaryPageState.EmptyTitle;
         DictionaryEmptyState2.Subtitle = DictionaryPageState.EmptyDetail;
-        DictionaryEmptyState2.ActionTitle = Localizer.T("添加");
+        DictionaryEmptyState2.ActionTitle = L.T("添加");
         DictionaryEmptyState.Title = PhrasesPageState.EmptyTitle;
         DictionaryEmptyState.Subtitle = PhrasesPageState.EmptyDetail;
-        DictionaryEmptyState.ActionTitle = Localizer.T("添加");
+        DictionaryEmptyState.ActionTitle = L.T("添加");
         DictionaryPlaceholder.Title = KnowledgePageState.EmptyTitle;
         DictionaryPlaceholder.Subtitle = KnowledgePageState.EmptyDetail;
-        DictionaryPlaceholder.ActionTitle = Localizer.T("添加");
+        DictionaryPlaceholder.ActionTitle = L.T("添加");
 
-        RefreshFromCache(UserDataKind.DictionaryTerm);
-        RefreshFromCache(UserDataKind.Phrase);
+        RefreshFromCache(UserDataKind.Dictionary);
+        RefreshFromCache(UserDataKind.Phrases);
         RefreshFromCache(UserDataKind.Knowledge);
         RenderAll();
         Loaded += OnLoadedAsync;
@@ -98,11 +101,13 @@ public partial class ContextPage : UserControl
 
     private void OnUserDataChanged(UserDataKind kind)
     {
-        var refresher = new RevisionRefresher { Page = this, Kind = kind };
         if (isSuspended || Dispatcher.HasShutdownStarted) return;
-        refresher.Revision = generation;
-        refresher.Key = GetAccountKey();
-        Dispatcher.InvokeAsync(refresher.ApplyIfCurrent);
+        var revision = generation;
+        var key = GetAccountKey();
+        Dispatcher.InvokeAsync(() =>
+        {
+            if (!isSuspended && revision == generation && key == GetAccountKey()) RefreshFromCache(kind);
+        });
     }
 
     private void OnUnloaded(object sender, RoutedEventArgs e)
@@ -116,7 +121,7 @@ public partial class ContextPage : UserControl
 
     private FeatureGate.State GetEntitlementState()
     {
-        return FeatureGate.StateOf(FeatureGate.Feature.PersonalKnowledge, services.Entitlements.Current);
+        return FeatureGate.StateOf(FeatureGate.Feature.KnowledgeBase, services.Entitlements.Current);
     }
 
     private void HandleGateRejection(Exception error)
@@ -143,12 +148,12 @@ public partial class ContextPage : UserControl
         }
         RenderClipboard();
 
-        var clipboardGate = FeatureGate.StateOf(FeatureGate.Feature.CrossClientClipboardHistory, services.Entitlements.Current);
-        ClipboardRecentRadio.Visibility = (clipboardGate != FeatureGate.State.Hidden).ToVisibility();
+        var clipboardGate = FeatureGate.StateOf(FeatureGate.Feature.ClipboardSync, services.Entitlements.Current);
+        ClipboardRecentRadio.Visibility = (clipboardGate != FeatureGate.State.Off).ToVisibility();
         ClipboardRecentRadio.Content = clipboardGate != FeatureGate.State.Locked
             ? ContextTabState.Label(ContextMode.Clipboard)
             : PageElementFactory.CreateLabeledRow(ContextTabState.Label(ContextMode.Clipboard));
-        if (tabState.Mode == ContextMode.Clipboard && clipboardGate != FeatureGate.State.Enabled)
+        if (tabState.Mode == ContextMode.Clipboard && clipboardGate != FeatureGate.State.On)
             tabState = new ContextTabState(ContextMode.Dictionary);
         KnowledgeTab.Visibility = ContextTabState.ShowKnowledgeTab(gate).ToVisibility();
         KnowledgeTab.Content = !ContextTabState.KnowledgeTabLocked(gate)
@@ -173,7 +178,7 @@ public partial class ContextPage : UserControl
         ClipboardListPanel.Visibility = (dictionaryState.ShowFilterBar && dictionarySelection.Count == 0)
             .ToVisibility();
         ClipboardEmptyPanel.Visibility = (dictionarySelection.Count > 0).ToVisibility();
-        ClipboardStatusText.Text = Localizer.T("已选择 {0} 个词", dictionarySelection.Count);
+        ClipboardStatusText.Text = L.T("已选择 {0} 个词", dictionarySelection.Count);
         ClipboardCheckBox.IsChecked = dictionaryKeys.Count > 0 &&
             System.Linq.Enumerable.All(dictionaryKeys, dictionarySelection.Contains);
         DictionaryBulkButton.IsEnabled = !isBusy;
@@ -188,12 +193,12 @@ public partial class ContextPage : UserControl
         DictionaryStatusText.Text = phrasesState.CountHeader;
         DictionaryStatusText.Visibility = phrasesState.ShowList.ToVisibility();
         KnowledgeListPanel.Visibility = (knowledgeSelection.Count > 0).ToVisibility();
-        KnowledgeHintText.Text = Localizer.T("已选择 {0} 条", knowledgeSelection.Count);
+        KnowledgeHintText.Text = L.T("已选择 {0} 条", knowledgeSelection.Count);
         KnowledgeCheckBox.IsChecked = phraseKeys.Count > 0 && phraseKeys.All(knowledgeSelection.Contains);
         KnowledgeSecondButton.IsEnabled = !isBusy;
         DictionaryEmptyState.Visibility = phrasesState.ShowEmptyState.ToVisibility();
         var filteredPhrases = FilterPhrases();
-        KnowledgeSecondText.Text = Localizer.T("没有找到匹配的常用语");
+        KnowledgeSecondText.Text = L.T("没有找到匹配的常用语");
         KnowledgeSecondText.Visibility = (phrasesState.ShowList && filteredPhrases.Count == 0).ToVisibility();
         DictionaryItems.Visibility = (phrasesState.ShowList && filteredPhrases.Count > 0).ToVisibility();
         DictionaryItems.ItemsSource = PhraseRow.All(filteredPhrases, knowledgeSelection);
@@ -202,7 +207,7 @@ public partial class ContextPage : UserControl
         DictionaryFooterPanel.Visibility = knowledgeState.ShowList.ToVisibility();
         DictionaryListPanel.Visibility = (knowledgeSelection2.Count > 0)
             .ToVisibility();
-        DictionaryHintText.Text = Localizer.T("已选择 {0} 条", knowledgeSelection2.Count);
+        DictionaryHintText.Text = L.T("已选择 {0} 条", knowledgeSelection2.Count);
         DictionaryCheckBox.IsChecked = knowledgeKeys.Count > 0 && knowledgeKeys.All(knowledgeSelection2.Contains);
         DictionaryActionButton.IsEnabled = !isBusy;
         DictionaryNoteText.Text = knowledgeState.CountHeader;
@@ -211,7 +216,7 @@ public partial class ContextPage : UserControl
         DictionaryFooterText.Visibility = (knowledgeState.OverCapNotice != null).ToVisibility();
         DictionaryPlaceholder.Visibility = knowledgeState.ShowEmptyState.ToVisibility();
         var filteredKnowledge = FilterKnowledge();
-        DictionaryCountText2.Text = Localizer.T("没有找到匹配的内容");
+        DictionaryCountText2.Text = L.T("没有找到匹配的内容");
         DictionaryCountText2.Visibility = (knowledgeState.ShowList && filteredKnowledge.Count == 0).ToVisibility();
         DictionaryTerms.Visibility = (knowledgeState.ShowList && filteredKnowledge.Count > 0).ToVisibility();
         DictionaryTerms.ItemsSource = KnowledgeRow.All(filteredKnowledge, System.DateTimeOffset.UtcNow, knowledgeSelection2);
@@ -221,14 +226,14 @@ public partial class ContextPage : UserControl
     {
         var keys = ClipboardKeys();
         clipboardSelection.Reconcile(keys);
-        ClipboardCountText.Text = Localizer.T("{0} / {1} 条 · 保留 {2} 天", clipItems.Count, 20, 7);
+        ClipboardCountText.Text = L.T("{0} / {1} 条 · 保留 {2} 天", clipItems.Count, 20, 7);
         ClipboardCountText.Visibility = (clipboardLocale != null && clipItems.Count > 0).ToVisibility();
         ClipboardSelectionBar.Visibility = (clipboardSelection.Count > 0).ToVisibility();
-        ClipboardSelectedCount.Text = Localizer.T("已选择 {0} 条", clipboardSelection.Count);
+        ClipboardSelectedCount.Text = L.T("已选择 {0} 条", clipboardSelection.Count);
         ClipboardSelectAll.IsChecked = keys.Count > 0 && keys.All(clipboardSelection.Contains);
         ClipboardBulkButton.IsEnabled = !isBusy;
         var found = FilterClipboardItems();
-        ClipboardEmptyText.Text = Localizer.T("没有找到匹配的内容");
+        ClipboardEmptyText.Text = L.T("没有找到匹配的内容");
         ClipboardEmptyText.Visibility = (clipboardLocale != null && clipItems.Count > 0 && found.Count == 0)
             .ToVisibility();
         ClipboardList.ItemsSource = clipboardLocale == null ? null : ClipboardRow.All(found, clipboardSelection);
@@ -238,42 +243,42 @@ public partial class ContextPage : UserControl
     {
         var result = new List<CloudClipItem>();
         result.AddRange(clipItems.Where(MatchesClipboardSearch));
-        return new ReadOnlyListWrapper<CloudClipItem>(result);
+        return [.. result];
     }
 
     private IReadOnlyList<(ServerPhrase Item, int Index)> FilterPhrases()
     {
         var result = new List<(ServerPhrase, int)>();
         result.AddRange(phrasesState.Items.Select((item, index) => (item, index)).Where(MatchesKnowledgeSearch));
-        return new ReadOnlyListWrapper<(ServerPhrase Item, int Index)>(result);
+        return [.. result];
     }
 
     private IReadOnlyList<(KnowledgeItem Item, int Index)> FilterKnowledge()
     {
         var result = new List<(KnowledgeItem, int)>();
         result.AddRange(knowledgeState.Items.Select((item, index) => (item, index)).Where(MatchesKnowledgeSearch));
-        return new ReadOnlyListWrapper<(KnowledgeItem Item, int Index)>(result);
+        return [.. result];
     }
 
     private IReadOnlyList<string> ClipboardKeys()
     {
         var result = new List<string>();
         result.AddRange(FilterClipboardItems().Select(entry => entry.Id));
-        return new ReadOnlyListWrapper<string>(result);
+        return [.. result];
     }
 
     private IReadOnlyList<string> PhraseKeys()
     {
         var result = new List<string>();
         result.AddRange(FilterPhrases().Select(row => row.Item.Id));
-        return new ReadOnlyListWrapper<string>(result);
+        return [.. result];
     }
 
     private IReadOnlyList<string> KnowledgeKeys()
     {
         var result = new List<string>();
         result.AddRange(FilterKnowledge().Select(row => row.Item.Id));
-        return new ReadOnlyListWrapper<string>(result);
+        return [.. result];
     }
 
     private void OnClipboardSearchChanged(object sender, TextChangedEventArgs e)
@@ -343,22 +348,35 @@ public partial class ContextPage : UserControl
 
     private void RenderDictionary(DictionaryPageState state, bool shouldCache = true)
     {
-        var context = new DictionaryRefreshContext { Page = this, NewState = state, ShouldCache = shouldCache };
-        Dispatcher.Invoke(new Action(context.ApplyDictionaryState));
+        Dispatcher.Invoke(() =>
+        {
+            dictionaryState = state;
+            if (shouldCache)
+                services.ContextCache.Store(UserDataKind.Dictionary, new DictionaryContextData(state.Entries, state.Sources ?? new Dictionary<string, DictionaryTermSource>()));
+            RenderAll();
+        });
     }
 
     private void RenderPhrases(PhraseList list, string account, bool shouldStore = true)
     {
-        var context = new PhrasesRefreshContext { Page = this, Key = account, Phrases = list, ShouldStore = shouldStore };
-        Dispatcher.Invoke(new Action(context.ApplyPhrasesState));
+        Dispatcher.Invoke(() =>
+        {
+            phrasesState = phrasesState.Adopt(list, account);
+            if (shouldStore) services.ContextCache.Store(UserDataKind.Phrases, list);
+            RenderAll();
+        });
     }
 
     private string GetAccountKey() => AccountKey.Of(services.Tokens.Get());
 
     private void RenderKnowledge(KnowledgePageState state, bool shouldStore = true)
     {
-        var context = new KnowledgeRefreshContext { Page = this, NewState = state, ShouldStore = shouldStore };
-        Dispatcher.Invoke(new Action(context.ApplyKnowledgeState));
+        Dispatcher.Invoke(() =>
+        {
+            knowledgeState = state;
+            if (shouldStore) services.ContextCache.Store(UserDataKind.Knowledge, state.Items);
+            RenderAll();
+        });
     }
 
     private void ShowToast(string message, bool autoHide = false) => ToastHost.Show(this, message, autoHide);

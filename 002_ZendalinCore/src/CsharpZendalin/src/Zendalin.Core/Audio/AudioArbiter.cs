@@ -6,6 +6,8 @@ public enum AudioOwner
     None,
     Capture,
     Playback,
+    VoiceDialog,
+    Diagnostics,
 }
 
 /// <summary>

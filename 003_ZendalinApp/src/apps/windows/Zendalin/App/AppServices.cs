@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
 using System.Text.Json;
 using App.CloudClipboard;
 using Zendalin.Core;
@@ -25,6 +26,7 @@ using Zendalin.Core.Update;
 using Zendalin.Core.UserData;
 using Zendalin.Net;
 using Zendalin.Platform;
+using ClipboardSupport;
 
 namespace Zendalin.App;
 
@@ -74,6 +76,12 @@ internal sealed partial class AppServices
     private volatile string? lastVoiceDialogError;
     private int lastVoiceDialogDroppedPackets;
     private bool voiceDialogEverRan;
+    private readonly WindowsSpeechPacks speechPacks;
+    private readonly WindowsVoiceFocus voiceFocus;
+    private WindowsLocalSpeech.PcmFeed? pcmFeed;
+    private CancellationTokenSource? captionCancellation;
+    private volatile bool captionEngineFailed;
+    private volatile bool googleSignInEnabled;
 
     public event Action<string>? DictLearned;
     public event Action<string, OverlaySource>? MicrophoneAnnounced;
@@ -81,6 +89,8 @@ internal sealed partial class AppServices
     public event Action? PreferredMicrophoneChanged;
     public event Action<QuotaSnapshot>? QuotaRefreshed;
     public event Action? SettingsAdopted;
+    public event Action? GoogleSignInChanged;
+    internal event Action<string?>? LocalCaptionChanged;
 
     public UpdateAvailability? PendingUpdate { get; set; }
 
@@ -133,8 +143,8 @@ internal sealed partial class AppServices
         Location.PermissionLost += OnLocationPermissionLost;
         locationTimer = new System.Threading.Timer(RefreshLocation, null, TimeSpan.FromSeconds(3), TimeSpan.FromMinutes(1));
 
-        Localizer.Apply(AppLanguages.FromTag(Preferences.Load().String("zendalin.windows.uiLanguage", null)), Localizer.SystemTags());
-        var uiCulture = CultureInfo.GetCultureInfo(Localizer.UiCultureName);
+        L.Apply(AppLanguages.FromTag(Preferences.Load().String("zendalin.windows.uiLanguage", null)), L.SystemTags());
+        var uiCulture = CultureInfo.GetCultureInfo(L.UiCultureName);
         CultureInfo.DefaultThreadCurrentUICulture = uiCulture;
         CultureInfo.CurrentUICulture = uiCulture;
 
@@ -161,7 +171,7 @@ internal sealed partial class AppServices
         Backend = new ZendalinBackendClient(Http, Config, Tokens, Device, HistorySyncDisabled, null,
             Data(dataDirectory, "dictate-outcomes.json"));
         remoteConfigRefresh = new RemoteConfigRefresh(
-            Preferences, Config.BaseUrl, () => Localizer.LanguageTag, Backend.GetRemoteConfigAsync, null);
+            Preferences, Config.BaseUrl, () => L.LanguageTag, Backend.GetRemoteConfigAsync, null);
         RemoteConfig.Changed += ApplyRemoteConfig; Backend.SyncHeaderObserved += RemoteConfig.Observe; Backend.RemoteConfigReceived += AcceptRemoteConfig;
         var remote = RemoteConfig.Current;
         if (remote is not null) ApplyRemoteConfig(remote);
@@ -182,7 +192,7 @@ internal sealed partial class AppServices
 
         CardFonts = new CardFontStore(Data(dataDirectory, "card-fonts"),
             new DelegateCardFontFetcher(Backend.GetCardFontAsync, Backend.DownloadCardFontAsync),
-            new CardFontLoader(), CardFontFactory.A(), null, _ => { });
+            new CardFontLoader(), CardFontFactory.InstallStamp(), null, _ => { });
 
         recordingLimit = new RecordingLimitSource(
             Preferences, () => Entitlements.Quota, CurrentAccount);
@@ -223,9 +233,9 @@ internal sealed partial class AppServices
                 [UserDataKind.Dictionary] = RefreshDictionaryAsync,
                 [UserDataKind.Phrases] = RefreshPhrasesAsync,
                 [UserDataKind.Knowledge] = RefreshKnowledgeAsync,
-                [UserDataKind.Voices] = UserDataSync.PageRefreshOnly,
+                [UserDataKind.Memories] = UserDataSync.PageRefreshOnly,
                 [UserDataKind.Souls] = RefreshSoulAsync,
-                [UserDataKind.Cards] = UserDataSync.PageRefreshOnly,
+                [UserDataKind.Skills] = UserDataSync.PageRefreshOnly,
                 [UserDataKind.History] = SyncHistoryAsync,
             },
             SettingsSyncBridge.From(SettingsSync), FetchQuotaAsync, null, null);
@@ -240,7 +250,23 @@ internal sealed partial class AppServices
         Hotkeys.Gesture = SettingsPageState.EffectiveDictateGesture(Hotkeys.Gesture, quickShortcut);
 
         Capture = new WaveInAudioCapture();
+        var metadata = typeof(AppServices).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>();
+        speechPacks = new WindowsSpeechPacks(
+            Path.Combine(
+                dataDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Zendalin"),
+                "speech-packs"),
+            Config.BaseUrl,
+            Http);
+        SpeechPacks.Testing = () => Entitlements.Current?.SpeechPackTesting;
+        Entitlements.Changed += EnsureLocalSpeechReady;
+        EnsureLocalSpeechReady();
+        voiceFocus = new WindowsVoiceFocus(
+            Path.Combine(dataDirectory ?? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "/Zendalin", "voice-focus"),
+            metadata.FirstOrDefault(x => x.Key == "ZendalinVoiceFocusBundle")?.Value,
+            metadata.FirstOrDefault(x => x.Key == "ZendalinVoiceFocusSha256")?.Value);
+        VoiceFocus.Config = () => Entitlements.Current?.VoiceFocus;
         Capture.PreferredDeviceName = Preferences.Load().String("zendalin.windows.preferredMicrophoneId", null);
+        Capture.PcmAvailable += (data, sampleRate) => Volatile.Read(ref pcmFeed)?.Offer(data, sampleRate);
 
         TextTarget = new UiaTextTarget(null, null);
         DeliveryLog = new DeliveryLogWriter(null);
@@ -265,7 +291,13 @@ internal sealed partial class AppServices
             Backend.ProbeAsync,
             () => NetworkStatus.IsOffline,
             () => HistoryRetentionSetting != HistoryRetentionPeriod.Off,
-            Backend.DictateStreamAsync);
+            Backend.DictateStreamAsync,
+            () => OfflineSpeechLocale,
+            TranscribeWithDictationGateAsync,
+            CreateSpeakerFilter,
+            GetShortOfflineLimit,
+            TranscribeOnDeviceAsync,
+            Capture.StartUploadStream);
 
         ScreenCapture = new PrintWindowScreenCapture();
         Startup = new StartupRegistration();
@@ -370,13 +402,21 @@ internal sealed partial class AppServices
 
     private void ApplyRemoteConfig(RemoteConfigDocument document)
     {
+        bool googleChanged;
         lock (remoteConfigGate)
         {
             if (document != RemoteConfig.Current) return;
             CapsuleGlow.Current = CapsuleGlow.ParseConfig(document.Json);
             Volatile.Write(ref cursorContext, CursorContextConfig.ParseConfig(document.Json));
+            var google = GoogleSignInRules.EnabledInConfig(document.Json);
+            googleChanged = google != googleSignInEnabled;
+            googleSignInEnabled = google;
         }
+        if (googleChanged) GoogleSignInChanged?.Invoke();
     }
+
+    /// <summary>Whether the remote config offers Google sign-in.</summary>
+    public bool GoogleSignInEnabled => googleSignInEnabled;
 
     private static void ObserveFaults(Task task)
     {
@@ -501,8 +541,9 @@ internal sealed partial class AppServices
             cue = DictateAudioCues.ForTransition(lastAskAudioState, state);
             lastAskAudioState = state;
         }
+        StopCaptionsIfNotBusy();
         PlayCue(cue);
-        if (cue == DictateAudioCue.Start)
+        if (cue == DictateAudioCue.RecordingStarted)
         {
             AnnounceMicrophone(OverlaySource.Ask);
         }
@@ -532,6 +573,7 @@ internal sealed partial class AppServices
             cue = DictateAudioCues.ForTransition(lastDictateAudioState, state);
             lastDictateAudioState = state;
         }
+        StopCaptionsIfNotBusy();
         if (state.Stage == DictateStage.Recording || state.InsertionMissed)
         {
             dictLearn.Stop();
@@ -550,7 +592,7 @@ internal sealed partial class AppServices
                 TextTarget.TakeDictateLearningFinalReader());
         }
         PlayCue(cue);
-        if (cue == DictateAudioCue.Start)
+        if (cue == DictateAudioCue.RecordingStarted)
         {
             AnnounceMicrophone(OverlaySource.Dictate);
         }
@@ -633,13 +675,13 @@ internal sealed partial class AppServices
             FrontmostAppBundleId = bundleId,
             FrontmostAppName = appName,
             TranslationTargetLanguage =
-                target == TranslationTarget.Auto ? null : SettingsPageState.WireName(target),
+                target == TranslationTarget.Automatic ? null : SettingsPageState.WireName(target),
             TranslationTargetLanguageCode =
-                target == TranslationTarget.Auto ? null : SettingsPageState.ToPersisted(target),
+                target == TranslationTarget.Automatic ? null : SettingsPageState.ToPersisted(target),
         };
     }
 
-    public void DisableKnowledge()
+    public void CancelAccountTasks()
     {
         dictLearn.Stop();
         Volatile.Write(ref knowledgeItemsExist, false);
@@ -709,7 +751,7 @@ internal sealed partial class AppServices
     public async Task<UpdateAvailability> CheckForUpdateAsync(CancellationToken ct = default)
     {
         var candidates = await Backend.GetChangelogAsync(ct);
-        var availability = UpdateCheck.Evaluate(candidates, AppBuildInfo.Display, AppBuildInfo.Build);
+        var availability = UpdateCheck.Evaluate(candidates, VersionInfo.Display, VersionInfo.Build);
         if (availability.HasUpdate)
         {
             PendingUpdate = availability;
@@ -718,8 +760,8 @@ internal sealed partial class AppServices
     }
 
     public UpdateFlow CreateUpdateFlow() => new(
-        new UpdateHost(Http, Installer), AppBuildInfo.UpdatePublicKey,
-        AppBuildInfo.Display, AppBuildInfo.Build,
+        new UpdateHost(Http, Installer), VersionInfo.UpdatePublicKey,
+        VersionInfo.Display, VersionInfo.Build,
         SelfInstaller.LocalAppData, Environment.ProcessPath ?? SelfInstaller.InstalledExe,
         Environment.ProcessId);
 
@@ -785,8 +827,8 @@ internal sealed partial class AppServices
     {
         var unique = shortcuts.Distinct().ToArray();
         var bindings = Bindings();
-        if (unique.Any(shortcut => ClashesWithBindings(shortcut, bindings))) return;
-        var gesture = unique.Length == 0 ? Zendalin.Core.Input.DictateGesture.Off : Zendalin.Core.Input.DictateGesture.Shortcut;
+        if (unique.Any(shortcut => bindings.OwnerOf(shortcut, HotkeyAction.Dictate) is not null)) return;
+        var gesture = unique.Length == 0 ? Zendalin.Core.Input.DictateGesture.Disabled : Zendalin.Core.Input.DictateGesture.Custom;
         Preferences.Update(p => p
             .With("zendalin.windows.dictateShortcut", unique.FirstOrDefault()?.ToPersisted() ?? "")
             .With("zendalin.windows.dictateShortcuts", JsonSerializer.Serialize<IEnumerable<string>>(unique.Select(s => s.ToPersisted())))
@@ -812,12 +854,12 @@ internal sealed partial class AppServices
     {
         Preferences.Update(p => p
             .With("zendalin.windows.hotkeyBindings", HotkeyBindings.Default.ToPersisted())
-            .With("zendalin.windows.dictateGesture", SettingsPageState.ToPersisted(Zendalin.Core.Input.DictateGesture.Default))
+            .With("zendalin.windows.dictateGesture", SettingsPageState.ToPersisted(Zendalin.Core.Input.DictateGesture.CtrlWin))
             .Without("zendalin.windows.dictateShortcut")
             .Without("zendalin.windows.dictateShortcuts"));
         Hotkeys.UpdateBindings(HotkeyBindings.Default);
         Hotkeys.UpdateDictateShortcuts(Array.Empty<KeyboardShortcut>());
-        Hotkeys.Gesture = Zendalin.Core.Input.DictateGesture.Default;
+        Hotkeys.Gesture = Zendalin.Core.Input.DictateGesture.CtrlWin;
     }
 
     public void CacheDictionary(IReadOnlyList<string> terms)
@@ -927,7 +969,7 @@ internal sealed partial class AppServices
 
     public AccountContextCache ContextCache => contextCache;
 
-    public Task<bool> RefreshContextAsync(UserDataKind kind, bool force = false) =>
+    public Task<bool> RefreshUserDataAsync(UserDataKind kind, bool force = false) =>
         ContextCache.RefreshAsync(kind, Entitlements.Quota?.DataRevs?.Of(kind), force);
 
     private async Task<string> FetchUserDataJsonAsync(UserDataKind kind, CancellationToken ct)
@@ -993,19 +1035,19 @@ internal sealed partial class AppServices
     }
 
     private async Task<bool> RefreshDictionaryAsync(CancellationToken ct) =>
-        await RefreshContextAsync(UserDataKind.Dictionary, false).ConfigureAwait(false);
+        await RefreshUserDataAsync(UserDataKind.Dictionary, false).ConfigureAwait(false);
 
     private async Task<bool> RefreshKnowledgeAsync(CancellationToken ct)
     {
-        if (!FeatureGate.IsOn(FeatureGate.Feature.Knowledge, Entitlements.Current)) return true;
-        return await RefreshContextAsync(UserDataKind.Knowledge, false).ConfigureAwait(false);
+        if (!FeatureGate.IsOn(FeatureGate.Feature.KnowledgeBase, Entitlements.Current)) return true;
+        return await RefreshUserDataAsync(UserDataKind.Knowledge, false).ConfigureAwait(false);
     }
 
     private async Task<bool> RefreshSoulAsync(CancellationToken ct) =>
         (await activeSoulRefresh.RefreshAsync(ct).ConfigureAwait(false)).Accepted;
 
     private Task<bool> RefreshPhrasesAsync(CancellationToken ct) =>
-        RefreshContextAsync(UserDataKind.Phrases, false);
+        RefreshUserDataAsync(UserDataKind.Phrases, false);
 
     private Task<bool> SyncHistoryAsync(CancellationToken ct) =>
         HistorySync.SyncNowAsync(DateTimeOffset.UtcNow, ct);
@@ -1026,11 +1068,11 @@ internal sealed partial class AppServices
     public Func<SettingShrinkPrompt, CancellationToken, Task<ShrinkDecision>>? SettingShrinkConfirmer { get; set; }
 
     private Task<ShrinkDecision> ConfirmSettingShrink(SettingShrinkPrompt prompt, CancellationToken ct) =>
-        SettingShrinkConfirmer?.Invoke(prompt, ct) ?? Task.FromResult(ShrinkDecision.Cancel); // no UI wired: halt without uploading
+        SettingShrinkConfirmer?.Invoke(prompt, ct) ?? Task.FromResult(ShrinkDecision.Defer); // no UI wired: halt without uploading
 
     private void OnSettingsSyncCompleted(SettingsSyncOutcome outcome)
     {
-        if (outcome.Status == SettingsSyncStatus.Rejected)
+        if (outcome.Status == SettingsSyncStatus.FeatureOff)
         {
             RequestQuotaRefresh();
         }
@@ -1057,6 +1099,353 @@ internal sealed partial class AppServices
         History.PruneToRetention(DateTimeOffset.UtcNow);
     }
 
+    internal bool LiveCaptionsEnabled
+    {
+        get => Preferences.Load().Bool("voice.liveCaptions", false);
+        set => Preferences.Update(p => p.With("voice.liveCaptions", value));
+    }
+
+    internal bool OfflineDictationEnabled
+    {
+        get => Preferences.Load().Bool("voice.offlineDictation", false);
+        set => Preferences.Update(p => p.With("voice.offlineDictation", value));
+    }
+
+    internal WindowsSpeechPacks SpeechPacks => speechPacks;
+
+    /// Warms the local speech model when any feature that needs it is on for the UI language.
+    internal void EnsureLocalSpeechReady()
+    {
+        var culture = L.UiCultureName;
+        var entitlements = Entitlements.Current;
+        var needed =
+            (LiveCaptionsEnabled && FeatureGate.IsOn(FeatureGate.Feature.LiveCaptions, entitlements))
+            || (OfflineDictationEnabled && FeatureGate.IsOn(FeatureGate.Feature.OfflineDictation, entitlements))
+            || entitlements?.ShortOfflineDictation?.Locales.Contains(culture, StringComparer.OrdinalIgnoreCase) == true
+            || entitlements?.DeviceDictationLocales?.Contains(culture, StringComparer.OrdinalIgnoreCase) == true;
+        if (needed) ObserveFaults(Task.Run(PrepareLocalSpeechAsync));
+    }
+
+    /// <summary>Speech model readiness: when the local engine cannot handle the UI culture and a
+    ///   speech pack is offered for it, prepare that pack.</summary>
+    public async Task PrepareLocalSpeechAsync()
+    {
+        var culture = L.UiCultureName;
+        if (WindowsLocalSpeech.ResolveCulture(culture) == null && SpeechPacks.Offered(culture))
+        {
+            await SpeechPacks.PrepareAsync(culture).ConfigureAwait(false);
+        }
+    }
+
+    internal bool SpeechLanguageOffered =>
+        WindowsLocalSpeech.ResolveCulture(L.UiCultureName) != null
+        || SpeechPacks.Offered(L.UiCultureName);
+
+    internal string? InstalledSpeechLocale
+    {
+        get
+        {
+            var locale = WindowsLocalSpeech.ResolveCulture(L.UiCultureName);
+            if (locale == null)
+            {
+                if (SpeechPacks.Installed(L.UiCultureName) == null) return null;
+                locale = L.UiCultureName;
+            }
+
+            return locale;
+        }
+    }
+
+    private string? OfflineSpeechLocale
+    {
+        get
+        {
+            if (!OfflineDictationEnabled || !FeatureGate.IsOn(FeatureGate.Feature.OfflineDictation, Entitlements.Current))
+                return null;
+            return InstalledSpeechLocale ?? L.UiCultureName;
+        }
+    }
+
+    private Task<string?> TranscribeWithDictationGateAsync(byte[] audio, string culture, CancellationToken ct)
+    {
+        if (OfflineDictationEnabled && !FeatureGate.IsOn(FeatureGate.Feature.OfflineDictation, Entitlements.Current))
+            return Task.FromResult<string?>(null);
+        return TranscribeOfflineAsync(audio, culture, ct);
+    }
+
+    public async Task<string?> TranscribeOfflineAsync(byte[] pcmWavBytes, string cultureName, CancellationToken ct)
+    {
+        var engineCulture = WindowsLocalSpeech.ResolveCulture(cultureName);
+        if (engineCulture != null)
+        {
+            return await WindowsLocalSpeech.TranscribeAsync(pcmWavBytes, engineCulture, ct).ConfigureAwait(false);
+        }
+        if (!SpeechPacks.Offered(cultureName))
+        {
+            return null;
+        }
+        var pcm = WavReader.ExtractPcm16(pcmWavBytes);
+        if (pcm == null)
+        {
+            return null;
+        }
+        var installed = SpeechPacks.Installed(cultureName);
+        var prepare = SpeechPacks.PrepareAsync(cultureName);
+        if (installed != null)
+        {
+            ObserveFaults(prepare);
+        }
+        var model = installed ?? await prepare.WaitAsync(ct).ConfigureAwait(false);
+        return await Task.Run(() =>
+        {
+            using var stream = new MemoryStream(pcm, false);
+            return PackedSpeechRecognizer.Decode(model, cultureName, stream, null, ct);
+        }, ct).ConfigureAwait(false);
+    }
+
+    private async Task<DeviceDictationTranscript?> TranscribeOnDeviceAsync(byte[] audio, CancellationToken ct)
+    {
+        var locale = L.UiCultureName;
+        if (Entitlements.Current?.DeviceDictationLocales?.Contains(locale, StringComparer.OrdinalIgnoreCase) != true) return null;
+        var installed = InstalledSpeechLocale;
+        if (installed is null)
+        {
+            ObserveFaults(PrepareLocalSpeechAsync());
+            return null;
+        }
+
+        var text = await TranscribeOfflineAsync(audio, installed, ct).ConfigureAwait(false);
+        return string.IsNullOrWhiteSpace(text) ? null : new DeviceDictationTranscript(locale, text);
+    }
+
+    private void StopCaptionsIfNotBusy()
+    {
+        try
+        {
+            CancellationTokenSource? cancellation;
+            lock (askAudioGate)
+            {
+                var busy = lastAskAudioState?.Stage == AskStage.Recording
+                    || lastDictateAudioState?.Stage == DictateStage.Recording;
+                cancellation = SwapLocalCaptionFeed(busy);
+            }
+
+            if (cancellation != null) Task.Run(() =>
+            {
+                try
+                {
+                    cancellation.Cancel();
+                }
+                catch (Exception)
+                {
+                }
+            });
+        }
+        catch (Exception)
+        {
+        }
+    }
+
+    /// Starts the caption feed while a session records; otherwise completes it and hands back its
+    /// cancellation source for the caller to cancel outside the lock.
+    private CancellationTokenSource? SwapLocalCaptionFeed(bool active)
+    {
+        if (!active)
+        {
+            var feed = Interlocked.Exchange(ref pcmFeed, null);
+            feed?.Complete();
+            var cancellation = captionCancellation;
+            captionCancellation = null;
+            if (feed != null) LocalCaptionChanged?.Invoke(null);
+            return cancellation;
+        }
+
+        if (pcmFeed != null || !LiveCaptionsEnabled
+            || !FeatureGate.IsOn(FeatureGate.Feature.LiveCaptions, Entitlements.Current))
+            return null;
+
+        var culture = L.UiCultureName;
+        var captionLocale = captionEngineFailed ? null : WindowsLocalSpeech.ResolveCulture(culture);
+        var offlineModel = captionLocale == null ? SpeechPacks.Installed(culture) : null;
+        if (captionLocale == null)
+        {
+            if (SpeechPacks.Offered(culture)) ObserveFaults(SpeechPacks.PrepareAsync(culture));
+            if (offlineModel == null)
+            {
+                if (SpeechPacks.Offered(culture))
+                    LocalCaptionChanged?.Invoke(L.T("字幕模型准备中…"));
+                return null;
+            }
+        }
+
+        var started = new WindowsLocalSpeech.PcmFeed();
+        var cancelSource = new CancellationTokenSource();
+        captionCancellation = cancelSource;
+        pcmFeed = started;
+        void OnCaption(string text)
+        {
+            if (ReferenceEquals(Volatile.Read(ref pcmFeed), started)) LocalCaptionChanged?.Invoke(text);
+        }
+        Task.Run(async () =>
+        {
+            try
+            {
+                try
+                {
+                    if (captionLocale is not null)
+                        await WindowsLocalSpeech.CaptionAsync(captionLocale, started, OnCaption, cancelSource.Token).ConfigureAwait(false);
+                    else
+                        PackedSpeechRecognizer.Decode(offlineModel!, culture, started, OnCaption, cancelSource.Token);
+                }
+                catch (Exception)
+                {
+                    if (captionLocale is not null && !cancelSource.IsCancellationRequested
+                        && ReferenceEquals(Volatile.Read(ref pcmFeed), started))
+                        captionEngineFailed = true;
+                }
+            }
+            finally
+            {
+                started.Dispose();
+                lock (askAudioGate)
+                {
+                    if (ReferenceEquals(pcmFeed, started)) pcmFeed = null;
+                    if (ReferenceEquals(captionCancellation, cancelSource)) captionCancellation = null;
+                    cancelSource.Dispose();
+                }
+            }
+        });
+        return null;
+    }
+
+    internal WindowsVoiceFocus VoiceFocus => voiceFocus;
+
+    internal bool VoiceFocusOffered =>
+        CurrentAccount() != null && VoiceFocus.Offered
+        && FeatureGate.IsOn(FeatureGate.Feature.VoiceFocus, Entitlements.Current);
+
+    internal bool VoiceFocusHasProfile => CurrentAccount() is { } account && VoiceFocus.HasProfile(account);
+
+    internal bool VoiceFocusEnabled
+    {
+        get => CurrentAccount() is { } account && Preferences.Load().Bool("voice.speakerFocus." + account, false);
+        set
+        {
+            if (CurrentAccount() is { } account) SetVoiceFocusPreference(account, value);
+        }
+    }
+
+    private void SetVoiceFocusPreference(string account, bool focus)
+    {
+        Preferences.Update(p => p.With("voice.speakerFocus." + account, focus));
+    }
+
+    private (string, int)? GetShortOfflineLimit()
+    {
+        var policy = Entitlements.Current?.ShortOfflineDictation;
+        var culture = L.UiCultureName;
+        if (policy == null || !policy.Locales.Contains(culture, StringComparer.OrdinalIgnoreCase)) return null;
+        var locale = InstalledSpeechLocale;
+        if (locale == null)
+        {
+            ObserveFaults(PrepareLocalSpeechAsync());
+            return null;
+        }
+
+        return (locale, policy.LimitMs);
+    }
+
+    private SpeakerFilter? CreateSpeakerFilter()
+    {
+        if (!FeatureGate.IsOn(FeatureGate.Feature.VoiceFocus, Entitlements.Current)) return null;
+        var account = CurrentAccount();
+        if (account == null || !Preferences.Load().Bool("voice.speakerFocus." + account, false)) return null;
+
+        int state = VoiceFocus.ProfileState(account);
+        if (state is 2 or 3)
+        {
+            NetworkLog.Write("voice focus on but unusable this time, recording without it");
+            return null;
+        }
+
+        return new SpeakerFilter(
+            (audio, ct) => VoiceFocus.FilterAsync(account, audio, ct),
+            () => VoiceFocus.BeginFilter(account, Capture),
+            () =>
+            {
+                if (CurrentAccount() != account) throw new OperationCanceledException();
+            });
+    }
+
+    public async Task EnrollVoiceProfileAsync(IProgress<(int Step, double Elapsed)> progress, CancellationToken ct)
+    {
+        var account = CurrentAccount();
+        if (account == null || !VoiceFocusOffered)
+        {
+            throw new InvalidOperationException();
+        }
+        if (!VoiceFocus.HasPack || Capture.IsCapturing)
+        {
+            throw new InvalidOperationException();
+        }
+        using var capture = new WaveInAudioCapture
+        {
+            PreferredDeviceName = Capture.PreferredDeviceName
+        };
+        const int EnrollBytes = 480000;
+        var bytesCollected = 0;
+        var completion = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        capture.PcmAvailable += (buffer, _) =>
+        {
+            if (Interlocked.Add(ref bytesCollected, buffer.Length) >= EnrollBytes) completion.TrySetResult();
+        };
+        capture.LevelChanged += level =>
+        {
+            var remaining = EnrollBytes - Volatile.Read(ref bytesCollected);
+            if (remaining > 0) progress.Report(((remaining + 32000 - 1) / 32000, level));
+        };
+        capture.Start();
+        if (!capture.IsCapturing)
+        {
+            throw new InvalidOperationException();
+        }
+        await completion.Task.WaitAsync(TimeSpan.FromSeconds(22.0), ct).ConfigureAwait(false);
+        var audio = capture.Stop();
+        progress.Report((0, 0.0));
+        var profile = await Task.Run(() => VoiceFocus.Enroll(audio), ct).ConfigureAwait(false);
+        try
+        {
+            ct.ThrowIfCancellationRequested();
+            if (CurrentAccount() != account || !VoiceFocusOffered)
+            {
+                throw new InvalidOperationException();
+            }
+            VoiceFocus.SaveProfile(account, profile);
+            SetVoiceFocusPreference(account, true);
+        }
+        finally
+        {
+            System.Security.Cryptography.CryptographicOperations.ZeroMemory(profile);
+        }
+    }
+
+    internal void DeleteVoiceProfile()
+    {
+        var account = CurrentAccount();
+        if (account == null) return;
+        VoiceFocus.DeleteProfile(account);
+        SetVoiceFocusPreference(account, false);
+    }
+
+    internal bool DictationHistoryHintsEnabled
+    {
+        get => CurrentAccount() is { } account && Preferences.Load().Bool("dictation.historyHints." + account, false);
+        set
+        {
+            if (CurrentAccount() is { } account) Preferences.Update(p => p.With("dictation.historyHints." + account, value));
+        }
+    }
+
     private SharedContextSnapshot ResolveSharedContext(PreferenceSnapshot? loaded = null)
     {
         var snap = loaded ?? Preferences.Load();
@@ -1073,7 +1462,7 @@ internal sealed partial class AppServices
     {
         switch (cue)
         {
-            case DictateAudioCue.Start:
+            case DictateAudioCue.RecordingStarted:
             {
                 var soundsOn = PreferenceOn("zendalin.windows.interactionSounds", true);
                 var chime = StartChime.Begin(DateTime.UtcNow);
@@ -1107,7 +1496,7 @@ internal sealed partial class AppServices
                 }
                 break;
             }
-            case DictateAudioCue.Stop:
+            case DictateAudioCue.RecordingStopped:
                 lock (muteGate)
                 {
                     StartChime.Cancel();
@@ -1118,7 +1507,7 @@ internal sealed partial class AppServices
                     Sounds.PlayStop();
                 }
                 break;
-            case DictateAudioCue.Cancel:
+            case DictateAudioCue.RecordingCancelled:
                 lock (muteGate)
                 {
                     StartChime.Cancel();
@@ -1159,7 +1548,7 @@ internal sealed partial class AppServices
     }
 
     private bool IsScreenContextOn() =>
-        FeatureGate.IsOn(FeatureGate.Feature.ScreenContext, Entitlements.Current);
+        FeatureGate.IsOn(FeatureGate.Feature.ImageUnderstanding, Entitlements.Current);
 
     private static string? Data(string? dataDirectory, string fileName) =>
         dataDirectory != null ? Path.Combine(dataDirectory, fileName) : null;
@@ -1209,18 +1598,18 @@ internal sealed partial class AppServices
 
     private Task<AskResult> TranslateAsync(string text, TranslationTarget target, string? hostApp, CancellationToken ct) =>
         Backend.TranslateTextAsync(
-            TranslateFlow.RequestJson(text, target, hostApp, TranslateFlow.SystemLanguage(Localizer.SystemTags().FirstOrDefault())),
+            TranslateFlow.RequestJson(text, target, hostApp, TranslateFlow.SystemLanguage(L.SystemTags().FirstOrDefault())),
             null, ct);
 
     private Task<AskResult> TranslateStreamingAsync(string text, TranslationTarget target, string? hostApp, AskCallbacks callbacks,
         CancellationToken ct) =>
         Backend.TranslateTextAsync(
-            TranslateFlow.RequestJson(text, target, hostApp, TranslateFlow.SystemLanguage(Localizer.SystemTags().FirstOrDefault())),
+            TranslateFlow.RequestJson(text, target, hostApp, TranslateFlow.SystemLanguage(L.SystemTags().FirstOrDefault())),
             callbacks, ct);
 
     private bool IsKnowledgeAvailable() =>
         Volatile.Read(ref knowledgeItemsExist)
-        && FeatureGate.IsOn(FeatureGate.Feature.Knowledge, Entitlements.Current);
+        && FeatureGate.IsOn(FeatureGate.Feature.KnowledgeBase, Entitlements.Current);
 
     private Task<DictateResult> RefineTranscriptAsync(byte[] audio, int? durationMs, string raw, CancellationToken ct) =>
         Backend.DictateAsync(audio, durationMs, BuildDictateContext() with { RefineFor = raw, RefineBounce = true }, ct);

@@ -16,13 +16,13 @@ public partial class ContextPage
     /// </summary>
     private async void OnSaveClickAsync(object sender, RoutedEventArgs e)
     {
-        if (this.store.Mode == ContextMode.Dictionary)
+        if (this.tabState.Mode == ContextMode.Dictionary)
         {
             await this.SaveDictionaryAsync();
         }
-        else if (this.store.Mode == ContextMode.Knowledge)
+        else if (this.tabState.Mode == ContextMode.Phrases)
         {
-            await this.SaveKnowledgeAsync();
+            await this.AddPhraseAsync();
         }
     }
 
@@ -36,9 +36,16 @@ public partial class ContextPage
         if (dialog.ShowDialog() != true) return;
         (DictionaryPageState next, int added) = this.dictionaryState.WithEntriesAdded(dialog.SaveValue);
         await this.RunWithStatusAsync(
-            () => this.agent.UpdateLocalThenMoveNextAsync(
-                ContextState.PhraseKindDictionary, next.ToProfileString()),
-            added > 1 ? Localizer.T("已添加 {0} 个。", added) : Localizer.T("已添加。"), Localizer.T("添加失败："));
+            async () =>
+            {
+                DictionaryPageState state = this.dictionaryState with { Entries = await this.services.Backend.PutDictionaryAsync(next.Entries, baseTerms: this.dictionaryState.Entries) };
+                if (added > 0)
+                    state = state with { Filter = DictionaryFilter.Manual };
+                this.RenderDictionary(state, true);
+                if (added > 0)
+                    this.ManagementHost.ScrollToTop();
+            },
+            added > 1 ? L.T("已添加 {0} 个。", added) : L.T("已添加。"), L.T("添加失败："));
     }
 
     /// <summary>
@@ -46,16 +53,25 @@ public partial class ContextPage
     /// </summary>
     private async Task AddKnowledgeItemAsync(KnowledgeItem item)
     {
-        int cap = this.services.Entitlements.KnowledgeCap;
+        KnowledgeCapPolicy cap = this.services.Entitlements.KnowledgeCap;
         var next = KnowledgePageState.WithItemAdded(this.knowledgeState.Items, item, cap);
         if (ReferenceEquals(next, this.knowledgeState.Items))
         {
             UpgradeDialog.For(null, Window.GetWindow(this), UpgradeReason.KnowledgeCap).ShowDialog();
             return;
         }
+        string? rejected = null;
         await this.RunWithStatusAsync(
-            () => this.ApplyKnowledgeItemsAsync(next),
-            Localizer.T("已添加。"), Localizer.T("保存失败："));
+            async () =>
+            {
+                IReadOnlyList<KnowledgeItem> result = await this.services.Backend.PutKnowledgeAsync(next);
+                this.RenderKnowledge(new KnowledgePageState(result, cap), true);
+                if (!KnowledgeDraft.WasAccepted(result, item.Id))
+                    rejected = KnowledgeDraft.RejectedMessage;
+            },
+            L.T("已添加。"), L.T("保存失败："));
+        if (rejected is not null)
+            this.ShowToast(rejected, true);
     }
 
     /// <summary>
@@ -78,7 +94,7 @@ public partial class ContextPage
             return;
         }
         await this.ApplyPhraseMutationAsync(
-            PhraseMutation.Create(new[] { op }), Localizer.T("已添加。"), Localizer.T("添加失败："));
+            PhraseMutation.Create(new[] { op }), L.T("已添加。"), L.T("添加失败："));
     }
 
     /// <summary>
@@ -87,17 +103,17 @@ public partial class ContextPage
     /// </summary>
     private async void OnDeleteClickAsync(object sender, RoutedEventArgs e)
     {
-        if (this.isBusy || this.store.Mode != ContextMode.Clipboard || !this.services.Clipboard.Enabled) return;
+        if (this.isBusy || this.tabState.Mode != ContextMode.Clipboard || !this.services.Clipboard.Enabled) return;
         string? account = this.clipboardLocale;
         if (account is null || account != this.GetAccountKey()) return;
         IReadOnlyList<string> ids = this.clipboardSelection.Snapshot(this.ClipboardKeys());
         if (ids.Count == 0) return;
         bool ok = ConfirmDialog.Ask(
             Window.GetWindow(this),
-            Localizer.T("删除"),
-            Localizer.T("删除选中的 {0} 条剪贴板记录？", ids.Count),
-            Localizer.T("删除"),
-            dangerous: true);
+            L.T("删除"),
+            L.T("删除选中的 {0} 条剪贴板记录？", ids.Count),
+            L.T("删除"),
+            destructive: true);
         if (!ok) return;
         this.isBusy = true;
         this.RenderClipboard();
@@ -109,7 +125,7 @@ public partial class ContextPage
                     || this.services.Clipboard.Account != account
                     || !this.services.Clipboard.Enabled)
                     return;
-                await this.services.Clipboard.DeleteAsync(id);
+                await this.services.Clipboard.RemoveClipAsync(id);
             }
             this.clipboardSelection.Clear();
             await this.ReloadActiveAsync(false);
@@ -117,7 +133,7 @@ public partial class ContextPage
         catch (Exception ex)
         {
             if (!this.isSuspended && account == this.GetAccountKey())
-                this.ShowToast(PageErrors.Describe(ex, Localizer.T("删除失败：")), true);
+                this.ShowToast(PageErrors.Describe(ex, L.T("删除失败：")), true);
         }
         finally
         {
@@ -133,12 +149,12 @@ public partial class ContextPage
     private async void EnsureClipboardMode()
     {
         FeatureGate.State gate = FeatureGate.StateOf(
-            FeatureGate.Feature.ClipboardHistory, this.services.Entitlements.Current);
-        if (gate != FeatureGate.State.Available)
+            FeatureGate.Feature.ClipboardSync, this.services.Entitlements.Current);
+        if (gate != FeatureGate.State.On)
         {
             this.RenderAll();
             if (gate == FeatureGate.State.Locked)
-                UpgradeDialog.For(null, Window.GetWindow(this), UpgradeReason.ClipboardHistory).ShowDialog();
+                UpgradeDialog.For(null, Window.GetWindow(this), UpgradeReason.ProFeature).ShowDialog();
             return;
         }
         await this.ApplyModeAsync(ContextMode.Clipboard);
@@ -148,9 +164,12 @@ public partial class ContextPage
     {
         DictionaryPageState next = this.dictionaryState.WithEntryRemovedAt(index);
         await this.RunWithStatusAsync(
-            () => this.agent.UpdateLocalThenMoveNextAsync(
-                ContextState.PhraseKindDictionary, next.ToProfileString()),
-            PageStatus.DeletedText, Localizer.T("删除失败："));
+            async () =>
+            {
+                IReadOnlyList<string> result = await this.services.Backend.PutDictionaryAsync(next.Entries, baseTerms: this.dictionaryState.Entries);
+                this.RenderDictionary(this.dictionaryState with { Entries = result }, true);
+            },
+            PageStatus.DeletedText, L.T("删除失败："));
     }
 
     private async void OnDictionaryRowDeleteClick(object sender, RoutedEventArgs e)
@@ -163,9 +182,14 @@ public partial class ContextPage
     {
         if (index < 0 || index >= this.knowledgeState.Items.Count) return;
         var next = KnowledgePageState.WithItemRemovedAt(this.knowledgeState.Items, index);
+        string id = this.knowledgeState.Items[index].Id;
         await this.RunWithStatusAsync(
-            () => this.ApplyKnowledgeItemsAsync(next),
-            PageStatus.DeletedText, Localizer.T("删除失败："));
+            async () =>
+            {
+                IReadOnlyList<KnowledgeItem> result = await this.services.Backend.PutKnowledgeAsync(next, deletedIds: new[] { id });
+                this.RenderKnowledge(new KnowledgePageState(result, this.services.Entitlements.KnowledgeCap), true);
+            },
+            PageStatus.DeletedText, L.T("删除失败："));
     }
 
     private async void OnKnowledgeRowDeleteClick(object sender, RoutedEventArgs e)
@@ -178,6 +202,6 @@ public partial class ContextPage
     {
         PhraseOp op = PhrasesPageState.DeleteOp(((PhraseRow)((FrameworkElement)sender).DataContext).Source);
         await this.ApplyPhraseMutationAsync(
-            PhraseMutation.Create(new[] { op }), PageStatus.DeletedText, Localizer.T("删除失败："));
+            PhraseMutation.Create(new[] { op }), PageStatus.DeletedText, L.T("删除失败："));
     }
 }

@@ -70,7 +70,7 @@ internal static class ShareCardRenderer
         IReadOnlyList<DailyUsageBucket> buckets, DateTimeOffset now, CardFont? cardFont = null)
     {
         var column = new StackPanel();
-        var title = Text(Localizer.T("我的 Zendalin"), 24, TitleFamily, FontWeights.Black, 29);
+        var title = Text(L.T("我的 Zendalin"), 24, TitleFamily, FontWeights.Black, 29);
         title.Foreground = PrimaryBrush;
         title.Margin = new Thickness(2, 0, 0, 12);
         column.Children.Add(title);
@@ -130,21 +130,21 @@ internal static class ShareCardRenderer
             Children =
             {
                 StatsRow(
-                    StatText(ZendalinInsights.CharsText(stats.Chars), Localizer.T("已听写")),
-                    StatText(ZendalinInsights.DurationText(stats.SavedSeconds), Localizer.T("节省时间"))),
+                    StatText(ZendalinInsights.CharsText(stats.Chars), L.T("已听写")),
+                    StatText(ZendalinInsights.DurationText(stats.SavedSeconds), L.T("节省时间"))),
                 StatsHairline(),
                 StatsRow(
-                    StatText(Localizer.T("{0} 字/分钟", stats.CharsPerMinute), Localizer.T("平均语速")),
-                    StatText(ZendalinInsights.DurationText(stats.DictateSeconds), Localizer.T("听写时间"))),
+                    StatText(L.T("{0} 字/分钟", stats.CharsPerMinute), L.T("平均语速")),
+                    StatText(ZendalinInsights.DurationText(stats.DictateSeconds), L.T("听写时间"))),
                 StatsHairline(),
             },
         };
         var streaks = new Grid { Margin = new Thickness(16, 11, 16, 0) };
         for (var i = 0; i < 3; i++)
             streaks.ColumnDefinitions.Add(new ColumnDefinition());
-        AddStreak(streaks, 0, stats.Streaks.Active, Localizer.T("活跃天数"));
-        AddStreak(streaks, 1, stats.Streaks.Current, Localizer.T("当前连续天数"));
-        AddStreak(streaks, 2, stats.Streaks.Longest, Localizer.T("最长连续天数"));
+        AddStreak(streaks, 0, stats.Streaks.Active, L.T("活跃天数"));
+        AddStreak(streaks, 1, stats.Streaks.Current, L.T("当前连续天数"));
+        AddStreak(streaks, 2, stats.Streaks.Longest, L.T("最长连续天数"));
         panel.Children.Add(streaks);
         panel.Children.Add(UsageChart(buckets, now));
         return new Border
@@ -175,7 +175,7 @@ internal static class ShareCardRenderer
     // Shrinks the font in half-point steps until the text fits the available height.
     private static TextBlock PosterText(string text, double maxHeight, CardFont? cardFont)
     {
-        var font = cardFont?.A(text) == true ? cardFont : null;
+        var font = cardFont?.Covers(text) == true ? cardFont : null;
         var fontSize = 18.0;
         while (true)
         {
@@ -216,7 +216,7 @@ internal static class ShareCardRenderer
         {
             Children =
             {
-                RequiredText(Localizer.T("{0} 天", value), 18, 10),
+                RequiredText(L.T("{0} 天", value), 18, 10),
                 Small(label, 10, 2),
             },
         };
@@ -338,7 +338,7 @@ internal static class ShareCardRenderer
         // Month labels sit at the left edge of the column the month starts in; a label is
         // skipped when the first column starts mid-month or it would crowd the previous one.
         {
-            var culture = new CultureInfo(Localizer.UiCultureName);
+            var culture = new CultureInfo(L.UiCultureName);
             var previousMonth = -1;
             var lastLabelColumn = -10;
             for (var column = 0; column < HeatmapWeeks && rows.Count > 0; column++)

@@ -7,7 +7,6 @@ using Zendalin.App.Controls;
 using Zendalin.Core.I18n;
 using Zendalin.Core.Profile;
 using Zendalin.Core.Pages;
-using Zendalin.Core.Util;
 
 namespace Zendalin.App.Pages;
 
@@ -31,7 +30,7 @@ public partial class KnowledgeDetailDialog : Window
         Owner = owner;
         _item = item;
         Title = item.Title;
-        moreButton.ToolTip = Localizer.T("更多");
+        moreButton.ToolTip = L.T("更多");
         copyButton.Content = KnowledgeDetailState.CopyButtonTitle;
         openUrlButton.Content = KnowledgeDetailState.OpenUrlButtonTitle;
         summaryHeader.Text = KnowledgeDetailState.SummaryHeader;
@@ -132,7 +131,7 @@ public partial class KnowledgeDetailDialog : Window
     {
         if (_isRefetching || !KnowledgeDetailState.ShowRefetch(_item)) return;
         _isRefetching = true;
-        statusText.Text = Localizer.T("处理中…");
+        statusText.Text = L.T("处理中…");
         Apply();
         try
         {
@@ -157,7 +156,7 @@ public partial class KnowledgeDetailDialog : Window
 
     private void RequestDelete(object? sender, RoutedEventArgs e)
     {
-        if (!ConfirmDialog.Ask(this, Localizer.T("删除文档"), Localizer.T("删除「{0}」？", _item.Title), Localizer.T("删除"), true)) return;
+        if (!ConfirmDialog.Ask(this, L.T("删除文档"), L.T("删除「{0}」？", _item.Title), L.T("删除"), true)) return;
         DeleteRequested = true;
         DialogResult = true;
     }
@@ -167,11 +166,11 @@ public partial class KnowledgeDetailDialog : Window
     private void OpenMore(object? sender, RoutedEventArgs e)
     {
         var menu = new ContextMenu { PlacementTarget = moreButton };
-        menu.Items.Add(ActionMenus.Item(Localizer.T("编辑"), "\uE70F", () => Edit()));
+        menu.Items.Add(ActionMenus.Item(L.T("编辑"), "\uE70F", () => Edit()));
         if (KnowledgeDetailState.ShowRefetch(_item))
             menu.Items.Add(ActionMenus.Item(KnowledgeDetailState.RefetchButtonTitle, "\uE72C", () => Refetch(this, new RoutedEventArgs()), enabled: !_isRefetching));
         menu.Items.Add(new Separator());
-        menu.Items.Add(ActionMenus.Item(Localizer.T("删除"), "\uE74D", () => RequestDelete(this, new RoutedEventArgs()), destructive: true));
+        menu.Items.Add(ActionMenus.Item(L.T("删除"), "\uE74D", () => RequestDelete(this, new RoutedEventArgs()), destructive: true));
         ActionMenus.Open(menu);
     }
 }
