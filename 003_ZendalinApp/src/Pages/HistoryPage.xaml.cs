@@ -33,6 +33,7 @@ public partial class HistoryPage : UserControl
 		PageShell.ScrollChanged += OnPageScrollChanged;
 		EmptyPlaceholder.Title = HistoryPageState.EmptyTitle;
 		EmptyPlaceholder.Subtitle = HistoryPageState.EmptyDetail;
+		LoadingText.Text = L.T("加载中…");
 		MoreButton.ToolTip = HistoryPageState.MoreTooltip;
 		SyncToggle.Content = HistoryPageState.SyncToggleTitle;
 		SyncToggle.ToolTip = HistoryPageState.SyncToggleDetail;
@@ -166,7 +167,7 @@ public partial class HistoryPage : UserControl
 		SyncToggle.Visibility = VisibilityHelpers.ToVisibility(syncEntry != HistorySyncEntry.Hidden);
 		SyncToggle.IsChecked = syncEntry == HistorySyncEntry.Toggle && _services.HistorySync.SyncEnabledByUser;
 		ErrorText.Text = _state.ErrorMessage ?? "";
-		VisibilityHelpers.SetListVisibility(_state.ListContent, ContentPanel, ErrorText, EmptyPlaceholder, LogList);
+		VisibilityHelpers.SetListVisibility(_state.ListContent, LoadingText, ErrorText, EmptyPlaceholder, LogList);
 		RenderHeatmap();
 		if (!ReferenceEquals(_renderedLogs, _state.Logs))
 		{

@@ -26,7 +26,8 @@ public sealed class ChannelRow
     public string Title => title;
     public string Value => value;
     public Visibility BindVisibility => showBindButton;
+    public string ActionTitle => BindFlowState.BindButtonTitle;
 
     public static IReadOnlyList<ChannelRow> All(AccountPageState state) =>
-        [.. AccountPageState.Channels.Select(channel => new ChannelRow(channel, state))];
+        [.. state.VisibleChannels.Select(channel => new ChannelRow(channel, state))];
 }

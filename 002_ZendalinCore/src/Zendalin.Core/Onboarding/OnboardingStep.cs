@@ -3,6 +3,7 @@ namespace Zendalin.Core.Onboarding;
 public enum OnboardingStep
 {
     Welcome,
+    MicrophoneCheck,
     Dictate,
     Ask,
     Translate,

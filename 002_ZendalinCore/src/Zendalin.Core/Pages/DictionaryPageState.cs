@@ -81,7 +81,7 @@ public sealed record DictionaryPageState(
             return (this, DictionaryReplaceOutcome.Duplicate);
         var next = others.ToList();
         next.Add(trimmed);
-        return (this with { Entries = next }, DictionaryReplaceOutcome.Replaced);
+        return (this with { Entries = next }, DictionaryReplaceOutcome.Changed);
     }
 
     /// <summary>自动筛选下编辑后切到「手动」，其它筛选保持不变。</summary>

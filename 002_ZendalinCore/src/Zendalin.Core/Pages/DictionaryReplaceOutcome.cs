@@ -2,7 +2,6 @@ namespace Zendalin.Core.Pages;
 
 public enum DictionaryReplaceOutcome
 {
-    Replaced,
     Unchanged,
     Changed,
     Empty,

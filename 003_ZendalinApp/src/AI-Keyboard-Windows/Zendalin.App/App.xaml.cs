@@ -851,11 +851,44 @@ public partial class App : System.Windows.Application
         services.Hotkeys.HoldCancelled += OnHoldCancelled;
         services.Hotkeys.ComboHotkeyPressed += OnVoiceDialogHotkey;
         services.Hotkeys.EscapePressed += OnEscapePressed;
+        services.LocalCaptionChanged += OnLocalCaptionChanged;
+        services.MicrophoneAnnounced += OnMicrophoneAnnounced;
+        services.DictLearned += OnDictLearned;
         try
         {
             services.Hotkeys.Start();
         }
         catch (Exception) { }
+    }
+
+    private void OnLocalCaptionChanged(string? caption)
+    {
+        try
+        {
+            Dispatcher.InvokeAsync(() => _hudWindow?.ShowLiveCaption(caption));
+        }
+        catch (Exception) { }
+    }
+
+    private void OnMicrophoneAnnounced(string name, OverlaySource source)
+    {
+        OnLocalCaptionChanged(name);
+    }
+
+    private void OnDictLearned(string term)
+    {
+        try
+        {
+            Dispatcher.InvokeAsync(() => _hudWindow?.BeginProgressMessage(
+                DictLearnNotice.Message(term), L.T("撤销"), DictateSession.UndoWindow, () => UndoDictLearned(term)));
+        }
+        catch (Exception) { }
+    }
+
+    private void UndoDictLearned(string term)
+    {
+        AppServices.Shared.QueueDictionaryDeletion(term);
+        _hudWindow?.BeginProgressMessage(DictLearnNotice.UndoneMessage, null, TimeSpan.FromSeconds(2), null);
     }
 
     private static bool AreHoldSessionsIdle()
@@ -1149,7 +1182,7 @@ public partial class App : System.Windows.Application
             existing.Close();
         }
 
-        VoiceDialogWindow dialog = VoiceDialogWindow.For(_mainWindow);
+        VoiceDialogWindow dialog = VoiceDialogWindow.For(_mainWindow is { IsVisible: true } main ? main : null);
         _voiceDialogWindow = dialog;
         dialog.Closed += (_, _) =>
         {
@@ -1180,6 +1213,9 @@ public partial class App : System.Windows.Application
             services.Hotkeys.HoldFinished -= OnHoldFinished;
             services.Hotkeys.HoldCancelled -= OnHoldCancelled;
             services.Hotkeys.HoldSessionIdle = null;
+            services.LocalCaptionChanged -= OnLocalCaptionChanged;
+            services.MicrophoneAnnounced -= OnMicrophoneAnnounced;
+            services.DictLearned -= OnDictLearned;
             services.Capture.Dispose();
         }
         catch (Exception) { }

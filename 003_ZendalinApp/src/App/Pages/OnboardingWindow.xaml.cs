@@ -82,7 +82,7 @@ public partial class OnboardingWindow : Window
     }
 
     /// <summary>以指定窗口为 owner 创建引导窗口。</summary>
-    public static OnboardingWindow For(Window owner) => new()
+    public static OnboardingWindow For(Window? owner) => new()
     {
         Owner = owner,
     };
@@ -189,9 +189,14 @@ public partial class OnboardingWindow : Window
             case OnboardingStep.Welcome:
                 TitleText.Text = L.T("欢迎使用 Zendalin");
                 GuideText.Text = L.T("边想边说，自动整理成你会亲手打出来的样子。任意 App 里都能用。");
+                PrimaryButton.Content = L.T("开始");
+                break;
+            case OnboardingStep.MicrophoneCheck:
+                TitleText.Text = L.T("先确认麦克风能用");
+                GuideText.Text = L.T("Zendalin 需要麦克风才能听写。Windows 的麦克风权限在系统设置里，无法由应用弹窗申请。");
                 MicPanel.Visibility = Visibility.Visible;
                 RefreshMicrophoneCheck();
-                PrimaryButton.Content = L.T("开始");
+                PrimaryButton.Content = L.T("继续");
                 break;
             case OnboardingStep.Done:
                 TitleText.Text = L.T("可以开始了");

@@ -23,11 +23,12 @@ public partial class DiagnosticsPage : UserControl
         PageFrame.PageTitle = ShellState.Title(ShellItem.Diagnostics);
         PageFrame.Subtitle = L.T("跑完之后请点「复制全部结果」，把粘贴出来的文字发回来 —— 比截图信息量大得多。");
         Loaded += OnLoaded;
+        IsVisibleChanged += (_, _) => OnLoaded(this, new RoutedEventArgs());
     }
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
-        if (_ranOnLoad) { return; }
+        if (_ranOnLoad || !IsVisible) { return; }
         _ranOnLoad = true;
         await RunAsync();
     }

@@ -287,6 +287,7 @@ public partial class UpgradeDialog : Window
             cts);
         pageState = pageState.Applied(outcome);
         Purchased = outcome.Paid;
+        if (Purchased) _ = services.RequestQuotaRefreshAsync();
         if (closed) return;
         Dispatcher.Invoke(Refresh);
     }

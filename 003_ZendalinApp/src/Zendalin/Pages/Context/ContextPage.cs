@@ -122,7 +122,7 @@ namespace Zendalin.App.Pages
             var menu = CreateContextMenu(source);
             menu.Items.Add(ActionMenus.Item(L.T("编辑"), "\uE70F", () => OnDictionaryRowEdit(source, new RoutedEventArgs()), false, true));
             menu.Items.Add(ActionMenus.Item(L.T("选择"), "\uE73A", () => { dictionarySelection.Toggle(row.Text, dictionaryState.VisibleRows.Select(x => x.Item1).ToList()); RenderAll(); }, false, true));
-            menu.Items.Add(ActionMenus.Item(L.T("删除"), "\uE74D", () => _ = RemoveKnowledgeAtAsync(row.Index), true, true));
+            menu.Items.Add(ActionMenus.Item(L.T("删除"), "\uE74D", () => OnDictionaryRowDeleteClick(source, new RoutedEventArgs()), true, true));
             ActionMenus.Open(menu);
         }
 

@@ -486,7 +486,7 @@ public partial class MainWindow : Window
     }
 
     private bool? ShowOnboarding()
-        => OnboardingWindow.For(this).ShowDialog();
+        => OnboardingWindow.For(IsVisible ? this : null).ShowDialog();
 
     public void RenderQuota(QuotaSnapshot? quota)
     {

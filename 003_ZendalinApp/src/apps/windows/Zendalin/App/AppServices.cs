@@ -137,6 +137,9 @@ internal sealed partial class AppServices
         Preferences = new JsonFilePreferenceStore(Data(dataDirectory, "prefs.json"));
 
         var startup = Preferences.Load();
+        if (startup.Bool("zendalin.debug.useLocalBackend", false)
+            && Uri.TryCreate(startup.String("zendalin.debug.localBackendUrl"), UriKind.Absolute, out var localBackend))
+            Config = new BackendConfig(localBackend);
         Location = new LocationContext(new WindowsLocationProvider(),
             startup.Bool("zendalin.windows.locationEnabled", false),
             startup.Bool("zendalin.windows.locationPermissionGranted", false), null);

@@ -35,6 +35,7 @@ public sealed partial class HudWindow : Window
     private OverlayStatus? _status;
     private ProgressMessage? _message;
     private bool _showOrb;
+    private string? _liveCaption;
     private Chip _chip;
     private DateTime? _recordingStarted;
     private ThinkingProgressTiming? _thinking;
@@ -115,6 +116,10 @@ public sealed partial class HudWindow : Window
     {
         OverlayStatus? previous = _status;
         _status = status;
+        if (status?.ShowsWaveform != true)
+        {
+            _liveCaption = null;
+        }
         if (status is not null)
         {
             _message = null;
@@ -146,6 +151,13 @@ public sealed partial class HudWindow : Window
         {
             AppServices.Shared.Dictation.DiscardCancelledRound();
         }
+        Render();
+    }
+
+    /// <summary>A live line under the recording pill (live captions, the microphone in use); null clears it.</summary>
+    public void ShowLiveCaption(string? caption)
+    {
+        _liveCaption = _status is { ShowsWaveform: true } ? caption : null;
         Render();
     }
 
@@ -233,7 +245,7 @@ public sealed partial class HudWindow : Window
         StatusText.MaxHeight = HudTextFit.MaxHeight(layout);
         StatusText.TextWrapping = HudTextFit.Wraps(layout) ? TextWrapping.Wrap : TextWrapping.NoWrap;
         StatusText.SetResourceReference(TextBlock.ForegroundProperty, status?.IsError == true ? "DangerBrush" : "OverlayTextBrush");
-        string? caption = status?.Caption is { Length: > 0 } c && c != text ? c : null;
+        string? caption = status?.Caption is { Length: > 0 } c && c != text ? c : _liveCaption;
         CaptionText.Text = caption ?? "";
         CaptionText.Visibility = (caption is not null).ToVisibility();
         CaptionText.MaxWidth = HudTextFit.MaxWidth(layout);
