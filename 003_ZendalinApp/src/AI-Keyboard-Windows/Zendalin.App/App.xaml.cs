@@ -40,7 +40,6 @@ public partial class App : System.Windows.Application
 
     internal static readonly StartupTrace startupTrace = new StartupTrace(null);
     internal static readonly long processStartMs = MeasureProcessStartMs();
-    internal static long ProcessToManagedMs => processStartMs;
     private static readonly CrashLog crashLog = new CrashLog(
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Zendalin", "crash.log"),
         VersionInfo.Display);
