@@ -1,6 +1,7 @@
 using Xunit;
 using Zendalin.Core.Ask;
 using Zendalin.Core.Input;
+using Zendalin.Core.Overlay;
 using Zendalin.Core.Pages;
 using Zendalin.Core.Pro;
 
@@ -58,6 +59,52 @@ public class AskSessionTests
         var card = await Ask(new AskSession(new Mic(OneSecond), noField, (_, _, _, _, _, _, _) => Task.FromResult(Answer("明天下雨"))));
         Assert.Empty(noField.Typed);
         Assert.Equal((TextDeliveryOutcome.Copied, "明天下雨"), (card.Delivery, card.AnswerCard?.Text));
+    }
+
+    [Fact]
+    public async Task AnswerThatNeedsTheScreenIsAskedAgainWithAScreenshotOnlyWhenScreenContextIsOn()
+    {
+        var screenshot = new byte[] { 1, 2, 3 };
+        foreach (var screenOn in new[] { true, false })
+        {
+            var sends = new List<(bool ForceScreen, byte[]? Image, bool CanCaptureScreen)>();
+            var field = Writable();
+            var state = await Ask(new AskSession(new Mic(OneSecond), field, (_, _, _, force, image, canCapture, _) =>
+            {
+                sends.Add((force, image, canCapture));
+                return Task.FromResult(sends.Count == 1 ? new AskResult(null!, [], null, null, true) : Answer("屏幕上是日历"));
+            }, captureImage: _ => Task.FromResult<byte[]?>(screenshot), screenContextOn: () => screenOn));
+
+            if (screenOn)
+            {
+                Assert.Equal((true, screenshot, true), sends[1]);
+                Assert.Equal(["屏幕上是日历"], field.Typed);
+            }
+            Assert.Equal(screenOn ? 2 : 1, sends.Count);
+            Assert.Equal(screenOn ? TextDeliveryOutcome.Inserted : null, state.Delivery);
+        }
+    }
+
+    [Fact]
+    public async Task HudStaysUpWhileTheAnswerStreamsToTheCard()
+    {
+        var noField = new Field(new FocusedTextSnapshot("", "", null) { Caret = ResultCaret.None });
+        var session = new AskSession(new Mic(OneSecond), noField, (_, _, _, _, _, _, _) => throw new InvalidOperationException(),
+            sendStreaming: (_, _, _, _, _, _, callbacks, _) =>
+            {
+                callbacks.OnAnswerChunk!("明天");
+                callbacks.OnAnswerChunk!("下雨");
+                return Task.FromResult(Answer("明天下雨"));
+            });
+        var states = new List<AskSessionState>();
+        session.StateChanged += states.Add;
+
+        var card = await Ask(session);
+
+        Assert.Contains(states, s => s.AnswerCard is { IsGenerating: true });
+        Assert.All(states.SkipLast(1), s => Assert.NotNull(OverlayStatus.From(s)));
+        Assert.Equal("明天下雨", card.AnswerCard?.Text);
+        Assert.Null(OverlayStatus.From(card));
     }
 
     [Fact]

@@ -91,9 +91,14 @@ public sealed partial class AskSession
         AskResult result;
         try
         {
-            result = destination == ResultDestination.Card && sendStreaming is not null
-                ? await sendStreaming(wav, durationMs, context, false, image, screenOn, CardCallbacks(), ct).ConfigureAwait(false)
-                : await send(wav, durationMs, context, false, image, screenOn, ct).ConfigureAwait(false);
+            result = await SendAsync(false, image).ConfigureAwait(false);
+            // 模型要看屏幕：截一张图，带着它再问一次。
+            if (result.NeedsScreen && screenOn && captureImage is not null
+                && await CaptureImageAsync(ct).ConfigureAwait(false) is { } screenshot)
+            {
+                UpdateLive(s => s with { Message = LookingAtScreenMessage });
+                result = await SendAsync(true, screenshot).ConfigureAwait(false);
+            }
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested || IsCancelRequested)
         {
@@ -104,6 +109,11 @@ public sealed partial class AskSession
             return UploadFailed(exception, round, ct);
         }
         return await DeliverResultAsync(result, round, destination, null, ct).ConfigureAwait(false);
+
+        Task<AskResult> SendAsync(bool forceScreen, byte[]? screenImage) =>
+            destination == ResultDestination.Card && sendStreaming is not null
+                ? sendStreaming(wav, durationMs, context, forceScreen, screenImage, screenOn, CardCallbacks(), ct)
+                : send(wav, durationMs, context, forceScreen, screenImage, screenOn, ct);
     }
 
     private async Task<AskSessionState> TranslateSelectionAsync(

@@ -1546,12 +1546,12 @@ internal sealed partial class AppServices
     private async Task<byte[]?> CaptureScreenContextAsync(CancellationToken ct)
     {
         if (!IsScreenContextOn()) return null;
-        if (!Preferences.Load().Bool("zendalin.windows.appContextEnabled", true)) return null;
         return await ScreenCapture.CaptureForegroundAsync(ct).ConfigureAwait(false);
     }
 
     private bool IsScreenContextOn() =>
-        FeatureGate.IsOn(FeatureGate.Feature.ImageUnderstanding, Entitlements.Current);
+        FeatureGate.IsOn(FeatureGate.Feature.ImageUnderstanding, Entitlements.Current)
+        && Preferences.Load().Bool("zendalin.windows.appContextEnabled", true);
 
     private static string? Data(string? dataDirectory, string fileName) =>
         dataDirectory != null ? Path.Combine(dataDirectory, fileName) : null;

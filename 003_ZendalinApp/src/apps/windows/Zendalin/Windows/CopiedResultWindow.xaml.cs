@@ -42,6 +42,11 @@ public sealed partial class CopiedResultWindow : Window
             return;
         }
 
+        if (card.IsPlainCopy && card != _card)
+        {
+            try { Clipboard.SetText(card.Text); }
+            catch (Exception) { }
+        }
         _card = card;
         HeadingText.Text = card.Heading;
         DetailText.Text = card.Detail ?? "";
