@@ -70,6 +70,21 @@ public sealed class NetBackendClientTests
     }
 
     [Fact]
+    public async Task SoulPromptIsSentUnderTheNameItIsReadBack()
+    {
+        var server = new Server(Json(HttpStatusCode.OK, "{}"), Json(HttpStatusCode.OK, "{}"));
+        var client = Client(server);
+
+        await client.AddSoulAsync("s1", "老板", "🧑", "说话简短", "直说");
+        await client.UpdateSoulAsync("s1", "老板", "🧑", "说话更短", "直说");
+
+        var added = Assert.Single(Zendalin.Core.Profile.Soul.ParseList($$"""{"souls":[{{server.Seen[0].Body}}]}"""));
+        Assert.Equal("说话简短", added.PromptText);
+        using var updated = System.Text.Json.JsonDocument.Parse(server.Seen[1].Body);
+        Assert.Equal("说话更短", updated.RootElement.GetProperty("promptText").GetString());
+    }
+
+    [Fact]
     public async Task ErrorStatusAndBodyBecomeBackendException()
     {
         var denied = Json(HttpStatusCode.Forbidden, """{"error":{"code":"quota_exceeded","message":"今日额度已用完","limit":20}}""");

@@ -178,13 +178,13 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
     /// <summary>更新指定灵魂人格的资料。</summary>
     public async Task UpdateSoulAsync(string soulId, string displayName, string emoji, string promptText, string tagline, CancellationToken ct = default(CancellationToken))
     {
-        _ = await SendBackendRequestAsync(HttpMethod.Put, $"/me/souls/{UrlEncode(soulId)}", JsonSerializer.Serialize(new { displayName, emoji, prompt = promptText, tagline }, UnicodeJsonOptions), ct, null);
+        _ = await SendBackendRequestAsync(HttpMethod.Put, $"/me/souls/{UrlEncode(soulId)}", JsonSerializer.Serialize(new { displayName, emoji, promptText, tagline }, UnicodeJsonOptions), ct, null);
     }
 
     /// <summary>新建一个灵魂人格。</summary>
     public async Task AddSoulAsync(string soulId, string displayName, string emoji, string promptText, string tagline, CancellationToken ct = default(CancellationToken))
     {
-        _ = await SendBackendRequestAsync(HttpMethod.Post, "/me/souls", JsonSerializer.Serialize(new { id = soulId, displayName, emoji, prompt = promptText, tagline }, UnicodeJsonOptions), ct, null);
+        _ = await SendBackendRequestAsync(HttpMethod.Post, "/me/souls", JsonSerializer.Serialize(new { id = soulId, displayName, emoji, promptText, tagline }, UnicodeJsonOptions), ct, null);
     }
 
     /// <summary>当前启用的灵魂人格 id；未设置时为 null。</summary>

@@ -78,7 +78,7 @@ public partial class ContextPage
         ContextMode mode = this.persistedTabState.Gated(this.GetEntitlementState()).Mode;
         if (mode == ContextMode.Clipboard && !FeatureGate.IsOn(FeatureGate.Feature.ClipboardSync, this.services.Entitlements.Current))
         {
-            mode = ContextMode.Phrases;
+            mode = ContextMode.Dictionary;
         }
         if (mode == ContextMode.Clipboard)
         {

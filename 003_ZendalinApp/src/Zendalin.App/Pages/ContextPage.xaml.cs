@@ -56,7 +56,7 @@ public partial class ContextPage : UserControl
     private async void EditKnowledgeTitleAsync(KnowledgeRow row)
     {
         if (await KnowledgeTitleEditor.EditTitleAsync(knowledgeState.Items[row.Index], Window.GetWindow(this)) != null)
-            await ReloadActiveAsync(false);
+            await ReloadActiveAsync(true);
     }
 
     private void ConfirmKnowledgeDelete(KnowledgeRow row)

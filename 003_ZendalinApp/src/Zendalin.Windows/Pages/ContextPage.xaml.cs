@@ -113,7 +113,7 @@ public partial class ContextPage : UserControl
             return;
         }
 
-        await ReloadActiveAsync(false).ConfigureAwait(true);
+        await ReloadActiveAsync(true).ConfigureAwait(true);
     }
 
     private async void OnKnowledgeTabClick(object sender, RoutedEventArgs e)
@@ -189,7 +189,7 @@ public partial class ContextPage : UserControl
             return;
         }
 
-        await ReloadActiveAsync(false).ConfigureAwait(true);
+        await ReloadActiveAsync(true).ConfigureAwait(true);
     }
 
     private async void OnLoadedAsync(object sender, RoutedEventArgs e)
