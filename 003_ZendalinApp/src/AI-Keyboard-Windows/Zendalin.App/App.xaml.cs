@@ -1327,6 +1327,7 @@ public partial class App : System.Windows.Application
         _soulsGeneration++;
         _soulsState = new SoulsPageState([], [], null, false, null, false);
         _isSoulOperationActive = false;
+        _mainWindow?.RenderQuota(null);
         ShowMenusOrWelcome();
     }
 
@@ -1838,8 +1839,9 @@ public partial class App : System.Windows.Application
         Dispatcher.BeginInvoke(new Action(ExitApplication));
     }
 
-    private void OnLoggedIn()
+    internal void OnLoggedIn()
     {
+        _mainWindow?.AccountPage.ApplyAccountState();
         AppServices.Shared.Clipboard.ResetSyncState();
         AppServices.Shared.HistorySync.ResetForAccountSwitch(DateTimeOffset.UtcNow);
         AppServices.Shared.RestartQuotaLoop();

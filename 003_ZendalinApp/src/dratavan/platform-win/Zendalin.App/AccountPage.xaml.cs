@@ -310,6 +310,7 @@ public partial class AccountPage : UserControl
             codeBox.Text = string.Empty;
             entitlementLoaded = true;
             ApplyAccountState();
+            (Application.Current as App)?.OnLoggedIn();
             await LoadQuotaAsync();
             return;
         }
@@ -352,6 +353,7 @@ public partial class AccountPage : UserControl
             codeBox.Text = string.Empty;
             entitlementLoaded = true;
             ApplyAccountState();
+            (Application.Current as App)?.OnLoggedIn();
             await LoadQuotaAsync();
             return;
         }
@@ -456,7 +458,7 @@ public partial class AccountPage : UserControl
         SetStatusText(L.T("账号已注销。"));
     }
 
-    private void ApplyAccountState()
+    internal void ApplyAccountState()
     {
         var token = services.Tokens.Get();
         var signedInVisibility = token != null ? Visibility.Visible : Visibility.Collapsed;
