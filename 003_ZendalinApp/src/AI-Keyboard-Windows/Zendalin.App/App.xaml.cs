@@ -300,12 +300,12 @@ public partial class App : System.Windows.Application
             MessageBoxResult.No) == MessageBoxResult.Yes;
         SelfInstaller installer = new SelfInstaller();
         installer.Uninstall(deleteData);
-        installer.ScheduleSelfDelete();
         MessageBox.Show(
             L.T("Zendalin 已卸载。"),
             L.T("卸载 Zendalin"),
             MessageBoxButton.OK,
             MessageBoxImage.Information);
+        installer.ScheduleSelfDelete();
     }
 
     internal void QuitForUpdate()
