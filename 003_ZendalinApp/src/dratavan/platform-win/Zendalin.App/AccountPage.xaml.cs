@@ -309,7 +309,6 @@ public partial class AccountPage : UserControl
             identifierBox.Text = string.Empty;
             codeBox.Text = string.Empty;
             entitlementLoaded = true;
-            ApplyAccountState();
             (Application.Current as App)?.OnLoggedIn();
             await LoadQuotaAsync();
             return;
@@ -352,7 +351,6 @@ public partial class AccountPage : UserControl
         {
             codeBox.Text = string.Empty;
             entitlementLoaded = true;
-            ApplyAccountState();
             (Application.Current as App)?.OnLoggedIn();
             await LoadQuotaAsync();
             return;
