@@ -116,6 +116,10 @@ public sealed class DataJobsTests : IDisposable
         var asks = await store.ReadPageAsync(HistoryFilter.Ask);
         Assert.Equal(["answer", "reply"], asks.Items.Select(log => log.OutputText));
         Assert.Equal(["r3", "r2"], (await store.ReadPageAsync()).Items.Select(log => log.RequestId));
+
+        File.WriteAllText(store.Path, "[{\"Id\":1,");
+        store.AppendRecorded(InteractionKind.Dictation, "later", at, "ok", "r4", null);
+        Assert.Equal("[{\"Id\":1,", File.ReadAllText(store.Path));
     }
 
     [Fact]

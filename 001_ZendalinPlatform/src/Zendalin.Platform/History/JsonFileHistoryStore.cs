@@ -49,7 +49,10 @@ public sealed class JsonFileHistoryStore : IHistoryStore
     {
         lock (_gate)
         {
-            var items = HistoryLogList.Append(LoadLocked(), kind, inputText, outputText, createdAt,
+            _lastError = null;
+            var loaded = LoadLocked();
+            if (_lastError is not null) return;
+            var items = HistoryLogList.Append(loaded, kind, inputText, outputText, createdAt,
                 taskLabel, sourceVerb, requestId, status);
             SaveLocked(items);
         }
