@@ -74,7 +74,10 @@ public sealed class JsonFilePreferenceStore : IPreferenceStore
 		PreferenceSnapshot preferenceSnapshot2;
 		using (_lock.EnterScope())
 		{
-			preferenceSnapshot = ReadSnapshot();
+			if (!TryReadSnapshot(out preferenceSnapshot))
+			{
+				return preferenceSnapshot;
+			}
 			preferenceSnapshot2 = change(preferenceSnapshot);
 			if (ReferenceEquals(preferenceSnapshot2, preferenceSnapshot) || !WriteSnapshot(preferenceSnapshot2))
 			{
@@ -98,17 +101,21 @@ public sealed class JsonFilePreferenceStore : IPreferenceStore
 
 	private PreferenceSnapshot ReadSnapshot()
 	{
+		TryReadSnapshot(out PreferenceSnapshot snapshot);
+		return snapshot;
+	}
+
+	private bool TryReadSnapshot(out PreferenceSnapshot snapshot)
+	{
 		try
 		{
-			if (!File.Exists(_path))
-			{
-				return PreferenceSnapshot.Empty;
-			}
-			return PreferenceSnapshot.From(JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(_path)));
+			snapshot = File.Exists(_path) ? PreferenceSnapshot.From(JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(_path))) : PreferenceSnapshot.Empty;
+			return true;
 		}
 		catch (Exception)
 		{
-			return PreferenceSnapshot.Empty;
+			snapshot = PreferenceSnapshot.Empty;
+			return false;
 		}
 	}
 
