@@ -14,7 +14,7 @@ public static class WavReader
         var pos = 12;
         while (pos + 8 <= wav.Length)
         {
-            var chunkSize = ReadU32(wav, pos + 4);
+            var chunkSize = ReadU32(wav, pos + 4) & 0xFFFFFFFFL;
             if (chunkSize < 0) return null;
             var start = pos + 8;
 
