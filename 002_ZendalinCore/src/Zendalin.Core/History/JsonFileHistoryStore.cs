@@ -604,7 +604,11 @@ public sealed class JsonFileHistoryStore : IHistoryStore
         IReadOnlyList<string> removed = [];
         lock (_gate)
         {
-            var current = LoadItems().Items;
+            var (current, loaded) = LoadItems();
+            if (!loaded)
+            {
+                return;
+            }
             var updated = HistoryLogList.CapAtMaxItemsProtectingLocalRows(
                 HistoryLogList.Append(current, kind, inputText, outputText, createdAt, taskLabel, sourceVerb, requestId, status, audioFileName));
             updated = HistoryLogList.Prune(updated, Cutoff(DateTimeOffset.FromUnixTimeMilliseconds(createdAt)));
