@@ -29,7 +29,7 @@ public static class SettingsSyncResolver
         if (!Same(localNow, localAtStart) || (baseKnown && !Same(localNow, @base)))
         {
             var ships = !serverHas || !Same(localNow, server);
-            return new(localNow, ships, false, ships ? SettingBaseUpdate.Record : SettingBaseUpdate.Keep);
+            return new(localNow, ships, false, ships ? SettingBaseUpdate.AfterPush : SettingBaseUpdate.Keep);
         }
 
         // 云端那份在这台机器上不合法 → 不收，基线不动。
