@@ -28,6 +28,8 @@ public class UpdateTests
         Assert.True(manifest.IsNewerThan("1.4.0", "11"));
         Assert.False(manifest.IsNewerThan("1.4.0", "12"));
         Assert.False(manifest.IsNewerThan("1.10.0", "1"));
+        var changelog = ChangelogEntry.ParseList("""{"entries":[{"platform":"Windows","version":"1.5.0+7"}]}""");
+        Assert.Equal("1.5.0+7", UpdateCheck.Evaluate(changelog, "1.4.0").LatestVersion);
         Assert.Equal(UpdateFileVerdict.Ok, await UpdateFileVerifier.VerifyAsync(new MemoryStream(Installer), manifest, default));
         Assert.NotEqual(UpdateFileVerdict.Ok, await UpdateFileVerifier.VerifyAsync(new MemoryStream([.. Installer, 0]), manifest, default));
         byte[] tampered = [.. Installer];

@@ -31,8 +31,8 @@ namespace Zendalin.Core.Update
 
         public static int Compare(string a, string b)
         {
-            var left = ParseIdentifier(a) ?? new List<int>();
-            var right = ParseIdentifier(b) ?? new List<int>();
+            var left = ParseIdentifier(ParseVersion(a)) ?? new List<int>();
+            var right = ParseIdentifier(ParseVersion(b)) ?? new List<int>();
             int count = Math.Max(left.Count, right.Count);
             for (int i = 0; i < count; i++)
             {
