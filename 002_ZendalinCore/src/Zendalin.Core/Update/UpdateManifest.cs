@@ -175,7 +175,7 @@ namespace Zendalin.Core.Update
         private static bool IsBullet(string line)
         {
             if (line.Length == 0) return false;
-            return line[0] switch { '*' or '-' or '=' => true, _ => false };
+            return line[0] switch { '*' or '-' or '•' => true, _ => false };
         }
 
         private static bool HasMarker(string line, string[] markers) =>
