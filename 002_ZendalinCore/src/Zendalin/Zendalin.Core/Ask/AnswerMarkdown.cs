@@ -441,11 +441,14 @@ public static class AnswerMarkdown
 
                 if (lenient && s.IndexOf('[', i + 1) < 0)
                 {
-                    Flush();
                     string tail = s[(i + 1)..];
                     int close = tail.IndexOf(']');
-                    Emit(close >= 0 ? tail[..close] : tail, baseStyle | Style.Link, true, spans);
-                    return;
+                    if (close < 0 || close + 1 == tail.Length || tail[close + 1] == '(')
+                    {
+                        Flush();
+                        Emit(close >= 0 ? tail[..close] : tail, baseStyle | Style.Link, true, spans);
+                        return;
+                    }
                 }
             }
 
