@@ -113,6 +113,7 @@ public sealed record PhraseMutation(
 
     public static bool IsLostResponse(Exception ex) =>
         ex is System.Net.Http.HttpRequestException
+            or TaskCanceledException
             or IOException
             or System.Net.Sockets.SocketException;
 }
