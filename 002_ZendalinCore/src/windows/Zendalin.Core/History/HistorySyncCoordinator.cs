@@ -162,7 +162,8 @@ public sealed class HistorySyncCoordinator
                 page.ClearedAtMs is { } serverCleared)
             {
                 _store.RemoveEntriesAtOrBefore((long)serverCleared, ledger);
-                WriteLedger(ledger with { ClearedAtMs = serverCleared });
+                var liveLedger = Ledger;
+                WriteLedger(liveLedger with { ClearedAtMs = liveLedger.ClearedAtMs is { } lc ? Math.Max(lc, serverCleared) : serverCleared });
             }
 
             // Stale deletion FIRST — scoped to what was actually fetched.
