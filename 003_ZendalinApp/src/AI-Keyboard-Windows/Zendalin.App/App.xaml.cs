@@ -1682,7 +1682,7 @@ public partial class App : System.Windows.Application
 
     private void ShowMainWindow()
     {
-        if (_mainWindow is null)
+        if (_mainWindow is null || !AuthGate.IsLoggedIn(AppServices.Shared.Tokens.Get(), DateTimeOffset.UtcNow))
         {
             ShowMenusOrWelcome();
             return;
