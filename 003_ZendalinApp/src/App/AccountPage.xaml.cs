@@ -344,6 +344,7 @@ public partial class AccountPage : UserControl
             CodeInput.Text = "";
             _quotaFetched = true;
             Refresh();
+            _ = LoadPersonalizationAsync();
             await LoadQuotaAsync();
         }
         else RenderFlow();
@@ -382,6 +383,7 @@ public partial class AccountPage : UserControl
         AccountNameText.Text = "";
         CreateFlow();
         Refresh();
+        _ = LoadPersonalizationAsync();
     }
 
     private void OnInviteClicked(object sender, RoutedEventArgs e)
