@@ -375,7 +375,7 @@ public partial class HomePage : UserControl
             var incomingState = lastState with { };
             var incoming = services.Backend.GetStatsAsync();
             await incoming;
-            incomingState = incomingState with { Stats = incoming.Result };
+            incomingState = lastState with { Stats = incoming.Result };
             SetState(incomingState);
         }
         catch (Exception ex)
