@@ -140,8 +140,9 @@ namespace Zendalin.App.Pages
 
         async void OnSendCodeClick(object sender, RoutedEventArgs e)
         {
-            if (loginFlow is null) return;
-            await loginFlow.SendCodeAsync(phoneInput.Text);
+            if (loginFlow is not { } flow) return;
+            await flow.SendCodeAsync(phoneInput.Text);
+            if (!ReferenceEquals(loginFlow, flow)) return; // superseded
             welcomeState = welcomeState with { Stage = loginFlow.State.Stage };
             Render();
             var step = welcomeState.Step;
@@ -150,8 +151,9 @@ namespace Zendalin.App.Pages
 
         async void OnVerifyClick(object sender, RoutedEventArgs e)
         {
-            if (loginFlow is null) return;
-            await loginFlow.VerifyAsync(codeInput.Text);
+            if (loginFlow is not { } flow) return;
+            await flow.VerifyAsync(codeInput.Text);
+            if (!ReferenceEquals(loginFlow, flow)) return; // superseded
             welcomeState = welcomeState with { Stage = loginFlow.State.Stage };
             Render();
             if (loginFlow.Token is not null) LoggedIn?.Invoke();
