@@ -94,7 +94,7 @@ public sealed class VoiceFlowGlow : FrameworkElement
     private void OnRendering(object? sender, EventArgs e)
     {
         TimeSpan now = _clock.Elapsed;
-        if (now - _lastFrame < TimeSpan.FromSeconds(1.0 / VoiceFlowShader.Fps)) return;
+        if (now < _lastFrame + TimeSpan.FromSeconds(1.0 / VoiceFlowShader.Fps)) return;
         _lastFrame = now;
         InvalidateVisual();
     }
