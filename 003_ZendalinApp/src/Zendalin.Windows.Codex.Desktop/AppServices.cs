@@ -109,7 +109,7 @@ internal sealed partial class AppServices
                     if (CaptionLocale is not null)
                         await WindowsLocalSpeech.CaptionAsync(CaptionLocale, PcmFeed, OnCaption, CancelSource.Token).ConfigureAwait(false);
                     else
-                        PackedSpeechRecognizer.Decode(OfflineLocale, OfflineModel, PcmFeed, OnCaption, CancelSource.Token);
+                        PackedSpeechRecognizer.Decode(OfflineModel, OfflineLocale, PcmFeed, OnCaption, CancelSource.Token);
                 }
                 catch (Exception)
                 {
