@@ -823,7 +823,7 @@ internal sealed partial class AppServices
 
     public void AddDictateShortcut(KeyboardShortcut shortcut)
     {
-        SetCustomDictateShortcuts(new[] { shortcut }.Concat(CustomDictateShortcuts().Skip(1)));
+        SetCustomDictateShortcuts(new[] { shortcut }.Concat(CustomDictateShortcuts()));
     }
 
     public void SetCustomDictateShortcuts(IEnumerable<KeyboardShortcut> shortcuts)
