@@ -160,7 +160,9 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         try
         {
             using var doc = JsonDocument.Parse(body);
-            return doc.RootElement.TryGetProperty("error", out var e)
+            return doc.RootElement.ValueKind == JsonValueKind.Object
+                && doc.RootElement.TryGetProperty("error", out var e)
+                && e.ValueKind == JsonValueKind.Object
                 && e.TryGetProperty("message", out var m)
                 && m.ValueKind == JsonValueKind.String
                     ? m.GetString() : null;
