@@ -311,7 +311,11 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
             {
                 return response;
             }
-            var retry = request.Content is null ? request : CloneRequestMessage(request);
+            var retry = request.Content is null ? new HttpRequestMessage(request.Method, request.RequestUri) : CloneRequestMessage(request);
+            if (request.Content is null)
+            {
+                foreach (var header in request.Headers) retry.Headers.TryAddWithoutValidation(header.Key, header.Value);
+            }
             response.Dispose();
             ApplyAuth(retry);
             return await client.SendAsync(retry, completion, ct);
