@@ -1842,6 +1842,7 @@ public partial class App : System.Windows.Application
     internal void OnLoggedIn()
     {
         _mainWindow?.AccountPage.ApplyAccountState();
+        _mainWindow?.AccountPage.RefreshPersonalization();
         AppServices.Shared.Clipboard.ResetSyncState();
         AppServices.Shared.HistorySync.ResetForAccountSwitch(DateTimeOffset.UtcNow);
         AppServices.Shared.RestartQuotaLoop();

@@ -394,6 +394,7 @@ public partial class AccountPage : UserControl
         statusText.Text = string.Empty;
         ConfigurePhoneLoginUi();
         ApplyAccountState();
+        LoadPersonalizationAsync();
     }
 
     private void InviteButton_OnClick(object sender, RoutedEventArgs e)
