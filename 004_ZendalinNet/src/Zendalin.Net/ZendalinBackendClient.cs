@@ -1,157 +1,263 @@
-using System;
-using System.Collections.Generic;
-using System.Globalization;
-using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Threading;
-using System.Threading.Tasks;
-
+using System.Text.Json;
 using Zendalin.Core;
+using Zendalin.Core.Announcements;
+using Zendalin.Core.Ask;
+using Zendalin.Core.Auth;
 using Zendalin.Core.Cards;
-using Zendalin.Core.History;
+using Zendalin.Core.Dictate;
+using Zendalin.Core.Overlay;
+using Zendalin.Core.Pay;
 using Zendalin.Core.Profile;
+using Zendalin.Core.Pro;
 using Zendalin.Core.Settings;
 using Zendalin.Core.Sync;
 using Zendalin.Core.Update;
-
 namespace Zendalin.Net;
-
-/// <summary>
-/// HTTP client for the Zendalin sync backend.
-/// </summary>
+/// <summary>The HTTP client every backend call goes through.</summary>
 public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 {
-    /// <summary>
-    /// <c>GET /cards/font</c> — the remote card-font settings, fetched without cache.
-    /// </summary>
-    public async Task<RemoteCardFont> GetCardFontAsync(
-        CancellationToken cancellationToken)
+    private const int MaxBodyBytes = 4_000_000;
+    private const string DictateEndpoint = "dictate";
+    private const string AskEndpoint = "ask";
+    private readonly Func<TimeSpan, CancellationToken, Task> retryDelay;
+    private Action<string>? retryTraceSink;
+    private Action<Uri, string>? syncHeaderObserved;
+    private Action<RemoteConfigDocument>? remoteConfigReceived;
+    private long lastHeaderTicks;
+    private HttpClient http2;
+    private BackendConfig backendConfig;
+    private ISessionTokenStore sessionTokenStore;
+    private string? learningOutboxPath;
+    private readonly DeviceIdentity device;
+    private readonly Func<bool> historySyncOptOutCheck;
+    private HttpClient longRunningHttp;
+    public const string HistorySyncOptOutHeader = "X-Zendalin-History-Sync";
+    public const string HistorySyncOptOutValue = "off";
+    private const string BearerScheme = "Bearer";
+    private readonly SemaphoreSlim requestGate;
+    private readonly SemaphoreSlim outboxGate;
+
+    public partial Task<AnnouncementList> GetAnnouncementsAsync(string placement = "app", CancellationToken ct = default);
+
+    public partial Task PostAnnouncementEventsAsync(IReadOnlyList<AnnouncementEvent> events, CancellationToken ct = default);
+
+    public partial Task<byte[]> DownloadAnnouncementImageAsync(AnnouncementImage image, CancellationToken ct = default);
+
+    private void AttachSessionToken(HttpRequestMessage request)
     {
-        using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+        string token;
+        try
         {
-            timeout.CancelAfter(CardFontTimeout);
+            token = sessionTokenStore.SessionToken();
+        }
+        catch (SessionTokenException)
+        {
+            return;
+        }
+        ApplyAuthHeaders(request, token);
+    }
 
-            using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(_options.BaseUrl, "/cards/font"));
-            request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true };
-            ApplyUserIdHeader(request, null);
+    public Action<string>? RetryTraceSink
+    {
+        get => retryTraceSink;
+        set => retryTraceSink = value;
+    }
 
-            using var response = await SendAsync(_http, request, timeout.Token, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
-            string body = await response.Content.ReadAsStringAsync(timeout.Token).ConfigureAwait(false);
+    private partial Task<bool> SendWithRetryAsync(string requestLabel, HttpResponseMessage response, string? errorBody, int attempt, CancellationToken cancellationToken, CancellationToken delayCancellationToken);
 
-            if (!response.IsSuccessStatusCode)
-                throw ToApiException(response, BackendError.TryParse(body));
+    /// <summary>RFC: a delay-seconds value or an HTTP-date. Null means no server opinion.</summary>
+    private static string? ReadRetryAfter(HttpResponseMessage br) =>
+        br.Headers.NonValidated.TryGetValues("Retry-After", out HeaderStringValues bs)
+            ? bs.FirstOrDefault()
+            : null;
 
-            return CardFontResponse.Parse(body);
+    /// <summary>Tracing must never turn a retry into a failure; a throwing sink is simply ignored.</summary>
+    private void TraceRetry(string br)
+    {
+        try { RetryTraceSink?.Invoke(br); }
+        catch (Exception _) { }
+    }
+
+    public partial Task<RemoteCardFont> GetCardFontAsync(CancellationToken ct = default);
+
+    public partial Task DownloadCardFontAsync(RemoteCardFont font, string destination, CancellationToken ct = default);
+
+    public partial Task<IReadOnlyList<ChangelogEntry>> GetChangelogAsync(CancellationToken ct = default);
+
+    public partial Task<IReadOnlyList<CloudClipItem>> ClipboardAsync(string account, CloudClipChange? change, CancellationToken ct = default);
+
+    public event Action<Uri, string>? SyncHeaderObserved
+    {
+        add
+        {
+            Action<Uri, string>? current, updated;
+            do
+            {
+                current = syncHeaderObserved;
+                updated = (Action<Uri, string>?)Delegate.Combine(current, value);
+            } while (Interlocked.CompareExchange(ref syncHeaderObserved, updated, current) != current);
+        }
+        remove
+        {
+            Action<Uri, string>? current, updated;
+            do
+            {
+                current = syncHeaderObserved;
+                updated = (Action<Uri, string>?)Delegate.Remove(current, value);
+            } while (Interlocked.CompareExchange(ref syncHeaderObserved, updated, current) != current);
         }
     }
 
-    /// <summary><c>GET /changelog</c> — the published changelog.</summary>
-    public async Task<IReadOnlyList<ChangelogEntry>> GetChangelogAsync(
-        CancellationToken cancellationToken = default)
+    public event Action<RemoteConfigDocument>? RemoteConfigReceived
     {
-        using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(_options.BaseUrl, "/changelog"));
-        ApplyUserIdHeader(request, null);
-
-        using var response = await SendAsync(_http, request, cancellationToken, HttpCompletionOption.ResponseContentRead);
-        string body = await response.Content.ReadAsStringAsync(cancellationToken);
-
-        if (!response.IsSuccessStatusCode)
-            throw ToApiException(response, BackendError.TryParse(body));
-
-        return ChangelogEntry.ParseList(body);
+        add
+        {
+            Action<RemoteConfigDocument>? current, updated;
+            do
+            {
+                current = remoteConfigReceived;
+                updated = (Action<RemoteConfigDocument>?)Delegate.Combine(current, value);
+            } while (Interlocked.CompareExchange(ref remoteConfigReceived, updated, current) != current);
+        }
+        remove
+        {
+            Action<RemoteConfigDocument>? current, updated;
+            do
+            {
+                current = remoteConfigReceived;
+                updated = (Action<RemoteConfigDocument>?)Delegate.Remove(current, value);
+            } while (Interlocked.CompareExchange(ref remoteConfigReceived, updated, current) != current);
+        }
     }
 
-    /// <summary>
-    /// The raw JSON of the remote settings document — for callers that only need the body.
-    /// </summary>
-    public async Task<string> GetRemoteConfigJsonAsync(
-        CancellationToken cancellationToken = default)
+    public partial Task<RemoteProPricing> GetProPricingAsync(CancellationToken ct = default);
+
+    public partial Task<RemoteProOffer> GetProOfferAsync(CancellationToken ct = default);
+
+    public partial Task<CursorContextConfig> GetCursorContextAsync(CancellationToken ct = default);
+
+    public partial Task<CapsuleGlow> GetCapsuleGlowAsync(CancellationToken ct = default);
+
+    private partial Task<string> ReadStoredTokenAsync(CancellationToken ct);
+
+    public partial Task<RemoteConfigDocument> GetRemoteConfigAsync(CancellationToken ct = default);
+
+    private partial Task<string> PostTextAsync(string path, string propertyName, CancellationToken ct);
+
+    public partial Task<IReadOnlyList<string>> GetDictionarySnapshotAsync(CancellationToken ct = default);
+
+    public partial Task<PhraseList> GetPhraseSnapshotAsync(CancellationToken ct = default);
+
+    public partial Task<IReadOnlyList<KnowledgeItem>> GetKnowledgeSnapshotAsync(CancellationToken ct = default);
+
+    public ZendalinBackendClient(
+        HttpClient http,
+        BackendConfig config,
+        ISessionTokenStore tokens,
+        DeviceIdentity? device = null,
+        Func<bool>? historySyncOptedOut = null,
+        Func<TimeSpan, CancellationToken, Task>? retryDelay = null,
+        string? learningOutboxPath = null)
     {
-        RemoteConfigDocument document = await GetRemoteConfigAsync(cancellationToken);
-        return document.Json;
+        http2 = http;
+        backendConfig = config;
+        sessionTokenStore = tokens;
+        this.learningOutboxPath = learningOutboxPath;
+        this.retryDelay = retryDelay ?? Task.Delay;
+        this.device = device ?? DeviceIdentity.Ephemeral();
+        historySyncOptOutCheck = historySyncOptedOut ?? (() => false);
+        longRunningHttp = http2;
+        requestGate = new SemaphoreSlim(1, 1);
+        outboxGate = new SemaphoreSlim(1, 1);
     }
 
-    /// <summary>The cursor context configuration.</summary>
-    public async Task<CursorContextConfig> GetCursorContextConfigAsync(
-        CancellationToken cancellationToken = default)
+    public void UseLongRunningHttp(HttpClient client)
     {
-        string body = await GetCursorContextJsonAsync(cancellationToken);
-        return CursorContextConfig.ParseConfig(body);
+        ArgumentNullException.ThrowIfNull(client);
+        longRunningHttp = client;
     }
 
-    /// <summary><c>GET /me/usage/daily</c> — per-day usage buckets for the last <paramref name="days"/> days.</summary>
-    public async Task<IReadOnlyList<DailyUsageBucket>> GetDailyUsageAsync(
-        int days,
-        CancellationToken cancellationToken = default)
+    private static partial Task<T> RunWithRetryAsync<T>(Func<Task<T>> operation, CancellationToken ct);
+
+    public partial Task RequestPhoneCodeAsync(string phone, CancellationToken ct = default);
+
+    public partial Task<StoredToken> VerifyPhoneAsync(string phone, string code, CancellationToken ct = default);
+
+    public partial Task RequestEmailCodeAsync(string email, CancellationToken ct = default);
+
+    public partial Task<StoredToken> VerifyEmailAsync(string email, string code, CancellationToken ct = default);
+
+    public partial Task<BindOutcome> BindPhoneAsync(string phone, string code, bool confirmMerge = false, CancellationToken ct = default);
+
+    public partial Task<BindOutcome> BindEmailAsync(string email, string code, bool confirmMerge = false, CancellationToken ct = default);
+
+    private partial Task<BindOutcome> BindAccountAsync(string path, object payload, bool confirmMerge, CancellationToken ct);
+
+    public partial Task<QuotaSnapshot> GetQuotaAsync(CancellationToken ct = default);
+
+    public partial Task<AlipayOrder> CreateAlipayOrderAsync(string plan, CancellationToken ct = default);
+
+    public partial Task<AlipayOrderStatus> GetAlipayOrderStatusAsync(string outTradeNo, CancellationToken ct = default);
+
+    public static TimeSpan DictateTimeout(int? durationMs)
     {
-        string body = await SendAsync(HttpMethod.Get, $"/me/usage/daily?days={days}", null, cancellationToken, null);
-        return DailyUsageBucket.ParseList(body);
+        double seconds = (durationMs ?? 0) / 1000.0;
+        return TimeSpan.FromSeconds(Math.Min(300.0, Math.Max(60.0, 60.0 + seconds * 0.5)));
     }
 
-    /// <summary>Feedback dictionary (words you've saved for recognition). See backend <c>/me/dictionary</c>.</summary>
-    public async Task<IReadOnlyList<string>> ListDictionaryAsync(
-        CancellationToken cancellationToken = default)
+    public partial Task<NetworkRetryPolicy.Failure?> ProbeAsync(CancellationToken ct = default);
+
+    public Task<DictateResult> DictateAsync(byte[] wav, int? durationMs, DictateContext context, CancellationToken ct = default) =>
+        RunWithRetryAsync(() => ProcessDictateAsync(wav, durationMs, context, ct), ct);
+
+    private partial Task<DictateResult> ProcessDictateAsync(byte[] audio, int? durationMs, DictateContext context, CancellationToken ct);
+
+    private static DictateResult ParseDictateResponse(HttpResponseMessage response, string body, string? requestId)
     {
-        string body = await SendAsync(HttpMethod.Get, "/me/dictionary", null, cancellationToken, null);
-        return ParseStringList(body, "terms");
+        using JsonDocument document = ParseJsonDocument(body, response.StatusCode);
+        JsonElement root = document.RootElement;
+        if (!root.TryGetProperty("text", out JsonElement text) || text.ValueKind != JsonValueKind.String)
+            throw new BackendException((int)response.StatusCode, (BackendError?)null);
+        Func<string, string?> header = name =>
+            response.Headers.NonValidated.TryGetValues(name, out HeaderStringValues values)
+                ? values.FirstOrDefault()
+                : null;
+        DictateTiming timing = DictateTiming.FromHeaders(header);
+        QuotaHeaderSnapshot quota = QuotaHeaderSnapshot.FromHeaders(header);
+        var result = new DictateResult(text.GetString() ?? "", timing, quota)
+        {
+            RequestId = requestId,
+            SnippetName = root.TryGetProperty("snippetName", out JsonElement snippet) && snippet.ValueKind == JsonValueKind.String
+                ? snippet.GetString()
+                : null,
+            NotEdit = IsFlagSet(document.RootElement, "notEdit"),
+            Truncated = IsFlagSet(document.RootElement, "truncated"),
+        };
+        return result;
     }
 
-    /// <summary>
-    /// Details for each dictionary term. Parallel to <see cref="ListDictionaryAsync"/>.
-    /// </summary>
-    public async Task<IReadOnlyList<DictionaryTermDetail>> ListDictionaryDetailAsync(
-        CancellationToken cancellationToken = default)
-    {
-        string body = await SendAsync(HttpMethod.Get, "/me/dictionary/detail", null, cancellationToken, null);
-        return DictionaryTermDetail.ParseList(body);
-    }
+    public Task<AskResult> AskAsync(
+        byte[] wav,
+        int? durationMs,
+        AskContext context,
+        AskCallbacks? callbacks = null,
+        AskImageParts? images = null,
+        bool forceScreen = false,
+        bool canCaptureScreen = false,
+        CancellationToken ct = default) =>
+        RunWithRetryAsync(() => AskInternalAsync(wav, durationMs, context, callbacks, images, forceScreen, canCaptureScreen, ct), ct);
 
-    /// <summary>Dictionary terms read through the <c>terms</c> list of <c>/me/dictionary</c>.</summary>
-    public async Task<IReadOnlyList<string>> ListDictionaryTermsAsync(
-        CancellationToken cancellationToken = default)
-    {
-        string body = await GetListJsonAsync("/me/dictionary", "terms", cancellationToken);
-        return ParseStringList(body, "terms");
-    }
+    private partial Task<AskResult> AskInternalAsync(
+        byte[] audio,
+        int? durationMs,
+        AskContext context,
+        AskCallbacks? callbacks,
+        AskImageParts? images,
+        bool forceScreen,
+        bool canCaptureScreen,
+        CancellationToken ct);
 
-    /// <summary>
-    /// Account's interaction log, limited to dictate, ask and variants.
-    /// </summary>
-    public async Task<InteractionLogsPage> ListInteractionLogsAsync(
-        int limit = 50,
-        CancellationToken cancellationToken = default)
-    {
-        string body = await SendAsync(
-            HttpMethod.Get,
-            "/me/interaction-logs?limit=" + limit.ToString(CultureInfo.InvariantCulture) + "&kinds=dictate,ask,variants",
-            null,
-            cancellationToken,
-            null);
-
-        return ServerInteractionLog.Parse(body);
-    }
-
-    /// <summary><c>GET /me/invites</c> — the account's invite snapshot.</summary>
-    public async Task<InviteSnapshot> GetInvitesAsync(
-        CancellationToken cancellationToken = default)
-    {
-        string body = await SendAsync(HttpMethod.Get, "/me/invites", null, cancellationToken, null);
-        return InviteSnapshot.Parse(body);
-    }
-
-    /// <summary><c>GET /me/knowledge</c> — the account's knowledge items.</summary>
-    public async Task<IReadOnlyList<KnowledgeItem>> ListKnowledgeItemsAsync(
-        CancellationToken cancellationToken = default)
-    {
-        string body = await SendAsync(HttpMethod.Get, "/me/knowledge", null, cancellationToken, null);
-        return KnowledgeItem.ParseList(body);
-    }
-
-    /// <summary>Knowledge items read through the <c>items</c> list of <c>/me/knowledge</c>.</summary>
-    public async Task<IReadOnlyList<KnowledgeItem>> ListKnowledgeItemListAsync(
-        CancellationToken cancellationToken = default)
-    {
-        string body = await GetListJsonAsync("/me/knowledge", "items", cancellationToken);
-        return KnowledgeItem.ParseList(body);
-    }
+    public Task<AskResult> TranslateTextAsync(string requestJson, AskCallbacks? callbacks = null, CancellationToken ct = default) =>
+        RunWithRetryAsync(() => AskKeyboardAsync(requestJson, callbacks ?? new AskCallbacks(), ct), ct);
 }
