@@ -1,72 +1,78 @@
 using System.Diagnostics;
-using System.Reflection;
+using System.Globalization;
 using System.Text;
 
 namespace Zendalin.Core.Diagnostics;
 
-// 崩溃与未跟踪异常的本地落点
-// 全程本地：不采集、不上传、不带会话或文案
+/// <summary>
+/// The unattended crash record: an exception, its inner exceptions and their
+/// frames, appended to a flat file shared by every shell.
+/// </summary>
 public sealed class CrashLog
 {
-    // 超过这个尺寸的下一次追加会先轮换；留两份就够翻一次崩溃
+    /// <summary>
+    /// The size cap; a record that would pass it first rotates the file to a
+    /// single ".1" backup.
+    /// </summary>
     public const int MaxBytes = 128 * 1024;
 
-    private readonly Lock writeLock;
-    private string logPath;
-    private string appVersion;
+    private readonly string _path;
+    private readonly string _version;
+    private readonly Lock _lock = new();
 
+    /// <param name="path">The file to append to; its directory is created on demand.</param>
+    /// <param name="version">The build stamp written with each record.</param>
     public CrashLog(string path, string version)
     {
-        logPath = path;
-        appVersion = version;
-        writeLock = new Lock();
+        _path = path;
+        _version = version;
     }
 
-    // 读者是下一次启动之后的人，绝不能让写本身再抛
+    /// <param name="origin">Names the hook that caught the exception.</param>
     public void Write(string origin, Exception exception, bool terminating = false)
     {
+        // A crash record that can crash its own hook is worse than none.
         try
         {
-            string text = CrashLog.Format(DateTimeOffset.UtcNow, appVersion, origin, exception, terminating);
-            using Lock.Scope scope = writeLock.EnterScope();
-            string? directory = Path.GetDirectoryName(logPath);
-            if (directory is { Length: > 0 })
+            var record = Format(DateTimeOffset.UtcNow, _version, origin, exception, terminating);
+            lock (_lock)
             {
-                Directory.CreateDirectory(directory);
+                var dir = Path.GetDirectoryName(_path);
+                if (!string.IsNullOrEmpty(dir))
+                    Directory.CreateDirectory(dir);
+                if (File.Exists(_path) && new FileInfo(_path).Length + Encoding.UTF8.GetByteCount(record) > MaxBytes)
+                    File.Move(_path, _path + ".1", overwrite: true);
+                File.AppendAllText(_path, record, new UTF8Encoding(false));
             }
-            if (File.Exists(logPath) && new FileInfo(logPath).Length + Encoding.UTF8.GetByteCount(text) > MaxBytes)
-            {
-                File.Move(logPath, logPath + ".1", overwrite: true);
-            }
-            File.AppendAllText(logPath, text, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
         }
         catch (Exception)
         {
-            // 日志写不进磁盘了，不能因此再抛
         }
     }
 
-    // 格式独立成无 IO 的纯函数，好测：一行头 + 逐层类型与 HResult + 栈帧（每层最多 24 帧）
+    /// <summary>
+    /// Depth-capped at four levels of inner exceptions and 24 frames each, so a
+    /// deep chain cannot run away.
+    /// </summary>
     public static string Format(DateTimeOffset at, string version, string origin, Exception exception, bool terminating)
     {
-        StringBuilder sb = new();
-        sb.Append(at.ToString("O", System.Globalization.CultureInfo.InvariantCulture));
-        sb.Append(" version=").Append(version);
-        sb.Append(" origin=").Append(origin);
-        sb.Append(" terminating=").Append(terminating);
-        sb.AppendLine();
-        for (int depth = 0; exception != null && depth < 4; depth++, exception = exception.InnerException!)
+        var text = new StringBuilder();
+        text.Append(at.ToString("O", CultureInfo.InvariantCulture))
+            .Append(" version=").Append(version)
+            .Append(" origin=").Append(origin)
+            .Append(" terminating=").Append(terminating)
+            .AppendLine();
+        for (var depth = 0; exception != null && depth < 4; depth++, exception = exception.InnerException)
         {
-            sb.Append("  ").Append(exception.GetType().FullName);
-            sb.Append(" hresult=0x").Append(exception.HResult.ToString("X8", System.Globalization.CultureInfo.InvariantCulture));
-            sb.AppendLine();
-            foreach (System.Diagnostics.StackFrame frame in (new StackTrace(exception, false).GetFrames() ?? Array.Empty<System.Diagnostics.StackFrame>()).Take(24))
+            text.Append("  ").Append(exception.GetType().FullName)
+                .Append(" hresult=0x").Append(exception.HResult.ToString("X8", CultureInfo.InvariantCulture))
+                .AppendLine();
+            foreach (var frame in (new StackTrace(exception, fNeedFileInfo: false).GetFrames() ?? []).Take(24))
             {
-                MethodBase? method = frame.GetMethod();
-                sb.Append("    ").Append(method?.DeclaringType?.FullName).Append('.').Append(method?.Name);
-                sb.AppendLine();
+                var method = frame.GetMethod();
+                text.Append("    ").Append(method?.DeclaringType?.FullName).Append('.').Append(method?.Name).AppendLine();
             }
         }
-        return sb.ToString();
+        return text.ToString();
     }
 }

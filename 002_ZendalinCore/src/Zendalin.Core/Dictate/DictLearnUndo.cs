@@ -1,19 +1,27 @@
+using System.Text.Json;
+
 namespace Zendalin.Core.Dictate;
 
+/// <summary>
+/// Taking an autolearned term back out of the cached dictionary, the learn side
+/// of "the app touched your dictionary".
+/// </summary>
 public static class DictLearnUndo
 {
-    // “删掉这个词”的缓存重写（对应 learningRewrite.ts）。
-    // 缓存词典以分号分隔；去掉与该词完全相同的条目后重新拼接。
-    // 没命中（或缓存、词为空）时返回 null。
+    /// <summary>
+    /// The saved dictionary string (";"-separated) with every <paramref name="term"/>
+    /// entry removed; null when the term is not in it (nothing to write back).
+    /// Matching is ordinal and exact — a case- or width-insensitive match would
+    /// delete an entry the user wrote differently.
+    /// </summary>
     public static string? CachedDictionaryWithout(string? cached, string term)
     {
-        string t = term.Trim();
-        if (string.IsNullOrEmpty(cached) || t.Length == 0)
-        {
+        var target = term.Trim();
+        if (cached is null || target.Length == 0)
             return null;
-        }
-        string[] entries = [.. cached.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)];
-        string[] kept = [.. entries.Where(e => !string.Equals(e, t, StringComparison.Ordinal))];
-        return kept.Length != entries.Length ? string.Join(';', kept) : null;
+        var parts = cached.Split(';',
+            StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var kept = parts.Where(p => !string.Equals(p, target, StringComparison.Ordinal)).ToArray();
+        return kept.Length == parts.Length ? null : string.Join(';', kept);
     }
 }
