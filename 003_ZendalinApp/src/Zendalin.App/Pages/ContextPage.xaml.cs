@@ -1,68 +1,383 @@
-using App.CloudClipboard;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using Converters;
+using Zendalin.App.Controls;
+using Zendalin.Core;
+using Zendalin.Core.Context;
 using Zendalin.Core.I18n;
 using Zendalin.Core.Pages;
+using Zendalin.Core.Pro;
+using Zendalin.Core.Profile;
+using Zendalin.Core.UserData;
 using Zendalin.Net;
-using System;
-using System.Runtime.InteropServices;
-using System.Windows;
-using Clipboard = System.Windows.Clipboard;
-using UserControl = System.Windows.Controls.UserControl;
 
 namespace Zendalin.App.Pages;
 
 public partial class ContextPage : UserControl
 {
-    private async void DeleteClipItemAsync(CloudClipItem item, string? account)
+    private readonly AppServices services;
+    private long generation;
+    private bool isSuspended;
+    private string? dictionaryLocale;
+    private string? clipboardLocale;
+    private ContextTabState persistedTabState;
+    private bool isBusy;
+    private bool hasLoaded;
+    private bool hasPendingRefresh;
+
+    private readonly AsyncLocal<string?> asyncAccountKey = new();
+    private DictionaryPageState dictionaryState = new(Array.Empty<string>(), null, DictionaryFilter.All, "");
+    private PhrasesPageState phrasesState = new(Array.Empty<ServerPhrase>());
+    private KnowledgePageState knowledgeState = new(Array.Empty<KnowledgeItem>(), null);
+    private readonly DictionarySelection dictionarySelection = new();
+    private readonly DictionarySelection clipboardSelection = new();
+    private readonly DictionarySelection knowledgeSelection = new();
+    private readonly DictionarySelection knowledgeSelection2 = new();
+    private IReadOnlyList<CloudClipItem> clipItems = Array.Empty<CloudClipItem>();
+    private ContextTabState tabState = new(ContextTabState.DefaultMode);
+    private readonly Dictionary<DictionaryFilter, (Border, TextBlock)> filterButtons = new();
+    private readonly HashSet<string> seenKeys = new(StringComparer.Ordinal);
+
+    public ContextPage() : this(AppServices.Shared)
     {
-        if (services.Clipboard.Account != account || !services.Clipboard.Enabled)
-            return;
-        try
+    }
+
+    internal ContextPage(AppServices services)
+    {
+        this.services = services;
+        persistedTabState = new ContextTabState(ContextTabState.FromPersisted(
+            services.Preferences.Load().String("zendalin.context.selectedMode", null)));
+        InitializeComponent();
+
+        DictionaryEmptyState2.ActionClick += OnSaveClickAsync;
+        DictionaryEmptyState.ActionClick += OnSaveClickAsync;
+        DictionaryPlaceholder.ActionClick += OnAddMenuClick;
+        PhraseAllRadio.Click += async (_, _) => await ApplyModeAsync(ContextMode.Phrases);
+        ClipboardRecentRadio.Click += (_, _) => EnsureClipboardMode();
+        ClipboardList.AddHandler(LibraryScrollableText.OpenEvent, new RoutedEventHandler(ForwardPrimaryClick));
+        DictionaryItems.AddHandler(LibraryScrollableText.OpenEvent, new RoutedEventHandler(ForwardSecondaryClick));
+
+        ManagementHost.PageTitle = ContextTabState.Title;
+        ClipboardAllRadio.Content = ContextTabState.Label(ContextMode.Dictionary);
+        BuildFilterButtons();
+        PhraseAllRadio.Content = ContextTabState.Label(ContextMode.Phrases);
+        ClipboardRecentRadio.Content = ContextTabState.Label(ContextMode.Clipboard);
+        KnowledgeTab.Content = ContextTabState.Label(ContextMode.Knowledge);
+        DictionaryEmptyState2.Title = DictionaryPageState.EmptyTitle;
+        DictionaryEmptyState2.Subtitle = DictionaryPageState.EmptyDetail;
+        DictionaryEmptyState2.ActionTitle = L.T("添加");
+        DictionaryEmptyState.Title = PhrasesPageState.EmptyTitle;
+        DictionaryEmptyState.Subtitle = PhrasesPageState.EmptyDetail;
+        DictionaryEmptyState.ActionTitle = L.T("添加");
+        DictionaryPlaceholder.Title = KnowledgePageState.EmptyTitle;
+        DictionaryPlaceholder.Subtitle = KnowledgePageState.EmptyDetail;
+        DictionaryPlaceholder.ActionTitle = L.T("添加");
+
+        RefreshFromCache(UserDataKind.Dictionary);
+        RefreshFromCache(UserDataKind.Phrases);
+        RefreshFromCache(UserDataKind.Knowledge);
+        RenderAll();
+        Loaded += OnLoadedAsync;
+        Unloaded += OnUnloaded;
+    }
+
+    private void QueueRefresh()
+    {
+        Dispatcher.InvokeAsync(ApplyKnowledgeCap);
+    }
+
+    private void OnDictLearned(string term)
+    {
+        if (!isSuspended)
         {
-            await services.Clipboard.RemoveClipAsync(item.Id);
-            await ReloadActiveAsync(false);
-        }
-        catch (Exception ex)
-        {
-            ShowToast(PageErrors.Describe(ex, L.T("加载失败：")), true);
+            Dispatcher.InvokeAsync(ReloadOnRetry);
         }
     }
 
-    private void CopyClipItem(CloudClipItem item, string? account)
+    private void OnUserDataChanged(UserDataKind kind)
     {
-        if (services.Clipboard.Account != account || !services.Clipboard.Enabled)
-            return;
-        try
+        if (isSuspended || Dispatcher.HasShutdownStarted) return;
+        var revision = generation;
+        var key = GetAccountKey();
+        Dispatcher.InvokeAsync(() =>
         {
-            Clipboard.SetText(item.Text);
-        }
-        catch (ExternalException)
+            if (!isSuspended && revision == generation && key == GetAccountKey()) RefreshFromCache(kind);
+        });
+    }
+
+    private void OnUnloaded(object sender, RoutedEventArgs e)
+    {
+        isSuspended = true;
+        generation++;
+        services.ContextCache.Changed -= OnUserDataChanged;
+        services.DictLearned -= OnDictLearned;
+        services.Entitlements.Changed -= QueueRefresh;
+    }
+
+    private FeatureGate.State GetEntitlementState()
+    {
+        return FeatureGate.StateOf(FeatureGate.Feature.KnowledgeBase, services.Entitlements.Current);
+    }
+
+    private void HandleGateRejection(Exception error)
+    {
+        if (FeatureGate.IsRejection(error)) services.RequestQuotaRefresh();
+    }
+
+    internal void OnModeChanged(ContextMode mode)
+    {
+        if (IsLoaded && tabState.Mode == mode)
         {
-            ShowToast(L.T("这次没有成功,请再试一次"), true);
+            _ = ReloadActiveAsync(false);
         }
     }
 
-    private void CopyPhraseBody(PhraseRow row)
+    private void RenderAll()
     {
-        try
+        var gate = GetEntitlementState();
+        tabState = persistedTabState.Gated(gate);
+        if (clipboardLocale != GetAccountKey())
         {
-            Clipboard.SetText(row.Body);
+            clipboardLocale = null;
+            clipItems = Array.Empty<CloudClipItem>();
         }
-        catch (ExternalException)
+        RenderClipboard();
+
+        var clipboardGate = FeatureGate.StateOf(FeatureGate.Feature.ClipboardSync, services.Entitlements.Current);
+        ClipboardRecentRadio.Visibility = (clipboardGate != FeatureGate.State.Off).ToVisibility();
+        ClipboardRecentRadio.Content = clipboardGate != FeatureGate.State.Locked
+            ? ContextTabState.Label(ContextMode.Clipboard)
+            : PageElementFactory.CreateLabeledRow(ContextTabState.Label(ContextMode.Clipboard));
+        if (tabState.Mode == ContextMode.Clipboard && clipboardGate != FeatureGate.State.On)
+            tabState = new ContextTabState(ContextMode.Dictionary);
+        KnowledgeTab.Visibility = ContextTabState.ShowKnowledgeTab(gate).ToVisibility();
+        KnowledgeTab.Content = !ContextTabState.KnowledgeTabLocked(gate)
+            ? ContextTabState.Label(ContextMode.Knowledge)
+            : PageElementFactory.CreateLabeledRow(ContextTabState.Label(ContextMode.Knowledge));
+        ClipboardAllRadio.IsChecked = tabState.Mode == ContextMode.Dictionary;
+        PhraseAllRadio.IsChecked = tabState.Mode == ContextMode.Phrases;
+        ClipboardRecentRadio.IsChecked = tabState.Mode == ContextMode.Clipboard;
+        KnowledgeTab.IsChecked = tabState.Mode == ContextMode.Knowledge;
+        ClipboardOptionsPanel.Visibility = (tabState.Mode == ContextMode.Dictionary)
+            .ToVisibility();
+        KnowledgeOptionsPanel.Visibility = (tabState.Mode == ContextMode.Phrases)
+            .ToVisibility();
+        ClipboardPanel.Visibility = (tabState.Mode == ContextMode.Clipboard).ToVisibility();
+        DictionaryOptionsPanel.Visibility = (tabState.Mode == ContextMode.Knowledge).ToVisibility();
+        ClipboardFirstButton.Visibility = tabState.ShowShellAddButton.ToVisibility();
+        ClipboardSecondButton.Visibility = (tabState.Mode == ContextMode.Knowledge).ToVisibility();
+        DictionaryCountText.Text = dictionaryState.CountHeader;
+        var dictionaryKeys = System.Linq.Enumerable.ToList(
+            System.Linq.Enumerable.Select(dictionaryState.VisibleRows, row => row.Item1));
+        dictionarySelection.Reconcile(dictionaryKeys);
+        ClipboardListPanel.Visibility = (dictionaryState.ShowFilterBar && dictionarySelection.Count == 0)
+            .ToVisibility();
+        ClipboardEmptyPanel.Visibility = (dictionarySelection.Count > 0).ToVisibility();
+        ClipboardStatusText.Text = L.T("已选择 {0} 个词", dictionarySelection.Count);
+        ClipboardCheckBox.IsChecked = dictionaryKeys.Count > 0 &&
+            System.Linq.Enumerable.All(dictionaryKeys, dictionarySelection.Contains);
+        DictionaryBulkButton.IsEnabled = !isBusy;
+        UpdateFilterButtons();
+        DictionaryFilteredEmptyText.Text = dictionaryState.FilteredEmptyText;
+        DictionaryFilteredEmptyText.Visibility = dictionaryState.ShowFilteredEmpty.ToVisibility();
+        DictionaryEmptyState2.Visibility = dictionaryState.ShowEmptyState.ToVisibility();
+        DictionaryList.Visibility = dictionaryState.ShowList.ToVisibility();
+        DictionaryList.ItemsSource = DictionaryRow.All(dictionaryState.VisibleRows, dictionarySelection);
+        var phraseKeys = PhraseKeys();
+        knowledgeSelection.Reconcile(phraseKeys);
+        DictionaryStatusText.Text = phrasesState.CountHeader;
+        DictionaryStatusText.Visibility = phrasesState.ShowList.ToVisibility();
+        KnowledgeListPanel.Visibility = (knowledgeSelection.Count > 0).ToVisibility();
+        KnowledgeHintText.Text = L.T("已选择 {0} 条", knowledgeSelection.Count);
+        KnowledgeCheckBox.IsChecked = phraseKeys.Count > 0 && phraseKeys.All(knowledgeSelection.Contains);
+        KnowledgeSecondButton.IsEnabled = !isBusy;
+        DictionaryEmptyState.Visibility = phrasesState.ShowEmptyState.ToVisibility();
+        var filteredPhrases = FilterPhrases();
+        KnowledgeSecondText.Text = L.T("没有找到匹配的常用语");
+        KnowledgeSecondText.Visibility = (phrasesState.ShowList && filteredPhrases.Count == 0).ToVisibility();
+        DictionaryItems.Visibility = (phrasesState.ShowList && filteredPhrases.Count > 0).ToVisibility();
+        DictionaryItems.ItemsSource = PhraseRow.All(filteredPhrases, knowledgeSelection);
+        var knowledgeKeys = KnowledgeKeys();
+        knowledgeSelection2.Reconcile(knowledgeKeys);
+        DictionaryFooterPanel.Visibility = knowledgeState.ShowList.ToVisibility();
+        DictionaryListPanel.Visibility = (knowledgeSelection2.Count > 0)
+            .ToVisibility();
+        DictionaryHintText.Text = L.T("已选择 {0} 条", knowledgeSelection2.Count);
+        DictionaryCheckBox.IsChecked = knowledgeKeys.Count > 0 && knowledgeKeys.All(knowledgeSelection2.Contains);
+        DictionaryActionButton.IsEnabled = !isBusy;
+        DictionaryNoteText.Text = knowledgeState.CountHeader;
+        DictionaryTailText.Text = knowledgeState.TotalBytesHeader;
+        DictionaryFooterText.Text = knowledgeState.OverCapNotice ?? "";
+        DictionaryFooterText.Visibility = (knowledgeState.OverCapNotice != null).ToVisibility();
+        DictionaryPlaceholder.Visibility = knowledgeState.ShowEmptyState.ToVisibility();
+        var filteredKnowledge = FilterKnowledge();
+        DictionaryCountText2.Text = L.T("没有找到匹配的内容");
+        DictionaryCountText2.Visibility = (knowledgeState.ShowList && filteredKnowledge.Count == 0).ToVisibility();
+        DictionaryTerms.Visibility = (knowledgeState.ShowList && filteredKnowledge.Count > 0).ToVisibility();
+        DictionaryTerms.ItemsSource = KnowledgeRow.All(filteredKnowledge, System.DateTimeOffset.UtcNow, knowledgeSelection2);
+    }
+
+    private void RenderClipboard()
+    {
+        var keys = ClipboardKeys();
+        clipboardSelection.Reconcile(keys);
+        ClipboardCountText.Text = L.T("{0} / {1} 条 · 保留 {2} 天", clipItems.Count, 20, 7);
+        ClipboardCountText.Visibility = (clipboardLocale != null && clipItems.Count > 0).ToVisibility();
+        ClipboardSelectionBar.Visibility = (clipboardSelection.Count > 0).ToVisibility();
+        ClipboardSelectedCount.Text = L.T("已选择 {0} 条", clipboardSelection.Count);
+        ClipboardSelectAll.IsChecked = keys.Count > 0 && keys.All(clipboardSelection.Contains);
+        ClipboardBulkButton.IsEnabled = !isBusy;
+        var found = FilterClipboardItems();
+        ClipboardEmptyText.Text = L.T("没有找到匹配的内容");
+        ClipboardEmptyText.Visibility = (clipboardLocale != null && clipItems.Count > 0 && found.Count == 0)
+            .ToVisibility();
+        ClipboardList.ItemsSource = clipboardLocale == null ? null : ClipboardRow.All(found, clipboardSelection);
+    }
+
+    private IReadOnlyList<CloudClipItem> FilterClipboardItems()
+    {
+        var result = new List<CloudClipItem>();
+        result.AddRange(clipItems.Where(MatchesClipboardSearch));
+        return [.. result];
+    }
+
+    private IReadOnlyList<(ServerPhrase Item, int Index)> FilterPhrases()
+    {
+        var result = new List<(ServerPhrase, int)>();
+        result.AddRange(phrasesState.Items.Select((item, index) => (item, index)).Where(MatchesKnowledgeSearch));
+        return [.. result];
+    }
+
+    private IReadOnlyList<(KnowledgeItem Item, int Index)> FilterKnowledge()
+    {
+        var result = new List<(KnowledgeItem, int)>();
+        result.AddRange(knowledgeState.Items.Select((item, index) => (item, index)).Where(MatchesKnowledgeSearch));
+        return [.. result];
+    }
+
+    private IReadOnlyList<string> ClipboardKeys()
+    {
+        var result = new List<string>();
+        result.AddRange(FilterClipboardItems().Select(entry => entry.Id));
+        return [.. result];
+    }
+
+    private IReadOnlyList<string> PhraseKeys()
+    {
+        var result = new List<string>();
+        result.AddRange(FilterPhrases().Select(row => row.Item.Id));
+        return [.. result];
+    }
+
+    private IReadOnlyList<string> KnowledgeKeys()
+    {
+        var result = new List<string>();
+        result.AddRange(FilterKnowledge().Select(row => row.Item.Id));
+        return [.. result];
+    }
+
+    private void OnClipboardSearchChanged(object sender, TextChangedEventArgs e)
+    {
+        if (ClipboardList == null) return;
+        clipboardSelection.Clear();
+        RenderClipboard();
+    }
+
+    private void OnPhrasesSearchChanged(object sender, TextChangedEventArgs e)
+    {
+        if (DictionaryItems == null) return;
+        knowledgeSelection.Clear();
+        RenderAll();
+    }
+
+    private void OnKnowledgeSearchChanged(object sender, TextChangedEventArgs e)
+    {
+        if (DictionaryTerms == null) return;
+        knowledgeSelection2.Clear();
+        RenderAll();
+    }
+
+    private void BuildFilterButtons()
+    {
+        foreach (var filter in DictionaryFilters.All)
         {
-            ShowToast(L.T("这次没有成功,请再试一次"), true);
+            var title = new TextBlock { Text = DictionaryFilters.Title(filter), FontSize = 13, HorizontalAlignment = HorizontalAlignment.Center };
+            var underline = new Border
+            {
+                Height = 2, CornerRadius = new CornerRadius(1), Margin = new Thickness(0, 6, 0, 0),
+                HorizontalAlignment = HorizontalAlignment.Stretch
+            };
+            var stack = new StackPanel
+            {
+                VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center
+            };
+            stack.Children.Add(title);
+            stack.Children.Add(underline);
+            var button = new Button
+            {
+                Style = (Style)FindResource("NavRowStyle"),
+                Padding = new Thickness(0),
+                MinWidth = 80,
+                MinHeight = 44,
+                HorizontalContentAlignment = HorizontalAlignment.Center,
+                Content = stack,
+                Tag = filter
+            };
+            button.Click += ApplyDictionaryFilter;
+            filterButtons[filter] = (underline, title);
+            ClipboardListPanel.Children.Add(button);
         }
     }
 
-    private async void EditKnowledgeTitleAsync(KnowledgeRow row)
+    private void UpdateFilterButtons()
     {
-        if (await KnowledgeTitleEditor.EditTitleAsync(knowledgeState.Items[row.Index], Window.GetWindow(this)) != null)
-            await ReloadActiveAsync(true);
+        foreach (var (filter, (underline, title)) in filterButtons)
+        {
+            title.Text = $"{DictionaryFilters.Title(filter)} {dictionaryState.CountFor(filter)}";
+            var sel = filter == dictionaryState.Filter;
+            title.FontWeight = sel ? FontWeights.SemiBold : FontWeights.Normal;
+            title.Foreground = (Brush)FindResource(sel ? "PrimaryTextBrush" : "MutedTextBrush");
+            underline.Background = sel ? (Brush)FindResource("PrimaryTextBrush") : Brushes.Transparent;
+        }
     }
 
-    private void ConfirmKnowledgeDelete(KnowledgeRow row)
+    private void RenderDictionary(DictionaryPageState state, bool shouldCache = true)
     {
-        if (!ConfirmDialog.Ask(Window.GetWindow(this), L.T("删除文档"), L.T("删除「{0}」？", row.Title), L.T("删除"), true))
-            return;
-        _ = ReloadPageAsync(row.Index);
+        Dispatcher.Invoke(() =>
+        {
+            dictionaryState = state;
+            if (shouldCache)
+                services.ContextCache.Store(UserDataKind.Dictionary, new DictionaryContextData(state.Entries, state.Sources ?? new Dictionary<string, DictionaryTermSource>()));
+            RenderAll();
+        });
     }
+
+    private void RenderPhrases(PhraseList list, string account, bool shouldStore = true)
+    {
+        Dispatcher.Invoke(() =>
+        {
+            phrasesState = phrasesState.Adopt(list, account);
+            if (shouldStore) services.ContextCache.Store(UserDataKind.Phrases, list);
+            RenderAll();
+        });
+    }
+
+    private string GetAccountKey() => AccountKey.Of(services.Tokens.Get());
+
+    private void RenderKnowledge(KnowledgePageState state, bool shouldStore = true)
+    {
+        Dispatcher.Invoke(() =>
+        {
+            knowledgeState = state;
+            if (shouldStore) services.ContextCache.Store(UserDataKind.Knowledge, state.Items);
+            RenderAll();
+        });
+    }
+
+    private void ShowToast(string message, bool autoHide = false) => ToastHost.Show(this, message, autoHide);
 }
