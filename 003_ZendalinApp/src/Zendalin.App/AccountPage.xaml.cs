@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using App.Imaging;
 using Zendalin.App.Controls;
 using Zendalin.App.Pages;
 using Zendalin.Core;
@@ -18,7 +17,6 @@ using Zendalin.Core.Pro;
 using Zendalin.Core.Settings;
 using Zendalin.Core.I18n;
 using Zendalin.Core.Profile;
-using Converters;
 
 namespace Zendalin.App;
 

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using App.CloudClipboard;
 using Zendalin.App.Pages;
 using Zendalin.App.Theme;
 using Zendalin.Core.Announcements;
@@ -28,7 +27,6 @@ using Zendalin.Core.UserData;
 using Zendalin.Core.Voice;
 using Zendalin.Platform;
 using WinForms = System.Windows.Forms;
-using ClipboardSupport;
 
 namespace Zendalin.App;
 

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Text.Json;
-using App.CloudClipboard;
 using Zendalin.Core;
 using Zendalin.Core.Announcements;
 using Zendalin.Core.Ask;
@@ -26,7 +25,6 @@ using Zendalin.Core.Update;
 using Zendalin.Core.UserData;
 using Zendalin.Net;
 using Zendalin.Platform;
-using ClipboardSupport;
 
 namespace Zendalin.App;
 

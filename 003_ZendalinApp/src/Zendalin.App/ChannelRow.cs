@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using Converters;
 using Zendalin.Core.Pages;
 
 namespace Zendalin.App;

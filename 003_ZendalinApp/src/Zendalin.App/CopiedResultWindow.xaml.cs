@@ -1,5 +1,4 @@
 using System.Windows;
-using Converters;
 using Zendalin.Core.Ask;
 using Zendalin.Core.Dictate;
 using Zendalin.Core.Pages;

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using App.CloudClipboard;
 using Zendalin.Core.Diagnostics;
 using Zendalin.Core.I18n;
 using Zendalin.Core.Pages;
@@ -79,7 +78,7 @@ public partial class DiagnosticsPage : UserControl
     {
         try
         {
-            Clipboard.SetText(DiagnosticReport.Build(_results, ClipboardSupport.VersionInfo.Display, _finishedAt));
+            Clipboard.SetText(DiagnosticReport.Build(_results, VersionInfo.Display, _finishedAt));
             StatusText.Text = L.T("已复制到剪贴板 —— 直接粘贴发回来就行。");
         }
         catch (Exception ex)

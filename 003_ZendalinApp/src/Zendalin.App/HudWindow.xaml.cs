@@ -4,7 +4,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using Converters;
 using Zendalin.App.Theme;
 using Zendalin.Core.Dictate;
 using Zendalin.Core.I18n;

@@ -3,7 +3,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using Converters;
 using Zendalin.App.Controls;
 using Zendalin.App.Pages;
 using Zendalin.App.Theme;

@@ -1,8 +1,6 @@
 using System.Linq;
-using App.Imaging;
 using Zendalin.Core.Pages;
 using Zendalin.Core.Profile;
-using Converters;
 
 namespace Zendalin.App;
 

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Converters;
 using Zendalin.App.Controls;
 using Zendalin.App.Pages;
 using Zendalin.Core;

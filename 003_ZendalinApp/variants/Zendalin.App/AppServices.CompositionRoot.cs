@@ -30,7 +30,6 @@ using Zendalin.Core.I18n;
 using Zendalin.Core.UserData;
 using Zendalin.Net;
 using Zendalin.Platform;
-using ClipboardSupport;
 
 namespace Zendalin.App;
 

@@ -459,8 +459,8 @@ internal sealed partial class AppServices
     {
         var availability = UpdateCheck.Evaluate(
             await Backend.GetChangelogAsync(cancellationToken),
-            global::ClipboardSupport.VersionInfo.Display,
-            global::ClipboardSupport.VersionInfo.Build);
+            VersionInfo.Display,
+            VersionInfo.Build);
         if (availability.HasUpdate)
             PendingUpdate = availability;
         return availability;

@@ -1,4 +1,3 @@
-using ClipboardSupport;
 
 namespace Zendalin.App;
 

@@ -11,7 +11,6 @@ using Zendalin.Core.Diagnostics;
 using Zendalin.Core.History;
 using Zendalin.Core.Input;
 using Zendalin.Platform;
-using ClipboardSupport;
 
 namespace Zendalin.App;
 

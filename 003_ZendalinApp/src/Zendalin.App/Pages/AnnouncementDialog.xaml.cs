@@ -10,7 +10,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
-using Converters;
 using Zendalin.Core.Announcements;
 using Zendalin.Net;
 

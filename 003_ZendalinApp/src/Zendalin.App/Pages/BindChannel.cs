@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Converters;
 using Zendalin.Core.Auth;
 using Zendalin.Core.I18n;
 using Zendalin.Core.Pages;

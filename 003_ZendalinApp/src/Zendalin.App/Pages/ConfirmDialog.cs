@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Converters;
 using Zendalin.Core.I18n;
 using Zendalin.Core.Pages;
 

@@ -1,4 +1,3 @@
-using App.CloudClipboard;
 using Zendalin.Core.I18n;
 using Zendalin.Core.Pages;
 using Zendalin.Net;

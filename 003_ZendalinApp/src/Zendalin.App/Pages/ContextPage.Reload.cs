@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Converters;
 using Zendalin.Core.I18n;
 using Zendalin.Core.Pages;
 using Zendalin.Core.Pro;

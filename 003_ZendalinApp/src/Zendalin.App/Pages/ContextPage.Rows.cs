@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using Converters;
 using Zendalin.Core.Pages;
 using Zendalin.Core.Profile;
 using Zendalin.Net;

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Converters;
 using Zendalin.App.Controls;
 using Zendalin.Core;
 using Zendalin.Core.Context;

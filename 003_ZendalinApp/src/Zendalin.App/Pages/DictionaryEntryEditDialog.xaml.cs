@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using Converters;
 using Zendalin.Core.Pages;
 
 namespace Zendalin.App.Pages

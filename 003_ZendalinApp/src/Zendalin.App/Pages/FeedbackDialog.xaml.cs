@@ -15,8 +15,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 using System.Windows.Input;
-using App.Imaging;
-using ClipboardSupport;
 using Zendalin.Core.Feedback;
 using Zendalin.Core.Ask;
 using Zendalin.Core.Dictate;

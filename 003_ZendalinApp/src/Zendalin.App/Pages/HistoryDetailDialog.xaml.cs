@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using Converters;
 using Zendalin.App;
 using Zendalin.Core.History;
 using Zendalin.Core.Pages;

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using Converters;
 using Zendalin.App.Controls;
 using Zendalin.Core.History;
 using Zendalin.Core.I18n;

@@ -9,8 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
-using ClipboardSupport;
-using Converters;
 using Zendalin.Core;
 using Zendalin.Core.Announcements;
 using Zendalin.Core.I18n;

@@ -1,5 +1,3 @@
-using App.CloudClipboard;
-using Converters;
 using Zendalin.Core.I18n;
 using Zendalin.Core.Insights;
 using Zendalin.Core.Profile;

@@ -1,10 +1,7 @@
-using App.CloudClipboard;
-using Converters;
 using Zendalin.Core.Install;
 using Zendalin.Core.Update;
 using Zendalin.Platform;
 using System.Windows;
-using ClipboardSupport;
 
 namespace Zendalin.App.Pages;
 

@@ -1,8 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using App.CloudClipboard;
-using Converters;
 using Zendalin.App.Controls;
 using Zendalin.Core.I18n;
 using Zendalin.Core.Profile;

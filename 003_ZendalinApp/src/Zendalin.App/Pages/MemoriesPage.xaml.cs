@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using Converters;
 using Zendalin.Core.I18n;
 using Zendalin.Core.Pages;
 using Zendalin.Core.Profile;

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Converters;
 using Zendalin.App.Controls;
 using Zendalin.Core.Announcements;
 using Zendalin.Net;

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Media;
-using Converters;
 using Zendalin.Core.Announcements;
 using Zendalin.Core.Ask;
 using Zendalin.Core.Dictate;
@@ -305,7 +304,7 @@ public partial class OnboardingWindow : Window
             var updated = p.With(OnboardingCompletedKey, true);
             if (!p.Bool(OnboardingCompletedKey, false))
             {
-                updated = AnnouncementLocalStore.SeedWhatsNewSeenVersion(updated, ClipboardSupport.VersionInfo.Semantic);
+                updated = AnnouncementLocalStore.SeedWhatsNewSeenVersion(updated, VersionInfo.Semantic);
             }
             return updated;
         });

@@ -64,11 +64,11 @@ public partial class PhraseEditorDialog : Window
     {
         Title = _state.Title;
         SaveButton.IsEnabled = _state.CanSave;
-        global::Converters.RowStateHelpers.ApplyRowState (
+        RowStateHelpers.ApplyRowState (
             NamePlaceholderText, NameCounter,
             _state.ShowNamePlaceholder, _state.NameCounterText, _state.IsNameOverLimit);
         BodyCounter.Text = _state.BodyCounterText;
-        global::Converters.BrushHelpers.ApplyTextTone (BodyCounter, _state.IsBodyOverLimit);
+        BrushHelpers.ApplyTextTone (BodyCounter, _state.IsBodyOverLimit);
     }
 
     private void OnOk(object sender, RoutedEventArgs e) => DialogResult = true;

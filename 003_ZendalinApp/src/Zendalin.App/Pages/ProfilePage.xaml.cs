@@ -1,4 +1,3 @@
-using Converters;
 using System;
 using System.Linq;
 using System.Threading.Tasks;

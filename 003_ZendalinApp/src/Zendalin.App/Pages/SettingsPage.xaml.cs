@@ -1,6 +1,5 @@
 using Zendalin.App.Theme;
 using Zendalin.Core.Pages;
-using ClipboardSupport;
 
 namespace Zendalin.App.Pages;
 
@@ -17,7 +16,6 @@ using Zendalin.Core.Preferences;
 using Zendalin.Core.Pro;
 using Zendalin.Core.Update;
 using Zendalin.Platform;
-using Converters;
 
 /// <summary>选项页。</summary>
 public partial class SettingsPage : UserControl

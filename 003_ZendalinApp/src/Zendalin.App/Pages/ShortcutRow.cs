@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using Converters;
 using Zendalin.Core.Input;
 using Zendalin.Core.I18n;
 using Zendalin.Core.Pages;

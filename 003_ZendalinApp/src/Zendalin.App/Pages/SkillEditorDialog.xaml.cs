@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Converters;
 using Zendalin.Core.Pages;
 
 namespace Zendalin.App.Pages;

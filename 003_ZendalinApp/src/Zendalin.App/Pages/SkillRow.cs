@@ -26,13 +26,13 @@ public sealed class SkillRow {
         _description = Zendalin.Core.Pages.SkillsPageState.DisplayDescription(skill);
         _isSkillEnabled = skill.Enabled;
         _glyph = skill.IsBuiltIn ? "\uE734" : "\uE8FD";
-        _systemVisibility = global::Converters.VisibilityHelpers.ToVisibility(skill.IsBuiltIn);
+        _systemVisibility = VisibilityHelpers.ToVisibility(skill.IsBuiltIn);
         _openHint = skill.IsBuiltIn
             ? Zendalin.Core.I18n.L.T("查看技能")
             : Zendalin.Core.I18n.L.T("编辑技能");
         _bodyPreview = skill.IsBuiltIn ? "" : skill.Body.Trim();
-        _bodyVisibility = global::Converters.VisibilityHelpers.ToVisibility(BodyPreview.Length > 0);
-        _toggleVisibility = global::Converters.VisibilityHelpers.ToVisibility(
+        _bodyVisibility = VisibilityHelpers.ToVisibility(BodyPreview.Length > 0);
+        _toggleVisibility = VisibilityHelpers.ToVisibility(
             Zendalin.Core.Pages.SkillsPageState.ShowEnableToggle(skill));
         _deleteVisibility = deleteVisibility;
     }
@@ -47,7 +47,7 @@ public sealed class SkillRow {
     public Visibility BodyVisibility => _bodyVisibility;
     public bool IsSkillEnabled => _isSkillEnabled;
     public Visibility DisabledVisibility =>
-        global::Converters.VisibilityHelpers.ToVisibility(!IsSkillEnabled);
+        VisibilityHelpers.ToVisibility(!IsSkillEnabled);
     public Visibility ToggleVisibility => _toggleVisibility;
     public Visibility DeleteVisibility => _deleteVisibility;
 

@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Converters;
 using Zendalin.App.Controls;
 using Zendalin.Core.I18n;
 using Zendalin.Core.Pages;

@@ -200,15 +200,15 @@ public partial class SoulEditorDialog : global::System.Windows.Window {
         Title = _state.Title;
         saveButton.IsEnabled = _state.CanSave;
         iconButtonGlyph.Text = _state.IconButtonGlyph.Text;
-        iconButtonGlyph.FontFamily = global::Converters.FontHelpers.FontFor(_state.IconButtonGlyph);
-        emojiPlaceholder.Visibility = global::Converters.VisibilityHelpers.ToVisibility(_state.ShowEmojiInputPlaceholder);
-        global::Converters.RowStateHelpers.ApplyRowState(
+        iconButtonGlyph.FontFamily = FontHelpers.FontFor(_state.IconButtonGlyph);
+        emojiPlaceholder.Visibility = VisibilityHelpers.ToVisibility(_state.ShowEmojiInputPlaceholder);
+        RowStateHelpers.ApplyRowState(
             namePlaceholder,
             nameCounter,
             _state.ShowNamePlaceholder,
             _state.DisplayNameCounterText,
             _state.IsDisplayNameOverLimit);
-        global::Converters.RowStateHelpers.ApplyRowState(
+        RowStateHelpers.ApplyRowState(
             promptPlaceholder,
             promptCounter,
             _state.ShowPromptPlaceholder,

@@ -16,7 +16,7 @@ public sealed class SoulIconCellRow {
     private SoulIconCellRow(Zendalin.Core.Pages.SoulIconCell cell) {
         _value = cell.Value;
         _glyphText = cell.Glyph.Text;
-        _glyphFont = global::Converters.FontHelpers.FontFor(cell.Glyph);
+        _glyphFont = FontHelpers.FontFor(cell.Glyph);
         _accessibleName = cell.AccessibleName;
     }
 

@@ -38,11 +38,11 @@ public sealed class SoulRow
         _subtitle = SoulsPageState.Subtitle(soul);
         var resolved = Zendalin.Core.Pages.SoulGlyph.Resolve(soul);
         _glyphText = resolved.Text;
-        _glyphFont = Converters.FontHelpers.FontFor(resolved);
-        _activeVisibility = Converters.VisibilityHelpers.ToVisibility(state.IsActive(soul));
-        _editVisibility = Converters.VisibilityHelpers.ToVisibility(SoulsPageState.ShowEditButton(soul));
-        _deleteVisibility = Converters.VisibilityHelpers.ToVisibility(state.ShowDeleteButton(soul));
-        _reorderVisibility = Converters.VisibilityHelpers.ToVisibility(state.ShowReorderButtons);
+        _glyphFont = FontHelpers.FontFor(resolved);
+        _activeVisibility = VisibilityHelpers.ToVisibility(state.IsActive(soul));
+        _editVisibility = VisibilityHelpers.ToVisibility(SoulsPageState.ShowEditButton(soul));
+        _deleteVisibility = VisibilityHelpers.ToVisibility(state.ShowDeleteButton(soul));
+        _reorderVisibility = VisibilityHelpers.ToVisibility(state.ShowReorderButtons);
         IReadOnlyList<Soul> section = isPresetSection ? state.Presets : state.CustomSouls;
         _canMoveUp = SoulReorder.CanMoveUp(section, index);
         _canMoveDown = SoulReorder.CanMoveDown(section, index);

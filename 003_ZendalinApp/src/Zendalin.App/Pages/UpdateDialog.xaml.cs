@@ -60,13 +60,13 @@ public partial class UpdateDialog : System.Windows.Window
             return;
         }
         var presentation = new UpdateDialogState(
-            latestVersion, global::ClipboardSupport.VersionInfo.Marketing, notes, State, updateFlow.IsConfigured);
+            latestVersion, VersionInfo.Marketing, notes, State, updateFlow.IsConfigured);
         headlineText.Text = presentation.Headline;
         subheadlineText.Text = presentation.Subheadline;
         notesText.Text = presentation.NotesText;
-        progressPanel.Visibility = Converters.VisibilityHelpers.ToVisibility(
+        progressPanel.Visibility = VisibilityHelpers.ToVisibility(
             presentation.ShowProgress || State.Stage == UpdateStage.Verifying || State.Stage == UpdateStage.Downloading);
-        progressBar.Visibility = Converters.VisibilityHelpers.ToVisibility(
+        progressBar.Visibility = VisibilityHelpers.ToVisibility(
             presentation.ShowProgress || State.Stage == UpdateStage.Verifying);
         progressBar.IsIndeterminate = presentation.ProgressIsIndeterminate;
         progressBar.Value = presentation.ProgressPercent;
@@ -78,7 +78,7 @@ public partial class UpdateDialog : System.Windows.Window
         secondaryButton.Content = presentation.SecondaryButtonTitle;
         secondaryButton.IsEnabled = presentation.SecondaryEnabled;
         downloadPageButton.Content = UpdateDialogState.DownloadPageButtonTitle;
-        downloadPageButton.Visibility = Converters.VisibilityHelpers.ToVisibility(presentation.ShowDownloadPageLink);
+        downloadPageButton.Visibility = VisibilityHelpers.ToVisibility(presentation.ShowDownloadPageLink);
     }
 
     private async void OnPrimaryClick(object Sender, RoutedEventArgs eventArgs)

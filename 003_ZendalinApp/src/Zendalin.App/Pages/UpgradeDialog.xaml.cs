@@ -2,7 +2,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Converters;
 using Zendalin.App;
 using Zendalin.Core.I18n;
 using Zendalin.Core.Pages;

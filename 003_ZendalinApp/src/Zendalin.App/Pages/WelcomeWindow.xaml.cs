@@ -3,10 +3,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Navigation;
 using System.Windows.Threading;
-using App.Imaging;
 using Zendalin.Core.Auth;
 using Zendalin.Core.Pages;
-using Converters;
 
 namespace Zendalin.App.Pages
 {

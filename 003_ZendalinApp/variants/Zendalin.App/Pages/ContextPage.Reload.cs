@@ -88,7 +88,7 @@ public partial class ContextPage : System.Windows.Controls.UserControl
                 loadedContextKey = contextKey;
                 cloudClips = clips;
                 RenderCloudClips();
-                cloudClipsEmptyText.Visibility = Converters.VisibilityHelpers.ToVisibility(clips.Count == 0);
+                cloudClipsEmptyText.Visibility = VisibilityHelpers.ToVisibility(clips.Count == 0);
             }
             catch (Exception ex)
             {

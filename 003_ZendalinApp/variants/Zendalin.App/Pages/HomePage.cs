@@ -6,8 +6,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using App.CloudClipboard;
-using Converters;
 using Zendalin.Core;
 using Zendalin.Core.Announcements;
 using Zendalin.Core.I18n;

@@ -2,8 +2,6 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using App.CloudClipboard;
-using Converters;
 using Zendalin.App.Controls;
 using Zendalin.App.Theme;
 using Zendalin.Core.Input;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using Converters;
 using Zendalin.Core.Pages;
 using Zendalin.Core.Profile;
 

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Converters;
 using Zendalin.Core.Pages;
 using Zendalin.Core.Update;
 
@@ -44,7 +43,7 @@ namespace Zendalin.App.Pages
         private void ApplyState(UpdateFlowState state)
         {
             if (_closed) return;
-            var view = new UpdateDialogState(_latest, global::App.CloudClipboard.AppBuildInfo.Marketing, _notes, state, _flow.IsConfigured);
+            var view = new UpdateDialogState(_latest, AppBuildInfo.Marketing, _notes, state, _flow.IsConfigured);
             headlineText.Text = view.Headline;
             subheadlineText.Text = view.Subheadline;
             notesText.Text = view.NotesText;

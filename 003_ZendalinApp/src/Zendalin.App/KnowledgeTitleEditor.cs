@@ -11,7 +11,7 @@ using Zendalin.Core.I18n;
 using Zendalin.Core.Pages;
 using Zendalin.Core.Profile;
 
-namespace App.CloudClipboard;
+namespace Zendalin.App;
 
 internal static class KnowledgeTitleEditor
 {

@@ -3,7 +3,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Media.Imaging;
 
-namespace App.CloudClipboard;
+namespace Zendalin.App;
 
 internal static class ImagePreparer
 {

@@ -4,7 +4,7 @@ using System.Windows.Media;
 using Zendalin.App.Theme;
 using Zendalin.Core.Pages;
 
-namespace Converters;
+namespace Zendalin.App;
 
 /// <summary>
 /// Shared XAML visibility toggling for the pages.

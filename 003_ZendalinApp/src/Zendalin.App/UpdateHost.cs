@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Zendalin.Platform;
 
-namespace ClipboardSupport;
+namespace Zendalin.App;
 
 /// <summary>
 /// Zendalin update flow host bridging <see cref="Zendalin.Core.Update"/> to a real Windows App.

@@ -2,10 +2,9 @@ using System.Globalization;
 using System.Text;
 using System.Windows;
 using System.Windows.Media;
-using ClipboardSupport;
 using Zendalin.Core.Cards;
 
-namespace App.CloudClipboard;
+namespace Zendalin.App;
 
 /// <summary>
 /// The downloaded card font, opened for WPF: the family to draw with and the face it resolves to.

@@ -3,7 +3,7 @@ using System.IO;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
-namespace App.Imaging;
+namespace Zendalin.App;
 
 /// <summary>
 /// Shrink an image before we upload it, and keep a flattened preview of it.

@@ -4,7 +4,7 @@ using System.Windows;
 using Zendalin.App;
 using Zendalin.Net;
 
-namespace App.Imaging;
+namespace Zendalin.App;
 
 /// <summary>
 /// Small desktop helpers: browser-based Google sign-in and window activation.

@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 
-namespace ClipboardSupport;
+namespace Zendalin.App;
 
 /// <summary>
 /// Lays out a single line of changing text inside a fixed-width viewport.

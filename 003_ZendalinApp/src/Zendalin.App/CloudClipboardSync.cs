@@ -13,7 +13,7 @@ using Zendalin.Core.Settings;
 using Zendalin.Net;
 using Zendalin.Platform;
 
-namespace App.CloudClipboard;
+namespace Zendalin.App;
 
 internal sealed class CloudClipboardSync
 {

@@ -12,9 +12,8 @@ using Zendalin.Core.Diagnostics;
 using Zendalin.Core.Dictate;
 using Zendalin.Core.Input;
 using Zendalin.Platform;
-using ClipboardSupport;
 
-namespace App.CloudClipboard;
+namespace Zendalin.App;
 
 /// <summary>
 /// 「诊断」页各项检测。

@@ -10,7 +10,7 @@ using Zendalin.Core.Insights;
 using Zendalin.Core.Pages;
 using Zendalin.Core.Profile;
 
-namespace App.CloudClipboard;
+namespace Zendalin.App;
 
 internal static class ShareCardRenderer
 {

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Windows;
 
-namespace ClipboardSupport;
+namespace Zendalin.App;
 
 /// <summary>
 ///     Shared numbers and the curve math that reads them: a scale/offset/blend
