@@ -34,7 +34,7 @@ public static class L
     /// <summary>按用户的选择（<c>null</c> 是跟随系统）和系统语言定下界面语言。</summary>
     public static void Apply(AppLanguage? choice, IEnumerable<string> systemTags) =>
         Language = ResolveCurrent(choice, systemTags,
-            AvailableLanguages.Select(AppLanguages.Tag).ToArray(), A.E.DefaultLanguageCode);
+            AvailableLanguages.Select(AppLanguages.Tag).ToArray(), StringTables.DefaultLanguageCode);
 
     /// <summary>
     /// 选了可用的语言就用它；否则按系统语言的先后找第一个对得上的可用语言，都对不上用 <paramref name="fallbackTag"/>。
@@ -81,7 +81,7 @@ public static class L
     {
         foreach (var language in (AppLanguage[])[Language, .. Language.FallbackChain()])
         {
-            var table = language == AppLanguages.Source ? A.E.SimplifiedChinese : A.E.GetDictionary(language);
+            var table = language == AppLanguages.Source ? StringTables.SimplifiedChinese : StringTables.GetDictionary(language);
             if (table != null && table.TryGetValue(key, out var text))
                 return text;
         }

@@ -1,8 +1,27 @@
-namespace A;
+using System.Collections.Generic;
+using System.Text.Json;
 
-internal static partial class E
+namespace Zendalin.Core.I18n
 {
-    static System.Collections.Generic.Dictionary<string,string> B()
+    internal static partial class StringTables
+    {
+        internal static Dictionary<string, string> English
+        {
+            get
+            {
+                if(hi == null)
+                    hi = BuildEnglish();
+                return hi;
+            }
+        }
+    }
+}
+
+namespace Zendalin.Core.I18n
+{
+internal static partial class StringTables
+{
+    static System.Collections.Generic.Dictionary<string,string> BuildEnglish()
     {
         return new System.Collections.Generic.Dictionary<string,string>(864, System.StringComparer.Ordinal)
 {
@@ -872,4 +891,5 @@ internal static partial class E
 ["（暂存，后续版本生效）"]=" (saved; takes effect in a later version)",
         };
     }
+}
 }

@@ -3,10 +3,11 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+
 #nullable enable
-namespace A
+namespace Zendalin.Core.I18n
 {
-    internal static partial class E
+    internal static partial class StringTables
     {
         #region E
         internal static Dictionary<string, string> Korean => hj ?? (hj = C());
@@ -14,3 +15,17 @@ namespace A
     }
 }
 #nullable disable
+
+namespace Zendalin.Core.I18n
+{
+	internal static partial class StringTables
+	{
+		internal static Dictionary<string, string> Korean
+		{
+			get
+			{
+				return hX ?? (hX = C());
+			}
+		}
+	}
+}

@@ -1,8 +1,8 @@
-namespace A
+namespace Zendalin.Core.I18n
 {
-    static partial class E
+    static partial class StringTables
     {
-        static System.Collections.Generic.Dictionary<string,string> B()
+        static System.Collections.Generic.Dictionary<string,string> BuildEnglish()
         {
             return new System.Collections.Generic.Dictionary<string,string>(933,System.StringComparer.Ordinal)
             {

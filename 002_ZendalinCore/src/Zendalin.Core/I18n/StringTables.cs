@@ -1,11 +1,10 @@
 #nullable disable
-using Zendalin.Core.I18n;
 using Zendalin.Core.Localization;
 using System.Collections.Generic;
 
-namespace A
+namespace Zendalin.Core.I18n
 {
-    internal static partial class E
+    internal static partial class StringTables
     {
         internal const string DefaultLanguageCode = "en";
 
@@ -21,7 +20,7 @@ namespace A
 
         private static Dictionary<string, string> vietnamese;
 
-        internal static Dictionary<string, string> English => english ??= B();
+        internal static Dictionary<string, string> English => english ??= BuildEnglish();
 
         internal static Dictionary<string, string> Japanese { get; }
 
