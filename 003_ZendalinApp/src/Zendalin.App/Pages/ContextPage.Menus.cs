@@ -72,7 +72,7 @@ namespace Zendalin.App.Pages
 
         void OnAddMenuClick(object sender, RoutedEventArgs e)
         {
-            var menu = new ContextMenu { PlacementTarget = ClipboardSecondButton, Placement = PlacementMode.Bottom };
+            var menu = new ContextMenu { PlacementTarget = KnowledgeAddButton, Placement = PlacementMode.Bottom };
             var actions = new Action[] { AddKnowledgeFromUrl, AddKnowledgeFromFile, AddKnowledgeNote }; var titles = KnowledgePageState.AddMenuTitles;
             for (int i=0;i<titles.Count;i++) { int n=i; var item=new MenuItem { Header = titles[n] }; item.Click += (_, _) => actions[n](); menu.Items.Add(item); }
             ActionMenus.Open(menu);
@@ -96,7 +96,7 @@ namespace Zendalin.App.Pages
         {
             if (DictionaryList == null) return;
             dictionarySelection.Clear();
-            RenderDictionary(dictionaryState with { Query = ClipboardSearchBox2.Text }, true);
+            RenderDictionary(dictionaryState with { Query = DictionarySearchBox.Text }, true);
         }
         void OnClearSelectionClick(object sender, RoutedEventArgs e) { dictionarySelection.Clear(); RenderAll(); }
         void OnSelectAllClick(object sender, RoutedEventArgs e) { dictionarySelection.SelectAll(dictionaryState.VisibleRows.Select(row => row.Item1).ToList()); RenderAll(); }

@@ -175,10 +175,10 @@ public partial class ContextPage
         this.clipboardSelection.Clear();
         this.knowledgeSelection.Clear();
         this.knowledgeSelection2.Clear();
-        this.ClipboardSearchBox2.Clear();
-        this.ClipboardSearchBox.Clear();
-        this.KnowledgeSearchBox.Clear();
         this.DictionarySearchBox.Clear();
+        this.ClipboardSearchBox.Clear();
+        this.PhraseSearchBox.Clear();
+        this.KnowledgeSearchBox.Clear();
         this.services.Preferences.Update((PreferenceSnapshot snapshot) => snapshot.With("zendalin.context.selectedMode", ContextTabState.ToPersisted(mode)));
         this.RenderAll();
         await this.ReloadActiveAsync(false);

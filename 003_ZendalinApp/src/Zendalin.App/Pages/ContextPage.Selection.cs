@@ -130,12 +130,12 @@ public partial class ContextPage : UserControl
 
     private bool MatchesKnowledgeSearch((ServerPhrase, int) entry)
     {
-        return ContextSearch.Matches(entry.Item1, KnowledgeSearchBox.Text);
+        return ContextSearch.Matches(entry.Item1, PhraseSearchBox.Text);
     }
 
     private bool MatchesKnowledgeSearch((KnowledgeItem, int) entry)
     {
-        return ContextSearch.Matches(entry.Item1, DictionarySearchBox.Text);
+        return ContextSearch.Matches(entry.Item1, KnowledgeSearchBox.Text);
     }
 
     /// <summary>Narrow the dictionary list; resets the dictionary selection.</summary>

@@ -53,29 +53,29 @@ public partial class ContextPage : UserControl
             services.Preferences.Load().String("zendalin.context.selectedMode", null)));
         InitializeComponent();
 
-        DictionaryEmptyState2.ActionClick += OnSaveClickAsync;
         DictionaryEmptyState.ActionClick += OnSaveClickAsync;
-        DictionaryPlaceholder.ActionClick += OnAddMenuClick;
-        PhraseAllRadio.Click += async (_, _) => await ApplyModeAsync(ContextMode.Phrases);
-        ClipboardRecentRadio.Click += (_, _) => EnsureClipboardMode();
+        PhraseEmptyState.ActionClick += OnSaveClickAsync;
+        KnowledgeEmptyState.ActionClick += OnAddMenuClick;
+        PhrasesTab.Click += async (_, _) => await ApplyModeAsync(ContextMode.Phrases);
+        ClipboardTab.Click += (_, _) => EnsureClipboardMode();
         ClipboardList.AddHandler(LibraryScrollableText.OpenEvent, new RoutedEventHandler(ForwardPrimaryClick));
-        DictionaryItems.AddHandler(LibraryScrollableText.OpenEvent, new RoutedEventHandler(ForwardSecondaryClick));
+        PhraseList.AddHandler(LibraryScrollableText.OpenEvent, new RoutedEventHandler(ForwardSecondaryClick));
 
         ManagementHost.PageTitle = ContextTabState.Title;
-        ClipboardAllRadio.Content = ContextTabState.Label(ContextMode.Dictionary);
+        DictionaryTab.Content = ContextTabState.Label(ContextMode.Dictionary);
         BuildFilterButtons();
-        PhraseAllRadio.Content = ContextTabState.Label(ContextMode.Phrases);
-        ClipboardRecentRadio.Content = ContextTabState.Label(ContextMode.Clipboard);
+        PhrasesTab.Content = ContextTabState.Label(ContextMode.Phrases);
+        ClipboardTab.Content = ContextTabState.Label(ContextMode.Clipboard);
         KnowledgeTab.Content = ContextTabState.Label(ContextMode.Knowledge);
-        DictionaryEmptyState2.Title = DictionaryPageState.EmptyTitle;
-        DictionaryEmptyState2.Subtitle = DictionaryPageState.EmptyDetail;
-        DictionaryEmptyState2.ActionTitle = L.T("添加");
-        DictionaryEmptyState.Title = PhrasesPageState.EmptyTitle;
-        DictionaryEmptyState.Subtitle = PhrasesPageState.EmptyDetail;
+        DictionaryEmptyState.Title = DictionaryPageState.EmptyTitle;
+        DictionaryEmptyState.Subtitle = DictionaryPageState.EmptyDetail;
         DictionaryEmptyState.ActionTitle = L.T("添加");
-        DictionaryPlaceholder.Title = KnowledgePageState.EmptyTitle;
-        DictionaryPlaceholder.Subtitle = KnowledgePageState.EmptyDetail;
-        DictionaryPlaceholder.ActionTitle = L.T("添加");
+        PhraseEmptyState.Title = PhrasesPageState.EmptyTitle;
+        PhraseEmptyState.Subtitle = PhrasesPageState.EmptyDetail;
+        PhraseEmptyState.ActionTitle = L.T("添加");
+        KnowledgeEmptyState.Title = KnowledgePageState.EmptyTitle;
+        KnowledgeEmptyState.Subtitle = KnowledgePageState.EmptyDetail;
+        KnowledgeEmptyState.ActionTitle = L.T("添加");
 
         RefreshFromCache(UserDataKind.Dictionary);
         RefreshFromCache(UserDataKind.Phrases);
@@ -148,8 +148,8 @@ public partial class ContextPage : UserControl
         RenderClipboard();
 
         var clipboardGate = FeatureGate.StateOf(FeatureGate.Feature.ClipboardSync, services.Entitlements.Current);
-        ClipboardRecentRadio.Visibility = (clipboardGate != FeatureGate.State.Off).ToVisibility();
-        ClipboardRecentRadio.Content = clipboardGate != FeatureGate.State.Locked
+        ClipboardTab.Visibility = (clipboardGate != FeatureGate.State.Off).ToVisibility();
+        ClipboardTab.Content = clipboardGate != FeatureGate.State.Locked
             ? ContextTabState.Label(ContextMode.Clipboard)
             : PageElementFactory.CreateLabeledRow(ContextTabState.Label(ContextMode.Clipboard));
         if (tabState.Mode == ContextMode.Clipboard && clipboardGate != FeatureGate.State.On)
@@ -158,67 +158,67 @@ public partial class ContextPage : UserControl
         KnowledgeTab.Content = !ContextTabState.KnowledgeTabLocked(gate)
             ? ContextTabState.Label(ContextMode.Knowledge)
             : PageElementFactory.CreateLabeledRow(ContextTabState.Label(ContextMode.Knowledge));
-        ClipboardAllRadio.IsChecked = tabState.Mode == ContextMode.Dictionary;
-        PhraseAllRadio.IsChecked = tabState.Mode == ContextMode.Phrases;
-        ClipboardRecentRadio.IsChecked = tabState.Mode == ContextMode.Clipboard;
+        DictionaryTab.IsChecked = tabState.Mode == ContextMode.Dictionary;
+        PhrasesTab.IsChecked = tabState.Mode == ContextMode.Phrases;
+        ClipboardTab.IsChecked = tabState.Mode == ContextMode.Clipboard;
         KnowledgeTab.IsChecked = tabState.Mode == ContextMode.Knowledge;
-        ClipboardOptionsPanel.Visibility = (tabState.Mode == ContextMode.Dictionary)
+        DictionaryPanel.Visibility = (tabState.Mode == ContextMode.Dictionary)
             .ToVisibility();
-        KnowledgeOptionsPanel.Visibility = (tabState.Mode == ContextMode.Phrases)
+        PhrasesPanel.Visibility = (tabState.Mode == ContextMode.Phrases)
             .ToVisibility();
         ClipboardPanel.Visibility = (tabState.Mode == ContextMode.Clipboard).ToVisibility();
-        DictionaryOptionsPanel.Visibility = (tabState.Mode == ContextMode.Knowledge).ToVisibility();
-        ClipboardFirstButton.Visibility = tabState.ShowShellAddButton.ToVisibility();
-        ClipboardSecondButton.Visibility = (tabState.Mode == ContextMode.Knowledge).ToVisibility();
+        KnowledgePanel.Visibility = (tabState.Mode == ContextMode.Knowledge).ToVisibility();
+        AddButton.Visibility = tabState.ShowShellAddButton.ToVisibility();
+        KnowledgeAddButton.Visibility = (tabState.Mode == ContextMode.Knowledge).ToVisibility();
         DictionaryCountText.Text = dictionaryState.CountHeader;
         var dictionaryKeys = System.Linq.Enumerable.ToList(
             System.Linq.Enumerable.Select(dictionaryState.VisibleRows, row => row.Item1));
         dictionarySelection.Reconcile(dictionaryKeys);
-        ClipboardListPanel.Visibility = (dictionaryState.ShowFilterBar && dictionarySelection.Count == 0)
+        DictionaryFilterBar.Visibility = (dictionaryState.ShowFilterBar && dictionarySelection.Count == 0)
             .ToVisibility();
-        ClipboardEmptyPanel.Visibility = (dictionarySelection.Count > 0).ToVisibility();
-        ClipboardStatusText.Text = L.T("已选择 {0} 个词", dictionarySelection.Count);
-        ClipboardCheckBox.IsChecked = dictionaryKeys.Count > 0 &&
+        DictionarySelectionBar.Visibility = (dictionarySelection.Count > 0).ToVisibility();
+        DictionarySelectedCount.Text = L.T("已选择 {0} 个词", dictionarySelection.Count);
+        DictionarySelectAll.IsChecked = dictionaryKeys.Count > 0 &&
             System.Linq.Enumerable.All(dictionaryKeys, dictionarySelection.Contains);
         DictionaryBulkButton.IsEnabled = !isBusy;
         UpdateFilterButtons();
         DictionaryFilteredEmptyText.Text = dictionaryState.FilteredEmptyText;
         DictionaryFilteredEmptyText.Visibility = dictionaryState.ShowFilteredEmpty.ToVisibility();
-        DictionaryEmptyState2.Visibility = dictionaryState.ShowEmptyState.ToVisibility();
+        DictionaryEmptyState.Visibility = dictionaryState.ShowEmptyState.ToVisibility();
         DictionaryList.Visibility = dictionaryState.ShowList.ToVisibility();
         DictionaryList.ItemsSource = DictionaryRow.All(dictionaryState.VisibleRows, dictionarySelection);
         var phraseKeys = PhraseKeys();
         knowledgeSelection.Reconcile(phraseKeys);
-        DictionaryStatusText.Text = phrasesState.CountHeader;
-        DictionaryStatusText.Visibility = phrasesState.ShowList.ToVisibility();
-        KnowledgeListPanel.Visibility = (knowledgeSelection.Count > 0).ToVisibility();
-        KnowledgeHintText.Text = L.T("已选择 {0} 条", knowledgeSelection.Count);
-        KnowledgeCheckBox.IsChecked = phraseKeys.Count > 0 && phraseKeys.All(knowledgeSelection.Contains);
-        KnowledgeSecondButton.IsEnabled = !isBusy;
-        DictionaryEmptyState.Visibility = phrasesState.ShowEmptyState.ToVisibility();
+        PhraseCountText.Text = phrasesState.CountHeader;
+        PhraseCountText.Visibility = phrasesState.ShowList.ToVisibility();
+        PhraseSelectionBar.Visibility = (knowledgeSelection.Count > 0).ToVisibility();
+        PhraseSelectedCount.Text = L.T("已选择 {0} 条", knowledgeSelection.Count);
+        PhraseSelectAll.IsChecked = phraseKeys.Count > 0 && phraseKeys.All(knowledgeSelection.Contains);
+        PhraseBulkButton.IsEnabled = !isBusy;
+        PhraseEmptyState.Visibility = phrasesState.ShowEmptyState.ToVisibility();
         var filteredPhrases = FilterPhrases();
-        KnowledgeSecondText.Text = L.T("没有找到匹配的常用语");
-        KnowledgeSecondText.Visibility = (phrasesState.ShowList && filteredPhrases.Count == 0).ToVisibility();
-        DictionaryItems.Visibility = (phrasesState.ShowList && filteredPhrases.Count > 0).ToVisibility();
-        DictionaryItems.ItemsSource = PhraseRow.All(filteredPhrases, knowledgeSelection);
+        PhraseFilteredEmptyText.Text = L.T("没有找到匹配的常用语");
+        PhraseFilteredEmptyText.Visibility = (phrasesState.ShowList && filteredPhrases.Count == 0).ToVisibility();
+        PhraseList.Visibility = (phrasesState.ShowList && filteredPhrases.Count > 0).ToVisibility();
+        PhraseList.ItemsSource = PhraseRow.All(filteredPhrases, knowledgeSelection);
         var knowledgeKeys = KnowledgeKeys();
         knowledgeSelection2.Reconcile(knowledgeKeys);
-        DictionaryFooterPanel.Visibility = knowledgeState.ShowList.ToVisibility();
-        DictionaryListPanel.Visibility = (knowledgeSelection2.Count > 0)
+        KnowledgeHeaderPanel.Visibility = knowledgeState.ShowList.ToVisibility();
+        KnowledgeSelectionBar.Visibility = (knowledgeSelection2.Count > 0)
             .ToVisibility();
-        DictionaryHintText.Text = L.T("已选择 {0} 条", knowledgeSelection2.Count);
-        DictionaryCheckBox.IsChecked = knowledgeKeys.Count > 0 && knowledgeKeys.All(knowledgeSelection2.Contains);
-        DictionaryActionButton.IsEnabled = !isBusy;
-        DictionaryNoteText.Text = knowledgeState.CountHeader;
-        DictionaryTailText.Text = knowledgeState.TotalBytesHeader;
-        DictionaryFooterText.Text = knowledgeState.OverCapNotice ?? "";
-        DictionaryFooterText.Visibility = (knowledgeState.OverCapNotice != null).ToVisibility();
-        DictionaryPlaceholder.Visibility = knowledgeState.ShowEmptyState.ToVisibility();
+        KnowledgeSelectedCount.Text = L.T("已选择 {0} 条", knowledgeSelection2.Count);
+        KnowledgeSelectAll.IsChecked = knowledgeKeys.Count > 0 && knowledgeKeys.All(knowledgeSelection2.Contains);
+        KnowledgeBulkButton.IsEnabled = !isBusy;
+        KnowledgeCountText.Text = knowledgeState.CountHeader;
+        KnowledgeBytesText.Text = knowledgeState.TotalBytesHeader;
+        KnowledgeOverCapText.Text = knowledgeState.OverCapNotice ?? "";
+        KnowledgeOverCapText.Visibility = (knowledgeState.OverCapNotice != null).ToVisibility();
+        KnowledgeEmptyState.Visibility = knowledgeState.ShowEmptyState.ToVisibility();
         var filteredKnowledge = FilterKnowledge();
-        DictionaryCountText2.Text = L.T("没有找到匹配的内容");
-        DictionaryCountText2.Visibility = (knowledgeState.ShowList && filteredKnowledge.Count == 0).ToVisibility();
-        DictionaryTerms.Visibility = (knowledgeState.ShowList && filteredKnowledge.Count > 0).ToVisibility();
-        DictionaryTerms.ItemsSource = KnowledgeRow.All(filteredKnowledge, System.DateTimeOffset.UtcNow, knowledgeSelection2);
+        KnowledgeFilteredEmptyText.Text = L.T("没有找到匹配的内容");
+        KnowledgeFilteredEmptyText.Visibility = (knowledgeState.ShowList && filteredKnowledge.Count == 0).ToVisibility();
+        KnowledgeList.Visibility = (knowledgeState.ShowList && filteredKnowledge.Count > 0).ToVisibility();
+        KnowledgeList.ItemsSource = KnowledgeRow.All(filteredKnowledge, System.DateTimeOffset.UtcNow, knowledgeSelection2);
     }
 
     private void RenderClipboard()
@@ -289,14 +289,14 @@ public partial class ContextPage : UserControl
 
     private void OnPhrasesSearchChanged(object sender, TextChangedEventArgs e)
     {
-        if (DictionaryItems == null) return;
+        if (PhraseList == null) return;
         knowledgeSelection.Clear();
         RenderAll();
     }
 
     private void OnKnowledgeSearchChanged(object sender, TextChangedEventArgs e)
     {
-        if (DictionaryTerms == null) return;
+        if (KnowledgeList == null) return;
         knowledgeSelection2.Clear();
         RenderAll();
     }
@@ -329,7 +329,7 @@ public partial class ContextPage : UserControl
             };
             button.Click += ApplyDictionaryFilter;
             filterButtons[filter] = (underline, title);
-            ClipboardListPanel.Children.Add(button);
+            DictionaryFilterBar.Children.Add(button);
         }
     }
 
