@@ -104,7 +104,7 @@ public partial class ContextPage
     private async void OnDeleteClickAsync(object sender, RoutedEventArgs e)
     {
         if (this.isBusy || this.tabState.Mode != ContextMode.Clipboard || !this.services.Clipboard.Enabled) return;
-        string? account = this.clipboardLocale;
+        string? account = this.clipboardAccountKey;
         if (account is null || account != this.GetAccountKey()) return;
         IReadOnlyList<string> ids = this.clipboardSelection.Snapshot(this.ClipboardKeys());
         if (ids.Count == 0) return;

@@ -19,9 +19,9 @@ namespace Zendalin.App.Pages
         void RefreshFromCache(UserDataKind kind)
         {
             if (isSuspended) return;
-            if (dictionaryLocale != GetAccountKey())
+            if (cachedAccountKey != GetAccountKey())
             {
-                dictionaryLocale = GetAccountKey();
+                cachedAccountKey = GetAccountKey();
                 dictionaryState = new DictionaryPageState([], null, DictionaryFilter.All, "");
                 phrasesState = new PhrasesPageState([]);
                 knowledgeState = new KnowledgePageState([], null);
@@ -47,8 +47,8 @@ namespace Zendalin.App.Pages
         void OnClipboardClick(object sender, RoutedEventArgs e)
         {
             if (clipboardSelection.Count > 0) { ToggleClipboardRow(sender, e); e.Handled = true; return; }
-            if ((sender as FrameworkElement)?.DataContext is not ClipboardRow row || clipboardLocale != GetAccountKey() || !services.Clipboard.Enabled) return;
-            var account = clipboardLocale;
+            if ((sender as FrameworkElement)?.DataContext is not ClipboardRow row || clipboardAccountKey != GetAccountKey() || !services.Clipboard.Enabled) return;
+            var account = clipboardAccountKey;
             var panel = new DockPanel { Margin = new Thickness(20) };
             var command = new Button { Content = "\uE8C8", Style = (Style)FindResource("RowActionButtonStyle"), ToolTip = L.T("复制"), HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
             AutomationProperties.SetName(command, L.T("复制"));
@@ -62,8 +62,8 @@ namespace Zendalin.App.Pages
         void OnClipboardContextMenu(object sender, ContextMenuEventArgs e) { e.Handled = true; ShowClipboardMenu((FrameworkElement)sender); }
         void ShowClipboardMenu(FrameworkElement source)
         {
-            if ((source.DataContext as ClipboardRow) is not { } row || tabState.Mode != ContextMode.Clipboard || !services.Clipboard.Enabled || clipboardLocale != GetAccountKey()) return;
-            var account = clipboardLocale;
+            if ((source.DataContext as ClipboardRow) is not { } row || tabState.Mode != ContextMode.Clipboard || !services.Clipboard.Enabled || clipboardAccountKey != GetAccountKey()) return;
+            var account = clipboardAccountKey;
             var menu = CreateContextMenu(source); menu.Items.Add(ActionMenus.Item(L.T("复制"), "\uE8C8", () => CopyClipItem(row.Item, account), false, true));
             menu.Items.Add(ActionMenus.Item(L.T("选择"), "\uE73A", () => { clipboardSelection.Toggle(row.Id, ClipboardKeys()); RenderClipboard(); }, false, true));
             menu.Items.Add(ActionMenus.Item(L.T("删除"), "\uE74D", () => DeleteClipItemAsync(row.Item, account), true, true));
@@ -134,13 +134,13 @@ namespace Zendalin.App.Pages
             var row = source.DataContext as PhraseRow;
             if (row != null) menu.Items.Add(ActionMenus.Item(L.T("复制"), "\uE8C8", () => CopyPhraseBody(row), false, true));
             menu.Items.Add(ActionMenus.Item(L.T("编辑"), "\uE70F", () => OnPhraseRowEdit(source, new RoutedEventArgs()), false, true));
-            if (row != null) menu.Items.Add(ActionMenus.Item(L.T("选择"), "\uE73A", () => { knowledgeSelection.Toggle(row.Source.Id, PhraseKeys()); RenderAll(); }, false, true));
+            if (row != null) menu.Items.Add(ActionMenus.Item(L.T("选择"), "\uE73A", () => { phraseSelection.Toggle(row.Source.Id, PhraseKeys()); RenderAll(); }, false, true));
             menu.Items.Add(ActionMenus.Item(L.T("删除"), "\uE74D", () => OnPhraseRowDeleteClick(source, new RoutedEventArgs()), true, true));
             ActionMenus.Open(menu);
         }
         void OnKnowledgeSelectionActionClick(object sender, RoutedEventArgs e)
         {
-            if (knowledgeSelection.Count > 0) { TogglePhraseRow(sender, e); return; }
+            if (phraseSelection.Count > 0) { TogglePhraseRow(sender, e); return; }
             OnPhraseRowEdit(sender, e);
         }
 
@@ -151,7 +151,7 @@ namespace Zendalin.App.Pages
             if (source.DataContext is not KnowledgeRow row || row.Index < 0 || row.Index >= knowledgeState.Items.Count) return;
             var menu = CreateContextMenu(source);
             menu.Items.Add(ActionMenus.Item(L.T("编辑"), "\uE70F", () => EditKnowledgeTitleAsync(row), false, true));
-            menu.Items.Add(ActionMenus.Item(L.T("选择"), "\uE73A", () => { knowledgeSelection2.Toggle(row.Id, KnowledgeKeys()); RenderAll(); }, false, true));
+            menu.Items.Add(ActionMenus.Item(L.T("选择"), "\uE73A", () => { knowledgeSelection.Toggle(row.Id, KnowledgeKeys()); RenderAll(); }, false, true));
             menu.Items.Add(ActionMenus.Item(L.T("删除"), "\uE74D", () => ConfirmKnowledgeDelete(row), true, true));
             ActionMenus.Open(menu);
         }

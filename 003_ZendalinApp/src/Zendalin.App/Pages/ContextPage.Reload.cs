@@ -22,7 +22,7 @@ public partial class ContextPage
         {
             return;
         }
-        var allowedIds = new HashSet<string>(this.knowledgeSelection.Snapshot(this.PhraseKeys()), StringComparer.Ordinal);
+        var allowedIds = new HashSet<string>(this.phraseSelection.Snapshot(this.PhraseKeys()), StringComparer.Ordinal);
         var selected = this.phrasesState.Items.Where((ServerPhrase phrase) => allowedIds.Contains(phrase.Id)).ToList();
         if (selected.Count == 0 || !ConfirmDialog.Ask(Window.GetWindow(this), L.T("删除"), L.T("删除选中的 {0} 条常用语？", selected.Count) + "\n" + L.T("删除后会从服务器同步移除。"), L.T("删除"), destructive: true))
         {
@@ -41,7 +41,7 @@ public partial class ContextPage
                 }
                 await this.ApplyPhraseMutationAsync(PhraseMutation.Create(chunk.Select(PhrasesPageState.DeleteOp).ToArray()), PageStatus.DeletedText, L.T("删除失败："));
             }
-            this.knowledgeSelection.Clear();
+            this.phraseSelection.Clear();
         }
         finally
         {
@@ -88,7 +88,7 @@ public partial class ContextPage
                 {
                     return;
                 }
-                this.clipboardLocale = contextKey;
+                this.clipboardAccountKey = contextKey;
                 this.clipItems = items;
                 this.RenderClipboard();
                 this.ClipboardEmptyState.Visibility = VisibilityHelpers.ToVisibility(items.Count == 0);
@@ -173,8 +173,8 @@ public partial class ContextPage
         this.persistedTabState = this.persistedTabState with {Mode = mode};
         this.dictionarySelection.Clear();
         this.clipboardSelection.Clear();
+        this.phraseSelection.Clear();
         this.knowledgeSelection.Clear();
-        this.knowledgeSelection2.Clear();
         this.DictionarySearchBox.Clear();
         this.ClipboardSearchBox.Clear();
         this.PhraseSearchBox.Clear();

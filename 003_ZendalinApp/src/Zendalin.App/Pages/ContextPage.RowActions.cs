@@ -61,7 +61,7 @@ public partial class ContextPage : UserControl
             return;
         }
 
-        var indexes = knowledgeSelection2.Snapshot(KnowledgeKeys());
+        var indexes = knowledgeSelection.Snapshot(KnowledgeKeys());
         if (indexes.Count == 0 || !ConfirmDialog.Ask(Window.GetWindow(this), L.T("删除文档"), L.T("删除选中的 {0} 条知识库资料？", indexes.Count) + "\n" + L.T("删除后会从服务器同步移除。"), L.T("删除"), true))
         {
             return;
@@ -79,7 +79,7 @@ public partial class ContextPage : UserControl
                 var saved = await services.Backend.PutKnowledgeAsync(items, default, indexes);
                 RenderKnowledge(new KnowledgePageState(saved, services.Entitlements.KnowledgeCap), true);
             }, PageStatus.DeletedText, L.T("删除失败：")).ConfigureAwait(true);
-            knowledgeSelection2.Clear();
+            knowledgeSelection.Clear();
         }
         finally
         {
@@ -164,7 +164,7 @@ public partial class ContextPage : UserControl
 
     private async void OnKnowledgeRowClick(object sender, RoutedEventArgs e)
     {
-        if (knowledgeSelection2.Count > 0)
+        if (knowledgeSelection.Count > 0)
         {
             ToggleKnowledgeRow(sender, e);
             return;
@@ -206,12 +206,12 @@ public partial class ContextPage : UserControl
 
     internal async Task EnsureDefaultModeAsync()
     {
-        if (hasLoaded)
+        if (isAddingDictionaryWord)
         {
             return;
         }
 
-        hasLoaded = true;
+        isAddingDictionaryWord = true;
         try
         {
             await ApplyModeAsync(ContextMode.Dictionary).ConfigureAwait(true);
@@ -219,7 +219,7 @@ public partial class ContextPage : UserControl
         }
         finally
         {
-            hasLoaded = false;
+            isAddingDictionaryWord = false;
         }
     }
 }

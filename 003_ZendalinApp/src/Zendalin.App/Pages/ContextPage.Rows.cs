@@ -22,7 +22,7 @@ namespace Zendalin.App.Pages
             }
 
             var known = knowledgeState.Items.FirstOrDefault(i => i.Id == row.Id);
-            if (known is null || !seenKeys.Add(row.Id))
+            if (known is null || !togglingKnowledgeIds.Add(row.Id))
             {
                 RenderAll();
                 return;
@@ -54,7 +54,7 @@ namespace Zendalin.App.Pages
             }
             finally
             {
-                _ = seenKeys.Remove(row.Id);
+                _ = togglingKnowledgeIds.Remove(row.Id);
             }
         }
     }

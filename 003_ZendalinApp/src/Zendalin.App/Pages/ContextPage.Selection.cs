@@ -45,19 +45,19 @@ public partial class ContextPage : UserControl
             return;
         }
 
-        knowledgeSelection.Toggle(row.Source.Id, PhraseKeys());
+        phraseSelection.Toggle(row.Source.Id, PhraseKeys());
         RenderAll();
     }
 
     private void SelectAllPhraseRows(object sender, RoutedEventArgs e)
     {
-        knowledgeSelection.SelectAll(PhraseKeys());
+        phraseSelection.SelectAll(PhraseKeys());
         RenderAll();
     }
 
     private void ClearPhraseSelection(object sender, RoutedEventArgs e)
     {
-        knowledgeSelection.Clear();
+        phraseSelection.Clear();
         RenderAll();
     }
 
@@ -69,19 +69,19 @@ public partial class ContextPage : UserControl
             return;
         }
 
-        knowledgeSelection2.Toggle(row.Id, KnowledgeKeys());
+        knowledgeSelection.Toggle(row.Id, KnowledgeKeys());
         RenderAll();
     }
 
     private void SelectAllKnowledgeRows(object sender, RoutedEventArgs e)
     {
-        knowledgeSelection2.SelectAll(KnowledgeKeys());
+        knowledgeSelection.SelectAll(KnowledgeKeys());
         RenderAll();
     }
 
     private void ClearKnowledgeSelection(object sender, RoutedEventArgs e)
     {
-        knowledgeSelection2.Clear();
+        knowledgeSelection.Clear();
         RenderAll();
     }
 

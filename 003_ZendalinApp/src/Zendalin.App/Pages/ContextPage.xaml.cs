@@ -22,11 +22,11 @@ public partial class ContextPage : UserControl
     private readonly AppServices services;
     private long generation;
     private bool isSuspended;
-    private string? dictionaryLocale;
-    private string? clipboardLocale;
+    private string? cachedAccountKey;
+    private string? clipboardAccountKey;
     private ContextTabState persistedTabState;
     private bool isBusy;
-    private bool hasLoaded;
+    private bool isAddingDictionaryWord;
     private bool hasPendingRefresh;
 
     private readonly AsyncLocal<string?> asyncAccountKey = new();
@@ -35,12 +35,12 @@ public partial class ContextPage : UserControl
     private KnowledgePageState knowledgeState = new(Array.Empty<KnowledgeItem>(), null);
     private readonly DictionarySelection dictionarySelection = new();
     private readonly DictionarySelection clipboardSelection = new();
+    private readonly DictionarySelection phraseSelection = new();
     private readonly DictionarySelection knowledgeSelection = new();
-    private readonly DictionarySelection knowledgeSelection2 = new();
     private IReadOnlyList<CloudClipItem> clipItems = Array.Empty<CloudClipItem>();
     private ContextTabState tabState = new(ContextTabState.DefaultMode);
     private readonly Dictionary<DictionaryFilter, (Border, TextBlock)> filterButtons = new();
-    private readonly HashSet<string> seenKeys = new(StringComparer.Ordinal);
+    private readonly HashSet<string> togglingKnowledgeIds = new(StringComparer.Ordinal);
 
     public ContextPage() : this(AppServices.Shared)
     {
@@ -140,9 +140,9 @@ public partial class ContextPage : UserControl
     {
         var gate = GetEntitlementState();
         tabState = persistedTabState.Gated(gate);
-        if (clipboardLocale != GetAccountKey())
+        if (clipboardAccountKey != GetAccountKey())
         {
-            clipboardLocale = null;
+            clipboardAccountKey = null;
             clipItems = Array.Empty<CloudClipItem>();
         }
         RenderClipboard();
@@ -188,26 +188,26 @@ public partial class ContextPage : UserControl
         DictionaryList.Visibility = dictionaryState.ShowList.ToVisibility();
         DictionaryList.ItemsSource = DictionaryRow.All(dictionaryState.VisibleRows, dictionarySelection);
         var phraseKeys = PhraseKeys();
-        knowledgeSelection.Reconcile(phraseKeys);
+        phraseSelection.Reconcile(phraseKeys);
         PhraseCountText.Text = phrasesState.CountHeader;
         PhraseCountText.Visibility = phrasesState.ShowList.ToVisibility();
-        PhraseSelectionBar.Visibility = (knowledgeSelection.Count > 0).ToVisibility();
-        PhraseSelectedCount.Text = L.T("已选择 {0} 条", knowledgeSelection.Count);
-        PhraseSelectAll.IsChecked = phraseKeys.Count > 0 && phraseKeys.All(knowledgeSelection.Contains);
+        PhraseSelectionBar.Visibility = (phraseSelection.Count > 0).ToVisibility();
+        PhraseSelectedCount.Text = L.T("已选择 {0} 条", phraseSelection.Count);
+        PhraseSelectAll.IsChecked = phraseKeys.Count > 0 && phraseKeys.All(phraseSelection.Contains);
         PhraseBulkButton.IsEnabled = !isBusy;
         PhraseEmptyState.Visibility = phrasesState.ShowEmptyState.ToVisibility();
         var filteredPhrases = FilterPhrases();
         PhraseFilteredEmptyText.Text = L.T("没有找到匹配的常用语");
         PhraseFilteredEmptyText.Visibility = (phrasesState.ShowList && filteredPhrases.Count == 0).ToVisibility();
         PhraseList.Visibility = (phrasesState.ShowList && filteredPhrases.Count > 0).ToVisibility();
-        PhraseList.ItemsSource = PhraseRow.All(filteredPhrases, knowledgeSelection);
+        PhraseList.ItemsSource = PhraseRow.All(filteredPhrases, phraseSelection);
         var knowledgeKeys = KnowledgeKeys();
-        knowledgeSelection2.Reconcile(knowledgeKeys);
+        knowledgeSelection.Reconcile(knowledgeKeys);
         KnowledgeHeaderPanel.Visibility = knowledgeState.ShowList.ToVisibility();
-        KnowledgeSelectionBar.Visibility = (knowledgeSelection2.Count > 0)
+        KnowledgeSelectionBar.Visibility = (knowledgeSelection.Count > 0)
             .ToVisibility();
-        KnowledgeSelectedCount.Text = L.T("已选择 {0} 条", knowledgeSelection2.Count);
-        KnowledgeSelectAll.IsChecked = knowledgeKeys.Count > 0 && knowledgeKeys.All(knowledgeSelection2.Contains);
+        KnowledgeSelectedCount.Text = L.T("已选择 {0} 条", knowledgeSelection.Count);
+        KnowledgeSelectAll.IsChecked = knowledgeKeys.Count > 0 && knowledgeKeys.All(knowledgeSelection.Contains);
         KnowledgeBulkButton.IsEnabled = !isBusy;
         KnowledgeCountText.Text = knowledgeState.CountHeader;
         KnowledgeBytesText.Text = knowledgeState.TotalBytesHeader;
@@ -218,7 +218,7 @@ public partial class ContextPage : UserControl
         KnowledgeFilteredEmptyText.Text = L.T("没有找到匹配的内容");
         KnowledgeFilteredEmptyText.Visibility = (knowledgeState.ShowList && filteredKnowledge.Count == 0).ToVisibility();
         KnowledgeList.Visibility = (knowledgeState.ShowList && filteredKnowledge.Count > 0).ToVisibility();
-        KnowledgeList.ItemsSource = KnowledgeRow.All(filteredKnowledge, System.DateTimeOffset.UtcNow, knowledgeSelection2);
+        KnowledgeList.ItemsSource = KnowledgeRow.All(filteredKnowledge, System.DateTimeOffset.UtcNow, knowledgeSelection);
     }
 
     private void RenderClipboard()
@@ -226,16 +226,16 @@ public partial class ContextPage : UserControl
         var keys = ClipboardKeys();
         clipboardSelection.Reconcile(keys);
         ClipboardCountText.Text = L.T("{0} / {1} 条 · 保留 {2} 天", clipItems.Count, 20, 7);
-        ClipboardCountText.Visibility = (clipboardLocale != null && clipItems.Count > 0).ToVisibility();
+        ClipboardCountText.Visibility = (clipboardAccountKey != null && clipItems.Count > 0).ToVisibility();
         ClipboardSelectionBar.Visibility = (clipboardSelection.Count > 0).ToVisibility();
         ClipboardSelectedCount.Text = L.T("已选择 {0} 条", clipboardSelection.Count);
         ClipboardSelectAll.IsChecked = keys.Count > 0 && keys.All(clipboardSelection.Contains);
         ClipboardBulkButton.IsEnabled = !isBusy;
         var found = FilterClipboardItems();
         ClipboardEmptyText.Text = L.T("没有找到匹配的内容");
-        ClipboardEmptyText.Visibility = (clipboardLocale != null && clipItems.Count > 0 && found.Count == 0)
+        ClipboardEmptyText.Visibility = (clipboardAccountKey != null && clipItems.Count > 0 && found.Count == 0)
             .ToVisibility();
-        ClipboardList.ItemsSource = clipboardLocale == null ? null : ClipboardRow.All(found, clipboardSelection);
+        ClipboardList.ItemsSource = clipboardAccountKey == null ? null : ClipboardRow.All(found, clipboardSelection);
     }
 
     private IReadOnlyList<CloudClipItem> FilterClipboardItems()
@@ -290,14 +290,14 @@ public partial class ContextPage : UserControl
     private void OnPhrasesSearchChanged(object sender, TextChangedEventArgs e)
     {
         if (PhraseList == null) return;
-        knowledgeSelection.Clear();
+        phraseSelection.Clear();
         RenderAll();
     }
 
     private void OnKnowledgeSearchChanged(object sender, TextChangedEventArgs e)
     {
         if (KnowledgeList == null) return;
-        knowledgeSelection2.Clear();
+        knowledgeSelection.Clear();
         RenderAll();
     }
 
@@ -378,5 +378,5 @@ public partial class ContextPage : UserControl
         });
     }
 
-    private void ShowToast(string message, bool autoHide = false) => ToastHost.Show(this, message, autoHide);
+    private void ShowToast(string message, bool isError = false) => ToastHost.Show(this, message, isError);
 }
