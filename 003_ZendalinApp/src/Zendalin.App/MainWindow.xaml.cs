@@ -162,7 +162,7 @@ public partial class MainWindow : Window
     internal async void AddDictionaryWord()
     {
         SelectInStack(ShellItem.Context);
-        await ContextPage.EnsureDefaultModeAsync();
+        await ContextPage.AddDictionaryWordAsync();
     }
 
     /// <summary>Context page, reloaded in its current mode.</summary>

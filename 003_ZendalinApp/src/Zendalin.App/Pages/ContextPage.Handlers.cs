@@ -18,7 +18,7 @@ public partial class ContextPage
     {
         if (this.tabState.Mode == ContextMode.Dictionary)
         {
-            await this.SaveDictionaryAsync();
+            await this.AddDictionaryEntriesAsync();
         }
         else if (this.tabState.Mode == ContextMode.Phrases)
         {
@@ -30,7 +30,7 @@ public partial class ContextPage
     /// 添加专有名词条目：打开编辑弹窗，确认后把条目并入词库再保存，
     /// 按添加的数量给出提示。
     /// </summary>
-    private async Task SaveDictionaryAsync()
+    private async Task AddDictionaryEntriesAsync()
     {
         DictionaryEntryDialog dialog = DictionaryEntryDialog.ForCreate(Window.GetWindow(this));
         if (dialog.ShowDialog() != true) return;
@@ -160,7 +160,7 @@ public partial class ContextPage
         await this.ApplyModeAsync(ContextMode.Clipboard);
     }
 
-    private async Task RemoveKnowledgeAtAsync(int index)
+    private async Task RemoveDictionaryEntryAtAsync(int index)
     {
         DictionaryPageState next = this.dictionaryState.WithEntryRemovedAt(index);
         await this.RunWithStatusAsync(
@@ -175,10 +175,10 @@ public partial class ContextPage
     private async void OnDictionaryRowDeleteClick(object sender, RoutedEventArgs e)
     {
         DictionaryRow row = (DictionaryRow)((FrameworkElement)sender).DataContext;
-        await this.RemoveKnowledgeAtAsync(row.Index);
+        await this.RemoveDictionaryEntryAtAsync(row.Index);
     }
 
-    private async Task ReloadPageAsync(int index)
+    private async Task RemoveKnowledgeAtAsync(int index)
     {
         if (index < 0 || index >= this.knowledgeState.Items.Count) return;
         var next = KnowledgePageState.WithItemRemovedAt(this.knowledgeState.Items, index);
@@ -195,7 +195,7 @@ public partial class ContextPage
     private async void OnKnowledgeRowDeleteClick(object sender, RoutedEventArgs e)
     {
         KnowledgeRow row = (KnowledgeRow)((FrameworkElement)sender).DataContext;
-        await this.ReloadPageAsync(row.Index);
+        await this.RemoveKnowledgeAtAsync(row.Index);
     }
 
     private async void OnPhraseRowDeleteClick(object sender, RoutedEventArgs e)

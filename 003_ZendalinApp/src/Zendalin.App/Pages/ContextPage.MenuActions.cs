@@ -62,6 +62,6 @@ public partial class ContextPage : UserControl
     {
         if (!ConfirmDialog.Ask(Window.GetWindow(this), L.T("删除文档"), L.T("删除「{0}」？", row.Title), L.T("删除"), true))
             return;
-        _ = ReloadPageAsync(row.Index);
+        _ = RemoveKnowledgeAtAsync(row.Index);
     }
 }

@@ -130,7 +130,7 @@ public partial class ContextPage
                 KnowledgeItem[] cached = this.services.ContextCache.Read<KnowledgeItem[]>(kind);
                 if (cached != null && KnowledgeIdRepair.AnyNeedRepair(cached))
                 {
-                    IReadOnlyList<KnowledgeItem> repaired = await this.ApplyKnowledgeItemsAsync(cached);
+                    IReadOnlyList<KnowledgeItem> repaired = await this.RepairKnowledgeIdsAsync(cached);
                     if (this.isSuspended || revision != this.generation || contextKey != this.GetAccountKey())
                     {
                         return;
@@ -151,7 +151,7 @@ public partial class ContextPage
         }
     }
 
-    private async Task<IReadOnlyList<KnowledgeItem>> ApplyKnowledgeItemsAsync(IReadOnlyList<KnowledgeItem> items)
+    private async Task<IReadOnlyList<KnowledgeItem>> RepairKnowledgeIdsAsync(IReadOnlyList<KnowledgeItem> items)
     {
         if (!KnowledgeIdRepair.AnyNeedRepair(items))
         {

@@ -104,7 +104,7 @@ public partial class ContextPage : UserControl
         dialog.ShowDialog();
         if (dialog.DeleteRequested)
         {
-            await ReloadPageAsync(row.Index).ConfigureAwait(true);
+            await RemoveKnowledgeAtAsync(row.Index).ConfigureAwait(true);
             return;
         }
 
@@ -148,7 +148,7 @@ public partial class ContextPage : UserControl
         if (dialog.ShowDialog() != true) { return; }
         if (dialog.DeleteRequested)
         {
-            await RemoveKnowledgeAtAsync(row.Index).ConfigureAwait(true);
+            await RemoveDictionaryEntryAtAsync(row.Index).ConfigureAwait(true);
             return;
         }
 
@@ -180,7 +180,7 @@ public partial class ContextPage : UserControl
         dialog.ShowDialog();
         if (dialog.DeleteRequested)
         {
-            await ReloadPageAsync(row.Index).ConfigureAwait(true);
+            await RemoveKnowledgeAtAsync(row.Index).ConfigureAwait(true);
             return;
         }
 
@@ -199,12 +199,12 @@ public partial class ContextPage : UserControl
         services.ContextCache.Changed += OnUserDataChanged;
         services.DictLearned -= OnDictLearned;
         services.DictLearned += OnDictLearned;
-        services.Entitlements.Changed -= QueueRefresh;
-        services.Entitlements.Changed += QueueRefresh;
+        services.Entitlements.Changed -= OnEntitlementsChanged;
+        services.Entitlements.Changed += OnEntitlementsChanged;
         await ReloadActiveAsync(false).ConfigureAwait(true);
     }
 
-    internal async Task EnsureDefaultModeAsync()
+    internal async Task AddDictionaryWordAsync()
     {
         if (isAddingDictionaryWord)
         {
@@ -215,7 +215,7 @@ public partial class ContextPage : UserControl
         try
         {
             await ApplyModeAsync(ContextMode.Dictionary).ConfigureAwait(true);
-            await SaveDictionaryAsync().ConfigureAwait(true);
+            await AddDictionaryEntriesAsync().ConfigureAwait(true);
         }
         finally
         {

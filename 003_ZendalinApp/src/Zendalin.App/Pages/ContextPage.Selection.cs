@@ -86,13 +86,13 @@ public partial class ContextPage : UserControl
     }
 
     /// <summary>Hand a click on to the clipboard handler with the element that was actually clicked.</summary>
-    private void ForwardPrimaryClick(object sender, RoutedEventArgs e)
+    private void ForwardClipboardOpen(object sender, RoutedEventArgs e)
     {
         OnClipboardClick(e.OriginalSource, e);
     }
 
     /// <summary>Hand a click on to the knowledge selection handler with the element that was actually clicked.</summary>
-    private void ForwardSecondaryClick(object sender, RoutedEventArgs e)
+    private void ForwardPhraseOpen(object sender, RoutedEventArgs e)
     {
         OnKnowledgeSelectionActionClick(e.OriginalSource, e);
     }
@@ -115,7 +115,7 @@ public partial class ContextPage : UserControl
     }
 
     /// <summary>Re-read the active snapshots fresh unless the page is suspended.</summary>
-    private void ReloadOnRetry()
+    private void ReloadFresh()
     {
         if (!isSuspended)
         {
@@ -128,7 +128,7 @@ public partial class ContextPage : UserControl
         return ContextSearch.Matches(ClipboardSearchBox.Text, new[] { item.Text });
     }
 
-    private bool MatchesKnowledgeSearch((ServerPhrase, int) entry)
+    private bool MatchesPhraseSearch((ServerPhrase, int) entry)
     {
         return ContextSearch.Matches(entry.Item1, PhraseSearchBox.Text);
     }

@@ -58,8 +58,8 @@ public partial class ContextPage : UserControl
         KnowledgeEmptyState.ActionClick += OnAddMenuClick;
         PhrasesTab.Click += async (_, _) => await ApplyModeAsync(ContextMode.Phrases);
         ClipboardTab.Click += (_, _) => EnsureClipboardMode();
-        ClipboardList.AddHandler(LibraryScrollableText.OpenEvent, new RoutedEventHandler(ForwardPrimaryClick));
-        PhraseList.AddHandler(LibraryScrollableText.OpenEvent, new RoutedEventHandler(ForwardSecondaryClick));
+        ClipboardList.AddHandler(LibraryScrollableText.OpenEvent, new RoutedEventHandler(ForwardClipboardOpen));
+        PhraseList.AddHandler(LibraryScrollableText.OpenEvent, new RoutedEventHandler(ForwardPhraseOpen));
 
         ManagementHost.PageTitle = ContextTabState.Title;
         DictionaryTab.Content = ContextTabState.Label(ContextMode.Dictionary);
@@ -85,7 +85,7 @@ public partial class ContextPage : UserControl
         Unloaded += OnUnloaded;
     }
 
-    private void QueueRefresh()
+    private void OnEntitlementsChanged()
     {
         Dispatcher.InvokeAsync(ApplyKnowledgeCap);
     }
@@ -94,7 +94,7 @@ public partial class ContextPage : UserControl
     {
         if (!isSuspended)
         {
-            Dispatcher.InvokeAsync(ReloadOnRetry);
+            Dispatcher.InvokeAsync(ReloadFresh);
         }
     }
 
@@ -115,7 +115,7 @@ public partial class ContextPage : UserControl
         generation++;
         services.ContextCache.Changed -= OnUserDataChanged;
         services.DictLearned -= OnDictLearned;
-        services.Entitlements.Changed -= QueueRefresh;
+        services.Entitlements.Changed -= OnEntitlementsChanged;
     }
 
     private FeatureGate.State GetEntitlementState()
@@ -248,7 +248,7 @@ public partial class ContextPage : UserControl
     private IReadOnlyList<(ServerPhrase Item, int Index)> FilterPhrases()
     {
         var result = new List<(ServerPhrase, int)>();
-        result.AddRange(phrasesState.Items.Select((item, index) => (item, index)).Where(MatchesKnowledgeSearch));
+        result.AddRange(phrasesState.Items.Select((item, index) => (item, index)).Where(MatchesPhraseSearch));
         return [.. result];
     }
 
