@@ -14,7 +14,7 @@ public partial class ContextPage
     /// <summary>
     /// 保存按钮：专有名词模式下添加词条，背景知识模式下添加知识条目。
     /// </summary>
-    private async void OnSaveClickAsync(object sender, RoutedEventArgs e)
+    private async void OnAddClickAsync(object sender, RoutedEventArgs e)
     {
         if (this.tabState.Mode == ContextMode.Dictionary)
         {
@@ -101,7 +101,7 @@ public partial class ContextPage
     /// 删除选中的剪贴板记录：确认后逐条删除，期间账号或开关变化就停下；
     /// 全部完成后清空选中并重新读取。
     /// </summary>
-    private async void OnDeleteClickAsync(object sender, RoutedEventArgs e)
+    private async void OnDeleteClipsClick(object sender, RoutedEventArgs e)
     {
         if (this.isBusy || this.tabState.Mode != ContextMode.Clipboard || !this.services.Clipboard.Enabled) return;
         string? account = this.clipboardAccountKey;

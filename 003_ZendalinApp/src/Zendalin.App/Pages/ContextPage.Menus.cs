@@ -58,7 +58,7 @@ namespace Zendalin.App.Pages
             new Window { Owner = Window.GetWindow(this), Title = L.T("剪贴板"), Width = 560, Height = 480, MinWidth = 420, MinHeight = 320, ShowInTaskbar = false, WindowStartupLocation = WindowStartupLocation.CenterOwner, Style = (Style)FindResource("DialogWindowStyle"), Content = panel }.ShowDialog();
             e.Handled = true;
         }
-        void OnContextButtonClick(object sender, RoutedEventArgs e) => ShowClipboardMenu((FrameworkElement)sender);
+        void OnClipboardMenuClick(object sender, RoutedEventArgs e) => ShowClipboardMenu((FrameworkElement)sender);
         void OnClipboardContextMenu(object sender, ContextMenuEventArgs e) { e.Handled = true; ShowClipboardMenu((FrameworkElement)sender); }
         void ShowClipboardMenu(FrameworkElement source)
         {
@@ -70,7 +70,7 @@ namespace Zendalin.App.Pages
             ActionMenus.Open(menu);
         }
 
-        void OnAddMenuClick(object sender, RoutedEventArgs e)
+        void OnKnowledgeAddMenuClick(object sender, RoutedEventArgs e)
         {
             var menu = new ContextMenu { PlacementTarget = KnowledgeAddButton, Placement = PlacementMode.Bottom };
             var actions = new Action[] { AddKnowledgeFromUrl, AddKnowledgeFromFile, AddKnowledgeNote }; var titles = KnowledgePageState.AddMenuTitles;
@@ -92,23 +92,23 @@ namespace Zendalin.App.Pages
         }
 
         void OnResultsSizeChanged(object sender, SizeChangedEventArgs e) => DictionaryList.Tag = Math.Max(1, (int)(e.NewSize.Width / 248));
-        void OnSearchTextChanged(object sender, TextChangedEventArgs e)
+        void OnDictionarySearchChanged(object sender, TextChangedEventArgs e)
         {
             if (DictionaryList == null) return;
             dictionarySelection.Clear();
             RenderDictionary(dictionaryState with { Query = DictionarySearchBox.Text }, true);
         }
-        void OnClearSelectionClick(object sender, RoutedEventArgs e) { dictionarySelection.Clear(); RenderAll(); }
-        void OnSelectAllClick(object sender, RoutedEventArgs e) { dictionarySelection.SelectAll(dictionaryState.VisibleRows.Select(row => row.Item1).ToList()); RenderAll(); }
-        void OnRowToggleClick(object sender, RoutedEventArgs e)
+        void ClearDictionarySelection(object sender, RoutedEventArgs e) { dictionarySelection.Clear(); RenderAll(); }
+        void SelectAllDictionaryRows(object sender, RoutedEventArgs e) { dictionarySelection.SelectAll(dictionaryState.VisibleRows.Select(row => row.Item1).ToList()); RenderAll(); }
+        void ToggleDictionaryRow(object sender, RoutedEventArgs e)
         {
             if (((FrameworkElement)sender).DataContext is not DictionaryRow row) return;
             dictionarySelection.Toggle(row.Text, dictionaryState.VisibleRows.Select(x => x.Item1).ToList());
             RenderAll();
         }
-        void OnSelectionActionClick(object sender, RoutedEventArgs e)
+        void OnDictionaryRowClick(object sender, RoutedEventArgs e)
         {
-            if (dictionarySelection.Count > 0) { OnRowToggleClick(sender, e); return; }
+            if (dictionarySelection.Count > 0) { ToggleDictionaryRow(sender, e); return; }
             OnDictionaryRowEdit(sender, e);
         }
 
@@ -138,7 +138,7 @@ namespace Zendalin.App.Pages
             menu.Items.Add(ActionMenus.Item(L.T("删除"), "\uE74D", () => OnPhraseRowDeleteClick(source, new RoutedEventArgs()), true, true));
             ActionMenus.Open(menu);
         }
-        void OnKnowledgeSelectionActionClick(object sender, RoutedEventArgs e)
+        void OnPhraseRowClick(object sender, RoutedEventArgs e)
         {
             if (phraseSelection.Count > 0) { TogglePhraseRow(sender, e); return; }
             OnPhraseRowEdit(sender, e);

@@ -16,7 +16,7 @@ namespace Zendalin.App.Pages;
 
 public partial class ContextPage
 {
-    private async void OnImportClickAsync(object sender, RoutedEventArgs e)
+    private async void OnDeletePhrasesClick(object sender, RoutedEventArgs e)
     {
         if (this.isBusy)
         {

@@ -91,10 +91,10 @@ public partial class ContextPage : UserControl
         OnClipboardClick(e.OriginalSource, e);
     }
 
-    /// <summary>Hand a click on to the knowledge selection handler with the element that was actually clicked.</summary>
+    /// <summary>Hand a click on to the phrase row handler with the element that was actually clicked.</summary>
     private void ForwardPhraseOpen(object sender, RoutedEventArgs e)
     {
-        OnKnowledgeSelectionActionClick(e.OriginalSource, e);
+        OnPhraseRowClick(e.OriginalSource, e);
     }
 
     /// <summary>Take over the current knowledge cap; reload once the knowledge tab becomes the active one.</summary>

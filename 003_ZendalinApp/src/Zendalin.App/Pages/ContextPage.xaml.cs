@@ -53,9 +53,9 @@ public partial class ContextPage : UserControl
             services.Preferences.Load().String("zendalin.context.selectedMode", null)));
         InitializeComponent();
 
-        DictionaryEmptyState.ActionClick += OnSaveClickAsync;
-        PhraseEmptyState.ActionClick += OnSaveClickAsync;
-        KnowledgeEmptyState.ActionClick += OnAddMenuClick;
+        DictionaryEmptyState.ActionClick += OnAddClickAsync;
+        PhraseEmptyState.ActionClick += OnAddClickAsync;
+        KnowledgeEmptyState.ActionClick += OnKnowledgeAddMenuClick;
         PhrasesTab.Click += async (_, _) => await ApplyModeAsync(ContextMode.Phrases);
         ClipboardTab.Click += (_, _) => EnsureClipboardMode();
         ClipboardList.AddHandler(LibraryScrollableText.OpenEvent, new RoutedEventHandler(ForwardClipboardOpen));
