@@ -240,44 +240,32 @@ public partial class ContextPage : UserControl
 
     private IReadOnlyList<CloudClipItem> FilterClipboardItems()
     {
-        var result = new List<CloudClipItem>();
-        result.AddRange(clipItems.Where(MatchesClipboardSearch));
-        return [.. result];
+        return [.. clipItems.Where(MatchesClipboardSearch)];
     }
 
     private IReadOnlyList<(ServerPhrase Item, int Index)> FilterPhrases()
     {
-        var result = new List<(ServerPhrase, int)>();
-        result.AddRange(phrasesState.Items.Select((item, index) => (item, index)).Where(MatchesPhraseSearch));
-        return [.. result];
+        return [.. phrasesState.Items.Select((item, index) => (item, index)).Where(MatchesPhraseSearch)];
     }
 
     private IReadOnlyList<(KnowledgeItem Item, int Index)> FilterKnowledge()
     {
-        var result = new List<(KnowledgeItem, int)>();
-        result.AddRange(knowledgeState.Items.Select((item, index) => (item, index)).Where(MatchesKnowledgeSearch));
-        return [.. result];
+        return [.. knowledgeState.Items.Select((item, index) => (item, index)).Where(MatchesKnowledgeSearch)];
     }
 
     private IReadOnlyList<string> ClipboardKeys()
     {
-        var result = new List<string>();
-        result.AddRange(FilterClipboardItems().Select(entry => entry.Id));
-        return [.. result];
+        return [.. FilterClipboardItems().Select(entry => entry.Id)];
     }
 
     private IReadOnlyList<string> PhraseKeys()
     {
-        var result = new List<string>();
-        result.AddRange(FilterPhrases().Select(row => row.Item.Id));
-        return [.. result];
+        return [.. FilterPhrases().Select(row => row.Item.Id)];
     }
 
     private IReadOnlyList<string> KnowledgeKeys()
     {
-        var result = new List<string>();
-        result.AddRange(FilterKnowledge().Select(row => row.Item.Id));
-        return [.. result];
+        return [.. FilterKnowledge().Select(row => row.Item.Id)];
     }
 
     private void OnClipboardSearchChanged(object sender, TextChangedEventArgs e)
