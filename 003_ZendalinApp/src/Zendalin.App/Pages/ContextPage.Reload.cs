@@ -33,7 +33,7 @@ public partial class ContextPage
         this.RenderAll();
         try
         {
-            foreach (var chunk in selected.Chunk(200))
+            foreach (var chunk in selected.Chunk(PhraseMutation.MaxOps))
             {
                 if (this.isSuspended || activeKey != this.GetAccountKey())
                 {
