@@ -14,11 +14,11 @@ public partial class ContextPage
     /// <summary>
     /// 保存按钮：专有名词模式下添加词条，背景知识模式下添加知识条目。
     /// </summary>
-    private async void OnSaveClickAsync(object sender, RoutedEventArgs e)
+    private async void OnAddClickAsync(object sender, RoutedEventArgs e)
     {
         if (this.tabState.Mode == ContextMode.Dictionary)
         {
-            await this.SaveDictionaryAsync();
+            await this.AddDictionaryEntriesAsync();
         }
         else if (this.tabState.Mode == ContextMode.Phrases)
         {
@@ -30,7 +30,7 @@ public partial class ContextPage
     /// 添加专有名词条目：打开编辑弹窗，确认后把条目并入词库再保存，
     /// 按添加的数量给出提示。
     /// </summary>
-    private async Task SaveDictionaryAsync()
+    private async Task AddDictionaryEntriesAsync()
     {
         DictionaryEntryDialog dialog = DictionaryEntryDialog.ForCreate(Window.GetWindow(this));
         if (dialog.ShowDialog() != true) return;
@@ -101,10 +101,10 @@ public partial class ContextPage
     /// 删除选中的剪贴板记录：确认后逐条删除，期间账号或开关变化就停下；
     /// 全部完成后清空选中并重新读取。
     /// </summary>
-    private async void OnDeleteClickAsync(object sender, RoutedEventArgs e)
+    private async void OnDeleteClipsClick(object sender, RoutedEventArgs e)
     {
         if (this.isBusy || this.tabState.Mode != ContextMode.Clipboard || !this.services.Clipboard.Enabled) return;
-        string? account = this.clipboardLocale;
+        string? account = this.clipboardAccountKey;
         if (account is null || account != this.GetAccountKey()) return;
         IReadOnlyList<string> ids = this.clipboardSelection.Snapshot(this.ClipboardKeys());
         if (ids.Count == 0) return;
@@ -160,7 +160,7 @@ public partial class ContextPage
         await this.ApplyModeAsync(ContextMode.Clipboard);
     }
 
-    private async Task RemoveKnowledgeAtAsync(int index)
+    private async Task RemoveDictionaryEntryAtAsync(int index)
     {
         DictionaryPageState next = this.dictionaryState.WithEntryRemovedAt(index);
         await this.RunWithStatusAsync(
@@ -175,10 +175,10 @@ public partial class ContextPage
     private async void OnDictionaryRowDeleteClick(object sender, RoutedEventArgs e)
     {
         DictionaryRow row = (DictionaryRow)((FrameworkElement)sender).DataContext;
-        await this.RemoveKnowledgeAtAsync(row.Index);
+        await this.RemoveDictionaryEntryAtAsync(row.Index);
     }
 
-    private async Task ReloadPageAsync(int index)
+    private async Task RemoveKnowledgeAtAsync(int index)
     {
         if (index < 0 || index >= this.knowledgeState.Items.Count) return;
         var next = KnowledgePageState.WithItemRemovedAt(this.knowledgeState.Items, index);
@@ -195,7 +195,7 @@ public partial class ContextPage
     private async void OnKnowledgeRowDeleteClick(object sender, RoutedEventArgs e)
     {
         KnowledgeRow row = (KnowledgeRow)((FrameworkElement)sender).DataContext;
-        await this.ReloadPageAsync(row.Index);
+        await this.RemoveKnowledgeAtAsync(row.Index);
     }
 
     private async void OnPhraseRowDeleteClick(object sender, RoutedEventArgs e)

@@ -16,13 +16,13 @@ namespace Zendalin.App.Pages;
 
 public partial class ContextPage
 {
-    private async void OnImportClickAsync(object sender, RoutedEventArgs e)
+    private async void OnDeletePhrasesClick(object sender, RoutedEventArgs e)
     {
         if (this.isBusy)
         {
             return;
         }
-        var allowedIds = new HashSet<string>(this.knowledgeSelection.Snapshot(this.PhraseKeys()), StringComparer.Ordinal);
+        var allowedIds = new HashSet<string>(this.phraseSelection.Snapshot(this.PhraseKeys()), StringComparer.Ordinal);
         var selected = this.phrasesState.Items.Where((ServerPhrase phrase) => allowedIds.Contains(phrase.Id)).ToList();
         if (selected.Count == 0 || !ConfirmDialog.Ask(Window.GetWindow(this), L.T("删除"), L.T("删除选中的 {0} 条常用语？", selected.Count) + "\n" + L.T("删除后会从服务器同步移除。"), L.T("删除"), destructive: true))
         {
@@ -33,7 +33,7 @@ public partial class ContextPage
         this.RenderAll();
         try
         {
-            foreach (var chunk in selected.Chunk(200))
+            foreach (var chunk in selected.Chunk(PhraseMutation.MaxOps))
             {
                 if (this.isSuspended || activeKey != this.GetAccountKey())
                 {
@@ -41,7 +41,7 @@ public partial class ContextPage
                 }
                 await this.ApplyPhraseMutationAsync(PhraseMutation.Create(chunk.Select(PhrasesPageState.DeleteOp).ToArray()), PageStatus.DeletedText, L.T("删除失败："));
             }
-            this.knowledgeSelection.Clear();
+            this.phraseSelection.Clear();
         }
         finally
         {
@@ -88,7 +88,7 @@ public partial class ContextPage
                 {
                     return;
                 }
-                this.clipboardLocale = contextKey;
+                this.clipboardAccountKey = contextKey;
                 this.clipItems = items;
                 this.RenderClipboard();
                 this.ClipboardEmptyState.Visibility = VisibilityHelpers.ToVisibility(items.Count == 0);
@@ -130,7 +130,7 @@ public partial class ContextPage
                 KnowledgeItem[] cached = this.services.ContextCache.Read<KnowledgeItem[]>(kind);
                 if (cached != null && KnowledgeIdRepair.AnyNeedRepair(cached))
                 {
-                    IReadOnlyList<KnowledgeItem> repaired = await this.ApplyKnowledgeItemsAsync(cached);
+                    IReadOnlyList<KnowledgeItem> repaired = await this.RepairKnowledgeIdsAsync(cached);
                     if (this.isSuspended || revision != this.generation || contextKey != this.GetAccountKey())
                     {
                         return;
@@ -151,7 +151,7 @@ public partial class ContextPage
         }
     }
 
-    private async Task<IReadOnlyList<KnowledgeItem>> ApplyKnowledgeItemsAsync(IReadOnlyList<KnowledgeItem> items)
+    private async Task<IReadOnlyList<KnowledgeItem>> RepairKnowledgeIdsAsync(IReadOnlyList<KnowledgeItem> items)
     {
         if (!KnowledgeIdRepair.AnyNeedRepair(items))
         {
@@ -173,12 +173,12 @@ public partial class ContextPage
         this.persistedTabState = this.persistedTabState with {Mode = mode};
         this.dictionarySelection.Clear();
         this.clipboardSelection.Clear();
+        this.phraseSelection.Clear();
         this.knowledgeSelection.Clear();
-        this.knowledgeSelection2.Clear();
-        this.ClipboardSearchBox2.Clear();
-        this.ClipboardSearchBox.Clear();
-        this.KnowledgeSearchBox.Clear();
         this.DictionarySearchBox.Clear();
+        this.ClipboardSearchBox.Clear();
+        this.PhraseSearchBox.Clear();
+        this.KnowledgeSearchBox.Clear();
         this.services.Preferences.Update((PreferenceSnapshot snapshot) => snapshot.With("zendalin.context.selectedMode", ContextTabState.ToPersisted(mode)));
         this.RenderAll();
         await this.ReloadActiveAsync(false);

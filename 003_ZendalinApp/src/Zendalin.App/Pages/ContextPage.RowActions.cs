@@ -61,7 +61,7 @@ public partial class ContextPage : UserControl
             return;
         }
 
-        var indexes = knowledgeSelection2.Snapshot(KnowledgeKeys());
+        var indexes = knowledgeSelection.Snapshot(KnowledgeKeys());
         if (indexes.Count == 0 || !ConfirmDialog.Ask(Window.GetWindow(this), L.T("删除文档"), L.T("删除选中的 {0} 条知识库资料？", indexes.Count) + "\n" + L.T("删除后会从服务器同步移除。"), L.T("删除"), true))
         {
             return;
@@ -79,7 +79,7 @@ public partial class ContextPage : UserControl
                 var saved = await services.Backend.PutKnowledgeAsync(items, default, indexes);
                 RenderKnowledge(new KnowledgePageState(saved, services.Entitlements.KnowledgeCap), true);
             }, PageStatus.DeletedText, L.T("删除失败：")).ConfigureAwait(true);
-            knowledgeSelection2.Clear();
+            knowledgeSelection.Clear();
         }
         finally
         {
@@ -104,7 +104,7 @@ public partial class ContextPage : UserControl
         dialog.ShowDialog();
         if (dialog.DeleteRequested)
         {
-            await ReloadPageAsync(row.Index).ConfigureAwait(true);
+            await RemoveKnowledgeAtAsync(row.Index).ConfigureAwait(true);
             return;
         }
 
@@ -148,7 +148,7 @@ public partial class ContextPage : UserControl
         if (dialog.ShowDialog() != true) { return; }
         if (dialog.DeleteRequested)
         {
-            await RemoveKnowledgeAtAsync(row.Index).ConfigureAwait(true);
+            await RemoveDictionaryEntryAtAsync(row.Index).ConfigureAwait(true);
             return;
         }
 
@@ -164,7 +164,7 @@ public partial class ContextPage : UserControl
 
     private async void OnKnowledgeRowClick(object sender, RoutedEventArgs e)
     {
-        if (knowledgeSelection2.Count > 0)
+        if (knowledgeSelection.Count > 0)
         {
             ToggleKnowledgeRow(sender, e);
             return;
@@ -180,7 +180,7 @@ public partial class ContextPage : UserControl
         dialog.ShowDialog();
         if (dialog.DeleteRequested)
         {
-            await ReloadPageAsync(row.Index).ConfigureAwait(true);
+            await RemoveKnowledgeAtAsync(row.Index).ConfigureAwait(true);
             return;
         }
 
@@ -199,27 +199,27 @@ public partial class ContextPage : UserControl
         services.ContextCache.Changed += OnUserDataChanged;
         services.DictLearned -= OnDictLearned;
         services.DictLearned += OnDictLearned;
-        services.Entitlements.Changed -= QueueRefresh;
-        services.Entitlements.Changed += QueueRefresh;
+        services.Entitlements.Changed -= OnEntitlementsChanged;
+        services.Entitlements.Changed += OnEntitlementsChanged;
         await ReloadActiveAsync(false).ConfigureAwait(true);
     }
 
-    internal async Task EnsureDefaultModeAsync()
+    internal async Task AddDictionaryWordAsync()
     {
-        if (hasLoaded)
+        if (isAddingDictionaryWord)
         {
             return;
         }
 
-        hasLoaded = true;
+        isAddingDictionaryWord = true;
         try
         {
             await ApplyModeAsync(ContextMode.Dictionary).ConfigureAwait(true);
-            await SaveDictionaryAsync().ConfigureAwait(true);
+            await AddDictionaryEntriesAsync().ConfigureAwait(true);
         }
         finally
         {
-            hasLoaded = false;
+            isAddingDictionaryWord = false;
         }
     }
 }

@@ -45,19 +45,19 @@ public partial class ContextPage : UserControl
             return;
         }
 
-        knowledgeSelection.Toggle(row.Source.Id, PhraseKeys());
+        phraseSelection.Toggle(row.Source.Id, PhraseKeys());
         RenderAll();
     }
 
     private void SelectAllPhraseRows(object sender, RoutedEventArgs e)
     {
-        knowledgeSelection.SelectAll(PhraseKeys());
+        phraseSelection.SelectAll(PhraseKeys());
         RenderAll();
     }
 
     private void ClearPhraseSelection(object sender, RoutedEventArgs e)
     {
-        knowledgeSelection.Clear();
+        phraseSelection.Clear();
         RenderAll();
     }
 
@@ -69,32 +69,32 @@ public partial class ContextPage : UserControl
             return;
         }
 
-        knowledgeSelection2.Toggle(row.Id, KnowledgeKeys());
+        knowledgeSelection.Toggle(row.Id, KnowledgeKeys());
         RenderAll();
     }
 
     private void SelectAllKnowledgeRows(object sender, RoutedEventArgs e)
     {
-        knowledgeSelection2.SelectAll(KnowledgeKeys());
+        knowledgeSelection.SelectAll(KnowledgeKeys());
         RenderAll();
     }
 
     private void ClearKnowledgeSelection(object sender, RoutedEventArgs e)
     {
-        knowledgeSelection2.Clear();
+        knowledgeSelection.Clear();
         RenderAll();
     }
 
     /// <summary>Hand a click on to the clipboard handler with the element that was actually clicked.</summary>
-    private void ForwardPrimaryClick(object sender, RoutedEventArgs e)
+    private void ForwardClipboardOpen(object sender, RoutedEventArgs e)
     {
         OnClipboardClick(e.OriginalSource, e);
     }
 
-    /// <summary>Hand a click on to the knowledge selection handler with the element that was actually clicked.</summary>
-    private void ForwardSecondaryClick(object sender, RoutedEventArgs e)
+    /// <summary>Hand a click on to the phrase row handler with the element that was actually clicked.</summary>
+    private void ForwardPhraseOpen(object sender, RoutedEventArgs e)
     {
-        OnKnowledgeSelectionActionClick(e.OriginalSource, e);
+        OnPhraseRowClick(e.OriginalSource, e);
     }
 
     /// <summary>Take over the current knowledge cap; reload once the knowledge tab becomes the active one.</summary>
@@ -115,7 +115,7 @@ public partial class ContextPage : UserControl
     }
 
     /// <summary>Re-read the active snapshots fresh unless the page is suspended.</summary>
-    private void ReloadOnRetry()
+    private void ReloadFresh()
     {
         if (!isSuspended)
         {
@@ -128,14 +128,14 @@ public partial class ContextPage : UserControl
         return ContextSearch.Matches(ClipboardSearchBox.Text, new[] { item.Text });
     }
 
-    private bool MatchesKnowledgeSearch((ServerPhrase, int) entry)
+    private bool MatchesPhraseSearch((ServerPhrase, int) entry)
     {
-        return ContextSearch.Matches(entry.Item1, KnowledgeSearchBox.Text);
+        return ContextSearch.Matches(entry.Item1, PhraseSearchBox.Text);
     }
 
     private bool MatchesKnowledgeSearch((KnowledgeItem, int) entry)
     {
-        return ContextSearch.Matches(entry.Item1, DictionarySearchBox.Text);
+        return ContextSearch.Matches(entry.Item1, KnowledgeSearchBox.Text);
     }
 
     /// <summary>Narrow the dictionary list; resets the dictionary selection.</summary>
