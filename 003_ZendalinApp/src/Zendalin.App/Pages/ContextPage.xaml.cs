@@ -59,7 +59,7 @@ public partial class ContextPage : UserControl
         PhrasesTab.Click += async (_, _) => await ApplyModeAsync(ContextMode.Phrases);
         ClipboardTab.Click += (_, _) => EnsureClipboardMode();
         ClipboardList.AddHandler(LibraryScrollableText.OpenEvent, new RoutedEventHandler(ForwardClipboardOpen));
-        PhraseList.AddHandler(LibraryScrollableText.OpenEvent, new RoutedEventHandler(ForwardPhraseOpen));
+        PhrasesList.AddHandler(LibraryScrollableText.OpenEvent, new RoutedEventHandler(ForwardPhraseOpen));
 
         ManagementHost.PageTitle = ContextTabState.Title;
         DictionaryTab.Content = ContextTabState.Label(ContextMode.Dictionary);
@@ -199,8 +199,8 @@ public partial class ContextPage : UserControl
         var filteredPhrases = FilterPhrases();
         PhraseFilteredEmptyText.Text = L.T("没有找到匹配的常用语");
         PhraseFilteredEmptyText.Visibility = (phrasesState.ShowList && filteredPhrases.Count == 0).ToVisibility();
-        PhraseList.Visibility = (phrasesState.ShowList && filteredPhrases.Count > 0).ToVisibility();
-        PhraseList.ItemsSource = PhraseRow.All(filteredPhrases, phraseSelection);
+        PhrasesList.Visibility = (phrasesState.ShowList && filteredPhrases.Count > 0).ToVisibility();
+        PhrasesList.ItemsSource = PhraseRow.All(filteredPhrases, phraseSelection);
         var knowledgeKeys = KnowledgeKeys();
         knowledgeSelection.Reconcile(knowledgeKeys);
         KnowledgeHeaderPanel.Visibility = knowledgeState.ShowList.ToVisibility();
@@ -277,7 +277,7 @@ public partial class ContextPage : UserControl
 
     private void OnPhrasesSearchChanged(object sender, TextChangedEventArgs e)
     {
-        if (PhraseList == null) return;
+        if (PhrasesList == null) return;
         phraseSelection.Clear();
         RenderAll();
     }
