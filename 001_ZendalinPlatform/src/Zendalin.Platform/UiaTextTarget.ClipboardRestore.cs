@@ -1,4 +1,3 @@
-using Integrity;
 using Zendalin.Core.Input;
 using WpfClipboard = System.Windows.Clipboard;
 using WpfDataObject = System.Windows.DataObject;

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using Integrity;
 using Zendalin.Core.Ask;
 using Zendalin.Core.Input;
 

@@ -1,4 +1,3 @@
-using Integrity;
 using Zendalin.Core.Ask;
 using Zendalin.Core.Input;
 using System.Diagnostics;

@@ -1,9 +1,8 @@
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
-using Zendalin.Platform;
 
-namespace Integrity;
+namespace Zendalin.Platform;
 
 /// <summary>
 /// 前台窗口所属进程的完整性级别(Mandatory Integrity Control)是否高于本进程 ——
