@@ -15,10 +15,10 @@ namespace Zendalin.Platform;
 /// </summary>
 public sealed class VoiceCaptureDspDevice : IVoiceAudioDevice, IDisposable
 {
-    // 两把锁:s_gate 守生命期状态(_recorder/_player/_playBuffer/_aecPump/_isRunning/_aecActive)与打开/关闭;
-    // s_captured 串行化向 PcmCaptured 订阅者送帧。
-    private readonly Lock s_gate = new();
-    private readonly Lock s_captured = new();
+    // 两把锁:_lifecycleLock 守生命期状态(_recorder/_player/_playBuffer/_aecPump/_isRunning/_aecActive)与打开/关闭;
+    // _deliveryLock 串行化向 PcmCaptured 订阅者送帧。
+    private readonly Lock _lifecycleLock = new();
+    private readonly Lock _deliveryLock = new();
 
     /// <summary>正在向订阅者送帧的线程身份;StopAsync 在这条线程上被调用时把清理切到线程池。</summary>
     private int _captureThreadId;
@@ -130,7 +130,7 @@ public sealed class VoiceCaptureDspDevice : IVoiceAudioDevice, IDisposable
         WaveInEvent? failedRecorder = null;
         WaveOutEvent? failedPlayer = null;
 
-        using (s_gate.EnterScope())
+        using (_lifecycleLock.EnterScope())
         {
             if (_isRunning)
             {
@@ -234,7 +234,7 @@ public sealed class VoiceCaptureDspDevice : IVoiceAudioDevice, IDisposable
         WaveInEvent? recorder;
         WaveOutEvent? player;
         AecCapturePump? pump;
-        using (s_gate.EnterScope())
+        using (_lifecycleLock.EnterScope())
         {
             recorder = _recorder;
             player = _player;
@@ -325,7 +325,7 @@ public sealed class VoiceCaptureDspDevice : IVoiceAudioDevice, IDisposable
             return;
         }
 
-        using (s_captured.EnterScope())
+        using (_deliveryLock.EnterScope())
         {
             if (!_isRunning || _aecActive || sender != _recorder)
             {
@@ -354,7 +354,7 @@ public sealed class VoiceCaptureDspDevice : IVoiceAudioDevice, IDisposable
     private void OnAecPipelineData(AecCapturePump pump, byte[] data)
     {
         WaveInEvent? replacedRecorder = null;
-        using (s_gate.EnterScope())
+        using (_lifecycleLock.EnterScope())
         {
             if (!_isRunning || _aecPump != pump)
             {
@@ -380,7 +380,7 @@ public sealed class VoiceCaptureDspDevice : IVoiceAudioDevice, IDisposable
             });
         }
 
-        using (s_captured.EnterScope())
+        using (_deliveryLock.EnterScope())
         {
             if (!_isRunning || _aecPump != pump)
             {
@@ -407,7 +407,7 @@ public sealed class VoiceCaptureDspDevice : IVoiceAudioDevice, IDisposable
     private void OnAecPipelineFailed(AecCapturePump pump, string? error)
     {
         bool wasActive = false;
-        using (s_gate.EnterScope())
+        using (_lifecycleLock.EnterScope())
         {
             if (!_isRunning || _aecPump != pump)
             {

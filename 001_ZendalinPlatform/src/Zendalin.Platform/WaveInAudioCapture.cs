@@ -11,10 +11,10 @@ namespace Zendalin.Platform;
 /// </summary>
 public sealed class WaveInAudioCapture : IAudioCapture, IAudioSpectrumSource, IDisposable
 {
-    // 锁分两把:s_state 守采集生命周期;s_voice 只守 MemoryStream 与频谱分析器的替换。
-    // s_voice 的临界区里绝不进 s_state。
-    private readonly Lock s_state = new();
-    private readonly Lock s_voice = new();
+    // 锁分两把:_lifecycleLock 守采集生命周期;_bufferLock 只守 MemoryStream 与频谱分析器的替换。
+    // _bufferLock 的临界区里绝不进 _lifecycleLock。
+    private readonly Lock _lifecycleLock = new();
+    private readonly Lock _bufferLock = new();
 
     public const int SampleRate = 16000;
     public const int Channels = 1;
@@ -159,7 +159,7 @@ public sealed class WaveInAudioCapture : IAudioCapture, IAudioSpectrumSource, ID
     /// </summary>
     public void Start()
     {
-        using var _ = s_state.EnterScope();
+        using var _ = _lifecycleLock.EnterScope();
         if (_isCapturing)
         {
             return;
@@ -207,7 +207,7 @@ public sealed class WaveInAudioCapture : IAudioCapture, IAudioSpectrumSource, ID
         recorder.DataAvailable += OnDataAvailable;
         recorder.RecordingStopped += OnRecordingStopped;
 
-        using (s_voice.EnterScope())
+        using (_bufferLock.EnterScope())
         {
             _upload = null;
             _stream = new MemoryStream(InitialStreamCapacity);
@@ -231,7 +231,7 @@ public sealed class WaveInAudioCapture : IAudioCapture, IAudioSpectrumSource, ID
                 _lastError = _lastError +
                     $"(清理时 Dispose 又抛了 {disposeEx.GetType().Name}: {disposeEx.Message})";
             }
-            using (s_voice.EnterScope())
+            using (_bufferLock.EnterScope())
             {
                 _stream?.Dispose();
                 _stream = null;
@@ -256,7 +256,7 @@ public sealed class WaveInAudioCapture : IAudioCapture, IAudioSpectrumSource, ID
     /// </summary>
     public StreamingOpusUpload? StartUploadStream()
     {
-        using (s_voice.EnterScope())
+        using (_bufferLock.EnterScope())
         {
             if (_stream == null)
             {
@@ -275,7 +275,7 @@ public sealed class WaveInAudioCapture : IAudioCapture, IAudioSpectrumSource, ID
     /// </summary>
     public int CopyRecordedPcm(int offset, byte[] buffer)
     {
-        using (s_voice.EnterScope())
+        using (_bufferLock.EnterScope())
         {
             if (_stream == null || offset >= _stream.Length)
             {
@@ -291,7 +291,7 @@ public sealed class WaveInAudioCapture : IAudioCapture, IAudioSpectrumSource, ID
     {
         byte[] voiceData;
 
-        using (s_state.EnterScope())
+        using (_lifecycleLock.EnterScope())
         {
             var recorder = _recorder;
             _recorder = null;
@@ -318,7 +318,7 @@ public sealed class WaveInAudioCapture : IAudioCapture, IAudioSpectrumSource, ID
                 }
             }
 
-            using (s_voice.EnterScope())
+            using (_bufferLock.EnterScope())
             {
                 voiceData = _stream == null ? Array.Empty<byte>() : _stream.ToArray();
                 _stream?.Dispose();
@@ -350,7 +350,7 @@ public sealed class WaveInAudioCapture : IAudioCapture, IAudioSpectrumSource, ID
                 return;
             }
 
-            using (s_voice.EnterScope())
+            using (_bufferLock.EnterScope())
             {
                 _stream?.Write(e.Buffer, 0, e.BytesRecorded);
                 _upload?.Append(e.Buffer, e.BytesRecorded);
