@@ -148,15 +148,15 @@ public sealed class WindowsSpeechPacks
             }
 
             var p = live[locale];
-            var sha = Effective(p);
-            if (sha != null)
+            var testingPack = Effective(p);
+            if (testingPack != null)
             {
-                var dir = Path.Combine(root, sha.Sha256);
+                var dir = Path.Combine(root, testingPack.Sha256);
                 try
                 {
                     if (!File.Exists(Path.Combine(dir, "ready")))
-                        await Install(sha, dir).ConfigureAwait(false);
-                    if (Installed(locale) != dir) Atomic(Path.Combine(root, sha.Id + ".active"), sha.Sha256);
+                        await Install(testingPack, dir).ConfigureAwait(false);
+                    if (Installed(locale) != dir) Atomic(Path.Combine(root, testingPack.Id + ".active"), testingPack.Sha256);
                     return dir;
                 }
                 catch

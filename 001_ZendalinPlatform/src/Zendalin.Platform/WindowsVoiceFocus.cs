@@ -166,10 +166,10 @@ public sealed class WindowsVoiceFocus
     public byte[] Enroll(byte[] pcm)
     {
         if (!HasPack || pcm.Length < 472000) throw new InvalidDataException();
-        var pack = new short[EnrollmentSamples];
-        Buffer.BlockCopy(pcm, 0, pack, 0, Math.Min(pcm.Length, pack.Length * 2));
+        var samples = new short[EnrollmentSamples];
+        Buffer.BlockCopy(pcm, 0, samples, 0, Math.Min(pcm.Length, samples.Length * 2));
         var output = new byte[ProfileBytes];
-        var result = NativeVoiceFocus.ZendalinVoiceFocusEnroll(Pack, pack, pack.Length, ModelEpoch(), output, output.Length);
+        var result = NativeVoiceFocus.ZendalinVoiceFocusEnroll(Pack, samples, samples.Length, ModelEpoch(), output, output.Length);
         if (result is 2 or 3) throw new VoiceEnrollmentQualityException(result == 2);
         if (result != 1) throw new InvalidDataException();
         return output;
@@ -178,16 +178,16 @@ public sealed class WindowsVoiceFocus
     public int ProfileState(string account)
     {
         if (!HasPack || !HasProfile(account)) return 3;
-        byte[]? invalid;
-        try { invalid = Unprotect(File.ReadAllBytes(ProfilePath(account))); }
+        byte[]? profile;
+        try { profile = Unprotect(File.ReadAllBytes(ProfilePath(account))); }
         catch (Exception e) when (e is IOException or CryptographicException or InvalidDataException) { return 3; }
         try
         {
             var values = Settings().Values;
             return NativeVoiceFocus.ZendalinVoiceFocusProfileState(
-                invalid, invalid.Length, ModelEpoch(), values, values.Length);
+                profile, profile.Length, ModelEpoch(), values, values.Length);
         }
-        finally { CryptographicOperations.ZeroMemory(invalid); }
+        finally { CryptographicOperations.ZeroMemory(profile); }
     }
     public void SaveProfile(string account, byte[] profile)
     {
