@@ -49,7 +49,7 @@ internal static class KeyboardOutput
 					ScanCode = 0,
 					Flags = (isUp ? KeyEventKeyUp : 0u),
 					Time = 0u,
-					ExtraInfo = 1313427009u
+					ExtraInfo = UiaTextTarget.InjectedTag
 				}
 			}
 		};
