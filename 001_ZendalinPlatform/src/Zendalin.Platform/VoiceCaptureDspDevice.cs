@@ -144,7 +144,7 @@ public sealed class VoiceCaptureDspDevice : IVoiceAudioDevice, IDisposable
 
             try
             {
-                var format = new WaveFormat(16000, 16, 1);
+                var format = new WaveFormat(WaveInAudioCapture.SampleRate, WaveInAudioCapture.BitsPerSample, WaveInAudioCapture.Channels);
 
                 recorder = new WaveInEvent
                 {

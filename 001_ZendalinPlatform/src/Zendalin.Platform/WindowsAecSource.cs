@@ -42,7 +42,7 @@ internal sealed class WindowsAecSource : IAecCaptureSource, IDisposable
             try
             {
                 // 16 kHz mono output format.
-                mt.SetWaveFormat(new WaveFormat(16000, 16, 1));
+                mt.SetWaveFormat(new WaveFormat(WaveInAudioCapture.SampleRate, WaveInAudioCapture.BitsPerSample, WaveInAudioCapture.Channels));
                 Check(_dmo.SetOutputType(0, ref mt, 0));
             }
             finally { MoFreeMediaType(ref mt); }
