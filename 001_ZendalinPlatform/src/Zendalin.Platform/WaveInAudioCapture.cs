@@ -2,6 +2,7 @@ using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using Zendalin.Core.Audio;
 using Zendalin.Core.Input;
+using Zendalin.Core.Overlay;
 
 namespace Zendalin.Platform;
 
@@ -211,7 +212,7 @@ public sealed class WaveInAudioCapture : IAudioCapture, IAudioSpectrumSource, ID
         {
             _upload = null;
             _stream = new MemoryStream(InitialStreamCapacity);
-            _analyzer = new SpectrumAnalyzer(SampleRate, 13);
+            _analyzer = new SpectrumAnalyzer(SampleRate, VoiceSpectrumWaveform.BarCount);
         }
 
         try
