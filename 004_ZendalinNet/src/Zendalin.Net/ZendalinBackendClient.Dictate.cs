@@ -74,13 +74,13 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 		finally { outboxGate.Release(); }
 	}
 
-	private async partial Task<DictateResult> ProcessDictateAsync(byte[] audio, int? timeoutSeconds, DictateContext context, CancellationToken cancellationToken)
+	private async partial Task<DictateResult> ProcessDictateAsync(byte[] audio, int? durationMs, DictateContext context, CancellationToken cancellationToken)
 	{
 		string? token = sessionTokenStore.SessionToken();
-		(byte[] body, string contentType) = DictateRequestBuilder.Build(audio, timeoutSeconds, context, false);
+		(byte[] body, string contentType) = DictateRequestBuilder.Build(audio, durationMs, context, false);
 		string requestId = NewRequestId();
 		using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-		linked.CancelAfter(DictateTimeout(timeoutSeconds));
+		linked.CancelAfter(DictateTimeout(durationMs));
 		for (int attempt = 1; ; attempt++)
 		{
 			using HttpRequestMessage request = BuildDictateUploadRequest();
@@ -102,13 +102,13 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 		}
 	}
 
-	private async Task<DictateResult> DictateStreamCoreAsync(byte[] audio, int? timeoutSeconds, DictateContext context, Action<string> onChunk, CancellationToken cancellationToken)
+	private async Task<DictateResult> DictateStreamCoreAsync(byte[] audio, int? durationMs, DictateContext context, Action<string> onChunk, CancellationToken cancellationToken)
 	{
 		string? token = sessionTokenStore.SessionToken();
-		(byte[] body, string contentType) = DictateRequestBuilder.Build(audio, timeoutSeconds, context, true);
+		(byte[] body, string contentType) = DictateRequestBuilder.Build(audio, durationMs, context, true);
 		string requestId = NewRequestId();
 		using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-		linked.CancelAfter(DictateTimeout(timeoutSeconds));
+		linked.CancelAfter(DictateTimeout(durationMs));
 		for (int attempt = 1; ; attempt++)
 		{
 			using HttpRequestMessage request = BuildDictateStreamRequest();
