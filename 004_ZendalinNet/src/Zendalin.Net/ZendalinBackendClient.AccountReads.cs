@@ -20,7 +20,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 
     public async partial Task<PhraseList> GetPhraseSnapshotAsync(CancellationToken ct)
     {
-        var body = await PostTextAsync("/me/phrases", "phrases", ct);
+        var body = await GetArrayBodyAsync("/me/phrases", "phrases", ct);
         return PhraseList.Parse(body);
     }
 
@@ -45,13 +45,13 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 
     public async partial Task<RemoteProOffer> GetProOfferAsync(CancellationToken ct)
     {
-        var body = await ReadStoredTokenAsync(ct);
+        var body = await GetRemoteConfigJsonAsync(ct);
         return RemoteProOffer.ParseConfig(body);
     }
 
     public async partial Task<RemoteProPricing> GetProPricingAsync(CancellationToken ct)
     {
-        var body = await ReadStoredTokenAsync(ct);
+        var body = await GetRemoteConfigJsonAsync(ct);
         return RemoteProPricing.ParseConfig(body);
     }
 

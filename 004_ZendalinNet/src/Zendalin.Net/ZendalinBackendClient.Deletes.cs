@@ -79,7 +79,7 @@ public sealed partial class ZendalinBackendClient : Zendalin.Core.Settings.ISett
         await SendBackendRequestAsync(HttpMethod.Delete, string.Concat("/me/interaction-logs/", UrlEncode(requestId)), null, ct, null);
     }
 
-    private async partial Task<string> PostTextAsync(string path, string propertyName, CancellationToken ct) {
+    private async partial Task<string> GetArrayBodyAsync(string path, string propertyName, CancellationToken ct) {
         string json = await SendBackendRequestAsync(HttpMethod.Get, path, null, ct, null);
         using JsonDocument doc = ParseJsonDocument(json, HttpStatusCode.OK);
         if (doc.RootElement.ValueKind != JsonValueKind.Object || (!doc.RootElement.TryGetProperty(propertyName, out JsonElement value) || value.ValueKind != JsonValueKind.Array)) {

@@ -62,19 +62,19 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         return ChangelogEntry.ParseList(text);
     }
 
-    private async partial Task<string> ReadStoredTokenAsync(CancellationToken cancellationToken)
+    private async partial Task<string> GetRemoteConfigJsonAsync(CancellationToken cancellationToken)
     {
         return (await GetRemoteConfigAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false)).Json;
     }
 
     public async partial Task<CursorContextConfig> GetCursorContextAsync(CancellationToken cancellationToken)
     {
-        return CursorContextConfig.ParseConfig(await ReadStoredTokenAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false));
+        return CursorContextConfig.ParseConfig(await GetRemoteConfigJsonAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false));
     }
 
     public async partial Task<CapsuleGlow> GetCapsuleGlowAsync(CancellationToken ct)
     {
-        return CapsuleGlow.ParseConfig(await ReadStoredTokenAsync(ct).ConfigureAwait(continueOnCapturedContext: false));
+        return CapsuleGlow.ParseConfig(await GetRemoteConfigJsonAsync(ct).ConfigureAwait(continueOnCapturedContext: false));
     }
 
     public async Task<IReadOnlyList<DailyUsageBucket>> GetDailyUsageAsync(int days, CancellationToken cancellationToken = default(CancellationToken))
@@ -94,7 +94,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 
     public async partial Task<IReadOnlyList<string>> GetDictionarySnapshotAsync(CancellationToken ct)
     {
-        return ParseStringArrayProperty(await PostTextAsync("/me/dictionary", "terms", ct).ConfigureAwait(continueOnCapturedContext: false), "terms");
+        return ParseStringArrayProperty(await GetArrayBodyAsync("/me/dictionary", "terms", ct).ConfigureAwait(continueOnCapturedContext: false), "terms");
     }
 
     public async Task<InteractionLogsPage> GetInteractionLogsAsync(int limit = 50, CancellationToken cancellationToken = default(CancellationToken))
@@ -114,6 +114,6 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 
     public async partial Task<IReadOnlyList<KnowledgeItem>> GetKnowledgeSnapshotAsync(CancellationToken ct)
     {
-        return KnowledgeItem.ParseList(await PostTextAsync("/me/knowledge", "items", ct).ConfigureAwait(continueOnCapturedContext: false));
+        return KnowledgeItem.ParseList(await GetArrayBodyAsync("/me/knowledge", "items", ct).ConfigureAwait(continueOnCapturedContext: false));
     }
 }

@@ -139,11 +139,11 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 
     public partial Task<CapsuleGlow> GetCapsuleGlowAsync(CancellationToken ct = default);
 
-    private partial Task<string> ReadStoredTokenAsync(CancellationToken ct);
+    private partial Task<string> GetRemoteConfigJsonAsync(CancellationToken ct);
 
     public partial Task<RemoteConfigDocument> GetRemoteConfigAsync(CancellationToken ct = default);
 
-    private partial Task<string> PostTextAsync(string path, string propertyName, CancellationToken ct);
+    private partial Task<string> GetArrayBodyAsync(string path, string propertyName, CancellationToken ct);
 
     public partial Task<IReadOnlyList<string>> GetDictionarySnapshotAsync(CancellationToken ct = default);
 
