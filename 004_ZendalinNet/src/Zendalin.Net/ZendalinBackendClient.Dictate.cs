@@ -88,7 +88,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 			string responseBody = await response.Content.ReadAsStringAsync(linked.Token);
 			if (response.IsSuccessStatusCode)
 			{ return ParseDictateResponse(response, responseBody, requestId); }
-			if (!await SendWithRetryAsync(DictateEndpoint, response, responseBody, attempt, cancellationToken, linked.Token))
+			if (!await WaitToRetryAsync(DictateEndpoint, response, responseBody, attempt, cancellationToken, linked.Token))
 			{ throw CreateBackendException(response, BackendError.TryParse(responseBody)); }
 		}
 
@@ -116,7 +116,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 			if (!response.IsSuccessStatusCode)
 			{
 				string responseBody = await response.Content.ReadAsStringAsync(linked.Token);
-				if (await SendWithRetryAsync(DictateEndpoint, response, responseBody, attempt, cancellationToken, linked.Token))
+				if (await WaitToRetryAsync(DictateEndpoint, response, responseBody, attempt, cancellationToken, linked.Token))
 				{ continue; }
 				throw CreateBackendException(response, BackendError.TryParse(responseBody));
 			}

@@ -151,7 +151,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 
     public Task<DictateResult> DictateStreamAsync(byte[] wav, int? durationMs, DictateContext context,
         Action<string> onChunk, CancellationToken ct = default)
-        => RunWithRetryAsync<DictateResult>(
+        => RunWithTimeoutAsync<DictateResult>(
             () => DictateStreamCoreAsync(wav, durationMs, context, onChunk, ct), ct);
 
     static string? ExtractErrorMessage(string body)

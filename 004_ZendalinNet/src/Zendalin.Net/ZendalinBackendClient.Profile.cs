@@ -96,7 +96,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
     }
 
     /// <summary>执行一次请求；若非调用方取消而被取消，则视为超时。</summary>
-    private static async partial Task<T> RunWithRetryAsync<T>(Func<Task<T>> operation, CancellationToken ct)
+    private static async partial Task<T> RunWithTimeoutAsync<T>(Func<Task<T>> operation, CancellationToken ct)
     {
         try
         {

@@ -60,7 +60,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi {
         return (responseText, response.StatusCode);
     }
 
-    private async partial Task<bool> SendWithRetryAsync(
+    private async partial Task<bool> WaitToRetryAsync(
         string requestLabel,
         HttpResponseMessage response,
         string? errorBody,

@@ -64,7 +64,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         set => retryTraceSink = value;
     }
 
-    private partial Task<bool> SendWithRetryAsync(string requestLabel, HttpResponseMessage response, string? errorBody, int attempt, CancellationToken cancellationToken, CancellationToken delayCancellationToken);
+    private partial Task<bool> WaitToRetryAsync(string requestLabel, HttpResponseMessage response, string? errorBody, int attempt, CancellationToken cancellationToken, CancellationToken delayCancellationToken);
 
     /// <summary>RFC: a delay-seconds value or an HTTP-date. Null means no server opinion.</summary>
     private static string? ReadRetryAfter(HttpResponseMessage br) =>
@@ -178,7 +178,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         longRunningHttp = client;
     }
 
-    private static partial Task<T> RunWithRetryAsync<T>(Func<Task<T>> operation, CancellationToken ct);
+    private static partial Task<T> RunWithTimeoutAsync<T>(Func<Task<T>> operation, CancellationToken ct);
 
     public partial Task RequestPhoneCodeAsync(string phone, CancellationToken ct = default);
 
@@ -209,7 +209,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
     public partial Task<NetworkRetryPolicy.Failure?> ProbeAsync(CancellationToken ct = default);
 
     public Task<DictateResult> DictateAsync(byte[] wav, int? durationMs, DictateContext context, CancellationToken ct = default) =>
-        RunWithRetryAsync(() => ProcessDictateAsync(wav, durationMs, context, ct), ct);
+        RunWithTimeoutAsync(() => ProcessDictateAsync(wav, durationMs, context, ct), ct);
 
     private partial Task<DictateResult> ProcessDictateAsync(byte[] audio, int? durationMs, DictateContext context, CancellationToken ct);
 
@@ -246,7 +246,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         bool forceScreen = false,
         bool canCaptureScreen = false,
         CancellationToken ct = default) =>
-        RunWithRetryAsync(() => AskInternalAsync(wav, durationMs, context, callbacks, images, forceScreen, canCaptureScreen, ct), ct);
+        RunWithTimeoutAsync(() => AskInternalAsync(wav, durationMs, context, callbacks, images, forceScreen, canCaptureScreen, ct), ct);
 
     private partial Task<AskResult> AskInternalAsync(
         byte[] audio,
@@ -259,5 +259,5 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         CancellationToken ct);
 
     public Task<AskResult> TranslateTextAsync(string requestJson, AskCallbacks? callbacks = null, CancellationToken ct = default) =>
-        RunWithRetryAsync(() => AskKeyboardAsync(requestJson, callbacks ?? new AskCallbacks(), ct), ct);
+        RunWithTimeoutAsync(() => AskKeyboardAsync(requestJson, callbacks ?? new AskCallbacks(), ct), ct);
 }
