@@ -60,7 +60,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         var token = sessionTokenStore.SessionToken();
         using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(backendConfig.BaseUrl, "/me/quota"));
         ApplyAuthHeaders(request, token);
-        using var response = await SendRequestAsync(http2, request, ct, HttpCompletionOption.ResponseContentRead);
+        using var response = await SendRequestAsync(http, request, ct, HttpCompletionOption.ResponseContentRead);
         var body = await response.Content.ReadAsStringAsync(ct);
         if (!response.IsSuccessStatusCode)
         {
@@ -80,11 +80,11 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 
     public async partial Task<RemoteConfigDocument> GetRemoteConfigAsync(CancellationToken ct)
     {
-        var syncSequence = Interlocked.Increment(ref lastHeaderTicks);
+        var syncSequence = Interlocked.Increment(ref remoteConfigSequence);
         var languageTag = L.LanguageTag;
         using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(backendConfig.BaseUrl, "/config"));
         ApplyCommonHeaders(request, null);
-        using var response = await SendRequestAsync(http2, request, ct, HttpCompletionOption.ResponseContentRead);
+        using var response = await SendRequestAsync(http, request, ct, HttpCompletionOption.ResponseContentRead);
         var body = await response.Content.ReadAsStringAsync(ct);
         if (!response.IsSuccessStatusCode)
         {

@@ -46,7 +46,7 @@ public sealed partial class ZendalinBackendClient : Zendalin.Core.Settings.ISett
             Content = new StringContent(JsonSerializer.Serialize(new { planId = plan }), Encoding.UTF8, "application/json")
         };
         ApplyAuthHeaders(request, sessionToken);
-        using HttpResponseMessage response = await SendRequestAsync(http2, request, ct, HttpCompletionOption.ResponseContentRead);
+        using HttpResponseMessage response = await SendRequestAsync(http, request, ct, HttpCompletionOption.ResponseContentRead);
         string wire = await response.Content.ReadAsStringAsync(ct);
         if (!response.IsSuccessStatusCode) {
             throw CreateBackendException(response, BackendError.TryParse(wire));

@@ -16,7 +16,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 		{ return null; }
 		pending = pending is null ? null : pending with { Account = account };
 		string? term = null;
-		await requestGate.WaitAsync().ConfigureAwait(false);
+		await outcomesGate.WaitAsync().ConfigureAwait(false);
 		try
 		{
 			string path = GetOutcomesPath();
@@ -57,7 +57,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 			}
 		}
 		catch { }
-		finally { requestGate.Release(); }
+		finally { outcomesGate.Release(); }
 		return term;
 	}
 

@@ -64,7 +64,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
     private static void ApplyCommonHeaders(HttpRequestMessage request, string? requestId = null)
     {
         request.Headers.TryAddWithoutValidation("X-Tz-Offset", FormatUtcOffset());
-        request.Headers.TryAddWithoutValidation("X-Zendalin-Client", ConfiguredClientKey);
+        request.Headers.TryAddWithoutValidation("X-Zendalin-Client", ClientVersion);
         request.Headers.TryAddWithoutValidation("X-Request-Id", requestId ?? NewRequestId());
     }
 
@@ -191,7 +191,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         catch (JsonException) { return false; }
     }
 
-    private static readonly string ConfiguredClientKey = BuildClientVersion();
+    private static readonly string ClientVersion = BuildClientVersion();
 
     private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(15);
 

@@ -24,7 +24,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
             NoCache = true
         };
         ApplyCommonHeaders(request, null);
-        using HttpResponseMessage response = await SendRequestAsync(http2, request, linkedSource.Token, HttpCompletionOption.ResponseContentRead).ConfigureAwait(continueOnCapturedContext: false);
+        using HttpResponseMessage response = await SendRequestAsync(http, request, linkedSource.Token, HttpCompletionOption.ResponseContentRead).ConfigureAwait(continueOnCapturedContext: false);
         string text = await response.Content.ReadAsStringAsync(linkedSource.Token).ConfigureAwait(continueOnCapturedContext: false);
         if (!response.IsSuccessStatusCode)
         {
@@ -52,7 +52,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
     {
         using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, new Uri(backendConfig.BaseUrl, "/changelog"));
         ApplyCommonHeaders(request, null);
-        using HttpResponseMessage response = await SendRequestAsync(http2, request, cancellationToken, HttpCompletionOption.ResponseContentRead);
+        using HttpResponseMessage response = await SendRequestAsync(http, request, cancellationToken, HttpCompletionOption.ResponseContentRead);
         string text = await response.Content.ReadAsStringAsync(cancellationToken);
         if (!response.IsSuccessStatusCode)
         {

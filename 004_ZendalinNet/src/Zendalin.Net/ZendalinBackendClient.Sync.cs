@@ -53,7 +53,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi {
     {
         using HttpRequestMessage httpRequest = new(HttpMethod.Post, new Uri(backendConfig.BaseUrl, path));
         httpRequest.Content = new StringContent(JsonSerializer.Serialize(request), Encoding.UTF8, "application/json");
-        using HttpResponseMessage response = await SendRequestAsync(http2, httpRequest, cancellationToken, HttpCompletionOption.ResponseContentRead);
+        using HttpResponseMessage response = await SendRequestAsync(http, httpRequest, cancellationToken, HttpCompletionOption.ResponseContentRead);
         string responseText = await response.Content.ReadAsStringAsync(cancellationToken);
         if (!response.IsSuccessStatusCode)
             throw CreateBackendException(response, BackendError.TryParse(responseText));
@@ -105,7 +105,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi {
         using HttpRequestMessage request = new(HttpMethod.Get, new Uri(backendConfig.BaseUrl, "/me/announcements?placement=" + UrlEncode(placement)));
         ApplyCommonHeaders(request, null);
         AttachSessionToken(request);
-        using HttpResponseMessage response = await SendRequestAsync(http2, request, ct, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
+        using HttpResponseMessage response = await SendRequestAsync(http, request, ct, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
         string responseText = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)
             throw CreateBackendException(response, BackendError.TryParse(responseText));
@@ -115,7 +115,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi {
     public async partial Task<byte[]> DownloadAnnouncementImageAsync(AnnouncementImage image, CancellationToken ct)
     {
         using HttpRequestMessage request = new(HttpMethod.Get, new Uri(backendConfig.BaseUrl, image.Url));
-        using HttpResponseMessage response = await SendRequestAsync(http2, request, ct, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
+        using HttpResponseMessage response = await SendRequestAsync(http, request, ct, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)
             throw CreateBackendException(response, null);
         return await response.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false);
@@ -136,7 +136,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi {
         };
         ApplyCommonHeaders(request, null);
         AttachSessionToken(request);
-        using HttpResponseMessage response = await SendRequestAsync(http2, request, cancellationToken, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
+        using HttpResponseMessage response = await SendRequestAsync(http, request, cancellationToken, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)
         {
             string responseText = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);

@@ -24,8 +24,8 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
     private Action<string>? retryTraceSink;
     private Action<Uri, string>? syncHeaderObserved;
     private Action<RemoteConfigDocument>? remoteConfigReceived;
-    private long lastHeaderTicks;
-    private HttpClient http2;
+    private long remoteConfigSequence;
+    private HttpClient http;
     private BackendConfig backendConfig;
     private ISessionTokenStore sessionTokenStore;
     private string? learningOutboxPath;
@@ -35,7 +35,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
     public const string HistorySyncOptOutHeader = "X-Zendalin-History-Sync";
     public const string HistorySyncOptOutValue = "off";
     private const string BearerScheme = "Bearer";
-    private readonly SemaphoreSlim requestGate;
+    private readonly SemaphoreSlim outcomesGate;
     private readonly SemaphoreSlim outboxGate;
 
     public partial Task<AnnouncementList> GetAnnouncementsAsync(string placement = "app", CancellationToken ct = default);
@@ -160,15 +160,15 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         Func<TimeSpan, CancellationToken, Task>? retryDelay = null,
         string? learningOutboxPath = null)
     {
-        http2 = http;
+        this.http = http;
         backendConfig = config;
         sessionTokenStore = tokens;
         this.learningOutboxPath = learningOutboxPath;
         this.retryDelay = retryDelay ?? Task.Delay;
         this.device = device ?? DeviceIdentity.Ephemeral();
         historySyncOptOutCheck = historySyncOptedOut ?? (() => false);
-        longRunningHttp = http2;
-        requestGate = new SemaphoreSlim(1, 1);
+        longRunningHttp = http;
+        outcomesGate = new SemaphoreSlim(1, 1);
         outboxGate = new SemaphoreSlim(1, 1);
     }
 
