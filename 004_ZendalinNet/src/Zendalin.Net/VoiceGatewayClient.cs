@@ -102,7 +102,7 @@ public sealed class VoiceGatewayClient
     /// <summary>读循环：收下行 JSON 消息和音频帧，直到取消、连接结束或 socket 被替换。事件在读循环线程上触发。</summary>
     public async Task RunReceiveLoopAsync(CancellationToken ct)
     {
-        var socket = FreshSocket();
+        var socket = CurrentSocket();
         var ownerToken = _socketToken; // 这个 socket 归属的会话 token，用于续期
         while (!ct.IsCancellationRequested)
         {
@@ -127,24 +127,24 @@ public sealed class VoiceGatewayClient
     }
 
     /// <summary>发环境消息——防抖是调用方的事。</summary>
-    public Task RefreshEnvironmentAsync(object environment, CancellationToken ct) => FreshSocket().SendTextAsync(VoiceMessages.Environment(environment), ct);
+    public Task RefreshEnvironmentAsync(object environment, CancellationToken ct) => CurrentSocket().SendTextAsync(VoiceMessages.Environment(environment), ct);
 
     /// <summary>请求换一组选项。</summary>
-    public Task RedoOptionsAsync(CancellationToken ct) => FreshSocket().SendTextAsync(VoiceMessages.RedoOptions(), ct);
+    public Task RedoOptionsAsync(CancellationToken ct) => CurrentSocket().SendTextAsync(VoiceMessages.RedoOptions(), ct);
 
     /// <summary>上行发一帧裸 Opus（编码器的事，这里只管搬运）。</summary>
     public Task SendAudioFrameAsync(byte[] barePacket, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(barePacket);
-        return FreshSocket().SendBinaryAsync(barePacket, ct);
+        return CurrentSocket().SendBinaryAsync(barePacket, ct);
     }
 
     public Task StartListeningAsync(CancellationToken ct)
-        => FreshSocket().SendTextAsync(VoiceMessages.ListenStart(SessionId), ct);
+        => CurrentSocket().SendTextAsync(VoiceMessages.ListenStart(SessionId), ct);
     public Task StopListeningAsync(CancellationToken ct)
-        => FreshSocket().SendTextAsync(VoiceMessages.ListenStop(SessionId), ct);
+        => CurrentSocket().SendTextAsync(VoiceMessages.ListenStop(SessionId), ct);
     public Task AbortAsync(CancellationToken ct)
-        => FreshSocket().SendTextAsync(VoiceMessages.Abort(SessionId), ct);
+        => CurrentSocket().SendTextAsync(VoiceMessages.Abort(SessionId), ct);
 
     public void Close()
     {
@@ -160,7 +160,7 @@ public sealed class VoiceGatewayClient
         try { socket?.Dispose(); } catch { }
     }
 
-    private IVoiceSocket FreshSocket() => _socket ?? throw new InvalidOperationException("还没连接语音网关");
+    private IVoiceSocket CurrentSocket() => _socket ?? throw new InvalidOperationException("还没连接语音网关");
 }
 
 /// <summary>语音网关的 WebSocket 封装：ConnectAsync 带 bearer token 和设备身份连接；SendText 发文本帧；SendBinary 发二进制帧；ReceiveAsync 返回下一帧（文本或二进制）。</summary>
