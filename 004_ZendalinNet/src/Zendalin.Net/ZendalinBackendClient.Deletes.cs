@@ -21,7 +21,7 @@ public sealed partial class ZendalinBackendClient : Zendalin.Core.Settings.ISett
         if (before.HasValue) {
             double cutoffMsValue = before.GetValueOrDefault();
             if (!TryFormatUnixMs(cutoffMsValue, out string text)) {
-                throw new ArgumentOutOfRangeException("beforeMs", cutoffMsValue, "非法的 before 时间戳(NaN / 负数 / 超出 long 范围),疑似账本被破坏 —— 拒绝发出这次清空。");
+                throw new ArgumentOutOfRangeException(nameof(before), cutoffMsValue, "非法的 before 时间戳(NaN / 负数 / 超出 long 范围),疑似账本被破坏 —— 拒绝发出这次清空。");
             }
             path = "/me/interaction-logs?before=" + text;
         }
