@@ -24,13 +24,13 @@ namespace Zendalin.Net
 
         public string LocalPath(global::Zendalin.Core.Announcements.AnnouncementImage image)
         {
-            var id = global::Zendalin.Core.Announcements.AnnouncementImageFiles.FileName(image);
-            if (id == null)
+            var fileName = global::Zendalin.Core.Announcements.AnnouncementImageFiles.FileName(image);
+            if (fileName == null)
             {
                 return null;
             }
 
-            var filePath = global::System.IO.Path.Combine(this.directory, id);
+            var filePath = global::System.IO.Path.Combine(this.directory, fileName);
             try
             {
                 return global::System.IO.File.Exists(filePath) ? filePath : null;
@@ -48,7 +48,7 @@ namespace Zendalin.Net
 
         public async global::System.Threading.Tasks.Task<bool> EnsureAsync(global::Zendalin.Core.Announcements.Announcement item, CancellationToken ct = default)
         {
-            var filtered = true;
+            var allReady = true;
             foreach (var image in item.Images)
             {
                 if (this.LocalPath(image) != null)
@@ -56,17 +56,17 @@ namespace Zendalin.Net
                     continue;
                 }
 
-                var filtered1 = global::Zendalin.Core.Announcements.AnnouncementImageFiles.FileName(image);
-                if (filtered1 == null)
+                var fileName = global::Zendalin.Core.Announcements.AnnouncementImageFiles.FileName(image);
+                if (fileName == null)
                 {
-                    filtered = false;
+                    allReady = false;
                     continue;
                 }
 
                 try
                 {
                     var data = await this.download(image, ct).ConfigureAwait(false);
-                    this.Save(global::System.IO.Path.Combine(this.directory, filtered1), data);
+                    this.Save(global::System.IO.Path.Combine(this.directory, fileName), data);
                 }
                 catch (global::System.OperationCanceledException) when (ct.IsCancellationRequested)
                 {
@@ -74,11 +74,11 @@ namespace Zendalin.Net
                 }
                 catch (global::System.Exception)
                 {
-                    filtered = false;
+                    allReady = false;
                 }
             }
 
-            return filtered;
+            return allReady;
         }
 
         private void Save(string destination, byte[] data)
