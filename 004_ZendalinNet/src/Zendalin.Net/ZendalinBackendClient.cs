@@ -67,15 +67,15 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
     private partial Task<bool> WaitToRetryAsync(string requestLabel, HttpResponseMessage response, string? errorBody, int attempt, CancellationToken cancellationToken, CancellationToken delayCancellationToken);
 
     /// <summary>RFC: a delay-seconds value or an HTTP-date. Null means no server opinion.</summary>
-    private static string? ReadRetryAfter(HttpResponseMessage br) =>
-        br.Headers.NonValidated.TryGetValues("Retry-After", out HeaderStringValues bs)
-            ? bs.FirstOrDefault()
+    private static string? ReadRetryAfter(HttpResponseMessage response) =>
+        response.Headers.NonValidated.TryGetValues("Retry-After", out HeaderStringValues values)
+            ? values.FirstOrDefault()
             : null;
 
     /// <summary>Tracing must never turn a retry into a failure; a throwing sink is simply ignored.</summary>
-    private void TraceRetry(string br)
+    private void TraceRetry(string line)
     {
-        try { RetryTraceSink?.Invoke(br); }
+        try { RetryTraceSink?.Invoke(line); }
         catch (Exception _) { }
     }
 
