@@ -111,14 +111,14 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
     /// <summary>读取本机待同步的词典删除队列。</summary>
     private async Task<(List<DictionaryDeletion>? entries, bool ok)> ReadDictionaryDeletionsAsync()
     {
-        string text = GetDeletionsPath();
+        string path = GetDeletionsPath();
         try
         {
-            if (!File.Exists(text))
+            if (!File.Exists(path))
             {
                 return (entries: new List<DictionaryDeletion>(), ok: true);
             }
-            List<DictionaryDeletion> list = JsonSerializer.Deserialize<List<DictionaryDeletion>>(await File.ReadAllTextAsync(text).ConfigureAwait(continueOnCapturedContext: false), CamelCaseJsonOptions);
+            List<DictionaryDeletion> list = JsonSerializer.Deserialize<List<DictionaryDeletion>>(await File.ReadAllTextAsync(path).ConfigureAwait(continueOnCapturedContext: false), CamelCaseJsonOptions);
             return (entries: list ?? new List<DictionaryDeletion>(), ok: true);
         }
         // 反序列化失败当作「无记录」。
@@ -138,11 +138,11 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
     {
         try
         {
-            string text = GetDeletionsPath();
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(text));
-            string text2 = text + ".tmp";
-            await File.WriteAllTextAsync(text2, JsonSerializer.Serialize(entries, CamelCaseJsonOptions)).ConfigureAwait(continueOnCapturedContext: false);
-            File.Move(text2, text, overwrite: true);
+            string path = GetDeletionsPath();
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+            string tempPath = path + ".tmp";
+            await File.WriteAllTextAsync(tempPath, JsonSerializer.Serialize(entries, CamelCaseJsonOptions)).ConfigureAwait(continueOnCapturedContext: false);
+            File.Move(tempPath, path, overwrite: true);
             return true;
         }
         catch
