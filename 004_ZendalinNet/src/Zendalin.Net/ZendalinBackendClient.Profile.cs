@@ -26,16 +26,15 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
             linkedSource.CancelAfter(ExtendedTimeout);
             HttpRequestMessage message = new HttpRequestMessage(HttpMethod.Post, new Uri(backendConfig.BaseUrl, "/feedback"));
             message.Content = new StringContent(payload, Encoding.UTF8, "application/json");
-            HttpRequestMessage Request = message;
             try
             {
-                ApplyCommonHeaders(Request, null);
+                ApplyCommonHeaders(message, null);
                 string token = null;
                 try { token = sessionTokenStore.SessionToken(); } catch (SessionTokenException) { /* 登录态缺失时按匿名提交 */ }
-                if (token != null) ApplyAuthHeaders(Request, token);
+                if (token != null) ApplyAuthHeaders(message, token);
                 try
                 {
-                    HttpResponseMessage response = await SendRequestAsync(longRunningHttp, Request, linkedSource.Token, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
+                    HttpResponseMessage response = await SendRequestAsync(longRunningHttp, message, linkedSource.Token, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
                     try
                     {
                         if (response.IsSuccessStatusCode) return new FeedbackSubmitResult(FeedbackSubmitOutcome.Sent, null);
@@ -57,7 +56,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
             }
             finally
             {
-                Request.Dispose();
+                message.Dispose();
             }
         }
         finally { linkedSource.Dispose(); }
