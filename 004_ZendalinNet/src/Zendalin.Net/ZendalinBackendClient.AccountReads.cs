@@ -74,7 +74,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            throw new BackendException((int)response.StatusCode, (BackendError)null);
+            throw new BackendException((int)response.StatusCode, null);
         }
     }
 

@@ -99,7 +99,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         }
         catch (JsonException)
         {
-            throw new BackendException((int)status, (BackendError?)null);
+            throw new BackendException((int)status, null);
         }
     }
 
@@ -111,7 +111,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
             || tokenElement.ValueKind != JsonValueKind.String
             || string.IsNullOrEmpty(tokenElement.GetString()))
         {
-            throw new BackendException((int)status, (BackendError?)null);
+            throw new BackendException((int)status, null);
         }
         var token = new StoredToken(
             tokenElement.GetString()!,

@@ -218,7 +218,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         using JsonDocument document = ParseJsonDocument(body, response.StatusCode);
         JsonElement root = document.RootElement;
         if (!root.TryGetProperty("text", out JsonElement text) || text.ValueKind != JsonValueKind.String)
-            throw new BackendException((int)response.StatusCode, (BackendError?)null);
+            throw new BackendException((int)response.StatusCode, null);
         Func<string, string?> header = name =>
             response.Headers.NonValidated.TryGetValues(name, out HeaderStringValues values)
                 ? values.FirstOrDefault()
