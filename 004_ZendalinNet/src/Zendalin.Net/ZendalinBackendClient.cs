@@ -225,7 +225,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
                 : null;
         DictateTiming timing = DictateTiming.FromHeaders(header);
         QuotaHeaderSnapshot quota = QuotaHeaderSnapshot.FromHeaders(header);
-        var result = new DictateResult(text.GetString() ?? "", timing, quota)
+        return new DictateResult(text.GetString() ?? "", timing, quota)
         {
             RequestId = requestId,
             SnippetName = root.TryGetProperty("snippetName", out JsonElement snippet) && snippet.ValueKind == JsonValueKind.String
@@ -234,7 +234,6 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
             NotEdit = IsFlagSet(document.RootElement, "notEdit"),
             Truncated = IsFlagSet(document.RootElement, "truncated"),
         };
-        return result;
     }
 
     public Task<AskResult> AskAsync(
