@@ -30,7 +30,7 @@ public sealed class GoogleLoopbackReceiver : IDisposable
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            if ((port >= 1024 && port <= 65535) || attempt >= 4)
+            if ((port >= GoogleSignInRules.MinLoopbackPort && port <= GoogleSignInRules.MaxLoopbackPort) || attempt >= 4)
                 return new GoogleLoopbackReceiver(l, port);
             l.Stop();
         }
