@@ -20,7 +20,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 
     public async partial Task<PhraseList> GetPhraseSnapshotAsync(CancellationToken ct)
     {
-        var body = await PostTextAsync("/me/phrases", "phrases", ct);
+        var body = await GetArrayBodyAsync("/me/phrases", "phrases", ct);
         return PhraseList.Parse(body);
     }
 
@@ -45,13 +45,13 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 
     public async partial Task<RemoteProOffer> GetProOfferAsync(CancellationToken ct)
     {
-        var body = await ReadStoredTokenAsync(ct);
+        var body = await GetRemoteConfigJsonAsync(ct);
         return RemoteProOffer.ParseConfig(body);
     }
 
     public async partial Task<RemoteProPricing> GetProPricingAsync(CancellationToken ct)
     {
-        var body = await ReadStoredTokenAsync(ct);
+        var body = await GetRemoteConfigJsonAsync(ct);
         return RemoteProPricing.ParseConfig(body);
     }
 
@@ -60,7 +60,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         var token = sessionTokenStore.SessionToken();
         using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(backendConfig.BaseUrl, "/me/quota"));
         ApplyAuthHeaders(request, token);
-        using var response = await SendRequestAsync(http2, request, ct, HttpCompletionOption.ResponseContentRead);
+        using var response = await SendRequestAsync(http, request, ct, HttpCompletionOption.ResponseContentRead);
         var body = await response.Content.ReadAsStringAsync(ct);
         if (!response.IsSuccessStatusCode)
         {
@@ -74,17 +74,17 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            throw new BackendException((int)response.StatusCode, (BackendError)null);
+            throw new BackendException((int)response.StatusCode, null);
         }
     }
 
     public async partial Task<RemoteConfigDocument> GetRemoteConfigAsync(CancellationToken ct)
     {
-        var syncSequence = Interlocked.Increment(ref lastHeaderTicks);
+        var syncSequence = Interlocked.Increment(ref remoteConfigSequence);
         var languageTag = L.LanguageTag;
         using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(backendConfig.BaseUrl, "/config"));
         ApplyCommonHeaders(request, null);
-        using var response = await SendRequestAsync(http2, request, ct, HttpCompletionOption.ResponseContentRead);
+        using var response = await SendRequestAsync(http, request, ct, HttpCompletionOption.ResponseContentRead);
         var body = await response.Content.ReadAsStringAsync(ct);
         if (!response.IsSuccessStatusCode)
         {

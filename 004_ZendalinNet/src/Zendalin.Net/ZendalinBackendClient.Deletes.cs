@@ -21,7 +21,7 @@ public sealed partial class ZendalinBackendClient : Zendalin.Core.Settings.ISett
         if (before.HasValue) {
             double cutoffMsValue = before.GetValueOrDefault();
             if (!TryFormatUnixMs(cutoffMsValue, out string text)) {
-                throw new ArgumentOutOfRangeException("beforeMs", cutoffMsValue, "非法的 before 时间戳(NaN / 负数 / 超出 long 范围),疑似账本被破坏 —— 拒绝发出这次清空。");
+                throw new ArgumentOutOfRangeException(nameof(before), cutoffMsValue, "非法的 before 时间戳(NaN / 负数 / 超出 long 范围),疑似账本被破坏 —— 拒绝发出这次清空。");
             }
             path = "/me/interaction-logs?before=" + text;
         }
@@ -46,7 +46,7 @@ public sealed partial class ZendalinBackendClient : Zendalin.Core.Settings.ISett
             Content = new StringContent(JsonSerializer.Serialize(new { planId = plan }), Encoding.UTF8, "application/json")
         };
         ApplyAuthHeaders(request, sessionToken);
-        using HttpResponseMessage response = await SendRequestAsync(http2, request, ct, HttpCompletionOption.ResponseContentRead);
+        using HttpResponseMessage response = await SendRequestAsync(http, request, ct, HttpCompletionOption.ResponseContentRead);
         string wire = await response.Content.ReadAsStringAsync(ct);
         if (!response.IsSuccessStatusCode) {
             throw CreateBackendException(response, BackendError.TryParse(wire));
@@ -79,7 +79,7 @@ public sealed partial class ZendalinBackendClient : Zendalin.Core.Settings.ISett
         await SendBackendRequestAsync(HttpMethod.Delete, string.Concat("/me/interaction-logs/", UrlEncode(requestId)), null, ct, null);
     }
 
-    private async partial Task<string> PostTextAsync(string path, string propertyName, CancellationToken ct) {
+    private async partial Task<string> GetArrayBodyAsync(string path, string propertyName, CancellationToken ct) {
         string json = await SendBackendRequestAsync(HttpMethod.Get, path, null, ct, null);
         using JsonDocument doc = ParseJsonDocument(json, HttpStatusCode.OK);
         if (doc.RootElement.ValueKind != JsonValueKind.Object || (!doc.RootElement.TryGetProperty(propertyName, out JsonElement value) || value.ValueKind != JsonValueKind.Array)) {

@@ -16,7 +16,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 		{ return null; }
 		pending = pending is null ? null : pending with { Account = account };
 		string? term = null;
-		await requestGate.WaitAsync().ConfigureAwait(false);
+		await outcomesGate.WaitAsync().ConfigureAwait(false);
 		try
 		{
 			string path = GetOutcomesPath();
@@ -57,7 +57,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 			}
 		}
 		catch { }
-		finally { requestGate.Release(); }
+		finally { outcomesGate.Release(); }
 		return term;
 	}
 
@@ -74,13 +74,13 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 		finally { outboxGate.Release(); }
 	}
 
-	private async partial Task<DictateResult> ProcessDictateAsync(byte[] audio, int? timeoutSeconds, DictateContext context, CancellationToken cancellationToken)
+	private async partial Task<DictateResult> ProcessDictateAsync(byte[] audio, int? durationMs, DictateContext context, CancellationToken cancellationToken)
 	{
 		string? token = sessionTokenStore.SessionToken();
-		(byte[] body, string contentType) = DictateRequestBuilder.Build(audio, timeoutSeconds, context, false);
+		(byte[] body, string contentType) = DictateRequestBuilder.Build(audio, durationMs, context, false);
 		string requestId = NewRequestId();
 		using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-		linked.CancelAfter(DictateTimeout(timeoutSeconds));
+		linked.CancelAfter(DictateTimeout(durationMs));
 		for (int attempt = 1; ; attempt++)
 		{
 			using HttpRequestMessage request = BuildDictateUploadRequest();
@@ -88,7 +88,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 			string responseBody = await response.Content.ReadAsStringAsync(linked.Token);
 			if (response.IsSuccessStatusCode)
 			{ return ParseDictateResponse(response, responseBody, requestId); }
-			if (!await SendWithRetryAsync(DictateEndpoint, response, responseBody, attempt, cancellationToken, linked.Token))
+			if (!await WaitToRetryAsync(DictateEndpoint, response, responseBody, attempt, cancellationToken, linked.Token))
 			{ throw CreateBackendException(response, BackendError.TryParse(responseBody)); }
 		}
 
@@ -102,13 +102,13 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 		}
 	}
 
-	private async Task<DictateResult> DictateStreamCoreAsync(byte[] audio, int? timeoutSeconds, DictateContext context, Action<string> onChunk, CancellationToken cancellationToken)
+	private async Task<DictateResult> DictateStreamCoreAsync(byte[] audio, int? durationMs, DictateContext context, Action<string> onChunk, CancellationToken cancellationToken)
 	{
 		string? token = sessionTokenStore.SessionToken();
-		(byte[] body, string contentType) = DictateRequestBuilder.Build(audio, timeoutSeconds, context, true);
+		(byte[] body, string contentType) = DictateRequestBuilder.Build(audio, durationMs, context, true);
 		string requestId = NewRequestId();
 		using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-		linked.CancelAfter(DictateTimeout(timeoutSeconds));
+		linked.CancelAfter(DictateTimeout(durationMs));
 		for (int attempt = 1; ; attempt++)
 		{
 			using HttpRequestMessage request = BuildDictateStreamRequest();
@@ -116,7 +116,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 			if (!response.IsSuccessStatusCode)
 			{
 				string responseBody = await response.Content.ReadAsStringAsync(linked.Token);
-				if (await SendWithRetryAsync(DictateEndpoint, response, responseBody, attempt, cancellationToken, linked.Token))
+				if (await WaitToRetryAsync(DictateEndpoint, response, responseBody, attempt, cancellationToken, linked.Token))
 				{ continue; }
 				throw CreateBackendException(response, BackendError.TryParse(responseBody));
 			}

@@ -64,7 +64,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
     private static void ApplyCommonHeaders(HttpRequestMessage request, string? requestId = null)
     {
         request.Headers.TryAddWithoutValidation("X-Tz-Offset", FormatUtcOffset());
-        request.Headers.TryAddWithoutValidation("X-Zendalin-Client", ConfiguredClientKey);
+        request.Headers.TryAddWithoutValidation("X-Zendalin-Client", ClientVersion);
         request.Headers.TryAddWithoutValidation("X-Request-Id", requestId ?? NewRequestId());
     }
 
@@ -99,7 +99,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         }
         catch (JsonException)
         {
-            throw new BackendException((int)status, (BackendError?)null);
+            throw new BackendException((int)status, null);
         }
     }
 
@@ -111,7 +111,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
             || tokenElement.ValueKind != JsonValueKind.String
             || string.IsNullOrEmpty(tokenElement.GetString()))
         {
-            throw new BackendException((int)status, (BackendError?)null);
+            throw new BackendException((int)status, null);
         }
         var token = new StoredToken(
             tokenElement.GetString()!,
@@ -151,7 +151,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 
     public Task<DictateResult> DictateStreamAsync(byte[] wav, int? durationMs, DictateContext context,
         Action<string> onChunk, CancellationToken ct = default)
-        => RunWithRetryAsync<DictateResult>(
+        => RunWithTimeoutAsync<DictateResult>(
             () => DictateStreamCoreAsync(wav, durationMs, context, onChunk, ct), ct);
 
     static string? ExtractErrorMessage(string body)
@@ -191,7 +191,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         catch (JsonException) { return false; }
     }
 
-    private static readonly string ConfiguredClientKey = BuildClientVersion();
+    private static readonly string ClientVersion = BuildClientVersion();
 
     private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(15);
 

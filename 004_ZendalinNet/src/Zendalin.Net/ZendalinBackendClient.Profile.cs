@@ -26,16 +26,15 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
             linkedSource.CancelAfter(ExtendedTimeout);
             HttpRequestMessage message = new HttpRequestMessage(HttpMethod.Post, new Uri(backendConfig.BaseUrl, "/feedback"));
             message.Content = new StringContent(payload, Encoding.UTF8, "application/json");
-            HttpRequestMessage Request = message;
             try
             {
-                ApplyCommonHeaders(Request, null);
+                ApplyCommonHeaders(message, null);
                 string token = null;
                 try { token = sessionTokenStore.SessionToken(); } catch (SessionTokenException) { /* 登录态缺失时按匿名提交 */ }
-                if (token != null) ApplyAuthHeaders(Request, token);
+                if (token != null) ApplyAuthHeaders(message, token);
                 try
                 {
-                    HttpResponseMessage response = await SendRequestAsync(longRunningHttp, Request, linkedSource.Token, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
+                    HttpResponseMessage response = await SendRequestAsync(longRunningHttp, message, linkedSource.Token, HttpCompletionOption.ResponseContentRead).ConfigureAwait(false);
                     try
                     {
                         if (response.IsSuccessStatusCode) return new FeedbackSubmitResult(FeedbackSubmitOutcome.Sent, null);
@@ -57,7 +56,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
             }
             finally
             {
-                Request.Dispose();
+                message.Dispose();
             }
         }
         finally { linkedSource.Dispose(); }
@@ -96,7 +95,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
     }
 
     /// <summary>执行一次请求；若非调用方取消而被取消，则视为超时。</summary>
-    private static async partial Task<T> RunWithRetryAsync<T>(Func<Task<T>> operation, CancellationToken ct)
+    private static async partial Task<T> RunWithTimeoutAsync<T>(Func<Task<T>> operation, CancellationToken ct)
     {
         try
         {
@@ -111,14 +110,14 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
     /// <summary>读取本机待同步的词典删除队列。</summary>
     private async Task<(List<DictionaryDeletion>? entries, bool ok)> ReadDictionaryDeletionsAsync()
     {
-        string text = GetDeletionsPath();
+        string path = GetDeletionsPath();
         try
         {
-            if (!File.Exists(text))
+            if (!File.Exists(path))
             {
                 return (entries: new List<DictionaryDeletion>(), ok: true);
             }
-            List<DictionaryDeletion> list = JsonSerializer.Deserialize<List<DictionaryDeletion>>(await File.ReadAllTextAsync(text).ConfigureAwait(continueOnCapturedContext: false), CamelCaseJsonOptions);
+            List<DictionaryDeletion> list = JsonSerializer.Deserialize<List<DictionaryDeletion>>(await File.ReadAllTextAsync(path).ConfigureAwait(continueOnCapturedContext: false), CamelCaseJsonOptions);
             return (entries: list ?? new List<DictionaryDeletion>(), ok: true);
         }
         // 反序列化失败当作「无记录」。
@@ -138,11 +137,11 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
     {
         try
         {
-            string text = GetDeletionsPath();
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(text));
-            string text2 = text + ".tmp";
-            await File.WriteAllTextAsync(text2, JsonSerializer.Serialize(entries, CamelCaseJsonOptions)).ConfigureAwait(continueOnCapturedContext: false);
-            File.Move(text2, text, overwrite: true);
+            string path = GetDeletionsPath();
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+            string tempPath = path + ".tmp";
+            await File.WriteAllTextAsync(tempPath, JsonSerializer.Serialize(entries, CamelCaseJsonOptions)).ConfigureAwait(continueOnCapturedContext: false);
+            File.Move(tempPath, path, overwrite: true);
             return true;
         }
         catch

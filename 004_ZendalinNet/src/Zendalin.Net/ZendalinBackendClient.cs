@@ -24,8 +24,8 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
     private Action<string>? retryTraceSink;
     private Action<Uri, string>? syncHeaderObserved;
     private Action<RemoteConfigDocument>? remoteConfigReceived;
-    private long lastHeaderTicks;
-    private HttpClient http2;
+    private long remoteConfigSequence;
+    private HttpClient http;
     private BackendConfig backendConfig;
     private ISessionTokenStore sessionTokenStore;
     private string? learningOutboxPath;
@@ -35,7 +35,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
     public const string HistorySyncOptOutHeader = "X-Zendalin-History-Sync";
     public const string HistorySyncOptOutValue = "off";
     private const string BearerScheme = "Bearer";
-    private readonly SemaphoreSlim requestGate;
+    private readonly SemaphoreSlim outcomesGate;
     private readonly SemaphoreSlim outboxGate;
 
     public partial Task<AnnouncementList> GetAnnouncementsAsync(string placement = "app", CancellationToken ct = default);
@@ -64,18 +64,18 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         set => retryTraceSink = value;
     }
 
-    private partial Task<bool> SendWithRetryAsync(string requestLabel, HttpResponseMessage response, string? errorBody, int attempt, CancellationToken cancellationToken, CancellationToken delayCancellationToken);
+    private partial Task<bool> WaitToRetryAsync(string requestLabel, HttpResponseMessage response, string? errorBody, int attempt, CancellationToken cancellationToken, CancellationToken delayCancellationToken);
 
     /// <summary>RFC: a delay-seconds value or an HTTP-date. Null means no server opinion.</summary>
-    private static string? ReadRetryAfter(HttpResponseMessage br) =>
-        br.Headers.NonValidated.TryGetValues("Retry-After", out HeaderStringValues bs)
-            ? bs.FirstOrDefault()
+    private static string? ReadRetryAfter(HttpResponseMessage response) =>
+        response.Headers.NonValidated.TryGetValues("Retry-After", out HeaderStringValues values)
+            ? values.FirstOrDefault()
             : null;
 
     /// <summary>Tracing must never turn a retry into a failure; a throwing sink is simply ignored.</summary>
-    private void TraceRetry(string br)
+    private void TraceRetry(string line)
     {
-        try { RetryTraceSink?.Invoke(br); }
+        try { RetryTraceSink?.Invoke(line); }
         catch (Exception _) { }
     }
 
@@ -139,11 +139,11 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
 
     public partial Task<CapsuleGlow> GetCapsuleGlowAsync(CancellationToken ct = default);
 
-    private partial Task<string> ReadStoredTokenAsync(CancellationToken ct);
+    private partial Task<string> GetRemoteConfigJsonAsync(CancellationToken ct);
 
     public partial Task<RemoteConfigDocument> GetRemoteConfigAsync(CancellationToken ct = default);
 
-    private partial Task<string> PostTextAsync(string path, string propertyName, CancellationToken ct);
+    private partial Task<string> GetArrayBodyAsync(string path, string propertyName, CancellationToken ct);
 
     public partial Task<IReadOnlyList<string>> GetDictionarySnapshotAsync(CancellationToken ct = default);
 
@@ -160,15 +160,15 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         Func<TimeSpan, CancellationToken, Task>? retryDelay = null,
         string? learningOutboxPath = null)
     {
-        http2 = http;
+        this.http = http;
         backendConfig = config;
         sessionTokenStore = tokens;
         this.learningOutboxPath = learningOutboxPath;
         this.retryDelay = retryDelay ?? Task.Delay;
         this.device = device ?? DeviceIdentity.Ephemeral();
         historySyncOptOutCheck = historySyncOptedOut ?? (() => false);
-        longRunningHttp = http2;
-        requestGate = new SemaphoreSlim(1, 1);
+        longRunningHttp = http;
+        outcomesGate = new SemaphoreSlim(1, 1);
         outboxGate = new SemaphoreSlim(1, 1);
     }
 
@@ -178,7 +178,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         longRunningHttp = client;
     }
 
-    private static partial Task<T> RunWithRetryAsync<T>(Func<Task<T>> operation, CancellationToken ct);
+    private static partial Task<T> RunWithTimeoutAsync<T>(Func<Task<T>> operation, CancellationToken ct);
 
     public partial Task RequestPhoneCodeAsync(string phone, CancellationToken ct = default);
 
@@ -209,7 +209,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
     public partial Task<NetworkRetryPolicy.Failure?> ProbeAsync(CancellationToken ct = default);
 
     public Task<DictateResult> DictateAsync(byte[] wav, int? durationMs, DictateContext context, CancellationToken ct = default) =>
-        RunWithRetryAsync(() => ProcessDictateAsync(wav, durationMs, context, ct), ct);
+        RunWithTimeoutAsync(() => ProcessDictateAsync(wav, durationMs, context, ct), ct);
 
     private partial Task<DictateResult> ProcessDictateAsync(byte[] audio, int? durationMs, DictateContext context, CancellationToken ct);
 
@@ -218,14 +218,14 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         using JsonDocument document = ParseJsonDocument(body, response.StatusCode);
         JsonElement root = document.RootElement;
         if (!root.TryGetProperty("text", out JsonElement text) || text.ValueKind != JsonValueKind.String)
-            throw new BackendException((int)response.StatusCode, (BackendError?)null);
+            throw new BackendException((int)response.StatusCode, null);
         Func<string, string?> header = name =>
             response.Headers.NonValidated.TryGetValues(name, out HeaderStringValues values)
                 ? values.FirstOrDefault()
                 : null;
         DictateTiming timing = DictateTiming.FromHeaders(header);
         QuotaHeaderSnapshot quota = QuotaHeaderSnapshot.FromHeaders(header);
-        var result = new DictateResult(text.GetString() ?? "", timing, quota)
+        return new DictateResult(text.GetString() ?? "", timing, quota)
         {
             RequestId = requestId,
             SnippetName = root.TryGetProperty("snippetName", out JsonElement snippet) && snippet.ValueKind == JsonValueKind.String
@@ -234,7 +234,6 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
             NotEdit = IsFlagSet(document.RootElement, "notEdit"),
             Truncated = IsFlagSet(document.RootElement, "truncated"),
         };
-        return result;
     }
 
     public Task<AskResult> AskAsync(
@@ -246,7 +245,7 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         bool forceScreen = false,
         bool canCaptureScreen = false,
         CancellationToken ct = default) =>
-        RunWithRetryAsync(() => AskInternalAsync(wav, durationMs, context, callbacks, images, forceScreen, canCaptureScreen, ct), ct);
+        RunWithTimeoutAsync(() => AskInternalAsync(wav, durationMs, context, callbacks, images, forceScreen, canCaptureScreen, ct), ct);
 
     private partial Task<AskResult> AskInternalAsync(
         byte[] audio,
@@ -259,5 +258,5 @@ public sealed partial class ZendalinBackendClient : ISettingsSyncApi
         CancellationToken ct);
 
     public Task<AskResult> TranslateTextAsync(string requestJson, AskCallbacks? callbacks = null, CancellationToken ct = default) =>
-        RunWithRetryAsync(() => AskKeyboardAsync(requestJson, callbacks ?? new AskCallbacks(), ct), ct);
+        RunWithTimeoutAsync(() => AskKeyboardAsync(requestJson, callbacks ?? new AskCallbacks(), ct), ct);
 }
