@@ -28,7 +28,7 @@ public sealed partial class DictateSession
     private readonly Func<string?>? localLocale;
     private readonly Func<byte[], string, CancellationToken, Task<string>>? localTranscribe;
     private readonly Func<SpeakerFilter?>? selectSpeakerFilter;
-    private readonly Func<(string Locale, int DownloadBytes)?>? selectShortOffline;
+    private readonly Func<(string Locale, int LimitMs)?>? selectShortOffline;
     private readonly Func<byte[], CancellationToken, Task<DeviceDictationTranscript>>? deviceTranscribe;
     private readonly Func<StreamingOpusUpload?>? startUploadStream;
     private readonly int minPcmBytes;
@@ -41,7 +41,7 @@ public sealed partial class DictateSession
     private CancellationTokenSource? focusSnapshotCts;
     private long networkWatchToken;
     private string? pendingLocalLocale;
-    private (string Locale, int DownloadBytes)? roundShortOffline;
+    private (string Locale, int LimitMs)? roundShortOffline;
     private StreamingOpusUpload? uploadStream;
     private SpeakerFilter? roundSpeakerFilter;
     private LiveSpeakerFilter? liveSpeakerFilter;
@@ -134,7 +134,7 @@ public sealed partial class DictateSession
         Func<string?>? localLocale = null,
         Func<byte[], string, CancellationToken, Task<string>>? localTranscribe = null,
         Func<SpeakerFilter?>? selectSpeakerFilter = null,
-        Func<(string Locale, int DownloadBytes)?>? selectShortOffline = null,
+        Func<(string Locale, int LimitMs)?>? selectShortOffline = null,
         Func<byte[], CancellationToken, Task<DeviceDictationTranscript>>? deviceTranscribe = null,
         Func<StreamingOpusUpload?>? startUploadStream = null)
     {
@@ -718,5 +718,5 @@ public sealed partial class DictateSession
         FocusedTextSnapshot? Snapshot,
         string? OfflineLocale,
         SpeakerFilter? SpeakerFilter,
-        (string Locale, int DownloadBytes)? ShortOffline);
+        (string Locale, int LimitMs)? ShortOffline);
 }
