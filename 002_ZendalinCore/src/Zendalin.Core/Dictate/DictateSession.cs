@@ -34,7 +34,7 @@ public sealed partial class DictateSession
     private readonly int minPcmBytes;
 
     private DictateSessionState state = new DictateSessionState();
-    private bool holdAwaitingStop;
+    private bool processing;
     private bool cancelRequested;
     private CancellationTokenSource? inFlightCts;
     private Task<FocusedTextSnapshot?>? focusSnapshotTask;
@@ -95,14 +95,14 @@ public sealed partial class DictateSession
         var shouldStop = false;
         lock (gate)
         {
-            if (state.Stage != DictateStage.Recording || holdAwaitingStop || recordingMaxSeconds is null)
+            if (state.Stage != DictateStage.Recording || processing || recordingMaxSeconds is null)
                 return Task.CompletedTask;
             var limit = RecordingTimeLimit.MaxSeconds(recordingMaxSeconds());
             if (limit is null) return Task.CompletedTask;
             var elapsed = clock() - recordingStartedAt;
             if (RecordingTimeLimit.ShouldAutoStop(limit, elapsed))
             {
-                holdAwaitingStop = true;
+                processing = true;
                 shouldStop = true;
             }
             else
@@ -209,7 +209,7 @@ public sealed partial class DictateSession
         var cannotRun = localLocale == null && shortOffline == null && IsSystemOffline();
         lock (gate)
         {
-            if (holdAwaitingStop || state.IsBusy)
+            if (processing || state.IsBusy)
             {
                 state = state with
                 {
@@ -221,7 +221,7 @@ public sealed partial class DictateSession
             }
             else if (state.Stage == DictateStage.Recording)
             {
-                holdAwaitingStop = true;
+                processing = true;
                 shouldStop = true;
             }
             else if (cannotRun)
@@ -273,7 +273,7 @@ public sealed partial class DictateSession
         DictateSessionState? emitted;
         lock (gate)
         {
-            if (state.Stage != DictateStage.Recording || holdAwaitingStop || networkWatchToken != epoch)
+            if (state.Stage != DictateStage.Recording || processing || networkWatchToken != epoch)
                 return;
             networkWatch?.Stop();
             DropLiveState();
@@ -338,9 +338,9 @@ public sealed partial class DictateSession
     {
         lock (gate)
         {
-            if (holdAwaitingStop || state.Stage != DictateStage.Recording)
+            if (processing || state.Stage != DictateStage.Recording)
                 return Task.CompletedTask;
-            holdAwaitingStop = true;
+            processing = true;
         }
         return StopAndProcessAsync(ct);
     }
@@ -360,9 +360,9 @@ public sealed partial class DictateSession
         {
             lock (gate)
             {
-                if (holdOnly && (holdAwaitingStop || state.Stage != DictateStage.Recording))
+                if (holdOnly && (processing || state.Stage != DictateStage.Recording))
                     return;
-                if (holdAwaitingStop || state.IsBusy)
+                if (processing || state.IsBusy)
                 {
                     if (state.Stage == DictateStage.Delivering) return;
                     cancelRequested = true;
@@ -435,7 +435,7 @@ public sealed partial class DictateSession
         lock (gate)
         {
             var round = cancelledRound;
-            if (round is null || state.Stage != DictateStage.Idle || holdAwaitingStop)
+            if (round is null || state.Stage != DictateStage.Idle || processing)
             {
                 cancelledRound = null;
                 return false;
@@ -443,7 +443,7 @@ public sealed partial class DictateSession
             cancelledRound = null;
             undoParkedRound = round;
             cancelRequested = false;
-            holdAwaitingStop = true;
+            processing = true;
         }
         await StopAndProcessAsync(ct).ConfigureAwait(false);
         return true;
@@ -543,7 +543,7 @@ public sealed partial class DictateSession
         DictateSessionState updated;
         lock (gate)
         {
-            if (state.Stage != DictateStage.Idle || holdAwaitingStop ||
+            if (state.Stage != DictateStage.Idle || processing ||
                 state.Delivery != TextDeliveryOutcome.Inserted ||
                 !string.Equals(state.Text, text, StringComparison.Ordinal))
                 return;
@@ -701,7 +701,7 @@ public sealed partial class DictateSession
             state = next;
             if (finished)
             {
-                holdAwaitingStop = false;
+                processing = false;
                 inFlightCts = null;
             }
         }
