@@ -331,7 +331,7 @@ public sealed partial class DictateSession
 
     public void CancelByUser()
     {
-        CancelRecording(recordingRequested: true);
+        CancelRecording(offerUndo: true);
     }
 
     public Task FinishHoldToTalkAsync(CancellationToken ct = default)
@@ -347,12 +347,12 @@ public sealed partial class DictateSession
 
     public void CancelHoldToTalk()
     {
-        CancelRecording(recordingRequested: true, holdOnly: true);
+        CancelRecording(offerUndo: true, holdOnly: true);
     }
 
     public DictateStage StageWithoutLock => Volatile.Read(in state).Stage;
 
-    private void CancelRecording(bool recordingRequested = false, bool holdOnly = false)
+    private void CancelRecording(bool offerUndo = false, bool holdOnly = false)
     {
         DictateSessionState? emitted = null;
         CancellationTokenSource? inFlight = null;
@@ -370,7 +370,7 @@ public sealed partial class DictateSession
                 }
                 else if (state.Stage == DictateStage.Recording)
                 {
-                    emitted = StopAfterCancel(recordingRequested);
+                    emitted = StopAfterCancel(offerUndo);
                 }
                 else
                 {
@@ -391,7 +391,7 @@ public sealed partial class DictateSession
         }
     }
 
-    private DictateSessionState StopAfterCancel(bool recordingRequested = false)
+    private DictateSessionState StopAfterCancel(bool offerUndo = false)
     {
         Interlocked.Exchange(ref liveSpeakerFilter, null)?.Dispose();
         var snapshot = focusSnapshotTask is { IsCompletedSuccessfully: true } task ? task.Result : null;
@@ -401,7 +401,7 @@ public sealed partial class DictateSession
         try
         {
             var pcm = captureService.Stop() ?? [];
-            if (recordingRequested && pcm.Length >= MinPcmBytes && RecordingTimeLimit.KeepsInterrupted(clock() - recordingStartedAt))
+            if (offerUndo && pcm.Length >= MinPcmBytes && RecordingTimeLimit.KeepsInterrupted(clock() - recordingStartedAt))
             {
                 cancelledRound = new CancelledRound(pcm, snapshot, pendingLocalLocale, roundSpeakerFilter, roundShortOffline);
                 state = new DictateSessionState
