@@ -18,7 +18,7 @@ public sealed partial class AskSession
         }
         catch (Exception exception)
         {
-            return StopFailed(StopFailedMessage, exception, new AskSessionState { Action = action });
+            return FailedState(StopFailedMessage, exception, new AskSessionState { Action = action });
         }
         if (IsCancelRequested) return CanceledState(action);
         if (pcm.Length < minPcmBytes)
@@ -186,7 +186,7 @@ public sealed partial class AskSession
         }
         catch (Exception exception)
         {
-            return StopFailed(DeliveryFailedMessage, exception, round);
+            return FailedState(DeliveryFailedMessage, exception, round);
         }
         return outcome switch
         {
@@ -240,7 +240,7 @@ public sealed partial class AskSession
         }
         catch (Exception exception)
         {
-            return StopFailed(DeliveryFailedMessage, exception, round);
+            return FailedState(DeliveryFailedMessage, exception, round);
         }
         return outcome switch
         {
@@ -311,7 +311,7 @@ public sealed partial class AskSession
         var problem = VoiceNetworkCheck.ForUploadFailure(exception, ct.IsCancellationRequested, IsSystemOffline());
         if (problem is not { } cause)
         {
-            return StopFailed(AskFailedMessage, exception, round);
+            return FailedState(AskFailedMessage, exception, round);
         }
         var kept = round.UploadedWav is not null && KeepsHistory();
         return StateAfterNetworkAbandon(cause, kept ? round.UploadedWav : null, kept, round.Action) with

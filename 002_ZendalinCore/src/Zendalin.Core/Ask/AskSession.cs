@@ -344,7 +344,7 @@ public sealed partial class AskSession
         }
         catch (Exception exception)
         {
-            return StopFailed(StopFailedMessage, exception, new AskSessionState { Action = action });
+            return FailedState(StopFailedMessage, exception, new AskSessionState { Action = action });
         }
         var kept = keepsHistory && pcm.Length >= minPcmBytes && RecordingTimeLimit.KeepsInterrupted(clock() - recordingStartedAt);
         return StateAfterNetworkAbandon(rule, kept ? WavWriter.FromPcm16(pcm, sampleRate, ChannelCount) : null, kept, action);
@@ -449,7 +449,7 @@ public sealed partial class AskSession
         }
         catch (Exception exception)
         {
-            return state = StopFailed(StopFailedMessage, exception, new AskSessionState { Action = action });
+            return state = FailedState(StopFailedMessage, exception, new AskSessionState { Action = action });
         }
         return state = new AskSessionState
         {
@@ -594,7 +594,7 @@ public sealed partial class AskSession
         }
         catch (Exception exception)
         {
-            final = StopFailed(AskFailedMessage, exception, new AskSessionState { Action = State.Action });
+            final = FailedState(AskFailedMessage, exception, new AskSessionState { Action = State.Action });
         }
         DropLiveStateLocked();
         Publish(final, finished: true);
@@ -631,7 +631,7 @@ public sealed partial class AskSession
         };
     }
 
-    private static AskSessionState StopFailed(string fallbackMessage, Exception exception, AskSessionState round)
+    private static AskSessionState FailedState(string fallbackMessage, Exception exception, AskSessionState round)
     {
         return round with
         {

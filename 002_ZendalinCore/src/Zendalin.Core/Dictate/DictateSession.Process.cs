@@ -31,7 +31,7 @@ public sealed partial class DictateSession
             }
             catch (Exception exception)
             {
-                return StopFailed(StopFailedMessage, exception);
+                return FailedState(StopFailedMessage, exception);
             }
             if (IsCancelRequested) return CanceledState();
             if (pcm.Length < MinPcmBytes)
@@ -164,7 +164,7 @@ public sealed partial class DictateSession
         var problem = VoiceNetworkCheck.ForUploadFailure(exception, ct.IsCancellationRequested, IsSystemOffline());
         if (problem is not { } cause)
         {
-            return StopFailed(UploadFailedMessage, exception) with { UploadedWav = wav };
+            return FailedState(UploadFailedMessage, exception) with { UploadedWav = wav };
         }
         if (await TranscribeOnDeviceAsync(wav, ct).ConfigureAwait(false) is { } transcript)
         {
@@ -211,7 +211,7 @@ public sealed partial class DictateSession
         }
         catch (Exception exception)
         {
-            return StopFailed(DeliveryFailedMessage, exception) with
+            return FailedState(DeliveryFailedMessage, exception) with
             {
                 UploadedWav = wav,
                 RequestId = requestId,

@@ -292,7 +292,7 @@ public sealed partial class DictateSession
         }
         catch (Exception exception)
         {
-            return StopFailed(StopFailedMessage, exception);
+            return FailedState(StopFailedMessage, exception);
         }
         var kept = roundSpeakerFilter is null && keepsHistory && pcm.Length >= MinPcmBytes && RecordingTimeLimit.KeepsInterrupted(clock() - recordingStartedAt);
         return StateAfterNetworkAbandon(rule, kept ? WavWriter.FromPcm16(pcm, sampleRate, ChannelCount) : null, kept);
@@ -421,7 +421,7 @@ public sealed partial class DictateSession
         }
         catch (Exception exception)
         {
-            return state = StopFailed(StopFailedMessage, exception);
+            return state = FailedState(StopFailedMessage, exception);
         }
     }
 
@@ -513,7 +513,7 @@ public sealed partial class DictateSession
         }
         catch (Exception exception)
         {
-            final = StopFailed(UnexpectedFailedMessage, exception);
+            final = FailedState(UnexpectedFailedMessage, exception);
         }
         DropLiveStateLocked();
         Publish(final, finished: true);
@@ -677,7 +677,7 @@ public sealed partial class DictateSession
         };
     }
 
-    private static DictateSessionState StopFailed(string fallbackMessage, Exception exception)
+    private static DictateSessionState FailedState(string fallbackMessage, Exception exception)
     {
         return new DictateSessionState
         {
