@@ -596,12 +596,12 @@ public sealed partial class AskSession
         {
             final = FailedState(AskFailedMessage, exception, new AskSessionState { Action = State.Action });
         }
-        DropLiveStateLocked();
+        LockAndDropLiveState();
         Publish(final, finished: true);
         cts.Dispose();
     }
 
-    private void DropLiveStateLocked()
+    private void LockAndDropLiveState()
     {
         lock (gate) DropLiveState();
     }

@@ -515,7 +515,7 @@ public sealed partial class DictateSession
         {
             final = FailedState(UnexpectedFailedMessage, exception);
         }
-        DropLiveStateLocked();
+        LockAndDropLiveState();
         Publish(final, finished: true);
         cts.Dispose();
     }
@@ -632,7 +632,7 @@ public sealed partial class DictateSession
         return context;
     }
 
-    private void DropLiveStateLocked()
+    private void LockAndDropLiveState()
     {
         lock (gate) DropLiveState();
     }
