@@ -320,7 +320,7 @@ public sealed partial class AskSession
         networkWatch?.NotifyNetworkChanged();
     }
 
-    private void ApplyNetworkResolution(VoiceNetworkCheck.Problem rule, long epoch)
+    private void ApplyNetworkResolution(VoiceNetworkCheck.Problem problem, long epoch)
     {
         var keeps = KeepsHistory();
         AskSessionState emitted;
@@ -329,12 +329,12 @@ public sealed partial class AskSession
             if (state.Stage != AskStage.Recording || processing || networkWatchToken != epoch)
                 return;
             networkWatch?.Stop();
-            emitted = state = AbandonByNetwork(rule, keeps, state.Action);
+            emitted = state = AbandonByNetwork(problem, keeps, state.Action);
         }
         StateChanged?.Invoke(emitted);
     }
 
-    private AskSessionState AbandonByNetwork(VoiceNetworkCheck.Problem rule, bool keepsHistory, HotkeyAction? action)
+    private AskSessionState AbandonByNetwork(VoiceNetworkCheck.Problem problem, bool keepsHistory, HotkeyAction? action)
     {
         DropLiveState();
         byte[] pcm;
@@ -347,20 +347,20 @@ public sealed partial class AskSession
             return FailedState(StopFailedMessage, exception, new AskSessionState { Action = action });
         }
         var kept = keepsHistory && pcm.Length >= minPcmBytes && RecordingTimeLimit.KeepsInterrupted(clock() - recordingStartedAt);
-        return StateAfterNetworkAbandon(rule, kept ? WavWriter.FromPcm16(pcm, sampleRate, ChannelCount) : null, kept, action);
+        return StateAfterNetworkAbandon(problem, kept ? WavWriter.FromPcm16(pcm, sampleRate, ChannelCount) : null, kept, action);
     }
 
-    private static AskSessionState StateAfterNetworkAbandon(VoiceNetworkCheck.Problem rule, byte[]? wav, bool kept, HotkeyAction? action)
+    private static AskSessionState StateAfterNetworkAbandon(VoiceNetworkCheck.Problem problem, byte[]? wav, bool kept, HotkeyAction? action)
     {
         return new AskSessionState
         {
             Stage = AskStage.Idle,
             Action = action,
-            Message = L.T(kept ? VoiceNetworkCheck.KeptAsk(rule) : VoiceNetworkCheck.Notice(rule)),
+            Message = L.T(kept ? VoiceNetworkCheck.KeptAsk(problem) : VoiceNetworkCheck.Notice(problem)),
             IsError = true,
-            NetworkProblem = rule,
+            NetworkProblem = problem,
             KeptInHistory = kept,
-            HistoryMessage = wav == null ? null : L.T(VoiceNetworkCheck.HistoryMessage(rule, true)),
+            HistoryMessage = wav == null ? null : L.T(VoiceNetworkCheck.HistoryMessage(problem, true)),
             UploadedWav = wav,
         };
     }

@@ -267,7 +267,7 @@ public sealed partial class DictateSession
         networkWatch?.NotifyNetworkChanged();
     }
 
-    private void ApplyNetworkResolution(VoiceNetworkCheck.Problem rule, long epoch)
+    private void ApplyNetworkResolution(VoiceNetworkCheck.Problem problem, long epoch)
     {
         var keeps = KeepsHistory();
         DictateSessionState? emitted;
@@ -277,12 +277,12 @@ public sealed partial class DictateSession
                 return;
             networkWatch?.Stop();
             DropLiveState();
-            emitted = state = AbandonByNetwork(rule, keeps);
+            emitted = state = AbandonByNetwork(problem, keeps);
         }
         StateChanged?.Invoke(emitted);
     }
 
-    private DictateSessionState AbandonByNetwork(VoiceNetworkCheck.Problem rule, bool keepsHistory)
+    private DictateSessionState AbandonByNetwork(VoiceNetworkCheck.Problem problem, bool keepsHistory)
     {
         Interlocked.Exchange(ref liveSpeakerFilter, null)?.Dispose();
         byte[] pcm;
@@ -295,19 +295,19 @@ public sealed partial class DictateSession
             return FailedState(StopFailedMessage, exception);
         }
         var kept = roundSpeakerFilter is null && keepsHistory && pcm.Length >= MinPcmBytes && RecordingTimeLimit.KeepsInterrupted(clock() - recordingStartedAt);
-        return StateAfterNetworkAbandon(rule, kept ? WavWriter.FromPcm16(pcm, sampleRate, ChannelCount) : null, kept);
+        return StateAfterNetworkAbandon(problem, kept ? WavWriter.FromPcm16(pcm, sampleRate, ChannelCount) : null, kept);
     }
 
-    private static DictateSessionState StateAfterNetworkAbandon(VoiceNetworkCheck.Problem rule, byte[]? wav, bool kept)
+    private static DictateSessionState StateAfterNetworkAbandon(VoiceNetworkCheck.Problem problem, byte[]? wav, bool kept)
     {
         return new DictateSessionState
         {
             Stage = DictateStage.Idle,
-            Message = L.T(kept ? VoiceNetworkCheck.KeptAsk(rule) : VoiceNetworkCheck.Notice(rule)),
+            Message = L.T(kept ? VoiceNetworkCheck.KeptAsk(problem) : VoiceNetworkCheck.Notice(problem)),
             IsError = true,
-            NetworkProblem = rule,
+            NetworkProblem = problem,
             KeptInHistory = kept,
-            HistoryMessage = wav == null ? null : L.T(VoiceNetworkCheck.HistoryMessage(rule, true)),
+            HistoryMessage = wav == null ? null : L.T(VoiceNetworkCheck.HistoryMessage(problem, true)),
             UploadedWav = wav,
         };
     }
