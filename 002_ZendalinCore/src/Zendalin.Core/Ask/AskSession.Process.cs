@@ -198,7 +198,7 @@ public sealed partial class AskSession
     }
 
     private async Task<AskSessionState> DeliverResultAsync(
-        AskResult result, AskSessionState round, ResultDestination destination, string? translated, CancellationToken ct)
+        AskResult result, AskSessionState round, ResultDestination destination, string? translationSource, CancellationToken ct)
     {
         PublishQuota(result.Quota is { } quota ? QuotaHeaderSnapshot.FromAskEvent(quota) : null);
         var answer = result.Answer;
@@ -217,11 +217,11 @@ public sealed partial class AskSession
         var text = answer?.Text;
         if (string.IsNullOrWhiteSpace(text))
         {
-            return round with { Message = result.Hint ?? (translated is null ? EmptyAnswerMessage : EmptyTranslationMessage) };
+            return round with { Message = result.Hint ?? (translationSource is null ? EmptyAnswerMessage : EmptyTranslationMessage) };
         }
         if (result.Transcription?.PresentInHud == true) destination = ResultDestination.Card;
         if (destination == ResultDestination.Card) return CardState(text, CopiedCardReason.NoInputField, round);
-        return await DeliverTextAsync(translated is null ? text : TranslateFlow.Rewrap(text, translated), round, ct)
+        return await DeliverTextAsync(translationSource is null ? text : TranslateFlow.Rewrap(text, translationSource), round, ct)
             .ConfigureAwait(false);
     }
 
