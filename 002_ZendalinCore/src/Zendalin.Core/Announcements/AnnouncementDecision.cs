@@ -67,11 +67,11 @@ public static class AnnouncementDecision
         if (eff.Done) return false;                                                // 条件 3
         if (c.Frequency.MaxShows > 0 && eff.ShownCount >= c.Frequency.MaxShows)
             return false;                                                          // 条件 4
-        if (!Throttled(eff.LastShownAt, input.Now, c.Frequency.MinIntervalHours))
+        if (!IntervalElapsed(eff.LastShownAt, input.Now, c.Frequency.MinIntervalHours))
             return false;                                                          // 条件 5
         return c.Trigger.Type == AnnouncementTriggerType.Upgrade
             ? UpgradeEligible(c.Trigger.Version, current, input)                   // 条件 6
-            : Throttled(input.GlobalLastPopAt, input.Now, input.MinIntervalHours); // 条件 7（非升级触发）
+            : IntervalElapsed(input.GlobalLastPopAt, input.Now, input.MinIntervalHours); // 条件 7（非升级触发）
     }
 
     /// <summary>条件 6：target &lt;= current，且旧版 What's New 已读标记早于 target。</summary>
@@ -92,8 +92,8 @@ public static class AnnouncementDecision
         return false;                                                          // 当前版缺失 / 目标版缺失或乱码 → 不弹
     }
 
-    /// <summary>Throttled(lastAt,now) = gap&lt;0 || gap&gt;=max(0,interval)h（时钟回拨放行）。</summary>
-    internal static bool Throttled(DateTimeOffset? lastAt, DateTimeOffset now, double minIntervalHours)
+    /// <summary>IntervalElapsed(lastAt,now) = gap&lt;0 || gap&gt;=max(0,interval)h（时钟回拨放行）。</summary>
+    internal static bool IntervalElapsed(DateTimeOffset? lastAt, DateTimeOffset now, double minIntervalHours)
     {
         if (lastAt is null) return true;
         TimeSpan gap = now - lastAt.Value;
