@@ -165,7 +165,7 @@ public sealed record KnowledgePageState(
         if (status is not null) parts.Add(status);
         if (item.PageCount is { } n) parts.Add(L.T("{0} 页", n));
         // 索引就绪且有字数时，字数已在状态里，不再显示字节数。
-        if (item.ExtractedByteCount is { } c && !ReadyHasL4(item)) parts.Add(FormatBytes(c));
+        if (item.ExtractedByteCount is { } c && !HasReadyCharCount(item)) parts.Add(FormatBytes(c));
         if (item.Source is { } src) parts.Add(src);
         if (!string.IsNullOrEmpty(relativeTime)) parts.Add(relativeTime);
         return string.Join(" · ", parts);
@@ -180,8 +180,8 @@ public sealed record KnowledgePageState(
         _ => null,
     };
 
-    private static bool ReadyHasL4(KnowledgeItem b) =>
-        b.Index is { Status: KnowledgeIndexStatus.Ready, Chars: > 0 };
+    private static bool HasReadyCharCount(KnowledgeItem item) =>
+        item.Index is { Status: KnowledgeIndexStatus.Ready, Chars: > 0 };
 
     /// <summary>索引失败时状态以警示样式显示。</summary>
     public static bool StatusIsWarning(KnowledgeItem item) =>
