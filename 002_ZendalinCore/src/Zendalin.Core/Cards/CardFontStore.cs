@@ -180,10 +180,10 @@ public sealed class CardFontStore
         // 旧的那份不能立刻删,否则删文件那一下界面上的字会脱落。
         var old = current;
         var dropped = old is not null && old.FileName != name ? old : null;
-        var previous = new CardFontCurrent(font.Sha256, name, family);
-        state = state with { Current = previous, Failure = null };
+        var installed = new CardFontCurrent(font.Sha256, name, family);
+        state = state with { Current = installed, Failure = null };
         SettleNow();
-        Publish(previous);
+        Publish(installed);
         if (dropped is not null) { Remove(Path.Combine(directory, dropped.FileName)); }
         log($"CARD-FONT: 已启用 {font.Sha256[..8]}({font.Bytes} 字节)");
     }
