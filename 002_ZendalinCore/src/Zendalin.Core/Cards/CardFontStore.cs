@@ -231,7 +231,7 @@ public sealed class CardFontStore
                 .ThenByDescending(f => f.Sha, StringComparer.Ordinal)
                 .ToList();
 
-                CardFontCurrent? restored = null;
+                CardFontCurrent? kept = null;
                 for (var i = 0; i < ordered.Count; i++)
                 {
                     var candidate = ordered[i];
@@ -242,7 +242,7 @@ public sealed class CardFontStore
                         var family = loader.FamilyName(candidate.Path);
                         if (family is not null)
                         {
-                            restored = new CardFontCurrent(candidate.Sha, candidate.Name, family);
+                            kept = new CardFontCurrent(candidate.Sha, candidate.Name, family);
                             continue;
                         }
                     }
@@ -250,10 +250,10 @@ public sealed class CardFontStore
                     Remove(candidate.Path);
                 }
 
-                state = state with { Current = restored };
+                state = state with { Current = kept };
                 if (state != persisted) { Save(); }
 
-                Publish(restored);
+                Publish(kept);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
