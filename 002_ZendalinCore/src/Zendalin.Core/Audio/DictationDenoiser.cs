@@ -117,10 +117,10 @@ public static class DictationDenoiser
         if (count < MinSamples) return pcm;
         options ??= new Options();
         double floor = Math.Pow(10, options.FloorDb / 20);
-        var alpha = new double[Bins];
         var previousGain = new double[Bins];
-        Array.Fill(alpha, 1);
+        var previousObserved = new double[Bins];
         Array.Fill(previousGain, 1);
+        Array.Fill(previousObserved, 1);
 
         var padded = new float[count + 2 * Frame];
         for (int n = 0; n < count; n++) padded[Frame + n] = (float)(pcm[n] / 32768.0);
@@ -198,11 +198,11 @@ public static class DictationDenoiser
             for (int bin = 0; bin < Bins; bin++)
             {
                 double observed = (real[bin] * real[bin] + imaginary[bin] * imaginary[bin]) / floorEstimate[floorOffset + bin];
-                double posteriorSignalToNoise = GainSmoothing * alpha[bin] * alpha[bin] * previousGain[bin]
+                double posteriorSignalToNoise = GainSmoothing * previousGain[bin] * previousGain[bin] * previousObserved[bin]
                     + (1 - GainSmoothing) * Math.Max(observed - 1, 0);
                 double gain = Math.Max(posteriorSignalToNoise / (1 + posteriorSignalToNoise), floor);
-                alpha[bin] = gain;
-                previousGain[bin] = observed;
+                previousGain[bin] = gain;
+                previousObserved[bin] = observed;
 
                 real[bin] *= gain;
                 imaginary[bin] *= gain;
