@@ -42,8 +42,8 @@ public sealed class VoiceSpectrumWaveform
     private double? _floor;
     private double _peak;
     private double[]? _bandMemory;
-    private double[] _level = [];
-    private double[] _contrast = [];
+    private double[] _flattenedBands = [];
+    private double[] _interpolatedBands = [];
 
     public VoiceSpectrumWaveform(int barCount = BarCount)
     {
@@ -84,13 +84,13 @@ public sealed class VoiceSpectrumWaveform
         double previousLevel = _pendingLevel ?? level;
         double[] previousBands = _pendingBands is { Length: > 0 } pb && pb.Length == currentBands.Length
             ? pb : currentBands;
-        if (_contrast.Length != currentBands.Length) _contrast = new double[currentBands.Length];
+        if (_interpolatedBands.Length != currentBands.Length) _interpolatedBands = new double[currentBands.Length];
         for (int step = 1; step <= steps; step++)
         {
             double mix = (double)step / steps;
             for (int i = 0; i < currentBands.Length; i++)
-                _contrast[i] = previousBands[i] + (currentBands[i] - previousBands[i]) * mix;
-            Step(previousLevel + (level - previousLevel) * mix, _contrast);
+                _interpolatedBands[i] = previousBands[i] + (currentBands[i] - previousBands[i]) * mix;
+            Step(previousLevel + (level - previousLevel) * mix, _interpolatedBands);
         }
         _pendingLevel = level;
         _pendingBands = currentBands.Length == 0 ? null : currentBands;
@@ -122,9 +122,9 @@ public sealed class VoiceSpectrumWaveform
             double mean = 0;
             foreach (double value in memory) mean += value;
             mean /= memory.Length;
-            if (_level.Length != bands.Length) _level = new double[bands.Length];
-            for (int i = 0; i < bands.Length; i++) _level[i] = bands[i] - memory[i] + mean;
-            shaped = _level;
+            if (_flattenedBands.Length != bands.Length) _flattenedBands = new double[bands.Length];
+            for (int i = 0; i < bands.Length; i++) _flattenedBands[i] = bands[i] - memory[i] + mean;
+            shaped = _flattenedBands;
         }
         double highest = double.NegativeInfinity;
         foreach (double value in shaped) highest = Math.Max(highest, value);
@@ -139,7 +139,7 @@ public sealed class VoiceSpectrumWaveform
             }
             else
             {
-                double band = Math.Min(1, Math.Max(0, 1 - (highest - Contrast(shaped, i)) / BandRange));
+                double band = Math.Min(1, Math.Max(0, 1 - (highest - BandAt(shaped, i)) / BandRange));
                 shape = (BandFloor + (1 - BandFloor) * band) * (1 - EdgeTaper * distance * distance);
             }
             double target = Math.Max(RestLevel, amount * shape);
@@ -148,14 +148,14 @@ public sealed class VoiceSpectrumWaveform
         }
     }
 
-    /// <summary>把频段数据按位置线性插值到第 <paramref name="index"/> 条。</summary>
-    private double Contrast(double[] barsBuffer, int index)
+    /// <summary>把频段数据按位置线性插值到第 <paramref name="barIndex"/> 条。</summary>
+    private double BandAt(double[] bands, int barIndex)
     {
-        if (barsBuffer.Length == 1 || _bars.Length == 1) return barsBuffer[0];
-        double source = (double)index * (barsBuffer.Length - 1) / (_bars.Length - 1);
-        int left = (int)source, right = Math.Min(left + 1, barsBuffer.Length - 1);
+        if (bands.Length == 1 || _bars.Length == 1) return bands[0];
+        double source = (double)barIndex * (bands.Length - 1) / (_bars.Length - 1);
+        int left = (int)source, right = Math.Min(left + 1, bands.Length - 1);
         double weight = source - left;
-        return barsBuffer[left] * (1 - weight) + barsBuffer[right] * weight;
+        return bands[left] * (1 - weight) + bands[right] * weight;
     }
 
     private double _pending;
