@@ -76,13 +76,13 @@ public sealed class VoiceSpectrumWaveform
         level = Normalized(level);
         double[] currentBands = new double[bands?.Count ?? 0];
         for (int i = 0; i < currentBands.Length; i++) currentBands[i] = Normalized(bands![i]);
-        _pending = Math.Min(_pending + Math.Max(elapsed, 0), MaxCatchUpSeconds);
-        int steps = (int)(_pending / StepSeconds + 1e-9);
+        _pendingSeconds = Math.Min(_pendingSeconds + Math.Max(elapsed, 0), MaxCatchUpSeconds);
+        int steps = (int)(_pendingSeconds / StepSeconds + 1e-9);
         if (steps <= 0) return _bars;
-        _pending -= steps * StepSeconds;
+        _pendingSeconds -= steps * StepSeconds;
         // 电平与频谱在上次读数与本次读数之间逐步线性插值。
-        double previousLevel = _pendingLevel ?? level;
-        double[] previousBands = _pendingBands is { Length: > 0 } pb && pb.Length == currentBands.Length
+        double previousLevel = _lastLevel ?? level;
+        double[] previousBands = _lastBands is { Length: > 0 } pb && pb.Length == currentBands.Length
             ? pb : currentBands;
         if (_interpolatedBands.Length != currentBands.Length) _interpolatedBands = new double[currentBands.Length];
         for (int step = 1; step <= steps; step++)
@@ -92,8 +92,8 @@ public sealed class VoiceSpectrumWaveform
                 _interpolatedBands[i] = previousBands[i] + (currentBands[i] - previousBands[i]) * mix;
             Step(previousLevel + (level - previousLevel) * mix, _interpolatedBands);
         }
-        _pendingLevel = level;
-        _pendingBands = currentBands.Length == 0 ? null : currentBands;
+        _lastLevel = level;
+        _lastBands = currentBands.Length == 0 ? null : currentBands;
         return _bars;
     }
 
@@ -158,9 +158,9 @@ public sealed class VoiceSpectrumWaveform
         return bands[left] * (1 - weight) + bands[right] * weight;
     }
 
-    private double _pending;
-    private double? _pendingLevel;
-    private double[]? _pendingBands;
+    private double _pendingSeconds;
+    private double? _lastLevel;
+    private double[]? _lastBands;
 
     private static double Normalized(double value) =>
         double.IsFinite(value) ? Math.Clamp(value, 0, 1) : 0;
@@ -173,9 +173,9 @@ public sealed class VoiceSpectrumWaveform
         Array.Fill(_bars, RestLevel);
         _floor = null;
         _peak = 0;
-        _pendingLevel = null;
-        _pendingBands = null;
-        _pending = 0;
+        _lastLevel = null;
+        _lastBands = null;
+        _pendingSeconds = 0;
         _bandMemory = null;
     }
 }
