@@ -233,28 +233,28 @@ public sealed class SettingsSyncEngine
 
     /// <summary>One push attempt. The pending mutation id is reused while its changes are
     /// unchanged; a mutation_conflict retries once with a fresh id.</summary>
-    private async Task<SettingsSyncOutcome> PushAsync(string email,
+    private async Task<SettingsSyncOutcome> PushAsync(string account,
         long version, IReadOnlyDictionary<string, string> changes, CancellationToken ct)
     {
         var merged = changes.Take(50)
             .ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.Ordinal);
-        string? mutationId = PreparePending(email, version, merged, false);
+        string? mutationId = PreparePending(account, version, merged, false);
         if (mutationId is null) return SettingsSyncOutcome.Of(SettingsSyncStatus.Skipped);
 
         SettingsPushResult result;
         try
         {
-            result = await _api.PushSettingsAsync(email, mutationId, merged, ct).ConfigureAwait(false);
+            result = await _api.PushSettingsAsync(account, mutationId, merged, ct).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (BackendException ex) when (ex.Error?.Code == "mutation_conflict")
         {
             // Retry once under a fresh mutation id.
-            mutationId = PreparePending(email, version, merged, true);
+            mutationId = PreparePending(account, version, merged, true);
             if (mutationId is null) return SettingsSyncOutcome.Of(SettingsSyncStatus.Skipped);
             try
             {
-                result = await _api.PushSettingsAsync(email, mutationId, merged, ct).ConfigureAwait(false);
+                result = await _api.PushSettingsAsync(account, mutationId, merged, ct).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception hit)
@@ -267,7 +267,7 @@ public sealed class SettingsSyncEngine
             return OutcomeOf(ex);
         }
 
-        if (!IsCurrent(email, version) || ct.IsCancellationRequested)
+        if (!IsCurrent(account, version) || ct.IsCancellationRequested)
         {
             return SettingsSyncOutcome.Of(SettingsSyncStatus.Skipped);
         }
@@ -277,8 +277,8 @@ public sealed class SettingsSyncEngine
         bool consumed = false;
         _prefs.Update(store =>
         {
-            if (!IsCurrent(email, version, store) || ct.IsCancellationRequested) return store;
-            SettingsSyncLedger l = SettingsSyncLedger.Load(store, email);
+            if (!IsCurrent(account, version, store) || ct.IsCancellationRequested) return store;
+            SettingsSyncLedger l = SettingsSyncLedger.Load(store, account);
             l = l.WithBase(pushed.Select(key => new KeyValuePair<string, string>(key, merged[key])))
                 with { Pending = null, Rev = Math.Max(l.Rev, result.Rev) };
             consumed = true;
@@ -292,14 +292,14 @@ public sealed class SettingsSyncEngine
 
     /// <summary>Stores the pending push and returns its mutation id, or null when the pass is
     /// no longer current.</summary>
-    private string? PreparePending(string email, long version, IReadOnlyDictionary<string, string> changes,
+    private string? PreparePending(string account, long version, IReadOnlyDictionary<string, string> changes,
         bool force)
     {
         string? mutationId = null;
         _prefs.Update(store =>
         {
-            if (!IsCurrent(email, version, store)) return store;
-            SettingsSyncLedger ledger = SettingsSyncLedger.Load(store, email);
+            if (!IsCurrent(account, version, store)) return store;
+            SettingsSyncLedger ledger = SettingsSyncLedger.Load(store, account);
             // Reuse the pending id while its changes are the same, unless a fresh one is forced.
             if (!force && ledger.Pending is { } reusable && reusable.SameChanges(changes))
             {
