@@ -236,25 +236,25 @@ public sealed class SettingsSyncEngine
     private async Task<SettingsSyncOutcome> PushAsync(string account,
         long version, IReadOnlyDictionary<string, string> changes, CancellationToken ct)
     {
-        var merged = changes.Take(50)
+        var batch = changes.Take(50)
             .ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.Ordinal);
-        string? mutationId = PreparePending(account, version, merged, false);
+        string? mutationId = PreparePending(account, version, batch, false);
         if (mutationId is null) return SettingsSyncOutcome.Of(SettingsSyncStatus.Skipped);
 
         SettingsPushResult result;
         try
         {
-            result = await _api.PushSettingsAsync(account, mutationId, merged, ct).ConfigureAwait(false);
+            result = await _api.PushSettingsAsync(account, mutationId, batch, ct).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (BackendException ex) when (ex.Error?.Code == "mutation_conflict")
         {
             // Retry once under a fresh mutation id.
-            mutationId = PreparePending(account, version, merged, true);
+            mutationId = PreparePending(account, version, batch, true);
             if (mutationId is null) return SettingsSyncOutcome.Of(SettingsSyncStatus.Skipped);
             try
             {
-                result = await _api.PushSettingsAsync(account, mutationId, merged, ct).ConfigureAwait(false);
+                result = await _api.PushSettingsAsync(account, mutationId, batch, ct).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception hit)
@@ -273,20 +273,20 @@ public sealed class SettingsSyncEngine
         }
         // Record the pushed values as bases and clear the pending push.
         List<string> pushed = result.Applied.Concat(result.Rejected.Select(r => r.Item1))
-            .Where(merged.ContainsKey).Distinct(StringComparer.Ordinal).ToList();
+            .Where(batch.ContainsKey).Distinct(StringComparer.Ordinal).ToList();
         bool consumed = false;
         _prefs.Update(store =>
         {
             if (!IsCurrent(account, version, store) || ct.IsCancellationRequested) return store;
             SettingsSyncLedger l = SettingsSyncLedger.Load(store, account);
-            l = l.WithBase(pushed.Select(key => new KeyValuePair<string, string>(key, merged[key])))
+            l = l.WithBase(pushed.Select(key => new KeyValuePair<string, string>(key, batch[key])))
                 with { Pending = null, Rev = Math.Max(l.Rev, result.Rev) };
             consumed = true;
             return l.SaveTo(store);
         });
         return consumed
             ? new SettingsSyncOutcome(SettingsSyncStatus.Synced, Array.Empty<AdoptedSetting>(),
-                result.Applied.Where(merged.ContainsKey).ToList())
+                result.Applied.Where(batch.ContainsKey).ToList())
             : SettingsSyncOutcome.Of(SettingsSyncStatus.Skipped);
     }
 
