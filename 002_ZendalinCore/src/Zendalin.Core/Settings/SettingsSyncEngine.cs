@@ -236,7 +236,7 @@ public sealed class SettingsSyncEngine
     private async Task<SettingsSyncOutcome> PushAsync(string account,
         long version, IReadOnlyDictionary<string, string> changes, CancellationToken ct)
     {
-        var batch = changes.Take(50)
+        var batch = changes.Take(SettingsWire.MaxChangesPerPush)
             .ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.Ordinal);
         string? mutationId = PreparePending(account, version, batch, false);
         if (mutationId is null) return SettingsSyncOutcome.Of(SettingsSyncStatus.Skipped);
