@@ -76,11 +76,11 @@ public sealed record SettingsSyncLedger(
 
     public static SettingsSyncLedger Load(PreferenceSnapshot prefs, string account)
     {
-        var node = prefs.String("zendalin.windows.settingsSync.ledger", null);
-        if (node is null) return Empty(account);
+        var json = prefs.String("zendalin.windows.settingsSync.ledger", null);
+        if (json is null) return Empty(account);
         try
         {
-            var obj = JsonNode.Parse(node)?.AsObject();
+            var obj = JsonNode.Parse(json)?.AsObject();
             if (obj is null || (int?)obj["v"] != Version) return Empty(account);
             if (!string.Equals((string?)obj["account"], account, StringComparison.Ordinal)) return Empty(account);
             var rev = obj["rev"] is JsonValue v && v.TryGetValue<long>(out var n) ? n : 0L;
