@@ -66,7 +66,7 @@ public sealed record RemoteSettings(long Rev, IReadOnlyList<RemoteSetting> Items
                     || !it.TryGetProperty("key", out var k) || k.ValueKind != JsonValueKind.String
                     || !it.TryGetProperty("value", out var v)) continue;
                 items.Add(new(k.GetString()!, v.GetRawText(),
-                    RevOf(it, "rev") ?? 0, GetLong(it, "updatedAt")));
+                    RevOf(it, "rev") ?? 0, TimestampMsOf(it, "updatedAt")));
             }
         }
         return new(RevOf(root, "rev") ?? 0, items);
@@ -81,7 +81,7 @@ public sealed record RemoteSettings(long Rev, IReadOnlyList<RemoteSetting> Items
            : null;
 
     /// <summary>取一个时间字段：数字原样返回，ISO 字符串按 UTC 换成毫秒；都不是就是 null。</summary>
-    private static long? GetLong(JsonElement o, string name)
+    private static long? TimestampMsOf(JsonElement o, string name)
     {
         if (!o.TryGetProperty(name, out var v)) return null;
         if (v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var n)) return n;
