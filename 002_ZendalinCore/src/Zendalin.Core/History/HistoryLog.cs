@@ -61,8 +61,7 @@ public static class HistoryLogList
         }
         var pruned = new List<InteractionLog>();
         pruned.AddRange(items.Where(b => b.CreatedAt >= cutoff));
-        IReadOnlyList<InteractionLog> unique = pruned;
-        return unique;
+        return pruned;
     }
 
     public static IReadOnlyList<InteractionLog> Clear() => Array.Empty<InteractionLog>();
