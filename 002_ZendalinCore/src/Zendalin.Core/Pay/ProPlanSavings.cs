@@ -11,16 +11,16 @@ public static class ProPlanSavings
         var p = yuan.Split('.');
         if (p.Length != 2 || p[0].Length == 0 || p[1].Length != 2) return null;
         if (!p[0].All(char.IsAsciiDigit) || !p[1].All(char.IsAsciiDigit)) return null;
-        if (!long.TryParse(p[0], out var yi) || !long.TryParse(p[1], out var jiao)) return null;
-        return yi * 100 + jiao;
+        if (!long.TryParse(p[0], out var yuanPart) || !long.TryParse(p[1], out var fenPart)) return null;
+        return yuanPart * 100 + fenPart;
     }
 
     public static string Display(long fen)
     {
-        var yi = fen / 100;
+        var yuan = fen / 100;
         var cents = fen % 100;
-        if (cents == 0) return $"¥{yi}";
-        return cents % 10 == 0 ? $"¥{yi}.{cents / 10}" : $"¥{yi}.{cents:00}";
+        if (cents == 0) return $"¥{yuan}";
+        return cents % 10 == 0 ? $"¥{yuan}.{cents / 10}" : $"¥{yuan}.{cents:00}";
     }
 
     public static string? PerMonthDisplay(string? amount, int months)
