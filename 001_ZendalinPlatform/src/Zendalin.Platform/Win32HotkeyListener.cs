@@ -394,7 +394,7 @@ public sealed class Win32HotkeyListener : IHotkeyListener
             return;
         }
 
-        if (_maskArmed && MenuMaskRules.ShouldMaskOnSwallow(_modifiers.Held))
+        if (_maskArmed && MenuMaskRules.ShouldMaskOnRelease(_modifiers.Held))
         {
             KeyboardOutput.SendNeutralKey();
             Interlocked.Increment(ref _menuMaskCount);

@@ -48,8 +48,8 @@ public static class MenuMaskRules
 	/// Whether a key-up should be swallowed given the keys still held: true when those keys
 	/// together make up exactly Alt or exactly Win.
 	/// </summary>
-	public static bool ShouldMaskOnSwallow(IEnumerable<HookedKey> held) {
-		var held2 = held.Aggregate(ShortcutModifiers.None, (s, k) => s | HookedKeys.ModifierOf(k));
-		return held2 is ShortcutModifiers.Alt or ShortcutModifiers.Win;
+	public static bool ShouldMaskOnRelease(IEnumerable<HookedKey> held) {
+		var heldModifiers = held.Aggregate(ShortcutModifiers.None, (s, k) => s | HookedKeys.ModifierOf(k));
+		return heldModifiers is ShortcutModifiers.Alt or ShortcutModifiers.Win;
 	}
 }
