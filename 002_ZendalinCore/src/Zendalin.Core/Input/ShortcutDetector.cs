@@ -11,7 +11,7 @@ public sealed class ShortcutDetector
 
     private ShortcutModifiers _kinds;
     private ShortcutSides _touched;
-    private bool _collecting;
+    private bool _matchedExactly;
     private bool _polluted;
     private bool _dispatched;
 
@@ -33,13 +33,13 @@ public sealed class ShortcutDetector
     {
         if (HookedKeys.ModifierOf(e.Key) != ShortcutModifiers.None)
         {
-            return Modifier(e);
+            return FeedModifier(e);
         }
 
-        return Trigger(e);
+        return FeedKey(e);
     }
 
-    private bool Modifier(KeyEvent e)
+    private bool FeedModifier(KeyEvent e)
     {
         var wasDown = _down.Count > 0;
         if (e.IsDown)
@@ -64,7 +64,7 @@ public sealed class ShortcutDetector
 
             if (_shortcut is not null && HeldMatches(_shortcut))
             {
-                _collecting = true;
+                _matchedExactly = true;
             }
         }
 
@@ -75,14 +75,14 @@ public sealed class ShortcutDetector
 
         var fire = _shortcut is not null
             && _shortcut.IsModifierOnly
-            && _collecting
+            && _matchedExactly
             && _shortcut.MatchesTouched(_kinds, _touched)
             && !_polluted;
         Reset();
         return fire;
     }
 
-    private bool Trigger(KeyEvent e)
+    private bool FeedKey(KeyEvent e)
     {
         var keyName = _shortcut?.Key;
         var isTheKey = keyName is not null && e.KeyName is not null
@@ -142,7 +142,7 @@ public sealed class ShortcutDetector
     {
         _kinds = ShortcutModifiers.None;
         _touched = ShortcutSides.None;
-        _collecting = false;
+        _matchedExactly = false;
         _polluted = false;
     }
 }
