@@ -11,16 +11,16 @@ public static class PageStatus
     private static string SkillGoneText => L.T("这条技能在服务端已经不存在了，列表已刷新。");
 
     public static string ForMemoryDelete(bool deleted) =>
-        Success(deleted, L.T("这条记忆在服务端已经不存在了，列表已刷新。"));
+        DeletedOr(deleted, L.T("这条记忆在服务端已经不存在了，列表已刷新。"));
     public static string ForSkillDelete(bool deleted) =>
-        Success(deleted, SkillGoneText);
+        DeletedOr(deleted, SkillGoneText);
     public static string ForSoulDelete(bool deleted) =>
-        Success(deleted, L.T("这条灵魂在服务端已经不存在了，列表已刷新。"));
+        DeletedOr(deleted, L.T("这条灵魂在服务端已经不存在了，列表已刷新。"));
     public static string ForSkillEnabled(bool ok, bool enabled)
     {
-        if (!ok) return Success(false, SkillGoneText);
+        if (!ok) return DeletedOr(false, SkillGoneText);
         return enabled ? EnabledText : DisabledText;
     }
 
-    private static string Success(bool b, string goneText) => b ? DeletedText : goneText;
+    private static string DeletedOr(bool deleted, string goneText) => deleted ? DeletedText : goneText;
 }
