@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Zendalin.Core.Auth;
 using Zendalin.Core.Profile;
-using d = Zendalin.Core.I18n.L;
+using Zendalin.Core.I18n;
 
 namespace Zendalin.Core.Pages;
 
@@ -14,15 +14,15 @@ public sealed record DisplayNameEditorState(string Initial, string Name)
 
     public static string SectionTitle
     {
-        get => d.T("昵称");
+        get => L.T("昵称");
     }
     public static string Placeholder
     {
-        get => d.T("输入昵称");
+        get => L.T("输入昵称");
     }
     public static string SaveButtonTitle
     {
-        get => d.T("保存");
+        get => L.T("保存");
     }
 
     public static DisplayNameEditorState ForEdit(string current)
@@ -84,26 +84,26 @@ public sealed record BindFlowState(
 {
     public static string SendCodeTitle
     {
-        get => d.T("发送验证码");
+        get => L.T("发送验证码");
     }
     public static string BindButtonTitle
     {
-        get => d.T("绑定");
+        get => L.T("绑定");
     }
     public static string MergeConfirmTitle
     {
-        get => d.T("合并");
+        get => L.T("合并");
     }
     public static string CancelButtonTitle
     {
-        get => d.T("取消");
+        get => L.T("取消");
     }
 
     public bool KeepsCodeForMergeRetry => true;
 
-    public string Title => Channel == LoginChannel.Phone ? d.T("绑定手机号") : d.T("绑定邮箱");
+    public string Title => Channel == LoginChannel.Phone ? L.T("绑定手机号") : L.T("绑定邮箱");
 
-    public string IdentifierPlaceholder => Channel == LoginChannel.Phone ? d.T("手机号") : d.T("邮箱");
+    public string IdentifierPlaceholder => Channel == LoginChannel.Phone ? L.T("手机号") : L.T("邮箱");
 
     public string TrimmedIdentifier => TextCount.TrimWhitespace(Identifier);
 
@@ -127,8 +127,8 @@ public sealed record BindFlowState(
     public static string MergeConfirmText(MergePreview p)
     {
         return p.Pro
-            ? d.T("该账号已有一个 Zendalin 账号（{0} 条记忆、{1} 个常用语、含 Pro），合并到当前账号？此操作不可撤销。", p.Memories, p.Phrases)
-            : d.T("该账号已有一个 Zendalin 账号（{0} 条记忆、{1} 个常用语），合并到当前账号？此操作不可撤销。", p.Memories, p.Phrases);
+            ? L.T("该账号已有一个 Zendalin 账号（{0} 条记忆、{1} 个常用语、含 Pro），合并到当前账号？此操作不可撤销。", p.Memories, p.Phrases)
+            : L.T("该账号已有一个 Zendalin 账号（{0} 条记忆、{1} 个常用语），合并到当前账号？此操作不可撤销。", p.Memories, p.Phrases);
     }
 
     public bool ShowIdentifierPlaceholder => Identifier.Length == 0;
@@ -190,7 +190,7 @@ public sealed record AccountStatusCard(
         {
             if (!IsLoggedIn)
             {
-                return d.T("未登录");
+                return L.T("未登录");
             }
             return !string.IsNullOrWhiteSpace(Name) ? Name : AccountPageState.FallbackName;
         }
@@ -217,9 +217,9 @@ public sealed record AccountStatusCard(
         {
             if (!IsLoggedIn)
             {
-                return d.T("跨设备同步你的统计");
+                return L.T("跨设备同步你的统计");
             }
-            return !IsPro ? (DailyQuotaText ?? d.T("正在同步额度")) : null;
+            return !IsPro ? (DailyQuotaText ?? L.T("正在同步额度")) : null;
         }
     }
 
@@ -244,9 +244,9 @@ public sealed record AccountStatusCard(
         {
             if (!IsLoggedIn)
             {
-                return d.T("登录");
+                return L.T("登录");
             }
-            return IsPro ? d.T("邀请好友") : d.T("升级到 Pro");
+            return IsPro ? L.T("邀请好友") : L.T("升级到 Pro");
         }
     }
 
@@ -268,9 +268,9 @@ public sealed record AccountStatusCard(
         {
             if (!IsLoggedIn)
             {
-                return d.T("登录使用 Zendalin");
+                return L.T("登录使用 Zendalin");
             }
-            return IsPro ? d.T("查看我的") : d.T("升级到 Pro");
+            return IsPro ? L.T("查看我的") : L.T("升级到 Pro");
         }
     }
 }
@@ -289,9 +289,9 @@ public static class AppearanceModes
     {
         return mode switch
         {
-            AppearanceMode.Dark => d.T("深色"),
-            AppearanceMode.Light => d.T("浅色"),
-            _ => d.T("跟随系统")
+            AppearanceMode.Dark => L.T("深色"),
+            AppearanceMode.Light => L.T("浅色"),
+            _ => L.T("跟随系统")
         };
     }
 
