@@ -329,7 +329,7 @@ public static class CodeEntry
 
     public static string Sanitize(string raw)
     {
-        return new string(raw.Where(char.IsAsciiDigit).Take(6).ToArray());
+        return new string(raw.Where(char.IsAsciiDigit).Take(Length).ToArray());
     }
 
     public static IReadOnlyList<CodeCell> Cells(string code, bool focused)
