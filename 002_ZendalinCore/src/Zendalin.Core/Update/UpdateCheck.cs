@@ -67,8 +67,8 @@ namespace Zendalin.Core.Update
             if (versionOrder == 0)
             {
                 if (!int.TryParse(best.Build, out int buildNumber)) return UpdateAvailability.None;
-                if (!int.TryParse(currentBuild, out int current0)) return UpdateAvailability.None;
-                if (buildNumber <= current0) return UpdateAvailability.None;
+                if (!int.TryParse(currentBuild, out int currentBuildNumber)) return UpdateAvailability.None;
+                if (buildNumber <= currentBuildNumber) return UpdateAvailability.None;
             }
             return new UpdateAvailability(true, best.Version, best.Notes);
         }
@@ -80,9 +80,9 @@ namespace Zendalin.Core.Update
         private static List<int>? ParseIdentifier(string? raw)
         {
             if (string.IsNullOrWhiteSpace(raw)) return null;
-            string[] trimmed = raw.Split('.');
-            var numbers = new List<int>(trimmed.Length);
-            foreach (var part in trimmed)
+            string[] parts = raw.Split('.');
+            var numbers = new List<int>(parts.Length);
+            foreach (var part in parts)
             {
                 if (!int.TryParse(part, out int value) || value < 0) return null;
                 numbers.Add(value);
