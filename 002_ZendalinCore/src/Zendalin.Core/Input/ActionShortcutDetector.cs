@@ -6,26 +6,26 @@ namespace Zendalin.Core.Input;
 /// </summary>
 public sealed class ActionShortcutDetector
 {
-    readonly ShortcutGroupDetector Det;
+    readonly ShortcutGroupDetector _detector;
 
     public ActionShortcutDetector(HotkeyBindings? bindings = null)
     {
-        Det = new ShortcutGroupDetector((bindings ?? HotkeyBindings.Default).AllBindings);
+        _detector = new ShortcutGroupDetector((bindings ?? HotkeyBindings.Default).AllBindings);
     }
 
     /// <summary>Every trigger it is currently watching for, for telling the owner.</summary>
-    public IEnumerable<KeyboardShortcut> Shortcuts => Det.Shortcuts;
+    public IEnumerable<KeyboardShortcut> Shortcuts => _detector.Shortcuts;
 
     /// <summary>
     /// See <see cref="ShortcutGroupDetector.MenuMaskSides"/>.
     /// </summary>
-    public ShortcutSides MenuMaskSides => Det.MenuMaskSides;
+    public ShortcutSides MenuMaskSides => _detector.MenuMaskSides;
 
     /// <summary>
     /// The new action this one key event starts, or null for an ordinary key.
     /// </summary>
     /// <param name="swallow">Whether the caller should keep the pressed key from other applications.</param>
-    public HotkeyAction? Feed(KeyEvent e, out bool swallow) => Det.Feed(e, out swallow);
+    public HotkeyAction? Feed(KeyEvent e, out bool swallow) => _detector.Feed(e, out swallow);
 
     public HotkeyAction? Feed(KeyEvent e) => Feed(e, out _);
 
@@ -33,5 +33,5 @@ public sealed class ActionShortcutDetector
     /// Stop waiting for a trigger whose key left the keyboard — see
     /// <see cref="ShortcutGroupDetector.Forget"/>.
     /// </summary>
-    public void Forget(HookedKey key) => Det.Forget(key);
+    public void Forget(HookedKey key) => _detector.Forget(key);
 }
