@@ -47,15 +47,15 @@ public sealed class ActiveSoulRefresh
     public async System.Threading.Tasks.Task<ActiveSoulRefreshResult> RefreshAsync(
         System.Threading.CancellationToken ct = default)
     {
-        System.Int64      my;
-        SoulCacheStamp? mine;
+        System.Int64      generation;
+        SoulCacheStamp? stamp;
         using (Gate.EnterScope())
         {
-            mine = Current();
-            my = ++Generation;
+            stamp = Current();
+            generation = ++Generation;
         }
 
-        if (mine.Account is null)
+        if (stamp.Account is null)
             return new ActiveSoulRefreshResult(false, null);
 
         var fetched = await Fetch(ct).ConfigureAwait(false);
@@ -63,7 +63,7 @@ public sealed class ActiveSoulRefresh
         {
             using (Gate.EnterScope())
             {
-                if (ct.IsCancellationRequested || my != Generation || Current() != mine)
+                if (ct.IsCancellationRequested || generation != Generation || Current() != stamp)
                     return new ActiveSoulRefreshResult(false, null);
 
                 if (fetched is not null) Cache(fetched);
