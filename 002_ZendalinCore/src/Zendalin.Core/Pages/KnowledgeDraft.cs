@@ -26,40 +26,40 @@ public static class KnowledgeDraft
     /// <summary>URL 类草稿。须为合法 http(s) 绝对 URL。</summary>
     public static KnowledgeItem? FromUrl(string id, string title, string url)
     {
-        var u = (url ?? "").Trim();
-        if (!IsHttpUrl(u)) return null;
-        var t = Clean(title);
-        if (t.Length == 0)
-            t = Uri.TryCreate(u, UriKind.Absolute, out var uri) ? uri!.Host : u;
-        t = TruncateTitle(t);
-        return new KnowledgeItem(id, KnowledgeKind.Url, t, NowMillis(), Source,
-            Url: u, ExtractedText: null, ExtractedByteCount: null, FileName: null, PageCount: null, Summary: null);
+        var trimmedUrl = (url ?? "").Trim();
+        if (!IsHttpUrl(trimmedUrl)) return null;
+        var itemTitle = Clean(title);
+        if (itemTitle.Length == 0)
+            itemTitle = Uri.TryCreate(trimmedUrl, UriKind.Absolute, out var uri) ? uri!.Host : trimmedUrl;
+        itemTitle = TruncateTitle(itemTitle);
+        return new KnowledgeItem(id, KnowledgeKind.Url, itemTitle, NowMillis(), Source,
+            Url: trimmedUrl, ExtractedText: null, ExtractedByteCount: null, FileName: null, PageCount: null, Summary: null);
     }
 
     /// <summary>「粘贴/键入的笔记」类草稿。text 须非空；正文过长时截断。</summary>
     public static KnowledgeItem? FromNote(string id, string title, string text)
     {
-        var t = (text ?? "").Trim();
-        if (t.Length == 0) return null;
+        var prose = (text ?? "").Trim();
+        if (prose.Length == 0) return null;
 
-        var ti = Clean(title);
-        if (ti.Length == 0) ti = DeriveTitleFromText(t);
-        ti = TruncateTitle(ti);
-        t = TruncateText(t);
-        var n = Utf8Bytes(t);
-        return new KnowledgeItem(id, KnowledgeKind.Text, ti, NowMillis(), Source,
-            Url: null, ExtractedText: t, ExtractedByteCount: n, FileName: null, PageCount: null, Summary: null);
+        var itemTitle = Clean(title);
+        if (itemTitle.Length == 0) itemTitle = DeriveTitleFromText(prose);
+        itemTitle = TruncateTitle(itemTitle);
+        prose = TruncateText(prose);
+        var byteCount = Utf8Bytes(prose);
+        return new KnowledgeItem(id, KnowledgeKind.Text, itemTitle, NowMillis(), Source,
+            Url: null, ExtractedText: prose, ExtractedByteCount: byteCount, FileName: null, PageCount: null, Summary: null);
     }
 
     /// <summary>「文件」类草稿。fileName 为原始文件名；text 为读出的文字。</summary>
     public static KnowledgeItem? FromFile(string id, string fileName, string text)
     {
         var prose = (text ?? "").Trim();
-        var fn = Clean(fileName);
-        if (prose.Length == 0 || fn.Length == 0) return null;
+        var trimmedFileName = Clean(fileName);
+        if (prose.Length == 0 || trimmedFileName.Length == 0) return null;
         prose = TruncateText(prose);
-        return new KnowledgeItem(id, KnowledgeKind.File, TruncateTitle(fn), NowMillis(), Source,
-            Url: null, ExtractedText: prose, ExtractedByteCount: Utf8Bytes(prose), FileName: fn, PageCount: null, Summary: null);
+        return new KnowledgeItem(id, KnowledgeKind.File, TruncateTitle(trimmedFileName), NowMillis(), Source,
+            Url: null, ExtractedText: prose, ExtractedByteCount: Utf8Bytes(prose), FileName: trimmedFileName, PageCount: null, Summary: null);
     }
 
     /// <summary>服务端是否确认了这条资料被收下：PUT 回执的 items 中有同 id 的一条。</summary>
@@ -105,9 +105,9 @@ public static class KnowledgeDraft
 
     private static string Clean(string? s) => (s ?? "").Trim();
 
-    private static string DeriveTitleFromText(string b)
+    private static string DeriveTitleFromText(string text)
     {
-        var first = b.Split('\n')[0].Trim();
+        var first = text.Split('\n')[0].Trim();
         return first.Length <= 60 ? first : first[..60];
     }
 
