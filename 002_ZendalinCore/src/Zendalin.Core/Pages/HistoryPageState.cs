@@ -267,18 +267,18 @@ public sealed record HistoryPageState(
     // a trailing "\n"; groups are separated by a blank line.
     public static string RenderForExport(IReadOnlyList<InteractionLog> logs, DateTimeOffset now)
     {
-        var out_ = new StringBuilder();
-        out_.Append(L.T("Zendalin 历史记录 — 导出于 {0}", now.ToLocalTime().ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture))).Append('\n');
+        var text = new StringBuilder();
+        text.Append(L.T("Zendalin 历史记录 — 导出于 {0}", now.ToLocalTime().ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture))).Append('\n');
         var groups = Group(logs, now);
         for (var i = 0; i < groups.Count; i++)
         {
-            if (i > 0) out_.Append('\n');
-            out_.Append("## ").Append(groups[i].Label).Append('\n');
-            out_.Append(string.Join("\n", groups[i].Logs.Select(c =>
+            if (i > 0) text.Append('\n');
+            text.Append("## ").Append(groups[i].Label).Append('\n');
+            text.Append(string.Join("\n", groups[i].Logs.Select(c =>
                 $"{DateTimeOffset.FromUnixTimeMilliseconds(c.CreatedAt).ToLocalTime().ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)} [{c.DisplayTitle}] {BestText(c).Replace("\n", " ", StringComparison.Ordinal)}")))
                 .Append('\n');
         }
-        return out_.ToString();
+        return text.ToString();
     }
 
     public static string ExportFileName(DateTimeOffset now) =>
