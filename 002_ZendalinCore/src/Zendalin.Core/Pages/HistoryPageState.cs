@@ -21,7 +21,7 @@ public sealed record HistoryPageState(
     HistoryFilter Filter = HistoryFilter.All,
     // How many rows of the filtered list are currently mounted — the page renders a window
     // and grows it with Load more.
-    int VisibleCount = 50,
+    int VisibleCount = HistoryPageState.PageSize,
     bool IsLoading = false,
     string ErrorMessage = null, // a load failure that kept previous rows — the blocking error view stays out
     bool? MoreAvailable = null, // the loader's verdict on whether more pages remain — overrides the locally-derived default below
