@@ -55,11 +55,11 @@ public sealed record VoiceFocusConfig(
         VoiceFocusPackRef? pack = null;
         if (vf.TryGetProperty("pack", out var pk) && pk.ValueKind == JsonValueKind.Object)
         {
-            string? J(string n) => (pk.TryGetProperty(n, out var e) && e.ValueKind == JsonValueKind.String)
+            string? StringOf(string name) => (pk.TryGetProperty(name, out var e) && e.ValueKind == JsonValueKind.String)
                 ? e.GetString() : null;
-            var version = J("version");
-            var sha = J("sha256");
-            var url = J("url");
+            var version = StringOf("version");
+            var sha = StringOf("sha256");
+            var url = StringOf("url");
             if (version != null && sha != null && url != null
                 && pk.TryGetProperty("bytes", out var b) && b.ValueKind == JsonValueKind.Number
                 && b.TryGetInt64(out var bytes)
