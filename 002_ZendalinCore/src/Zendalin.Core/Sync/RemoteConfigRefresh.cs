@@ -104,16 +104,16 @@ public sealed class RemoteConfigRefresh : IDisposable
         return parsed;
     }
 
-    private bool Validates(RemoteConfigDocument b)
+    private bool Validates(RemoteConfigDocument document)
     {
-        if (b.Origin == null || !b.Origin.IsAbsoluteUri || string.IsNullOrWhiteSpace(b.Json)
-            || HostKey(b.Origin) != HostKey(origin) || b.Language != language())
+        if (document.Origin == null || !document.Origin.IsAbsoluteUri || string.IsNullOrWhiteSpace(document.Json)
+            || HostKey(document.Origin) != HostKey(origin) || document.Language != language())
         {
             return false;
         }
         try
         {
-            using var parsed = JsonDocument.Parse(b.Json);
+            using var parsed = JsonDocument.Parse(document.Json);
             return parsed.RootElement.ValueKind == JsonValueKind.Object;
         }
         catch (JsonException)
