@@ -171,10 +171,10 @@ public sealed record HotkeyBindings
         {
             using JsonDocument document = JsonDocument.Parse(raw);
             foreach (HotkeyAction action in Actions)
-                if (document.RootElement.TryGetProperty(ActionKey(action), out JsonElement cs) && cs.ValueKind == JsonValueKind.Array)
+                if (document.RootElement.TryGetProperty(ActionKey(action), out JsonElement groupElement) && groupElement.ValueKind == JsonValueKind.Array)
                 {
-                    KeyboardShortcut[] members = cs.EnumerateArray().Where(static c => c.ValueKind == JsonValueKind.String).Select(static c => KeyboardShortcut.FromPersisted(c.GetString()!)).OfType<KeyboardShortcut>().Where(static a => a.Validate() == ShortcutProblem.None).Distinct().ToArray();
-                    if (cs.GetArrayLength() == 0 || members.Length > 0)
+                    KeyboardShortcut[] members = groupElement.EnumerateArray().Where(static c => c.ValueKind == JsonValueKind.String).Select(static c => KeyboardShortcut.FromPersisted(c.GetString()!)).OfType<KeyboardShortcut>().Where(static a => a.Validate() == ShortcutProblem.None).Distinct().ToArray();
+                    if (groupElement.GetArrayLength() == 0 || members.Length > 0)
                         dictionary[action] = members;
                 }
         }
@@ -195,23 +195,23 @@ public sealed record HotkeyBindings
     }
 
     /// <summary>挑一个与已占用键都不重叠的键:先按 B…Z、A 的次序试 `ctrl+win+` + 字母,再试各修饰键组合下的 F1…F24;都被占了就抛异常。</summary>
-    private static KeyboardShortcut FreeShortcut(IEnumerable<KeyboardShortcut> h)
+    private static KeyboardShortcut FreeShortcut(IEnumerable<KeyboardShortcut> taken)
     {
-        List<KeyboardShortcut> list = [..h];
+        List<KeyboardShortcut> list = [..taken];
         const string Order = "BCDEFGHIJKLMNOPQRSTUVWXYZA";
         for (int i = 0; i < Order.Length; i++)
         {
             char letter = Order[i];
-            KeyboardShortcut scut = KeyboardShortcut.CtrlWin(letter);
-            if (!list.Any(s => s.Overlaps(scut)))
-                return scut;
+            KeyboardShortcut candidate = KeyboardShortcut.CtrlWin(letter);
+            if (!list.Any(s => s.Overlaps(candidate)))
+                return candidate;
         }
         foreach (ShortcutModifiers mods in Enumerable.Range(0, 16).Select(static i => (ShortcutModifiers)i))
             for (int n = 1; n <= 24; n++)
             {
-                KeyboardShortcut scut = new(mods, $"F{n}", ShortcutSides.None);
-                if (scut.Validate() == ShortcutProblem.None && !list.Any(s => s.Overlaps(scut)))
-                    return scut;
+                KeyboardShortcut candidate = new(mods, $"F{n}", ShortcutSides.None);
+                if (candidate.Validate() == ShortcutProblem.None && !list.Any(s => s.Overlaps(candidate)))
+                    return candidate;
             }
         throw new InvalidOperationException("找不到空闲字母可用——已占用字母数超过字母表容量,当前动作数量下不应该发生。");
     }
@@ -224,7 +224,7 @@ public sealed record HotkeyBindings
         _ => throw new ArgumentOutOfRangeException(nameof(action), action, "不在可持久化的动作列表里"),
     };
 
-    private static HotkeyAction? ParseAction(string h) => h switch
+    private static HotkeyAction? ParseAction(string key) => key switch
     {
         "ask" => HotkeyAction.Ask,
         "translate" => HotkeyAction.Translate,
