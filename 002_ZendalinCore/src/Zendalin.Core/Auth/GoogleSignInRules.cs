@@ -7,7 +7,7 @@ using Zendalin.Core.Pages;
 namespace Zendalin.Core.Auth;
 
 /// <summary>
-/// Google 登录与绑定的纯规则(plan-google-signin §1)。
+/// Google 登录与绑定的纯规则。
 /// 不联网、不碰文件。
 /// </summary>
 public static class GoogleSignInRules
@@ -17,14 +17,14 @@ public static class GoogleSignInRules
     public static string FailedMessage => L.T("Google 登录未完成，请重试");
     public static string BoundMessage => L.T("已绑定 Google 账号");
 
-    /// <summary>探测 URL(§1.9)。</summary>
+    /// <summary>探测 URL。</summary>
     public const string ProbeUrl = "https://www.google.com/generate_204";
-    /// <summary>探测超时 ~2s(§1.9)。</summary>
+    /// <summary>探测超时 ~2s。</summary>
     public const int ProbeTimeoutMs = 2000;
 
-    /// <summary>平台(§2.6)。固定传此值，不按 OS 推断。</summary>
+    /// <summary>平台。固定传此值，不按 OS 推断。</summary>
     public const string Platform = "windows";
-    /// <summary>环回回调来源(§2.6)。固定传此值。</summary>
+    /// <summary>环回回调来源。固定传此值。</summary>
     public const string LoopbackReturn = "loopback";
     /// <summary>浏览器打开的默认回跳路径。</summary>
     public const string CallbackPath = "/google";
@@ -33,7 +33,7 @@ public static class GoogleSignInRules
     public const int MaxLoopbackPort = 65535;
 
     /// <summary>
-    /// 登录区顺序(§1.2)：国区(CN)手机号/邮箱在上，其他地区 Apple/Google 在上。
+    /// 登录区顺序：国区(CN)手机号/邮箱在上，其他地区 Apple/Google 在上。
     /// Apple 与 Google 只在可用时进入列表。
     /// </summary>
     public static IReadOnlyList<LoginChannel> LoginOrder(string? region, bool hasApple, bool hasGoogle)
@@ -61,7 +61,7 @@ public static class GoogleSignInRules
         intent == GoogleIntent.Bind ? "bind" : "login";
 
     /// <summary>
-    /// 从 /api/v1/config 的 <c>googleSignIn</c> 读开关真值(§1.1)。
+    /// 从 /api/v1/config 的 <c>googleSignIn</c> 读开关真值。
     /// 配置里没有该键视为关闭。
     /// </summary>
     public static bool EnabledInConfig(string? configJson)
@@ -86,7 +86,7 @@ public static class GoogleSignInRules
         && !string.IsNullOrEmpty(uri.Host);
 
     /// <summary>
-    /// 解析本机回跳地址的 query(§2.6、§2.7)：intent、ticket 或 error。
+    /// 解析本机回跳地址的 query：intent、ticket 或 error。
     /// </summary>
     public static GoogleCallback ParseCallback(string query, GoogleIntent expected)
     {
@@ -106,7 +106,7 @@ public static class GoogleSignInRules
             : new GoogleCallback(GoogleCallbackKind.Failed, null);
     }
 
-    /// <summary>回调等待时限 5 分钟(§2.7)。</summary>
+    /// <summary>回调等待时限 5 分钟。</summary>
     public static readonly TimeSpan CallbackTimeout = TimeSpan.FromMinutes(5);
 
     /// <summary>ticket 是不透明串，固定 43 字符，由 base64url 字符集构成。</summary>
@@ -114,7 +114,7 @@ public static class GoogleSignInRules
         ticket is { Length: 43 } && ticket.All(b => b is >= 'A' and <= 'Z' or >= 'a' and <= 'z'
                                                     or >= '0' and <= '9' or '-' or '_');
 
-    /// <summary>失败态主文案(§2.1~§2.3)：连不上 Google / 登录未完成。其余结果无提示文案。</summary>
+    /// <summary>失败态主文案：连不上 Google / 登录未完成。其余结果无提示文案。</summary>
     public static string? MessageFor(GoogleSignInStatus status) => status switch
     {
         GoogleSignInStatus.Unreachable => UnreachableMessage,

@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace Zendalin.Core.Auth;
 
-/// <summary>启动时刷新登录态时的判定：有会话且未过期才算已登录(plan §7.1)。</summary>
+/// <summary>启动时刷新登录态时的判定：有会话且未过期才算已登录。</summary>
 public static class AuthGate
 {
     public static bool IsLoggedIn(StoredToken? token, DateTimeOffset now)
@@ -10,7 +10,7 @@ public static class AuthGate
            && token.ExpiresAt > now.ToUnixTimeSeconds();
 }
 
-/// <summary>合并预览计数(plan §7.2)。</summary>
+/// <summary>合并预览计数。</summary>
 public sealed record MergePreview(int Memories, int DictionaryTerms, int Phrases,
                                   bool Pro, long? ProUntil)
 {
@@ -27,7 +27,7 @@ public sealed record MergePreview(int Memories, int DictionaryTerms, int Phrases
     }
 }
 
-/// <summary>绑定结果(plan §7.3)：即时绑定 / 客户端弹确认 / 双端都是会员。</summary>
+/// <summary>绑定结果：即时绑定 / 客户端弹确认 / 双端都是会员。</summary>
 public sealed record BindOutcome
 {
     BindOutcome(bool bound, bool bothPro, MergePreview? preview)
