@@ -5,7 +5,7 @@ using Zendalin.Core.Pro;
 namespace Zendalin.Core.Pages;
 
 /// <summary>
-/// The tray-menu item arrangement (#137).
+/// The tray-menu item arrangement.
 /// </summary>
 public static class TrayMenu
 {
@@ -21,11 +21,11 @@ public static class TrayMenu
     public static string SettingsTitle => L.T("设置");
     public static string QuitTitle => L.T("退出 Zendalin");
 
-    /// <param name="dictateShortcut">听写显示的快捷键文案 —— #137 §1 位置 6：听写不属于 <see
+    /// <param name="dictateShortcut">听写显示的快捷键文案 —— 听写不属于 <see
     /// cref="HotkeyBindings"/>（那是应用内热键），显示的是**全局**听写键；这个键随配置变化会走
     /// <c>HotkeyReloaded</c> 重建热键，但不会重建托盘文案，所以拆开显示时**必须传当前值**，不能用
     /// 常量。</param>
-    /// <param name="entitlements">Pro 能力判定（#260）。<c>和小Ni 说话</c>/<c>说说</c>/<c>翻译</c>
+    /// <param name="entitlements">Pro 能力判定。<c>和小Ni 说话</c>/<c>说说</c>/<c>翻译</c>
     /// 由 <see cref="FeatureGate"/> 判定：不显示入口的整项不出，要升级的项尾注换成 Pro 并加锁。
     /// <c>听写</c>/<c>灵魂</c> 不受它管。</param>
     public static IReadOnlyList<TrayMenuItem> Items(

@@ -4,7 +4,7 @@ using Zendalin.Core.Profile;
 namespace Zendalin.Core.Pages;
 
 /// <summary>
-/// 设置页"使用情况" 的热力图数据（#151）。<see cref="UsageHeatmap.Rows"/> 把若干周 × 7 天补成网格、把
+/// 设置页"使用情况" 的热力图数据。<see cref="UsageHeatmap.Rows"/> 把若干周 × 7 天补成网格、把
 /// 缺的日期补 0，并给每格定一档颜色深浅（0..4）；<see cref="UsageHeatmap.Total"/> 是窗口内总数（也是"说过了这么多个字"的内容）。
 /// </summary>
 public static class UsageHeatmap
@@ -27,7 +27,7 @@ public static class UsageHeatmap
     /// <summary><see cref="UsageHeatmap.MaxWeeks"/> 周能覆盖的天数。</summary>
     public const int DaysSpan = DaysPerWeek * MaxWeeks;
 
-    /// <summary>月份标签之间少于这么多周就丢掉靠前那个（#151）。</summary>
+    /// <summary>月份标签之间少于这么多周就丢掉靠前那个。</summary>
     public const int MonthLabelMinGap = 3;
 
     /// <summary>窗口给热力图的宽度能放下几周 —— 每周一列（格边 <see cref="CellSize"/> 加间距
@@ -111,10 +111,10 @@ public static class UsageHeatmap
             : L.T("近一年");
     }
 
-    /// <summary>热力图标题行的"已同步"标记（#198 §3）。</summary>
+    /// <summary>热力图标题行的"已同步"标记。</summary>
     public static string SyncedBadge => L.T("已同步");
 
-    /// <summary>月份标签行（#151）：`weeks` 列与热力图方格一一对齐（列 0 是窗口的起点）。
+    /// <summary>月份标签行：`weeks` 列与热力图方格一一对齐（列 0 是窗口的起点）。
     /// 每当某周的周一换了月份，就在那一列放该月的标签；与上一个标签相隔不足
     /// <see cref="MonthLabelMinGap"/> 周时丢掉上一个。</summary>
     public static IReadOnlyDictionary<int, string> MonthLabels(DateTime today, int weeks = Weeks)

@@ -4,7 +4,7 @@ using Zendalin.Core.I18n;
 namespace Zendalin.Core.Pages;
 
 /// <summary>
-/// 浮动面板那条「选一条」选项栏的状态（#139）。
+/// 浮动面板那条「选一条」选项栏的状态。
 /// state 是纯模型，动效在各平台壳里做，这里只管数据。
 /// </summary>
 public sealed record VariantsPanelState(IReadOnlyList<AskVariant> Variants)
@@ -14,7 +14,7 @@ public sealed record VariantsPanelState(IReadOnlyList<AskVariant> Variants)
 
     public static string Title => L.T("选一条");
 
-    /// <summary>要展示选项栏吗：这条命令给过结果（#139 §1）。</summary>
+    /// <summary>要展示选项栏吗：这条命令给过结果。</summary>
     public bool ShouldShow => Variants.Count > 0;
 
     /// <summary>展示的行。</summary>
