@@ -4,12 +4,12 @@ using System.Text.Json.Serialization;
 namespace Zendalin.Core.History;
 
 /// <summary>
-/// The on-device ledger a cloud history sync (Phase 6) keeps so that history
+/// The on-device ledger a cloud history sync keeps so that history
 /// survives being signed to an account: which records to delete server-side,
-/// which wipes were local, and which records are too new to speak for (#202).
+/// which wipes were local, and which records are too new to speak for.
 /// Four fields persisted as one JSON object under one settings key; an absent
 /// key reads as all-zeros, the same way registration defaults an absent
-/// `historySyncEnabled` to false (the #201 pattern).
+/// `historySyncEnabled` to false.
 /// </summary>
 /// <param name="PendingDeletes">
 /// RequestIds to delete server-side on the next signed-in sync (the sweep

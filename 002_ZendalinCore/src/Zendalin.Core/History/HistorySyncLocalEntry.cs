@@ -1,7 +1,7 @@
 namespace Zendalin.Core.History;
 
 /// <summary>
-/// A history record as the cloud history sync (Phase 6) needs it: the
+/// A history record as the cloud history sync needs it: the
 /// submission id the engine dedups and tombstones by, the bucket kind, the
 /// text to upload, and when the interaction happened.
 /// </summary>
