@@ -1,15 +1,15 @@
 namespace Zendalin.Core.Pro;
 
 /// <summary>
-/// 会话身份的稳定 ID 与展示用名称（profile.md 拍板项 #10）。
-/// Windows 无匿名 ID（machine-id.md §3：Windows 不产出 UMID），ID 为壳自制 GUID。
+/// 会话身份的稳定 ID 与展示用名称。
+/// Windows 无匿名 ID（Windows 不产出 UMID），ID 为壳自制 GUID。
 /// </summary>
 public sealed record DeviceIdentity(string Id, string Name)
 {
-    /// <summary>无 machineName / 读取异常时的回退名；绝不传空 name（proto.md §Pro 原文）。</summary>
+    /// <summary>无 machineName / 读取异常时的回退名；绝不传空 name。</summary>
     public const string PlatformFallbackName = "Windows 电脑";
 
-    /// <summary>GUID 形态：`[A-Za-z0-9-]{8,64}`（profile.md 拍板项 #10）。</summary>
+    /// <summary>GUID 形态：`[A-Za-z0-9-]{8,64}`。</summary>
     public static bool IsValidId(string? id) =>
         id is not null && id.Length is >= 8 and <= 64 && id.All(IsGuidChar);
 
@@ -52,7 +52,7 @@ public sealed record DeviceIdentity(string Id, string Name)
     public static DeviceIdentity Resolve(Preferences.IPreferenceStore prefs) =>
         new(ResolveId(prefs), ResolveName(() => Environment.MachineName));
 
-    /// <summary>绝对回退身份：磁盘与环境侧读取全抛时本进程自用（profile.md 拍板项 #4）。</summary>
+    /// <summary>绝对回退身份：磁盘与环境侧读取全抛时本进程自用。</summary>
     public static DeviceIdentity Ephemeral() => new(Guid.NewGuid().ToString("D"), PlatformFallbackName);
 }
 

@@ -1,7 +1,7 @@
 namespace Zendalin.Core.Pro;
 
 /// <summary>
-/// Pro 权益中心（功能引导，2026-07-07）。
+/// Pro 权益中心。
 ///
 /// 角色只有一条来源：服务端 <c>GET /v1/quota</c> 快照 <c>entitlements</c>。其它任何"本地 Pro 标记"都不存在。
 /// UI（模型页 / Pro 区 / 账户页）绑这里读权益，所有拍"变没变"的点都收敛到同一个对象：

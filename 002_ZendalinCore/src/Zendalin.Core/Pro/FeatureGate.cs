@@ -3,7 +3,7 @@ using Zendalin.Core.Input;
 namespace Zendalin.Core.Pro;
 
 /// <summary>
-/// 功能开关（功能引导，2026-07-07）。
+/// 功能开关。
 ///
 /// entitlements 里没有某个功能的键 → 回退默认状态（<see cref="DefaultState"/>）；
 /// 有键才以键为准——这样服务端漏发新功能字段不至于"全员丢功能"。

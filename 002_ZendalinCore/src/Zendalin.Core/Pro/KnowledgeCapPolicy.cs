@@ -3,7 +3,7 @@ using Zendalin.Core.I18n;
 namespace Zendalin.Core.Pro;
 
 /// <summary>
-/// 知识库容量策略（Pro 整体完成度 出阶段 E）。
+/// 知识库容量策略。
 ///
 /// 容量上限直接来自服务端下发的 <c>entitlements.knowledgeMaxItems</c>——不再这里硬写免费档常量。
 /// 客户端按 <see cref="Entitlements"/> 读即可，不会与服务端漂移。

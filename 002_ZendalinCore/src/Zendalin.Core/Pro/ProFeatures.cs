@@ -3,7 +3,7 @@ using Zendalin.Core.I18n;
 namespace Zendalin.Core.Pro;
 
 /// <summary>
-/// Pro 权益里的功能清单（功能引导 出阶段 B）。
+/// Pro 权益里的功能清单。
 ///
 /// 这份清单是客户端常量，设置页 Pro 区读这里渲染；服务端下发了功能集时以下发的为准，
 /// 消费方只经 <see cref="ProFeatures.List"/> 拿渲染列表。

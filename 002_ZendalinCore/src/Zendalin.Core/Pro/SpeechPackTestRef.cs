@@ -3,8 +3,7 @@ using System.Text.Json;
 namespace Zendalin.Core.Pro;
 
 /// <summary>
-/// 服务端 hello 响应可选挂的 <c>speechPackTesting</c> 数组的一个元素（proto.md
-/// §云端音色可选；客户端消费侧契约 cloud-speech-client.md）。
+/// 服务端 hello 响应可选挂的 <c>speechPackTesting</c> 数组的一个元素。
 ///
 /// 只把线上字段（id / version / sha256 / bytes / url）忠实搬进纯数据记录，这里不做校验。
 /// </summary>
