@@ -3,7 +3,7 @@ using Zendalin.Core.I18n;
 
 namespace Zendalin.Core.Update;
 
-/// <summary>启动阶段应用更新的整条链路:取清单 → 验签 → 下载 → 校验 → 启动安装包。见 spec.md §5.4。
+/// <summary>启动阶段应用更新的整条链路:取清单 → 验签 → 下载 → 校验 → 启动安装包。
 /// 只负责这条链路的推进;界面呈现走 <see cref="UpdateFlowState"/> 与上层 Launcher,host 为 null 时构造即报错。</summary>
 public sealed class UpdateFlow
 {
@@ -38,11 +38,11 @@ public sealed class UpdateFlow
     private readonly object gate = new();
     private UpdateFlowState state = UpdateFlowState.Idle;
 
-    /// <param name="publicKey">清单签名的校验公钥(base64 SubjectPublicKeyInfo,见 spec.md §5.3)。</param>
-    /// <param name="currentVersionRaw">本机当前版本号原文,只用来和清单比较,不参与下载路径(§5.5)。</param>
+    /// <param name="publicKey">清单签名的校验公钥(base64 SubjectPublicKeyInfo)。</param>
+    /// <param name="currentVersionRaw">本机当前版本号原文,只用来和清单比较,不参与下载路径。</param>
     /// <param name="currentBuild">本机构建标识;版本号相同但内容不同的覆盖更新靠它识别。</param>
-    /// <param name="localAppData">本机 LocalAppData 根目录,更新下载目录从这里定(§5.5)。</param>
-    /// <param name="targetExe">当前应用的 exe 完整路径,交给安装包用于原地覆盖(§5.2)。</param>
+    /// <param name="localAppData">本机 LocalAppData 根目录,更新下载目录从这里定。</param>
+    /// <param name="targetExe">当前应用的 exe 完整路径,交给安装包用于原地覆盖。</param>
     public UpdateFlow(IUpdateHost host, string publicKey, string currentVersionRaw, string currentBuild,
         string localAppData, string targetExe, int processId)
     {
@@ -68,7 +68,7 @@ public sealed class UpdateFlow
     private bool inFlight;
 
     /// <summary>取并走完整条更新链路。只有"已经启动了更新后的安装包"才返回 true(调用方应该直接退出,让它接管);
-    /// 任何失败都留下可展示的 <see cref="State"/>,最终停在旧版本(spec.md §5.7);取消不算错误,
+    /// 任何失败都留下可展示的 <see cref="State"/>,最终停在旧版本;取消不算错误,
     /// 静默退回 <see cref="UpdateFlowState.Idle"/>。
     /// <paramref name="beforeLaunch"/> 在启动安装包之前最后执行;它取消 <paramref name="ct"/> 后 <see cref="RunAsync"/> 退回 <see cref="UpdateFlowState.Idle"/>、
     /// 返回 false,不再启动安装包。

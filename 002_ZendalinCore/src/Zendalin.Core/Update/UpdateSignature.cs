@@ -3,7 +3,7 @@ using Zendalin.Core.Processes;
 
 namespace Zendalin.Core.Update;
 
-/// <summary>更新清单的签名校验,见 spec.md §5。</summary>
+/// <summary>更新清单的签名校验。</summary>
 public static class UpdateSignature
 {
     public static bool IsConfigured(string publicKey)
