@@ -4,7 +4,7 @@ using System.Text;
 namespace Zendalin.Core.Cards;
 
 /// <summary>
-/// 卡图装图用的“码点‑字体覆盖”判断——隔离成无依赖的纯逻辑（ADR-0011/§9.3）。
+/// 卡图装图用的“码点‑字体覆盖”判断——隔离成无依赖的纯逻辑。
 /// 字形可用性由调用方注入；空白、不可打印字符、组合要素与常见符号/emoji
 /// 不参与判断，其余码点只要有一个没有字形就算不覆盖。
 /// </summary>
@@ -12,7 +12,7 @@ public static class CardFontCoverage
 {
     /// <summary>text 里每个应被字体覆盖的码点都有字形且字体可用时返回 true。
     /// 空白/不可打印字符（含 ASCII 空格、换行及控制字符）跳过；变体选择子与
-    /// 组合键圆圈是组合符层面而非基字本身可缺字形的问题，一并跳过（§9.3）。
+    /// 组合键圆圈是组合符层面而非基字本身可缺字形的问题，一并跳过。
     /// 任何一个码点没字形即 false——调用方据此跳过这一段装图。</summary>
     public static bool Covers(string text, Func<int, bool> hasGlyph)
     {
@@ -27,7 +27,7 @@ public static class CardFontCoverage
     }
 
     /// <summary>白名单：无效码点、空白/不可打印带（Control、Format）+
-    /// 组合要素（变体选择子、组合键圆圈）+ 常见符号/emoji（§9.3）。</summary>
+    /// 组合要素（变体选择子、组合键圆圈）+ 常见符号/emoji。</summary>
     public static bool IsSkipped(int codePoint)
     {
         if (!Rune.IsValid(codePoint))
@@ -37,14 +37,14 @@ public static class CardFontCoverage
         if (Rune.IsWhiteSpace(rune))
             return true;
 
-        // 空白/不可打印带：排版用布局字符，不属于“字体有没有字形”的问题（§9.3）；
+        // 空白/不可打印带：排版用布局字符，不属于“字体有没有字形”的问题；
         // 兜底白名单（Format/Control 是 IsWhiteSpace 明示之外的安全网）。
         var category = Rune.GetUnicodeCategory(rune);
         if (category is UnicodeCategory.Format or UnicodeCategory.Control)
             return true;
 
         // 变体选择子、组合键圆圈——组合字符层面的可缺字形问题，
-        // 归入同一类不可打印处理，不误判成字体问题（§9.3）。
+        // 归入同一类不可打印处理，不误判成字体问题。
         bool combining =
             codePoint is >= 0xFE00 and <= 0xFE0F   // VS1–VS16 变体选择子
                       or >= 0xE0100 and <= 0xE01EF // VS17–VS256
