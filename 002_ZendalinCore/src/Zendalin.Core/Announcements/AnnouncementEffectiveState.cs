@@ -1,6 +1,6 @@
 namespace Zendalin.Core.Announcements;
 
-/// <summary>สถานะจริง = มากของ server ประกาศกับของเครื่องเอง (Contract §8.4)</summary>
+/// <summary>สถานะจริง = มากของ server ประกาศกับของเครื่องเอง</summary>
 public sealed record AnnouncementEffectiveState(
     int ShownCount,
     DateTimeOffset? LastShownAt,

@@ -2,7 +2,7 @@ using Zendalin.Core.Pages;
 
 namespace Zendalin.Core.Announcements;
 
-/// <summary>ประตูเดียวที่แปลง action_url เป็น action ของแอป (Contract §8.3)</summary>
+/// <summary>ประตูเดียวที่แปลง action_url เป็น action ของแอป</summary>
 public sealed record AnnouncementLink(
     AnnouncementLinkKind Kind,
     Uri? Url = null,
