@@ -130,7 +130,7 @@ namespace Zendalin.Core.Ask
 
         private static int? GetInt(JsonElement o, string key)
             => o.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var i)
-                ? i : (int?)null;
+                ? i : null;
 
         private static bool GetBool(JsonElement o, string key)
             => o.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.True;

@@ -329,7 +329,7 @@ namespace Zendalin.Core.Dictate
                 reason,
                 true,
                 LastText,
-                DictateRewriteGuard.IsRewrite(inserted, LastText) ? true : (bool?)null);
+                DictateRewriteGuard.IsRewrite(inserted, LastText) ? true : null);
         }
     }
 
