@@ -74,9 +74,8 @@ public sealed record SkillsPageState(
         reordered.Insert(toOffset > fromIndex ? toOffset - 1 : toOffset, moving);
         var ids = new List<int>();
         ids.AddRange(reordered.Select(static c => c.Id));
-        var newIds = new List<int>(ids);
         var allItems = reordered.Concat(BuiltInSkills).ToList();
-        return new SkillReorderResult(newIds, allItems);
+        return new SkillReorderResult(ids, allItems);
     }
 
     public SkillReorderResult? MoveCustomSkillUp(int customIndex) =>
