@@ -484,9 +484,8 @@ public sealed class JsonFileHistoryStore : IHistoryStore
                 {
                     continue;
                 }
-                var mergedId = start++;
                 merged.Add(new InteractionLog(
-                    mergedId,
+                    start++,
                     normalizedKind == "dictate" ? InteractionKind.Dictation : InteractionKind.SpeechQuestion,
                     entry.InputText,
                     entry.OutputText,
