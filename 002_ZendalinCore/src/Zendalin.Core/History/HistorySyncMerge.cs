@@ -10,10 +10,10 @@ namespace Zendalin.Core.History;
 public static class HistorySyncMerge
 {
     // Legacy text-fallback dedupe window, in seconds (120).
-    public static readonly TimeSpan LegacyDedupWindow = TimeSpan.FromSeconds(120);
+    public static readonly TimeSpan LegacyDedupWindow = TimeSpan.FromSeconds(LegacyDedupWindowSeconds);
 
     // Removal safety margin, in seconds (600).
-    public static readonly TimeSpan RemovalMargin = TimeSpan.FromSeconds(600);
+    public static readonly TimeSpan RemovalMargin = TimeSpan.FromSeconds(RemovalMarginSeconds);
 
     public const int LegacyDedupWindowSeconds = 120;
     public const int RemovalMarginSeconds = 600;
