@@ -12,7 +12,7 @@ public sealed record DictionaryEntryEditState(DictionaryPageState Page, int Inde
     public static string SaveButtonTitle => L.T("保存");
     public static string CancelButtonTitle => L.T("取消");
     public static string DeleteButtonTitle => L.T("删除");
-    public static int MaxChars => 100;
+    public static int MaxChars => DictionaryBulkInput.MaxTermChars;
     public static DictionaryEntryEditState? For(DictionaryPageState page, int index) { if (index >= 0 && index < page.Entries.Count) return new DictionaryEntryEditState(page, index, page.Entries[index]); return null; }
 
     private (DictionaryPageState Page, DictionaryReplaceOutcome Outcome) Result => Page.WithEntryReplacedAt(Index, Text);

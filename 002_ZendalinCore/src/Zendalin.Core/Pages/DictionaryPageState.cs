@@ -74,7 +74,7 @@ public sealed record DictionaryPageState(
             return (this, DictionaryReplaceOutcome.Unchanged);
         if (DictionaryBulkInput.ContainsExplicitSeparator(trimmed))
             return (this, DictionaryReplaceOutcome.HasSeparator);
-        if (trimmed.Length > 100)
+        if (trimmed.Length > DictionaryBulkInput.MaxTermChars)
             return (this, DictionaryReplaceOutcome.TooLong);
         IEnumerable<string> others = Entries.Where((_, i) => i != index);
         if (others.Contains(trimmed, System.StringComparer.Ordinal))
