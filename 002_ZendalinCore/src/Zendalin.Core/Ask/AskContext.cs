@@ -9,7 +9,7 @@ namespace Zendalin.Core.Ask;
 public sealed record AskContext
 {
     /// <summary>光标上下文截断长度选项,默认 3000;出站时经 CursorContextLimits.SourceMaxChars 规整。</summary>
-    public int SourceMaxChars { get; init; } = 3000;
+    public int SourceMaxChars { get; init; } = CursorContextLimits.DefaultSourceMaxChars;
 
     /// <summary>光标前文本。仅透传完整文本,切片(CursorContextLimits.LastCodePoints)在出站时做。</summary>
     public string? ContextBefore { get; init; }
