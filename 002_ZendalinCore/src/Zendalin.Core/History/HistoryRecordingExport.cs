@@ -58,10 +58,10 @@ public static class HistoryRecordingExport
         var packets = SplitOpusStream(recording)
             ?? throw new InvalidDataException(L.T("录音文件已损坏"));
         using var decoder = new OpusFrameDecoder();
-        using var pcm = new MemoryStream(packets.Count * 960 * 2);
+        using var pcm = new MemoryStream(packets.Count * OpusAudioEncoder.FrameBytes);
         foreach (var packet in packets) pcm.Write(decoder.Decode(packet));
         if (pcm.Length == 0) throw new InvalidDataException(L.T("录音里没有可解码的声音"));
-        return WavWriter.FromPcm16(pcm.ToArray(), 16000, 1);
+        return WavWriter.FromPcm16(pcm.ToArray(), OpusAudioEncoder.SampleRate, 1);
     }
 
     // ---- 压成 Ogg Opus(.ogg) ----
