@@ -18,7 +18,7 @@ public sealed partial class AskSession
         }
         catch (Exception exception)
         {
-            return StopFailed(StopFailedMessage, exception, new AskSessionState { Action = action });
+            return FailedState(StopFailedMessage, exception, new AskSessionState { Action = action });
         }
         if (IsCancelRequested) return CanceledState(action);
         if (pcm.Length < minPcmBytes)
@@ -186,7 +186,7 @@ public sealed partial class AskSession
         }
         catch (Exception exception)
         {
-            return StopFailed(DeliveryFailedMessage, exception, round);
+            return FailedState(DeliveryFailedMessage, exception, round);
         }
         return outcome switch
         {
@@ -198,7 +198,7 @@ public sealed partial class AskSession
     }
 
     private async Task<AskSessionState> DeliverResultAsync(
-        AskResult result, AskSessionState round, ResultDestination destination, string? translated, CancellationToken ct)
+        AskResult result, AskSessionState round, ResultDestination destination, string? translationSource, CancellationToken ct)
     {
         PublishQuota(result.Quota is { } quota ? QuotaHeaderSnapshot.FromAskEvent(quota) : null);
         var answer = result.Answer;
@@ -217,11 +217,11 @@ public sealed partial class AskSession
         var text = answer?.Text;
         if (string.IsNullOrWhiteSpace(text))
         {
-            return round with { Message = result.Hint ?? (translated is null ? EmptyAnswerMessage : EmptyTranslationMessage) };
+            return round with { Message = result.Hint ?? (translationSource is null ? EmptyAnswerMessage : EmptyTranslationMessage) };
         }
         if (result.Transcription?.PresentInHud == true) destination = ResultDestination.Card;
         if (destination == ResultDestination.Card) return CardState(text, CopiedCardReason.NoInputField, round);
-        return await DeliverTextAsync(translated is null ? text : TranslateFlow.Rewrap(text, translated), round, ct)
+        return await DeliverTextAsync(translationSource is null ? text : TranslateFlow.Rewrap(text, translationSource), round, ct)
             .ConfigureAwait(false);
     }
 
@@ -240,7 +240,7 @@ public sealed partial class AskSession
         }
         catch (Exception exception)
         {
-            return StopFailed(DeliveryFailedMessage, exception, round);
+            return FailedState(DeliveryFailedMessage, exception, round);
         }
         return outcome switch
         {
@@ -311,7 +311,7 @@ public sealed partial class AskSession
         var problem = VoiceNetworkCheck.ForUploadFailure(exception, ct.IsCancellationRequested, IsSystemOffline());
         if (problem is not { } cause)
         {
-            return StopFailed(AskFailedMessage, exception, round);
+            return FailedState(AskFailedMessage, exception, round);
         }
         var kept = round.UploadedWav is not null && KeepsHistory();
         return StateAfterNetworkAbandon(cause, kept ? round.UploadedWav : null, kept, round.Action) with

@@ -180,10 +180,10 @@ public sealed class CardFontStore
         // 旧的那份不能立刻删,否则删文件那一下界面上的字会脱落。
         var old = current;
         var dropped = old is not null && old.FileName != name ? old : null;
-        var previous = new CardFontCurrent(font.Sha256, name, family);
-        state = state with { Current = previous, Failure = null };
+        var installed = new CardFontCurrent(font.Sha256, name, family);
+        state = state with { Current = installed, Failure = null };
         SettleNow();
-        Publish(previous);
+        Publish(installed);
         if (dropped is not null) { Remove(Path.Combine(directory, dropped.FileName)); }
         log($"CARD-FONT: 已启用 {font.Sha256[..8]}({font.Bytes} 字节)");
     }
@@ -231,7 +231,7 @@ public sealed class CardFontStore
                 .ThenByDescending(f => f.Sha, StringComparer.Ordinal)
                 .ToList();
 
-                CardFontCurrent? restored = null;
+                CardFontCurrent? kept = null;
                 for (var i = 0; i < ordered.Count; i++)
                 {
                     var candidate = ordered[i];
@@ -242,7 +242,7 @@ public sealed class CardFontStore
                         var family = loader.FamilyName(candidate.Path);
                         if (family is not null)
                         {
-                            restored = new CardFontCurrent(candidate.Sha, candidate.Name, family);
+                            kept = new CardFontCurrent(candidate.Sha, candidate.Name, family);
                             continue;
                         }
                     }
@@ -250,10 +250,10 @@ public sealed class CardFontStore
                     Remove(candidate.Path);
                 }
 
-                state = state with { Current = restored };
+                state = state with { Current = kept };
                 if (state != persisted) { Save(); }
 
-                Publish(restored);
+                Publish(kept);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {

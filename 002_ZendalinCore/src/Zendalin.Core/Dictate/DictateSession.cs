@@ -28,20 +28,20 @@ public sealed partial class DictateSession
     private readonly Func<string?>? localLocale;
     private readonly Func<byte[], string, CancellationToken, Task<string>>? localTranscribe;
     private readonly Func<SpeakerFilter?>? selectSpeakerFilter;
-    private readonly Func<(string Locale, int DownloadBytes)?>? selectShortOffline;
+    private readonly Func<(string Locale, int LimitMs)?>? selectShortOffline;
     private readonly Func<byte[], CancellationToken, Task<DeviceDictationTranscript>>? deviceTranscribe;
     private readonly Func<StreamingOpusUpload?>? startUploadStream;
     private readonly int minPcmBytes;
 
     private DictateSessionState state = new DictateSessionState();
-    private bool holdAwaitingStop;
+    private bool processing;
     private bool cancelRequested;
     private CancellationTokenSource? inFlightCts;
     private Task<FocusedTextSnapshot?>? focusSnapshotTask;
     private CancellationTokenSource? focusSnapshotCts;
     private long networkWatchToken;
     private string? pendingLocalLocale;
-    private (string Locale, int DownloadBytes)? roundShortOffline;
+    private (string Locale, int LimitMs)? roundShortOffline;
     private StreamingOpusUpload? uploadStream;
     private SpeakerFilter? roundSpeakerFilter;
     private LiveSpeakerFilter? liveSpeakerFilter;
@@ -95,14 +95,14 @@ public sealed partial class DictateSession
         var shouldStop = false;
         lock (gate)
         {
-            if (state.Stage != DictateStage.Recording || holdAwaitingStop || recordingMaxSeconds is null)
+            if (state.Stage != DictateStage.Recording || processing || recordingMaxSeconds is null)
                 return Task.CompletedTask;
             var limit = RecordingTimeLimit.MaxSeconds(recordingMaxSeconds());
             if (limit is null) return Task.CompletedTask;
             var elapsed = clock() - recordingStartedAt;
             if (RecordingTimeLimit.ShouldAutoStop(limit, elapsed))
             {
-                holdAwaitingStop = true;
+                processing = true;
                 shouldStop = true;
             }
             else
@@ -134,7 +134,7 @@ public sealed partial class DictateSession
         Func<string?>? localLocale = null,
         Func<byte[], string, CancellationToken, Task<string>>? localTranscribe = null,
         Func<SpeakerFilter?>? selectSpeakerFilter = null,
-        Func<(string Locale, int DownloadBytes)?>? selectShortOffline = null,
+        Func<(string Locale, int LimitMs)?>? selectShortOffline = null,
         Func<byte[], CancellationToken, Task<DeviceDictationTranscript>>? deviceTranscribe = null,
         Func<StreamingOpusUpload?>? startUploadStream = null)
     {
@@ -209,7 +209,7 @@ public sealed partial class DictateSession
         var cannotRun = localLocale == null && shortOffline == null && IsSystemOffline();
         lock (gate)
         {
-            if (holdAwaitingStop || state.IsBusy)
+            if (processing || state.IsBusy)
             {
                 state = state with
                 {
@@ -221,7 +221,7 @@ public sealed partial class DictateSession
             }
             else if (state.Stage == DictateStage.Recording)
             {
-                holdAwaitingStop = true;
+                processing = true;
                 shouldStop = true;
             }
             else if (cannotRun)
@@ -267,22 +267,22 @@ public sealed partial class DictateSession
         networkWatch?.NotifyNetworkChanged();
     }
 
-    private void ApplyNetworkResolution(VoiceNetworkCheck.Problem rule, long epoch)
+    private void ApplyNetworkResolution(VoiceNetworkCheck.Problem problem, long epoch)
     {
         var keeps = KeepsHistory();
         DictateSessionState? emitted;
         lock (gate)
         {
-            if (state.Stage != DictateStage.Recording || holdAwaitingStop || networkWatchToken != epoch)
+            if (state.Stage != DictateStage.Recording || processing || networkWatchToken != epoch)
                 return;
             networkWatch?.Stop();
             DropLiveState();
-            emitted = state = AbandonByNetwork(rule, keeps);
+            emitted = state = AbandonByNetwork(problem, keeps);
         }
         StateChanged?.Invoke(emitted);
     }
 
-    private DictateSessionState AbandonByNetwork(VoiceNetworkCheck.Problem rule, bool keepsHistory)
+    private DictateSessionState AbandonByNetwork(VoiceNetworkCheck.Problem problem, bool keepsHistory)
     {
         Interlocked.Exchange(ref liveSpeakerFilter, null)?.Dispose();
         byte[] pcm;
@@ -292,22 +292,22 @@ public sealed partial class DictateSession
         }
         catch (Exception exception)
         {
-            return StopFailed(StopFailedMessage, exception);
+            return FailedState(StopFailedMessage, exception);
         }
         var kept = roundSpeakerFilter is null && keepsHistory && pcm.Length >= MinPcmBytes && RecordingTimeLimit.KeepsInterrupted(clock() - recordingStartedAt);
-        return StateAfterNetworkAbandon(rule, kept ? WavWriter.FromPcm16(pcm, sampleRate, ChannelCount) : null, kept);
+        return StateAfterNetworkAbandon(problem, kept ? WavWriter.FromPcm16(pcm, sampleRate, ChannelCount) : null, kept);
     }
 
-    private static DictateSessionState StateAfterNetworkAbandon(VoiceNetworkCheck.Problem rule, byte[]? wav, bool kept)
+    private static DictateSessionState StateAfterNetworkAbandon(VoiceNetworkCheck.Problem problem, byte[]? wav, bool kept)
     {
         return new DictateSessionState
         {
             Stage = DictateStage.Idle,
-            Message = L.T(kept ? VoiceNetworkCheck.KeptAsk(rule) : VoiceNetworkCheck.Notice(rule)),
+            Message = L.T(kept ? VoiceNetworkCheck.KeptAsk(problem) : VoiceNetworkCheck.Notice(problem)),
             IsError = true,
-            NetworkProblem = rule,
+            NetworkProblem = problem,
             KeptInHistory = kept,
-            HistoryMessage = wav == null ? null : L.T(VoiceNetworkCheck.HistoryMessage(rule, true)),
+            HistoryMessage = wav == null ? null : L.T(VoiceNetworkCheck.HistoryMessage(problem, true)),
             UploadedWav = wav,
         };
     }
@@ -331,28 +331,28 @@ public sealed partial class DictateSession
 
     public void CancelByUser()
     {
-        CancelRecording(recordingRequested: true);
+        CancelRecording(offerUndo: true);
     }
 
     public Task FinishHoldToTalkAsync(CancellationToken ct = default)
     {
         lock (gate)
         {
-            if (holdAwaitingStop || state.Stage != DictateStage.Recording)
+            if (processing || state.Stage != DictateStage.Recording)
                 return Task.CompletedTask;
-            holdAwaitingStop = true;
+            processing = true;
         }
         return StopAndProcessAsync(ct);
     }
 
     public void CancelHoldToTalk()
     {
-        CancelRecording(recordingRequested: true, holdOnly: true);
+        CancelRecording(offerUndo: true, holdOnly: true);
     }
 
     public DictateStage StageWithoutLock => Volatile.Read(in state).Stage;
 
-    private void CancelRecording(bool recordingRequested = false, bool holdOnly = false)
+    private void CancelRecording(bool offerUndo = false, bool holdOnly = false)
     {
         DictateSessionState? emitted = null;
         CancellationTokenSource? inFlight = null;
@@ -360,9 +360,9 @@ public sealed partial class DictateSession
         {
             lock (gate)
             {
-                if (holdOnly && (holdAwaitingStop || state.Stage != DictateStage.Recording))
+                if (holdOnly && (processing || state.Stage != DictateStage.Recording))
                     return;
-                if (holdAwaitingStop || state.IsBusy)
+                if (processing || state.IsBusy)
                 {
                     if (state.Stage == DictateStage.Delivering) return;
                     cancelRequested = true;
@@ -370,7 +370,7 @@ public sealed partial class DictateSession
                 }
                 else if (state.Stage == DictateStage.Recording)
                 {
-                    emitted = StopAfterCancel(recordingRequested);
+                    emitted = StopAfterCancel(offerUndo);
                 }
                 else
                 {
@@ -391,7 +391,7 @@ public sealed partial class DictateSession
         }
     }
 
-    private DictateSessionState StopAfterCancel(bool recordingRequested = false)
+    private DictateSessionState StopAfterCancel(bool offerUndo = false)
     {
         Interlocked.Exchange(ref liveSpeakerFilter, null)?.Dispose();
         var snapshot = focusSnapshotTask is { IsCompletedSuccessfully: true } task ? task.Result : null;
@@ -401,7 +401,7 @@ public sealed partial class DictateSession
         try
         {
             var pcm = captureService.Stop() ?? [];
-            if (recordingRequested && pcm.Length >= MinPcmBytes && RecordingTimeLimit.KeepsInterrupted(clock() - recordingStartedAt))
+            if (offerUndo && pcm.Length >= MinPcmBytes && RecordingTimeLimit.KeepsInterrupted(clock() - recordingStartedAt))
             {
                 cancelledRound = new CancelledRound(pcm, snapshot, pendingLocalLocale, roundSpeakerFilter, roundShortOffline);
                 state = new DictateSessionState
@@ -421,7 +421,7 @@ public sealed partial class DictateSession
         }
         catch (Exception exception)
         {
-            return state = StopFailed(StopFailedMessage, exception);
+            return state = FailedState(StopFailedMessage, exception);
         }
     }
 
@@ -435,7 +435,7 @@ public sealed partial class DictateSession
         lock (gate)
         {
             var round = cancelledRound;
-            if (round is null || state.Stage != DictateStage.Idle || holdAwaitingStop)
+            if (round is null || state.Stage != DictateStage.Idle || processing)
             {
                 cancelledRound = null;
                 return false;
@@ -443,7 +443,7 @@ public sealed partial class DictateSession
             cancelledRound = null;
             undoParkedRound = round;
             cancelRequested = false;
-            holdAwaitingStop = true;
+            processing = true;
         }
         await StopAndProcessAsync(ct).ConfigureAwait(false);
         return true;
@@ -513,9 +513,9 @@ public sealed partial class DictateSession
         }
         catch (Exception exception)
         {
-            final = StopFailed(UnexpectedFailedMessage, exception);
+            final = FailedState(UnexpectedFailedMessage, exception);
         }
-        DropLiveStateLocked();
+        LockAndDropLiveState();
         Publish(final, finished: true);
         cts.Dispose();
     }
@@ -543,7 +543,7 @@ public sealed partial class DictateSession
         DictateSessionState updated;
         lock (gate)
         {
-            if (state.Stage != DictateStage.Idle || holdAwaitingStop ||
+            if (state.Stage != DictateStage.Idle || processing ||
                 state.Delivery != TextDeliveryOutcome.Inserted ||
                 !string.Equals(state.Text, text, StringComparison.Ordinal))
                 return;
@@ -632,7 +632,7 @@ public sealed partial class DictateSession
         return context;
     }
 
-    private void DropLiveStateLocked()
+    private void LockAndDropLiveState()
     {
         lock (gate) DropLiveState();
     }
@@ -677,7 +677,7 @@ public sealed partial class DictateSession
         };
     }
 
-    private static DictateSessionState StopFailed(string fallbackMessage, Exception exception)
+    private static DictateSessionState FailedState(string fallbackMessage, Exception exception)
     {
         return new DictateSessionState
         {
@@ -701,7 +701,7 @@ public sealed partial class DictateSession
             state = next;
             if (finished)
             {
-                holdAwaitingStop = false;
+                processing = false;
                 inFlightCts = null;
             }
         }
@@ -718,5 +718,5 @@ public sealed partial class DictateSession
         FocusedTextSnapshot? Snapshot,
         string? OfflineLocale,
         SpeakerFilter? SpeakerFilter,
-        (string Locale, int DownloadBytes)? ShortOffline);
+        (string Locale, int LimitMs)? ShortOffline);
 }
