@@ -4,7 +4,7 @@ using System.Text;
 namespace Zendalin.Core.Auth;
 
 /// <summary>
-/// 邮箱 / 手机验证码登录的纯流程状态机（U1 手机 + V1 邮箱；TerminalAuth spec §OTP 流程）。
+/// 邮箱 / 手机验证码登录的纯流程状态机。
 ///
 /// 把「填触达 → 发验证码 → 校验码 → 出令牌」的阶段切换从 UI 里拆出来，输入校验
 /// （邮箱格式 / 11 位手机号）、60s 重发冷却、错误文案归一都不依赖平台 —— 测试覆盖
@@ -54,7 +54,7 @@ public sealed class PhoneLoginFlow
     }
 
     /// <summary>
-    /// 邮箱触达流（TerminalAuth §OTP 双渠道统一资源模型）：发送即创建或恢复同渠道
+    /// 邮箱触达流（双渠道统一资源模型）：发送即创建或恢复同渠道
     /// PendingRegistration，校验硬绑定该邮箱；退出 / 杀进程后无 token 再登录，
     /// 只要服务端 PendingRegistration 未消费即从同一个地方继续（换触达名 = 新账号）。
     /// 限流由服务端执行，非 2xx 经 BackendException 进入统一的错误文案归一。

@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 namespace Zendalin.Core.Auth;
 
 /// <summary>
-/// 手机号/验证码登录（TerminalAuth spec §「认证方式选择」）：手机号优先 + 默认地区 =
+/// 手机号/验证码登录：手机号优先 + 默认地区 =
 /// 中国大陆，地区字段为后续多国预留但本版不启用。把「按钮顺序」「海外号码提示何时出」
 /// 抽成可测的纯函数，UI 侧只做数据绑定。
 /// </summary>
@@ -25,7 +25,7 @@ public static class PhoneLoginRules
         !string.Equals(region, MainlandRegion, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
-    /// 是否显示下方提示（spec §海外号码输入约束）：**返回 true 即「本版不支持」**。
+    /// 是否显示下方提示（海外号码输入约束）：**返回 true 即「本版不支持」**。
     /// 空输入、未补全的拨号前缀与尚未输满的大陆手机号（1[3-9] 开头、不超过 11 位）不出提示；
     /// 大陆拨号前缀（+86 / 0086 / 紧接 1[3-9] 的 86）先剥掉再判定；其他国际前缀、
     /// 混入非数字、非 1[3-9] 开头或超过 11 位的输入出提示。

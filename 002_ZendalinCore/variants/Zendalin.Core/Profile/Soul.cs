@@ -20,7 +20,7 @@ public sealed record Soul(
 {
     private const string SFSymbolPrefix = "sf:";
 
-    /// emoji 字段以 "sf:" 前缀存放 SF Symbol 名（如 "sf:person.circle"）时为 true。common.md #10 图标统一走 SF Symbols。
+    /// emoji 字段以 "sf:" 前缀存放 SF Symbol 名（如 "sf:person.circle"）时为 true。图标统一走 SF Symbols。
     public bool IsSFSymbol => Emoji.Length > SFSymbolPrefix.Length
         && Emoji.StartsWith(SFSymbolPrefix, StringComparison.Ordinal);
 
