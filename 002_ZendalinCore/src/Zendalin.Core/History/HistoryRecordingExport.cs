@@ -179,7 +179,7 @@ public static class HistoryRecordingExport
         "OpusHead"u8.CopyTo(head);
         head[8] = 1;
         head[9] = 1;
-        BinaryPrimitives.WriteUInt32LittleEndian(head.AsSpan(12), 16000);
+        BinaryPrimitives.WriteUInt32LittleEndian(head.AsSpan(12), OpusAudioEncoder.SampleRate);
         AppendPage(output, [head], 0, 0x4F67_7553, pageNumber++, 0x02);
         var tags = Encoding.UTF8.GetBytes("Zendalin");
         var tagsPacket = new byte[12 + tags.Length + 4];  // vendor 之后的用户评论列表长度固定 0
