@@ -368,7 +368,7 @@ public partial class AccountPage : UserControl
         _quotaGeneration++;
         _personalizationGeneration++;
         _services.DisableKnowledge();
-        _services.Clipboard.B();
+        _services.Clipboard.ResetSyncState();
         _services.Tokens.Clear();
         _services.StopQuotaLoop();
         _services.HistorySync.ResetForAccountSwitch(DateTimeOffset.UtcNow);

@@ -317,7 +317,7 @@ internal sealed partial class AppServices
     public void SetSettingsSyncEnabled(bool enabled)
     {
         Zendalin.Core.Settings.SettingsSyncPreference.SetEnabled(Preferences, enabled);
-        Clipboard.B();
+        Clipboard.ResetSyncState();
         if (enabled) Clipboard.b();
         SettingsSync.Stop();
         if (enabled) SettingsSync.Request(Zendalin.Core.Settings.SettingsSyncTrigger.Manual);
