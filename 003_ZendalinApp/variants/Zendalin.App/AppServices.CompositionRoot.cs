@@ -85,7 +85,7 @@ internal sealed partial class AppServices
     private readonly InteractionSoundPlayer soundPlayer = new();
     private readonly StartChimeGate startChime = new();
     private readonly SystemAudioMuter audioMuter = new();
-    private volatile string? activeAccount;
+    private volatile string? lastHistoryError;
     private volatile string? lastVoiceDialogError;
     private int lastVoiceDialogDroppedPackets;
     private bool quotaRefreshing;

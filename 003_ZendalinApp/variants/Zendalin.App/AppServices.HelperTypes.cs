@@ -336,7 +336,7 @@ internal sealed partial class AppServices
             }
             catch (Exception c)
             {
-                Owner.activeAccount = $"{c.GetType().Name}: {c.Message}";
+                Owner.lastHistoryError = $"{c.GetType().Name}: {c.Message}";
             }
         }
     }
@@ -383,7 +383,7 @@ internal sealed partial class AppServices
             }
             catch (Exception c)
             {
-                DraftHolder.Owner.activeAccount = $"{c.GetType().Name}: {c.Message}";
+                DraftHolder.Owner.lastHistoryError = $"{c.GetType().Name}: {c.Message}";
             }
         }
     }

@@ -444,7 +444,7 @@ internal sealed partial class AppServices
 
     // MARK: - Debug
 
-    public string? LastHistoryError => activeAccount;
+    public string? LastHistoryError => lastHistoryError;
 
     public void RecordVoiceDialogError(string? error, int droppedPackets)
     {

@@ -131,7 +131,7 @@ internal sealed partial class AppServices
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            activeAccount = $"{ex.GetType().Name}: {ex.Message}";
+            lastHistoryError = $"{ex.GetType().Name}: {ex.Message}";
             return false;
         }
     }
