@@ -542,7 +542,7 @@ internal sealed partial class AppServices
             cue = DictateAudioCues.ForTransition(lastAskAudioState, state);
             lastAskAudioState = state;
         }
-        StopCaptionsIfNotBusy();
+        UpdateCaptionFeed();
         PlayCue(cue);
         if (cue == DictateAudioCue.RecordingStarted)
         {
@@ -574,7 +574,7 @@ internal sealed partial class AppServices
             cue = DictateAudioCues.ForTransition(lastDictateAudioState, state);
             lastDictateAudioState = state;
         }
-        StopCaptionsIfNotBusy();
+        UpdateCaptionFeed();
         if (state.Stage == DictateStage.Recording || state.InsertionMissed)
         {
             dictLearn.Stop();
@@ -1219,7 +1219,7 @@ internal sealed partial class AppServices
         return string.IsNullOrWhiteSpace(text) ? null : new DeviceDictationTranscript(locale, text);
     }
 
-    private void StopCaptionsIfNotBusy()
+    private void UpdateCaptionFeed()
     {
         try
         {

@@ -120,7 +120,7 @@ internal sealed partial class AppServices
         remove => localCaptionChanged -= value;
     }
 
-    private void StopCaptionsIfNotBusy()
+    private void UpdateCaptionFeed()
     {
         try
         {
