@@ -1378,7 +1378,7 @@ internal sealed partial class AppServices
             });
     }
 
-    public async Task EnrollVoiceProfileAsync(IProgress<(int Step, double Elapsed)> progress, CancellationToken ct)
+    public async Task EnrollVoiceProfileAsync(IProgress<(int Remaining, double Level)> progress, CancellationToken ct)
     {
         var account = CurrentAccount();
         if (account == null || !VoiceFocusOffered)

@@ -11,7 +11,7 @@ namespace Zendalin.App;
 
 internal sealed partial class AppServices
 {
-    public async System.Threading.Tasks.Task EnrollVoiceProfileAsync(System.IProgress<(int Step, double Elapsed)> progress, System.Threading.CancellationToken ct)
+    public async System.Threading.Tasks.Task EnrollVoiceProfileAsync(System.IProgress<(int Remaining, double Level)> progress, System.Threading.CancellationToken ct)
     {
         CaptureSession session = new CaptureSession();
         session.Progress = progress;
