@@ -47,7 +47,7 @@ public partial class App : System.Windows.Application
     private System.Threading.RegisteredWaitHandle? _activateWait;
     private System.Threading.EventWaitHandle? _quitSignal;
     private System.Threading.RegisteredWaitHandle? _quitWait;
-    private bool _showMainOnReady;
+    private bool _startHidden;
     internal bool BackgroundLaunch { get; private set; }
     private bool _ownsInstance;
     private DispatcherTimer? _updateCheckTimer;
@@ -132,7 +132,7 @@ public partial class App : System.Windows.Application
         }
 
         BackgroundLaunch = launch.Kind == LaunchKind.Background;
-        _showMainOnReady = BackgroundLaunch;
+        _startHidden = BackgroundLaunch;
         _ownsInstance = true;
         DispatcherUnhandledException += OnUnhandledException;
         startupTrace.Mark("单实例");
@@ -1270,9 +1270,9 @@ public partial class App : System.Windows.Application
             return;
         }
 
-        if (_showMainOnReady)
+        if (_startHidden)
         {
-            _showMainOnReady = false;
+            _startHidden = false;
             return;
         }
 
@@ -1304,9 +1304,9 @@ public partial class App : System.Windows.Application
             _mainWindow.ShowUpdateBanner(available);
         }
 
-        if (_showMainOnReady)
+        if (_startHidden)
         {
-            _showMainOnReady = false;
+            _startHidden = false;
             return;
         }
 
