@@ -475,7 +475,7 @@ public partial class App : System.Windows.Application
     {
         while (true)
         {
-            if (await Dispatcher.InvokeAsync<bool>(MaybeOfferUpdateBeforeDangerousWork))
+            if (await Dispatcher.InvokeAsync<bool>(TryShowRestartingNotice))
             {
                 await Task.Delay(TimeSpan.FromSeconds(1.5), cancellationToken).ConfigureAwait(false);
                 if (await Dispatcher.InvokeAsync<bool>(CanShowRestartNotice))
@@ -1797,7 +1797,7 @@ public partial class App : System.Windows.Application
         TryShowUpdateOffer();
     }
 
-    private bool MaybeOfferUpdateBeforeDangerousWork()
+    private bool TryShowRestartingNotice()
     {
         if (CanShowRestartNotice())
         {
