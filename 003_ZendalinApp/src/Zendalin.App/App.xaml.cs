@@ -665,7 +665,7 @@ public partial class App : System.Windows.Application
         catch (Exception) { }
     }
 
-    internal async void OpenAnnouncementUpdateIfPossible(Announcement announcement)
+    internal async void OpenAnnouncement(Announcement announcement)
     {
         try
         {

@@ -290,7 +290,7 @@ public partial class HomePage : UserControl
             if (link is not null)
                 App.OpenUrl(link);
             else
-                (Application.Current as App)?.OpenAnnouncementUpdateIfPossible(banner);
+                (Application.Current as App)?.OpenAnnouncement(banner);
         }
         catch (Exception)
         {
