@@ -71,8 +71,8 @@ public partial class MainWindow : Window
         ApplyShell();
         RefreshAccountCard(null);
         // Live quota and plan changes refresh the chrome.
-        AppServices.Shared.Dictation.QuotaUpdated += MarkQuotaStale;
-        AppServices.Shared.Ask.QuotaUpdated += MarkQuotaStale;
+        AppServices.Shared.Dictation.QuotaUpdated += ApplyQuotaHeader;
+        AppServices.Shared.Ask.QuotaUpdated += ApplyQuotaHeader;
         AppServices.Shared.QuotaRefreshed += HandleQuotaRefreshed;
         AppServices.Shared.Announcements.Changed += AnnouncementsChanged;
         AppServices.Shared.Entitlements.Changed += HandleEntitlementsChanged;
@@ -138,9 +138,9 @@ public partial class MainWindow : Window
         if (_announcementDotText is not null) _announcementDotText.Text = badge ?? "";
     }
 
-    private void MarkQuotaStale(Zendalin.Core.QuotaHeaderSnapshot header)
+    private void ApplyQuotaHeader(Zendalin.Core.QuotaHeaderSnapshot header)
     {
-        if (!Dispatcher.CheckAccess()) { Dispatcher.InvokeAsync(() => MarkQuotaStale(header)); return; }
+        if (!Dispatcher.CheckAccess()) { Dispatcher.InvokeAsync(() => ApplyQuotaHeader(header)); return; }
         if (!header.HasData) return;
         var last = LastQuota;
         RenderQuota(last?.MergeFrom(header) ?? QuotaSnapshot.FromHeadersOnly(header));
