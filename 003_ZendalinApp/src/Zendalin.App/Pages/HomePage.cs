@@ -151,8 +151,8 @@ public partial class HomePage : UserControl
         AnnouncementLearnMoreButton.Content = AnnouncementHomeCard.LearnMoreTitle;
         AnnouncementCloseButton.ToolTip = AnnouncementHomeCard.CloseTooltip;
         AutomationProperties.SetName(AnnouncementCloseButton, AnnouncementHomeCard.CloseTooltip);
-        AnnouncementLearnMoreButton.Click += (_, _) => OpenUpdateBannerLink();
-        AnnouncementCloseButton.Click += (_, _) => DismissUpdateBanner();
+        AnnouncementLearnMoreButton.Click += (_, _) => OpenAnnouncementCardLink();
+        AnnouncementCloseButton.Click += (_, _) => DismissAnnouncementCard();
 
         AnnouncementCardBorder.MouseLeftButtonDown += (_, _) => promoBannerPressStarted = true;
         AnnouncementCardBorder.MouseLeave += (_, _) => promoBannerPressStarted = false;
@@ -161,14 +161,14 @@ public partial class HomePage : UserControl
             if (!promoBannerPressStarted)
                 return;
             promoBannerPressStarted = false;
-            OpenUpdateBannerLink();
+            OpenAnnouncementCardLink();
         };
         AnnouncementImageBorder.SizeChanged += (_, e) =>
         {
             if (e.WidthChanged)
-                ReserveUpdateBannerImageSpace();
+                ReserveAnnouncementImageSpace();
         };
-        AnnouncementCardBorder.IsVisibleChanged += (_, _) => RecordUpdateBannerShownIfVisible();
+        AnnouncementCardBorder.IsVisibleChanged += (_, _) => RecordAnnouncementCardShownIfVisible();
 
         services.Announcements.Changed += () => Dispatcher.InvokeAsync(RefreshPromoBanner);
     }
@@ -247,7 +247,7 @@ public partial class HomePage : UserControl
                 AlignmentX = AlignmentX.Center,
                 AlignmentY = AlignmentY.Center
             };
-        ReserveUpdateBannerImageSpace();
+        ReserveAnnouncementImageSpace();
         AnnouncementTitleText.Text = posterCard.Title;
         AnnouncementSummaryText.Text = posterCard.Summary;
         AnnouncementSummaryText.Visibility = posterCard.Summary.Length > 0
@@ -262,10 +262,10 @@ public partial class HomePage : UserControl
             ? Brushes.White
             : (Brush)FindResource("PrimaryTextBrush");
         AnnouncementTitleText.Margin = new Thickness(0, 0, hasImage ? 0 : 28, 0);
-        RecordUpdateBannerShownIfVisible();
+        RecordAnnouncementCardShownIfVisible();
     }
 
-    private void ReserveUpdateBannerImageSpace()
+    private void ReserveAnnouncementImageSpace()
     {
         var image = promoBannerImage;
         AnnouncementImageBorder.Height = image is null
@@ -273,14 +273,14 @@ public partial class HomePage : UserControl
             : AnnouncementHomeCard.ImageHeight(image, AnnouncementImageBorder.ActualWidth);
     }
 
-    private void RecordUpdateBannerShownIfVisible()
+    private void RecordAnnouncementCardShownIfVisible()
     {
         var banner = bannerCard;
         if (banner is not null && AnnouncementCardBorder.IsVisible)
             services.Announcements.RecordHomeCardShown(banner);
     }
 
-    private void OpenUpdateBannerLink()
+    private void OpenAnnouncementCardLink()
     {
         var banner = bannerCard;
         if (banner is null) return;
@@ -297,7 +297,7 @@ public partial class HomePage : UserControl
         }
     }
 
-    private void DismissUpdateBanner()
+    private void DismissAnnouncementCard()
     {
         var banner = bannerCard;
         if (banner is null) return;
