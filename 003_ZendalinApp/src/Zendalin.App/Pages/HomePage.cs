@@ -61,7 +61,7 @@ public partial class HomePage : UserControl
         ApplyShortcutTileSubtitle();
 
         ExperimentBadgeText.Text = HomePageState.ExperimentBadgeText;
-        VoiceDialogTileBorder.Visibility
+        ExperimentBadgeBorder.Visibility
             = lastState.ShowVoiceDialogExperimentBadge
                 ? Visibility.Visible
                 : Visibility.Collapsed;
