@@ -25,7 +25,7 @@ public partial class HomePage : UserControl
     private const double BannerSideInset = 20;
     private const double BannerBottomInset = 14;
     private const double ImageBannerInset = 8;
-    private const double Proof = 40;
+    private const double StatCellOuterWidth = 40;
 
     private readonly AppServices services = AppServices.Shared;
     private AnnouncementImage? promoBannerImage;
@@ -436,7 +436,7 @@ public partial class HomePage : UserControl
             return;
 
         var dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
-        (int Index, Border Cell, TextBlock Glyph, TextBlock Title)[] cells =
+        (int Index, Border Cell, TextBlock Value, TextBlock Title)[] cells =
         {
             (0, DictateStatCell, DictateDurationValue, DictateDurationTitle),
             (2, SavedStatCell, SavedDurationValue, SavedDurationTitle),
@@ -444,7 +444,7 @@ public partial class HomePage : UserControl
         };
         var fits = cells.All(c =>
             StatsColumnsGrid.ColumnDefinitions[c.Index].ActualWidth
-            >= Proof + Math.Max(InkWidth(c.Glyph, dpi), InkWidth(c.Title, dpi)));
+            >= StatCellOuterWidth + Math.Max(InkWidth(c.Value, dpi), InkWidth(c.Title, dpi)));
         foreach (var c in cells)
             c.Cell.Visibility = fits ? Visibility.Visible : Visibility.Collapsed;
     }
