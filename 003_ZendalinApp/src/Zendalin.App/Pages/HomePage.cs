@@ -370,10 +370,9 @@ public partial class HomePage : UserControl
         }
         try
         {
-            var incomingState = lastState with { };
             var incoming = services.Backend.GetStatsAsync();
             await incoming;
-            incomingState = lastState with { Stats = incoming.Result };
+            var incomingState = lastState with { Stats = incoming.Result };
             SetState(incomingState);
         }
         catch (Exception ex)
