@@ -36,9 +36,9 @@ public partial class HistoryPage : UserControl
 		MoreButton.ToolTip = HistoryPageState.MoreTooltip;
 		SyncToggle.Content = HistoryPageState.SyncToggleTitle;
 		SyncToggle.ToolTip = HistoryPageState.SyncToggleDetail;
-		FilterOptionOne.Content = HistoryPageState.FilterTitle(HistoryFilter.All);
-		FilterOptionTwo.Content = HistoryPageState.FilterTitle(HistoryFilter.Dictate);
-		FilterOptionThree.Content = HistoryPageState.FilterTitle(HistoryFilter.Ask);
+		FilterAllRadio.Content = HistoryPageState.FilterTitle(HistoryFilter.All);
+		FilterDictateRadio.Content = HistoryPageState.FilterTitle(HistoryFilter.Dictate);
+		FilterAskRadio.Content = HistoryPageState.FilterTitle(HistoryFilter.Ask);
 		SyncedBadge.Text = UsageHeatmap.SyncedBadge;
 		BrushHelpers.ApplyTextTone(ErrorText, true);
 		RenderState();
@@ -159,9 +159,9 @@ public partial class HistoryPage : UserControl
 
 	private void RenderState()
 	{
-		FilterOptionOne.IsChecked = _state.Filter is HistoryFilter.All;
-		FilterOptionTwo.IsChecked = _state.Filter is HistoryFilter.Dictate;
-		FilterOptionThree.IsChecked = _state.Filter is HistoryFilter.Ask;
+		FilterAllRadio.IsChecked = _state.Filter is HistoryFilter.All;
+		FilterDictateRadio.IsChecked = _state.Filter is HistoryFilter.Dictate;
+		FilterAskRadio.IsChecked = _state.Filter is HistoryFilter.Ask;
 		HistorySyncEntry syncEntry = HistoryPageState.SyncEntryFor(_services.Entitlements.Current);
 		SyncToggle.Visibility = VisibilityHelpers.ToVisibility(syncEntry != HistorySyncEntry.Hidden);
 		SyncToggle.IsChecked = syncEntry == HistorySyncEntry.Toggle && _services.HistorySync.SyncEnabledByUser;
@@ -224,12 +224,12 @@ public partial class HistoryPage : UserControl
 		SetFilter(HistoryFilter.All);
 	}
 
-	private void OnFilterRecordings(object sender, RoutedEventArgs e)
+	private void OnFilterDictate(object sender, RoutedEventArgs e)
 	{
 		SetFilter(HistoryFilter.Dictate);
 	}
 
-	private void OnFilterErrors(object sender, RoutedEventArgs e)
+	private void OnFilterAsk(object sender, RoutedEventArgs e)
 	{
 		SetFilter(HistoryFilter.Ask);
 	}
