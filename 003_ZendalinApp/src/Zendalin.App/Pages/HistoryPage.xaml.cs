@@ -20,9 +20,9 @@ public partial class HistoryPage : UserControl
 	private HistoryCursor? _cursor;
 	private int _version;
 	private bool _loadingMore;
-	private CancellationTokenSource? _heatmapCancellation;
+	private CancellationTokenSource? _loadCancellation;
 	private IReadOnlyList<InteractionLog>? _renderedLogs;
-	private IReadOnlyList<DailyUsageBucket>? _weeksWidths;
+	private IReadOnlyList<DailyUsageBucket>? _renderedDaily;
 	private int _weeks;
 
 	public HistoryPage()
@@ -71,9 +71,9 @@ public partial class HistoryPage : UserControl
 	private async Task ReloadAsync(bool includeExisting = true)
 	{
 		int version = Interlocked.Increment(ref _version);
-		_heatmapCancellation?.Cancel();
-		_heatmapCancellation?.Dispose();
-		CancellationTokenSource cancellation = _heatmapCancellation = new CancellationTokenSource();
+		_loadCancellation?.Cancel();
+		_loadCancellation?.Dispose();
+		CancellationTokenSource cancellation = _loadCancellation = new CancellationTokenSource();
 		_loadingMore = true;
 		HistoryFilter filter = _state.Filter;
 		int take = includeExisting ? Math.Max(50, _state.Logs.Count) : 50;
@@ -102,7 +102,7 @@ public partial class HistoryPage : UserControl
 		int version = _version;
 		HistoryFilter filter = _state.Filter;
 		HistoryCursor cursor = _cursor;
-		CancellationToken token = _heatmapCancellation?.Token ?? CancellationToken.None;
+		CancellationToken token = _loadCancellation?.Token ?? CancellationToken.None;
 		_loadingMore = true;
 		RenderState();
 		try
@@ -185,9 +185,9 @@ public partial class HistoryPage : UserControl
 	{
 		DateTimeOffset now = DateTimeOffset.UtcNow;
 		int weeks = _width <= 0 ? 26 : Math.Clamp((int)(_width / 16), 8, 52);
-		if (_weeks == weeks && ReferenceEquals(_weeksWidths, HeatmapDaily)) return;
+		if (_weeks == weeks && ReferenceEquals(_renderedDaily, HeatmapDaily)) return;
 		_weeks = weeks;
-		_weeksWidths = HeatmapDaily;
+		_renderedDaily = HeatmapDaily;
 		IReadOnlyList<IReadOnlyList<UsageHeatmap.Cell>> rows = UsageHeatmap.Rows(HeatmapDaily, now, weeks);
 		HeatmapRows.ItemsSource = HeatmapRowView.All(rows, 13d);
 		WindowLabelText.Text = UsageHeatmap.WindowLabel(weeks);
