@@ -15,7 +15,7 @@ namespace Zendalin.App.Pages;
 public partial class HistoryPage : UserControl
 {
 	private readonly AppServices _services = AppServices.Shared;
-	private HistoryPageState _state = new([], null, HistoryFilter.All, 50, true, null, null, null);
+	private HistoryPageState _state = new([], null, HistoryFilter.All, HistoryPageState.PageSize, true, null, null, null);
 	private double _width;
 	private HistoryCursor? _cursor;
 	private int _version;
@@ -76,7 +76,7 @@ public partial class HistoryPage : UserControl
 		CancellationTokenSource cancellation = _loadCancellation = new CancellationTokenSource();
 		_loadingMore = true;
 		HistoryFilter filter = _state.Filter;
-		int take = includeExisting ? Math.Max(50, _state.Logs.Count) : 50;
+		int take = includeExisting ? Math.Max(HistoryPageState.PageSize, _state.Logs.Count) : HistoryPageState.PageSize;
 		try
 		{
 			HistoryPageSlice slice = await _services.History.ReadPageAsync(filter, null, take, cancellation.Token).ConfigureAwait(true);
@@ -107,7 +107,7 @@ public partial class HistoryPage : UserControl
 		RenderState();
 		try
 		{
-			HistoryPageSlice slice = await _services.History.ReadPageAsync(filter, cursor, 50, token).ConfigureAwait(true);
+			HistoryPageSlice slice = await _services.History.ReadPageAsync(filter, cursor, HistoryPageState.PageSize, token).ConfigureAwait(true);
 			if (version != _version) return;
 			_cursor = slice.NextCursor;
 			List<InteractionLog> logs = _state.Logs.Concat(slice.Items).DistinctBy(log => log.Id).ToList();
