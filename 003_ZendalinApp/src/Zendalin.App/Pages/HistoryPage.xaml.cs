@@ -137,7 +137,7 @@ public partial class HistoryPage : UserControl
 		Task<bool> syncTask = Task.Run(() => _services.HistorySync.SyncNowAsync(DateTimeOffset.UtcNow, CancellationToken.None));
 		try
 		{
-			Apply(_state with { ServerDaily = await _services.Backend.GetDailyUsageAsync(371, CancellationToken.None).ConfigureAwait(true) });
+			Apply(_state with { ServerDaily = await _services.Backend.GetDailyUsageAsync(UsageHeatmap.DaysSpan, CancellationToken.None).ConfigureAwait(true) });
 		}
 		catch (Exception error) { ShowToast(PageErrors.Describe(error, L.T("用量同步失败：")), true); }
 		await syncTask.ConfigureAwait(true);
@@ -189,7 +189,7 @@ public partial class HistoryPage : UserControl
 		_weeks = weeks;
 		_renderedDaily = HeatmapDaily;
 		IReadOnlyList<IReadOnlyList<UsageHeatmap.Cell>> rows = UsageHeatmap.Rows(HeatmapDaily, now, weeks);
-		HeatmapRows.ItemsSource = HeatmapRowView.All(rows, 13d);
+		HeatmapRows.ItemsSource = HeatmapRowView.All(rows, UsageHeatmap.CellSize);
 		WindowLabelText.Text = UsageHeatmap.WindowLabel(weeks);
 		TotalText.Text = HomePageState.FormatChars(UsageHeatmap.Total(rows));
 		AccountUsageTitle.Text = L.T("账号在所有设备上的用量");
