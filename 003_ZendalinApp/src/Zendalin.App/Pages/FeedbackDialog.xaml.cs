@@ -52,7 +52,7 @@ public partial class FeedbackDialog : Window
             Title = L.T("反馈问题");
             KindPanelBorder.Visibility = Visibility.Collapsed;
             NewRecordPanel.Visibility = Visibility.Collapsed;
-            CopyDiagnosticsButton.Visibility = Visibility.Collapsed;
+            OpenFeedbackPageButton.Visibility = Visibility.Collapsed;
             DetachRecordButton.Visibility = Visibility.Collapsed;
         }
         GeneralKindRadio.Content = FeedbackKinds.Title(FeedbackKind.Other);
@@ -702,7 +702,7 @@ public partial class FeedbackDialog : Window
         RefreshState();
     }
 
-    void OnOpenLogs(object sender, RoutedEventArgs e)
+    void OnOpenFeedbackPage(object sender, RoutedEventArgs e)
     {
         CopyAndOpenFeedbackLink(_services);
         CopiedHintText.Text = L.T("已复制版本信息，反馈时粘贴一下更方便");
