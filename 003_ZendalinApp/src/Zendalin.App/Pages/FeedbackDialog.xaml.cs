@@ -262,7 +262,7 @@ public partial class FeedbackDialog : Window
         RefreshState();
     }
 
-    void OnNewFeedback(object sender, RoutedEventArgs e)
+    void OnDetachRecordClick(object sender, RoutedEventArgs e)
     {
         ClearReference();
         RefreshState();
