@@ -669,15 +669,15 @@ public partial class FeedbackDialog : Window
         HideValidation();
         RefreshState();
         // Off the dispatcher: the recording is read and the request body built on a worker thread.
-        var audioData = _draft.IncludeAudio ? _draft.Record?.AudioPath : null;
+        var audioPath = _draft.IncludeAudio ? _draft.Record?.AudioPath : null;
         var body = await Task.Run(() =>
         {
             byte[]? audio = null;
             try
             {
-                if (audioData != null && new FileInfo(audioData).Length <= 4 * 1024 * 1024)
+                if (audioPath != null && new FileInfo(audioPath).Length <= 4 * 1024 * 1024)
                 {
-                    audio = File.ReadAllBytes(audioData);
+                    audio = File.ReadAllBytes(audioPath);
                 }
             }
             catch (Exception)
