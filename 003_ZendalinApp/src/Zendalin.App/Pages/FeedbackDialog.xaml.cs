@@ -605,7 +605,7 @@ public partial class FeedbackDialog : Window
         }
         var tier = _services.Entitlements.Quota?.Tier;
         var rows = FeedbackDiagnostics.Build(
-            VersionInfo.Display.Split('+')[0], VersionInfo.Build,
+            VersionInfo.VersionOnly, VersionInfo.Build,
             RuntimeInformation.OSDescription.Trim(), ReadPchProductName(),
             L.LanguageTag, inputDeviceCount, ReadDisplay(),
             tier == null ? null : tier == "pro");
@@ -724,7 +724,7 @@ public partial class FeedbackDialog : Window
         try
         {
             var info =
-                FeedbackLink.Diagnostics(VersionInfo.Display.Split('+')[0], VersionInfo.Build ?? "?", ReadPchProductName() ?? "PC", RuntimeInformation.OSDescription.Trim());
+                FeedbackLink.Diagnostics(VersionInfo.VersionOnly, VersionInfo.Build ?? "?", ReadPchProductName() ?? "PC", RuntimeInformation.OSDescription.Trim());
             Clipboard.SetText(info);
         }
         catch (Exception)
