@@ -46,7 +46,7 @@ public partial class VoiceDialogWindow : Window
 	private volatile VoiceDialogState dialogState = VoiceDialogState.Connecting;
 	private int discardBefore;
 	private volatile float pillLevel;
-	private readonly UplinkGate gate_ = new();
+	private readonly UplinkGate uplinkGate = new();
 	private int disposed;
 	private int startAttempted;
 	private VoiceGatewayClient? client;
@@ -185,12 +185,12 @@ public partial class VoiceDialogWindow : Window
 			var now = DateTimeOffset.UtcNow;
 			var playbackBuffered = services.VoiceAudio.IsPlaybackBuffered;
 			var aecActive = services.VoiceAudio.IsAecActive;
-			var playbackAudible = gate_.IsPlaybackAudible(dialogState, playbackBuffered, now);
-			if (bargeIn.Feed(pcm, playbackAudible, aecActive && !gate_.Muted && dialogState is VoiceDialogState.Listening or VoiceDialogState.Speaking or VoiceDialogState.Ended))
+			var playbackAudible = uplinkGate.IsPlaybackAudible(dialogState, playbackBuffered, now);
+			if (bargeIn.Feed(pcm, playbackAudible, aecActive && !uplinkGate.Muted && dialogState is VoiceDialogState.Listening or VoiceDialogState.Speaking or VoiceDialogState.Ended))
 			{
 				resetGeneration = discardBefore;
 			}
-			if (gate_.ShouldSend(dialogState, playbackBuffered, now, aecActive))
+			if (uplinkGate.ShouldSend(dialogState, playbackBuffered, now, aecActive))
 			{
 				foreach (var frame in uploadFrames.Push(pcm))
 				{
@@ -206,7 +206,7 @@ public partial class VoiceDialogWindow : Window
 		{
 			Dispatcher.InvokeAsync(() =>
 			{
-				if (disposed != 0 || gate_.Muted || !services.VoiceAudio.IsAecActive || g != discardBefore) return;
+				if (disposed != 0 || uplinkGate.Muted || !services.VoiceAudio.IsAecActive || g != discardBefore) return;
 				HandleInterrupt();
 			});
 		}
@@ -391,7 +391,7 @@ public partial class VoiceDialogWindow : Window
 	{
 		lock (gate)
 		{
-			gate_.Muted = !gate_.Muted;
+			uplinkGate.Muted = !uplinkGate.Muted;
 			Interlocked.Increment(ref discardBefore);
 			bargeIn.Reset();
 			uploadFrames.Reset();
@@ -401,8 +401,8 @@ public partial class VoiceDialogWindow : Window
 
 	private void UpdateMuteState()
 	{
-		MuteIcon.Visibility = gate_.Muted ? Visibility.Visible : Visibility.Collapsed;
-		MuteButton.Opacity = gate_.Muted ? 0.55 : 1;
+		MuteIcon.Visibility = uplinkGate.Muted ? Visibility.Visible : Visibility.Collapsed;
+		MuteButton.Opacity = uplinkGate.Muted ? 0.55 : 1;
 	}
 
 	private void ToggleTranscript(object sender, RoutedEventArgs e)
