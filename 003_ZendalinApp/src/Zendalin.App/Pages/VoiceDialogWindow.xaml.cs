@@ -73,7 +73,7 @@ public partial class VoiceDialogWindow : Window
 		actions.SendRequested += OnSendRequested;
 		actions.MutationRefused += OnMutationRefused;
 		CopyButton.Content = Zendalin.Core.I18n.L.T("复制");
-		CloseButton.ToolTip = Zendalin.Core.I18n.L.T("关闭");
+		OptionsCloseButton.ToolTip = Zendalin.Core.I18n.L.T("关闭");
 		UpgradeButton.Content = VoiceTurnQuotaCard.UpgradeButtonTitle;
 		animationTimer.Tick += AnimateFlowGlow;
 		Loaded += OnLoaded;
@@ -527,7 +527,7 @@ public partial class VoiceDialogWindow : Window
 		}).ToArray();
 	}
 
-	private void CopyClicked(object sender, RoutedEventArgs e) { OptionsPanel.Visibility = Visibility.Collapsed; }
+	private void CloseOptionsClicked(object sender, RoutedEventArgs e) { OptionsPanel.Visibility = Visibility.Collapsed; }
 
 	private void CopyResult(object sender, RoutedEventArgs e)
 	{
