@@ -441,7 +441,7 @@ public partial class VoiceDialogWindow : Window
 		Close();
 	}
 
-	private void OpenTextClicked(object sender, RoutedEventArgs e)
+	private void UpgradeClicked(object sender, RoutedEventArgs e)
 	{
 		var owner = Owner;
 		Close();
