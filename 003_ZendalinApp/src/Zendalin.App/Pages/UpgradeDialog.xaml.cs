@@ -226,7 +226,7 @@ public partial class UpgradeDialog : Window
 
     // ---- 嵌进窗口收银(扫码)--------------------------------------------------
 
-    private void StopInlineCamera()
+    private void DisposeInlineCashier()
     {
         var host = inlineCashier;
         inlineCashier = null;
@@ -266,7 +266,7 @@ public partial class UpgradeDialog : Window
         }
         catch
         {
-            StopInlineCamera();
+            DisposeInlineCashier();
             if (!closed) WebHostPanel.Visibility = Visibility.Collapsed;
             return false;
         }
@@ -354,7 +354,7 @@ public partial class UpgradeDialog : Window
         pricingCts.Cancel();
         orderPollCts?.Cancel();
         orderPollCts?.Dispose();
-        StopInlineCamera();
+        DisposeInlineCashier();
         pricingCts.Dispose();
     }
 }
