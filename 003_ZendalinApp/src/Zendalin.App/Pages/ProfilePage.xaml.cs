@@ -97,9 +97,9 @@ namespace Zendalin.App.Pages
             RenderName();
         }
 
-        private async void NameKeyDown(object sender, KeyEventArgs e) { if (e.Key == Key.Enter) { e.Handled = true; await SavePrefix(); } }
-        private async void SavePrefixClick(object sender, RoutedEventArgs e) => await SavePrefix();
-        private async Task SavePrefix()
+        private async void NameKeyDown(object sender, KeyEventArgs e) { if (e.Key == Key.Enter) { e.Handled = true; await SaveDisplayName(); } }
+        private async void SaveButtonClick(object sender, RoutedEventArgs e) => await SaveDisplayName();
+        private async Task SaveDisplayName()
         {
             if (!_nameEditor.CanSave) return;
             var name = _nameEditor.TrimmedName;
@@ -113,7 +113,7 @@ namespace Zendalin.App.Pages
             {
                 Dispatcher.Invoke(() => { NameErrorText.Text = PageErrors.Describe(error, L.T("保存失败：")); BrushHelpers.ApplyTextTone(NameErrorText, true); NameErrorText.Visibility = Visibility.Visible; });
             }
-            finally { Dispatcher.Invoke(SetUpgradeEnabled); }
+            finally { Dispatcher.Invoke(EnableSaveButton); }
         }
 
         private void RenderName()
@@ -199,6 +199,6 @@ namespace Zendalin.App.Pages
             if (!wasShowing && _showsMemories && IsLoaded) _ = RefreshMemories();
         }
 
-        private bool SetUpgradeEnabled() => SaveButton.IsEnabled = true;
+        private bool EnableSaveButton() => SaveButton.IsEnabled = true;
     }
 }
