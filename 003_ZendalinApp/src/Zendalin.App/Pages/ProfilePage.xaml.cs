@@ -67,7 +67,7 @@ namespace Zendalin.App.Pages
             var gate = Gate();
             _showsMemories = MemoriesPageState.ShowSection(gate);
             var vis = VisibilityHelpers.ToVisibility(_showsMemories);
-            NameSection.Visibility = vis;
+            MemoriesSection.Visibility = vis;
             FooterText.Visibility = vis;
             ProBadge.Visibility = VisibilityHelpers.ToVisibility(MemoriesPageState.ShowsProBadge(gate));
         }
@@ -128,7 +128,7 @@ namespace Zendalin.App.Pages
             CreateButton.Visibility = VisibilityHelpers.ToVisibility(_memories.ShowCreateSectionFor(_services.Entitlements.Quota) && _showsMemories);
             var editing = VisibilityHelpers.ToVisibility(_memories.IsEditing);
             MemoriesList.ItemsSource = _memories.Items.Select(i => MemoryRow.From(i, editing)).ToList();
-            VisibilityHelpers.SetListVisibility(_memories.ListContent, ListPanel, MemoriesErrorText, MemoriesEmptyState, LoadingPanel);
+            VisibilityHelpers.SetListVisibility(_memories.ListContent, LoadingPanel, MemoriesErrorText, MemoriesEmptyState, ListPanel);
         }
 
         private void RenderMemories(MemoriesPageState state)
