@@ -136,7 +136,7 @@ namespace Zendalin.App.Pages
             Dispatcher.Invoke(() => { _memories = state; RenderMemories(); });
         }
 
-        private void RenderMemoryStatus(string message, bool showToast = false) => ToastHost.Show(this, message, showToast);
+        private void RenderMemoryStatus(string message, bool isError = false) => ToastHost.Show(this, message, isError);
 
         private async Task RefreshMemories()
         {
