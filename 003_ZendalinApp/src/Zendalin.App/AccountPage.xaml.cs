@@ -223,16 +223,16 @@ public partial class AccountPage : UserControl
         googleSignInButton.Visibility = VisibilityHelpers.ToVisibility(offered.Contains(LoginChannel.Google));
         var googleFirst = offered.Count > 0 && offered[0] == LoginChannel.Google;
         // Google 排首位时插在登录表单前部,否则放到末尾
-        googleButtonPanel.Children.Remove(googleSignInButton);
+        loginFormPanel.Children.Remove(googleSignInButton);
         if (googleFirst)
         {
             googleSignInButton.Margin = new Thickness(0, 0, 0, 14);
-            googleButtonPanel.Children.Insert(Math.Min(2, googleButtonPanel.Children.Count), googleSignInButton);
+            loginFormPanel.Children.Insert(Math.Min(2, loginFormPanel.Children.Count), googleSignInButton);
         }
         else
         {
             googleSignInButton.Margin = new Thickness(0, 14, 0, 0);
-            googleButtonPanel.Children.Add(googleSignInButton);
+            loginFormPanel.Children.Add(googleSignInButton);
         }
     }
 
