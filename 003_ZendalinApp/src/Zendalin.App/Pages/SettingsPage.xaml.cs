@@ -882,10 +882,10 @@ public partial class SettingsPage : UserControl
         {
             MakeRow(HotkeyAction.Dictate, SettingsPageState.DictateKeycapGroups(gesture, customShortcuts), gesture == DictateGesture.Custom ? customShortcuts.FirstOrDefault() : null, false),
         };
-        foreach ((HotkeyAction action, bool isPlanned) in SettingsPageState.ShortcutRows(appServices.Entitlements.Current))
+        foreach ((HotkeyAction action, bool showsProBadge) in SettingsPageState.ShortcutRows(appServices.Entitlements.Current))
         {
             IReadOnlyList<KeyboardShortcut> shortcuts = bindings.For(action);
-            rows.Add(MakeRow(action, [.. shortcuts.Select(shortcut => shortcut.KeycapLabels)], shortcuts.FirstOrDefault(), isPlanned));
+            rows.Add(MakeRow(action, [.. shortcuts.Select(shortcut => shortcut.KeycapLabels)], shortcuts.FirstOrDefault(), showsProBadge));
         }
 
         ShortcutList.ItemsSource = rows;
@@ -894,7 +894,7 @@ public partial class SettingsPage : UserControl
             HotkeyAction action,
             IReadOnlyList<IReadOnlyList<string>> keycapGroups,
             KeyboardShortcut? first,
-            bool isPlanned) =>
+            bool showsProBadge) =>
             new(
                 action,
                 SettingsPageState.ActionTitle(action),
@@ -902,7 +902,7 @@ public partial class SettingsPage : UserControl
                 keycapGroups,
                 capturingAction == action,
                 shortcutMessages.GetValueOrDefault(action),
-                isPlanned,
+                showsProBadge,
                 action == HotkeyAction.Dictate);
     }
 
