@@ -66,7 +66,7 @@ internal static class ShareCardRenderer
         return value;
     }
 
-    public static FrameworkElement BuildShareCard(ZendalinInsights.Stats stats, string nickname,
+    public static FrameworkElement BuildShareCard(ZendalinInsights.Stats stats, string sentence,
         IReadOnlyList<DailyUsageBucket> buckets, DateTimeOffset now, CardFont? cardFont = null)
     {
         var column = new StackPanel();
@@ -92,7 +92,7 @@ internal static class ShareCardRenderer
         footer.Measure(new Size(textWidth, double.PositiveInfinity));
         column.Measure(new Size(textWidth, double.PositiveInfinity));
         var slotHeight = CardHeight - Pad * 2 - footer.DesiredSize.Height - column.DesiredSize.Height - Gap;
-        column.Children.Add(PosterText(ZendalinInsights.Poster(nickname), Math.Min(PosterMaxSize, slotHeight), cardFont));
+        column.Children.Add(PosterText(ZendalinInsights.Poster(sentence), Math.Min(PosterMaxSize, slotHeight), cardFont));
         var content = new DockPanel
         {
             Margin = new Thickness(Pad),
