@@ -317,7 +317,7 @@ internal static class ShareCardRenderer
         var rows = UsageHeatmap.Rows(buckets, now, HeatmapWeeks);
         var todayKey = now.ToLocalTime().ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         const double width = 286.2;
-        var gridH = 7 * CellSize + 6 * CellGap;
+        var gridH = UsageHeatmap.DaysPerWeek * CellSize + (UsageHeatmap.DaysPerWeek - 1) * CellGap;
         var canvas = new Canvas { Width = width, Height = gridH + 13 };
         for (var row = 0; row < rows.Count; row++)
             for (var column = 0; column < rows[row].Count; column++)
@@ -346,8 +346,8 @@ internal static class ShareCardRenderer
                 var day = DateTime.ParseExact(rows[0][column].Date, "yyyy-MM-dd", CultureInfo.InvariantCulture);
                 if (day.Month == previousMonth) continue;
                 previousMonth = day.Month;
-                if (column == 0 && day.Day > 7) continue;
-                if (column - lastLabelColumn < 3) continue;
+                if (column == 0 && day.Day > UsageHeatmap.DaysPerWeek) continue;
+                if (column - lastLabelColumn < UsageHeatmap.MonthLabelMinGap) continue;
                 lastLabelColumn = column;
                 var label = Text(day.ToString("MMM", culture), 8, BodyFamily, FontWeights.Medium);
                 label.Foreground = SecondaryBrush;
