@@ -27,7 +27,7 @@ public partial class KnowledgeAddDialog : Window
         Owner = owner;
         isUrl = url;
         Title = url ? KnowledgePageState.AddMenuTitles[0] : KnowledgePageState.AddMenuTitles[2];
-        InputLabel.Text = url ? L.T("网址") : L.T("正文");
+        BodyLabel.Text = url ? L.T("网址") : L.T("正文");
         if (!url)
         {
             BodyBox.AcceptsReturn = true;
@@ -35,15 +35,15 @@ public partial class KnowledgeAddDialog : Window
             BodyBox.Height = 220;
         }
 
-        Loaded += (_, _) => (isUrl ? BodyBox : InputBox).Focus();
+        Loaded += (_, _) => (isUrl ? BodyBox : TitleBox).Focus();
     }
 
     private void Finish(object? sender, RoutedEventArgs e)
     {
         var id = KnowledgeDraft.NewId();
         Draft = isUrl
-            ? KnowledgeDraft.FromUrl(id, InputBox.Text, BodyBox.Text)
-            : KnowledgeDraft.FromNote(id, InputBox.Text, BodyBox.Text);
+            ? KnowledgeDraft.FromUrl(id, TitleBox.Text, BodyBox.Text)
+            : KnowledgeDraft.FromNote(id, TitleBox.Text, BodyBox.Text);
         if (Draft is null)
         {
             ErrorText.Text = isUrl ? L.T("请填一个 http 或 https 开头的网址") : L.T("正文不能为空");
