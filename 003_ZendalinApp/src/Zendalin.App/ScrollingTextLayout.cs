@@ -28,7 +28,7 @@ internal sealed class ScrollingTextLayout
     public double SettledAt { get; private set; } = double.NegativeInfinity;
 
     private List<GhostSegment> _ghosts = new();
-    private List<Glyph2> _glyphs = new();
+    private List<GlyphState> _glyphs = new();
     private List<string> _elements = new();
     private double _springStart = double.NegativeInfinity;
 
@@ -69,7 +69,7 @@ internal sealed class ScrollingTextLayout
             (_springSlope - stiffness * (_springOffset + _springSlope * elapsed)) * decay);
     }
 
-    private static double NudgeAt(Glyph2 glyph, double time)
+    private static double NudgeAt(GlyphState glyph, double time)
     {
         if (glyph.Nudge == 0d)
         {
@@ -130,7 +130,7 @@ internal sealed class ScrollingTextLayout
 
         (double Progress, double Nudge) Sample(int index)
         {
-            Glyph2 glyph = _glyphs[baseIndex + index];
+            GlyphState glyph = _glyphs[baseIndex + index];
             double age = _instant ? 0.6 : now - glyph.Arrival;
             return (age <= 0d ? -1d : CurveMath.ComputeScaleWeights(age).Item1, _instant ? 0d : NudgeAt(glyph, now));
         }
@@ -145,7 +145,7 @@ internal sealed class ScrollingTextLayout
     {
         Shown = Array.Empty<string>();
         _elements = new List<string>();
-        _glyphs = new List<Glyph2>();
+        _glyphs = new List<GlyphState>();
         _ghosts = new List<GhostSegment>();
         _anchor = _springOffset = _springSlope = 0d;
     }
@@ -161,7 +161,7 @@ internal sealed class ScrollingTextLayout
 
         _instant = instant;
         List<string> previous = _elements;
-        List<Glyph2> glyphs = _glyphs;
+        List<GlyphState> glyphs = _glyphs;
         (int dropped, int added, int common) = FindBestCommonRun(previous, elements);
         if (dropped > 0)
         {
@@ -171,7 +171,7 @@ internal sealed class ScrollingTextLayout
         if (added > 0)
         {
             previous = elements.Take(added).Concat(previous).ToList();
-            glyphs = Enumerable.Repeat(new Glyph2(double.NegativeInfinity, 0d, double.NegativeInfinity), added).Concat(glyphs).ToList();
+            glyphs = Enumerable.Repeat(new GlyphState(double.NegativeInfinity, 0d, double.NegativeInfinity), added).Concat(glyphs).ToList();
         }
 
         int kept = added + common;
@@ -199,15 +199,15 @@ internal sealed class ScrollingTextLayout
             }
         }
 
-        List<Glyph2> oldGlyphs = glyphs.Skip(kept).ToList();
+        List<GlyphState> oldGlyphs = glyphs.Skip(kept).ToList();
         List<int?> alignment = AlignIndices(oldTail, newTail);
-        var tailGlyphs = new List<Glyph2>();
+        var tailGlyphs = new List<GlyphState>();
         var reused = new HashSet<int>();
         for (int i = 0; i < alignment.Count; i++)
         {
             if (alignment[i] is int source && source < oldGlyphs.Count && kept != 0 && !_instant)
             {
-                Glyph2 glyph = oldGlyphs[source];
+                GlyphState glyph = oldGlyphs[source];
                 double shift = NudgeAt(glyph, time) + oldWidths[source] - newWidths[i];
                 if (Math.Abs(shift) > 16d)
                 {
@@ -274,10 +274,10 @@ internal sealed class ScrollingTextLayout
         _springStart = time;
         SettledAt = time + CurveMath.DefaultRatio;
 
-        Glyph2 CreateGlyph()
+        GlyphState CreateGlyph()
         {
             int order = created++;
-            return new Glyph2(time + Math.Min(order * 0.05, 0.15), 0d, double.NegativeInfinity);
+            return new GlyphState(time + Math.Min(order * 0.05, 0.15), 0d, double.NegativeInfinity);
         }
     }
 
@@ -412,7 +412,7 @@ internal sealed class ScrollingTextLayout
         }
     }
 
-    private readonly record struct Glyph2(double Arrival, double Nudge = 0d, double NudgeStart = double.NegativeInfinity)
+    private readonly record struct GlyphState(double Arrival, double Nudge = 0d, double NudgeStart = double.NegativeInfinity)
     {
         public override string ToString()
         {
