@@ -20,7 +20,7 @@ public partial class UpdateDialog : System.Windows.Window
         System.Collections.Generic.IReadOnlyList<string> notes)
     {
         InitializeComponent();
-        // ASP.25 P1: never Owner an invisible window. The first update check
+        // Never Owner an invisible window. The first update check
         // can run before the Mica host is visible (OOBE timeline then
         // mini-welcome flow) — Owner on a hidden parent throws "Cannot set
         // Owner property to a Window that has not been shown previously", and
@@ -32,7 +32,7 @@ public partial class UpdateDialog : System.Windows.Window
         }
         // The single source of the native dialog's fixed strings lives in
         // Core (UpdateDialogState) so the Settings Arcana surface and this
-        // window can't drift apart (ASP.20 post-review).
+        // window can't drift apart.
         Title = UpdateDialogState.Title;
         this.latestVersion = latestVersion;
         this.notes = notes;
@@ -113,7 +113,7 @@ public partial class UpdateDialog : System.Windows.Window
             {
                 // The RunAsync `using` still owns this CTS and disposes it
                 // after its next await — benign (matches the cleanup Cancel
-                // guard pattern; observed in the ASP.20 WPF smoke).
+                // guard pattern).
             }
             return;
         }
