@@ -28,12 +28,12 @@ public partial class MainWindow : Window
     private ShellState _shell = new(ShellItem.Home);
     private readonly Dictionary<ShellItem, DateTimeOffset> _pageMounted = new();
     private readonly Dictionary<ShellItem, string?> _pageUsers = new();
-    /// <summary>Account-card state (2026-07-02 Windows parity); recomputed on
+    /// <summary>Account-card state; recomputed on
     /// every quota refresh.</summary>
     private AccountStatusCard _accountCard =
         new(false, false, null, null, null);
 
-    // Soul picker (2026-07-04 windows-parity).
+    // Soul picker.
     private SoulsPageState _soulPickerState = new(
         System.Array.Empty<Soul>(), System.Array.Empty<Soul>(),
         null, true, null, false);
@@ -41,8 +41,7 @@ public partial class MainWindow : Window
     private TextBlock? _announcementDotText;
     private bool _didLoadActiveSoul;
     private bool _loadingOnboarding;
-    /// <summary>Pull-cooldown window (2026-07-02 Windows
-    /// parity).</summary>
+    /// <summary>Pull-cooldown window.</summary>
     private static readonly TimeSpan PullCooldown = TimeSpan.FromSeconds(30);
     public MainWindow()
     {
@@ -515,7 +514,7 @@ public partial class MainWindow : Window
             RefreshChromeIdentity();
     }
 
-    /// <summary>Sidebar account panel (AccountPageState.overviewCard parity).</summary>
+    /// <summary>Sidebar account panel.</summary>
     private void RefreshAccountCard(QuotaSnapshot? quota)
     {
         RefreshChromeIdentity();
