@@ -116,9 +116,8 @@ public partial class BindChannelDialog : Window
         try
         {
             BindOutcome bindOutcome = ((state.Channel != LoginChannel.Phone) ? (await services.Backend.BindEmailAsync(state.TrimmedIdentifier, state.TrimmedCode, allowMerge)) : (await services.Backend.BindPhoneAsync(state.TrimmedIdentifier, state.TrimmedCode, allowMerge)));
-            BindOutcome bindOutcome2 = bindOutcome;
-            SetState(state.Applied(bindOutcome2));
-            if (bindOutcome2.IsBound)
+            SetState(state.Applied(bindOutcome));
+            if (bindOutcome.IsBound)
             {
                 base.DialogResult = true;
             }

@@ -42,8 +42,7 @@ public partial class ConfirmDialog : Window
         {
             dlg.cancelButton.Focus();
         };
-        bool? flag = dlg.ShowDialog();
-        return flag == true;
+        return dlg.ShowDialog() == true;
     }
 
     /// <summary>
