@@ -1017,7 +1017,7 @@ internal static class DiagnosticChecks
             {
                 await device.StartAsync(cancellation);
 
-                byte[] tone = TestTone.Sine(600, (short)8000, 440);
+                byte[] tone = TestTone.Sine(600, 8000, 440);
                 device.PlayPcm(tone);
 
                 await Task.Delay(900, cancellation);
