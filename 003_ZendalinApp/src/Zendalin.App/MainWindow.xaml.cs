@@ -388,7 +388,6 @@ public partial class MainWindow : Window
         }
         catch (System.Exception)
         {
-            _soulPickerState = _soulPickerState with { IsLoading = false };
         }
         _soulPickerState = _soulPickerState with { IsLoading = false };
         RenderSoulPicker();
