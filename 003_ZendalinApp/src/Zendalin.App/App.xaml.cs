@@ -47,7 +47,7 @@ public partial class App : System.Windows.Application
     private System.Threading.RegisteredWaitHandle? _activateWait;
     private System.Threading.EventWaitHandle? _quitSignal;
     private System.Threading.RegisteredWaitHandle? _quitWait;
-    private bool _showMainOnReady;
+    private bool _startHidden;
     internal bool BackgroundLaunch { get; private set; }
     private bool _ownsInstance;
     private DispatcherTimer? _updateCheckTimer;
@@ -132,7 +132,7 @@ public partial class App : System.Windows.Application
         }
 
         BackgroundLaunch = launch.Kind == LaunchKind.Background;
-        _showMainOnReady = BackgroundLaunch;
+        _startHidden = BackgroundLaunch;
         _ownsInstance = true;
         DispatcherUnhandledException += OnUnhandledException;
         startupTrace.Mark("单实例");
@@ -475,7 +475,7 @@ public partial class App : System.Windows.Application
     {
         while (true)
         {
-            if (await Dispatcher.InvokeAsync<bool>(MaybeOfferUpdateBeforeDangerousWork))
+            if (await Dispatcher.InvokeAsync<bool>(TryShowRestartingNotice))
             {
                 await Task.Delay(TimeSpan.FromSeconds(1.5), cancellationToken).ConfigureAwait(false);
                 if (await Dispatcher.InvokeAsync<bool>(CanShowRestartNotice))
@@ -665,7 +665,7 @@ public partial class App : System.Windows.Application
         catch (Exception) { }
     }
 
-    internal async void OpenAnnouncementUpdateIfPossible(Announcement announcement)
+    internal async void OpenAnnouncement(Announcement announcement)
     {
         try
         {
@@ -1270,9 +1270,9 @@ public partial class App : System.Windows.Application
             return;
         }
 
-        if (_showMainOnReady)
+        if (_startHidden)
         {
-            _showMainOnReady = false;
+            _startHidden = false;
             return;
         }
 
@@ -1304,9 +1304,9 @@ public partial class App : System.Windows.Application
             _mainWindow.ShowUpdateBanner(available);
         }
 
-        if (_showMainOnReady)
+        if (_startHidden)
         {
-            _showMainOnReady = false;
+            _startHidden = false;
             return;
         }
 
@@ -1797,7 +1797,7 @@ public partial class App : System.Windows.Application
         TryShowUpdateOffer();
     }
 
-    private bool MaybeOfferUpdateBeforeDangerousWork()
+    private bool TryShowRestartingNotice()
     {
         if (CanShowRestartNotice())
         {

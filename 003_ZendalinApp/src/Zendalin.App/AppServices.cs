@@ -286,7 +286,7 @@ internal sealed partial class AppServices
             TextTarget,
             Backend.DictateAsync,
             BuildDictateContext,
-            16000,
+            WaveInAudioCapture.SampleRate,
             () => RecordingLimit.MaxSeconds(),
             null,
             Backend.ProbeAsync,
@@ -311,7 +311,7 @@ internal sealed partial class AppServices
             capture, target, askSend,
             BuildAskContext,
             captureImage,
-            16000,
+            WaveInAudioCapture.SampleRate,
             () => RecordingLimit.MaxSeconds(),
             null,
             TextTarget.ReadClipboardText,
@@ -542,7 +542,7 @@ internal sealed partial class AppServices
             cue = DictateAudioCues.ForTransition(lastAskAudioState, state);
             lastAskAudioState = state;
         }
-        StopCaptionsIfNotBusy();
+        UpdateCaptionFeed();
         PlayCue(cue);
         if (cue == DictateAudioCue.RecordingStarted)
         {
@@ -574,7 +574,7 @@ internal sealed partial class AppServices
             cue = DictateAudioCues.ForTransition(lastDictateAudioState, state);
             lastDictateAudioState = state;
         }
-        StopCaptionsIfNotBusy();
+        UpdateCaptionFeed();
         if (state.Stage == DictateStage.Recording || state.InsertionMissed)
         {
             dictLearn.Stop();
@@ -1219,7 +1219,7 @@ internal sealed partial class AppServices
         return string.IsNullOrWhiteSpace(text) ? null : new DeviceDictationTranscript(locale, text);
     }
 
-    private void StopCaptionsIfNotBusy()
+    private void UpdateCaptionFeed()
     {
         try
         {
@@ -1378,7 +1378,7 @@ internal sealed partial class AppServices
             });
     }
 
-    public async Task EnrollVoiceProfileAsync(IProgress<(int Step, double Elapsed)> progress, CancellationToken ct)
+    public async Task EnrollVoiceProfileAsync(IProgress<(int Remaining, double Level)> progress, CancellationToken ct)
     {
         var account = CurrentAccount();
         if (account == null || !VoiceFocusOffered)

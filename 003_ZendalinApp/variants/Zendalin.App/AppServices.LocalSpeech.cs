@@ -120,7 +120,7 @@ internal sealed partial class AppServices
         remove => localCaptionChanged -= value;
     }
 
-    private void StopCaptionsIfNotBusy()
+    private void UpdateCaptionFeed()
     {
         try
         {
@@ -317,7 +317,7 @@ internal sealed partial class AppServices
     public void SetSettingsSyncEnabled(bool enabled)
     {
         Zendalin.Core.Settings.SettingsSyncPreference.SetEnabled(Preferences, enabled);
-        Clipboard.B();
+        Clipboard.ResetSyncState();
         if (enabled) Clipboard.b();
         SettingsSync.Stop();
         if (enabled) SettingsSync.Request(Zendalin.Core.Settings.SettingsSyncTrigger.Manual);
@@ -444,7 +444,7 @@ internal sealed partial class AppServices
 
     // MARK: - Debug
 
-    public string? LastHistoryError => activeAccount;
+    public string? LastHistoryError => lastHistoryError;
 
     public void RecordVoiceDialogError(string? error, int droppedPackets)
     {

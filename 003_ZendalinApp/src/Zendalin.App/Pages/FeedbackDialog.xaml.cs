@@ -52,7 +52,7 @@ public partial class FeedbackDialog : Window
             Title = L.T("反馈问题");
             KindPanelBorder.Visibility = Visibility.Collapsed;
             NewRecordPanel.Visibility = Visibility.Collapsed;
-            CopyDiagnosticsButton.Visibility = Visibility.Collapsed;
+            OpenFeedbackPageButton.Visibility = Visibility.Collapsed;
             DetachRecordButton.Visibility = Visibility.Collapsed;
         }
         GeneralKindRadio.Content = FeedbackKinds.Title(FeedbackKind.Other);
@@ -262,7 +262,7 @@ public partial class FeedbackDialog : Window
         RefreshState();
     }
 
-    void OnNewFeedback(object sender, RoutedEventArgs e)
+    void OnDetachRecordClick(object sender, RoutedEventArgs e)
     {
         ClearReference();
         RefreshState();
@@ -605,7 +605,7 @@ public partial class FeedbackDialog : Window
         }
         var tier = _services.Entitlements.Quota?.Tier;
         var rows = FeedbackDiagnostics.Build(
-            VersionInfo.Display.Split('+')[0], VersionInfo.Build,
+            VersionInfo.VersionOnly, VersionInfo.Build,
             RuntimeInformation.OSDescription.Trim(), ReadPchProductName(),
             L.LanguageTag, inputDeviceCount, ReadDisplay(),
             tier == null ? null : tier == "pro");
@@ -669,15 +669,15 @@ public partial class FeedbackDialog : Window
         HideValidation();
         RefreshState();
         // Off the dispatcher: the recording is read and the request body built on a worker thread.
-        var audioData = _draft.IncludeAudio ? _draft.Record?.AudioPath : null;
+        var audioPath = _draft.IncludeAudio ? _draft.Record?.AudioPath : null;
         var body = await Task.Run(() =>
         {
             byte[]? audio = null;
             try
             {
-                if (audioData != null && new FileInfo(audioData).Length <= 4 * 1024 * 1024)
+                if (audioPath != null && new FileInfo(audioPath).Length <= 4 * 1024 * 1024)
                 {
-                    audio = File.ReadAllBytes(audioData);
+                    audio = File.ReadAllBytes(audioPath);
                 }
             }
             catch (Exception)
@@ -702,7 +702,7 @@ public partial class FeedbackDialog : Window
         RefreshState();
     }
 
-    void OnOpenLogs(object sender, RoutedEventArgs e)
+    void OnOpenFeedbackPage(object sender, RoutedEventArgs e)
     {
         CopyAndOpenFeedbackLink(_services);
         CopiedHintText.Text = L.T("已复制版本信息，反馈时粘贴一下更方便");
@@ -724,7 +724,7 @@ public partial class FeedbackDialog : Window
         try
         {
             var info =
-                FeedbackLink.Diagnostics(VersionInfo.Display.Split('+')[0], VersionInfo.Build ?? "?", ReadPchProductName() ?? "PC", RuntimeInformation.OSDescription.Trim());
+                FeedbackLink.Diagnostics(VersionInfo.VersionOnly, VersionInfo.Build ?? "?", ReadPchProductName() ?? "PC", RuntimeInformation.OSDescription.Trim());
             Clipboard.SetText(info);
         }
         catch (Exception)

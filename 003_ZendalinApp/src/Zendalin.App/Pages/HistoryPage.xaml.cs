@@ -15,14 +15,14 @@ namespace Zendalin.App.Pages;
 public partial class HistoryPage : UserControl
 {
 	private readonly AppServices _services = AppServices.Shared;
-	private HistoryPageState _state = new([], null, HistoryFilter.All, 50, true, null, null, null);
+	private HistoryPageState _state = new([], null, HistoryFilter.All, HistoryPageState.PageSize, true, null, null, null);
 	private double _width;
 	private HistoryCursor? _cursor;
 	private int _version;
 	private bool _loadingMore;
-	private CancellationTokenSource? _heatmapCancellation;
+	private CancellationTokenSource? _loadCancellation;
 	private IReadOnlyList<InteractionLog>? _renderedLogs;
-	private IReadOnlyList<DailyUsageBucket>? _weeksWidths;
+	private IReadOnlyList<DailyUsageBucket>? _renderedDaily;
 	private int _weeks;
 
 	public HistoryPage()
@@ -36,9 +36,9 @@ public partial class HistoryPage : UserControl
 		MoreButton.ToolTip = HistoryPageState.MoreTooltip;
 		SyncToggle.Content = HistoryPageState.SyncToggleTitle;
 		SyncToggle.ToolTip = HistoryPageState.SyncToggleDetail;
-		FilterOptionOne.Content = HistoryPageState.FilterTitle(HistoryFilter.All);
-		FilterOptionTwo.Content = HistoryPageState.FilterTitle(HistoryFilter.Dictate);
-		FilterOptionThree.Content = HistoryPageState.FilterTitle(HistoryFilter.Ask);
+		FilterAllRadio.Content = HistoryPageState.FilterTitle(HistoryFilter.All);
+		FilterDictateRadio.Content = HistoryPageState.FilterTitle(HistoryFilter.Dictate);
+		FilterAskRadio.Content = HistoryPageState.FilterTitle(HistoryFilter.Ask);
 		SyncedBadge.Text = UsageHeatmap.SyncedBadge;
 		BrushHelpers.ApplyTextTone(ErrorText, true);
 		RenderState();
@@ -71,12 +71,12 @@ public partial class HistoryPage : UserControl
 	private async Task ReloadAsync(bool includeExisting = true)
 	{
 		int version = Interlocked.Increment(ref _version);
-		_heatmapCancellation?.Cancel();
-		_heatmapCancellation?.Dispose();
-		CancellationTokenSource cancellation = _heatmapCancellation = new CancellationTokenSource();
+		_loadCancellation?.Cancel();
+		_loadCancellation?.Dispose();
+		CancellationTokenSource cancellation = _loadCancellation = new CancellationTokenSource();
 		_loadingMore = true;
 		HistoryFilter filter = _state.Filter;
-		int take = includeExisting ? Math.Max(50, _state.Logs.Count) : 50;
+		int take = includeExisting ? Math.Max(HistoryPageState.PageSize, _state.Logs.Count) : HistoryPageState.PageSize;
 		try
 		{
 			HistoryPageSlice slice = await _services.History.ReadPageAsync(filter, null, take, cancellation.Token).ConfigureAwait(true);
@@ -102,12 +102,12 @@ public partial class HistoryPage : UserControl
 		int version = _version;
 		HistoryFilter filter = _state.Filter;
 		HistoryCursor cursor = _cursor;
-		CancellationToken token = _heatmapCancellation?.Token ?? CancellationToken.None;
+		CancellationToken token = _loadCancellation?.Token ?? CancellationToken.None;
 		_loadingMore = true;
 		RenderState();
 		try
 		{
-			HistoryPageSlice slice = await _services.History.ReadPageAsync(filter, cursor, 50, token).ConfigureAwait(true);
+			HistoryPageSlice slice = await _services.History.ReadPageAsync(filter, cursor, HistoryPageState.PageSize, token).ConfigureAwait(true);
 			if (version != _version) return;
 			_cursor = slice.NextCursor;
 			List<InteractionLog> logs = _state.Logs.Concat(slice.Items).DistinctBy(log => log.Id).ToList();
@@ -137,7 +137,7 @@ public partial class HistoryPage : UserControl
 		Task<bool> syncTask = Task.Run(() => _services.HistorySync.SyncNowAsync(DateTimeOffset.UtcNow, CancellationToken.None));
 		try
 		{
-			Apply(_state with { ServerDaily = await _services.Backend.GetDailyUsageAsync(371, CancellationToken.None).ConfigureAwait(true) });
+			Apply(_state with { ServerDaily = await _services.Backend.GetDailyUsageAsync(UsageHeatmap.DaysSpan, CancellationToken.None).ConfigureAwait(true) });
 		}
 		catch (Exception error) { ShowToast(PageErrors.Describe(error, L.T("用量同步失败：")), true); }
 		await syncTask.ConfigureAwait(true);
@@ -159,9 +159,9 @@ public partial class HistoryPage : UserControl
 
 	private void RenderState()
 	{
-		FilterOptionOne.IsChecked = _state.Filter is HistoryFilter.All;
-		FilterOptionTwo.IsChecked = _state.Filter is HistoryFilter.Dictate;
-		FilterOptionThree.IsChecked = _state.Filter is HistoryFilter.Ask;
+		FilterAllRadio.IsChecked = _state.Filter is HistoryFilter.All;
+		FilterDictateRadio.IsChecked = _state.Filter is HistoryFilter.Dictate;
+		FilterAskRadio.IsChecked = _state.Filter is HistoryFilter.Ask;
 		HistorySyncEntry syncEntry = HistoryPageState.SyncEntryFor(_services.Entitlements.Current);
 		SyncToggle.Visibility = VisibilityHelpers.ToVisibility(syncEntry != HistorySyncEntry.Hidden);
 		SyncToggle.IsChecked = syncEntry == HistorySyncEntry.Toggle && _services.HistorySync.SyncEnabledByUser;
@@ -185,11 +185,11 @@ public partial class HistoryPage : UserControl
 	{
 		DateTimeOffset now = DateTimeOffset.UtcNow;
 		int weeks = _width <= 0 ? 26 : Math.Clamp((int)(_width / 16), 8, 52);
-		if (_weeks == weeks && ReferenceEquals(_weeksWidths, HeatmapDaily)) return;
+		if (_weeks == weeks && ReferenceEquals(_renderedDaily, HeatmapDaily)) return;
 		_weeks = weeks;
-		_weeksWidths = HeatmapDaily;
+		_renderedDaily = HeatmapDaily;
 		IReadOnlyList<IReadOnlyList<UsageHeatmap.Cell>> rows = UsageHeatmap.Rows(HeatmapDaily, now, weeks);
-		HeatmapRows.ItemsSource = HeatmapRowView.All(rows, 13d);
+		HeatmapRows.ItemsSource = HeatmapRowView.All(rows, UsageHeatmap.CellSize);
 		WindowLabelText.Text = UsageHeatmap.WindowLabel(weeks);
 		TotalText.Text = HomePageState.FormatChars(UsageHeatmap.Total(rows));
 		AccountUsageTitle.Text = L.T("账号在所有设备上的用量");
@@ -224,12 +224,12 @@ public partial class HistoryPage : UserControl
 		SetFilter(HistoryFilter.All);
 	}
 
-	private void OnFilterRecordings(object sender, RoutedEventArgs e)
+	private void OnFilterDictate(object sender, RoutedEventArgs e)
 	{
 		SetFilter(HistoryFilter.Dictate);
 	}
 
-	private void OnFilterErrors(object sender, RoutedEventArgs e)
+	private void OnFilterAsk(object sender, RoutedEventArgs e)
 	{
 		SetFilter(HistoryFilter.Ask);
 	}

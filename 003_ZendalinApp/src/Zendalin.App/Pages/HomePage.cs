@@ -25,7 +25,7 @@ public partial class HomePage : UserControl
     private const double BannerSideInset = 20;
     private const double BannerBottomInset = 14;
     private const double ImageBannerInset = 8;
-    private const double Proof = 40;
+    private const double StatCellOuterWidth = 40;
 
     private readonly AppServices services = AppServices.Shared;
     private AnnouncementImage? promoBannerImage;
@@ -61,7 +61,7 @@ public partial class HomePage : UserControl
         ApplyShortcutTileSubtitle();
 
         ExperimentBadgeText.Text = HomePageState.ExperimentBadgeText;
-        VoiceDialogTileBorder.Visibility
+        ExperimentBadgeBorder.Visibility
             = lastState.ShowVoiceDialogExperimentBadge
                 ? Visibility.Visible
                 : Visibility.Collapsed;
@@ -151,8 +151,8 @@ public partial class HomePage : UserControl
         AnnouncementLearnMoreButton.Content = AnnouncementHomeCard.LearnMoreTitle;
         AnnouncementCloseButton.ToolTip = AnnouncementHomeCard.CloseTooltip;
         AutomationProperties.SetName(AnnouncementCloseButton, AnnouncementHomeCard.CloseTooltip);
-        AnnouncementLearnMoreButton.Click += (_, _) => OpenUpdateBannerLink();
-        AnnouncementCloseButton.Click += (_, _) => DismissUpdateBanner();
+        AnnouncementLearnMoreButton.Click += (_, _) => OpenAnnouncementCardLink();
+        AnnouncementCloseButton.Click += (_, _) => DismissAnnouncementCard();
 
         AnnouncementCardBorder.MouseLeftButtonDown += (_, _) => promoBannerPressStarted = true;
         AnnouncementCardBorder.MouseLeave += (_, _) => promoBannerPressStarted = false;
@@ -161,14 +161,14 @@ public partial class HomePage : UserControl
             if (!promoBannerPressStarted)
                 return;
             promoBannerPressStarted = false;
-            OpenUpdateBannerLink();
+            OpenAnnouncementCardLink();
         };
         AnnouncementImageBorder.SizeChanged += (_, e) =>
         {
             if (e.WidthChanged)
-                ReserveUpdateBannerImageSpace();
+                ReserveAnnouncementImageSpace();
         };
-        AnnouncementCardBorder.IsVisibleChanged += (_, _) => RecordUpdateBannerShownIfVisible();
+        AnnouncementCardBorder.IsVisibleChanged += (_, _) => RecordAnnouncementCardShownIfVisible();
 
         services.Announcements.Changed += () => Dispatcher.InvokeAsync(RefreshPromoBanner);
     }
@@ -247,7 +247,7 @@ public partial class HomePage : UserControl
                 AlignmentX = AlignmentX.Center,
                 AlignmentY = AlignmentY.Center
             };
-        ReserveUpdateBannerImageSpace();
+        ReserveAnnouncementImageSpace();
         AnnouncementTitleText.Text = posterCard.Title;
         AnnouncementSummaryText.Text = posterCard.Summary;
         AnnouncementSummaryText.Visibility = posterCard.Summary.Length > 0
@@ -262,10 +262,10 @@ public partial class HomePage : UserControl
             ? Brushes.White
             : (Brush)FindResource("PrimaryTextBrush");
         AnnouncementTitleText.Margin = new Thickness(0, 0, hasImage ? 0 : 28, 0);
-        RecordUpdateBannerShownIfVisible();
+        RecordAnnouncementCardShownIfVisible();
     }
 
-    private void ReserveUpdateBannerImageSpace()
+    private void ReserveAnnouncementImageSpace()
     {
         var image = promoBannerImage;
         AnnouncementImageBorder.Height = image is null
@@ -273,14 +273,14 @@ public partial class HomePage : UserControl
             : AnnouncementHomeCard.ImageHeight(image, AnnouncementImageBorder.ActualWidth);
     }
 
-    private void RecordUpdateBannerShownIfVisible()
+    private void RecordAnnouncementCardShownIfVisible()
     {
         var banner = bannerCard;
         if (banner is not null && AnnouncementCardBorder.IsVisible)
             services.Announcements.RecordHomeCardShown(banner);
     }
 
-    private void OpenUpdateBannerLink()
+    private void OpenAnnouncementCardLink()
     {
         var banner = bannerCard;
         if (banner is null) return;
@@ -290,14 +290,14 @@ public partial class HomePage : UserControl
             if (link is not null)
                 App.OpenUrl(link);
             else
-                (Application.Current as App)?.OpenAnnouncementUpdateIfPossible(banner);
+                (Application.Current as App)?.OpenAnnouncement(banner);
         }
         catch (Exception)
         {
         }
     }
 
-    private void DismissUpdateBanner()
+    private void DismissAnnouncementCard()
     {
         var banner = bannerCard;
         if (banner is null) return;
@@ -370,10 +370,9 @@ public partial class HomePage : UserControl
         }
         try
         {
-            var incomingState = lastState with { };
             var incoming = services.Backend.GetStatsAsync();
             await incoming;
-            incomingState = lastState with { Stats = incoming.Result };
+            var incomingState = lastState with { Stats = incoming.Result };
             SetState(incomingState);
         }
         catch (Exception ex)
@@ -436,7 +435,7 @@ public partial class HomePage : UserControl
             return;
 
         var dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
-        (int Index, Border Cell, TextBlock Glyph, TextBlock Title)[] cells =
+        (int Index, Border Cell, TextBlock Value, TextBlock Title)[] cells =
         {
             (0, DictateStatCell, DictateDurationValue, DictateDurationTitle),
             (2, SavedStatCell, SavedDurationValue, SavedDurationTitle),
@@ -444,7 +443,7 @@ public partial class HomePage : UserControl
         };
         var fits = cells.All(c =>
             StatsColumnsGrid.ColumnDefinitions[c.Index].ActualWidth
-            >= Proof + Math.Max(InkWidth(c.Glyph, dpi), InkWidth(c.Title, dpi)));
+            >= StatCellOuterWidth + Math.Max(InkWidth(c.Value, dpi), InkWidth(c.Title, dpi)));
         foreach (var c in cells)
             c.Cell.Visibility = fits ? Visibility.Visible : Visibility.Collapsed;
     }

@@ -67,7 +67,7 @@ namespace Zendalin.App.Pages
             var gate = Gate();
             _showsMemories = MemoriesPageState.ShowSection(gate);
             var vis = VisibilityHelpers.ToVisibility(_showsMemories);
-            NameSection.Visibility = vis;
+            MemoriesSection.Visibility = vis;
             FooterText.Visibility = vis;
             ProBadge.Visibility = VisibilityHelpers.ToVisibility(MemoriesPageState.ShowsProBadge(gate));
         }
@@ -97,9 +97,9 @@ namespace Zendalin.App.Pages
             RenderName();
         }
 
-        private async void NameKeyDown(object sender, KeyEventArgs e) { if (e.Key == Key.Enter) { e.Handled = true; await SavePrefix(); } }
-        private async void SavePrefixClick(object sender, RoutedEventArgs e) => await SavePrefix();
-        private async Task SavePrefix()
+        private async void NameKeyDown(object sender, KeyEventArgs e) { if (e.Key == Key.Enter) { e.Handled = true; await SaveDisplayName(); } }
+        private async void SaveButtonClick(object sender, RoutedEventArgs e) => await SaveDisplayName();
+        private async Task SaveDisplayName()
         {
             if (!_nameEditor.CanSave) return;
             var name = _nameEditor.TrimmedName;
@@ -113,7 +113,7 @@ namespace Zendalin.App.Pages
             {
                 Dispatcher.Invoke(() => { NameErrorText.Text = PageErrors.Describe(error, L.T("保存失败：")); BrushHelpers.ApplyTextTone(NameErrorText, true); NameErrorText.Visibility = Visibility.Visible; });
             }
-            finally { Dispatcher.Invoke(SetUpgradeEnabled); }
+            finally { Dispatcher.Invoke(EnableSaveButton); }
         }
 
         private void RenderName()
@@ -128,7 +128,7 @@ namespace Zendalin.App.Pages
             CreateButton.Visibility = VisibilityHelpers.ToVisibility(_memories.ShowCreateSectionFor(_services.Entitlements.Quota) && _showsMemories);
             var editing = VisibilityHelpers.ToVisibility(_memories.IsEditing);
             MemoriesList.ItemsSource = _memories.Items.Select(i => MemoryRow.From(i, editing)).ToList();
-            VisibilityHelpers.SetListVisibility(_memories.ListContent, ListPanel, MemoriesErrorText, MemoriesEmptyState, LoadingPanel);
+            VisibilityHelpers.SetListVisibility(_memories.ListContent, LoadingPanel, MemoriesErrorText, MemoriesEmptyState, ListPanel);
         }
 
         private void RenderMemories(MemoriesPageState state)
@@ -136,7 +136,7 @@ namespace Zendalin.App.Pages
             Dispatcher.Invoke(() => { _memories = state; RenderMemories(); });
         }
 
-        private void RenderMemoryStatus(string message, bool showToast = false) => ToastHost.Show(this, message, showToast);
+        private void RenderMemoryStatus(string message, bool isError = false) => ToastHost.Show(this, message, isError);
 
         private async Task RefreshMemories()
         {
@@ -199,6 +199,6 @@ namespace Zendalin.App.Pages
             if (!wasShowing && _showsMemories && IsLoaded) _ = RefreshMemories();
         }
 
-        private bool SetUpgradeEnabled() => SaveButton.IsEnabled = true;
+        private bool EnableSaveButton() => SaveButton.IsEnabled = true;
     }
 }
