@@ -318,7 +318,7 @@ internal sealed partial class AppServices
     {
         Zendalin.Core.Settings.SettingsSyncPreference.SetEnabled(Preferences, enabled);
         Clipboard.ResetSyncState();
-        if (enabled) Clipboard.b();
+        if (enabled) Clipboard.SyncConsentOwner();
         SettingsSync.Stop();
         if (enabled) SettingsSync.Request(Zendalin.Core.Settings.SettingsSyncTrigger.Manual);
     }
