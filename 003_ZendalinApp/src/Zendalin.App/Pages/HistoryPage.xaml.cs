@@ -184,7 +184,7 @@ public partial class HistoryPage : UserControl
 	private void RenderHeatmap()
 	{
 		DateTimeOffset now = DateTimeOffset.UtcNow;
-		int weeks = _width <= 0 ? 26 : Math.Clamp((int)(_width / 16), 8, 52);
+		int weeks = _width <= 0 ? UsageHeatmap.Weeks : Math.Clamp((int)(_width / 16), UsageHeatmap.MinWeeks, 52);
 		if (_weeks == weeks && ReferenceEquals(_renderedDaily, HeatmapDaily)) return;
 		_weeks = weeks;
 		_renderedDaily = HeatmapDaily;
