@@ -48,15 +48,15 @@ internal sealed class AecCapturePump
 				Stopwatch stopwatch = Stopwatch.StartNew();
 				while (!_cancellation.IsCancellationRequested)
 				{
-					byte[] array = source.Read();
+					byte[] pcm = source.Read();
 					if (_cancellation.IsCancellationRequested)
 					{
 						break;
 					}
-					if (array != null && array.Length != 0)
+					if (pcm != null && pcm.Length != 0)
 					{
 						stopwatch.Restart();
-						_onPcm(array);
+						_onPcm(pcm);
 						continue;
 					}
 					if (stopwatch.Elapsed > TimeSpan.FromSeconds(3L))

@@ -30,13 +30,13 @@ public sealed class ForegroundApp
 			if (hwnd == nint.Zero)
 			{
 				_lastError = "没有前台窗口";
-				return ((string?)null, (string?)null);
+				return (null, null);
 			}
 			GetWindowThreadProcessId(hwnd, out var processId);
 			if (processId == 0 || processId == (uint)Environment.ProcessId)
 			{
 				_lastError = null;
-				return ((string?)null, (string?)null);
+				return (null, null);
 			}
 			using Process process = Process.GetProcessById((int)processId);
 			string processName = process.ProcessName;
@@ -59,10 +59,10 @@ public sealed class ForegroundApp
 			_lastError = null;
 			return (Id: processName, Name: value ?? processName);
 		}
-		catch (Exception ex3)
+		catch (Exception ex)
 		{
-			_lastError = ex3.GetType().Name + ": " + ex3.Message;
-			return ((string?)null, (string?)null);
+			_lastError = ex.GetType().Name + ": " + ex.Message;
+			return (null, null);
 		}
 	}
 
@@ -75,17 +75,17 @@ public sealed class ForegroundApp
 			{
 				return null;
 			}
-			int num = GetWindowTextLength(hwnd);
-			if (num <= 0)
+			int length = GetWindowTextLength(hwnd);
+			if (length <= 0)
 			{
 				return null;
 			}
-			StringBuilder stringBuilder = new StringBuilder(num + 1);
-			if (GetWindowText(hwnd, stringBuilder, stringBuilder.Capacity) <= 0)
+			StringBuilder title = new StringBuilder(length + 1);
+			if (GetWindowText(hwnd, title, title.Capacity) <= 0)
 			{
 				return null;
 			}
-			return stringBuilder.ToString();
+			return title.ToString();
 		}
 		catch (Exception ex)
 		{

@@ -63,17 +63,16 @@ public sealed class InteractionSoundPlayer
 	private static SoundPlayer? LoadSystemSound(string[] fileNames)
 	{
 		string path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Media");
-		string[] array = fileNames;
-		foreach (string fileName in array)
+		foreach (string fileName in fileNames)
 		{
-			string text = System.IO.Path.Combine(path, fileName);
-			if (!File.Exists(text))
+			string filePath = System.IO.Path.Combine(path, fileName);
+			if (!File.Exists(filePath))
 			{
 				continue;
 			}
 			try
 			{
-				SoundPlayer soundPlayer = new SoundPlayer(text);
+				SoundPlayer soundPlayer = new SoundPlayer(filePath);
 				soundPlayer.Load();
 				return soundPlayer;
 			}

@@ -18,27 +18,27 @@ public sealed class JsonFilePreferenceStore : IPreferenceStore
 	{
 		add
 		{
-			Action<PreferenceSnapshot, PreferenceSnapshot> action = _written;
-			Action<PreferenceSnapshot, PreferenceSnapshot> action2;
+			Action<PreferenceSnapshot, PreferenceSnapshot> seen = _written;
+			Action<PreferenceSnapshot, PreferenceSnapshot> expected;
 			do
 			{
-				action2 = action;
-				Action<PreferenceSnapshot, PreferenceSnapshot> value2 = (Action<PreferenceSnapshot, PreferenceSnapshot>)Delegate.Combine(action2, value);
-				action = Interlocked.CompareExchange(ref _written, value2, action2);
+				expected = seen;
+				Action<PreferenceSnapshot, PreferenceSnapshot> updated = (Action<PreferenceSnapshot, PreferenceSnapshot>)Delegate.Combine(expected, value);
+				seen = Interlocked.CompareExchange(ref _written, updated, expected);
 			}
-			while (action != action2);
+			while (seen != expected);
 		}
 		remove
 		{
-			Action<PreferenceSnapshot, PreferenceSnapshot> action = _written;
-			Action<PreferenceSnapshot, PreferenceSnapshot> action2;
+			Action<PreferenceSnapshot, PreferenceSnapshot> seen = _written;
+			Action<PreferenceSnapshot, PreferenceSnapshot> expected;
 			do
 			{
-				action2 = action;
-				Action<PreferenceSnapshot, PreferenceSnapshot> value2 = (Action<PreferenceSnapshot, PreferenceSnapshot>)Delegate.Remove(action2, value);
-				action = Interlocked.CompareExchange(ref _written, value2, action2);
+				expected = seen;
+				Action<PreferenceSnapshot, PreferenceSnapshot> updated = (Action<PreferenceSnapshot, PreferenceSnapshot>)Delegate.Remove(expected, value);
+				seen = Interlocked.CompareExchange(ref _written, updated, expected);
 			}
-			while (action != action2);
+			while (seen != expected);
 		}
 	}
 
@@ -56,36 +56,36 @@ public sealed class JsonFilePreferenceStore : IPreferenceStore
 
 	public void Save(PreferenceSnapshot snapshot)
 	{
-		PreferenceSnapshot preferenceSnapshot;
+		PreferenceSnapshot previous;
 		using (_lock.EnterScope())
 		{
-			preferenceSnapshot = ReadSnapshot();
+			previous = ReadSnapshot();
 			if (!WriteSnapshot(snapshot))
 			{
 				return;
 			}
 		}
-		RaiseWritten(preferenceSnapshot, snapshot);
+		RaiseWritten(previous, snapshot);
 	}
 
 	public PreferenceSnapshot Update(Func<PreferenceSnapshot, PreferenceSnapshot> change)
 	{
-		PreferenceSnapshot preferenceSnapshot;
-		PreferenceSnapshot preferenceSnapshot2;
+		PreferenceSnapshot previous;
+		PreferenceSnapshot changed;
 		using (_lock.EnterScope())
 		{
-			if (!TryReadSnapshot(out preferenceSnapshot))
+			if (!TryReadSnapshot(out previous))
 			{
-				return preferenceSnapshot;
+				return previous;
 			}
-			preferenceSnapshot2 = change(preferenceSnapshot);
-			if (ReferenceEquals(preferenceSnapshot2, preferenceSnapshot) || !WriteSnapshot(preferenceSnapshot2))
+			changed = change(previous);
+			if (ReferenceEquals(changed, previous) || !WriteSnapshot(changed))
 			{
-				return preferenceSnapshot2;
+				return changed;
 			}
 		}
-		RaiseWritten(preferenceSnapshot, preferenceSnapshot2);
-		return preferenceSnapshot2;
+		RaiseWritten(previous, changed);
+		return changed;
 	}
 
 	private void RaiseWritten(PreferenceSnapshot previous, PreferenceSnapshot current)

@@ -21,14 +21,14 @@ internal static class KeyboardOutput
 
 	public static void SendNeutralKey()
 	{
-		Input[] array = new Input[2]
+		Input[] inputs = new Input[2]
 		{
 			CreateKeyInput(isUp: false),
 			CreateKeyInput(isUp: true)
 		};
 		try
 		{
-			Volatile.Write(ref _lastSentCount, (int)SendInput((uint)array.Length, array, Marshal.SizeOf<Input>()));
+			Volatile.Write(ref _lastSentCount, (int)SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<Input>()));
 		}
 		catch (Exception)
 		{

@@ -19,11 +19,11 @@ public sealed class NetworkLogWriter
 	{
 		try
 		{
-			string line2 = NetworkLog.Format(DateTimeOffset.Now, line);
+			string formatted = NetworkLog.Format(DateTimeOffset.Now, line);
 			using Lock.Scope scope = _lock.EnterScope();
 			Directory.CreateDirectory(Path.GetDirectoryName(_path));
 			string[] lines = (File.Exists(_path) ? File.ReadAllLines(_path) : Array.Empty<string>());
-			File.WriteAllLines(_path, NetworkLog.Append(lines, line2));
+			File.WriteAllLines(_path, NetworkLog.Append(lines, formatted));
 		}
 		catch (Exception)
 		{

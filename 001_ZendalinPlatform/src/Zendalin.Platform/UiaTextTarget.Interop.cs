@@ -50,7 +50,7 @@ public sealed partial class UiaTextTarget
     }
 
     [DllImport("user32.dll", SetLastError = true)]
-    private static extern uint SendInput(uint p0, InputRecord[] p1, int p2);
+    private static extern uint SendInput(uint count, InputRecord[] inputs, int size);
 
     [DllImport("user32.dll")]
     private static extern uint GetClipboardSequenceNumber();
@@ -59,16 +59,16 @@ public sealed partial class UiaTextTarget
     internal static extern nint GetForegroundWindow();
 
     [DllImport("user32.dll", SetLastError = true)]
-    internal static extern uint GetWindowThreadProcessId(nint p0, out uint p1);
+    internal static extern uint GetWindowThreadProcessId(nint hWnd, out uint processId);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern int GetClassNameW(nint p0, StringBuilder p1, int p2);
+    private static extern int GetClassNameW(nint hWnd, StringBuilder className, int maxCount);
 
     [DllImport("user32.dll")]
-    internal static extern short GetAsyncKeyState(int p0);
+    internal static extern short GetAsyncKeyState(int virtualKey);
 
     [DllImport("user32.dll")]
-    private static extern uint MapVirtualKeyW(uint p0, uint p1);
+    private static extern uint MapVirtualKeyW(uint code, uint mapType);
 
     private const uint InputKeyboard = 1;
     private const uint KeyEventKeyDown = 0;

@@ -48,27 +48,27 @@ public sealed class VoiceCaptureDspDevice : IVoiceAudioDevice, IDisposable
     {
         add
         {
-            Action? g = _deviceFailed;
-            Action? g0;
+            Action? seen = _deviceFailed;
+            Action? expected;
             do
             {
-                g0 = g;
-                Action? g2 = (Action?)Delegate.Combine(g0, value);
-                g = Interlocked.CompareExchange(ref _deviceFailed, g2, g0);
+                expected = seen;
+                Action? updated = (Action?)Delegate.Combine(expected, value);
+                seen = Interlocked.CompareExchange(ref _deviceFailed, updated, expected);
             }
-            while (!ReferenceEquals(g, g0));
+            while (!ReferenceEquals(seen, expected));
         }
         remove
         {
-            Action? g = _deviceFailed;
-            Action? g0;
+            Action? seen = _deviceFailed;
+            Action? expected;
             do
             {
-                g0 = g;
-                Action? g2 = (Action?)Delegate.Remove(g0, value);
-                g = Interlocked.CompareExchange(ref _deviceFailed, g2, g0);
+                expected = seen;
+                Action? updated = (Action?)Delegate.Remove(expected, value);
+                seen = Interlocked.CompareExchange(ref _deviceFailed, updated, expected);
             }
-            while (!ReferenceEquals(g, g0));
+            while (!ReferenceEquals(seen, expected));
         }
     }
 
@@ -79,27 +79,27 @@ public sealed class VoiceCaptureDspDevice : IVoiceAudioDevice, IDisposable
     {
         add
         {
-            Action<byte[]>? g = _pcmCaptured;
-            Action<byte[]>? g0;
+            Action<byte[]>? seen = _pcmCaptured;
+            Action<byte[]>? expected;
             do
             {
-                g0 = g;
-                Action<byte[]>? g2 = (Action<byte[]>?)Delegate.Combine(g0, value);
-                g = Interlocked.CompareExchange(ref _pcmCaptured, g2, g0);
+                expected = seen;
+                Action<byte[]>? updated = (Action<byte[]>?)Delegate.Combine(expected, value);
+                seen = Interlocked.CompareExchange(ref _pcmCaptured, updated, expected);
             }
-            while (!ReferenceEquals(g, g0));
+            while (!ReferenceEquals(seen, expected));
         }
         remove
         {
-            Action<byte[]>? g = _pcmCaptured;
-            Action<byte[]>? g0;
+            Action<byte[]>? seen = _pcmCaptured;
+            Action<byte[]>? expected;
             do
             {
-                g0 = g;
-                Action<byte[]>? g2 = (Action<byte[]>?)Delegate.Remove(g0, value);
-                g = Interlocked.CompareExchange(ref _pcmCaptured, g2, g0);
+                expected = seen;
+                Action<byte[]>? updated = (Action<byte[]>?)Delegate.Remove(expected, value);
+                seen = Interlocked.CompareExchange(ref _pcmCaptured, updated, expected);
             }
-            while (!ReferenceEquals(g, g0));
+            while (!ReferenceEquals(seen, expected));
         }
     }
 

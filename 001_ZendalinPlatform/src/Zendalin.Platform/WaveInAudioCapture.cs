@@ -64,27 +64,27 @@ public sealed class WaveInAudioCapture : IAudioCapture, IAudioSpectrumSource, ID
     {
         add
         {
-            Action<double>? g = _levelChanged;
-            Action<double>? g0;
+            Action<double>? seen = _levelChanged;
+            Action<double>? expected;
             do
             {
-                g0 = g;
-                Action<double>? g2 = (Action<double>?)Delegate.Combine(g0, value);
-                g = Interlocked.CompareExchange(ref _levelChanged, g2, g0);
+                expected = seen;
+                Action<double>? updated = (Action<double>?)Delegate.Combine(expected, value);
+                seen = Interlocked.CompareExchange(ref _levelChanged, updated, expected);
             }
-            while (!ReferenceEquals(g, g0));
+            while (!ReferenceEquals(seen, expected));
         }
         remove
         {
-            Action<double>? g = _levelChanged;
-            Action<double>? g0;
+            Action<double>? seen = _levelChanged;
+            Action<double>? expected;
             do
             {
-                g0 = g;
-                Action<double>? g2 = (Action<double>?)Delegate.Remove(g0, value);
-                g = Interlocked.CompareExchange(ref _levelChanged, g2, g0);
+                expected = seen;
+                Action<double>? updated = (Action<double>?)Delegate.Remove(expected, value);
+                seen = Interlocked.CompareExchange(ref _levelChanged, updated, expected);
             }
-            while (!ReferenceEquals(g, g0));
+            while (!ReferenceEquals(seen, expected));
         }
     }
 
@@ -92,27 +92,27 @@ public sealed class WaveInAudioCapture : IAudioCapture, IAudioSpectrumSource, ID
     {
         add
         {
-            Action<double[]>? g = _bandsChanged;
-            Action<double[]>? g0;
+            Action<double[]>? seen = _bandsChanged;
+            Action<double[]>? expected;
             do
             {
-                g0 = g;
-                Action<double[]>? g2 = (Action<double[]>?)Delegate.Combine(g0, value);
-                g = Interlocked.CompareExchange(ref _bandsChanged, g2, g0);
+                expected = seen;
+                Action<double[]>? updated = (Action<double[]>?)Delegate.Combine(expected, value);
+                seen = Interlocked.CompareExchange(ref _bandsChanged, updated, expected);
             }
-            while (!ReferenceEquals(g, g0));
+            while (!ReferenceEquals(seen, expected));
         }
         remove
         {
-            Action<double[]>? g = _bandsChanged;
-            Action<double[]>? g0;
+            Action<double[]>? seen = _bandsChanged;
+            Action<double[]>? expected;
             do
             {
-                g0 = g;
-                Action<double[]>? g2 = (Action<double[]>?)Delegate.Remove(g0, value);
-                g = Interlocked.CompareExchange(ref _bandsChanged, g2, g0);
+                expected = seen;
+                Action<double[]>? updated = (Action<double[]>?)Delegate.Remove(expected, value);
+                seen = Interlocked.CompareExchange(ref _bandsChanged, updated, expected);
             }
-            while (!ReferenceEquals(g, g0));
+            while (!ReferenceEquals(seen, expected));
         }
     }
 
