@@ -427,10 +427,10 @@ internal static class ShareCardRenderer
         foreach (var blob in Blobs)
         {
             var diameter = blob.Radius * Math.Max(width, height * 12.0 / 16.0) * 2;
-            var angle = 2 * Math.PI * SimulatedSeconds / blob.PeriodX + blob.Phase;
-            var angle2 = 2 * Math.PI * SimulatedSeconds / blob.PeriodY + blob.Phase * 0.83 + 1.3;
-            var centerX = (blob.PosX + Math.Sin(angle) * blob.AmplitudeX) * width;
-            var centerY = (blob.PosY + Math.Cos(angle2) * blob.AmplitudeY) * height;
+            var angleX = 2 * Math.PI * SimulatedSeconds / blob.PeriodX + blob.Phase;
+            var angleY = 2 * Math.PI * SimulatedSeconds / blob.PeriodY + blob.Phase * 0.83 + 1.3;
+            var centerX = (blob.PosX + Math.Sin(angleX) * blob.AmplitudeX) * width;
+            var centerY = (blob.PosY + Math.Cos(angleY) * blob.AmplitudeY) * height;
             var circle = new System.Windows.Shapes.Ellipse
             {
                 Width = diameter,
