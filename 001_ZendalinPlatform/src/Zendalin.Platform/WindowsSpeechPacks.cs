@@ -10,7 +10,7 @@ public sealed class WindowsSpeechPacks
     private static readonly JsonSerializerOptions JsonOpts = new(JsonSerializerDefaults.Web);
 
     // Static so HttpClient's pool — and the 60-second idle grace below — persist.
-    private static readonly HttpClient Dl = new(new HttpClientHandler { AllowAutoRedirect = false })
+    private static readonly HttpClient DownloadClient = new(new HttpClientHandler { AllowAutoRedirect = false })
         { Timeout = TimeSpan.FromMinutes(5) };
 
     private static readonly TimeSpan StallTimeout = TimeSpan.FromSeconds(60);
@@ -194,7 +194,7 @@ public sealed class WindowsSpeechPacks
             var zip = Path.Combine(staging, "archive.zip");
             // 60 s past the last byte.
             using var cts = new CancellationTokenSource(StallTimeout);
-            using var resp = await Dl.GetAsync(p.Url, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
+            using var resp = await DownloadClient.GetAsync(p.Url, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
             resp.EnsureSuccessStatusCode();
             if (resp.Content.Headers.ContentLength is { } n && n != p.Bytes) throw new InvalidDataException();
             using var hash = System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA256);
