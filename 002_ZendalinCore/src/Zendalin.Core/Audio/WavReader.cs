@@ -15,7 +15,6 @@ public static class WavReader
         while (pos + 8 <= wav.Length)
         {
             var chunkSize = ReadU32(wav, pos + 4) & 0xFFFFFFFFL;
-            if (chunkSize < 0) return null;
             var start = pos + 8;
 
             if (Ascii4(wav, pos, "data"))
