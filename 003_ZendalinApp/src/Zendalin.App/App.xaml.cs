@@ -13,7 +13,6 @@ using Zendalin.Core.Diagnostics;
 using Zendalin.Core.Dictate;
 using Zendalin.Core.Ask;
 using Zendalin.Core.Install;
-using Zendalin.Core.Auth;
 using Zendalin.Core.Input;
 using Zendalin.Core.I18n;
 using Zendalin.Core.Overlay;
@@ -1264,7 +1263,7 @@ public partial class App : System.Windows.Application
 
     private void ShowMenusOrWelcome()
     {
-        if (AuthGate.IsLoggedIn(AppServices.Shared.Tokens.Get(), DateTimeOffset.UtcNow))
+        if (AppServices.Shared.IsLoggedIn())
         {
             ShowMenusAndDismissWelcome();
             return;
@@ -1680,7 +1679,7 @@ public partial class App : System.Windows.Application
 
     private void ShowMainWindow()
     {
-        if (_mainWindow is null || !AuthGate.IsLoggedIn(AppServices.Shared.Tokens.Get(), DateTimeOffset.UtcNow))
+        if (_mainWindow is null || !AppServices.Shared.IsLoggedIn())
         {
             ShowMenusOrWelcome();
             return;

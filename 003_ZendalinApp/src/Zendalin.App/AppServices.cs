@@ -960,7 +960,7 @@ internal sealed partial class AppServices
         RestartQuotaLoop();
     }
 
-    private bool IsLoggedIn() => AuthGate.IsLoggedIn(Tokens.Get(), DateTimeOffset.UtcNow);
+    internal bool IsLoggedIn() => AuthGate.IsLoggedIn(Tokens.Get(), DateTimeOffset.UtcNow);
 
     private string? CurrentAccount() => AccountKey.Of(Tokens.Get());
 
