@@ -158,8 +158,8 @@ namespace Zendalin.App.Pages
 
             try
             {
-                var pending = _state with { };
                 var userStats = await _shell.Backend.GetStatsAsync(CancellationToken.None);
+                var pending = _state with { };
                 pending.Stats = userStats;
                 RenderState(pending);
             }
