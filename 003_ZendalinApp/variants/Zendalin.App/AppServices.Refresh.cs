@@ -71,7 +71,7 @@ internal sealed partial class AppServices
         var list = await Backend.GetPhrasesAsync(cancellationToken);
         if (marker != GetAccountKey() || requestGeneration != Volatile.Read(in lastChangeTicks)
             || cancellationToken.IsCancellationRequested) return false;
-        ContextCache.Store(UserDataKind.PhraseList, list);
+        ContextCache.Store(UserDataKind.Phrases, list);
         return true;
     }
 
