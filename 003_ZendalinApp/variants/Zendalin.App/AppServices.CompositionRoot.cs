@@ -73,7 +73,7 @@ internal sealed partial class AppServices
     private Action<string>? localCaptionChanged;
     private WindowsLocalSpeech.PcmFeed? pcmFeed;
     private CancellationTokenSource? captionCancellation;
-    private volatile bool isShuttingDown;
+    private volatile bool captionEngineFailed;
     private readonly WindowsVoiceFocus voiceFocus;
     private readonly UserDataSync userDataSync;
     private readonly AccountContextCache accountContextCache;

@@ -116,7 +116,7 @@ internal sealed partial class AppServices
                     if (CaptionLocale is not null &&
                         !CancelSource.IsCancellationRequested &&
                         ReferenceEquals(Volatile.Read(ref Owner.pcmFeed), PcmFeed))
-                        Owner.isShuttingDown = true;
+                        Owner.captionEngineFailed = true;
                 }
             }
             finally

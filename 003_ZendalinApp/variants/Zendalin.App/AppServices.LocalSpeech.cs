@@ -159,7 +159,7 @@ internal sealed partial class AppServices
             return null;
 
         start.OfflineModel = Zendalin.Core.I18n.L.UiCultureName;
-        start.CaptionLocale = isShuttingDown ? null : Zendalin.Platform.WindowsLocalSpeech.ResolveCulture(start.OfflineModel);
+        start.CaptionLocale = captionEngineFailed ? null : Zendalin.Platform.WindowsLocalSpeech.ResolveCulture(start.OfflineModel);
         start.OfflineLocale = start.CaptionLocale == null ? SpeechPacks.Installed(start.OfflineModel) : null;
         if (start.CaptionLocale == null)
         {
